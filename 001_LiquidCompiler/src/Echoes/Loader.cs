@@ -1,0 +1,331 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.IO;
+
+namespace LiquidCompiler.Echoes
+{
+    /// <summary>
+    /// Loader is responsible for loading, including and preprocessing of source files.
+    /// </summary>
+    public class Loader
+    {
+        /// <summary>
+        /// FileTable gets the current fileTable
+        /// </summary>
+        public List<string> FileTable { get { return fileTable; } }
+
+        /// <summary>
+        /// Lines gets the lines
+        /// </summary>
+        public List<LiquidCompiler.Echoes.Line> Lines { get { return lines; } }
+
+        /// <summary>
+        /// fileTable is the file file table
+        /// </summary>
+        private List<string> fileTable = new List<string>();
+        
+        /// <summary>
+        /// lines is the Lines list
+        /// </summary>
+        private List<LiquidCompiler.Echoes.Line> lines = new List<LiquidCompiler.Echoes.Line>();
+
+        /// <summary>
+        /// Creates a new Loader and begins to load the source file at path.
+        /// </summary>
+        /// <param name="path">path to the file</param>
+        public Loader(string path)
+        {
+            // The current directory is switched to the source file's folder so relative include
+            // paths resolve against it; it is restored after preprocessing, but not if loading or
+            // preprocessing throws.
+            string pathOriginal = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(path));
+
+            string fileName = Path.GetFileName(path);
+            // The root file is entered by name only, while included files are entered by full
+            // path, so an include of the root file does not match this entry.
+            fileTable.Add(fileName);
+
+            lines.Clear();
+
+            //load file and run the preprocessor to build Lines
+            string sourceCode = loadFile(path);
+            // File number 1 is the first fileTable entry; included files take fileTable.Count at
+            // the time they are added, so numbers follow the table order.
+            preProcessor(sourceCode, 1); //1 is always this file.
+            
+            Directory.SetCurrentDirectory(pathOriginal);
+
+            writeLoaderToDisk("Loader.txt"); //write the loaders output to disk - for diagnostics only.
+        }
+
+        /// <summary>
+        /// GetLine gets a specific line of code from the Line list.
+        /// </summary>
+        /// <param name="fileNumber">fileNumber is 1-based</param>
+        /// <param name="lineNumber">lineNumber is 1-based</param>
+        public string  GetLine(int fileNumber, int lineNumber)
+        {
+            // Linear search; returns the first matching line, and an empty string when no line has
+            // that file and line number.
+            foreach (Line line in lines)
+                if (line.FileNumber == fileNumber && line.LineNumber == lineNumber)
+                    return line.Data;
+
+            return "";
+        }
+
+        /// <summary>
+        /// Loads the source file, cleans it removing comments and non-printable characters.
+        /// </summary>
+        /// <param name="path"></param>
+        /// <returns></returns>
+        private string loadFile(string path)
+        {
+            // Newlines become NUL characters and one more NUL is appended, so every line,
+            // including the last, ends in a NUL the preprocessor splits on.
+            return Util.CleanText(File.ReadAllText(path)).Replace('\n', (char)0) + (char)0;
+        }
+
+        /// <summary>
+        /// Breaks up the file into individual source lines, rebuilds multiline source statements.
+        /// </summary>
+        /// <param name="sourceCode"></param>
+        /// <param name="fileNumber"></param>
+        private void preProcessor(string sourceCode, int fileNumber = (int)1)
+        {
+            //remove /* comments */ by replacing then with space. Newlines are still retained
+            int cursor = 0;
+            // The first pass blanks block comments in place with spaces, keeping the NUL line ends
+            // so line numbers stay aligned for the second pass.
+            int left = sourceCode.Length;
+            int ch = (int)0;
+            bool allowComment = false;
+            bool inComment = false;
+            StringBuilder sb = new StringBuilder();
+
+            sb.Append(sourceCode);
+
+            // The scan stops one character before the end, so the final appended NUL is never
+            // examined; sourceCode[cursor] below therefore stays in range.
+            while (true)
+            {
+                ch = sb[cursor];
+                cursor++;
+                left--;
+
+                if (left == 0)
+                {
+                    ch = (int)0;
+                    break;
+                }
+
+                // NUL line ends are skipped but not reset, so a block comment or an open string
+                // carries across lines.
+                if (ch == (int)0)
+                    continue;
+
+                // A double quote toggles string state, so a slash-star inside a literal does not
+                // start a comment.
+                if (ch == (int)Char.Parse(("\""))) // '"'
+                    allowComment = !allowComment;
+                else if (allowComment == false && ch == (int)Char.Parse(("/")) && sourceCode[cursor] == '*')
+                    inComment = true;
+
+                if (inComment == true)
+                {
+                    // Every character inside the comment, including the opening slash, is
+                    // overwritten with a space in the builder while the unchanged sourceCode is
+                    // used for lookahead.
+                    sb[cursor - 1] = ' ';
+
+                    if (ch == (int)Char.Parse(("*"))) // *
+                    {
+                        if (sourceCode[cursor] == '/')
+                        {
+                            // The closing slash is blanked here; it is then read again as the next
+                            // character and skipped because inComment is already false.
+                            sb[cursor] = ' ';
+                            inComment = false;
+                        }
+                    }
+                }
+            }
+
+            sourceCode = sb.ToString();
+
+            //remove // comments, build multi-line excessions
+            cursor = 0;
+            left = sourceCode.Length;
+            ch = (int)0;
+            allowComment = false;
+            inComment = false;
+            int iStart = (int)0;
+            int iEnd = (int)0;
+
+            string sourceCodeLine = "";
+            int index = (int)0;
+
+            // Each iteration consumes one NUL-terminated line; index counts all physical lines,
+            // including empty and include lines, so LineNumber matches the file.
+            do
+            {
+
+
+                index++;
+
+                iStart = cursor;
+
+                while (true)
+                {
+                    ch = sourceCode[cursor];
+                    cursor++;
+                    left--;
+
+                    if (left == 0)
+                    {
+                        ch = (int)0;
+                        break;
+                    }
+
+                    // A NUL ends the line; a // sequence outside a string ends the code part, and
+                    // the loop below skips the rest of that line up to its NUL.
+                    if (ch == 0)
+                        break;
+
+                    if (ch == '"') // '"'
+                        allowComment = !allowComment;
+                    else if (allowComment == false && ch == '/' && sourceCode[cursor] == '/')
+                        break;// '/'
+                }
+
+                // iEnd excludes the character that stopped the scan, either the NUL or the first
+                // slash of a comment.
+                iEnd = cursor - 1;
+                sourceCodeLine = sourceCode.Substring(iStart, iEnd - iStart);
+
+                while (ch != (int)0)
+                {
+                    ch = sourceCode[cursor++];
+                    left--;
+                }
+
+                //Does the line start with include..
+                sourceCodeLine = sourceCodeLine.TrimEnd(new char[] { });
+                string tmp = sourceCodeLine.TrimStart(new char[] { });
+
+                // The keyword check needs a trailing space, e.g. "include \"a.lib\";" matches but
+                // "include\t..." does not.
+                if (tmp.Length >= 8 && tmp.Substring(0, 8).ToLower() == "include ")
+                {
+                    tmp = tmp.Substring((int)8).TrimStart(new char[] { });
+                    bool once = (bool)false;
+
+                    if (tmp.Length >= 5 && tmp.Substring((int)0, (int)5).ToLower() == "once ")
+                    {
+                        tmp = tmp.Substring((int)5).TrimStart(new char[] { });
+                        once = (bool)true;
+                    }
+
+                    // The directive must end with ';' and then be a quoted name, e.g. include once
+                    // "x.lq"; gives x.lq with once set; a lone ';' or a missing quote throws.
+                    if (tmp[tmp.Length - 1] == ';')
+                        tmp = tmp.Substring((int)0, (int)tmp.Length - (int)1); // Right(tmp,1)==";" removes ';'                        
+                    else
+                        throw new System.Exception(";" + " expected");
+
+                    if (tmp[0] == '"' && tmp[tmp.Length - 1] == '"')
+                        tmp = tmp.Substring((int)1, (int)tmp.Length - (int)2); // Right(Left(tmp,Len(tmp)-1),Len(tmp)-2) removes '"'
+                    else
+                        throw new System.Exception("Invalid FileName");
+
+                    // Include lines are not added to Lines; the included file's lines are inserted
+                    // here, in place of the directive.
+                    includeFile(tmp, once);
+                    continue;
+                } //includes
+
+                // Lines with only whitespace are dropped; stored Data keeps a trailing NUL
+                // terminator.
+                if (tmp != "") //ignore empty lines
+                    lines.Add(new LiquidCompiler.Echoes.Line() { Data = sourceCodeLine + (char)0, FileNumber = fileNumber, LineNumber = index });
+            } while (left != (int)0);
+        }
+
+        /// <summary>
+        /// Finds the sourceCode file in the current directory or in \Includes
+        /// </summary>
+        /// <param name="path"></param>
+        /// <returns></returns>
+        private string find(string path)
+        {
+            // The relative path resolves against the current directory set by the caller; the
+            // fallback searches the Includes folder under LiquidUserPath by file name only.
+            path = Path.GetFullPath(path);
+            string filename = Path.GetFileName(path);
+
+            if (File.Exists(path))
+                return path;
+
+            path = Program.LiquidUserPath + @"Includes\" + filename;
+
+            if (File.Exists(path))
+                return path;
+
+            return "";
+        }
+
+        /// <summary>
+        /// Adds the included sourceCode file and runs the preProcessor in the new file, 
+        /// switching the "working directory" to the new file
+        /// </summary>
+        /// <param name="path"></param>
+        /// <param name="once"></param>
+        private void includeFile(string path, bool once)
+        {
+            path = find(path);
+
+            if (path == "")
+                throw new System.Exception("File not found");
+            
+            // Files are tracked by full path; a repeat include without once is processed again and
+            // appends its lines again under the same earlier-assigned table count.
+            if (!fileTable.Contains(path))
+            {
+                fileTable.Add(path);
+            }
+            else
+            {
+                // With once, a second include of the same path is skipped entirely.
+                if (once)
+                    return;
+            }
+
+            string pathOriginal = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(path));
+
+            string sourceCode = loadFile(path);
+            // fileTable.Count is this file's 1-based number only when it was just added; a
+            // repeated non-once include reuses the current count instead.
+            preProcessor(sourceCode, fileTable.Count);
+
+            Directory.SetCurrentDirectory(pathOriginal);
+        }
+
+        /// <summary>
+        /// writeLoaderToDisk is for diagnostics only.
+        /// </summary>
+        /// <param name="fileName"></param>
+        private void writeLoaderToDisk(string fileName)
+        {
+            StringBuilder sb = new StringBuilder();
+
+            foreach (Line line in lines)
+                sb.AppendLine(line.Data);
+
+            sb.AppendLine();
+            File.WriteAllText(Program.LiquidTempPath + fileName, sb.ToString());
+        }
+    }
+}

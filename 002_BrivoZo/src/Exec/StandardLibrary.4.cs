@@ -1,0 +1,873 @@
+using LiquidCore;
+using System;
+using System.Security.Principal;
+using TileEditLib;
+
+namespace BrivoZo.Exec
+{
+    public partial class StandardLibrary
+    {
+        private readonly Sandbox sandbox;
+
+        private void bindTileSet()
+        {
+            LiquidClass tileSetClass = sandbox.ClassPool.Find("TileSet");
+            // Each class is registered as extending Document, because every bound delegate
+            // receives its receiver and arguments as Document and casts them back to the concrete
+            // type.
+            sandbox.ClassPool.Extends(tileSetClass, LiquidClass.Document);
+            addMethod(tileSetClass, "Constructor", "(Image)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    Image image = (Image)arguments[0];
+                    ((TileSet)_this).Fill(image.Width, image.Height, 0, 0, image.Width, image.Height, image);
+                    // Every method that returns a value of type None returns the receiver itself,
+                    // so script calls can be chained.
+                    return _this;
+                });
+            addMethod(tileSetClass, "Constructor", "(Image,int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    Image image = (Image)arguments[0];
+                    int width = Int32Value(arguments[1]);
+                    int height = Int32Value(arguments[2]);
+                    ((TileSet)_this).Fill(width, height, 0, 0, image.Width, image.Height, image);
+                    return _this;
+                });
+            addMethod(tileSetClass, "Constructor", "(Image,int,int,int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    Image image = (Image)arguments[0];
+                    int width = Int32Value(arguments[1]);
+                    int height = Int32Value(arguments[2]);
+                    int x = Int32Value(arguments[3]);
+                    int y = Int32Value(arguments[4]);
+                    ((TileSet)_this).Fill(width, height, x, y, image.Width, image.Height, image);
+                    return _this;
+                });
+            addMethod(tileSetClass, "Constructor", "(string)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tilemap = (TileSet)_this;
+                    string command = StringValue(arguments[0]);
+                    bool dynamic = false;
+                    // The prefix selects a built-in character set. A prefix followed by '!' rather
+                    // than ':' is accepted for each set as well. A string matching none of the
+                    // prefixes leaves the tile set unfilled.
+                    if (command.StartsWith("C64:") || command.StartsWith("C64!"))
+                    {
+                        dynamic = command.StartsWith("C64!");
+                        tilemap.FillFromTheC64();
+                    }
+                    else if (command.StartsWith("Icons:") || command.StartsWith("Icons!"))
+                    {
+                        dynamic = command.StartsWith("Icons!");
+                        tilemap.FillFromTheIcons();
+                    }
+                    else if (command.StartsWith("PC:") || command.StartsWith("PC!"))
+                    {
+                        dynamic = command.StartsWith("PC!");
+                        tilemap.FillFromThePC();
+                    }
+                    else if (command.StartsWith("Retro:") || command.StartsWith("Retro!"))
+                    {
+                        dynamic = command.StartsWith("Retro!");
+                        tilemap.FillFromTheRetroConsoles();
+                    }
+                    return _this;
+                });
+            // These static functions build a new tile set from a built-in set each time, so every
+            // call returns a separate object.
+            addFunction(tileSetClass, "C64", "", LiquidClass.TileSet, LiquidClass.None,
+                delegate (Document[] arguments)
+                {
+                    TileSet result = new TileSet();
+                    result.FillFromTheC64();
+                    return result;
+                });
+            addFunction(tileSetClass, "Icons", "", LiquidClass.TileSet, LiquidClass.None,
+                delegate (Document[] arguments)
+                {
+                    TileSet result = new TileSet();
+                    result.FillFromTheIcons();
+                    return result;
+                });
+            addFunction(tileSetClass, "PC", "", LiquidClass.TileSet, LiquidClass.None,
+                delegate (Document[] arguments)
+                {
+                    TileSet result = new TileSet();
+                    result.FillFromThePC();
+                    return result;
+                });
+            addFunction(tileSetClass, "Retro", "", LiquidClass.TileSet, LiquidClass.None,
+                delegate (Document[] arguments)
+                {
+                    TileSet result = new TileSet();
+                    result.FillFromTheRetroConsoles();
+                    return result;
+                });
+            addMethod(tileSetClass, "ClearTile", "(int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    int tile = Int32Value(arguments[0]);
+                    // Passing null as the image empties this tile slot. IsAvailable can then be
+                    // used to query the slot.
+                    tileset.SetTileImage(tile, null);
+                    return _this;
+                });
+            addMethod(tileSetClass, "CustomTile", "(int,int,string)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    int tile = Int32Value(arguments[0]);
+                    int character = Int32Value(arguments[1]);
+                    string color = StringValue(arguments[2]);
+                    tileset.CustomizeTile(tile, character, color);
+                    return _this;
+                });
+            addMethod(tileSetClass, "GetHeight", "()", LiquidClass.Int, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    return Int64Wrap(tileset.Height);
+                });
+            addMethod(tileSetClass, "GetImage", "()", LiquidClass.Image, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    // A clone is returned so that a script which edits the returned image does not
+                    // change the tile set's own source image.
+                    return tileset.SourceImage.Clone();
+                });
+            addMethod(tileSetClass, "GetWidth", "()", LiquidClass.Int, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    return Int64Wrap(tileset.Width);
+                });
+            addMethod(tileSetClass, "GetWidth", "(string)", LiquidClass.Int, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    string command = StringValue(arguments[0]);
+                    return Int64Wrap(tileset.GetWidth(command));
+                });
+            addMethod(tileSetClass, "IsAvailable", "(int)", LiquidClass.Bool, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    int tile = Int32Value(arguments[0]);
+                    return tileset.IsAvailable(tile);
+                });
+            addMethod(tileSetClass, "MapCharacter", "(int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    int character = Int32Value(arguments[0]);
+                    int tile = Int32Value(arguments[1]);
+                    // The third argument is always false for every mapping made from script in
+                    // this file.
+                    tileset.MapCharacter(character, tile, false);
+                    return _this;
+                });
+            addMethod(tileSetClass, "MapCharacters", "(int,int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    int characters_0 = Int32Value(arguments[0]);
+                    int characters_n = Int32Value(arguments[1]);
+                    int tile = Int32Value(arguments[2]);
+                    // The range is inclusive at both ends, so MapCharacters(65, 90, t) maps 26
+                    // characters to tiles t to t+25. If the end is below the start, nothing is
+                    // mapped.
+                    for (int character = characters_0; character <= characters_n; ++character)
+                        tileset.MapCharacter(character, tile++, false);
+                    return _this;
+                });
+            addMethod(tileSetClass, "MapTheseCharacters", "(string,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    string characters = StringValue(arguments[0]);
+                    int tile = Int32Value(arguments[1]);
+                    // An empty string maps nothing. Each character of the string takes the next
+                    // tile in order, so "AB" with tile 10 maps 'A' to 10 and 'B' to 11.
+                    for (int i = 0; i < characters.Length; ++i)
+                    {
+                        // The value is the UTF-16 code unit of the character, so a character
+                        // outside the Basic Multilingual Plane takes two entries and consumes two
+                        // tiles.
+                        int character = (int)characters[i];
+                        tileset.MapCharacter(character, tile++, false);
+                    }
+                    return _this;
+                });
+            addMethod(tileSetClass, "Palette", "(int,color)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    int entry = Int32Value(arguments[0]);
+                    Color color = (Color)arguments[1];
+                    tileset.Palette(entry, color);
+                    return _this;
+                });
+            addMethod(tileSetClass, "Roll", "(int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    int row0 = Int32Value(arguments[0]);
+                    int count = Int32Value(arguments[1]);
+                    tileset.Roll(row0, count);
+                    return _this;
+                });
+            addMethod(tileSetClass, "Scroll", "(int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileSet tileset = (TileSet)_this;
+                    int row0 = Int32Value(arguments[0]);
+                    int count = Int32Value(arguments[1]);
+                    tileset.Scroll(row0, count);
+                    return _this;
+                });
+        }
+
+        private void bindTileMap()
+        {
+            LiquidClass tileMapClass = sandbox.ClassPool.Find("TileMap");
+            sandbox.ClassPool.Extends(tileMapClass, LiquidClass.Document);
+            addMethod(tileMapClass, "Constructor", "(int,int,TileSet)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int columns = Int32Value(arguments[0]);
+                    int rows = Int32Value(arguments[1]);
+                    // The map keeps the tile set object it is given. Changes made to that tile set
+                    // later are seen by every map that uses it.
+                    TileSet tileset = (TileSet)arguments[2];
+                    tilemap.Initialize(columns, rows, tileset);
+                    return _this;
+                });
+            addMethod(tileMapClass, "Clear", "()", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    // With no argument, the tile map is cleared with tile 0.
+                    tilemap.Clear(0);
+                    return _this;
+                });
+            addMethod(tileMapClass, "Clear", "(int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int tile = Int32Value(arguments[0]);
+                    tilemap.Clear(tile);
+                    return _this;
+                });
+            addMethod(tileMapClass, "GetColumns", "()", LiquidClass.Int, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    return Int64Wrap(tilemap.Columns);
+                });
+            addMethod(tileMapClass, "GetHighlight", "()", LiquidClass.Color, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    return tilemap.Highlight;
+                });
+            addMethod(tileMapClass, "GetInk", "()", LiquidClass.Color, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    return tilemap.Ink;
+                });
+            addMethod(tileMapClass, "GetRows", "()", LiquidClass.Int, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    return Int64Wrap(tilemap.Rows);
+                });
+            addMethod(tileMapClass, "GetTileSet", "()", LiquidClass.TileSet, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    return tilemap.TileSet;
+                });
+            addMethod(tileMapClass, "Highlight", "(color)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    tilemap.Highlight = (Color)arguments[0];
+                    return _this;
+                });
+            addMethod(tileMapClass, "Ink", "(color)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    tilemap.Ink = (Color)arguments[0];
+                    return _this;
+                });
+            addMethod(tileMapClass, "PeekHighlight", "(int)", LiquidClass.Color, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int cell = Int32Value(arguments[0]);
+                    // Cells is indexed directly with the script's value, so a negative index or
+                    // one past the last cell throws from the indexer rather than being clamped.
+                    return tilemap.Cells[cell].Highlight;
+                });
+            addMethod(tileMapClass, "PeekInk", "(int)", LiquidClass.Color, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int cell = Int32Value(arguments[0]);
+                    return tilemap.Cells[cell].Ink;
+                });
+            addMethod(tileMapClass, "PeekTile", "(int)", LiquidClass.Int, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int cell = Int32Value(arguments[0]);
+                    return Int64Wrap(tilemap.Cells[cell].Tile);
+                });
+            addMethod(tileMapClass, "Poke", "(int,int,colorcolor)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int cell = Int32Value(arguments[0]);
+                    Color ink = (Color)arguments[1];
+                    Color highlight = (Color)arguments[2];
+                    // Ink and highlight are written to the same cell one after the other. The tile
+                    // of that cell is left unchanged.
+                    tilemap.Cells[cell].Ink = ink;
+                    tilemap.Cells[cell].Highlight = highlight;
+                    return _this;
+                });
+            addMethod(tileMapClass, "PokeHighlight", "(int,color)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int cell = Int32Value(arguments[0]);
+                    Color highlight = (Color)arguments[1];
+                    tilemap.Cells[cell].Highlight = highlight;
+                    return _this;
+                });
+            addMethod(tileMapClass, "PokeInk", "(int,color)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int cell = Int32Value(arguments[0]);
+                    Color ink = (Color)arguments[1];
+                    tilemap.Cells[cell].Ink = ink;
+                    return _this;
+                });
+            addMethod(tileMapClass, "PokeTile", "(int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int cell = Int32Value(arguments[0]);
+                    int tile = Int32Value(arguments[1]);
+                    // Only the tile index of the cell changes, and its ink and highlight keep
+                    // their previous values.
+                    tilemap.Cells[cell].Tile = tile;
+                    return _this;
+                });
+            addMethod(tileMapClass, "PutTile", "(int,int,int,bool)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    // The row comes before the column here, the opposite order from
+                    // TextMap.Locate.
+                    int row = Int32Value(arguments[0]);
+                    int column = Int32Value(arguments[1]);
+                    int tile = Int32Value(arguments[2]);
+                    // A true value passes relative placement on to PutTile. The meaning of
+                    // relative placement is decided there.
+                    bool relative = arguments[3].Bool;
+                    tilemap.PutTile(row, column, tile, relative);
+                    return _this;
+                });
+            addMethod(tileMapClass, "PutTiles", "(int,int,string,bool)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int row0 = Int32Value(arguments[0]);
+                    int column0 = Int32Value(arguments[1]);
+                    string tiles = StringValue(arguments[2]);
+                    bool relative = arguments[3].Bool;
+                    tilemap.GoAndPutTiles(row0, column0, tiles, relative);
+                    return _this;
+                });
+            addMethod(tileMapClass, "Roll", "(int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int amount = Int32Value(arguments[0]);
+                    // The single-argument Roll forwards the amount for the whole map, while the
+                    // five-argument form limits it to a rectangle of rows and columns starting at
+                    // row, column.
+                    tilemap.Roll(amount);
+                    return _this;
+                });
+            addMethod(tileMapClass, "Roll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int row = Int32Value(arguments[0]);
+                    int column = Int32Value(arguments[1]);
+                    int rows = Int32Value(arguments[2]);
+                    int columns = Int32Value(arguments[3]);
+                    int amount = Int32Value(arguments[4]);
+                    tilemap.Roll(row, column, rows, columns, amount);
+                    return _this;
+                });
+            addMethod(tileMapClass, "Scroll", "(int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int amount = Int32Value(arguments[0]);
+                    tilemap.Roll(amount);
+                    tilemap.Clear(0);
+                    return _this;
+                });
+            addMethod(tileMapClass, "Scroll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int row = Int32Value(arguments[0]);
+                    int column = Int32Value(arguments[1]);
+                    int rows = Int32Value(arguments[2]);
+                    int columns = Int32Value(arguments[3]);
+                    int amount = Int32Value(arguments[4]);
+                    tilemap.Roll(row, column, rows, columns, amount);
+                    // The region is rolled first and then cleared with tile 0 using the same
+                    // bounds, so the order of these two calls matters: clearing first would leave
+                    // nothing to move.
+                    tilemap.Clear(row, column, rows, columns, 0, true);
+                    return _this;
+                });
+            addMethod(tileMapClass, "SetTileSet", "(TileSet)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    TileSet tileset = (TileSet)arguments[0];
+                    tilemap.TileSet = tileset;
+                    return _this;
+                });
+            addMethod(tileMapClass, "Shift", "(int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TileMap tilemap = (TileMap)_this;
+                    int row = Int32Value(arguments[0]);
+                    int column = Int32Value(arguments[1]);
+                    tilemap.Shift(row, column);
+                    return _this;
+                });
+        }
+
+        private void bindTextMap()
+        {
+            LiquidClass textMapClass = sandbox.ClassPool.Find("TextMap");
+            sandbox.ClassPool.Extends(textMapClass, LiquidClass.Document);
+            addMethod(textMapClass, "Constructor", "(int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    int columns = Int32Value(arguments[0]);
+                    int rows = Int32Value(arguments[1]);
+                    // Without a tile set argument, a fresh tile set built from the C64 built-in
+                    // set is created for each text map, so text maps made this way do not share a
+                    // tile set.
+                    TileSet tileset = new TileSet();
+                    tileset.SetBuiltin(TileSet.BuiltInTileSet.C64);
+                    textmap.Initialize(columns, rows, tileset);
+                    return _this;
+                });
+            addMethod(textMapClass, "Constructor", "(int,int,TileSet)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    int columns = Int32Value(arguments[0]);
+                    int rows = Int32Value(arguments[1]);
+                    // The given tile set is passed by reference, so later changes to it through
+                    // TileSet methods also show in this map.
+                    TileSet tileset = (TileSet)arguments[2];
+                    textmap.Initialize(columns, rows, tileset);
+                    return _this;
+                });
+            addMethod(textMapClass, "AutoScroll", "(bool)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    bool yesno = arguments[0].Bool;
+                    textmap.AutoScroll = yesno;
+                    return _this;
+                });
+            addMethod(textMapClass, "Blink", "(bool)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    bool yesno = arguments[0].Bool;
+                    textmap.Blink = yesno;
+                    return _this;
+                });
+            addMethod(textMapClass, "Bold", "(bool)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    bool yesno = arguments[0].Bool;
+                    textmap.Bold = yesno;
+                    return _this;
+                });
+            addMethod(textMapClass, "Center", "(string)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    string text = StringValue(arguments[0]);
+                    textmap.Center(text);
+                    return _this;
+                });
+            addMethod(textMapClass, "Center", "(string,color)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    string text = StringValue(arguments[0]);
+                    Color color = (Color)arguments[1];
+                    PrintColored(textmap, text, color);
+                    return _this;
+                });
+            addMethod(textMapClass, "Clear", "()", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    // With no argument, the text map is cleared with character code 32, the ASCII
+                    // space, whereas the tile map's Clear() uses tile 0.
+                    textmap.Clear(32);
+                    return _this;
+                });
+            addMethod(textMapClass, "Clear", "(int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    int tile = Int32Value(arguments[0]);
+                    textmap.Clear(tile);
+                    return _this;
+                });
+            addMethod(textMapClass, "GetColumns", "()", LiquidClass.Int, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    return Int64Wrap(textmap.Columns);
+                });
+            addMethod(textMapClass, "GetCursorColor", "()", LiquidClass.Color, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    return textmap.CursorColor;
+                });
+            addMethod(textMapClass, "GetCursorX", "()", LiquidClass.Int, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    return Int64Wrap(textmap.CursorX);
+                });
+            addMethod(textMapClass, "GetCursorY", "()", LiquidClass.Int, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    return Int64Wrap(textmap.CursorY);
+                });
+            addMethod(textMapClass, "GetHighlight", "()", LiquidClass.Color, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    return textmap.Highlight;
+                });
+            addMethod(textMapClass, "GetInk", "()", LiquidClass.Color, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    return textmap.Ink;
+                });
+            addMethod(textMapClass, "GetRows", "()", LiquidClass.Int, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    return Int64Wrap(textmap.Rows);
+                });
+            addMethod(textMapClass, "GetTileSet", "()", LiquidClass.TileSet, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    return textmap.TileSet;
+                });
+            addMethod(textMapClass, "HideCursor", "()", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    // HideCursor and ShowCursor only switch Blink, so they have the same effect as
+                    // Blink(false) and Blink(true).
+                    textmap.Blink = false;
+                    return _this;
+                });
+            addMethod(textMapClass, "Highlight", "(color)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    Color color = (Color)arguments[0];
+                    textmap.Highlight = color;
+                    return _this;
+                });
+            addMethod(textMapClass, "Home", "()", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    // Home resets both coordinates to the top-left cell, and it changes nothing
+                    // else about the map.
+                    textmap.CursorX = 0;
+                    textmap.CursorY = 0;
+                    return _this;
+                });
+            addMethod(textMapClass, "Ink", "(color)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    Color color = (Color)arguments[0];
+                    textmap.Ink = color;
+                    return _this;
+                });
+            addMethod(textMapClass, "InputLine", "()", LiquidClass.String, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    // This reads input through the shared InputLine helper and returns the entered
+                    // text as the script's string result.
+                    return InputLine((TextMap)_this);
+                });
+            addMethod(textMapClass, "InputNumber", "()", LiquidClass.Double, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    // The entered value is returned as a double, the Double type declared for this
+                    // method.
+                    return InputNumber((TextMap)_this);
+                });
+            addMethod(textMapClass, "IsAutoScroll", "()", LiquidClass.Bool, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    return textmap.AutoScroll;
+                });
+            addMethod(textMapClass, "IsBlink", "()", LiquidClass.Bool, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    return textmap.Blink;
+                });
+            addMethod(textMapClass, "IsBold", "()", LiquidClass.Bool, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    return textmap.Bold;
+                });
+            addMethod(textMapClass, "IsUnderline", "()", LiquidClass.Bool, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    return textmap.UnderLine;
+                });
+            addMethod(textMapClass, "Locate", "(int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    // Locate takes the column first and the row second, while PutTile, PutTiles,
+                    // Roll and Scroll on maps take the row first.
+                    int column = Int32Value(arguments[0]);
+                    int row = Int32Value(arguments[1]);
+                    textmap.CursorX = column;
+                    textmap.CursorY = row;
+                    return _this;
+                });
+            addMethod(textMapClass, "Print", "(int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    int value = Int32Value(arguments[0]);
+                    textmap.Print(value.ToString());
+                    return _this;
+                });
+            addMethod(textMapClass, "Print", "(long)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    // The long overload reads the full 64-bit value directly instead of going
+                    // through Int32Value, so values beyond the int range print without narrowing.
+                    long value = arguments[0].Int;
+                    textmap.Print(value.ToString());
+                    return _this;
+                });
+            addMethod(textMapClass, "Print", "(double)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    double value = arguments[0].Double;
+                    // double.ToString uses the current culture, so the decimal separator printed
+                    // depends on the machine's regional settings, for example "1,5" rather than
+                    // "1.5".
+                    textmap.Print(value.ToString());
+                    return _this;
+                });
+            addMethod(textMapClass, "Print", "(string)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    string text = StringValue(arguments[0]);
+                    textmap.Print(text);
+                    return _this;
+                });
+            addMethod(textMapClass, "PrintLine", "()", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    textmap.PrintLine("");
+                    return _this;
+                });
+            addMethod(textMapClass, "PrintLine", "(int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    int value = Int32Value(arguments[0]);
+                    textmap.PrintLine(value.ToString());
+                    return _this;
+                });
+            addMethod(textMapClass, "PrintLine", "(long)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    long value = arguments[0].Int;
+                    textmap.PrintLine(value.ToString());
+                    return _this;
+                });
+            addMethod(textMapClass, "PrintLine", "(double)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    double value = arguments[0].Double;
+                    // Like Print(double), the text uses the current culture's number format.
+                    textmap.PrintLine(value.ToString());
+                    return _this;
+                });
+            addMethod(textMapClass, "PrintLine", "(string)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    string text = StringValue(arguments[0]);
+                    textmap.PrintLine(text);
+                    return _this;
+                });
+            addMethod(textMapClass, "PrintTab", "(int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    int column = Int32Value(arguments[0]);
+                    // PrintTab moves only the horizontal cursor position. The row stays the same
+                    // and nothing is printed.
+                    textmap.CursorX = column;
+                    return _this;
+                });
+            addMethod(textMapClass, "Roll", "(int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    int amount = Int32Value(arguments[0]);
+                    textmap.Roll(amount);
+                    return _this;
+                });
+            addMethod(textMapClass, "Roll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    int row = Int32Value(arguments[0]);
+                    int column = Int32Value(arguments[1]);
+                    int rows = Int32Value(arguments[2]);
+                    int columns = Int32Value(arguments[3]);
+                    int amount = Int32Value(arguments[4]);
+                    textmap.Roll(row, column, rows, columns, amount);
+                    return _this;
+                });
+            addMethod(textMapClass, "Scroll", "(int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    int amount = Int32Value(arguments[0]);
+                    textmap.Roll(amount);
+                    textmap.Clear(0);
+                    return _this;
+                });
+            addMethod(textMapClass, "Scroll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    int row = Int32Value(arguments[0]);
+                    int column = Int32Value(arguments[1]);
+                    int rows = Int32Value(arguments[2]);
+                    int columns = Int32Value(arguments[3]);
+                    int amount = Int32Value(arguments[4]);
+                    textmap.Roll(row, column, rows, columns, amount);
+                    // Rolling happens before clearing, so the moved content is in place before the
+                    // region is filled with tile 0.
+                    textmap.Clear(row, column, rows, columns, 0, true);
+                    return _this;
+                });
+            addMethod(textMapClass, "SetTileSet", "(TileSet)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    TileSet tileset = (TileSet)arguments[0];
+                    textmap.TileSet = tileset;
+                    return _this;
+                });
+            addMethod(textMapClass, "Shift", "(int,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    int row = Int32Value(arguments[0]);
+                    int column = Int32Value(arguments[1]);
+                    textmap.Shift(row, column);
+                    return _this;
+                });
+            addMethod(textMapClass, "ShowCursor", "()", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    textmap.Blink = true;
+                    return _this;
+                });
+            addMethod(textMapClass, "Underline", "(bool)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    bool yesno = arguments[0].Bool;
+                    textmap.UnderLine = yesno;
+                    return _this;
+                });
+            addMethod(textMapClass, "WordWrap", "(string)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    string text = StringValue(arguments[0]);
+                    // Without an indent argument, the wrap uses an indent of 0.
+                    textmap.WordWrap(text, 0);
+                    return _this;
+                });
+            addMethod(textMapClass, "WordWrap", "(string,int)", LiquidClass.None, LiquidClass.None,
+                delegate (Document _this, Document[] arguments)
+                {
+                    TextMap textmap = (TextMap)_this;
+                    string text = StringValue(arguments[0]);
+                    int indent = Int32Value(arguments[1]);
+                    textmap.WordWrap(text, indent);
+                    return _this;
+                });
+        }
+    }
+}

@@ -1,0 +1,1471 @@
+using System;
+
+namespace BrivoZo.Exec
+{
+	public partial class StandardLibrary
+	{
+		// TileMapView
+
+		void bindTileMapView()
+		{
+			// Each class is looked up by name in the pool and then given its base class. Extends
+			// has to run before the methods are added so that the inheritance chain is in place.
+			LiquidClass tileMapViewClass = sandbox.ClassPool.Find("TileMapView", 0);
+			sandbox.ClassPool.Extends(tileMapViewClass, LiquidClass.View);
+
+			// Constructors register the view and make it current, and they push no value.
+			addMethod(tileMapViewClass, "Constructor", "(TileMap)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments[0].getId();
+				TileMap map = sandbox.getMap(id);
+
+				TileMapView view = new TileMapView(map);
+				// The id from addView is not returned to the script. The view is reached only
+				// through the sandbox.View chain.
+				int viewId = sandbox.addView(view);
+
+				// The new view is attached to the current sandbox.View before it becomes the
+				// current view. Swapping these two lines would add the view as a child of itself.
+				sandbox.View.childAdd(view);
+				// After construction the new view is the current view, so later constructors nest
+				// their views inside it until something changes sandbox.View.
+				sandbox.View = view;
+			});
+			// This overload adds an explicit size on top of the map-only constructor.
+			addMethod(tileMapViewClass, "Constructor", "(int,int,TileMap)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+				int id = arguments[2].getId();
+				TileMap map = sandbox.getMap(id);
+
+				TileMapView view = new TileMapView(width, height, map);
+				int viewId = sandbox.addView(view);
+
+				sandbox.View.childAdd(view);
+				sandbox.View = view;
+			});
+
+			addMethod(tileMapViewClass, "GetTileMap", "()", LiquidClass.TileMap, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TileMapView view = sandbox.getTileMapView(id);
+
+				TileMap map = view.getMap();
+				// This registers the map again on every call, so repeated GetTileMap calls can
+				// hand out a new map id each time for the same underlying map.
+				int mapId = sandbox.addMap(map);
+
+				sandbox.push(new FunctionArgument(mapId));
+			});
+
+			addMethod(tileMapViewClass, "SetTileMap", "(TileMap)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TileMapView view = sandbox.getTileMapView(id);
+
+				int mapid = arguments[0].getId();
+				TileMap map = sandbox.getMap(mapid);
+
+				view.setMap(map);
+			});
+		}
+
+		// TextMapView
+
+		void bindTextMapView()
+		{
+			LiquidClass textMapViewClass = sandbox.ClassPool.Find("TextMapView", 0);
+			sandbox.ClassPool.Extends(textMapViewClass, LiquidClass.View);
+
+			addMethod(textMapViewClass, "Constructor", "(TextMap)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments[0].getId();
+				TextMap textMap = sandbox.getTextMap(id);
+
+				TextMapView view = new TextMapView(textMap);
+				int viewId = sandbox.addView(view);
+
+				sandbox.View.childAdd(view);
+				sandbox.View = view;
+			});
+
+			addMethod(textMapViewClass, "GetTextMap", "()", LiquidClass.TextMap, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TextMapView view = sandbox.getTextMapView(id);
+
+				TextMap map = view.getTextMap();
+				// As with GetTileMap, the text map is added to the sandbox on each call and the
+				// new id is returned, not an id found by looking it up.
+				int mapId = sandbox.addTextMap(map);
+
+				sandbox.push(new FunctionArgument(mapId));
+			});
+
+			addMethod(textMapViewClass, "SetTextMap", "(TextMap)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TextMapView view = sandbox.getTextMapView(id);
+
+				int mapId = arguments[0].getId();
+				TextMap map = sandbox.getTextMap(mapId);
+
+				view.setTextMap(map);
+			});
+		}
+
+		// TextView
+
+		void bindTextView()
+		{
+			LiquidClass textViewClass = sandbox.ClassPool.Find("TextView", 0);
+			sandbox.ClassPool.Extends(textViewClass, LiquidClass.View);
+
+			addMethod(textViewClass, "Constructor", "(int,int,Text)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+				int id = arguments[2].getId();
+				Text text = sandbox.getText(id);
+
+				TextView view = new TextView(width, height, text);
+				int viewId = sandbox.addView(view);
+
+				sandbox.View.childAdd(view);
+				sandbox.View = view;
+			});
+		}
+
+		// TextEditor
+
+		void bindTextEditor()
+		{
+			LiquidClass textEditorClass = sandbox.ClassPool.Find("TextEditor", 0);
+			// TextEditor extends TextView, so scripts also see whatever methods TextView
+			// registers.
+			sandbox.ClassPool.Extends(textEditorClass, LiquidClass.TextView);
+
+			addMethod(textEditorClass, "Constructor", "(int,int,Text)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+				int id = arguments[2].getId();
+				Text text = sandbox.getText(id);
+
+				TextEditor editor = new TextEditor(width, height, text);
+				int editorId = sandbox.addView(editor);
+
+				sandbox.View.childAdd(editor);
+				sandbox.View = editor;
+			});
+		}
+
+		// RichTextView
+
+		void bindRichTextView()
+		{
+			LiquidClass richTextViewClass = sandbox.ClassPool.Find("RichTextView", 0);
+			sandbox.ClassPool.Extends(richTextViewClass, LiquidClass.TextView);
+
+			addMethod(richTextViewClass, "Constructor", "(int,int,RichText)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+				int id = arguments[2].getId();
+				// getText returns the base Text type. The cast throws InvalidCastException when
+				// the id names a plain Text and not a RichText.
+				RichText text = (RichText)sandbox.getText(id);
+
+				RichTextView view = new RichTextView(width, height, text);
+				int viewId = sandbox.addView(view);
+
+				sandbox.View.childAdd(view);
+				sandbox.View = view;
+			});
+		}
+
+		// RichTextEditor
+
+		void bindRichTextEditor()
+		{
+			LiquidClass richTextEditorClass = sandbox.ClassPool.Find("RichTextEditor", 0);
+			// RichTextEditor sits under RichTextView and, through it, under TextView.
+			sandbox.ClassPool.Extends(richTextEditorClass, LiquidClass.RichTextView);
+
+			addMethod(richTextEditorClass, "Constructor", "(int,int,RichText)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+				int id = arguments[2].getId();
+				// The same cast applies here: the id must refer to a RichText or construction
+				// throws before any view is created.
+				RichText text = (RichText)sandbox.getText(id);
+
+				RichTextEditor editor = new RichTextEditor(width, height, text);
+				int editorId = sandbox.addView(editor);
+
+				sandbox.View.childAdd(editor);
+				sandbox.View = editor;
+			});
+		}
+
+		// CodeView
+
+		void bindCodeView()
+		{
+			LiquidClass codeViewClass = sandbox.ClassPool.Find("CodeView", 0);
+			sandbox.ClassPool.Extends(codeViewClass, LiquidClass.TextView);
+
+			addMethod(codeViewClass, "Constructor", "(int,int,Code,bool)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+				int id = arguments[2].getId();
+				// The id must name a Code instance. A plain Text or RichText under that id makes
+				// the cast throw.
+				Code text = (Code)sandbox.getText(id);
+				bool autocomplete = arguments[3].getBool();
+
+				CodeView view = new CodeView(width, height, text, autocomplete);
+				int viewId = sandbox.addView(view);
+
+				sandbox.View.childAdd(view);
+				sandbox.View = view;
+			});
+		}
+
+		// CodeEditor
+
+		void bindCodeEditor()
+		{
+			LiquidClass codeEditorClass = sandbox.ClassPool.Find("CodeEditor", 0);
+			// CodeEditor inherits from CodeView and not from TextEditor.
+			sandbox.ClassPool.Extends(codeEditorClass, LiquidClass.CodeView);
+
+			addMethod(codeEditorClass, "Constructor", "(int,int,Code,bool)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+				int id = arguments[2].getId();
+				// The same rule holds as for CodeView: only a Code object is accepted for the text
+				// argument.
+				Code text = (Code)sandbox.getText(id);
+				bool autocomplete = arguments[3].getBool();
+
+				CodeEditor editor = new CodeEditor(width, height, text, autocomplete);
+				int editorId = sandbox.addView(editor);
+
+				sandbox.View.childAdd(editor);
+				sandbox.View = editor;
+			});
+		}
+
+		// TextField
+
+		void bindTextField()
+		{
+			LiquidClass textFieldClass = sandbox.ClassPool.Find("TextField", 0);
+			// TextField extends TextEditor, which gives the chain TextField, TextEditor, TextView,
+			// View.
+			sandbox.ClassPool.Extends(textFieldClass, LiquidClass.TextEditor);
+
+			addMethod(textFieldClass, "Constructor", "(int,int,string)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+				string text = arguments[2].getString();
+
+				TextField field = new TextField(width, height, text);
+				// A TextField is attached to sandbox.TextView rather than sandbox.View. It is
+				// never registered with addView and never becomes the current view, unlike the
+				// other view constructors.
+				sandbox.TextView.childAdd(field);
+			});
+
+			addMethod(textFieldClass, "Clear", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				// getTextField is only reached through the script object's "this" id, so the field
+				// must have been registered by a route other than this constructor.
+				TextField field = (TextField)sandbox.getTextField(id);
+
+				field.clear();
+			});
+
+			addMethod(textFieldClass, "GetText", "()", LiquidClass.String, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TextField field = (TextField)sandbox.getTextField(id);
+
+				string text = field.getText();
+				sandbox.push(new FunctionArgument(text));
+			});
+
+			addMethod(textFieldClass, "SetMaxLength", "(int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TextField field = (TextField)sandbox.getTextField(id);
+
+				int num = arguments[0].getInt();
+
+				field.setMaxLength(num);
+			});
+
+			addMethod(textFieldClass, "SetText", "(string)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TextField field = (TextField)sandbox.getTextField(id);
+
+				string text = arguments[0].getString();
+
+				field.setText(text);
+			});
+		}
+
+		// ListView
+
+		void bindListView()
+		{
+			LiquidClass listViewClass = sandbox.ClassPool.Find("ListView", 0);
+			sandbox.ClassPool.Extends(listViewClass, LiquidClass.View);
+
+			addMethod(listViewClass, "Constructor", "(int,int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+
+				ListView view = new ListView(width, height);
+				int viewId = sandbox.addView(view);
+
+				sandbox.View.childAdd(view);
+				sandbox.View = view;
+			});
+
+			// Both Add overloads declare an Int return, but nothing is pushed for the script to
+			// receive.
+			addMethod(listViewClass, "Add", "(string)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				ListView view = sandbox.getListView(id);
+
+				string text = arguments[0].getString();
+
+				view.add(text);
+			});
+
+			addMethod(listViewClass, "Add", "(int,string)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				ListView view = sandbox.getListView(id);
+
+				int icon = arguments[0].getInt();
+				string text = arguments[1].getString();
+
+				view.add(icon, text);
+			});
+
+			addMethod(listViewClass, "Clear", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				ListView view = sandbox.getListView(id);
+
+				view.clear();
+			});
+
+			addMethod(listViewClass, "GetSelected", "()", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				ListView view = sandbox.getListView(id);
+
+				int index = view.getSelected();
+				sandbox.push(new FunctionArgument(index));
+			});
+
+			addMethod(listViewClass, "HideIcons", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				ListView view = sandbox.getListView(id);
+
+				view.hideIcons();
+			});
+
+			// Both Insert overloads declare an Int return but push nothing, the same as Add.
+			addMethod(listViewClass, "Insert", "(int,string)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				ListView view = sandbox.getListView(id);
+
+				int index = arguments[0].getInt();
+				string text = arguments[1].getString();
+
+				view.insert(index, text);
+			});
+
+			addMethod(listViewClass, "Insert", "(int,int,string)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				ListView view = sandbox.getListView(id);
+
+				int index = arguments[0].getInt();
+				int icon = arguments[1].getInt();
+				string text = arguments[2].getString();
+
+				view.insert(index, icon, text);
+			});
+
+			addMethod(listViewClass, "Remove", "(int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				ListView view = sandbox.getListView(id);
+
+				int index = arguments[0].getInt();
+
+				// The index is passed through unchecked, so out-of-range handling is whatever
+				// ListView.remove does.
+				view.remove(index);
+			});
+
+			addMethod(listViewClass, "ShowIcons", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				ListView view = sandbox.getListView(id);
+
+				view.showIcons();
+			});
+		}
+
+		// TreeView
+
+		void bindTreeView()
+		{
+			LiquidClass treeViewClass = sandbox.ClassPool.Find("TreeView", 0);
+			sandbox.ClassPool.Extends(treeViewClass, LiquidClass.View);
+
+			addMethod(treeViewClass, "Constructor", "(int,int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+
+				TreeView treeView = new TreeView(width, height);
+				int treeViewId = sandbox.addView(treeView);
+
+				sandbox.View.childAdd(treeView);
+				sandbox.View = treeView;
+			});
+
+			addMethod(treeViewClass, "Add", "(int,string)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TreeView view = sandbox.getTreeView(id);
+
+				int icon = arguments[0].getInt();
+				string text = arguments[1].getString();
+
+				// Node indices are returned to the script as handles, and scripts pass them back
+				// as parent or target indices. The script never holds a Node reference.
+				Node node = view.add(icon, text);
+				// The index comes from indexOf after the add. When nodes are added or removed, the
+				// indices held by scripts can shift.
+				int index = view.indexOf(node);
+				sandbox.push(new FunctionArgument(index));
+			});
+
+			addMethod(treeViewClass, "Add", "(int,int,string,bool)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TreeView view = sandbox.getTreeView(id);
+
+				int parent = arguments[0].getInt();
+				int icon = arguments[1].getInt();
+				string text = arguments[2].getString();
+				bool expanded = arguments[3].getBool();
+
+				// The parent is resolved from the script's index through view.get before the child
+				// is added under it.
+				Node node = view.add(view.get(parent), icon, text, expanded);
+				int index = view.indexOf(node);
+				sandbox.push(new FunctionArgument(index));
+			});
+
+			addMethod(treeViewClass, "Clear", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TreeView view = sandbox.getTreeView(id);
+
+				view.clear();
+			});
+
+			addMethod(treeViewClass, "GetSelected", "()", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TreeView view = sandbox.getTreeView(id);
+
+				// The selected node is mapped back to an index, so scripts see selection in the
+				// same index space used by Add and Insert.
+				int index = view.indexOf(view.getSelected());
+				sandbox.push(new FunctionArgument(index));
+			});
+
+			addMethod(treeViewClass, "HideIcons", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TreeView view = sandbox.getTreeView(id);
+
+				view.hideIcons();
+			});
+
+			addMethod(treeViewClass, "Insert", "(int,int,string)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TreeView view = sandbox.getTreeView(id);
+
+				int index = arguments[0].getInt();
+				int icon = arguments[1].getInt();
+				string text = arguments[2].getString();
+
+				Node node = view.insert(index, icon, text);
+				int nodeIndex = view.indexOf(node);
+				sandbox.push(new FunctionArgument(nodeIndex));
+			});
+
+			addMethod(treeViewClass, "Insert", "(int,int,int,string,bool)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TreeView view = sandbox.getTreeView(id);
+
+				int parent = arguments[0].getInt();
+				int index = arguments[1].getInt();
+				int icon = arguments[2].getInt();
+				string text = arguments[3].getString();
+				bool expanded = arguments[4].getBool();
+
+				// The parent comes first, then the position among that parent's children. The
+				// index returned is the tree-wide one from indexOf, not the position that was
+				// passed in.
+				Node node = view.insert(view.get(parent), index, icon, text, expanded);
+				int nodeIndex = view.indexOf(node);
+				sandbox.push(new FunctionArgument(nodeIndex));
+			});
+
+			addMethod(treeViewClass, "Remove", "(int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TreeView view = sandbox.getTreeView(id);
+
+				int index = arguments[0].getInt();
+
+				// The index is turned back into a Node before removal, so a stale index removes
+				// whatever node now holds that position.
+				view.remove(view.get(index));
+			});
+
+			addMethod(treeViewClass, "ShowIcons", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				TreeView view = sandbox.getTreeView(id);
+
+				view.showIcons();
+			});
+		}
+
+		// WidgetView
+
+		void bindWidgetView()
+		{
+			LiquidClass widgetViewClass = sandbox.ClassPool.Find("WidgetView", 0);
+			sandbox.ClassPool.Extends(widgetViewClass, LiquidClass.View);
+
+			addMethod(widgetViewClass, "Constructor", "(int,int,Widget)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+				int id = arguments[2].getId();
+				Widget widget = sandbox.getWidget(id);
+
+				WidgetView view = new WidgetView(width, height, widget);
+				int viewId = sandbox.addView(view);
+
+				sandbox.View.childAdd(view);
+				sandbox.View = view;
+			});
+
+			addMethod(widgetViewClass, "Constructor", "(int,int,int,int,Widget)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int x = arguments[0].getInt();
+				int y = arguments[1].getInt();
+				int width = arguments[2].getInt();
+				int height = arguments[3].getInt();
+				int id = arguments[4].getId();
+				Widget widget = sandbox.getWidget(id);
+
+				WidgetView view = new WidgetView(x, y, width, height, widget);
+				// The position overload still goes through addView and childAdd. The x and y
+				// values are given to WidgetView and are not used here.
+				int viewId = sandbox.addView(view);
+
+				sandbox.View.childAdd(view);
+				sandbox.View = view;
+			});
+		}
+
+		// AppView
+
+		void bindAppView()
+		{
+			LiquidClass appViewClass = sandbox.ClassPool.Find("AppView", 0);
+			sandbox.ClassPool.Extends(appViewClass, LiquidClass.View);
+		}
+
+		// AppletView
+
+		void bindAppletView()
+		{
+			LiquidClass appletViewClass = sandbox.ClassPool.Find("AppletView", 0);
+			sandbox.ClassPool.Extends(appletViewClass, LiquidClass.View);
+		}
+
+		// RetroAppView
+
+		void bindRetroAppView()
+		{
+			LiquidClass retroAppViewClass = sandbox.ClassPool.Find("RetroAppView", 0);
+			sandbox.ClassPool.Extends(retroAppViewClass, LiquidClass.View);
+		}
+
+		// RetroAppletView
+
+		void bindRetroAppletView()
+		{
+			LiquidClass retroAppletViewClass = sandbox.ClassPool.Find("RetroAppletView", 0);
+			sandbox.ClassPool.Extends(retroAppletViewClass, LiquidClass.View);
+		}
+
+		// ConsoleView
+
+		void bindConsoleView()
+		{
+			LiquidClass consoleViewClass = sandbox.ClassPool.Find("ConsoleView", 0);
+			sandbox.ClassPool.Extends(consoleViewClass, LiquidClass.TextView);
+		}
+
+		// DatabaseView
+
+		void bindDatabaseView()
+		{
+			LiquidClass databaseViewClass = sandbox.ClassPool.Find("DatabaseView", 0);
+			sandbox.ClassPool.Extends(databaseViewClass, LiquidClass.View);
+		}
+
+		// TabControl
+
+		void bindTabControl()
+		{
+			LiquidClass tabControlClass = sandbox.ClassPool.Find("TabControl", 0);
+			sandbox.ClassPool.Extends(tabControlClass, LiquidClass.Control);
+		}
+
+		// TabPage
+
+		void bindTabPage()
+		{
+			LiquidClass tabPageClass = sandbox.ClassPool.Find("TabPage", 0);
+			sandbox.ClassPool.Extends(tabPageClass, LiquidClass.Label);
+		}
+
+		// Screen
+
+		void bindScreen()
+		{
+			LiquidClass screenClass = sandbox.ClassPool.Find("Screen", 0);
+			sandbox.ClassPool.Extends(screenClass, LiquidClass.GraphicElement);
+		}
+
+		// WindowKit
+
+		void bindWindowKit()
+		{
+			LiquidClass windowKitClass = sandbox.ClassPool.Find("WindowKit", 0);
+			sandbox.ClassPool.Extends(windowKitClass, LiquidClass.GraphicElement);
+
+			addMethod(windowKitClass, "Activate", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				kit.activate();
+			});
+
+			addMethod(windowKitClass, "Close", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				kit.close();
+			});
+
+			// This overload passes an int through to close. The no-argument Close leaves that
+			// value up to WindowKit.
+			addMethod(windowKitClass, "Close", "(int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				int i = arguments[0].getInt();
+
+				kit.close(i);
+			});
+
+			addMethod(windowKitClass, "Deactivate", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				kit.deactivate();
+			});
+
+			// Reads an int held by the kit, presumably the value passed to Close(int) or set by a
+			// dialog. The meaning of the number is up to each WindowKit subclass.
+			addMethod(windowKitClass, "GetReturnValue", "()", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				int returnValue = kit.getReturnValue();
+				sandbox.push(new FunctionArgument(returnValue));
+			});
+
+			addMethod(windowKitClass, "GetState", "()", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				int state = kit.getState();
+				sandbox.push(new FunctionArgument(state));
+			});
+
+			addMethod(windowKitClass, "GetStyle", "()", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				int style = kit.getStyle();
+				sandbox.push(new FunctionArgument(style));
+			});
+
+			addMethod(windowKitClass, "GetTitle", "()", LiquidClass.String, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				string title = kit.getTitle();
+				sandbox.push(new FunctionArgument(title));
+			});
+
+			addMethod(windowKitClass, "IsActive", "()", LiquidClass.Bool, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				bool isActive = kit.isActive();
+				sandbox.push(new FunctionArgument(isActive));
+			});
+
+			addMethod(windowKitClass, "IsClosed", "()", LiquidClass.Bool, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				bool isClosed = kit.isClosed();
+				sandbox.push(new FunctionArgument(isClosed));
+			});
+
+			addMethod(windowKitClass, "IsOpen", "()", LiquidClass.Bool, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				bool isOpen = kit.isOpen();
+				sandbox.push(new FunctionArgument(isOpen));
+			});
+
+			addMethod(windowKitClass, "Minimize", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				kit.minimize();
+			});
+
+			addMethod(windowKitClass, "Open", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				kit.open();
+			});
+
+			addMethod(windowKitClass, "Restore", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				WindowKit kit = sandbox.getWindowKit(id);
+
+				kit.restore();
+			});
+		}
+
+		// Window
+
+		void bindWindow()
+		{
+			LiquidClass windowClass = sandbox.ClassPool.Find("Window", 0);
+			sandbox.ClassPool.Extends(windowClass, LiquidClass.WindowKit);
+
+			// All three Window constructors share the same steps: build the window, addWindow,
+			// wrap the id, and push the object.
+			addMethod(windowClass, "Constructor", "(string,View)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				string title = arguments[0].getString();
+				int mainViewID = arguments[1].getId();
+
+				Window window = new Window(title, sandbox.getView(mainViewID));
+
+				int windowId = sandbox.addWindow(window);
+				// Window constructors push a fresh LiquidObject carrying the window id, while the
+				// view constructors push nothing and instead make the new view the current
+				// sandbox.View. Window code therefore has to hand the id back to the script
+				// explicitly.
+				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("Window", 0));
+				windowObject.setId(windowId);
+				sandbox.push(windowObject);
+			});
+
+			addMethod(windowClass, "Constructor", "(string,View,bool)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				string title = arguments[0].getString();
+				int mainViewID = arguments[1].getId();
+				bool modal = arguments[2].getBool();
+
+				Window window = new Window(title, sandbox.getView(mainViewID), modal);
+
+				int windowId = sandbox.addWindow(window);
+				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("Window", 0));
+				windowObject.setId(windowId);
+				sandbox.push(windowObject);
+			});
+
+			addMethod(windowClass, "Constructor", "(string,View,int,int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				string title = arguments[0].getString();
+				int mainViewID = arguments[1].getId();
+				int width = arguments[2].getInt();
+				int height = arguments[3].getInt();
+
+				Window window = new Window(title, sandbox.getView(mainViewID), width, height);
+
+				int windowId = sandbox.addWindow(window);
+				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("Window", 0));
+				windowObject.setId(windowId);
+				sandbox.push(windowObject);
+			});
+
+			addMethod(windowClass, "GetHeight", "()", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				int height = window.getHeight();
+				sandbox.push(new FunctionArgument(height));
+			});
+
+			addMethod(windowClass, "GetView", "()", LiquidClass.View, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				// The main view is looked up by reference to find its existing id, so no second
+				// registration is made. The returned object is typed as plain View whatever the
+				// view's real class is.
+				int viewId = sandbox.getViewIndex(window.getMainView());
+
+				// A new script object is created on every call, so two GetView calls return
+				// different objects that share the same id.
+				LiquidObject viewObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("View", 0));
+				viewObject.setId(viewId);
+				sandbox.push(viewObject);
+			});
+
+			addMethod(windowClass, "GetWidth", "()", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				int width = window.getWidth();
+				sandbox.push(new FunctionArgument(width));
+			});
+
+			addMethod(windowClass, "Maximize", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				window.maximize();
+			});
+
+			addMethod(windowClass, "MinMax", "(bool)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				bool minmax = arguments[0].getBool();
+				window.minMax(minmax);
+			});
+
+			// This is registered as virtual, so a script class deriving from Window can override
+			// PositionControls.
+			addVirtualMethod(windowClass, "PositionControls", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				window.positionControls();
+			});
+
+			addMethod(windowClass, "Resizable", "(bool)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				bool resizable = arguments[0].getBool();
+				window.resizable(resizable);
+			});
+
+			addMethod(windowClass, "ResizeWindow", "(int,int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+
+				window.resizeWindow(width, height);
+			});
+
+			addMethod(windowClass, "RestoreDown", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				window.restoreDown();
+			});
+
+			addMethod(windowClass, "SetMaxSize", "(int,int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+
+				window.setMaxSize(width, height);
+			});
+
+			addMethod(windowClass, "SetMinSize", "(int,int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				int width = arguments[0].getInt();
+				int height = arguments[1].getInt();
+
+				window.setMinSize(width, height);
+			});
+
+			addMethod(windowClass, "SetTitleBarColor", "(color)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				Color color = arguments[0].getColor();
+
+				// Color wraps the value, and the window takes the unwrapped Value.
+				window.setTitleBarColor(color.Value);
+			});
+
+			addMethod(windowClass, "SetTitleBarColor", "(color,color,color)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				Color color1 = arguments[0].getColor();
+				Color color2 = arguments[1].getColor();
+				Color color3 = arguments[2].getColor();
+
+				// The three colors are forwarded in argument order.
+				window.setTitleBarColor(color1.Value, color2.Value, color3.Value);
+			});
+
+			addMethod(windowClass, "UnlimitedMaxSize", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Window window = sandbox.getWindow(id);
+
+				// Int32.MaxValue in both dimensions serves as the no-limit bound, so any size a
+				// script later passes to ResizeWindow stays under the maximum.
+				window.setMaxSize(Int32.MaxValue, Int32.MaxValue);
+			});
+		}
+
+		// MessageBox
+
+		void bindMessageBox()
+		{
+			LiquidClass messageBoxClass = sandbox.ClassPool.Find("MessageBox", 0);
+			sandbox.ClassPool.Extends(messageBoxClass, LiquidClass.Window);
+
+			addMethod(messageBoxClass, "Constructor", "(string,string,int,int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				string title = arguments[0].getString();
+				string message = arguments[1].getString();
+				int icon = arguments[2].getInt();
+				int buttons = arguments[3].getInt();
+
+				MessageBox window = new MessageBox(title, message, icon, buttons);
+
+				int windowId = sandbox.addWindow(window);
+				// The script object is created from the MessageBox class, so the script sees it as
+				// a MessageBox and also gets the inherited Window methods.
+				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("MessageBox", 0));
+				windowObject.setId(windowId);
+				sandbox.push(windowObject);
+			});
+		}
+
+		// InputBox
+
+		void bindInputBox()
+		{
+			LiquidClass inputBoxClass = sandbox.ClassPool.Find("InputBox", 0);
+			sandbox.ClassPool.Extends(inputBoxClass, LiquidClass.Window);
+
+			addMethod(inputBoxClass, "Constructor", "(string,string,string)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				string title = arguments[0].getString();
+				string message = arguments[1].getString();
+				string prefill = arguments[2].getString();
+
+				InputBox window = new InputBox(title, message, prefill);
+
+				int windowId = sandbox.addWindow(window);
+				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("InputBox", 0));
+				windowObject.setId(windowId);
+				sandbox.push(windowObject);
+			});
+
+			addMethod(inputBoxClass, "GetInput", "()", LiquidClass.String, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				// The cast assumes the id belongs to an InputBox. Calling this on any other window
+				// id throws InvalidCastException.
+				InputBox window = (InputBox)sandbox.getWindow(id);
+
+				string input = window.getInput();
+				sandbox.push(new FunctionArgument(input));
+			});
+		}
+
+		// FindBox
+
+		void bindFindBox()
+		{
+			LiquidClass findBoxClass = sandbox.ClassPool.Find("FindBox", 0);
+			sandbox.ClassPool.Extends(findBoxClass, LiquidClass.Window);
+
+			// FindBox and ReplaceBox take no arguments and are registered like any other window.
+			addMethod(findBoxClass, "Constructor", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				FindBox window = new FindBox();
+
+				int windowId = sandbox.addWindow(window);
+				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("FindBox", 0));
+				windowObject.setId(windowId);
+				sandbox.push(windowObject);
+			});
+
+			addMethod(findBoxClass, "GetInput", "()", LiquidClass.String, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				// The cast requires a FindBox under this id.
+				FindBox window = (FindBox)sandbox.getWindow(id);
+
+				string input = window.getInput();
+				sandbox.push(new FunctionArgument(input));
+			});
+		}
+
+		// ReplaceBox
+
+		void bindReplaceBox()
+		{
+			LiquidClass replaceBoxClass = sandbox.ClassPool.Find("ReplaceBox", 0);
+			sandbox.ClassPool.Extends(replaceBoxClass, LiquidClass.Window);
+
+			addMethod(replaceBoxClass, "Constructor", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				ReplaceBox window = new ReplaceBox();
+
+				int windowId = sandbox.addWindow(window);
+				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("ReplaceBox", 0));
+				windowObject.setId(windowId);
+				sandbox.push(windowObject);
+			});
+
+			addMethod(replaceBoxClass, "GetInput", "()", LiquidClass.String, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				// The cast requires a ReplaceBox under this id.
+				ReplaceBox window = (ReplaceBox)sandbox.getWindow(id);
+
+				string input = window.getInput();
+				sandbox.push(new FunctionArgument(input));
+			});
+		}
+
+		// FilePicker
+
+		void bindFilePicker()
+		{
+			LiquidClass filePickerClass = sandbox.ClassPool.Find("FilePicker", 0);
+			sandbox.ClassPool.Extends(filePickerClass, LiquidClass.Window);
+
+			addMethod(filePickerClass, "Constructor", "(string,string,string)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				string title = arguments[0].getString();
+				string path = arguments[1].getString();
+				string filter = arguments[2].getString();
+
+				FilePicker window = new FilePicker(title, path, filter);
+
+				int windowId = sandbox.addWindow(window);
+				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("FilePicker", 0));
+				windowObject.setId(windowId);
+				sandbox.push(windowObject);
+			});
+
+			addMethod(filePickerClass, "GetPath", "()", LiquidClass.String, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				// The cast requires a FilePicker under this id.
+				FilePicker window = (FilePicker)sandbox.getWindow(id);
+
+				string path = window.getPath();
+				sandbox.push(new FunctionArgument(path));
+			});
+		}
+
+		// ToolBar
+
+		void bindToolBar()
+		{
+			LiquidClass toolBarClass = sandbox.ClassPool.Find("ToolBar", 0);
+			sandbox.ClassPool.Extends(toolBarClass, LiquidClass.GraphicElement);
+		}
+
+		void bindSandBar()
+		{
+			LiquidClass sandBarClass = sandbox.ClassPool.Find("SandBar", 0);
+			sandbox.ClassPool.Extends(sandBarClass, LiquidClass.GraphicElement);
+		}
+
+		// Menu
+
+		void bindMenu()
+		{
+			LiquidClass menuClass = sandbox.ClassPool.Find("Menu", 0);
+			sandbox.ClassPool.Extends(menuClass, LiquidClass.GraphicElement);
+
+			addMethod(menuClass, "Constructor", "(string)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				string label = arguments[0].getString();
+
+				Menu menu = new Menu(label);
+
+				// This is the menu id from addMenu, despite the variable name.
+				int window = sandbox.addMenu(menu);
+				LiquidObject menuObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("Menu", 0));
+				menuObject.setId(window);
+				sandbox.push(menuObject);
+			});
+
+			addMethod(menuClass, "AddItem", "(int,string,string)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Menu menu = sandbox.getMenu(id);
+
+				int subId = arguments[0].getInt();
+				string label = arguments[1].getString();
+				string shortcut = arguments[2].getString();
+
+				// Every item is wired to LiquidStandard.eventChanged. subId is what tells the
+				// items apart once that event fires.
+				menu.addItem(subId, label, LiquidStandard.eventChanged, shortcut);
+			});
+
+			addMethod(menuClass, "AddSeparator", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
+			{
+				int id = arguments["this"].getId();
+				Menu menu = sandbox.getMenu(id);
+
+				menu.addSeparator();
+			});
+		}
+
+		// MenuBar
+
+		void bindMenuBar()
+		{
+			LiquidClass menuBarClass = sandbox.ClassPool.Find("MenuBar", 0);
+			sandbox.ClassPool.Extends(menuBarClass, LiquidClass.GraphicElement);
+		}
+
+		// Switcher
+
+		void bindSwitcher()
+		{
+			LiquidClass switcherClass = sandbox.ClassPool.Find("Switcher", 0);
+			sandbox.ClassPool.Extends(switcherClass, LiquidClass.GraphicElement);
+		}
+
+		// SwitcherView
+
+		void bindSwitcherView()
+		{
+			LiquidClass switcherViewClass = sandbox.ClassPool.Find("SwitcherView", 0);
+			sandbox.ClassPool.Extends(switcherViewClass, LiquidClass.View);
+		}
+
+		// ErrorReport
+
+		void bindErrorReport()
+		{
+			LiquidClass errorReportClass = sandbox.ClassPool.Find("ErrorReport", 0);
+			sandbox.ClassPool.Extends(errorReportClass, LiquidClass.Control);
+		}
+
+		// Root
+
+		void bindRoot()
+		{
+			LiquidClass rootClass = sandbox.ClassPool.Find("Root", 0);
+			sandbox.ClassPool.Extends(rootClass, LiquidClass.BackgroundProcess);
+		}
+
+		// Compositor
+
+		void bindCompositor()
+		{
+			LiquidClass compositorClass = sandbox.ClassPool.Find("Compositor", 0);
+			sandbox.ClassPool.Extends(compositorClass, LiquidClass.BackgroundProcess);
+		}
+
+		// Router
+
+		void bindRouter()
+		{
+			LiquidClass routerClass = sandbox.ClassPool.Find("Router", 0);
+			sandbox.ClassPool.Extends(routerClass, LiquidClass.BackgroundProcess);
+		}
+
+		// Dashboard
+
+		void bindDashboard()
+		{
+			LiquidClass dashboardClass = sandbox.ClassPool.Find("Dashboard", 0);
+			sandbox.ClassPool.Extends(dashboardClass, LiquidClass.App);
+		}
+
+		// DashboardItem
+
+		void bindDashboardItem()
+		{
+			LiquidClass dashboardItemClass = sandbox.ClassPool.Find("DashboardItem", 0);
+			sandbox.ClassPool.Extends(dashboardItemClass, LiquidClass.GraphicElement);
+		}
+
+		// DashboardView
+
+		void bindDashboardView()
+		{
+			LiquidClass dashboardViewClass = sandbox.ClassPool.Find("DashboardView", 0);
+			sandbox.ClassPool.Extends(dashboardViewClass, LiquidClass.View);
+		}
+
+		// Bench
+
+		void bindBench()
+		{
+			LiquidClass benchClass = sandbox.ClassPool.Find("Bench", 0);
+			sandbox.ClassPool.Extends(benchClass, LiquidClass.App);
+		}
+
+		// Workbench
+
+		void bindWorkbench()
+		{
+			LiquidClass workbenchClass = sandbox.ClassPool.Find("Workbench", 0);
+			sandbox.ClassPool.Extends(workbenchClass, LiquidClass.App);
+		}
+
+		// DocumentKit
+
+		void bindDocumentKit()
+		{
+			LiquidClass documentKitClass = sandbox.ClassPool.Find("DocumentKit", 0);
+			sandbox.ClassPool.Extends(documentKitClass, LiquidClass.App);
+		}
+
+		// ProjectKit
+
+		void bindProjectKit()
+		{
+			LiquidClass projectKitClass = sandbox.ClassPool.Find("ProjectKit", 0);
+			sandbox.ClassPool.Extends(projectKitClass, LiquidClass.DocumentKit);
+		}
+
+		// ProjectApp
+
+		void bindProjectApp()
+		{
+			LiquidClass projectAppClass = sandbox.ClassPool.Find("ProjectApp", 0);
+			sandbox.ClassPool.Extends(projectAppClass, LiquidClass.ProjectKit);
+		}
+
+		// Project
+
+		void bindProject()
+		{
+			LiquidClass projectClass = sandbox.ClassPool.Find("Project", 0);
+			sandbox.ClassPool.Extends(projectClass, LiquidClass.Object);
+		}
+
+		// ProjectExplorer
+
+		void bindProjectExplorer()
+		{
+			LiquidClass projectExplorerClass = sandbox.ClassPool.Find("ProjectExplorer", 0);
+			sandbox.ClassPool.Extends(projectExplorerClass, LiquidClass.Control);
+		}
+
+		// TemplateItem
+
+		void bindTemplateItem()
+		{
+			LiquidClass templateItemClass = sandbox.ClassPool.Find("TemplateItem", 0);
+			sandbox.ClassPool.Extends(templateItemClass, LiquidClass.GraphicElement);
+		}
+
+		// TemplateView
+
+		void bindTemplateView()
+		{
+			LiquidClass templateViewClass = sandbox.ClassPool.Find("TemplateView", 0);
+			sandbox.ClassPool.Extends(templateViewClass, LiquidClass.View);
+		}
+
+		// BasicInterpreter
+
+		void bindBasicInterpreter()
+		{
+			LiquidClass basicInterpreterClass = sandbox.ClassPool.Find("BasicInterpreter", 0);
+			sandbox.ClassPool.Extends(basicInterpreterClass, LiquidClass.AppletKit);
+		}
+
+		// BasicView
+
+		void bindBasicView()
+		{
+			LiquidClass basicViewClass = sandbox.ClassPool.Find("BasicView", 0);
+			sandbox.ClassPool.Extends(basicViewClass, LiquidClass.View);
+		}
+
+		// BasicDebuggerView
+
+		void bindBasicDebuggerView()
+		{
+			LiquidClass basicDebuggerViewClass = sandbox.ClassPool.Find("BasicDebuggerView", 0);
+			sandbox.ClassPool.Extends(basicDebuggerViewClass, LiquidClass.View);
+		}
+
+		// Creator
+
+		void bindCreator()
+		{
+			LiquidClass creatorClass = sandbox.ClassPool.Find("Creator", 0);
+			sandbox.ClassPool.Extends(creatorClass, LiquidClass.ProjectKit);
+		}
+
+		// Solution
+
+		void bindSolution()
+		{
+			LiquidClass solutionClass = sandbox.ClassPool.Find("Solution", 0);
+			sandbox.ClassPool.Extends(solutionClass, LiquidClass.Project);
+		}
+
+		// SolutionExplorer
+
+		void bindSolutionExplorer()
+		{
+			LiquidClass solutionExplorerClass = sandbox.ClassPool.Find("SolutionExplorer", 0);
+			sandbox.ClassPool.Extends(solutionExplorerClass, LiquidClass.Control);
+		}
+
+		// Schema
+
+		void bindSchema()
+		{
+			LiquidClass schemaClass = sandbox.ClassPool.Find("Schema", 0);
+			sandbox.ClassPool.Extends(schemaClass, LiquidClass.ProjectKit);
+		}
+
+		// Warehouse
+
+		void bindWarehouse()
+		{
+			LiquidClass warehouseClass = sandbox.ClassPool.Find("Warehouse", 0);
+			sandbox.ClassPool.Extends(warehouseClass, LiquidClass.Project);
+		}
+
+		// WarehouseExplorer
+
+		void bindWarehouseExplorer()
+		{
+			LiquidClass warehouseExplorerClass = sandbox.ClassPool.Find("WarehouseExplorer", 0);
+			sandbox.ClassPool.Extends(warehouseExplorerClass, LiquidClass.Control);
+		}
+
+		// Trainer
+
+		void bindTrainer()
+		{
+			LiquidClass trainerClass = sandbox.ClassPool.Find("Trainer", 0);
+			sandbox.ClassPool.Extends(trainerClass, LiquidClass.ProjectKit);
+		}
+
+		// Shell
+
+		void bindShell()
+		{
+			LiquidClass shellClass = sandbox.ClassPool.Find("Shell", 0);
+			sandbox.ClassPool.Extends(shellClass, LiquidClass.AppletKit);
+		}
+
+		// ShellBuffer
+
+		void bindShellBuffer()
+		{
+			LiquidClass shellBufferClass = sandbox.ClassPool.Find("ShellBuffer", 0);
+			sandbox.ClassPool.Extends(shellBufferClass, LiquidClass.Object);
+		}
+	}
+}

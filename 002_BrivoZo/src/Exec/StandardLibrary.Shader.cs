@@ -1,0 +1,58 @@
+using System;
+using BrivoZo.Framework;
+using OpenTK.Graphics.OpenGL;
+
+namespace BrivoZo.Exec
+{
+	public partial class StandardLibrary {
+		// Shader
+		private void bindShader() {
+			LiquidClass lc;
+		
+			// Binds Shader; the constructors only store the source strings under the context lock.
+			lc = sandbox.ClassPool.Find("Shader");
+			sandbox.ClassPool.Extends(lc, LiquidClass.Object);
+		
+			addMethod(lc, "Constructor", "(string)", LiquidClass.None, LiquidClass.None, data => {
+				var s = (Shader)data[0];
+				var fc = (string)data[1];
+				
+				s.context.WaitUnlock();
+				// The one-argument form sets only fragment source and leaves vert_string
+				// unchanged.
+				s.frag_string = fc;
+				s.context.SignalUnlock(false);
+			});
+			
+			addMethod(lc, "Constructor", "(string,string)", LiquidClass.None, LiquidClass.None, data => {
+				var s = (Shader)data[0];
+				var fc = (string)data[1];
+				var vc = (string)data[2];
+				
+				s.context.WaitUnlock();
+				s.frag_string = fc;
+				s.vert_string = vc;
+				s.context.SignalUnlock(false);
+			});
+		
+			addFunction(lc, "Get", "(string)", LiquidClass.Shader, LiquidClass.None, data => {
+				var name = (string)data[0];
+				// Static function: builds names by appending ".frag" and ".vert" to the given
+				// name, so "glow" gives "glow.frag" and "glow.vert".
+				return new Shader(name + ".frag", name + ".vert");
+			});
+		
+			addMethod(lc, "GetFragmentCode", "()", LiquidClass.String, LiquidClass.None, data => {
+				var s = (Shader)data[0];
+				return new LString(s.frag_string);
+			});
+			
+			addMethod(lc, "GetVertexCode", "()", LiquidClass.String, LiquidClass.None, data => {
+				var s = (Shader)data[0];
+				return new LString(s.vert_string);
+			});
+		
+		} // finished binding "Shader"
+	
+	}
+}

@@ -1,0 +1,10 @@
+namespace BrivoZo.Liquid
+{
+	public enum BasicWarning
+	{
+		None,
+		Unknown,
+		RedoFromStart,
+		ExtraIgnored
+	}
+}

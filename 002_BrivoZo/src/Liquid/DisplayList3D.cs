@@ -1,0 +1,360 @@
+using System.Collections.Generic;
+using OpenTK.Graphics.OpenGL;
+using BrivoZo.Exec;
+using static BrivoZo.Sprockets.Graphics.Perspective;
+
+namespace BrivoZo.Liquid
+{
+    /// <summary>
+    /// Batches vertices for drawing. Each vertex takes 10 floats: x, y, z, w (always 1), r, g, b,
+    /// a, u, v. Untextured vertices go to list1 and textured ones to list2. Draw instructions
+    /// record runs of vertices that share a primitive type and a texture handle.
+    /// </summary>
+    public class DisplayList3D : Object
+    {
+        /// <summary>
+        /// A limit in floats, so 655360 / 10 = 65536 vertices. Only list1's count is checked
+        /// against it.
+        /// </summary>
+        private const int STACK_LIMIT = 655360;
+
+        protected PrimitiveType mode;
+
+        protected float r;
+        protected float g;
+        protected float b;
+
+        protected float a;
+
+        protected float u;
+        protected float v;
+
+        protected int index;
+        protected int count;
+
+        protected bool isTextureMapped;
+
+        protected int handle;
+
+        protected List<float> list1;
+        protected List<float> list2;
+
+        protected List<DrawInstruction> drawInstructions;
+
+        protected float[] data1;
+        protected float[] data2;
+
+        protected List<List<DrawInstruction>> nestedDrawInstructions;
+        protected List<float[]> nestedData1;
+        protected List<float[]> nestedData2;
+
+        protected Image image;
+
+        protected List<Image> images;
+
+        public DisplayList3D(Sandbox sandbox, int id) : base(sandbox, id) { }
+
+        public override string Inspect()
+        {
+            return "DisplayList3D";
+        }
+
+        public void Constructor()
+        {
+            base.Constructor();
+
+            r = 1f;
+            g = 1f;
+            b = 1f;
+
+            a = 1f;
+
+            u = 0f;
+            v = 0f;
+
+            index = 0;
+            count = 0;
+
+            isTextureMapped = false;
+
+            handle = 0;
+
+            list1 = new List<float>();
+            list2 = new List<float>();
+
+            drawInstructions = new List<DrawInstruction>();
+
+            data1 = null;
+            data2 = null;
+
+            nestedDrawInstructions = new List<List<DrawInstruction>>();
+            nestedData1 = new List<float[]>();
+            nestedData2 = new List<float[]>();
+
+            image = null;
+            images = new List<Image>();
+        }
+
+
+        /// <summary>
+        /// Closes the current run, snapshots the lists and instructions into the nested batches,
+        /// and empties the working set. data1 and data2 are nulled so a later DrawList cannot draw
+        /// a stale compiled copy.
+        /// </summary>
+        private void nest()
+        {
+            End();
+
+            List<DrawInstruction> tmpDrawInstructions = drawInstructions.Clone<DrawInstruction>();
+            float[] tmpData1 = list1.ToArray();
+            float[] tmpData2 = list2.ToArray();
+
+            nestedDrawInstructions.Add(tmpDrawInstructions);
+            nestedData1.Add(tmpData1);
+            nestedData2.Add(tmpData2);
+
+            list1.Clear();
+            list2.Clear();
+
+            drawInstructions.Clear();
+
+            data1 = null;
+            data2 = null;
+        }
+
+        private void clearImages()
+        {
+            foreach (Image image in images) sandbox.ObjectPool.Free(image);
+            images.Clear();
+        }
+
+        /// <summary>
+        /// Takes one pool reference per distinct image. clearImages releases exactly these
+        /// references.
+        /// </summary>
+        private void addImage(Image image)
+        {
+            if (!images.Contains(image))
+            {
+                sandbox.ObjectPool.Copy(image);
+                images.Add(image);
+            }
+        }
+
+        /// <summary>
+        /// Untextured vertices keep the same 10-float stride, with u and v written as 0.
+        /// </summary>
+        private void addPosColor(float x, float y, float z)
+        {
+            list1.Add(x);
+            list1.Add(y);
+            list1.Add(z);
+            list1.Add(1f);
+
+            list1.Add(r);
+            list1.Add(g);
+            list1.Add(b);
+            list1.Add(a);
+
+            list1.Add(0f);
+            list1.Add(0f);
+        }
+
+        private void addPosColorTexCoord(float x, float y, float z, float u, float v)
+        {
+            list2.Add(x);
+            list2.Add(y);
+            list2.Add(z);
+            list2.Add(1f);
+
+            list2.Add(r);
+            list2.Add(g);
+            list2.Add(b);
+            list2.Add(a);
+
+            list2.Add(u);
+            list2.Add(v);
+        }
+
+        public void Clear()
+        {
+            r = 1f;
+            g = 1f;
+            b = 1f;
+
+            a = 1f;
+
+            list1.Clear();
+            list2.Clear();
+
+            drawInstructions.Clear();
+
+            data1 = null;
+            data2 = null;
+
+            nestedDrawInstructions.Clear();
+            nestedData1.Clear();
+            nestedData2.Clear();
+
+            clearImages();
+        }
+
+        public void Begin(PrimitiveType mode)
+        {
+            this.mode = mode;
+            // A vertex index, not a float index: 30 floats in list1 gives index 3. It is taken
+            // from list1 even when the vertices go to list2.
+            index = list1.Count / 10;
+        }
+
+        public void Vertex(float x, float y, float z)
+        {
+            // Checked before appending, so a vertex never straddles a nested batch and the current
+            // batch.
+            if (list1.Count + 10 >= STACK_LIMIT)
+            {
+                nest();
+            }
+
+            if (!isTextureMapped) addPosColor(x, y, z);
+            else addPosColorTexCoord(x, y, z, u, v);
+
+            count++;
+        }
+
+        public void Color(uint color)
+        {
+            // Red is in the low byte and alpha in the high byte. For example, 0x80FF0000 gives r =
+            // 0, g = 0, b = 1 and a = 128/255 ≈ 0.502.
+            uint red = color & 0xff;
+            uint green = (color >> 8) & 0xff;
+            uint blue = (color >> 16) & 0xff;
+            uint alpha = color >> 24;
+
+            r = red / 255f;
+            g = green / 255f;
+            b = blue / 255f;
+
+            a = alpha / 255f;
+        }
+
+        public void Color(float r, float g, float b, float a = 1f)
+        {
+            // Clamps to 0..1 and snaps to 8-bit steps, so float and packed colours give identical
+            // values. For example, 0.5 becomes 127/255 ≈ 0.498.
+            this.r = (uint)(Util.Clamp(r, 0f, 1f) * 255f) / 255f;
+            this.g = (uint)(Util.Clamp(g, 0f, 1f) * 255f) / 255f;
+            this.b = (uint)(Util.Clamp(b, 0f, 1f) * 255f) / 255f;
+
+            this.a = (uint)(Util.Clamp(a, 0f, 1f) * 255f) / 255f;
+        }
+
+        public void TexCoord(float u, float v)
+        {
+            this.u = u;
+            this.v = v;
+        }
+
+        public void BindTexture(Image image)
+        {
+            this.image = image;
+
+            // Sync runs before GLTexture.Handle is read, so the handle recorded in later draw
+            // instructions refers to the synced texture.
+            image.Sync();
+
+            isTextureMapped = true;
+            handle = image.GLTexture.Handle;
+
+            addImage(image);
+        }
+
+        public void UnbindTexture()
+        {
+            image = null;
+
+            isTextureMapped = false;
+            handle = 0;
+        }
+
+        public void End()
+        {
+            int count = drawInstructions.Count;
+
+            // Consecutive runs with the same mode, texture state and handle are merged. Only Count
+            // grows; the first run's Index is kept.
+            if (count > 0 && drawInstructions[count - 1].PrimitiveType == mode && drawInstructions[count - 1].IsTextureMapped == isTextureMapped && drawInstructions[count - 1].Handle == handle)
+            {
+                drawInstructions[count - 1].Count += this.count;
+            }
+            else
+            {
+                drawInstructions.Add(new DrawInstruction
+                {
+                    PrimitiveType = mode,
+                    Index = index,
+                    Count = this.count,
+                    IsTextureMapped = isTextureMapped,
+                    Handle = handle
+                });
+            }
+
+            // count holds the vertices added since the last End, so it restarts for the next run.
+            this.count = 0;
+        }
+
+        /// <summary>
+        /// Only data set by Compile is drawn for the current batch. Vertices added after the last
+        /// Compile do not appear until it is called again.
+        /// </summary>
+        public void Compile()
+        {
+            data1 = list1.ToArray();
+            data2 = list2.ToArray();
+        }
+
+        public void DrawList()
+        {
+            // Nested batches are drawn first, in the order they filled up, then the current batch.
+            // A batch is skipped if it has no instructions.
+            for (int i = 0; i < nestedDrawInstructions.Count; i++)
+            {
+                float[] tmpData1 = nestedData1[i];
+                float[] tmpData2 = nestedData2[i];
+
+                List<DrawInstruction> tmpDrawInstructions = nestedDrawInstructions[i];
+
+                if (tmpData1 != null && tmpData2 != null && tmpDrawInstructions.Count > 0) BrivoZo.Sprockets.Graphics.Perspective.DrawList(tmpData1, tmpData2, tmpDrawInstructions);
+            }
+
+            if (data1 != null && data2 != null && drawInstructions.Count > 0) BrivoZo.Sprockets.Graphics.Perspective.DrawList(data1, data2, drawInstructions);
+        }
+
+        /// <summary>
+        /// Releases the bound image and every image kept by addImage before the base shutdown.
+        /// </summary>
+        protected override void shutdown()
+        {
+            sandbox.ObjectPool.Free(image);
+            image = null;
+
+            clearImages();
+
+            base.shutdown();
+
+            list1 = null;
+            list2 = null;
+
+            drawInstructions = null;
+
+            data1 = null;
+            data2 = null;
+
+            nestedDrawInstructions = null;
+            nestedData1 = null;
+            nestedData2 = null;
+
+            images = null;
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace BrivoZo.Liquid
+{
+	public delegate void WindowHandler(Window window);
+}
