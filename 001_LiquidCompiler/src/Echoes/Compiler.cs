@@ -193,11 +193,11 @@ namespace LiquidCompiler.Echoes
                     ProcessTag = token.Lexeme;
                 }
 
-                if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.LeftParen)) // parse process properties
+                if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.OpenParen)) // parse process properties
                 {
                     token = Parser.Next();
 
-                    if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.RightParen))
+                    if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.CloseParen))
                     {
                         token = Parser.Next();
                     }
@@ -228,7 +228,7 @@ namespace LiquidCompiler.Echoes
                             // the general catch, without a token location.
                             ProcessProperties.Add(tag, lexeme);
 
-                            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.RightParen))
+                            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.CloseParen))
                             {
                                 token = Parser.Next();
                                 break;
@@ -985,8 +985,8 @@ namespace LiquidCompiler.Echoes
             if (Parser.IsNextToken(TokenType.String, 0))
                 Parser.Next(); // continue after process tag
 
-            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.LeftParen))
-                Parser.ConsumeUntil(TokenType.Delimiter, (int)Delimiter.RightParen);
+            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.OpenParen))
+                Parser.ConsumeUntil(TokenType.Delimiter, (int)Delimiter.CloseParen);
 
             ScopeDepth = 0;
 
@@ -1116,7 +1116,7 @@ namespace LiquidCompiler.Echoes
             FunctionReturnType = new LiquidType();
             FunctionMemoryRequired = 0;
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftCurlyBrace);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenCurlyBrace);
             while (true)
             {
                 token = Parser.Next();
@@ -1124,7 +1124,7 @@ namespace LiquidCompiler.Echoes
                 if (token.Type == TokenType.EndOfStream)
                     throw new CompilerException("EndOfStream not expected");
 
-                if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.RightCurlyBrace))
+                if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.CloseCurlyBrace))
                     break;
 
                 // If the first keyword is not private, protected or public, the member defaults to
@@ -1264,7 +1264,7 @@ namespace LiquidCompiler.Echoes
                     ((token.Data != (int)Keyword.Base) && (token.Data != (int)Keyword.This)))
                     throw new CompilerException("Keyword base or this expected");
 
-                Parser.ConsumeUntil(TokenType.Delimiter, (int)Delimiter.RightParen);
+                Parser.ConsumeUntil(TokenType.Delimiter, (int)Delimiter.CloseParen);
             }
 
             switch (FunctionTag)
@@ -1397,15 +1397,15 @@ namespace LiquidCompiler.Echoes
                 switch ((Operator)token.Data)
                 {
                     case Operator.Subtract:
-                    case Operator.Not:
-                    case Operator.Exponent:
+                    case Operator.LogicalNot:
+                    case Operator.Power:
                     case Operator.Multiply:
                     case Operator.Divide:
                     case Operator.Modulus:
                     case Operator.Add:
-                    case Operator.And:
-                    case Operator.Or:
-                    case Operator.XOr:
+                    case Operator.BinaryAnd:
+                    case Operator.BinaryOr:
+                    case Operator.BinaryXor:
                     case Operator.ShiftLeft:
                     case Operator.ShiftRight:
                         FunctionTag += token.Lexeme;
@@ -1498,7 +1498,7 @@ namespace LiquidCompiler.Echoes
 
         private void preSkipBlock()
         {
-            Parser.ConsumeUntil(TokenType.Delimiter, (int)Delimiter.LeftCurlyBrace);
+            Parser.ConsumeUntil(TokenType.Delimiter, (int)Delimiter.OpenCurlyBrace);
 
             int count = 1;
             while (true)
@@ -1510,11 +1510,11 @@ namespace LiquidCompiler.Echoes
 
                 if (token.Type == TokenType.Delimiter)
                 {
-                    if (token.Data == (int)Delimiter.LeftCurlyBrace)
+                    if (token.Data == (int)Delimiter.OpenCurlyBrace)
                     {
                         count++;
                     }
-                    else if (token.Data == (int)Delimiter.RightCurlyBrace)
+                    else if (token.Data == (int)Delimiter.CloseCurlyBrace)
                     {
                         count--;
                         if (count == 0)
@@ -1532,7 +1532,7 @@ namespace LiquidCompiler.Echoes
         {
             Token token = Parser.Next();
 
-            if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.LeftCurlyBrace)) // List of statements
+            if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.OpenCurlyBrace)) // List of statements
             {
                 int count = 1;
 
@@ -1545,11 +1545,11 @@ namespace LiquidCompiler.Echoes
 
                     if (token.Type == TokenType.Delimiter)
                     {
-                        if (token.Data == (int)Delimiter.LeftCurlyBrace)
+                        if (token.Data == (int)Delimiter.OpenCurlyBrace)
                         {
                             count++;
                         }
-                        else if (token.Data == (int)Delimiter.RightCurlyBrace)
+                        else if (token.Data == (int)Delimiter.CloseCurlyBrace)
                         {
                             count--;
                             if (count == 0)
@@ -1571,9 +1571,9 @@ namespace LiquidCompiler.Echoes
         /// </summary>
         private string preParseParameterList()
         {
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenParen);
 
-            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.RightParen)) // empty field list
+            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.CloseParen)) // empty field list
             {
                 Parser.Next();
                 return "()";
@@ -1607,12 +1607,12 @@ namespace LiquidCompiler.Echoes
                 {
                     token = Parser.Next();
                     // A semicolon before the closing parenthesis means the list was never closed.
-                    if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.SemiColon))
+                    if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.Semicolon))
                         throw new CompilerException(") expected");
                 } while (token.Type != TokenType.Delimiter ||
-                         (token.Data != (int)Delimiter.RightParen && token.Data != (int)Delimiter.Comma));
+                         (token.Data != (int)Delimiter.CloseParen && token.Data != (int)Delimiter.Comma));
 
-                if (token.Data == (int)Delimiter.RightParen)
+                if (token.Data == (int)Delimiter.CloseParen)
                     break;
 
                 field = field + ",";
@@ -1695,11 +1695,11 @@ namespace LiquidCompiler.Echoes
                                 throw new CompilerException("Valid class expected");
                             }
                         }
-                        else if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.LeftSquareBracket))
+                        else if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.OpenBrace))
                         {
                             Parser.Next();
 
-                            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.RightSquareBracket))
+                            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.CloseBrace))
                             {
                                 Parser.Next();
                                 LiquidClass liquidSubclass = SymbolTable.FindClass(token.Lexeme);
@@ -1878,8 +1878,8 @@ namespace LiquidCompiler.Echoes
             if (Parser.IsNextToken(TokenType.String, 0))
                 Parser.Next(); // continue after process tag
 
-            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.LeftParen))
-                Parser.ConsumeUntil(TokenType.Delimiter, (int)Delimiter.RightParen);
+            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.OpenParen))
+                Parser.ConsumeUntil(TokenType.Delimiter, (int)Delimiter.CloseParen);
 
             if (ProcessClass != LiquidClass.Library)
                 CodeBuckets.Code.Emit(pCode.Jump, JumpTable.AddJump(Parser.LineNumber, "beginf#|int:main()"));
@@ -1983,7 +1983,7 @@ namespace LiquidCompiler.Echoes
                 token = Parser.RequireToken(TokenType.Identifier);
                 string tag = token.Lexeme;
 
-                Parser.RequireToken(TokenType.Operator, (int)Operator.Assignment);
+                Parser.RequireToken(TokenType.Operator, (int)Operator.Assign);
 
                 bool negative = false;
                 token = Parser.Next();
@@ -2000,7 +2000,7 @@ namespace LiquidCompiler.Echoes
 
                 addConstant(tag, liquidClass, value);
 
-                if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.SemiColon))
+                if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.Semicolon))
                 {
                     Parser.Next();
                     break;
@@ -2075,7 +2075,7 @@ namespace LiquidCompiler.Echoes
             FunctionReturnType = new LiquidType();
             FunctionMemoryRequired = 0;
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftCurlyBrace);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenCurlyBrace);
 
             while (true)
             {
@@ -2084,10 +2084,10 @@ namespace LiquidCompiler.Echoes
                 if (token.Type == TokenType.EndOfStream)
                     throw new CompilerException("EndOfStream not expected");
 
-                if ((token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.SemiColon))
+                if ((token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.Semicolon))
                     continue;
 
-                if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.RightCurlyBrace))
+                if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.CloseCurlyBrace))
                     break;
 
                 AccessModifier accessModifier = AccessModifier.None;
@@ -2395,15 +2395,15 @@ namespace LiquidCompiler.Echoes
                 switch ((Operator)token.Data)
                 {
                     case Operator.Subtract:
-                    case Operator.Not:
-                    case Operator.Exponent:
+                    case Operator.LogicalNot:
+                    case Operator.Power:
                     case Operator.Multiply:
                     case Operator.Divide:
                     case Operator.Modulus:
                     case Operator.Add:
-                    case Operator.And:
-                    case Operator.Or:
-                    case Operator.XOr:
+                    case Operator.BinaryAnd:
+                    case Operator.BinaryOr:
+                    case Operator.BinaryXor:
                     case Operator.ShiftLeft:
                     case Operator.ShiftRight:
                         FunctionTag += token.Lexeme;
@@ -2530,7 +2530,7 @@ namespace LiquidCompiler.Echoes
                     else
                     {
                         string baseClassTag = SymbolTable.GetClassTag(liquidBaseClass);
-                        Method method = SymbolTable.FindMethod(baseClassTag, "Constructor", "()");
+                        Method method = SymbolTable.GetMethod(baseClassTag, "Constructor", "()");
                         int aliasTag1 = AliasTable.NewClassAlias(baseClassTag);
                         int aliasTag2 = AliasTable.NewVirtualMethodAlias(baseClassTag, ":Constructor()");
 
@@ -2644,7 +2644,7 @@ namespace LiquidCompiler.Echoes
 
         private void skipBlock()
         {
-            Parser.ConsumeUntil(TokenType.Delimiter, (int)Delimiter.LeftCurlyBrace);
+            Parser.ConsumeUntil(TokenType.Delimiter, (int)Delimiter.OpenCurlyBrace);
 
             int count = 1;
             while (true)
@@ -2656,11 +2656,11 @@ namespace LiquidCompiler.Echoes
 
                 if (token.Type == TokenType.Delimiter)
                 {
-                    if (token.Data == (int)Delimiter.LeftCurlyBrace)
+                    if (token.Data == (int)Delimiter.OpenCurlyBrace)
                     {
                         count++;
                     }
-                    else if (token.Data == (int)Delimiter.RightCurlyBrace)
+                    else if (token.Data == (int)Delimiter.CloseCurlyBrace)
                     {
                         count--;
                         if (count == 0)
@@ -2674,7 +2674,7 @@ namespace LiquidCompiler.Echoes
         {
             Token token = Parser.Next();
 
-            if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.LeftCurlyBrace)) // List of statements
+            if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.OpenCurlyBrace)) // List of statements
             {
                 token = Parser.Next();
 
@@ -2683,7 +2683,7 @@ namespace LiquidCompiler.Echoes
                     if (token.Type == TokenType.EndOfStream)
                         throw new CompilerException("EndOfStream not expected");
 
-                    if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.RightCurlyBrace))
+                    if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.CloseCurlyBrace))
                         break;
 
                     parseStatement(token);
@@ -2902,7 +2902,7 @@ namespace LiquidCompiler.Echoes
 
                 addField(accessModifier, false, token.Lexeme, liquidClass, liquidSubclass);
 
-                if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.SemiColon)) // end of declarations
+                if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.Semicolon)) // end of declarations
                     break;
                 else
                     Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.Comma);
@@ -2931,7 +2931,7 @@ namespace LiquidCompiler.Echoes
             LiquidClass liquidClass = LiquidClass.None;
             LiquidClass liquidSubclass = LiquidClass.None;
             Token _token = Parser.PeekAhead();
-            if (_token.Type == TokenType.Operator && _token.Data == (int)Operator.New) // implicit typing
+            if (_token.Type == TokenType.Keyword && _token.Data == (int)Keyword.New) // implicit typing
             {
                 Parser.Next();
 
@@ -2942,7 +2942,7 @@ namespace LiquidCompiler.Echoes
             }
             else
             {
-                Parser.RequireToken(TokenType.Operator, (int)Operator.Assignment);
+                Parser.RequireToken(TokenType.Operator, (int)Operator.Assign);
 
                 LiquidType exprType = Expr.ParseExpr();
                 liquidClass = exprType.Class;
@@ -3002,7 +3002,7 @@ namespace LiquidCompiler.Echoes
                     Parser.Next(); // skip class token; class used only to generate field
                 }
 
-                if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.SemiColon)) // end of declarations
+                if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.Semicolon)) // end of declarations
                     break;
                 else
                     Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.Comma);
@@ -3040,9 +3040,9 @@ namespace LiquidCompiler.Echoes
             int tag = LinkCounter++;
             int tagElseIf = 0;
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenParen);
             Expr.ParseExprTo(LiquidClass.Bool);
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.RightParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseParen);
 
             CodeBuckets.Code.Append(CodeBuckets.Expr);
 
@@ -3069,9 +3069,9 @@ namespace LiquidCompiler.Echoes
 
                         JumpTable.AddLink("if#" + tag.ToString() + ":else" + tagElseIf++.ToString());
 
-                        Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftParen);
+                        Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenParen);
                         Expr.ParseExprTo(LiquidClass.Bool);
-                        Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.RightParen);
+                        Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseParen);
 
                         CodeBuckets.Code.Append(CodeBuckets.Expr);
 
@@ -3121,7 +3121,7 @@ namespace LiquidCompiler.Echoes
             int tagCase = 0;
             bool defaultBlock = false;
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenParen);
 
             LiquidType exprType = Expr.ParseExpr();
             LiquidClass liquidClass = exprType.Class;
@@ -3148,7 +3148,7 @@ namespace LiquidCompiler.Echoes
             CodeBuckets.Code.Emit(pCode.PointBP, swichVariableMemoryOffset + 1);
             CodeBuckets.Code.StoreRegister0(liquidClass);
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.RightParen); // end of ( )
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseParen); // end of ( )
 
             // A heap-backed switch value is also freed by the function's exit code. That covers a
             // return from inside a case.
@@ -3166,12 +3166,12 @@ namespace LiquidCompiler.Echoes
 
             beginScope();
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftCurlyBrace);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenCurlyBrace);
 
             Token token = Parser.Next();
             while (true)
             {
-                if (token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.RightCurlyBrace) // end of switch block
+                if (token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.CloseCurlyBrace) // end of switch block
                     break;
                 else if (token.Type == TokenType.Keyword && token.Data == (int)Keyword.Case) // expecting case keyword
                 {
@@ -3373,7 +3373,7 @@ namespace LiquidCompiler.Echoes
                     {
                         token = Parser.Next();
                         if ((token.Type == TokenType.Keyword && (token.Data == (int)Keyword.Case || token.Data == (int)Keyword.Default)) ||
-                            (token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.RightCurlyBrace))    // end of case 
+                            (token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.CloseCurlyBrace))    // end of case 
                         {
                             break;
                         }
@@ -3405,7 +3405,7 @@ namespace LiquidCompiler.Echoes
                     {
                         token = Parser.Next();
                         if ((token.Type == TokenType.Keyword && (token.Data == (int)Keyword.Case || token.Data == (int)Keyword.Default)) ||
-                            (token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.RightCurlyBrace))    // end of default 
+                            (token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.CloseCurlyBrace))    // end of default 
                         {
                             break;
                         }
@@ -3475,9 +3475,9 @@ namespace LiquidCompiler.Echoes
                         throw new CompilerException("Keyword while or until expected");
                 }
 
-                Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftParen);
+                Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenParen);
                 Expr.ParseExprTo(LiquidClass.Bool);
-                Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.RightParen);
+                Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseParen);
 
                 JumpTable.AddLink("do#" + tag.ToString() + ":continue");
 
@@ -3500,9 +3500,9 @@ namespace LiquidCompiler.Echoes
         {
             int tag = LinkCounter++;
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenParen);
             Expr.ParseExprTo(LiquidClass.Bool);
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.RightParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseParen);
 
             JumpTable.AddLink("until#" + tag.ToString() + ":start");
             JumpTable.AddLink("until#" + tag.ToString() + ":continue");
@@ -3528,9 +3528,9 @@ namespace LiquidCompiler.Echoes
         {
             int tag = LinkCounter++;
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenParen);
             Expr.ParseExprTo(LiquidClass.Bool);
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.RightParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseParen);
 
             JumpTable.AddLink("while#" + tag.ToString() + ":start");
             JumpTable.AddLink("while#" + tag.ToString() + ":continue");
@@ -3563,28 +3563,28 @@ namespace LiquidCompiler.Echoes
 
             beginScope();
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenParen);
 
             Token token = Parser.Next();
-            if (!(token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.SemiColon))
+            if (!(token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.Semicolon))
             {
                 parseSubStatement(token); // initialization
             }
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.SemiColon);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.Semicolon);
 
             CodeBucket breakExpr = new CodeBucket(Lexer);
             token = Parser.PeekAhead();
-            if (!(token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.SemiColon))
+            if (!(token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.Semicolon))
             {
                 Expr.ParseExprTo(LiquidClass.Bool);
                 breakExpr = CodeBuckets.Expr.Copy();
             }
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.SemiColon);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.Semicolon);
 
             token = Parser.PeekAhead();
-            if (token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.RightParen)
+            if (token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.CloseParen)
             {
                 JumpTable.AddLink("for#" + tag.ToString() + ":continue");
             }
@@ -3596,7 +3596,7 @@ namespace LiquidCompiler.Echoes
                 parseSubStatement(token);        // afterthought
             }
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.RightParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseParen);
 
             JumpTable.AddLink("for#" + tag.ToString() + ":start");
             // An empty condition emits no test, so the loop runs until break.
@@ -3631,7 +3631,7 @@ namespace LiquidCompiler.Echoes
             int itMemoryOffset = FunctionMemoryRequired;
             FunctionMemoryRequired = FunctionMemoryRequired + 2; // storage for loop field and iterator
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenParen);
 
             string tagField = "";
             LiquidClass liquidClass = LiquidClass.None;
@@ -3695,7 +3695,7 @@ namespace LiquidCompiler.Echoes
             CodeBuckets.Code.Emit(pCode.PointBP, itMemoryOffset + 1); // field in for-each loop
             CodeBuckets.Code.StoreRegister0(liquidClass);
 
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.RightParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseParen);
 
             CodeBlockStack.Push(new Tuple<string, int>("foreach", tag));
             parseBlock();
@@ -3844,7 +3844,7 @@ namespace LiquidCompiler.Echoes
         {
             LiquidType liquidType = token.Field.LiquidType;
 
-            if (Parser.IsNextToken(TokenType.Operator, (int)Operator.PreIncrement)) // ++:token
+            if (Parser.IsNextToken(TokenType.Operator, (int)Operator.Increment)) // ++:token
             {
                 Parser.Next();
 
@@ -3853,7 +3853,7 @@ namespace LiquidCompiler.Echoes
                 CodeBuckets.Code.IncRegister0(liquidType.Class);
                 CodeBuckets.Code.StoreRegister0(liquidType.Class);
             }
-            else if (Parser.IsNextToken(TokenType.Operator, (int)Operator.PreDecrement)) // --:token
+            else if (Parser.IsNextToken(TokenType.Operator, (int)Operator.Decrement)) // --:token
             {
                 Parser.Next();
 
@@ -3944,9 +3944,9 @@ namespace LiquidCompiler.Echoes
 
         private string parseParameterList(bool isAbstract = false)
         {
-            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.LeftParen);
+            Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.OpenParen);
 
-            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.RightParen)) // empty field list
+            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.CloseParen)) // empty field list
             {
                 Parser.Next();
                 return "()";
@@ -3994,7 +3994,7 @@ namespace LiquidCompiler.Echoes
                 SymbolTable.RemoveField(_field);
 
                 token = Parser.Next();
-                if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.RightParen))
+                if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.CloseParen))
                     return "(" + field + ")";
 
                 if (!((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.Comma)))
@@ -4106,7 +4106,7 @@ namespace LiquidCompiler.Echoes
             {
                 if (token.Type == TokenType.Delimiter)
                 {
-                    if (token.Data == (int)Delimiter.LeftCurlyBrace)
+                    if (token.Data == (int)Delimiter.OpenCurlyBrace)
                     {
                         // A declaration that sits right before its own block (a foreach variable,
                         // for instance) asks to skip that block's opening brace. The scan then
@@ -4116,7 +4116,7 @@ namespace LiquidCompiler.Echoes
                         else
                             ignoreFirstCurlyBrace = false;
                     }
-                    else if (token.Data == (int)Delimiter.RightCurlyBrace)
+                    else if (token.Data == (int)Delimiter.CloseCurlyBrace)
                     {
                         depth--;
                         if (depth == 0)
@@ -4125,7 +4125,7 @@ namespace LiquidCompiler.Echoes
 
                     // In a recursive call for an index expression, the scan stops at the closing
                     // square bracket. The caller then continues the member chain after it.
-                    if (exitOnCloseBrace == true && token.Data == (int)Delimiter.RightSquareBracket)
+                    if (exitOnCloseBrace == true && token.Data == (int)Delimiter.CloseBrace)
                         return;
                 }
                 else
@@ -4225,10 +4225,10 @@ namespace LiquidCompiler.Echoes
                                 field = token.Field;
                             }
                         }
-                        else if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.LeftSquareBracket))
+                        else if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.OpenBrace))
                         {
                             Parser.Next(); // skip the index or range operator
-                            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.RightSquareBracket))
+                            if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.CloseBrace))
                             {
                                 Parser.Next(); // skip the closing bracket
                                 break;

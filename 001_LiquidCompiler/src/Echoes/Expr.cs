@@ -673,7 +673,7 @@ namespace LiquidCompiler.Echoes
             {
                 // "as" applies an explicit cast. "convert" builds a copy as another class and is
                 // refused for built-in targets.
-                if (token.Data == (int)Keyword.As || token.Data == (int)Keyword.Convert)
+                if (token.Data == (int)Keyword.As || token.Data == (int)Keyword.To)
                 {
                     int lexeme = token.Data;
 
@@ -701,7 +701,7 @@ namespace LiquidCompiler.Echoes
 
                                 return results3;
                             }
-                        case (int)Keyword.Convert:
+                        case (int)Keyword.To:
                             {
                                 if (symbolTable.IsBuiltInType(hint2) == true)
                                 {
@@ -1425,7 +1425,7 @@ namespace LiquidCompiler.Echoes
         {
             // The initializer is optional. With no '{', the collection stays as the constructor
             // left it.
-            if (!parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.OpenCurly))
+            if (!parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.OpenCurlyBrace))
             {
                 return;
             }
@@ -1464,7 +1464,7 @@ namespace LiquidCompiler.Echoes
 
                 // Elements are separated by commas and end at '}'. Any other token ends the
                 // initializer with an error.
-                if (token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.CloseCurly)
+                if (token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.CloseCurlyBrace)
                 {
                     break;
                 }
@@ -1636,7 +1636,7 @@ namespace LiquidCompiler.Echoes
             {
                 if (!parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.Period))
                 {
-                    if (!parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.OpenBracket))
+                    if (!parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.OpenBrace))
                     {
                         return token;
                     }
@@ -1645,7 +1645,7 @@ namespace LiquidCompiler.Echoes
 
                     // Empty brackets, as in a[], add no index code and return the field as it
                     // stands.
-                    if (parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.CloseBracket))
+                    if (parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.CloseBrace))
                     {
                         parser.Next();
                         return token;
@@ -1656,7 +1656,7 @@ namespace LiquidCompiler.Echoes
                     // no subclass.
                     classTag = symbolTable.GetClassTag(field.LiquidType.Subclass);
                     targetIndex(field.LiquidType.Class, field.LiquidType.Subclass);
-                    parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseBracket);
+                    parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseBrace);
 
                     token.Type = TokenType.Field;
                     // A copy is made so that the symbol table's field is left unchanged while the
@@ -2946,7 +2946,7 @@ namespace LiquidCompiler.Echoes
                         if (operation == Operator.Equal || operation == Operator.NotEqual)
                         {
                             codeBuckets.SubExpr.Emit(pCode.PushA0);
-                            codeBuckets.SubExpr.Emit(operation == Operator.Equal ? pCode.FuncEqual : pCode.FuncNotEqual);
+                            codeBuckets.SubExpr.Emit(operation == Operator.Equal ? pCode.Equal : pCode.NotEqual);
                             codeBuckets.SubExpr.Emit(pCode.PopA1);
                             codeBuckets.SubExpr.Emit(pCode.FreeA1);
                             results = LiquidClass.Bool;

@@ -299,7 +299,7 @@ namespace LiquidCompiler.Echoes
                         // "is" and "isnot" are keywords in the table but are emitted as operators
                         // so expressions can use them.
                         if (str == "is" || str == "isnot") {
-                            tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = ((str == "is") ? (int)Operator.KeywordIs : (int)Operator.KeywordIsNot), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                            tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = ((str == "is") ? (int)Operator.Is : (int)Operator.IsNot), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
                         } else {
                             tokens.Add(new Token { Type = TokenType.Keyword, Lexeme = str, Data = k, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
                         }
@@ -460,7 +460,7 @@ namespace LiquidCompiler.Echoes
                                 len -= 2;
 
                                 str = "...";
-                                tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = (int)Operator.RangeOneLess, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                                tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = (int)Operator.ClosedRange, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
                                 continue;
                             }
                             else if (line.Data[p + 1] == '<')
@@ -469,7 +469,7 @@ namespace LiquidCompiler.Echoes
                                 len -= 2;
 
                                 str = "..<";
-                                tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = (int)Operator.Thru, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                                tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = (int)Operator.HalfOpenRange, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
                                 continue;
                             }
                             else

@@ -481,7 +481,7 @@ namespace LiquidCompiler.Echoes
 			return 0;
 		}
 
-		public Method AddMethod(AccessModifier accessModifier, bool isAbstract, bool isVirtual, string classTag, string tag, string parameters, LiquidType returnLiquidType, string stub, FunctionDelegate functionDelegate)
+		public Method AddMethod(AccessModifier accessModifier, bool isAbstract, bool isVirtual, string classTag, string tag, string parameters, LiquidType returnLiquidType, string stub, FunctionDelegate functionDelegate = null)
 		{
 			Method method = new Method
 			{
@@ -693,7 +693,7 @@ namespace LiquidCompiler.Echoes
 			return function;
 		}
 
-		public Function AddFunction(AccessModifier accessModifier, string classTag, string tag, string parameters, LiquidType returnLiquidType, string stub, FunctionDelegate functionDelegate)
+		public Function AddFunction(AccessModifier accessModifier, string classTag, string tag, string parameters, LiquidType returnLiquidType, string stub, FunctionDelegate functionDelegate = null)
 		{
 			Function function = new Function
 			{
