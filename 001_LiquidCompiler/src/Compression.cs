@@ -79,9 +79,8 @@ namespace LiquidCompiler
                         stream.Write(buffer, 0, buffer.Length);
                     }
 
-                    // GetBuffer returns the stream's whole internal buffer, which can be longer
-                    // than the written data; its full length is what gets stored and written.
-                    byte[] compressedBytes = memStream.GetBuffer();
+                    // ToArray gives exactly the written data, without the buffer's padding.
+                    byte[] compressedBytes = memStream.ToArray();
                     lengthBytes = System.BitConverter.GetBytes(compressedBytes.Length);
                     destinationStream.Write(lengthBytes, 0, lengthBytes.Length);
                     destinationStream.Write(compressedBytes, 0, compressedBytes.Length);

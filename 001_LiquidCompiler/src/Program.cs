@@ -50,36 +50,45 @@ namespace LiquidCompiler {
             }
 
             // Microcode.txt is reloaded on every compile, and the compiler and disassembler share
-            // this one table.
-            var microcode = new Microcode();
+            // this one table. A missing Assets file or a listing that fails is a failed result.
+            CompilerResults result;
+            try {
+                var microcode = new Microcode();
 
-            var echo = new Compiler(microcode);
-            var scribe = new Disassembler(microcode);
+                var echo = new Compiler(microcode);
+                var scribe = new Disassembler(microcode);
 
-            var result = echo.Compile(fileName, debugMode);
+                result = echo.Compile(fileName, debugMode);
+
+                if(result.Success) {
+                    string filePath = Path.GetDirectoryName(fileName);
+
+                    string outputFileName = Path.GetFileNameWithoutExtension(fileName);
+
+                    // The extension follows the compiled process class: libraries get .ldu, widgets
+                    // .ldw, and everything else .ldx.
+                    switch(echo.ProcessClass) {
+                        case LiquidClass.Library:
+                            outputFileName += ".ldu";
+                            break;
+                        case LiquidClass.Widget:
+                            outputFileName += ".ldw";
+                            break;
+                        default:
+                            outputFileName += ".ldx";
+                            break;
+                    }
+
+                    // Disassembles the output found beside the source file and writes the listing to
+                    // Temp\Disassembler.txt.
+                    scribe.Disassemble(filePath, outputFileName, liquidTempPath + "Disassembler.txt");
+                }
+            } catch(Exception exception) {
+                result = new CompilerResults { Success = false, InputFile = Path.GetFileName(fileName), ExceptionMessage = exception.Message, Exception = exception.ToString() };
+            }
 
             if(result.Success) {
-                string filePath = Path.GetDirectoryName(fileName);
-
-                string outputFileName = Path.GetFileNameWithoutExtension(fileName);
-
-                // The extension follows the compiled process class: libraries get .ldu, widgets
-                // .ldw, and everything else .ldx.
-                switch(echo.ProcessClass) {
-                    case LiquidClass.Library:
-                        outputFileName += ".ldu";
-                        break;
-                    case LiquidClass.Widget:
-                        outputFileName += ".ldw";
-                        break;
-                    default:
-                        outputFileName += ".ldx";
-                        break;
-                }
-
-                // Disassembles the output found beside the source file and writes the listing to
-                // Temp\Disassembler.txt.
-                scribe.Disassemble(filePath, outputFileName, liquidTempPath + "Disassembler.txt");
+                string outputFileName = result.OutputFile;
 
                 if(showSuccess) {
                     MessageBox.Show(string.Format("Compiled file {0} at {1:HH:mm:ss} on {2:MM/dd/yyyy}", outputFileName, DateTime.Now, DateTime.Now), TITLE);
@@ -133,8 +142,9 @@ namespace LiquidCompiler {
         public static string GetLiquidClasses() {
             string s = "";
 
-            // Values not above zero are left out; names keep their case.
-            var liquidClasses = getEnumValues<LiquidClass>().Where(x => x > 0);
+            // Values not above zero are left out, and Last (an alias of the last class) once more;
+            // names keep their case.
+            var liquidClasses = getEnumValues<LiquidClass>().Where(x => x > 0).Distinct();
             foreach(var l in liquidClasses) {
                 s += l + "|";
             }

@@ -61,6 +61,10 @@ namespace LiquidCompiler {
             return error;
         }
 
+        public void ClearError() {
+            error = "";
+        }
+
         /// <summary>
         /// Any write failure turns logging off for good and clears the path; LogToFile must be
         /// called again to resume.

@@ -275,11 +275,11 @@ namespace LiquidCompiler.Echoes
                 results.OutputPath = outputPath;
                 results.OutputFile = outputFile;
                 results.LineCount = Loader.Lines.Count;
-                // Each code word is 4 bytes. For example, a code count of 101 reports 400 bytes.
-                results.CodeSpaceInBytes = (CodeBuckets.Code.Count - 1) * 4;
+                // Each code word is 4 bytes. For example, a code count of 101 reports 404 bytes.
+                results.CodeSpaceInBytes = CodeBuckets.Code.Count * 4;
                 results.DataSpaceInBytes = ProcessMemoryRequired * 4;
                 // For example, "00:00:01.2345678" becomes "00:00:01.23".
-                results.ElapsedTime = ts.ToString().Substring(0, 11);
+                results.ElapsedTime = ts.ToString(@"hh\:mm\:ss\.ff");
             }
             catch (CompilerException ex)
             {
@@ -978,9 +978,10 @@ namespace LiquidCompiler.Echoes
             resolveClassTokens();
 
             // The process header was already read in Compile, but the parser is rewound to the
-            // start, so the header tokens are skipped again.
-            if ((token.Type == TokenType.Keyword) && (token.Data == (int)Keyword.Process))
-                Parser.Next(); // continue after process declaration
+            // start, so the header tokens are skipped again: the cursor stands on the header
+            // keyword, and "retro" has one more.
+            if ((token.Type == TokenType.Keyword) && (token.Data == (int)Keyword.Retro))
+                Parser.Next(); // continue after retro's app or applet
 
             if (Parser.IsNextToken(TokenType.String, 0))
                 Parser.Next(); // continue after process tag
@@ -1764,7 +1765,7 @@ namespace LiquidCompiler.Echoes
                 }
                 else if (token.Type == TokenType.Class)
                 {
-                    Token next = Parser.Peek();
+                    Token next = Parser.PeekAhead();
                     if (next.Type == TokenType.Delimiter && next.Data == (int)Delimiter.Period)
                     {
                         Parser.Next();
@@ -1872,8 +1873,8 @@ namespace LiquidCompiler.Echoes
         {
             Token token = Parser.Head();
 
-            if ((token.Type == TokenType.Keyword) && (token.Data == (int)Keyword.Process))
-                Parser.Next(); // continue after process declaration
+            if ((token.Type == TokenType.Keyword) && (token.Data == (int)Keyword.Retro))
+                Parser.Next(); // continue after retro's app or applet
 
             if (Parser.IsNextToken(TokenType.String, 0))
                 Parser.Next(); // continue after process tag
@@ -1965,6 +1966,8 @@ namespace LiquidCompiler.Echoes
 
         private void parseImport()
         {
+            // Pass one put the library on LibraryList; pass two steps over the declaration.
+            Parser.ConsumeUntilEOL();
         }
 
         /// <summary>
@@ -2694,7 +2697,6 @@ namespace LiquidCompiler.Echoes
             else // Single statement
             {
                 parseStatement(token);
-                token = Parser.Next();
             }
         }
 
@@ -2937,7 +2939,7 @@ namespace LiquidCompiler.Echoes
 
                 _token = Parser.RequireToken(TokenType.Class);
                 liquidClass = (LiquidClass)_token.Data;
-                liquidSubclass = (LiquidClass)_token.ExtraData;
+                liquidSubclass = (LiquidClass)_token.Subclass;
                 isAbstractClass = true;
             }
             else
@@ -3458,7 +3460,7 @@ namespace LiquidCompiler.Echoes
             CodeBlockStack.Pop();
 
             pCode instruction = pCode.Halt;
-            if (Parser.IsNextToken(TokenType.Keyword, 0)) // do ... while / until
+            if (Parser.IsNextToken(TokenType.Keyword, (int)Keyword.While) || Parser.IsNextToken(TokenType.Keyword, (int)Keyword.Until)) // do ... while / until
             {
                 Token token = Parser.Next();
                 switch ((Keyword)token.Data)

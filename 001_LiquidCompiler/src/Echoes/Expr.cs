@@ -367,17 +367,17 @@ namespace LiquidCompiler.Echoes
 
                         if (op == Operator.Is)
                         {
-                            // The operand is popped for the type check, and a value is then pushed
-                            // again so the stack stays balanced for the caller.
+                            // The operand is popped for the type check, and the Bool result is
+                            // pushed so the stack stays balanced for the caller.
                             codeBuckets.SubExpr.PopRegister0(results);
                             codeBuckets.SubExpr.Emit(pCode.CheckIs, nameAliasIndex);
-                            codeBuckets.SubExpr.PushRegister0(hint2);
+                            codeBuckets.SubExpr.PushRegister0(results2);
                         }
                         else
                         {
                             codeBuckets.SubExpr.PopRegister0(results);
                             codeBuckets.SubExpr.Emit(pCode.CheckIsNot, nameAliasIndex);
-                            codeBuckets.SubExpr.PushRegister0(hint2);
+                            codeBuckets.SubExpr.PushRegister0(results2);
                         }
 
                         return results2;
@@ -1108,7 +1108,7 @@ namespace LiquidCompiler.Echoes
                             codeBuckets.SubExpr.Emit(pCode.Process);
                             codeBuckets.SubExpr.Emit(pCode.Copy);
                             codeBuckets.SubExpr.Emit(pCode.PushA0);
-                            results = symbolTable.FindClass(compiler.ProcessTag);
+                            results = symbolTable.FindClass(compiler.ProcessClassTag);
                             return results;
                     }
                     break;
@@ -2391,11 +2391,8 @@ namespace LiquidCompiler.Echoes
                     break;
             }
 
-            returnError = true;
-            // An unsupported compound operator is reported through returnError, and null is
-            // returned.
-            returnErrorMessage = "Invalid operator: " + parser.GetOperator(op) + symbolTable.GetClassTag(operand);
-            return null;
+            // An unsupported compound operator is a compile error; null means a plain store.
+            throw new CompilerException("Invalid operator: " + parser.GetOperator(op) + symbolTable.GetClassTag(operand));
         }
 
         private LiquidClass translateUnaryOperator(LiquidClass operand, Operator op)

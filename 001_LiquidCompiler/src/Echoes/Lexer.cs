@@ -474,6 +474,7 @@ namespace LiquidCompiler.Echoes
                             }
                             else
                             {
+                                delimiterResult = Delimiter.None;
                                 break;
                             }
                         }

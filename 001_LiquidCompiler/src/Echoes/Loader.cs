@@ -290,7 +290,7 @@ namespace LiquidCompiler.Echoes
                 throw new System.Exception("File not found");
             
             // Files are tracked by full path; a repeat include without once is processed again and
-            // appends its lines again under the same earlier-assigned table count.
+            // appends its lines again under its earlier number.
             if (!fileTable.Contains(path))
             {
                 fileTable.Add(path);
@@ -306,9 +306,8 @@ namespace LiquidCompiler.Echoes
             Directory.SetCurrentDirectory(Path.GetDirectoryName(path));
 
             string sourceCode = loadFile(path);
-            // fileTable.Count is this file's 1-based number only when it was just added; a
-            // repeated non-once include reuses the current count instead.
-            preProcessor(sourceCode, fileTable.Count);
+            // The file's 1-based number is its place in the table, also for a repeated include.
+            preProcessor(sourceCode, fileTable.IndexOf(path) + 1);
 
             Directory.SetCurrentDirectory(pathOriginal);
         }
