@@ -31,21 +31,21 @@ namespace LiquidCompiler {
             // check for the base path of the IDE
             liquidPath = documentsPath + @"Liquid\Studio 3\";
             if(!Directory.Exists(liquidPath)) {
-                MessageBox.Show("Unable to find the " + liquidPath + " folder", TITLE, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                show("Unable to find the " + liquidPath + " folder", MessageBoxIcon.Error);
                 return null;
             }
 
             // check for the Temp directory
             liquidTempPath = liquidPath + @"Temp\";
             if(!Directory.Exists(liquidTempPath)) {
-                MessageBox.Show("Unable to find the " + liquidTempPath + " folder", TITLE, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                show("Unable to find the " + liquidTempPath + " folder", MessageBoxIcon.Error);
                 return null;
             }
 
             // check for the User directory
             liquidUserPath = liquidPath + @"User\";
             if(!Directory.Exists(liquidUserPath)) {
-                MessageBox.Show("Unable to find the " + liquidUserPath + " folder", TITLE, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                show("Unable to find the " + liquidUserPath + " folder", MessageBoxIcon.Error);
                 return null;
             }
 
@@ -91,11 +91,11 @@ namespace LiquidCompiler {
                 string outputFileName = result.OutputFile;
 
                 if(showSuccess) {
-                    MessageBox.Show(string.Format("Compiled file {0} at {1:HH:mm:ss} on {2:MM/dd/yyyy}", outputFileName, DateTime.Now, DateTime.Now), TITLE);
+                    show(string.Format("Compiled file {0} at {1:HH:mm:ss} on {2:MM/dd/yyyy}", outputFileName, DateTime.Now, DateTime.Now), MessageBoxIcon.None);
                 }
             } else {
                 if(showErrors) {
-                    MessageBox.Show(string.Format("Error in file {0} at line {1}:\n\n{2}", result.TokenFileName, result.TokenLineNumber, result.ExceptionMessage), TITLE, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    show(string.Format("Error in file {0} at line {1}:\n\n{2}", result.TokenFileName, result.TokenLineNumber, result.ExceptionMessage), MessageBoxIcon.Error);
                 }
             }
 
@@ -119,6 +119,15 @@ namespace LiquidCompiler {
                     break;
                 }
             } // end for
+        }
+
+        // A message box needs a display; without one the text goes to the error stream.
+        private static void show(string text, MessageBoxIcon icon) {
+            try {
+                MessageBox.Show(text, TITLE, MessageBoxButtons.OK, icon);
+            } catch(TypeInitializationException) {
+                Console.Error.WriteLine(text);
+            }
         }
 
         private static T[] getEnumValues<T>() {
