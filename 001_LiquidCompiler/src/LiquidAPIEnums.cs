@@ -231,6 +231,14 @@ namespace LiquidCompiler
 		Path = -14,
 		Color = -15,
 		API = -16,
+
+		/// <summary>
+		/// The line between the value kinds and the object classes: an item class above it holds
+		/// object handles. It shares -1 with Null because no value lies between the kinds and None.
+		/// </summary>
+		Primitive = Null,
+		Basic = Null,
+		Value = Null,
 	}
 
 	/// <summary>

@@ -1,12 +1,13 @@
 namespace LiquidCompiler {
     public struct Target {
-        public FunctionDelegate FunctionDelegate { get; set; }
+        // Any native delegate: the compiler's FunctionDelegate, or the runtime's own (it casts back).
+        public System.Delegate  FunctionDelegate { get; set; }
         public int              Address          { get; set; }
 
         // --- Methods ---
 
         // loaded with a delegate
-        public Target(FunctionDelegate stub) {
+        public Target(System.Delegate stub) {
             FunctionDelegate = stub;
             // -1 marks no address. Only a null delegate decides the kind, so default(Target)
             // counts as an address at 0.
