@@ -40,6 +40,13 @@ namespace BrivoZo
 		F10 = 28,
 		F11 = 29,
 		F12 = 30,
-		Space = 32
+		Space = 32,
+		// Printable keys arrive as their ASCII codes.
+		Minus = 45,
+		Period = 46,
+		D0 = 48,
+		D9 = 57,
+		OpenSquareBracket = 91,
+		CloseSquareBracket = 93
 	}
 }

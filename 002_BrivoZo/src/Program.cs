@@ -39,6 +39,7 @@ namespace BrivoZo
         public const bool BETA = true;
         public const string RELEASED = "July 31, 2023";
         public const string OPENAI_API_KEY_FILENAME = "OpenAI API Key.txt";
+        public const string OPENAI_API_URL_FILENAME = "OpenAI API Url.txt";
 
         public const bool IS_REGISTERED = true;
 
@@ -148,9 +149,11 @@ namespace BrivoZo
 
         private static bool hasOpenAi;
         private static string openAiApiKey;
+        private static string openAiApiUrlFormat;
 
         public static bool HasOpenAI { get { return hasOpenAi; } }
         public static string OpenAIAPIKey { get { return openAiApiKey; } }
+        public static string OpenAIAPIUrlFormat { get { return openAiApiUrlFormat; } }
 
         // Get the liquidOS microcode operations
         private static Microcode microcode;
@@ -311,6 +314,18 @@ namespace BrivoZo
                 return;
             }
 
+            // The liquidOS folders, under the Studio folder the compiler also uses (Temp, User).
+            liquidPath = userPath + "Liquid\\Studio 3\\";
+            liquidLogsPath = liquidPath + "Logs\\";
+            liquidTempPath = liquidPath + "Temp\\";
+            liquidTemplatesPath = liquidPath + "Templates\\";
+            liquidUserPath = liquidPath + "User\\";
+            liquidUserEtcPath = liquidUserPath + "Etc\\";
+            liquidUserProjectsPath = liquidUserPath + "Projects\\";
+            liquidUserSolutionsPath = liquidUserPath + "Solutions\\";
+            liquidUserWarehousesPath = liquidUserPath + "Warehouses\\";
+            liquidUserModelsPath = liquidUserPath + "Models\\";
+
             // GUI_DELAY is used here only as the length of the banner rule, 80 characters.
             WriteLog(new string('=', GUI_DELAY));
             WriteLog("BrivoZo has started");
@@ -337,6 +352,9 @@ namespace BrivoZo
                         // Constructing the client only confirms the key is accepted locally; no
                         // request is sent here.
                         var openai = new OpenAIAPI(key);
+                        // A file beside the key can point the client at another service, as a format
+                        // like "http://127.0.0.1:8089/{0}/{1}" ({0} the API version, {1} the endpoint).
+                        openAiApiUrlFormat = System.IO.File.Exists(OPENAI_API_URL_FILENAME) ? System.IO.File.ReadAllText(OPENAI_API_URL_FILENAME).Trim() : openai.ApiUrlFormat;
                         hasOpenAi = true;
                         openAiApiKey = key;
                     }

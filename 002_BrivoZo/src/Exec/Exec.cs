@@ -414,9 +414,9 @@ namespace BrivoZo.Exec
                 {
                     if ((mouseHover == mouseClicked) && (mouseHoverRegion == mouseClickedRegion))
                     {
-                        // This checks mouseUpEventTime even when the right button is being
-                        // handled, while it resets the right button's own timer.
-                        if ((mouseUpEventTime != 0) && (Program.SystemClock <= (mouseUpEventTime + 500)))
+                        // Each button checks and resets its own timer.
+                        int lastUpEventTime = (button == 0) ? mouseUpEventTime : mouseRightUpEventTime;
+                        if ((lastUpEventTime != 0) && (Program.SystemClock <= (lastUpEventTime + 500)))
                         {
                             Program.GameWindow.WindowState = OpenTK.WindowState.Minimized;
                             if (button == 0)

@@ -244,7 +244,7 @@ namespace BrivoZo.Exec
                }
                else
                {
-                  int liquidClass = obj.LiquidClass;
+                  int liquidClass = (int)obj.LiquidClass;
                }
             }
          }

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 
 using Object = BrivoZo.Liquid.Object;
 
@@ -586,7 +586,7 @@ namespace BrivoZo.Exec
 
         public BrivoZo.Liquid.FontFamily NewFontFamily(string tag, string name, string path, string fileExtension, int parentId)
         {
-            var id = sandbox.ObjectPool.New(parentId, LiquidClass.Font);
+            var id = sandbox.ObjectPool.New(parentId, LiquidClass.FontFamily);
             var fontFamily = (BrivoZo.Liquid.FontFamily)(sandbox.ObjectPool[id] = new BrivoZo.Liquid.FontFamily(sandbox, id));
             fontFamily.Constructor(tag, name, path, fileExtension);
             return fontFamily;

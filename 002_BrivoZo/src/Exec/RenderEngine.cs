@@ -239,11 +239,11 @@ namespace BrivoZo.Exec
             // Moving to a lower index slides the screens the other way.
             bool reverseDirection = index < sandboxIndex ? true : false;
             leave(sandboxIndex, reverseDirection);
-            sandboxIndex = index;
             if (index < 0)
                index = sandBoxes.Count - 1;
             else if (index >= sandBoxes.Count)
                index = 0;
+            sandboxIndex = index;
             enter(index, reverseDirection);
          }
       }
@@ -477,7 +477,7 @@ namespace BrivoZo.Exec
             ortho.Print(width - 10, systemOffset + 50, string.Format("Render Time: {0,10}ns", sandbox.RenderTime), HorizontalAlignment.Right, VerticalAlignment.Top);
             ortho.Print(width - 10, systemOffset + 75, string.Format("Update Frames: {0,10}", Program.UpdateFrameCount), HorizontalAlignment.Right, VerticalAlignment.Top);
             ortho.Print(width - 10, systemOffset + 100, string.Format("Render Frames: {0,10}", Program.RenderFrameCount), HorizontalAlignment.Right, VerticalAlignment.Top);
-            Exec.Program.TracerR = "BETA";
+            Program.TracerR = "BETA";
             if (Program.TracerL != "")
             {
                font = sandbox.GetResourceFont("Sans", 20, Liquid.FontFamily.Style.Bold);
@@ -496,7 +496,7 @@ namespace BrivoZo.Exec
                ortho.Ink = 0xFF00FFFF;
                ortho.Print(width - 10, height - 10, Program.TracerR ?? "", HorizontalAlignment.Right, VerticalAlignment.Bottom);
             }
-            ortho.DepthTest();
+            ortho.DepthTest(true);
          }
       }
       /// <summary>

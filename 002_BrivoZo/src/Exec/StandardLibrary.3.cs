@@ -1,4 +1,3 @@
-using FreeImageAPI;
 using LiquidCompiler;
 using System;
 

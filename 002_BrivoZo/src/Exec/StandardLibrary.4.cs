@@ -1,14 +1,10 @@
-using LiquidCore;
 using System;
 using System.Security.Principal;
-using TileEditLib;
 
 namespace BrivoZo.Exec
 {
     public partial class StandardLibrary
     {
-        private readonly Sandbox sandbox;
-
         private void bindTileSet()
         {
             LiquidClass tileSetClass = sandbox.ClassPool.Find("TileSet");

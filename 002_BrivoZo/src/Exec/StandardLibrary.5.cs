@@ -9,8 +9,6 @@ namespace BrivoZo.Exec
 {
 	public partial class StandardLibrary
 	{
-		private readonly Sandbox sandbox;
-
 		#region "ELEMENT"
 
 		private void bindControl()

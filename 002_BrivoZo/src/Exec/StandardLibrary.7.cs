@@ -1,5 +1,4 @@
 namespace BrivoZo.Exec;
-using BrivoZo.WinApp;
 using System;
 using System.Diagnostics;
 using System.Security.Cryptography;

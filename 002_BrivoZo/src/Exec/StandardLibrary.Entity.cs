@@ -1,5 +1,4 @@
 using System;
-using BrivoZo.Framework;
 using OpenTK.Graphics.OpenGL;
 
 namespace BrivoZo.Exec

@@ -1,4 +1,3 @@
-using BrivoZo.Data;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,8 +7,6 @@ namespace BrivoZo.Exec
 {
     public partial class StandardLibrary
     {
-        private readonly Sandbox sandbox;
-
 
         /*
          * Process

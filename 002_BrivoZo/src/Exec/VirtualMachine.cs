@@ -204,6 +204,8 @@ namespace BrivoZo.Exec
                 vmStack         = this.vmStack;
                 vmStackIsObject = this.vmStackIsObject;
                 vmCallStack     = this.vmCallStack;
+                // A run that ended on an error leaves its frames behind.
+                vmCallStack.Clear();
 
                 // bp starts equal to sp, so arguments already pushed below m2 lie at negative
                 // offsets from bp.
@@ -899,7 +901,7 @@ namespace BrivoZo.Exec
                         break;
 
                     case pCode.Mod:
-                        a0 %= a1;
+                        if (a1 == 0) { errorCode = ErrorCode.DivisionByZero; quit = true; } else a0 %= a1;
                         pc++;
                         break;
 
@@ -909,7 +911,7 @@ namespace BrivoZo.Exec
                         break;
 
                     case pCode.Div:
-                        // Only Div tests for a zero divisor and reports DivisionByZero.
+                        // Div and Mod test for a zero divisor and report DivisionByZero.
                         if (a1 == 0)
                         {
                             errorCode = ErrorCode.DivisionByZero;
@@ -1523,6 +1525,16 @@ namespace BrivoZo.Exec
                         pc++;
                         break;
 
+                    case pCode.Adopt:
+                        // Moves ownership of the object to the current object, as WAdopt does for
+                        // a string; the compiler emits it at the end of every Clone method.
+                        if (a0 != 0)
+                        {
+                            sandbox.ObjectPool.SetParent(a0, id);
+                        }
+                        pc++;
+                        break;
+
                     case pCode.WAssign:
                         // Frees the string that was at the target before storing the new handle.
                         // The stack slot is marked as a non-object.
@@ -1736,7 +1748,7 @@ namespace BrivoZo.Exec
                             B0subclass     = baliastbl[codeSegment[pc + 1]];
                             // Dynamic dispatch on the object's class. A native delegate is used
                             // when there is one, otherwise a bytecode address.
-                            fn             = sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.FunctionDelegate;
+                            fn             = (FunctionDelegate)sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.FunctionDelegate;
                             if (fn != null)
                             {
                                 state = pcb.State;
@@ -1870,7 +1882,7 @@ namespace BrivoZo.Exec
                         else if (vmCallStack.Count == 64)
                         {
                             errorCode = ErrorCode.StackOverflow;
-                            pc    += 2;
+                            pc    += 3;
                             quit  = true;
                         }
                         else
@@ -1903,7 +1915,7 @@ namespace BrivoZo.Exec
                             // object in a0.
                             A0subclass     = (LiquidClass)baliastbl[codeSegment[pc + 1]];
                             B0subclass     = baliastbl[codeSegment[pc + 2]];
-                            fn             = sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.FunctionDelegate;
+                            fn             = (FunctionDelegate)sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.FunctionDelegate;
                             if (fn != null)
                             {
                                 state = pcb.State;
@@ -1947,7 +1959,7 @@ namespace BrivoZo.Exec
                                     if (vmCallStack.Count == 64)
                                     {
                                         errorCode = ErrorCode.StackOverflow;
-                                        pc    += 2;
+                                        pc    += 3;
                                         quit  = true;
                                     }
                                     else
@@ -2291,7 +2303,7 @@ namespace BrivoZo.Exec
                         break;
 
                     case pCode.QMod:
-                        c0 %= c1;
+                        if (c1 == 0) { errorCode = ErrorCode.DivisionByZero; quit = true; } else c0 %= c1;
                         pc++;
                         break;
 
@@ -2607,7 +2619,7 @@ namespace BrivoZo.Exec
                             {
                                 saveOpCode = codeSegment[pc];
                                 pc += Program.Microcode[saveOpCode].Size;
-                            } while (saveOpCode != (int)pCode.SCAndEnd);
+                            } while (saveOpCode != (int)pCode.LAnd);
                         }
                         break;  // skip over right operand; (&&)
 
@@ -2621,7 +2633,7 @@ namespace BrivoZo.Exec
                             {
                                 saveOpCode = codeSegment[pc];
                                 pc += Program.Microcode[saveOpCode].Size;
-                            } while (saveOpCode != (int)pCode.SCOrEnd);
+                            } while (saveOpCode != (int)pCode.LOr);
                         }
                         break; // skip over right operand; (||)
 
@@ -2819,6 +2831,7 @@ namespace BrivoZo.Exec
                                     errorCode = ErrorCode.CollectionChanged;
                                     pc++;
                                     quit  = true;
+                                    break;
                                 }
                                 a0 = enumNextCollection.EnumNext() ? 1 : 0;
                                 pc++;
@@ -2842,6 +2855,14 @@ namespace BrivoZo.Exec
                         // a0 becomes -1, and that is what Run returns after a failure.
                         process.Fail();
                         a0   = -1;
+                        pc++;
+                        quit = true;
+                        break;
+
+                    default:
+                        // Codes the compiler never emits (DAdopt, QAdopt, Throw, Metadata) stop
+                        // the program instead of being read again forever.
+                        errorCode = ErrorCode.InternalError;
                         pc++;
                         quit = true;
                         break;

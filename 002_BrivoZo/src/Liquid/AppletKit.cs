@@ -101,7 +101,7 @@ namespace BrivoZo.Liquid
             RunMessagePump();
             sandbox.ObjectTrees.UpdateChildren(thisId);
             timeToRender = true;
-            if (!IsA(BrivoZo.LiquidClass.BasicInterpreter) && IsRunning)
+            if (!IsA(LiquidClass.BasicInterpreter) && IsRunning)
             {
                 SetState(ProcessState.Waiting);
             }
@@ -259,22 +259,22 @@ namespace BrivoZo.Liquid
         /// </summary>
         public void ResizeWindow(int width, int height)
         {
-            int windowWidth = width + (window.View.HasHSB ? 17 : 0);
-            int windowHeight = height + (window.View.HasVSB ? 17 : 0) + Window.HEADER;
+            int windowWidth = width + (window.View.HasVSB ? 17 : 0);
+            int windowHeight = height + (window.View.HasHSB ? 17 : 0) + Window.HEADER;
             window.ResizeWindow(windowWidth, windowHeight, true);
         }
 
         public void SetWindowMaxSize(int width, int height)
         {
-            int windowWidth = width + (window.View.HasHSB ? 17 : 0);
-            int windowHeight = height + (window.View.HasVSB ? 17 : 0) + Window.HEADER;
+            int windowWidth = width + (window.View.HasVSB ? 17 : 0);
+            int windowHeight = height + (window.View.HasHSB ? 17 : 0) + Window.HEADER;
             window.SetMaxSize(windowWidth, windowHeight);
         }
 
         public void SetWindowMinSize(int width, int height)
         {
-            int windowWidth = width + (window.View.HasHSB ? 17 : 0);
-            int windowHeight = height + (window.View.HasVSB ? 17 : 0) + Window.HEADER;
+            int windowWidth = width + (window.View.HasVSB ? 17 : 0);
+            int windowHeight = height + (window.View.HasHSB ? 17 : 0) + Window.HEADER;
             window.SetMinSize(windowWidth, windowHeight);
         }
 
@@ -316,8 +316,8 @@ namespace BrivoZo.Liquid
             switch (type)
             {
                 case "mouseMove":
-                    int x = 0;
-                    int y = 0;
+                    int x = GetMouseX();
+                    int y = GetMouseY();
                     onMouseMove(from, to, x, y);
                     return;
                 case "mouseDown":

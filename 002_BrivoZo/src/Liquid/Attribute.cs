@@ -114,7 +114,7 @@ namespace BrivoZo.Liquid
 		{
 			// Notify.
 			if (this.hasChanged)
-				this.BroadcastEvent("attributeChanged", new string[] { this.GetValue() });
+				this.BroadcastEvent("attributeChanged", this.GetValue());
 		}
 		private void validate()
 		{
@@ -130,7 +130,7 @@ namespace BrivoZo.Liquid
 				if (!validator.Validate(val))
 				{
 					this.isValid = false;
-					this.BroadcastEvent("attributeInvalid", new string[] { this.GetValue() });
+					this.BroadcastEvent("attributeInvalid", this.GetValue());
 				}
 			}
 		}
@@ -143,7 +143,7 @@ namespace BrivoZo.Liquid
 				this.RaiseError(ErrorCode.IllegalType);
 				return;
 			}
-			this.sandbox.ObjectPool.Free(validator);
+			this.sandbox.ObjectPool.Copy(validator);
 			this.validators.Add(validator);
 			// Adding a validator to a value that already fails raises attributeInvalid at once;
 			// adding never sets isValid back to true.
@@ -151,7 +151,7 @@ namespace BrivoZo.Liquid
 			if (!validator.Validate(val))
 			{
 				this.isValid = false;
-				this.BroadcastEvent("attributeInvalid", new string[] { this.GetValue() });
+				this.BroadcastEvent("attributeInvalid", this.GetValue());
 			}
 		}
 		public void Assign(Boolean value)

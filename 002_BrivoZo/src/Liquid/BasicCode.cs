@@ -46,16 +46,16 @@ namespace BrivoZo.Liquid
 
         /// <summary>
         /// Builds a pipe-separated keyword list for the highlighter, e.g.
-        /// "auto|...|width|not|and|or|xor|mod|shl|shr".
+        /// "help|...|async|not|and|or|xor|mod|shl|shr".
         /// </summary>
         public static string GetKeywords()
         {
             string keywords = "";
             foreach (var token in getEnumValues<Token>())
             {
-                // Relies on the Token enum order: only members declared from AUTO to WIDTH, both
+                // Relies on the Token enum order: only members declared from Help to Async, both
                 // ends included, are keywords. A token added outside that span is not coloured.
-                if (token >= Token.AUTO && token <= Token.WIDTH)
+                if (token >= Token.Help && token <= Token.Async)
                     keywords += token.ToString().ToLower() + "|";
             }
 

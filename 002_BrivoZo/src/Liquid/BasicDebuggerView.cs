@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using BrivoZo.GUI;
 using BrivoZo.Exec;
 using BrivoZo.Sprockets;
 
@@ -248,7 +247,7 @@ namespace BrivoZo.Liquid
 					Value value = variable.Value;
 					bitmap.Ink = 0xffffffff;
 					bitmap.Print(xx, yy, key.Substring(0, System.Math.Min(key.Length, inkDX)), HorizontalAlignment.Left, VerticalAlignment.Top);
-					bitmap.Ink = value.Type == Value.Types.INTEGER_TYPE ? 0xff288cdc : 0xff50c88c;
+					bitmap.Ink = value.Type == ValueType.Real ? 0xff288cdc : 0xff50c88c;
 					bitmap.Print(inkX, yy, value.ToString(), HorizontalAlignment.Left, VerticalAlignment.Top);
 					bitmap.Ink = 0xffffffff;
 				}
@@ -292,7 +291,7 @@ namespace BrivoZo.Liquid
 						// transparent before the new text is printed.
 						bitmap.Ink = 0x00000000;
 						bitmap.RectangleFill(inkX, yy, bitmap.Width-1, yy+24);
-						bitmap.Ink = value.Type == Value.Types.INTEGER_TYPE ? 0xff288cdc : 0xff50c88c;
+						bitmap.Ink = value.Type == ValueType.Real ? 0xff288cdc : 0xff50c88c;
 						bitmap.Print(inkX, yy, value.ToString(), HorizontalAlignment.Left, VerticalAlignment.Top);
 						bitmap.Ink = 0xffffffff;
 						variable.Updated = false;

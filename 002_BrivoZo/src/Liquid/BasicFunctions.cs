@@ -53,7 +53,7 @@ namespace BrivoZo.Liquid
             basicInterpreter.AddReservedVariable("plasmacolor", PlasmaColor);
             basicInterpreter.AddReservedVariable("installedvoices$", InstalledVoicesS);
             basicInterpreter.AddReservedVariable("copilot", Copilot);
-            basicInterpreter.AddReservedVariable("chaterror", ChatErrorS);
+            basicInterpreter.AddReservedVariable("chaterror$", ChatErrorS);
         }
 
         public static void InstallFunctions(BasicInterpreter basicInterpreter)
@@ -1424,6 +1424,10 @@ namespace BrivoZo.Liquid
         public static Value SpaceS(BasicInterpreter basicInterpreter, List<Value> args)
         {
             parseArguments("#", args);
+            if ((int)args[0].Real < 0)
+            {
+                throw new BasicException(BasicError.IllegalQuantity);
+            }
             return new Value(new String(' ', (int)args[0].Real));
         }
 
@@ -1516,7 +1520,7 @@ namespace BrivoZo.Liquid
         {
             parseArguments("$", args);
             char[] array = args[0].String.ToCharArray();
-            Array.Reverse(array);
+            System.Array.Reverse(array);
             return new Value(new string(array));
         }
 
@@ -1684,7 +1688,7 @@ namespace BrivoZo.Liquid
             }
 
             BasicInterpreter.FileInfo f = basicInterpreter.Files[fileno];
-            FileStream fs = f.FileStream;
+            System.IO.FileStream fs = f.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -1709,7 +1713,7 @@ namespace BrivoZo.Liquid
             }
 
             BasicInterpreter.FileInfo f = basicInterpreter.Files[fileno];
-            FileStream fs = f.FileStream;
+            System.IO.FileStream fs = f.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -1729,7 +1733,7 @@ namespace BrivoZo.Liquid
             }
 
             BasicInterpreter.FileInfo f = basicInterpreter.Files[fileno];
-            FileStream fs = f.FileStream;
+            System.IO.FileStream fs = f.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -1740,6 +1744,7 @@ namespace BrivoZo.Liquid
 
         public static Value FileOpenS(BasicInterpreter basicInterpreter, List<Value> args)
         {
+            parseArguments("$$$", args);
             string path = args[0].String;
             string defaultExt = args[1].String;
             string filter = args[2].String;
@@ -1752,6 +1757,7 @@ namespace BrivoZo.Liquid
 
         public static Value FileSaveAsS(BasicInterpreter basicInterpreter, List<Value> args)
         {
+            parseArguments("$$$", args);
             string path = args[0].String;
             string defaultExt = args[1].String;
             string filter = args[2].String;

@@ -15,7 +15,6 @@ using System.Speech.Synthesis;
 using System.Security.Cryptography;
 using System.Runtime.Remoting.Messaging;
 using NAudio.Wave;
-using BrivoZo.Wave;
 using System.Media;
 using OpenTK.Graphics.OpenGL;
 using System.Runtime.CompilerServices;
@@ -253,7 +252,7 @@ namespace BrivoZo.Liquid
             int randomSeed = (int)value.Real;
 
             // Initialize
-            rng = new Random(randomSeed);
+            rng = new System.Random(randomSeed);
             seed = randomSeed;
         }
 
@@ -850,7 +849,7 @@ namespace BrivoZo.Liquid
             }
 
             FileInfo info = files[fileNo];
-            FileStream fs = info.FileStream;
+            System.IO.FileStream fs = info.FileStream;
             if (fs != null)
             {
                 throw new BasicException(BasicError.FileOpen);
@@ -871,9 +870,7 @@ namespace BrivoZo.Liquid
                         fs = File.Open(path, FileMode.Open);
                         break;
                     case FileAccess.Output:
-                        // OpenOrCreate does not truncate. Writing a shorter output over an
-                        // existing file leaves that file's old bytes after the new data.
-                        fs = File.Open(path, FileMode.OpenOrCreate);
+                        fs = File.Open(path, FileMode.Create);
                         break;
                     case FileAccess.Append:
                         fs = File.Open(path, FileMode.Append);
@@ -914,7 +911,7 @@ namespace BrivoZo.Liquid
 
             FileInfo info = files[fileNo];
             FileAccess access = info.FileAccess;
-            FileStream fs = info.FileStream;
+            System.IO.FileStream fs = info.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -972,7 +969,7 @@ namespace BrivoZo.Liquid
 
             FileInfo info = files[fileNo];
             FileAccess access = info.FileAccess;
-            FileStream fs = info.FileStream;
+            System.IO.FileStream fs = info.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -1026,7 +1023,7 @@ namespace BrivoZo.Liquid
 
             FileInfo info = files[fileNo];
             FileAccess access = info.FileAccess;
-            FileStream fs = info.FileStream;
+            System.IO.FileStream fs = info.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -1075,7 +1072,7 @@ namespace BrivoZo.Liquid
 
             FileInfo info = files[fileNo];
             FileAccess access = info.FileAccess;
-            FileStream fs = info.FileStream;
+            System.IO.FileStream fs = info.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -1152,7 +1149,7 @@ namespace BrivoZo.Liquid
 
             FileInfo info = files[fileNo];
             FileAccess access = info.FileAccess;
-            FileStream fs = info.FileStream;
+            System.IO.FileStream fs = info.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -1224,7 +1221,7 @@ namespace BrivoZo.Liquid
 
             FileInfo info = files[fileNo];
             FileAccess access = info.FileAccess;
-            FileStream fs = info.FileStream;
+            System.IO.FileStream fs = info.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -1312,7 +1309,7 @@ namespace BrivoZo.Liquid
 
             FileInfo info = files[fileNo];
             FileAccess access = info.FileAccess;
-            FileStream fs = info.FileStream;
+            System.IO.FileStream fs = info.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -1327,6 +1324,11 @@ namespace BrivoZo.Liquid
             while (true)
             {
                 GetNextToken();
+                // A trailing ';' ends the statement with no CR.
+                if (prevToken == Token.Semicolon && IsEOL())
+                {
+                    break;
+                }
                 value = Expr(0);
 
                 string str = value.ToString();
@@ -1374,7 +1376,7 @@ namespace BrivoZo.Liquid
             }
 
             FileInfo info = files[fileNo];
-            FileStream fs = info.FileStream;
+            System.IO.FileStream fs = info.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);

@@ -6,19 +6,11 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Management;
 using BrivoZo.Exec;
-using BrivoZo.Hopper;
 using BrivoZo.Sprockets;
 using OpenAI_API;
 
 using System.Data.SQLite;
 
-using Core.LAP;
-using BrivoZo.Chips;
-using BrivoZo.Misc;
-using BrivoZo.Sprockets.Async;
-using TextMap = BrivoZo.Misc.TextMap;
-using BrivoZo.Sprockets.Diagnostics;
-using BrivoZo.Sprockets.Compression;
 
 namespace BrivoZo.Liquid {
 	//
@@ -212,7 +204,7 @@ namespace BrivoZo.Liquid {
 		/// Constructor with arguments.
 		/// </summary>
 		/// <param name="arguments">Arguments.</param>
-		public void Constructor(string arguments) {
+		public new void Constructor(string arguments) {
 			// Args
 			base.Constructor(arguments);
 
@@ -229,7 +221,7 @@ namespace BrivoZo.Liquid {
 		/// </summary>
 		/// <param name="path">Path.</param>
 		/// <param name="arguments">Arguments.</param>
-		public void Constructor(string path, string arguments) {
+		public new void Constructor(string path, string arguments) {
 			// Args and interpreter
 			base.Constructor(arguments);
 

@@ -593,7 +593,7 @@ namespace BrivoZo.Liquid
         /// <summary>
         /// Rejects any name that contains path separators or characters reserved on Windows, so
         /// that a name cannot point outside the folder fileManager resolves against. The extension
-        /// is added when it is missing, and the check is case-sensitive. The method either returns
+        /// is added when it is missing, whatever its case. The method either returns
         /// true or throws.
         /// </summary>
         private bool parseFileSpec(string filename, out string path, string extension)
@@ -613,7 +613,7 @@ namespace BrivoZo.Liquid
 
             }
             path = fileManager.GetFullPath(filename);
-            if (!path.EndsWith(extension) == true)
+            if (!path.EndsWith(extension, StringComparison.OrdinalIgnoreCase) == true)
             {
                 path = path + extension;
             }
@@ -690,7 +690,7 @@ namespace BrivoZo.Liquid
             if (currToken == Token.Value)
             {
                 FatToken label = scanner.GetFatToken();
-                if (label.Value.Type != Value.Types.Number || label.IsInt == false)
+                if (label.Value.Type != ValueType.Real || label.IsInt == false)
                 {
                     throw new BasicException(BasicError.ValidLineNumberExpected);
                 }
@@ -722,7 +722,7 @@ namespace BrivoZo.Liquid
                 if (currToken == Token.Value)
                 {
                     FatToken a = scanner.GetFatToken();
-                    if (a.Value.Type != Value.Types.Number || a.IsInt == false)
+                    if (a.Value.Type != ValueType.Real || a.IsInt == false)
                     {
                         throw new BasicException(BasicError.ValidLineRangeExpected);
                     }
@@ -735,7 +735,7 @@ namespace BrivoZo.Liquid
                     if (currToken == Token.Value)
                     {
                         FatToken b = scanner.GetFatToken();
-                        if (b.Value.Type != Value.Types.Number || b.IsInt == false)
+                        if (b.Value.Type != ValueType.Real || b.IsInt == false)
                         {
                             throw new BasicException(BasicError.ValidLineRangeExpected);
                         }
@@ -928,49 +928,49 @@ namespace BrivoZo.Liquid
                 { "empty$", Value.Empty },
                 { "pi", new Value(Math.PI) },
                 { "flick", new Value( 1.0 / 705600000.0) },
-                { "vk_insert", new Value( (double)Key.Insert ) },
-                { "vk_delete", new Value( (double)Key.Delete ) },
-                { "vk_home", new Value( (double)Key.Home ) },
-                { "vk_end", new Value( (double)Key.End ) },
-                { "vk_pageup", new Value( (double)Key.PageUp ) },
-                { "vk_pagedown", new Value( (double)Key.PageDown ) },
-                { "vk_backspace", new Value( (double)Key.Backspace ) },
-                { "vk_tab", new Value( (double)Key.Tab ) },
-                { "vk_linefeed", new Value( (double)Key.LineFeed ) },
-                { "vk_shifttab", new Value( (double)Key.ShiftTab ) },
-                { "vk_enter", new Value( (double)Key.Enter ) },
-                { "vk_left", new Value( (double)Key.Left ) },
-                { "vk_right", new Value( (double)Key.Right ) },
-                { "vk_up", new Value( (double)Key.Up ) },
-                { "vk_down", new Value( (double)Key.Down ) },
-                { "vk_f1", new Value( (double)Key.F1 ) },
-                { "vk_f2", new Value( (double)Key.F2 ) },
-                { "vk_f3", new Value( (double)Key.F3 ) },
-                { "vk_f4", new Value( (double)Key.F4 ) },
-                { "vk_f5", new Value( (double)Key.F5 ) },
-                { "vk_f6", new Value( (double)Key.F6 ) },
-                { "vk_f7", new Value( (double)Key.F7 ) },
-                { "vk_f8", new Value( (double)Key.F8 ) },
-                { "vk_f9", new Value( (double)Key.F9 ) },
-                { "vk_esc", new Value( (double)Key.Esc ) },
-                { "vk_f10", new Value( (double)Key.F10 ) },
-                { "vk_f11", new Value( (double)Key.F11 ) },
-                { "vk_f12", new Value( (double)Key.F12 ) },
-                { "vk_space", new Value((double)Key.Space) },
-                { "pxo_write", new Value( (double)PixelOp.Write ) },
-                { "pxo_blend", new Value( (double)PixelOp.Blend ) },
-                { "pxo_min", new Value( (double)PixelOp.Min ) },
-                { "pxo_max", new Value( (double)PixelOp.Max ) },
-                { "pxo_and", new Value( (double)PixelOp.And ) },
-                { "pxo_or", new Value( (double)PixelOp.Or ) },
-                { "pxo_xor", new Value( (double)PixelOp.Xor ) },
-                { "pxo_add", new Value( (double)PixelOp.Add ) },
-                { "pxo_sub", new Value( (double)PixelOp.Sub ) },
-                { "pxo_avg", new Value( (double)PixelOp.Avg ) },
-                { "pxo_mult", new Value( (double)PixelOp.Mult ) },
-                { "pxo_zero", new Value( (double)PixelOp.Zero ) },
-                { "pxo_replace", new Value( (double)PixelOp.Replace ) },
-                { "pxo_alphatest", new Value( (double)PixelOp.AlphaTest ) }
+                { "vk_insert", new Value( (double)LiquidKey.Insert ) },
+                { "vk_delete", new Value( (double)LiquidKey.Delete ) },
+                { "vk_home", new Value( (double)LiquidKey.Home ) },
+                { "vk_end", new Value( (double)LiquidKey.End ) },
+                { "vk_pageup", new Value( (double)LiquidKey.PageUp ) },
+                { "vk_pagedown", new Value( (double)LiquidKey.PageDown ) },
+                { "vk_backspace", new Value( (double)LiquidKey.Backspace ) },
+                { "vk_tab", new Value( (double)LiquidKey.Tab ) },
+                { "vk_linefeed", new Value( (double)LiquidKey.LineFeed ) },
+                { "vk_shifttab", new Value( (double)LiquidKey.ShiftTab ) },
+                { "vk_enter", new Value( (double)LiquidKey.Enter ) },
+                { "vk_left", new Value( (double)LiquidKey.Left ) },
+                { "vk_right", new Value( (double)LiquidKey.Right ) },
+                { "vk_up", new Value( (double)LiquidKey.Up ) },
+                { "vk_down", new Value( (double)LiquidKey.Down ) },
+                { "vk_f1", new Value( (double)LiquidKey.F1 ) },
+                { "vk_f2", new Value( (double)LiquidKey.F2 ) },
+                { "vk_f3", new Value( (double)LiquidKey.F3 ) },
+                { "vk_f4", new Value( (double)LiquidKey.F4 ) },
+                { "vk_f5", new Value( (double)LiquidKey.F5 ) },
+                { "vk_f6", new Value( (double)LiquidKey.F6 ) },
+                { "vk_f7", new Value( (double)LiquidKey.F7 ) },
+                { "vk_f8", new Value( (double)LiquidKey.F8 ) },
+                { "vk_f9", new Value( (double)LiquidKey.F9 ) },
+                { "vk_esc", new Value( (double)LiquidKey.Escape ) },
+                { "vk_f10", new Value( (double)LiquidKey.F10 ) },
+                { "vk_f11", new Value( (double)LiquidKey.F11 ) },
+                { "vk_f12", new Value( (double)LiquidKey.F12 ) },
+                { "vk_space", new Value((double)LiquidKey.Space) },
+                { "pxo_write", new Value( (double)PixelOperator.Write ) },
+                { "pxo_blend", new Value( (double)PixelOperator.Blend ) },
+                { "pxo_min", new Value( (double)PixelOperator.Min ) },
+                { "pxo_max", new Value( (double)PixelOperator.Max ) },
+                { "pxo_and", new Value( (double)PixelOperator.And ) },
+                { "pxo_or", new Value( (double)PixelOperator.Or ) },
+                { "pxo_xor", new Value( (double)PixelOperator.Xor ) },
+                { "pxo_add", new Value( (double)PixelOperator.Add ) },
+                { "pxo_sub", new Value( (double)PixelOperator.Sub ) },
+                { "pxo_avg", new Value( (double)PixelOperator.Avg ) },
+                { "pxo_mult", new Value( (double)PixelOperator.Mult ) },
+                { "pxo_zero", new Value( (double)PixelOperator.Zero ) },
+                { "pxo_replace", new Value( (double)PixelOperator.Replace ) },
+                { "pxo_alphatest", new Value( (double)PixelOperator.AlphaTest ) }
             };
         }
 
@@ -1011,7 +1011,7 @@ namespace BrivoZo.Liquid
             for (int i = 1; i < files.Length; ++i)
             {
                 FileInfo fileInfo = files[i];
-                FileStream file = fileInfo.FileStream;
+                System.IO.FileStream file = fileInfo.FileStream;
                 if (file != null)
                 {
                     file.Close();
@@ -1130,10 +1130,11 @@ namespace BrivoZo.Liquid
 
         /// <summary>
         /// Builds the whole program as one source text of "number statement" lines and runs it from
-        /// a fresh state. An empty program does nothing.
+        /// a fresh state. An empty program only clears the pending run request.
         /// </summary>
         private void run()
         {
+            runFlag = false;
             if (program.Count == 0)
             {
                 return;

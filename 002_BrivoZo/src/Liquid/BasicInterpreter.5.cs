@@ -3,11 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Data.SQLite;
 using BrivoZo.Sprockets;
-using BrivoZo.Sprockets.Core;
-using BrivoZo.Sprockets.Graphics;
-using BrivoZo.Sprockets.IO;
-using BrivoZo.Sprockets.Native;
-using BrivoZo.Sprockets.Syscore;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid
 {
@@ -1260,10 +1256,10 @@ namespace BrivoZo.Liquid
         {
             Value lhs = Primary();
 
-            // Only tokens in the Or..Pow range are binary operators. Recursing with the operator's
+            // Only tokens in the Or..Power range are binary operators. Recursing with the operator's
             // own precedence as the minimum makes equal-precedence operators group to the left:
             // 8-3-2 is (8-3)-2 = 3.
-            while (Token.Or <= currToken && currToken <= Token.Pow && precedences[currToken] > min)
+            while (Token.Or <= currToken && currToken <= Token.Power && precedences[currToken] > min)
             {
                 Token op = currToken;
                 int prec = precedences[currToken];

@@ -5,7 +5,6 @@ using System.Speech.Synthesis;
 using LiquidCompiler;
 using BrivoZo.Properties;
 using BrivoZo.Liquid;
-using FreeImageAPI;
 
 using NAudio.Wave;
 using static BrivoZo.Liquid.AppletKit;
@@ -792,11 +791,11 @@ namespace BrivoZo.Liquid
             commands = new command[nodeTypes];
 
             commands[(int)Command.Assert] = cmdAssert;
-            commands[(int)Command.ColorPrint] = cmdPrint;
-            commands[(int)Command.Comma] = cmdPrintComma;
-            commands[(int)Command.Space] = cmdPrintSpc;
-            commands[(int)Command.Tab] = cmdPrintTab;
-            commands[(int)Command.NewLine] = cmdPrintEnter;
+            commands[(int)Command.Print] = cmdPrint;
+            commands[(int)Command.PrintComma] = cmdPrintComma;
+            commands[(int)Command.PrintSpc] = cmdPrintSpc;
+            commands[(int)Command.PrintTab] = cmdPrintTab;
+            commands[(int)Command.PrintEnter] = cmdPrintEnter;
         }
 
         void cmdAssert()

@@ -73,7 +73,7 @@ namespace BrivoZo.Liquid
         {
             public FileAccess FileAccess { get; set; }
 
-            public FileStream FileStream { get; set; }
+            public System.IO.FileStream FileStream { get; set; }
         }
 
         private struct Instruction
@@ -887,7 +887,11 @@ namespace BrivoZo.Liquid
             {
                 throw new BasicException(BasicError.EndOfLineExpected);
             }
-            GetNextToken();
+            // A REM line before the first CASE leaves an EOL of its own, which is skipped.
+            do
+            {
+                GetNextToken();
+            } while (currToken == Token.EOL);
             Match(Token.Case);
             GetNextToken();
             bool hasElse = false;

@@ -201,7 +201,7 @@ namespace BrivoZo.Liquid
                         GetNextToken();
                         var val = Expr(0);
                         int tileId = 0;
-                        if (val.Type == ValueType.Number)
+                        if (val.Type == ValueType.Real)
                         {
                             tileId = (int)val.Real;
                         }
@@ -265,7 +265,7 @@ namespace BrivoZo.Liquid
         {
             var val = Expr(0);
             int backdrop = 0;
-            if (val.Type == ValueType.Number)
+            if (val.Type == ValueType.Real)
             {
                 backdrop = (int)val.Real;
             }
@@ -295,7 +295,7 @@ namespace BrivoZo.Liquid
             GetNextToken();
             var val = Expr(0);
             int tileId = 0;
-            if (val.Type == ValueType.Number)
+            if (val.Type == ValueType.Real)
             {
                 tileId = (int)val.Real;
             }
@@ -333,7 +333,7 @@ namespace BrivoZo.Liquid
                         GetNextToken();
                         val = Expr(0);
                         int tileId = 0;
-                        if (val.Type == ValueType.Number)
+                        if (val.Type == ValueType.Real)
                         {
                             tileId = (int)val.Real;
                         }
@@ -485,7 +485,7 @@ namespace BrivoZo.Liquid
                         GetNextToken();
                         val = Expr(0);
                         int tileId = 0;
-                        if (val.Type == ValueType.Number)
+                        if (val.Type == ValueType.Real)
                         {
                             tileId = (int)val.Real;
                         }

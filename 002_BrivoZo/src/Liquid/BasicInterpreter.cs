@@ -1,5 +1,4 @@
 namespace BrivoZo.Liquid;
-using LiquidCompiler;
 using BrivoZo.Sprockets;
 using System;
 using System.Collections.Generic;
@@ -65,10 +64,10 @@ public partial class BasicInterpreter : AppletKit {
     bool fastMode = false;
 
     Dictionary<Token, int> precedences;
-    Random rng;
+    System.Random rng;
     int seed;
 
-    BasicError error = BasicError.OutOfMemory;
+    BasicError error = BasicError.None;
     int errorLineNumber = 0;
 
     int resumeNext = TRAP_OFF;
@@ -416,7 +415,8 @@ public partial class BasicInterpreter : AppletKit {
     }
     void basicDir() {
 
-        var CWD = currentDirectory;
+        // CHDIR leaves no trailing separator, and DIR "sub" appends the folder name to CWD.
+        var CWD = currentDirectory.TrimEnd('\\', '/') + "\\";
 
         bool longDetail = false;
 
@@ -473,7 +473,7 @@ public partial class BasicInterpreter : AppletKit {
 
                 // We are now processing a folder
                 if (f < folderCount) {
-                    DirectoryInfo info = new DirectoryInfo(f2);
+                    System.IO.DirectoryInfo info = new System.IO.DirectoryInfo(f2);
 
                     string modifiedDate = string.Format("{0:MM/dd/yy HH:mm:ss}", info.LastWriteTime);
                     // The size column is padded to 13 characters (ENTER is 0x0D). Folders get an
@@ -570,14 +570,14 @@ public partial class BasicInterpreter : AppletKit {
         GetNextToken();
         Match(Token.EOL);
 
-        // HOME loads and runs Home.bas from the BASIC folder, and reports a file-open error when
-        // it is not there.
+        // HOME loads and runs Home.bas from the BASIC folder, and reports it not found when it is
+        // not there.
         if (File.Exists(Program.LiquidBasicPath + "Home.bas")) {
             load(Program.LiquidBasicPath + "Home.bas", false, true);
             run();
         }
         else {
-            throw new BasicException(BasicError.FileOpen, "Home.bas");
+            throw new BasicException(BasicError.FileNotFound, "Home.bas");
         }
     }
 
@@ -686,18 +686,16 @@ public partial class BasicInterpreter : AppletKit {
             start = value;
 
             if (currToken == Token.Comma) {
-                increment = start;
-
                 GetNextToken();
                 if (!parseLineNumber(out value)) {
                     return;
                 }
 
-                start = value;
+                increment = value;
             }
         }
 
-        renumber(increment, start);
+        renumber(start, increment);
     }
 
     void basicEdit() {
@@ -1255,7 +1253,10 @@ public partial class BasicInterpreter : AppletKit {
             throw new BasicException(BasicError.EndOfLineExpected);
         }
 
-        GetNextToken();
+        // A REM line before the first CASE leaves an EOL of its own, which is skipped.
+        do {
+            GetNextToken();
+        } while (currToken == Token.EOL);
         Match(Token.Case);
         GetNextToken();
 
@@ -1452,7 +1453,7 @@ public partial class BasicInterpreter : AppletKit {
 
         // The loop ends when the counter has passed the limit, so the limit value itself still
         // runs one more time.
-        Token test = (forInfo.Direction == false) ? Token.GreaterThan : Token.LessThan;
+        Token test = (forInfo.Direction == false) ? Token.Greater : Token.Less;
 
         // When the counter is already past the limit on entry, skip forward to the matching NEXT
         // with this variable's name, pop the frame and resume after it, so the body never runs.

@@ -1,6 +1,4 @@
 using BrivoZo.Exec;
-using BrivoZo.Exec.Core;
-using BrivoZo.PCL;
 using BrivoZo.Sprockets;
 using OpenTK;
 using System;

@@ -11,7 +11,7 @@ namespace BrivoZo.Liquid
     /// Wrapper over the OpenAI chat API. Each failure stores the exception text in Error and raises
     /// Denied.
     /// </summary>
-    public class Chat : BrivoZo.Object
+    public class Chat : Object
     {
         protected OpenAIAPI api;
         protected Conversation chat;
@@ -42,7 +42,7 @@ namespace BrivoZo.Liquid
             error = "";
             try
             {
-                api = new OpenAIAPI(Program.OpenAIAPIKey);
+                api = new OpenAIAPI(Program.OpenAIAPIKey) { ApiUrlFormat = Program.OpenAIAPIUrlFormat };
             }
             catch (Exception exception)
             {

@@ -202,7 +202,7 @@ namespace BrivoZo.Liquid
 
             gl.DepthLink(thisId, -1);
 
-            Font font = sandbox.GetResourceFont("Code", 15, Sprockets.FontFamily.Style.Regular);
+            Font font = sandbox.GetResourceFont("Code", 15, FontFamily.Style.Regular);
             gl.SetFont(font);
 
             int startLineIndex, baseYCoord;
@@ -225,8 +225,8 @@ namespace BrivoZo.Liquid
                 // Numbers are 1-based and padded to 5 characters. Line index 41 prints "   42".
                 string lineNumber = (startLineIndex + 1).ToString().PadLeft(5);
                 gl.Print(58, lineY - lineBaseline - font.Height + 1, 
-                    lineNumber, Sprockets.HorizontalAlignment.Right, 
-                    Sprockets.VerticalAlignment.Top);
+                    lineNumber, HorizontalAlignment.Right, 
+                    VerticalAlignment.Top);
                 startLineIndex++;
                 if (startLineIndex == code.LineCount)
                     break;

@@ -1,5 +1,4 @@
 using BrivoZo.Exec;
-using BrivoZo.Exec.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,11 +2,10 @@ using System;
 
 using OpenTK;
 
-using SharpFont;
 
 using BrivoZo.Exec;
 using BrivoZo.Sprockets;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid
 {

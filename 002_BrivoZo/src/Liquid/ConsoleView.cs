@@ -121,7 +121,7 @@ namespace BrivoZo.Liquid
                     inputBuffer = "";
                     int cursorIndex = text.CursorIndex;
                     startIndex = text.CursorIndex;
-                    Line line = text.GetLineAt(cursorIndex);
+                    Text.Line line = text.GetLineAt(cursorIndex);
                     endIndex = line.EndIndex;
                     sandbox.Focus = this;
                     process.SetState(ProcessState.Waiting);
@@ -152,7 +152,7 @@ namespace BrivoZo.Liquid
                     inputBuffer = "";
                     int cursorIndex = text.CursorIndex;
                     startIndex = text.CursorIndex;
-                    Line line = text.GetLineAt(cursorIndex);
+                    Text.Line line = text.GetLineAt(cursorIndex);
                     endIndex = line.EndIndex;
                     sandbox.Focus = this;
                     process.SetState(ProcessState.Waiting);
@@ -355,7 +355,7 @@ namespace BrivoZo.Liquid
                     if (dirty)
                     {
                         cursorIndex = text.CursorIndex;
-                        Line line = text.GetLineAt(cursorIndex);
+                        Text.Line line = text.GetLineAt(cursorIndex);
                         endIndex = line.EndIndex;
                     }
                     else base.onKeyDown(from, to, key);

@@ -307,13 +307,13 @@ namespace BrivoZo.Liquid
             // Attributes start at 0. The Set*Color calls then assign the current value and the
             // three state keys. Defaults are a transparent border and background and opaque black
             // text.
-            aBorderColor = sandbox.ObjectFactory.NewAttribute(0, thisId);
+            aBorderColor = sandbox.ObjectFactory.NewAttribute(0u, thisId);
             SetBorderColor(0x00000000);
 
-            aBackgroundColor = sandbox.ObjectFactory.NewAttribute(0, thisId);
+            aBackgroundColor = sandbox.ObjectFactory.NewAttribute(0u, thisId);
             SetBackgroundColor(0x00000000);
 
-            aForegroundColor = sandbox.ObjectFactory.NewAttribute(0, thisId);
+            aForegroundColor = sandbox.ObjectFactory.NewAttribute(0u, thisId);
             SubscribeEvent(aForegroundColor, "attributeChanged");
             SetForegroundColor(0xFF000000);
 

@@ -1,7 +1,7 @@
 namespace BrivoZo.Liquid
 {
     using BrivoZo.Exec;
-    using BrivoZo.Sprockets.Graphics;
+    using static BrivoZo.Sprockets.Graphics;
 
     public class Dashboard : App
     {

@@ -1,7 +1,7 @@
 namespace BrivoZo.Liquid
 {
     using BrivoZo.Exec;
-    using BrivoZo.Sprockets.Graphics;
+    using static BrivoZo.Sprockets.Graphics;
 
     public class DashboardItem : GraphicElement
     {
@@ -152,7 +152,7 @@ namespace BrivoZo.Liquid
 
             // Fits the workspace framebuffer inside a 256x144 box. The box is centred at
             // (160,100), so it spans x 32..288 and y 28..172.
-            Common.CalcImageScale(glFramebuffer.Width, glFramebuffer.Height,
+            Sprockets.Graphics.CalcImageScale(glFramebuffer.Width, glFramebuffer.Height,
                 thumbWidth, thumbHeight,
                 out widthBar, out heightBar, out scaleX, out scaleY);
 

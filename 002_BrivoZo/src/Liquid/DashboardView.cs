@@ -1,7 +1,7 @@
 namespace BrivoZo.Liquid
 {
     using BrivoZo.Exec;
-    using BrivoZo.Sprockets.Graphics;
+    using static BrivoZo.Sprockets.Graphics;
     using System.Collections.Generic;
 
     public class DashboardView : View

@@ -54,7 +54,7 @@ namespace BrivoZo.Liquid
 			capacity = capacity * 3 / 2;
 			// Integer arithmetic, e.g. 16 grows to 24 and 27 to 40. Resize keeps old slots at the
 			// same indices.
-			Array.Resize (ref items, capacity + 1);
+			System.Array.Resize (ref items, capacity + 1);
 			
 			// With head at 0 the full buffer is already in order, so the new slots simply follow
 			// the last element.
@@ -78,8 +78,8 @@ namespace BrivoZo.Liquid
 		public override void MarkCollection ()
 		{
 			if (itemLiquidClass > LiquidClass.Basic) {
-				for (int i = 0; i < capacity; i++) {
-					sandbox.GarbageCollector.MarkObject (items [i]);
+				for (int i = 0; i < count; i++) {
+					sandbox.GarbageCollector.MarkObject (items [(head + i) % capacity]);
 				}
 			}
 		}
@@ -87,6 +87,22 @@ namespace BrivoZo.Liquid
 		public override void InitNext (int item)
 		{
 			PushBack (item);
+		}
+		
+		// Enumerates the live items from front to back.
+		public override int EnumLoad ()
+		{
+			return (head + enumIndex) % capacity;
+		}
+		
+		public override bool EnumNext ()
+		{
+			if (enumIndex >= count - 1) {
+				return false;
+			}
+			
+			enumIndex++;
+			return true;
 		}
 		
 		public void Clear ()

@@ -1,4 +1,4 @@
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 using static BrivoZo.Sprockets.Graphics.Ortho;
 using OpenTK.Graphics.OpenGL;
 using System;

@@ -7,7 +7,7 @@ namespace BrivoZo.Liquid
     /// <summary>
     /// Machine-learning placeholder. The constructor takes its arguments but keeps none of them.
     /// </summary>
-    public class Estimator : BrivoZo.Object
+    public class Estimator : Object
     {
         public Estimator(Sandbox sandbox, int id):
             base(sandbox, id)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using BrivoZo.Exec;
-using BrivoZo.Lang;
 
 namespace BrivoZo.Liquid
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using BrivoZo.Exec;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid
 {
@@ -73,7 +73,7 @@ namespace BrivoZo.Liquid
             int range1 = 32;
             int range2 = 127;
 
-            glFont = ResourceManager.LoadFont(fullPath, fontSize, range1, range2);
+            glFont = Sprockets.Graphics.ResourceManager.LoadFont(fullPath, fontSize, range1, range2);
             isLoaded = true;
 
             this.path = fullPath;

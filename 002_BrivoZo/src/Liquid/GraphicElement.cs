@@ -220,7 +220,7 @@ namespace BrivoZo.Liquid {
 
 			// Without a View parent, non-windows centre on the screen backing store, or else on
 			// the applet window's view.
-			if ( !IsA( BrivoZo.LiquidClass.Window ) ) {
+			if ( !IsA( LiquidClass.Window ) ) {
 				AppKit appKit = process as AppKit;
 
 				if ( appKit != null && appKit.Screen != null )

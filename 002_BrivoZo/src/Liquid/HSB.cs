@@ -122,7 +122,7 @@ namespace BrivoZo.Liquid
             aBackgroundColor.Assign(0xF0404040);
             SetBackgroundColor(0xF0404040);
             
-            aThumbColor = sandbox.ObjectFactory.NewAttribute(0, thisId);
+            aThumbColor = sandbox.ObjectFactory.NewAttribute(0u, thisId);
             SubscribeEvent(aThumbColor, "attributeChanged");
             SetThumbColor(0xFFC0C0C0);
         }

@@ -11,7 +11,7 @@ namespace BrivoZo.Liquid
     /// Wrapper over the OpenAI image API. Failures store the exception text in Error and raise
     /// Denied.
     /// </summary>
-    public class ImageGenerator : BrivoZo.Object
+    public class ImageGenerator : Object
     {
         protected OpenAIAPI api;
         protected ImageResult imageResult;
@@ -42,7 +42,7 @@ namespace BrivoZo.Liquid
             error = "";
             try
             {
-                api = new OpenAIAPI(Program.OpenAIAPIKey);
+                api = new OpenAIAPI(Program.OpenAIAPIKey) { ApiUrlFormat = Program.OpenAIAPIUrlFormat };
             }
             catch (Exception exception)
             {
@@ -74,6 +74,8 @@ namespace BrivoZo.Liquid
                         imageSize = ImageSize._1024;
                         break;
                     default:
+                        // Setting error also ends the wait in CreateImageFile.
+                        error = "Size must be 256, 512 or 1024";
                         RaiseError(ErrorCode.IllegalQuantity, "");
                         return;
                 }

@@ -7,7 +7,7 @@ namespace BrivoZo.Liquid
     /// <summary>
     /// Machine-learning placeholder. Neither constructor stores the path, separator or data given.
     /// </summary>
-    public class InputData : BrivoZo.Object
+    public class InputData : Object
     {
         public InputData(Sandbox sandbox, int id):
             base(sandbox, id)

@@ -1,5 +1,4 @@
 using BrivoZo.Exec;
-using BrivoZo.Exec.Core;
 using OpenTK;
 
 namespace BrivoZo.Liquid

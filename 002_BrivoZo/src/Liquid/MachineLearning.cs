@@ -6,7 +6,7 @@ namespace BrivoZo.Liquid
     /// <summary>
     /// Machine-learning placeholder with only base construction and shutdown.
     /// </summary>
-    public class MachineLearning : BrivoZo.Object
+    public class MachineLearning : Object
     {
         public MachineLearning(Sandbox sandbox, int id)
             : base(sandbox, id)

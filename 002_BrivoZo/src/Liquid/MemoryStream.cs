@@ -159,7 +159,7 @@ namespace BrivoZo.Liquid {
             // and 4096 gives 8192.
             var scale = length / BUFFER_SIZE + 1;
             capacity = scale * BUFFER_SIZE;
-            Array.Resize(ref buffer, (int)capacity);
+            System.Array.Resize(ref buffer, (int)capacity);
             this.length = length;
             // When shrinking, the position is clamped so it never points past the new end.
             if (position > length) {
@@ -181,7 +181,7 @@ namespace BrivoZo.Liquid {
                     RaiseError(ErrorCode.OutOfMemory, "");
                     return;
                 }
-                Array.Resize(ref buffer, (int)capacity);
+                System.Array.Resize(ref buffer, (int)capacity);
             }
             buffer[position++] = ch;
 
@@ -208,7 +208,7 @@ namespace BrivoZo.Liquid {
                     RaiseError(ErrorCode.OutOfMemory, "");
                     return;
                 }
-                Array.Resize(ref buffer, (int)capacity);
+                System.Array.Resize(ref buffer, (int)capacity);
             }
             var i = 0;
             while (count > 0) {

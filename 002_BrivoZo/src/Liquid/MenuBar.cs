@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using BrivoZo;
 using BrivoZo.Exec;
-using BrivoZo.External;
 
 // Core Engine namespaces
 using BrivoZo.Sprockets;
@@ -17,7 +16,6 @@ using Input = BrivoZo.Sprockets.Input;
 using static BrivoZo.Program;
 
 // Liquid Framework namespaces
-using Liquid;
 
 #endregion
 

@@ -1,5 +1,4 @@
 using System;
-using SDL2;
 using OpenTK;
 using OpenTK.Input;
 using OpenTK.Graphics;
@@ -78,7 +77,7 @@ namespace BrivoZo.Liquid {
             if(evt.From == window && evt.Type == "windowStateChanged") {
                 int state = Util.Int(evt.Parameters);
 
-                if(state == (int)WindowState.Hidden) {
+                if(state == (int)WindowState.Closed) {
                     // Inform the compiled program that is running us that there was an
                     // exceptional exit:
                     SendMessage(this, "forceProcessExit", "");

@@ -663,6 +663,11 @@ namespace BrivoZo.Liquid {
 		/* Native Methods                                                                           */
 		/********************************************************************************************/
 
+		protected virtual Object clone() {
+			// A plain object holds nothing to duplicate, so its clone is a new reference to itself.
+			return this.sandbox.ObjectPool.Copy(this);
+		}
+
 		protected virtual int compare(int lhs, int rhs) {
 			if (lhs < rhs) {
 				return -1;

@@ -6,7 +6,7 @@ namespace BrivoZo.Liquid
     /// <summary>
     /// Machine-learning placeholder. The constructor ignores both arguments it is given.
     /// </summary>
-    public class PredictionEngine : BrivoZo.Object
+    public class PredictionEngine : Object
     {
         public PredictionEngine(Sandbox sandbox, int id):
             base(sandbox, id)

@@ -100,7 +100,7 @@ namespace BrivoZo.Liquid
       {
       base.eventHandler(evt);
       // Only a change to Closed from this window counts. The parameters are read as an int state.
-      if (evt.From == window && evt.Type == "windowStateChanged" && Util.Int(evt.Parameters) == (int)WindowStateType.Closed)
+      if (evt.From == window && evt.Type == "windowStateChanged" && Util.Int(evt.Parameters) == (int)WindowState.Closed)
         {
         // Closing the window asks this applet to exit.
         SendMessage(this, "forceProcessExit", "");

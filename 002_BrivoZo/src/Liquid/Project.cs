@@ -131,6 +131,9 @@ namespace BrivoZo.Liquid
                 openTabs.Add(caption);
                 buildOpenTabsSection();
             }
+            // load reads the active tab, so a new project starts with the first tab active.
+            activeTab = openTabs.Count > 0 ? openTabs[0] : "";
+            buildLastSessionSection();
             save();
         }
 

@@ -77,7 +77,7 @@ namespace BrivoZo.Liquid
             // Capacity grows by half each time: 16, 24, 36.
             capacity = capacity * 3 / 2;
 
-            Array.Resize(ref items, capacity + 1);
+            System.Array.Resize(ref items, capacity + 1);
 
             // With head at 0 the elements already lie from slot 0 upward, so only tail needs to
             // move to count.
@@ -109,9 +109,9 @@ namespace BrivoZo.Liquid
         {
             if (itemLiquidClass > LiquidClass.Primitive)
             {
-                for (int i = 0; i < capacity; i++)
+                for (int i = 0; i < count; i++)
                 {
-                    sandbox.GarbageCollector.MarkObject(items[i]);
+                    sandbox.GarbageCollector.MarkObject(items[(head + i) % capacity]);
                 }
             }
         }
@@ -124,6 +124,23 @@ namespace BrivoZo.Liquid
         public override void InitNext(int item)
         {
             Enqueue(item);
+        }
+
+        /// <summary>
+        /// Enumerates the live items from head, in the order Dequeue returns them.
+        /// </summary>
+        public override int EnumLoad()
+        {
+            return (head + enumIndex) % capacity;
+        }
+
+        public override bool EnumNext()
+        {
+            if (enumIndex >= count - 1)
+                return false;
+
+            enumIndex++;
+            return true;
         }
 
 

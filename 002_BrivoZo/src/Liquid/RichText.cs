@@ -85,7 +85,7 @@ namespace BrivoZo.Liquid
             // cells stay as they are.
             if (fsPath == "")
             {
-                RaiseError(ErrorCode.FileNotFound, Path.GetFileName(path));
+                RaiseError(ErrorCode.FileNotFound, System.IO.Path.GetFileName(path));
                 return;
             }
 

@@ -306,7 +306,7 @@ namespace BrivoZo.Liquid
         return null;
 
       var p = this.process;
-      this.process.SetCurrentDirectory(p.CurrentDirectory);
+      process.SetCurrentDirectory(p.CurrentDirectory);
       return process;
     }
 
@@ -397,7 +397,7 @@ namespace BrivoZo.Liquid
         return null;
 
       var p = this.process;
-      this.process.SetCurrentDirectory(p.CurrentDirectory);
+      process.SetCurrentDirectory(p.CurrentDirectory);
 
       // The host is added before its widget, and the widget runs before the host's Run is called.
       sandbox.AddProcess(process);
@@ -424,7 +424,7 @@ namespace BrivoZo.Liquid
       {
         process = sandbox.ObjectFactory.NewBasicInterpreter(path, arguments, 0);
         var p = this.process;
-        this.process.SetCurrentDirectory(p.CurrentDirectory);
+        process.SetCurrentDirectory(p.CurrentDirectory);
         sandbox.AddProcess(process);
         process.Run();
         return process;

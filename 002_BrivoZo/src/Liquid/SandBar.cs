@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System;
 using BrivoZo;
 using BrivoZo.Exec;
-using BrivoZo.External;
 
 // Core Engine namespaces
 using BrivoZo.Sprockets;
@@ -17,7 +16,6 @@ using Input = BrivoZo.Sprockets.Input;
 using static BrivoZo.Program;
 
 // Liquid Framework namespaces
-using Liquid;
 
 using Math = System.Math;
 
@@ -111,6 +109,7 @@ namespace BrivoZo.Liquid {
 			rightToolBar.AddSeparator();
 			toolBarCreator = rightToolBar.AddButton("Creator", 103, "Creator");
 			toolBarSchema = rightToolBar.AddButton("Schema", 104, "Schema");
+			rightToolBar.AddButton("Trainer", 105, "Trainer");
 			rightToolBar.AddSeparator();
 			rightToolBar.AddButton("Home", 106, "Home");
 			rightToolBar.AddButton("Left", 107, "Previous Sandbox");

@@ -1938,7 +1938,7 @@ namespace BrivoZo.Liquid
                 {
                     // Numbers are shown bare and strings are shown in quotes, so the listing tells
                     // 1 and "1" apart.
-                    if (fatToken.Value.Type == DataType.Number)
+                    if (fatToken.Value.Type == ValueType.Real)
                     {
                         result = string.Format("{0}", fatToken.Value);
                     }

@@ -15,7 +15,6 @@ using Input = BrivoZo.Sprockets.Input;
 using static BrivoZo.Program;
 
 // Liquid Framework namespaces
-using Liquid;
 
 using Math = System.Math;
 

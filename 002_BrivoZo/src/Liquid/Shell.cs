@@ -479,8 +479,8 @@ namespace BrivoZo.Liquid {
 		}
 		public void commands() {
 			Header(0xFF0000FF, "COMMANDS");
-			DirectoryInfo dir = new DirectoryInfo(Program.LiquidPath + "Commands\\");
-			foreach(FileInfo file in dir.GetFiles("*" + ".ldx")) {
+			System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(Program.LiquidPath + "Commands\\");
+			foreach(System.IO.FileInfo file in dir.GetFiles("*" + ".ldx")) {
 				string name = Path.GetFileNameWithoutExtension(file.Name);
 				WriteLine(name);
 			}
@@ -544,7 +544,7 @@ namespace BrivoZo.Liquid {
 			};
 			for(int i = 0; i < lines.Length; i++) {
 				string line = lines[i];
-				if(Array.IndexOf(sections, line) >= 0) {
+				if(System.Array.IndexOf(sections, line) >= 0) {
 					Ink = 0xFF00FF00;
 					WriteLine(line);
 					Ink = TEXT_COLOR;

@@ -69,7 +69,7 @@ namespace BrivoZo.Liquid
             // Capacity grows by half each time: 16, 24, 36.
             capacity = (capacity * 3) / 2;
 
-            Array.Resize(ref items, capacity + 1);
+            System.Array.Resize(ref items, capacity + 1);
         }
 
 
@@ -82,7 +82,7 @@ namespace BrivoZo.Liquid
         {
             if (itemLiquidClass > LiquidClass.Primitive)
             {
-                for (int i = 0; i < capacity; i++)
+                for (int i = 0; i < count; i++)
                 {
                     sandbox.GarbageCollector.MarkObject(items[i]);
                 }
@@ -98,6 +98,23 @@ namespace BrivoZo.Liquid
         public override void InitNext(int item)
         {
             Push(item);
+        }
+
+        /// <summary>
+        /// Enumerates the live items top first, in the order Pop returns them.
+        /// </summary>
+        public override int EnumLoad()
+        {
+            return count - 1 - enumIndex;
+        }
+
+        public override bool EnumNext()
+        {
+            if (enumIndex >= count - 1)
+                return false;
+
+            enumIndex++;
+            return true;
         }
 
 

@@ -1,5 +1,4 @@
 using BrivoZo.Exec;
-using BrivoZo.Liquid.Utils;
 using BrivoZo.Sprockets;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using System;
-using FreeImageAPI;
 
 using BrivoZo.Exec;
 
@@ -117,7 +116,7 @@ namespace BrivoZo.Liquid
 						// the whole line.
 						case LiquidKey.Delete:
 							if (!Shift)
-								text.DeleteToRight(deletePreviousTab : true);
+								text.DeleteToRight(true);
 							else
 								text.DeleteLine();
 

@@ -4,7 +4,7 @@ using OpenTK;
 
 using BrivoZo.Exec;
 using BrivoZo.Sprockets;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid
 {
@@ -333,7 +333,7 @@ namespace BrivoZo.Liquid
 			
 			screenData.Fill(0x20);
 			colorData.Fill(0xffffffff);
-			highlightData.Fill(0x0);
+			highlightData.Fill(0u);
 			attributeData.Fill(0x0);
 			logicalLine.Fill(false);
 
@@ -387,7 +387,7 @@ namespace BrivoZo.Liquid
 			
 			screenData.Fill(0x20);
 			colorData.Fill(0xffffffff);
-			highlightData.Fill(0x0);
+			highlightData.Fill(0u);
 			attributeData.Fill(0x0);
 			logicalLine.Fill(false);
 
@@ -429,7 +429,7 @@ namespace BrivoZo.Liquid
 		{
 			string fullPath = process.FileManager.FindMedia(path);
 			if (fullPath == "") {
-				RaiseError(ErrorCode.FileNotFound, Path.GetFileName(path));
+				RaiseError(ErrorCode.FileNotFound, System.IO.Path.GetFileName(path));
 				return;
 			}
 			initFileStructure(fullPath);
@@ -934,7 +934,7 @@ namespace BrivoZo.Liquid
 			
 			screenData.Fill(ch);
 			colorData.Fill(0xffffffff);
-			highlightData.Fill(0x0);
+			highlightData.Fill(0u);
 			attributeData.Fill(0x0);
 			logicalLine.Fill(false);
 			

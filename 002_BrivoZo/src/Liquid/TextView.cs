@@ -378,7 +378,7 @@ namespace BrivoZo.Liquid {
 		protected override void eventHandler(Event evt) {
 			base.eventHandler(evt);
 			string type = evt.Type;
-			string[] parms = evt.Parameters;
+			string parms = evt.Parameters;
 
 			// Bounds are recalculated before goToCursor so it sees the new document size, and
 			// again after to apply the new offsets.

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using BrivoZo.Exec;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid {
 

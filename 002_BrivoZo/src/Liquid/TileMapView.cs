@@ -1,6 +1,5 @@
 using BrivoZo.Exec;
 using BrivoZo.Sprockets;
-using BrivoZo.StandardObjects;
 
 namespace BrivoZo.Liquid {
     public class TileMapView : View {

@@ -384,7 +384,7 @@ namespace BrivoZo.Liquid
             // Draw Plasma graphic.
             gl.Ink = BrivoZo.Sprockets.Color.Plasma;
             gl.RectangleFill(x + 6, 9, x2 - 8, h - 9);
-            gl.Frame(x + 7, 9, x2 - 8, h - 9, BrivoZo.Sprockets.Color.Plasma);
+            gl.Frame(x + 7, 9, x2 - 8, h - 9, BrivoZo.Sprockets.Color.Plasma, 1);
             gl.Ink = 0xFF000000;
             gl.Rectangle(x + 6, 8, x2 - 7, h - 8);
 

@@ -1,7 +1,4 @@
 using BrivoZo.Exec;
-using BrivoZo.Exec.Core;
-using BrivoZo.PCL;
-using BrivoZo.SDK;
 using BrivoZo.Sprockets;
 using OpenTK;
 

@@ -6,7 +6,7 @@ namespace BrivoZo.Liquid
     /// <summary>
     /// Machine-learning placeholder. The constructor ignores both arguments it is given.
     /// </summary>
-    public class Transformer : BrivoZo.Object
+    public class Transformer : Object
     {
         public Transformer(Sandbox sandbox, int id):
             base(sandbox, id)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BrivoZo.Exec;
 using BrivoZo.Sprockets;
-using BrivoZo.Structs;
 
 namespace BrivoZo.Liquid {
     public class TreeView : View {

@@ -1,7 +1,6 @@
 using System;
 using OpenTK.Graphics.OpenGL;
 using BrivoZo.Sprockets;
-using BrivoZo.Liquid.LSL;
 using BrivoZo.Exec;
 
 namespace BrivoZo.Liquid

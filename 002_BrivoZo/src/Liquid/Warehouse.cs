@@ -57,7 +57,7 @@ namespace BrivoZo.Liquid
             }
 
             // grab the actual name of the database, leaving the path out
-            string filename = Path.GetFileName(database.Path);
+            string filename = System.IO.Path.GetFileName(database.Path);
 
             // overwrite the database section
             data["database"].AddKey("filename", filename);
@@ -136,13 +136,13 @@ namespace BrivoZo.Liquid
             // check file exits
             if (!File.Exists(path))
             {
-                RaiseError(ErrorCode.FileNotFound, Path.GetFileName(path));
+                RaiseError(ErrorCode.FileNotFound, System.IO.Path.GetFileName(path));
                 return;
             }
 
             // move file to project folder (if it isn't already there)
-            string dir = Path.GetDirectoryName(path);
-            string filename = Path.GetFileName(path);
+            string dir = System.IO.Path.GetDirectoryName(path);
+            string filename = System.IO.Path.GetFileName(path);
             if (dir != directoryName)
             {
                 // Overwrites any file of the same name already in the project folder.

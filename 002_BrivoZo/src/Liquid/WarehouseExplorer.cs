@@ -1,6 +1,3 @@
-using BrivoZo.Exec.Core;
-using BrivoZo.PCL;
-using BrivoZo.SDK;
 using BrivoZo.Sprockets;
 using OpenTK;
 using System;

@@ -53,7 +53,7 @@ namespace BrivoZo.Liquid
             // if the file does not exist
             if (fullPath == "")
             {
-                RaiseError(ErrorCode.FileNotFound, Path.GetFileName(path));
+                RaiseError(ErrorCode.FileNotFound, System.IO.Path.GetFileName(path));
                 return;
             }
 

@@ -82,10 +82,10 @@ public class WidgetHost : AppletKit
 
     protected override void initWindow()
     {
-        Sprockets.WindowKitBitFlag kitFlags = Sprockets.WindowKitBitFlag.Default;
-        Sprockets.WindowBitFlag flags = Sprockets.WindowBitFlag.ThreeD |
-            Sprockets.WindowBitFlag.Caption | Sprockets.WindowBitFlag.HasMenuBar |
-            Sprockets.WindowBitFlag.MinMax | Sprockets.WindowBitFlag.Resizable;
+        WindowKitBitFlag kitFlags = WindowKitBitFlag.Default;
+        WindowBitFlag flags = WindowBitFlag.ThreeD |
+            WindowBitFlag.Caption | WindowBitFlag.HasMenuBar |
+            WindowBitFlag.MinMax | WindowBitFlag.Resizable;
         window = sandbox.ObjectFactory.NewWindow(name, view, kitFlags, flags, thisId);
 
         window.MinMax(true);
@@ -97,32 +97,32 @@ public class WidgetHost : AppletKit
     protected virtual void initMenus()
     {
         documentMenu = menuBar.NewMenu("Document");
-        documentMenu.AddMenuItem(Sprockets.MenuState.Enabled, 0,
+        documentMenu.AddMenuItem(MenuState.Enabled, 0,
             "Create Document", "createDocument", "");
-        documentMenu.AddMenuItem(Sprockets.MenuState.Enabled, 0,
+        documentMenu.AddMenuItem(MenuState.Enabled, 0,
             "Open Document...", "openDocument", "");
-        documentMenu.AddMenuItem(Sprockets.MenuState.Separator, 0, "", "", "");
+        documentMenu.AddMenuItem(MenuState.Separator, 0, "", "", "");
 
-        documentMenu.AddMenuItem(Sprockets.MenuState.Enabled, 0,
+        documentMenu.AddMenuItem(MenuState.Enabled, 0,
             "Save Document", "saveDocument", "");
-        documentMenu.AddMenuItem(Sprockets.MenuState.Enabled, 0,
+        documentMenu.AddMenuItem(MenuState.Enabled, 0,
             "Save Document As...", "saveDocumentAs", "");
-        documentMenu.AddMenuItem(Sprockets.MenuState.Separator, 0, "", "", "");
+        documentMenu.AddMenuItem(MenuState.Separator, 0, "", "", "");
 
-        documentMenu.AddMenuItem(Sprockets.MenuState.Enabled, 0,
+        documentMenu.AddMenuItem(MenuState.Enabled, 0,
             "Close Document", "closeDocument", "");
         menuBar.AddMenu(documentMenu);
 
         editMenu = menuBar.NewMenu("Edit");
         // Edit items start grayed.
-        editMenuUndo = editMenu.AddMenuItem(Sprockets.MenuState.Grayed, 0, "Undo", "undo", "");
-        editMenuRedo = editMenu.AddMenuItem(Sprockets.MenuState.Grayed, 0, "Redo", "redo", "");
-        editMenu.AddMenuItem(Sprockets.MenuState.Separator, 0, "", "", "");
-        editMenuCut = editMenu.AddMenuItem(Sprockets.MenuState.Grayed, 0, "Cut", "cut", "");
-        editMenuCopy = editMenu.AddMenuItem(Sprockets.MenuState.Grayed, 0, "Copy", "copy", "");
-        editMenuPaste = editMenu.AddMenuItem(Sprockets.MenuState.Grayed, 0, "Paste", "paste", "");
-        editMenu.AddMenuItem(Sprockets.MenuState.Separator, 0, "", "", "");
-        editMenu.AddMenuItem(Sprockets.MenuState.Grayed, 0, "Select All", "selectAll", "");
+        editMenuUndo = editMenu.AddMenuItem(MenuState.Grayed, 0, "Undo", "undo", "");
+        editMenuRedo = editMenu.AddMenuItem(MenuState.Grayed, 0, "Redo", "redo", "");
+        editMenu.AddMenuItem(MenuState.Separator, 0, "", "", "");
+        editMenuCut = editMenu.AddMenuItem(MenuState.Grayed, 0, "Cut", "cut", "");
+        editMenuCopy = editMenu.AddMenuItem(MenuState.Grayed, 0, "Copy", "copy", "");
+        editMenuPaste = editMenu.AddMenuItem(MenuState.Grayed, 0, "Paste", "paste", "");
+        editMenu.AddMenuItem(MenuState.Separator, 0, "", "", "");
+        editMenu.AddMenuItem(MenuState.Grayed, 0, "Select All", "selectAll", "");
         menuBar.AddMenu(editMenu);
     }
 

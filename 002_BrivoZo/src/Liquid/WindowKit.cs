@@ -19,6 +19,11 @@ namespace BrivoZo.Liquid
         /// </summary>
         private const int PRIORITY = 5000000;
 
+        /// <summary>
+        /// Height of a window's caption, above its view.
+        /// </summary>
+        public const int HEADER = 32;
+
         protected WindowState state;
         protected string title;
         protected WindowKitBitFlag windowKitFlags;

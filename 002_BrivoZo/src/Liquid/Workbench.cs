@@ -1,10 +1,5 @@
 using BrivoZo.Exec;
-using BrivoZo.Exec.Core;
-using BrivoZo.Exec.Support;
-using BrivoZo.PCL;
-using BrivoZo.SDK;
 using BrivoZo.Sprockets;
-using BrivoZo.Translator;
 using NAudio.Utils;
 using OpenTK;
 using System;

@@ -1,0 +1,16 @@
+namespace BrivoZo.Exec
+{
+    /// <summary>
+    /// The sandbox's global native functions (pCode.API) are bound through the StandardLibrary by
+    /// tag; this object only belongs to the sandbox it was made for.
+    /// </summary>
+    public class API
+    {
+        private readonly Sandbox sandbox;
+
+        public API(Sandbox sandbox)
+        {
+            this.sandbox = sandbox;
+        }
+    }
+}

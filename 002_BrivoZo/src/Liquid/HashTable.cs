@@ -1,0 +1,121 @@
+using BrivoZo.Exec;
+using System;
+using System.Collections.Generic;
+
+namespace BrivoZo.Liquid
+{
+    /// <summary>
+    /// Items stored under string keys. Each key maps to the slot of its item, which the virtual
+    /// machine reads and writes through Index.
+    /// </summary>
+    public class HashTable : Collection
+    {
+        /// <summary>
+        /// items[0] to items[count - 1] are live; keys maps each key to its slot.
+        /// </summary>
+        protected Dictionary<string, int> keys;
+        protected int count;
+
+        /// <summary>
+        /// The number of the keys in the table.
+        /// </summary>
+        public int Count
+        {
+            get
+            {
+                return count;
+            }
+        }
+
+        /// <summary>
+        /// HashTable constructor.
+        /// </summary>
+        public HashTable(Sandbox sandbox, int id)
+            : base(sandbox, id)
+        {
+        }
+
+        public override string Inspect()
+        {
+            return string.Format("HashTable (Count: {0})", count);
+        }
+
+        public void Constructor(LiquidClass liquidClass)
+        {
+            base.Constructor(liquidClass);
+
+            keys = new Dictionary<string, int>();
+            count = 0;
+
+            items = new int[16];
+        }
+
+        /// <summary>
+        /// An initializer list gives items without keys, so it is refused.
+        /// </summary>
+        public override void InitNext(int item)
+        {
+            RaiseError(ErrorCode.NotInitializable, "");
+        }
+
+        public override bool EnumNext()
+        {
+            if (enumIndex >= count - 1)
+                return false;
+
+            enumIndex++;
+            return true;
+        }
+
+        /// <summary>
+        /// Returns the slot of the key's item, or -1 when the key is absent.
+        /// </summary>
+        public int Index(string key)
+        {
+            int index;
+
+            if (keys.TryGetValue(key, out index))
+                return index;
+
+            return -1;
+        }
+
+        /// <summary>
+        /// Adds a copy of the item under a new key. A key already present raises DuplicateKey.
+        /// </summary>
+        public void Add(string key, int item)
+        {
+            if (keys.ContainsKey(key))
+            {
+                RaiseError(ErrorCode.DuplicateKey, key);
+                return;
+            }
+
+            if (count == items.Length)
+                System.Array.Resize(ref items, count * 3 / 2);
+
+            if (copyDelegate != null && item != 0)
+                item = copyDelegate(thisId, item);
+
+            items[count] = item;
+            keys[key] = count++;
+            isModified = true;
+        }
+
+        protected override void shutdown()
+        {
+            if (freeDelegate != null)
+            {
+                for (int i = 0; i < count; i++)
+                {
+                    freeDelegate(items[i]);
+                }
+            }
+
+            keys = null;
+            count = 0;
+
+            base.shutdown();
+        }
+    }
+}
