@@ -27,6 +27,8 @@ namespace BrivoZo.Sprockets
 			/// </summary>
 			public static GLTexture LoadImage(string path)
 			{
+				// the native library takes this machine's separators, not the code's backslashes
+				path = path.Replace('\\', System.IO.Path.DirectorySeparatorChar);
 				FREE_IMAGE_FORMAT format = FreeImage.GetFileType(path, 0);
 				if (format == FREE_IMAGE_FORMAT.FIF_UNKNOWN)
 					format = FreeImage.GetFIFFromFilename(path);
@@ -62,6 +64,7 @@ namespace BrivoZo.Sprockets
 			/// </summary>
 			public static bool SaveImage(FREE_IMAGE_FORMAT format, FREE_IMAGE_SAVE_FLAGS flags, string path, int width, int height, uint[] data)
 			{
+				path = path.Replace('\\', System.IO.Path.DirectorySeparatorChar);
 				FIBITMAP bitmap = FreeImage.Allocate(width, height, 32);
 				if (bitmap.IsNull)
 					return false;
