@@ -385,10 +385,11 @@ namespace BrivoZo
                 // The title bar flag follows the full-screen setting, so Header and ScreenHeight
                 // shrink by 32 only in full-screen mode.
                 hasTitleBar = isFullScreen;
-                hasSandBar = false;
+                hasSandBar = true;
                 hasMenuBar = false;
-                // The window opens at 1280x800 rather than the WIDTH and HEIGHT constants.
-                gameWindow = NewGameWindow(isFullScreen, 1280, 800);
+                // The window opens at 1280x800 rather than the WIDTH and HEIGHT constants, with the
+                // header (the sand bar) above the BASIC screen.
+                gameWindow = NewGameWindow(isFullScreen, 1280, 800 + Header);
 
                 if (gameWindow == null)
                     return;
@@ -480,6 +481,9 @@ namespace BrivoZo
             }
 
             var result = openFileDialog.ShowDialog();
+            // Nothing else runs the Windows Forms message loop: the closed dialog leaves the screen,
+            // and gives the keyboard back, only when it runs.
+            Application.DoEvents();
             if (result == DialogResult.OK)
                 file = openFileDialog.FileName;
 

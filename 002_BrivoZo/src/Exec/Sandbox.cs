@@ -321,6 +321,14 @@ namespace BrivoZo.Exec {
 			}
 		}
 
+		/// <summary>
+		/// The view a program's next view nests in: each view it constructs becomes this one
+		/// (StandardLibrary.6). Text fields nest in it when it shows text.
+		/// </summary>
+		public View View { get; set; }
+
+		public View TextView => View as TextView;
+
 		public Sandbox(string name) {
 			this.isCrashed = false;
 			this.isDone = false;
@@ -724,9 +732,9 @@ namespace BrivoZo.Exec {
 					}
 					// If the process is stopped then it is done running
 					if (thisProcess.IsStopped || thisProcess.IsFinished) {
-						// Finishing a backdrop AppKit or any AppletKit ends the sandbox; other
-						// finished processes are just dropped from the queues without being
-						// requeued.
+						// Finishing a backdrop AppKit, or the last AppletKit, ends the sandbox (an
+						// applet the SandBar or Shell started ends alone); other finished processes
+						// are just dropped from the queues without being requeued.
 						if (thisProcess.IsA(LiquidClass.AppKit)) {
 							// Read before Free, because the object is released on the next line.
 							bool isBackdrop = (thisProcess as AppKit).IsBackdrop;
@@ -737,8 +745,10 @@ namespace BrivoZo.Exec {
 							}
 						} else if (thisProcess.IsA(LiquidClass.AppletKit)) {
 							objectPool.Free(thisProcess);
-							isDone = true;
-							return;
+							if (thisQueue.Count + thatQueue.Count + waitQueue.Count == 0) {
+								isDone = true;
+								return;
+							}
 						}
 					// If the process suspended or waiting or crashed place it in the wait queue otherwise place it in thatQueue
 					} else if (thisProcess.IsSuspended || thisProcess.IsWaiting || thisProcess.IsCrashed) {

@@ -1,5 +1,7 @@
 using System;
 using System.Security.Principal;
+using BrivoZo.Liquid;
+using Color = System.UInt32;
 
 namespace BrivoZo.Exec
 {
@@ -16,7 +18,7 @@ namespace BrivoZo.Exec
                 delegate (Document _this, Document[] arguments)
                 {
                     Image image = (Image)arguments[0];
-                    ((TileSet)_this).Fill(image.Width, image.Height, 0, 0, image.Width, image.Height, image);
+                    ((TileSet)_this).Constructor(image);
                     // Every method that returns a value of type None returns the receiver itself,
                     // so script calls can be chained.
                     return _this;
@@ -27,7 +29,7 @@ namespace BrivoZo.Exec
                     Image image = (Image)arguments[0];
                     int width = Int32Value(arguments[1]);
                     int height = Int32Value(arguments[2]);
-                    ((TileSet)_this).Fill(width, height, 0, 0, image.Width, image.Height, image);
+                    ((TileSet)_this).Constructor(image, width, height);
                     return _this;
                 });
             addMethod(tileSetClass, "Constructor", "(Image,int,int,int,int)", LiquidClass.None, LiquidClass.None,
@@ -36,9 +38,9 @@ namespace BrivoZo.Exec
                     Image image = (Image)arguments[0];
                     int width = Int32Value(arguments[1]);
                     int height = Int32Value(arguments[2]);
-                    int x = Int32Value(arguments[3]);
-                    int y = Int32Value(arguments[4]);
-                    ((TileSet)_this).Fill(width, height, x, y, image.Width, image.Height, image);
+                    int pixelWidth = Int32Value(arguments[3]);
+                    int pixelHeight = Int32Value(arguments[4]);
+                    ((TileSet)_this).Constructor(image, width, height, pixelWidth, pixelHeight);
                     return _this;
                 });
             addMethod(tileSetClass, "Constructor", "(string)", LiquidClass.None, LiquidClass.None,
@@ -53,63 +55,57 @@ namespace BrivoZo.Exec
                     if (command.StartsWith("C64:") || command.StartsWith("C64!"))
                     {
                         dynamic = command.StartsWith("C64!");
-                        tilemap.FillFromTheC64();
+                        tilemap.Constructor(sandbox.GetResourceTileSet("c64"));
                     }
                     else if (command.StartsWith("Icons:") || command.StartsWith("Icons!"))
                     {
                         dynamic = command.StartsWith("Icons!");
-                        tilemap.FillFromTheIcons();
+                        tilemap.Constructor(sandbox.GetResourceTileSet("icons"));
                     }
                     else if (command.StartsWith("PC:") || command.StartsWith("PC!"))
                     {
                         dynamic = command.StartsWith("PC!");
-                        tilemap.FillFromThePC();
+                        tilemap.Constructor(sandbox.GetResourceTileSet("pc"));
                     }
                     else if (command.StartsWith("Retro:") || command.StartsWith("Retro!"))
                     {
                         dynamic = command.StartsWith("Retro!");
-                        tilemap.FillFromTheRetroConsoles();
+                        tilemap.Constructor(sandbox.GetResourceTileSet("retro"));
                     }
                     return _this;
                 });
             // These static functions build a new tile set from a built-in set each time, so every
             // call returns a separate object.
-            addFunction(tileSetClass, "C64", "", LiquidClass.TileSet, LiquidClass.None,
+            addFunction(tileSetClass, "C64", "()", LiquidClass.TileSet, LiquidClass.None,
                 delegate (Document[] arguments)
                 {
-                    TileSet result = new TileSet();
-                    result.FillFromTheC64();
-                    return result;
+                    TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("c64"), documentProcess.ThisId);
+                    return result.ThisId;
                 });
-            addFunction(tileSetClass, "Icons", "", LiquidClass.TileSet, LiquidClass.None,
+            addFunction(tileSetClass, "Icons", "()", LiquidClass.TileSet, LiquidClass.None,
                 delegate (Document[] arguments)
                 {
-                    TileSet result = new TileSet();
-                    result.FillFromTheIcons();
-                    return result;
+                    TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("icons"), documentProcess.ThisId);
+                    return result.ThisId;
                 });
-            addFunction(tileSetClass, "PC", "", LiquidClass.TileSet, LiquidClass.None,
+            addFunction(tileSetClass, "PC", "()", LiquidClass.TileSet, LiquidClass.None,
                 delegate (Document[] arguments)
                 {
-                    TileSet result = new TileSet();
-                    result.FillFromThePC();
-                    return result;
+                    TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("pc"), documentProcess.ThisId);
+                    return result.ThisId;
                 });
-            addFunction(tileSetClass, "Retro", "", LiquidClass.TileSet, LiquidClass.None,
+            addFunction(tileSetClass, "Retro", "()", LiquidClass.TileSet, LiquidClass.None,
                 delegate (Document[] arguments)
                 {
-                    TileSet result = new TileSet();
-                    result.FillFromTheRetroConsoles();
-                    return result;
+                    TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("retro"), documentProcess.ThisId);
+                    return result.ThisId;
                 });
             addMethod(tileSetClass, "ClearTile", "(int)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     int tile = Int32Value(arguments[0]);
-                    // Passing null as the image empties this tile slot. IsAvailable can then be
-                    // used to query the slot.
-                    tileset.SetTileImage(tile, null);
+                    tileset.ClearTile(tile);
                     return _this;
                 });
             addMethod(tileSetClass, "CustomTile", "(int,int,string)", LiquidClass.None, LiquidClass.None,
@@ -119,14 +115,14 @@ namespace BrivoZo.Exec
                     int tile = Int32Value(arguments[0]);
                     int character = Int32Value(arguments[1]);
                     string color = StringValue(arguments[2]);
-                    tileset.CustomizeTile(tile, character, color);
+                    tileset.CustomTile(tile, character, color);
                     return _this;
                 });
             addMethod(tileSetClass, "GetHeight", "()", LiquidClass.Int, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
-                    return Int64Wrap(tileset.Height);
+                    return Int64Wrap(tileset.PixelHeight);
                 });
             addMethod(tileSetClass, "GetImage", "()", LiquidClass.Image, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
@@ -134,13 +130,13 @@ namespace BrivoZo.Exec
                     TileSet tileset = (TileSet)_this;
                     // A clone is returned so that a script which edits the returned image does not
                     // change the tile set's own source image.
-                    return tileset.SourceImage.Clone();
+                    return sandbox.ObjectFactory.NewImage(tileset.Image, documentProcess.ThisId).ThisId;
                 });
             addMethod(tileSetClass, "GetWidth", "()", LiquidClass.Int, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
-                    return Int64Wrap(tileset.Width);
+                    return Int64Wrap(tileset.PixelWidth);
                 });
             addMethod(tileSetClass, "GetWidth", "(string)", LiquidClass.Int, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
@@ -162,9 +158,7 @@ namespace BrivoZo.Exec
                     TileSet tileset = (TileSet)_this;
                     int character = Int32Value(arguments[0]);
                     int tile = Int32Value(arguments[1]);
-                    // The third argument is always false for every mapping made from script in
-                    // this file.
-                    tileset.MapCharacter(character, tile, false);
+                    tileset.MapCharacter(character, tile);
                     return _this;
                 });
             addMethod(tileSetClass, "MapCharacters", "(int,int,int)", LiquidClass.None, LiquidClass.None,
@@ -178,7 +172,7 @@ namespace BrivoZo.Exec
                     // characters to tiles t to t+25. If the end is below the start, nothing is
                     // mapped.
                     for (int character = characters_0; character <= characters_n; ++character)
-                        tileset.MapCharacter(character, tile++, false);
+                        tileset.MapCharacter(character, tile++);
                     return _this;
                 });
             addMethod(tileSetClass, "MapTheseCharacters", "(string,int)", LiquidClass.None, LiquidClass.None,
@@ -195,7 +189,7 @@ namespace BrivoZo.Exec
                         // outside the Basic Multilingual Plane takes two entries and consumes two
                         // tiles.
                         int character = (int)characters[i];
-                        tileset.MapCharacter(character, tile++, false);
+                        tileset.MapCharacter(character, tile++);
                     }
                     return _this;
                 });
@@ -214,7 +208,7 @@ namespace BrivoZo.Exec
                     TileSet tileset = (TileSet)_this;
                     int row0 = Int32Value(arguments[0]);
                     int count = Int32Value(arguments[1]);
-                    tileset.Roll(row0, count);
+                    tileset.Roll(row0, (ScrollDirection)count);
                     return _this;
                 });
             addMethod(tileSetClass, "Scroll", "(int,int)", LiquidClass.None, LiquidClass.None,
@@ -223,7 +217,7 @@ namespace BrivoZo.Exec
                     TileSet tileset = (TileSet)_this;
                     int row0 = Int32Value(arguments[0]);
                     int count = Int32Value(arguments[1]);
-                    tileset.Scroll(row0, count);
+                    tileset.Scroll(row0, (ScrollDirection)count);
                     return _this;
                 });
         }
@@ -241,7 +235,7 @@ namespace BrivoZo.Exec
                     // The map keeps the tile set object it is given. Changes made to that tile set
                     // later are seen by every map that uses it.
                     TileSet tileset = (TileSet)arguments[2];
-                    tilemap.Initialize(columns, rows, tileset);
+                    tilemap.Constructor(columns, rows, tileset);
                     return _this;
                 });
             addMethod(tileMapClass, "Clear", "()", LiquidClass.None, LiquidClass.None,
@@ -309,35 +303,31 @@ namespace BrivoZo.Exec
                 {
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
-                    // Cells is indexed directly with the script's value, so a negative index or
-                    // one past the last cell throws from the indexer rather than being clamped.
-                    return tilemap.Cells[cell].Highlight;
+                    return tilemap.PeekHighlight(cell);
                 });
             addMethod(tileMapClass, "PeekInk", "(int)", LiquidClass.Color, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
-                    return tilemap.Cells[cell].Ink;
+                    return tilemap.PeekInk(cell);
                 });
             addMethod(tileMapClass, "PeekTile", "(int)", LiquidClass.Int, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
-                    return Int64Wrap(tilemap.Cells[cell].Tile);
+                    return Int64Wrap(tilemap.PeekTile(cell));
                 });
-            addMethod(tileMapClass, "Poke", "(int,int,colorcolor)", LiquidClass.None, LiquidClass.None,
+            addMethod(tileMapClass, "Poke", "(int,int,color,color)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
-                    Color ink = (Color)arguments[1];
-                    Color highlight = (Color)arguments[2];
-                    // Ink and highlight are written to the same cell one after the other. The tile
-                    // of that cell is left unchanged.
-                    tilemap.Cells[cell].Ink = ink;
-                    tilemap.Cells[cell].Highlight = highlight;
+                    int tile = Int32Value(arguments[1]);
+                    Color ink = (Color)arguments[2];
+                    Color highlight = (Color)arguments[3];
+                    tilemap.Poke(cell, tile, ink, highlight);
                     return _this;
                 });
             addMethod(tileMapClass, "PokeHighlight", "(int,color)", LiquidClass.None, LiquidClass.None,
@@ -346,7 +336,7 @@ namespace BrivoZo.Exec
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
                     Color highlight = (Color)arguments[1];
-                    tilemap.Cells[cell].Highlight = highlight;
+                    tilemap.PokeHighlight(cell, highlight);
                     return _this;
                 });
             addMethod(tileMapClass, "PokeInk", "(int,color)", LiquidClass.None, LiquidClass.None,
@@ -355,7 +345,7 @@ namespace BrivoZo.Exec
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
                     Color ink = (Color)arguments[1];
-                    tilemap.Cells[cell].Ink = ink;
+                    tilemap.PokeInk(cell, ink);
                     return _this;
                 });
             addMethod(tileMapClass, "PokeTile", "(int,int)", LiquidClass.None, LiquidClass.None,
@@ -366,7 +356,7 @@ namespace BrivoZo.Exec
                     int tile = Int32Value(arguments[1]);
                     // Only the tile index of the cell changes, and its ink and highlight keep
                     // their previous values.
-                    tilemap.Cells[cell].Tile = tile;
+                    tilemap.PokeTile(cell, tile);
                     return _this;
                 });
             addMethod(tileMapClass, "PutTile", "(int,int,int,bool)", LiquidClass.None, LiquidClass.None,
@@ -392,7 +382,7 @@ namespace BrivoZo.Exec
                     int column0 = Int32Value(arguments[1]);
                     string tiles = StringValue(arguments[2]);
                     bool relative = arguments[3].Bool;
-                    tilemap.GoAndPutTiles(row0, column0, tiles, relative);
+                    tilemap.PutTiles(row0, column0, tiles, relative);
                     return _this;
                 });
             addMethod(tileMapClass, "Roll", "(int)", LiquidClass.None, LiquidClass.None,
@@ -403,7 +393,7 @@ namespace BrivoZo.Exec
                     // The single-argument Roll forwards the amount for the whole map, while the
                     // five-argument form limits it to a rectangle of rows and columns starting at
                     // row, column.
-                    tilemap.Roll(amount);
+                    tilemap.Roll((ScrollDirection)amount);
                     return _this;
                 });
             addMethod(tileMapClass, "Roll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
@@ -415,7 +405,7 @@ namespace BrivoZo.Exec
                     int rows = Int32Value(arguments[2]);
                     int columns = Int32Value(arguments[3]);
                     int amount = Int32Value(arguments[4]);
-                    tilemap.Roll(row, column, rows, columns, amount);
+                    tilemap.Roll((ScrollDirection)row, column, rows, columns, amount);
                     return _this;
                 });
             addMethod(tileMapClass, "Scroll", "(int)", LiquidClass.None, LiquidClass.None,
@@ -423,8 +413,7 @@ namespace BrivoZo.Exec
                 {
                     TileMap tilemap = (TileMap)_this;
                     int amount = Int32Value(arguments[0]);
-                    tilemap.Roll(amount);
-                    tilemap.Clear(0);
+                    tilemap.Scroll((ScrollDirection)amount);
                     return _this;
                 });
             addMethod(tileMapClass, "Scroll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
@@ -436,11 +425,7 @@ namespace BrivoZo.Exec
                     int rows = Int32Value(arguments[2]);
                     int columns = Int32Value(arguments[3]);
                     int amount = Int32Value(arguments[4]);
-                    tilemap.Roll(row, column, rows, columns, amount);
-                    // The region is rolled first and then cleared with tile 0 using the same
-                    // bounds, so the order of these two calls matters: clearing first would leave
-                    // nothing to move.
-                    tilemap.Clear(row, column, rows, columns, 0, true);
+                    tilemap.Scroll((ScrollDirection)row, column, rows, columns, amount);
                     return _this;
                 });
             addMethod(tileMapClass, "SetTileSet", "(TileSet)", LiquidClass.None, LiquidClass.None,
@@ -448,7 +433,7 @@ namespace BrivoZo.Exec
                 {
                     TileMap tilemap = (TileMap)_this;
                     TileSet tileset = (TileSet)arguments[0];
-                    tilemap.TileSet = tileset;
+                    tilemap.SetTileSet(tileset);
                     return _this;
                 });
             addMethod(tileMapClass, "Shift", "(int,int)", LiquidClass.None, LiquidClass.None,
@@ -475,9 +460,9 @@ namespace BrivoZo.Exec
                     // Without a tile set argument, a fresh tile set built from the C64 built-in
                     // set is created for each text map, so text maps made this way do not share a
                     // tile set.
-                    TileSet tileset = new TileSet();
-                    tileset.SetBuiltin(TileSet.BuiltInTileSet.C64);
-                    textmap.Initialize(columns, rows, tileset);
+                    TileSet tileset = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("c64"), textmap.ThisId);
+                    textmap.Constructor(columns, rows, tileset);
+                    sandbox.ObjectPool.Free(tileset);
                     return _this;
                 });
             addMethod(textMapClass, "Constructor", "(int,int,TileSet)", LiquidClass.None, LiquidClass.None,
@@ -489,7 +474,7 @@ namespace BrivoZo.Exec
                     // The given tile set is passed by reference, so later changes to it through
                     // TileSet methods also show in this map.
                     TileSet tileset = (TileSet)arguments[2];
-                    textmap.Initialize(columns, rows, tileset);
+                    textmap.Constructor(columns, rows, tileset);
                     return _this;
                 });
             addMethod(textMapClass, "AutoScroll", "(bool)", LiquidClass.None, LiquidClass.None,
@@ -505,7 +490,7 @@ namespace BrivoZo.Exec
                 {
                     TextMap textmap = (TextMap)_this;
                     bool yesno = arguments[0].Bool;
-                    textmap.Blink = yesno;
+                    textmap.Blink(yesno);
                     return _this;
                 });
             addMethod(textMapClass, "Bold", "(bool)", LiquidClass.None, LiquidClass.None,
@@ -513,7 +498,7 @@ namespace BrivoZo.Exec
                 {
                     TextMap textmap = (TextMap)_this;
                     bool yesno = arguments[0].Bool;
-                    textmap.Bold = yesno;
+                    textmap.Bold(yesno);
                     return _this;
                 });
             addMethod(textMapClass, "Center", "(string)", LiquidClass.None, LiquidClass.None,
@@ -530,7 +515,7 @@ namespace BrivoZo.Exec
                     TextMap textmap = (TextMap)_this;
                     string text = StringValue(arguments[0]);
                     Color color = (Color)arguments[1];
-                    PrintColored(textmap, text, color);
+                    textmap.Center(text, color);
                     return _this;
                 });
             addMethod(textMapClass, "Clear", "()", LiquidClass.None, LiquidClass.None,
@@ -602,9 +587,7 @@ namespace BrivoZo.Exec
                 delegate (Document _this, Document[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    // HideCursor and ShowCursor only switch Blink, so they have the same effect as
-                    // Blink(false) and Blink(true).
-                    textmap.Blink = false;
+                    textmap.ShowCursor = false;
                     return _this;
                 });
             addMethod(textMapClass, "Highlight", "(color)", LiquidClass.None, LiquidClass.None,
@@ -621,8 +604,7 @@ namespace BrivoZo.Exec
                     TextMap textmap = (TextMap)_this;
                     // Home resets both coordinates to the top-left cell, and it changes nothing
                     // else about the map.
-                    textmap.CursorX = 0;
-                    textmap.CursorY = 0;
+                    textmap.Home();
                     return _this;
                 });
             addMethod(textMapClass, "Ink", "(color)", LiquidClass.None, LiquidClass.None,
@@ -657,19 +639,19 @@ namespace BrivoZo.Exec
                 delegate (Document _this, Document[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    return textmap.Blink;
+                    return textmap.IsBlink;
                 });
             addMethod(textMapClass, "IsBold", "()", LiquidClass.Bool, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    return textmap.Bold;
+                    return textmap.IsBold;
                 });
             addMethod(textMapClass, "IsUnderline", "()", LiquidClass.Bool, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    return textmap.UnderLine;
+                    return textmap.IsUnderline;
                 });
             addMethod(textMapClass, "Locate", "(int,int)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
@@ -679,8 +661,7 @@ namespace BrivoZo.Exec
                     // Roll and Scroll on maps take the row first.
                     int column = Int32Value(arguments[0]);
                     int row = Int32Value(arguments[1]);
-                    textmap.CursorX = column;
-                    textmap.CursorY = row;
+                    textmap.Locate(column, row);
                     return _this;
                 });
             addMethod(textMapClass, "Print", "(int)", LiquidClass.None, LiquidClass.None,
@@ -767,7 +748,7 @@ namespace BrivoZo.Exec
                     int column = Int32Value(arguments[0]);
                     // PrintTab moves only the horizontal cursor position. The row stays the same
                     // and nothing is printed.
-                    textmap.CursorX = column;
+                    textmap.PrintTab(column);
                     return _this;
                 });
             addMethod(textMapClass, "Roll", "(int)", LiquidClass.None, LiquidClass.None,
@@ -775,7 +756,7 @@ namespace BrivoZo.Exec
                 {
                     TextMap textmap = (TextMap)_this;
                     int amount = Int32Value(arguments[0]);
-                    textmap.Roll(amount);
+                    textmap.Roll((ScrollDirection)amount);
                     return _this;
                 });
             addMethod(textMapClass, "Roll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
@@ -787,7 +768,7 @@ namespace BrivoZo.Exec
                     int rows = Int32Value(arguments[2]);
                     int columns = Int32Value(arguments[3]);
                     int amount = Int32Value(arguments[4]);
-                    textmap.Roll(row, column, rows, columns, amount);
+                    textmap.Roll((ScrollDirection)row, column, rows, columns, amount);
                     return _this;
                 });
             addMethod(textMapClass, "Scroll", "(int)", LiquidClass.None, LiquidClass.None,
@@ -795,8 +776,7 @@ namespace BrivoZo.Exec
                 {
                     TextMap textmap = (TextMap)_this;
                     int amount = Int32Value(arguments[0]);
-                    textmap.Roll(amount);
-                    textmap.Clear(0);
+                    textmap.Scroll((ScrollDirection)amount);
                     return _this;
                 });
             addMethod(textMapClass, "Scroll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
@@ -808,10 +788,7 @@ namespace BrivoZo.Exec
                     int rows = Int32Value(arguments[2]);
                     int columns = Int32Value(arguments[3]);
                     int amount = Int32Value(arguments[4]);
-                    textmap.Roll(row, column, rows, columns, amount);
-                    // Rolling happens before clearing, so the moved content is in place before the
-                    // region is filled with tile 0.
-                    textmap.Clear(row, column, rows, columns, 0, true);
+                    textmap.Scroll((ScrollDirection)row, column, rows, columns, amount);
                     return _this;
                 });
             addMethod(textMapClass, "SetTileSet", "(TileSet)", LiquidClass.None, LiquidClass.None,
@@ -819,7 +796,7 @@ namespace BrivoZo.Exec
                 {
                     TextMap textmap = (TextMap)_this;
                     TileSet tileset = (TileSet)arguments[0];
-                    textmap.TileSet = tileset;
+                    textmap.SetTileSet(tileset);
                     return _this;
                 });
             addMethod(textMapClass, "Shift", "(int,int)", LiquidClass.None, LiquidClass.None,
@@ -835,7 +812,7 @@ namespace BrivoZo.Exec
                 delegate (Document _this, Document[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    textmap.Blink = true;
+                    textmap.ShowCursor = true;
                     return _this;
                 });
             addMethod(textMapClass, "Underline", "(bool)", LiquidClass.None, LiquidClass.None,
@@ -843,7 +820,7 @@ namespace BrivoZo.Exec
                 {
                     TextMap textmap = (TextMap)_this;
                     bool yesno = arguments[0].Bool;
-                    textmap.UnderLine = yesno;
+                    textmap.Underline(yesno);
                     return _this;
                 });
             addMethod(textMapClass, "WordWrap", "(string)", LiquidClass.None, LiquidClass.None,
@@ -851,8 +828,7 @@ namespace BrivoZo.Exec
                 {
                     TextMap textmap = (TextMap)_this;
                     string text = StringValue(arguments[0]);
-                    // Without an indent argument, the wrap uses an indent of 0.
-                    textmap.WordWrap(text, 0);
+                    textmap.WordWrap(text);
                     return _this;
                 });
             addMethod(textMapClass, "WordWrap", "(string,int)", LiquidClass.None, LiquidClass.None,

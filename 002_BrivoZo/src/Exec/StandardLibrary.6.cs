@@ -1,4 +1,6 @@
 using System;
+using BrivoZo.Liquid;
+using Color = System.UInt32;
 
 namespace BrivoZo.Exec
 {
@@ -19,7 +21,8 @@ namespace BrivoZo.Exec
 				int id = arguments[0].getId();
 				TileMap map = sandbox.getMap(id);
 
-				TileMapView view = new TileMapView(map);
+				TileMapView view = sandbox.getTileMapView(arguments["this"].getId());
+				view.Constructor(map);
 				// The id from addView is not returned to the script. The view is reached only
 				// through the sandbox.View chain.
 				int viewId = sandbox.addView(view);
@@ -39,7 +42,8 @@ namespace BrivoZo.Exec
 				int id = arguments[2].getId();
 				TileMap map = sandbox.getMap(id);
 
-				TileMapView view = new TileMapView(width, height, map);
+				TileMapView view = sandbox.getTileMapView(arguments["this"].getId());
+				view.Constructor(width, height, map);
 				int viewId = sandbox.addView(view);
 
 				sandbox.View.childAdd(view);
@@ -51,9 +55,8 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				TileMapView view = sandbox.getTileMapView(id);
 
-				TileMap map = view.getMap();
-				// This registers the map again on every call, so repeated GetTileMap calls can
-				// hand out a new map id each time for the same underlying map.
+				TileMap map = view.TileMap;
+				// Every call hands on a new reference to the view's map.
 				int mapId = sandbox.addMap(map);
 
 				sandbox.push(new FunctionArgument(mapId));
@@ -67,7 +70,7 @@ namespace BrivoZo.Exec
 				int mapid = arguments[0].getId();
 				TileMap map = sandbox.getMap(mapid);
 
-				view.setMap(map);
+				view.SetTileMap(map);
 			});
 		}
 
@@ -83,7 +86,8 @@ namespace BrivoZo.Exec
 				int id = arguments[0].getId();
 				TextMap textMap = sandbox.getTextMap(id);
 
-				TextMapView view = new TextMapView(textMap);
+				TextMapView view = sandbox.getTextMapView(arguments["this"].getId());
+				view.Constructor(textMap);
 				int viewId = sandbox.addView(view);
 
 				sandbox.View.childAdd(view);
@@ -95,9 +99,8 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				TextMapView view = sandbox.getTextMapView(id);
 
-				TextMap map = view.getTextMap();
-				// As with GetTileMap, the text map is added to the sandbox on each call and the
-				// new id is returned, not an id found by looking it up.
+				TextMap map = view.TextMap;
+				// As with GetTileMap, every call hands on a new reference to the map.
 				int mapId = sandbox.addTextMap(map);
 
 				sandbox.push(new FunctionArgument(mapId));
@@ -111,7 +114,7 @@ namespace BrivoZo.Exec
 				int mapId = arguments[0].getId();
 				TextMap map = sandbox.getTextMap(mapId);
 
-				view.setTextMap(map);
+				view.SetTextMap(map);
 			});
 		}
 
@@ -129,7 +132,8 @@ namespace BrivoZo.Exec
 				int id = arguments[2].getId();
 				Text text = sandbox.getText(id);
 
-				TextView view = new TextView(width, height, text);
+				TextView view = (TextView)sandbox.getView(arguments["this"].getId());
+				view.Constructor(width, height, text);
 				int viewId = sandbox.addView(view);
 
 				sandbox.View.childAdd(view);
@@ -153,7 +157,8 @@ namespace BrivoZo.Exec
 				int id = arguments[2].getId();
 				Text text = sandbox.getText(id);
 
-				TextEditor editor = new TextEditor(width, height, text);
+				TextEditor editor = (TextEditor)sandbox.getView(arguments["this"].getId());
+				editor.Constructor(width, height, text);
 				int editorId = sandbox.addView(editor);
 
 				sandbox.View.childAdd(editor);
@@ -177,7 +182,8 @@ namespace BrivoZo.Exec
 				// the id names a plain Text and not a RichText.
 				RichText text = (RichText)sandbox.getText(id);
 
-				RichTextView view = new RichTextView(width, height, text);
+				RichTextView view = (RichTextView)sandbox.getView(arguments["this"].getId());
+				view.Constructor(width, height, text);
 				int viewId = sandbox.addView(view);
 
 				sandbox.View.childAdd(view);
@@ -202,7 +208,8 @@ namespace BrivoZo.Exec
 				// throws before any view is created.
 				RichText text = (RichText)sandbox.getText(id);
 
-				RichTextEditor editor = new RichTextEditor(width, height, text);
+				RichTextEditor editor = (RichTextEditor)sandbox.getView(arguments["this"].getId());
+				editor.Constructor(width, height, text);
 				int editorId = sandbox.addView(editor);
 
 				sandbox.View.childAdd(editor);
@@ -227,7 +234,8 @@ namespace BrivoZo.Exec
 				Code text = (Code)sandbox.getText(id);
 				bool autocomplete = arguments[3].getBool();
 
-				CodeView view = new CodeView(width, height, text, autocomplete);
+				CodeView view = (CodeView)sandbox.getView(arguments["this"].getId());
+				view.Constructor(width, height, text, autocomplete);
 				int viewId = sandbox.addView(view);
 
 				sandbox.View.childAdd(view);
@@ -253,7 +261,8 @@ namespace BrivoZo.Exec
 				Code text = (Code)sandbox.getText(id);
 				bool autocomplete = arguments[3].getBool();
 
-				CodeEditor editor = new CodeEditor(width, height, text, autocomplete);
+				CodeEditor editor = (CodeEditor)sandbox.getView(arguments["this"].getId());
+				editor.Constructor(width, height, text, autocomplete, false, false);
 				int editorId = sandbox.addView(editor);
 
 				sandbox.View.childAdd(editor);
@@ -276,7 +285,8 @@ namespace BrivoZo.Exec
 				int height = arguments[1].getInt();
 				string text = arguments[2].getString();
 
-				TextField field = new TextField(width, height, text);
+				TextField field = sandbox.getTextField(arguments["this"].getId());
+				field.Constructor(width, height, text);
 				// A TextField is attached to sandbox.TextView rather than sandbox.View. It is
 				// never registered with addView and never becomes the current view, unlike the
 				// other view constructors.
@@ -286,11 +296,9 @@ namespace BrivoZo.Exec
 			addMethod(textFieldClass, "Clear", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
 			{
 				int id = arguments["this"].getId();
-				// getTextField is only reached through the script object's "this" id, so the field
-				// must have been registered by a route other than this constructor.
 				TextField field = (TextField)sandbox.getTextField(id);
 
-				field.clear();
+				field.Clear();
 			});
 
 			addMethod(textFieldClass, "GetText", "()", LiquidClass.String, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -298,7 +306,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				TextField field = (TextField)sandbox.getTextField(id);
 
-				string text = field.getText();
+				string text = field.GetText();
 				sandbox.push(new FunctionArgument(text));
 			});
 
@@ -309,7 +317,7 @@ namespace BrivoZo.Exec
 
 				int num = arguments[0].getInt();
 
-				field.setMaxLength(num);
+				field.SetMaxLength(num);
 			});
 
 			addMethod(textFieldClass, "SetText", "(string)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -319,7 +327,7 @@ namespace BrivoZo.Exec
 
 				string text = arguments[0].getString();
 
-				field.setText(text);
+				field.SetText(text);
 			});
 		}
 
@@ -335,15 +343,14 @@ namespace BrivoZo.Exec
 				int width = arguments[0].getInt();
 				int height = arguments[1].getInt();
 
-				ListView view = new ListView(width, height);
+				ListView view = sandbox.getListView(arguments["this"].getId());
+				view.Constructor(width, height);
 				int viewId = sandbox.addView(view);
 
 				sandbox.View.childAdd(view);
 				sandbox.View = view;
 			});
 
-			// Both Add overloads declare an Int return, but nothing is pushed for the script to
-			// receive.
 			addMethod(listViewClass, "Add", "(string)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
 			{
 				int id = arguments["this"].getId();
@@ -351,7 +358,7 @@ namespace BrivoZo.Exec
 
 				string text = arguments[0].getString();
 
-				view.add(text);
+				sandbox.push(new FunctionArgument(view.Add(text)));
 			});
 
 			addMethod(listViewClass, "Add", "(int,string)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -362,7 +369,7 @@ namespace BrivoZo.Exec
 				int icon = arguments[0].getInt();
 				string text = arguments[1].getString();
 
-				view.add(icon, text);
+				sandbox.push(new FunctionArgument(view.Add(icon, text)));
 			});
 
 			addMethod(listViewClass, "Clear", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -370,7 +377,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				ListView view = sandbox.getListView(id);
 
-				view.clear();
+				view.Clear();
 			});
 
 			addMethod(listViewClass, "GetSelected", "()", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -378,7 +385,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				ListView view = sandbox.getListView(id);
 
-				int index = view.getSelected();
+				int index = view.GetSelected();
 				sandbox.push(new FunctionArgument(index));
 			});
 
@@ -387,10 +394,9 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				ListView view = sandbox.getListView(id);
 
-				view.hideIcons();
+				view.HideIcons();
 			});
 
-			// Both Insert overloads declare an Int return but push nothing, the same as Add.
 			addMethod(listViewClass, "Insert", "(int,string)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
 			{
 				int id = arguments["this"].getId();
@@ -399,7 +405,7 @@ namespace BrivoZo.Exec
 				int index = arguments[0].getInt();
 				string text = arguments[1].getString();
 
-				view.insert(index, text);
+				sandbox.push(new FunctionArgument(view.Insert(index, text)));
 			});
 
 			addMethod(listViewClass, "Insert", "(int,int,string)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -411,7 +417,7 @@ namespace BrivoZo.Exec
 				int icon = arguments[1].getInt();
 				string text = arguments[2].getString();
 
-				view.insert(index, icon, text);
+				sandbox.push(new FunctionArgument(view.Insert(index, icon, text)));
 			});
 
 			addMethod(listViewClass, "Remove", "(int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -422,8 +428,8 @@ namespace BrivoZo.Exec
 				int index = arguments[0].getInt();
 
 				// The index is passed through unchecked, so out-of-range handling is whatever
-				// ListView.remove does.
-				view.remove(index);
+				// ListView.Remove does.
+				view.Remove(index);
 			});
 
 			addMethod(listViewClass, "ShowIcons", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -431,7 +437,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				ListView view = sandbox.getListView(id);
 
-				view.showIcons();
+				view.ShowIcons();
 			});
 		}
 
@@ -447,7 +453,8 @@ namespace BrivoZo.Exec
 				int width = arguments[0].getInt();
 				int height = arguments[1].getInt();
 
-				TreeView treeView = new TreeView(width, height);
+				TreeView treeView = sandbox.getTreeView(arguments["this"].getId());
+				treeView.Constructor(width, height);
 				int treeViewId = sandbox.addView(treeView);
 
 				sandbox.View.childAdd(treeView);
@@ -459,15 +466,12 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				TreeView view = sandbox.getTreeView(id);
 
-				int icon = arguments[0].getInt();
+				int parent = arguments[0].getInt();
 				string text = arguments[1].getString();
 
-				// Node indices are returned to the script as handles, and scripts pass them back
-				// as parent or target indices. The script never holds a Node reference.
-				Node node = view.add(icon, text);
-				// The index comes from indexOf after the add. When nodes are added or removed, the
-				// indices held by scripts can shift.
-				int index = view.indexOf(node);
+				// Node ids are returned to the script as handles, and scripts pass them back
+				// as parent or target ids. The script never holds a node reference.
+				int index = view.Add(parent, text);
 				sandbox.push(new FunctionArgument(index));
 			});
 
@@ -481,10 +485,7 @@ namespace BrivoZo.Exec
 				string text = arguments[2].getString();
 				bool expanded = arguments[3].getBool();
 
-				// The parent is resolved from the script's index through view.get before the child
-				// is added under it.
-				Node node = view.add(view.get(parent), icon, text, expanded);
-				int index = view.indexOf(node);
+				int index = view.Add(parent, icon, text, expanded);
 				sandbox.push(new FunctionArgument(index));
 			});
 
@@ -493,7 +494,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				TreeView view = sandbox.getTreeView(id);
 
-				view.clear();
+				view.Clear();
 			});
 
 			addMethod(treeViewClass, "GetSelected", "()", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -501,9 +502,8 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				TreeView view = sandbox.getTreeView(id);
 
-				// The selected node is mapped back to an index, so scripts see selection in the
-				// same index space used by Add and Insert.
-				int index = view.indexOf(view.getSelected());
+				// The selected node's id, the same ids Add and Insert give.
+				int index = view.GetSelected();
 				sandbox.push(new FunctionArgument(index));
 			});
 
@@ -512,7 +512,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				TreeView view = sandbox.getTreeView(id);
 
-				view.hideIcons();
+				view.HideIcons();
 			});
 
 			addMethod(treeViewClass, "Insert", "(int,int,string)", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -524,8 +524,7 @@ namespace BrivoZo.Exec
 				int icon = arguments[1].getInt();
 				string text = arguments[2].getString();
 
-				Node node = view.insert(index, icon, text);
-				int nodeIndex = view.indexOf(node);
+				int nodeIndex = view.Insert(index, icon, text);
 				sandbox.push(new FunctionArgument(nodeIndex));
 			});
 
@@ -541,10 +540,8 @@ namespace BrivoZo.Exec
 				bool expanded = arguments[4].getBool();
 
 				// The parent comes first, then the position among that parent's children. The
-				// index returned is the tree-wide one from indexOf, not the position that was
-				// passed in.
-				Node node = view.insert(view.get(parent), index, icon, text, expanded);
-				int nodeIndex = view.indexOf(node);
+				// id returned is the new node's, not the position that was passed in.
+				int nodeIndex = view.Insert(parent, index, icon, text, expanded);
 				sandbox.push(new FunctionArgument(nodeIndex));
 			});
 
@@ -555,9 +552,7 @@ namespace BrivoZo.Exec
 
 				int index = arguments[0].getInt();
 
-				// The index is turned back into a Node before removal, so a stale index removes
-				// whatever node now holds that position.
-				view.remove(view.get(index));
+				view.Remove(index);
 			});
 
 			addMethod(treeViewClass, "ShowIcons", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -565,7 +560,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				TreeView view = sandbox.getTreeView(id);
 
-				view.showIcons();
+				view.ShowIcons();
 			});
 		}
 
@@ -583,7 +578,8 @@ namespace BrivoZo.Exec
 				int id = arguments[2].getId();
 				Widget widget = sandbox.getWidget(id);
 
-				WidgetView view = new WidgetView(width, height, widget);
+				WidgetView view = (WidgetView)sandbox.getView(arguments["this"].getId());
+				view.Constructor(width, height, widget);
 				int viewId = sandbox.addView(view);
 
 				sandbox.View.childAdd(view);
@@ -599,9 +595,9 @@ namespace BrivoZo.Exec
 				int id = arguments[4].getId();
 				Widget widget = sandbox.getWidget(id);
 
-				WidgetView view = new WidgetView(x, y, width, height, widget);
-				// The position overload still goes through addView and childAdd. The x and y
-				// values are given to WidgetView and are not used here.
+				WidgetView view = (WidgetView)sandbox.getView(arguments["this"].getId());
+				// WidgetView takes the four as its size and its document's size (a scroll view).
+				view.Constructor(x, y, width, height, widget);
 				int viewId = sandbox.addView(view);
 
 				sandbox.View.childAdd(view);
@@ -670,7 +666,7 @@ namespace BrivoZo.Exec
 		void bindTabPage()
 		{
 			LiquidClass tabPageClass = sandbox.ClassPool.Find("TabPage", 0);
-			sandbox.ClassPool.Extends(tabPageClass, LiquidClass.Label);
+			sandbox.ClassPool.Extends(tabPageClass, LiquidClass.Control);
 		}
 
 		// Screen
@@ -693,7 +689,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				kit.activate();
+				kit.Activate();
 			});
 
 			addMethod(windowKitClass, "Close", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -701,7 +697,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				kit.close();
+				kit.Close();
 			});
 
 			// This overload passes an int through to close. The no-argument Close leaves that
@@ -713,7 +709,7 @@ namespace BrivoZo.Exec
 
 				int i = arguments[0].getInt();
 
-				kit.close(i);
+				kit.Close(i);
 			});
 
 			addMethod(windowKitClass, "Deactivate", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -721,7 +717,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				kit.deactivate();
+				kit.Deactivate();
 			});
 
 			// Reads an int held by the kit, presumably the value passed to Close(int) or set by a
@@ -731,7 +727,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				int returnValue = kit.getReturnValue();
+				int returnValue = kit.ReturnValue;
 				sandbox.push(new FunctionArgument(returnValue));
 			});
 
@@ -740,7 +736,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				int state = kit.getState();
+				int state = (int)kit.State;
 				sandbox.push(new FunctionArgument(state));
 			});
 
@@ -749,7 +745,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				int style = kit.getStyle();
+				int style = (int)kit.WindowKitFlags;
 				sandbox.push(new FunctionArgument(style));
 			});
 
@@ -758,7 +754,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				string title = kit.getTitle();
+				string title = kit.Title;
 				sandbox.push(new FunctionArgument(title));
 			});
 
@@ -767,7 +763,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				bool isActive = kit.isActive();
+				bool isActive = kit.IsActive;
 				sandbox.push(new FunctionArgument(isActive));
 			});
 
@@ -776,7 +772,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				bool isClosed = kit.isClosed();
+				bool isClosed = kit.IsClosed;
 				sandbox.push(new FunctionArgument(isClosed));
 			});
 
@@ -785,7 +781,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				bool isOpen = kit.isOpen();
+				bool isOpen = kit.IsOpen;
 				sandbox.push(new FunctionArgument(isOpen));
 			});
 
@@ -794,7 +790,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				kit.minimize();
+				kit.Minimize();
 			});
 
 			addMethod(windowKitClass, "Open", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -802,7 +798,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				kit.open();
+				kit.Open();
 			});
 
 			addMethod(windowKitClass, "Restore", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -810,7 +806,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				kit.restore();
+				kit.Restore();
 			});
 		}
 
@@ -821,23 +817,17 @@ namespace BrivoZo.Exec
 			LiquidClass windowClass = sandbox.ClassPool.Find("Window", 0);
 			sandbox.ClassPool.Extends(windowClass, LiquidClass.WindowKit);
 
-			// All three Window constructors share the same steps: build the window, addWindow,
-			// wrap the id, and push the object.
+			// All three Window constructors share the same steps: build the window and addWindow.
 			addMethod(windowClass, "Constructor", "(string,View)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
 			{
 				string title = arguments[0].getString();
 				int mainViewID = arguments[1].getId();
 
-				Window window = new Window(title, sandbox.getView(mainViewID));
+				Window window = sandbox.getWindow(arguments["this"].getId());
+				window.Constructor(title, sandbox.getView(mainViewID), WindowKitBitFlag.Default, WindowBitFlag.Default, false);
 
 				int windowId = sandbox.addWindow(window);
-				// Window constructors push a fresh LiquidObject carrying the window id, while the
-				// view constructors push nothing and instead make the new view the current
-				// sandbox.View. Window code therefore has to hand the id back to the script
-				// explicitly.
-				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("Window", 0));
-				windowObject.setId(windowId);
-				sandbox.push(windowObject);
+				// Unlike the view constructors, a window does not become the current sandbox.View.
 			});
 
 			addMethod(windowClass, "Constructor", "(string,View,bool)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -846,12 +836,10 @@ namespace BrivoZo.Exec
 				int mainViewID = arguments[1].getId();
 				bool modal = arguments[2].getBool();
 
-				Window window = new Window(title, sandbox.getView(mainViewID), modal);
+				Window window = sandbox.getWindow(arguments["this"].getId());
+				window.Constructor(title, sandbox.getView(mainViewID), WindowKitBitFlag.Default, WindowBitFlag.Default, false);
 
 				int windowId = sandbox.addWindow(window);
-				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("Window", 0));
-				windowObject.setId(windowId);
-				sandbox.push(windowObject);
 			});
 
 			addMethod(windowClass, "Constructor", "(string,View,int,int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -861,12 +849,11 @@ namespace BrivoZo.Exec
 				int width = arguments[2].getInt();
 				int height = arguments[3].getInt();
 
-				Window window = new Window(title, sandbox.getView(mainViewID), width, height);
+				Window window = sandbox.getWindow(arguments["this"].getId());
+				window.Constructor(title, sandbox.getView(mainViewID), WindowKitBitFlag.Default, WindowBitFlag.Default, false);
+				window.ResizeWindow(width, height, true);
 
 				int windowId = sandbox.addWindow(window);
-				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("Window", 0));
-				windowObject.setId(windowId);
-				sandbox.push(windowObject);
 			});
 
 			addMethod(windowClass, "GetHeight", "()", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -874,7 +861,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				Window window = sandbox.getWindow(id);
 
-				int height = window.getHeight();
+				int height = window.WindowHeight;
 				sandbox.push(new FunctionArgument(height));
 			});
 
@@ -883,16 +870,8 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				Window window = sandbox.getWindow(id);
 
-				// The main view is looked up by reference to find its existing id, so no second
-				// registration is made. The returned object is typed as plain View whatever the
-				// view's real class is.
-				int viewId = sandbox.getViewIndex(window.getMainView());
-
-				// A new script object is created on every call, so two GetView calls return
-				// different objects that share the same id.
-				LiquidObject viewObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("View", 0));
-				viewObject.setId(viewId);
-				sandbox.push(viewObject);
+				// The main view itself is handed on, as a new reference.
+				sandbox.push(window.View);
 			});
 
 			addMethod(windowClass, "GetWidth", "()", LiquidClass.Int, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -900,7 +879,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				Window window = sandbox.getWindow(id);
 
-				int width = window.getWidth();
+				int width = window.WindowWidth;
 				sandbox.push(new FunctionArgument(width));
 			});
 
@@ -909,7 +888,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				Window window = sandbox.getWindow(id);
 
-				window.maximize();
+				window.Maximize();
 			});
 
 			addMethod(windowClass, "MinMax", "(bool)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -918,7 +897,7 @@ namespace BrivoZo.Exec
 				Window window = sandbox.getWindow(id);
 
 				bool minmax = arguments[0].getBool();
-				window.minMax(minmax);
+				window.MinMax(minmax);
 			});
 
 			// This is registered as virtual, so a script class deriving from Window can override
@@ -928,7 +907,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				Window window = sandbox.getWindow(id);
 
-				window.positionControls();
+				window.PositionControls();
 			});
 
 			addMethod(windowClass, "Resizable", "(bool)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -937,7 +916,7 @@ namespace BrivoZo.Exec
 				Window window = sandbox.getWindow(id);
 
 				bool resizable = arguments[0].getBool();
-				window.resizable(resizable);
+				window.Resizable(resizable);
 			});
 
 			addMethod(windowClass, "ResizeWindow", "(int,int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -948,7 +927,7 @@ namespace BrivoZo.Exec
 				int width = arguments[0].getInt();
 				int height = arguments[1].getInt();
 
-				window.resizeWindow(width, height);
+				window.ResizeWindow(width, height, true);
 			});
 
 			addMethod(windowClass, "RestoreDown", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -956,7 +935,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				Window window = sandbox.getWindow(id);
 
-				window.restoreDown();
+				window.RestoreDown();
 			});
 
 			addMethod(windowClass, "SetMaxSize", "(int,int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -967,7 +946,7 @@ namespace BrivoZo.Exec
 				int width = arguments[0].getInt();
 				int height = arguments[1].getInt();
 
-				window.setMaxSize(width, height);
+				window.SetMaxSize(width, height);
 			});
 
 			addMethod(windowClass, "SetMinSize", "(int,int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -978,7 +957,7 @@ namespace BrivoZo.Exec
 				int width = arguments[0].getInt();
 				int height = arguments[1].getInt();
 
-				window.setMinSize(width, height);
+				window.SetMinSize(width, height);
 			});
 
 			addMethod(windowClass, "SetTitleBarColor", "(color)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -988,8 +967,7 @@ namespace BrivoZo.Exec
 
 				Color color = arguments[0].getColor();
 
-				// Color wraps the value, and the window takes the unwrapped Value.
-				window.setTitleBarColor(color.Value);
+				window.SetTitleBarColor(color);
 			});
 
 			addMethod(windowClass, "SetTitleBarColor", "(color,color,color)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -1002,7 +980,7 @@ namespace BrivoZo.Exec
 				Color color3 = arguments[2].getColor();
 
 				// The three colors are forwarded in argument order.
-				window.setTitleBarColor(color1.Value, color2.Value, color3.Value);
+				window.SetTitleBarColor(color1, color2, color3);
 			});
 
 			addMethod(windowClass, "UnlimitedMaxSize", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -1012,7 +990,7 @@ namespace BrivoZo.Exec
 
 				// Int32.MaxValue in both dimensions serves as the no-limit bound, so any size a
 				// script later passes to ResizeWindow stays under the maximum.
-				window.setMaxSize(Int32.MaxValue, Int32.MaxValue);
+				window.SetMaxSize(Int32.MaxValue, Int32.MaxValue);
 			});
 		}
 
@@ -1030,14 +1008,12 @@ namespace BrivoZo.Exec
 				int icon = arguments[2].getInt();
 				int buttons = arguments[3].getInt();
 
-				MessageBox window = new MessageBox(title, message, icon, buttons);
+				MessageBox window = (MessageBox)sandbox.getWindow(arguments["this"].getId());
+				window.Constructor(message, title, (MessageBoxButtons)buttons, (MessageBoxIcon)icon, 1);
 
 				int windowId = sandbox.addWindow(window);
 				// The script object is created from the MessageBox class, so the script sees it as
 				// a MessageBox and also gets the inherited Window methods.
-				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("MessageBox", 0));
-				windowObject.setId(windowId);
-				sandbox.push(windowObject);
 			});
 		}
 
@@ -1054,12 +1030,10 @@ namespace BrivoZo.Exec
 				string message = arguments[1].getString();
 				string prefill = arguments[2].getString();
 
-				InputBox window = new InputBox(title, message, prefill);
+				InputBox window = (InputBox)sandbox.getWindow(arguments["this"].getId());
+				window.Constructor(message, title, prefill);
 
 				int windowId = sandbox.addWindow(window);
-				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("InputBox", 0));
-				windowObject.setId(windowId);
-				sandbox.push(windowObject);
 			});
 
 			addMethod(inputBoxClass, "GetInput", "()", LiquidClass.String, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -1069,7 +1043,7 @@ namespace BrivoZo.Exec
 				// id throws InvalidCastException.
 				InputBox window = (InputBox)sandbox.getWindow(id);
 
-				string input = window.getInput();
+				string input = window.GetInput();
 				sandbox.push(new FunctionArgument(input));
 			});
 		}
@@ -1084,12 +1058,10 @@ namespace BrivoZo.Exec
 			// FindBox and ReplaceBox take no arguments and are registered like any other window.
 			addMethod(findBoxClass, "Constructor", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
 			{
-				FindBox window = new FindBox();
+				FindBox window = (FindBox)sandbox.getWindow(arguments["this"].getId());
+				window.Constructor("");
 
 				int windowId = sandbox.addWindow(window);
-				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("FindBox", 0));
-				windowObject.setId(windowId);
-				sandbox.push(windowObject);
 			});
 
 			addMethod(findBoxClass, "GetInput", "()", LiquidClass.String, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -1098,7 +1070,7 @@ namespace BrivoZo.Exec
 				// The cast requires a FindBox under this id.
 				FindBox window = (FindBox)sandbox.getWindow(id);
 
-				string input = window.getInput();
+				string input = window.GetInput();
 				sandbox.push(new FunctionArgument(input));
 			});
 		}
@@ -1112,12 +1084,10 @@ namespace BrivoZo.Exec
 
 			addMethod(replaceBoxClass, "Constructor", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
 			{
-				ReplaceBox window = new ReplaceBox();
+				ReplaceBox window = (ReplaceBox)sandbox.getWindow(arguments["this"].getId());
+				window.Constructor("", "");
 
 				int windowId = sandbox.addWindow(window);
-				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("ReplaceBox", 0));
-				windowObject.setId(windowId);
-				sandbox.push(windowObject);
 			});
 
 			addMethod(replaceBoxClass, "GetInput", "()", LiquidClass.String, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -1126,7 +1096,7 @@ namespace BrivoZo.Exec
 				// The cast requires a ReplaceBox under this id.
 				ReplaceBox window = (ReplaceBox)sandbox.getWindow(id);
 
-				string input = window.getInput();
+				string input = window.GetInput();
 				sandbox.push(new FunctionArgument(input));
 			});
 		}
@@ -1144,12 +1114,11 @@ namespace BrivoZo.Exec
 				string path = arguments[1].getString();
 				string filter = arguments[2].getString();
 
-				FilePicker window = new FilePicker(title, path, filter);
+				FilePicker window = (FilePicker)sandbox.getWindow(arguments["this"].getId());
+				// The third string is the caption of the picker's confirming button.
+				window.Constructor(path, title, filter);
 
 				int windowId = sandbox.addWindow(window);
-				LiquidObject windowObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("FilePicker", 0));
-				windowObject.setId(windowId);
-				sandbox.push(windowObject);
 			});
 
 			addMethod(filePickerClass, "GetPath", "()", LiquidClass.String, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -1158,7 +1127,7 @@ namespace BrivoZo.Exec
 				// The cast requires a FilePicker under this id.
 				FilePicker window = (FilePicker)sandbox.getWindow(id);
 
-				string path = window.getPath();
+				string path = window.GetPath();
 				sandbox.push(new FunctionArgument(path));
 			});
 		}
@@ -1188,13 +1157,11 @@ namespace BrivoZo.Exec
 			{
 				string label = arguments[0].getString();
 
-				Menu menu = new Menu(label);
+				Menu menu = sandbox.getMenu(arguments["this"].getId());
+				menu.Constructor(label);
 
 				// This is the menu id from addMenu, despite the variable name.
 				int window = sandbox.addMenu(menu);
-				LiquidObject menuObject = sandbox.ObjectPool.New(sandbox.ClassPool.Find("Menu", 0));
-				menuObject.setId(window);
-				sandbox.push(menuObject);
 			});
 
 			addMethod(menuClass, "AddItem", "(int,string,string)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -1206,9 +1173,9 @@ namespace BrivoZo.Exec
 				string label = arguments[1].getString();
 				string shortcut = arguments[2].getString();
 
-				// Every item is wired to LiquidStandard.eventChanged. subId is what tells the
-				// items apart once that event fires.
-				menu.addItem(subId, label, LiquidStandard.eventChanged, shortcut);
+				// Every item sends the process a "changed" message. subId, its data, is what tells
+				// the items apart once that message arrives.
+				menu.AddMenuItem(MenuState.Enabled, 0, label, "changed", subId.ToString());
 			});
 
 			addMethod(menuClass, "AddSeparator", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -1216,7 +1183,7 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				Menu menu = sandbox.getMenu(id);
 
-				menu.addSeparator();
+				menu.AddMenuItem(MenuState.Separator, 0, "", "", "");
 			});
 		}
 

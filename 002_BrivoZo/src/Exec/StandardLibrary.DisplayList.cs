@@ -1,5 +1,6 @@
 using System;
 using OpenTK.Graphics.OpenGL;
+using BrivoZo.Liquid;
 
 namespace BrivoZo.Exec
 {
@@ -8,15 +9,16 @@ namespace BrivoZo.Exec
 		private void bindDisplayList() {
 			LiquidClass lc;
 		
-			// Binds DisplayList. Drawing calls queue closures with AddCommand and draw nothing
-			// now; they run later from Compile or Draw.
+			// Binds DisplayList. Drawing calls go through AddCommand, which records them, and draw
+			// nothing now; the list draws from DrawList.
 			lc = sandbox.ClassPool.Find("DisplayList");
 			sandbox.ClassPool.Extends(lc, LiquidClass.Object);
 		
 			addMethod(lc, "Constructor", "()", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList)data[0];
-				// Every list starts with a mipmap generation on the bound 2D texture, queued as
-				// its first command.
+				// Every list starts with a mipmap generation on the bound 2D texture, run as its
+				// first command.
+				s.Constructor();
 				s.AddCommand(() => {
 					GL.GenerateMipmap(GenerateMipmapTarget.Texture2D);
 				});
@@ -79,7 +81,7 @@ namespace BrivoZo.Exec
 			addMethod(lc, "DrawList", "()", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList)data[0];
 				
-				s.Draw();
+				s.DrawList();
 			});
 		
 			addMethod(lc, "Ellipse", "(int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
@@ -145,9 +147,8 @@ namespace BrivoZo.Exec
 				var p2 = (string)data[3];
 			
 				s.AddCommand(() => {
-					// s.font is read when the command runs, not when it is queued, so a SetFont
-					// made after queueing changes the font used.
-					RenderHelper.print(s.context, s.font, p0, p1, p2);
+					// s.Font is read when the command runs.
+					RenderHelper.print(s.context, s.Font, p0, p1, p2);
 				});
 			});
 		
@@ -160,7 +161,7 @@ namespace BrivoZo.Exec
 				var p4 = (int)data[5];
 			
 				s.AddCommand(() => {
-					RenderHelper.print(s.context, s.font, p0, p1, p2, p3, p4);
+					RenderHelper.print(s.context, s.Font, p0, p1, p2, p3, p4);
 				});
 			});
 		
@@ -194,7 +195,7 @@ namespace BrivoZo.Exec
 				// Font and tileset changes are not queued; they are set at once under the lock, so
 				// they affect queued commands that run after them.
 				s.context.WaitUnlock();
-				s.font = f;
+				s.SetFont(f);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -202,7 +203,7 @@ namespace BrivoZo.Exec
 				var s = (DisplayList)data[0];
 				var t = (TileSet)data[1];
 				s.context.WaitUnlock();
-				s.tileset = t;
+				s.SetTileSet(t);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -224,8 +225,8 @@ namespace BrivoZo.Exec
 				var p2 = (int)data[3];
 			
 				s.AddCommand(() => {
-					// s.tileset is read when the command runs, like s.font in Print.
-					RenderHelper.tile(s.context, s.tileset, p0, p1, p2);
+					// s.TileSet is read when the command runs, like s.Font in Print.
+					RenderHelper.tile(s.context, s.TileSet, p0, p1, p2);
 				});
 			});
 		
@@ -236,7 +237,7 @@ namespace BrivoZo.Exec
 				var p2 = (string)data[3];
 			
 				s.AddCommand(() => {
-					RenderHelper.tiles(s.context, s.tileset, p0, p1, p2);
+					RenderHelper.tiles(s.context, s.TileSet, p0, p1, p2);
 				});
 			});
 		

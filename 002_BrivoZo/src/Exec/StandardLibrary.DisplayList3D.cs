@@ -1,5 +1,6 @@
 using System;
 using OpenTK.Graphics.OpenGL;
+using BrivoZo.Liquid;
 
 namespace BrivoZo.Exec
 {
@@ -15,7 +16,8 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "Constructor", "()", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList3D)data[0];
-				// The first queued command is a mipmap generation, as in DisplayList.
+				// The first command is a mipmap generation, as in DisplayList.
+				s.Constructor();
 				s.AddCommand(() => {
 					GL.GenerateMipmap(GenerateMipmapTarget.Texture2D);
 				});
@@ -87,7 +89,7 @@ namespace BrivoZo.Exec
 			addMethod(lc, "DrawList", "()", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList3D)data[0];
 				
-				s.Draw();
+				s.DrawList();
 			});
 		
 			addMethod(lc, "End", "()", LiquidClass.None, LiquidClass.None, data => {

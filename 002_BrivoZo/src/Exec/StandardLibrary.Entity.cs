@@ -1,5 +1,6 @@
 using System;
 using OpenTK.Graphics.OpenGL;
+using BrivoZo.Liquid;
 
 namespace BrivoZo.Exec
 {
@@ -15,9 +16,9 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "Constructor", "()", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Entity)data[0];
-				// An empty lock pair: construction just waits for any draw in progress to finish.
+				// Construction waits for any draw in progress to finish.
 				s.context.WaitUnlock();
-
+				s.Constructor();
 				s.context.SignalUnlock(false);
 			});
 

@@ -1,5 +1,6 @@
 using System;
 using OpenTK.Graphics.OpenGL;
+using BrivoZo.Liquid;
 
 namespace BrivoZo.Exec
 {
@@ -12,13 +13,12 @@ namespace BrivoZo.Exec
 			sandbox.ClassPool.Extends(lc, LiquidClass.Object);
 			addMethod(lc, "GetHeight", "()", LiquidClass.Int, LiquidClass.None, data => {
 				var s = (Framebuffer)data[0];
-				// Height and width each call Allocate and read the result; neither takes the
-				// context lock.
-				return new LInt(s.Allocate().Height);
+				// Height and width read the framebuffer's size; neither takes the context lock.
+				return new LInt(s.Height);
 			});
 			addMethod(lc, "GetWidth", "()", LiquidClass.Int, LiquidClass.None, data => {
 				var s = (Framebuffer)data[0];
-				return new LInt(s.Allocate().Width);
+				return new LInt(s.Width);
 			});
 		
 		}

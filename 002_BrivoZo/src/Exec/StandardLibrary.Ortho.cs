@@ -1,5 +1,6 @@
 using System;
 using OpenTK.Graphics.OpenGL;
+using BrivoZo.Liquid;
 
 namespace BrivoZo.Exec
 {
@@ -118,24 +119,24 @@ namespace BrivoZo.Exec
 			addMethod(lc, "GetFont", "()", LiquidClass.Font, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
 				// Returns the stored reference; no lock is taken because nothing is drawn.
-				return s.font;
+				return s.Font;
 			});
 		
 			addMethod(lc, "GetInk", "()", LiquidClass.Color, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				return s.ink;
+				return s.Ink;
 			});
 		
 			addMethod(lc, "GetTileSet", "()", LiquidClass.TileSet, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				return s.tileset;
+				return s.TileSet;
 			});
 		
 			addMethod(lc, "Ink", "(color)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
 				// Ink is stored on the Ortho object and is applied only by later drawing calls,
 				// not here.
-				s.ink = (LColor)data[1];
+				s.Ink = (LColor)data[1];
 				
 				// Locks and immediately unlocks with no drawing in between, so the call waits for
 				// any draw in progress to finish before returning.
@@ -206,9 +207,9 @@ namespace BrivoZo.Exec
 				var p2 = (string)data[3];
 			
 				s.context.WaitUnlock();
-				// Uses the font last set through SetFont; the text is drawn with s.font as it is
+				// Uses the font last set through SetFont; the text is drawn with s.Font as it is
 				// at the moment of the call.
-				RenderHelper.print(s.context, s.font, p0, p1, p2);
+				RenderHelper.print(s.context, s.Font, p0, p1, p2);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -221,7 +222,7 @@ namespace BrivoZo.Exec
 				var p4 = (int)data[5];
 			
 				s.context.WaitUnlock();
-				RenderHelper.print(s.context, s.font, p0, p1, p2, p3, p4);
+				RenderHelper.print(s.context, s.Font, p0, p1, p2, p3, p4);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -363,7 +364,7 @@ namespace BrivoZo.Exec
 				var f = (Font)data[1];
 				// The font is assigned before the lock is taken, so a draw already holding the
 				// lock may see the new font partway through.
-				s.font = f;
+				s.SetFont(f);
 				
 				s.context.WaitUnlock();
 				s.context.SignalUnlock(false);
@@ -372,7 +373,7 @@ namespace BrivoZo.Exec
 			addMethod(lc, "SetTileSet", "(TileSet)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
 				var t = (TileSet)data[1];
-				s.tileset = t;
+				s.SetTileSet(t);
 				
 				s.context.WaitUnlock();
 				s.context.SignalUnlock(false);
@@ -396,8 +397,8 @@ namespace BrivoZo.Exec
 				var p2 = (int)data[3];
 			
 				s.context.WaitUnlock();
-				// Tile and Tiles read s.tileset when called, so SetTileSet must come first.
-				RenderHelper.tile(s.context, s.tileset, p0, p1, p2);
+				// Tile and Tiles read s.TileSet when called, so SetTileSet must come first.
+				RenderHelper.tile(s.context, s.TileSet, p0, p1, p2);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -408,7 +409,7 @@ namespace BrivoZo.Exec
 				var p2 = (string)data[3];
 			
 				s.context.WaitUnlock();
-				RenderHelper.tiles(s.context, s.tileset, p0, p1, p2);
+				RenderHelper.tiles(s.context, s.TileSet, p0, p1, p2);
 				s.context.SignalUnlock(false);
 			});
 		

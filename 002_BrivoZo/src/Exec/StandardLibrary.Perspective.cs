@@ -1,5 +1,6 @@
 using System;
 using OpenTK.Graphics.OpenGL;
+using BrivoZo.Liquid;
 
 namespace BrivoZo.Exec
 {
@@ -30,10 +31,10 @@ namespace BrivoZo.Exec
 				s.context.WaitUnlock();
 				// A null image unbinds the current texture instead of binding one.
 				if(mode != null) {
-					mode.Bind();
+					s.BindTexture(mode);
 				}
 				else {
-					Raster.UnbindTexture();
+					s.UnbindTexture();
 				}
 				s.context.SignalUnlock(false);
 			});
@@ -181,14 +182,13 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "Rotate", "(double,double,double)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Perspective)data[0];
-				var angle = (double)data[1];
-				var x = (double)data[2];
-				var y = (double)data[3];
-				var z = (double)data[4];
+				var x = (double)data[1];
+				var y = (double)data[2];
+				var z = (double)data[3];
 				
 				s.context.WaitUnlock();
-				// The rotation axis comes from the script, so (0,0,0) gives no usable axis.
-				s.context.Rotate((float)angle, (float)x, (float)y, (float)z);
+				// Degrees about the x, then the y, then the z axis.
+				s.context.Rotate((float)x, (float)y, (float)z);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -228,7 +228,7 @@ namespace BrivoZo.Exec
 			addMethod(lc, "UnbindTexture", "()", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Perspective)data[0];
 				s.context.WaitUnlock();
-				Raster.UnbindTexture();
+				s.UnbindTexture();
 				s.context.SignalUnlock(false);
 			});
 		

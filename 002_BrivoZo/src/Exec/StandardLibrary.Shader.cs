@@ -1,5 +1,6 @@
 using System;
 using OpenTK.Graphics.OpenGL;
+using BrivoZo.Liquid;
 
 namespace BrivoZo.Exec
 {
@@ -17,9 +18,8 @@ namespace BrivoZo.Exec
 				var fc = (string)data[1];
 				
 				s.context.WaitUnlock();
-				// The one-argument form sets only fragment source and leaves vert_string
-				// unchanged.
-				s.frag_string = fc;
+				// The one-argument form loads only a fragment shader.
+				s.Constructor(fc);
 				s.context.SignalUnlock(false);
 			});
 			
@@ -29,8 +29,7 @@ namespace BrivoZo.Exec
 				var vc = (string)data[2];
 				
 				s.context.WaitUnlock();
-				s.frag_string = fc;
-				s.vert_string = vc;
+				s.Constructor(vc, fc);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -38,17 +37,17 @@ namespace BrivoZo.Exec
 				var name = (string)data[0];
 				// Static function: builds names by appending ".frag" and ".vert" to the given
 				// name, so "glow" gives "glow.frag" and "glow.vert".
-				return new Shader(name + ".frag", name + ".vert");
+				return sandbox.ObjectFactory.NewShader(name + ".vert", name + ".frag", caller.ThisId).ThisId;
 			});
 		
 			addMethod(lc, "GetFragmentCode", "()", LiquidClass.String, LiquidClass.None, data => {
 				var s = (Shader)data[0];
-				return new LString(s.frag_string);
+				return new LString(s.FragmentCode);
 			});
 			
 			addMethod(lc, "GetVertexCode", "()", LiquidClass.String, LiquidClass.None, data => {
 				var s = (Shader)data[0];
-				return new LString(s.vert_string);
+				return new LString(s.VertexCode);
 			});
 		
 		} // finished binding "Shader"

@@ -2,6 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using Bitmap = BrivoZo.Liquid.Bitmap;
+using DirectoryProxy = System.IO.Directory;
+using FileProxy = System.IO.File;
+using Image = BrivoZo.Liquid.Image;
+using IntColor = System.UInt32;
+using MessageProxy = BrivoZo.Liquid.Message;
+using Process = BrivoZo.Liquid.Process;
+using Shader = BrivoZo.Liquid.Shader;
 
 namespace BrivoZo.Exec
 {
@@ -66,7 +74,7 @@ namespace BrivoZo.Exec
             {
                 String v0 = p.HeapGetString(2);
 
-                p.Error(v0);
+                p.ErrorOut(v0);
             });
 
             addMethod(liquidClass, "ExitCode", "()", LiquidClass.Int, LiquidClass.None, (Process p) =>
@@ -80,7 +88,7 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "GetCommandLine", "()", LiquidClass.CommandLine, LiquidClass.None, (Process p) =>
             {
-                p.HeapSetString(2, Environment.CommandLine);
+                p.HeapSetString(2, p.CommandLine);
             });
 
             addMethod(liquidClass, "GetCurrentDirectory", "()", LiquidClass.String, LiquidClass.None, (Process p) =>
@@ -201,8 +209,8 @@ namespace BrivoZo.Exec
             addMethod(liquidClass, "IsDone", "(Process)", LiquidClass.Bool, LiquidClass.None, (Process p) =>
             {
                 int n = p.HeapGetInt(2);
-                Process p0 = sandbox.AsyncPool[n];
-                p.HeapSetBool(3, p0.IsDone());
+                Process p0 = (Process)sandbox.ObjectPool[n];
+                p.HeapSetBool(2, p0.IsFinished);
             });
 
             addMethod(liquidClass, "Launch", "()", LiquidClass.None, LiquidClass.None, (Process p) =>
@@ -210,7 +218,7 @@ namespace BrivoZo.Exec
                 OnLanch fun = (OnLanch)p.Find("OnLaunch");
                 if (fun != null)
                 {
-                    fun(p, Global.AppArguments);
+                    fun(p, p.Arguments);
                 }
             });
 
@@ -235,7 +243,7 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "OpenBasicInterpreter", "()", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                p.Warning("OpenBasic is deprecated. Use football instead!");
+                p.ErrorOut("OpenBasic is deprecated. Use football instead!");
             });
 
             addMethod(liquidClass, "OpenShell", "()", LiquidClass.None, LiquidClass.None, (Process p) =>
@@ -252,7 +260,7 @@ namespace BrivoZo.Exec
                 OnPipeOpen fun = (OnPipeOpen)p.Find("OnPipeOpen");
                 if (fun != null)
                 {
-                    p.HeapSetInt(2, fun(p, p.HeapGetInt(3), p.HeapGetInt(4)));
+                    p.HeapSetInt(2, fun(p, p.HeapGetInt(2), p.HeapGetInt(3)));
                 }
             });
 
@@ -260,7 +268,7 @@ namespace BrivoZo.Exec
             {
                 String v0 = p.HeapGetString(2);
 
-                p.Error(v0);
+                p.RaiseError(ErrorCode.InternalError, v0);
             });
 
             addMethod(liquidClass, "ReadErrorStream", "()", LiquidClass.String, LiquidClass.None, (Process p) =>
@@ -405,11 +413,11 @@ namespace BrivoZo.Exec
                 LiquidClass resultClass = p.ClassPool.Find(LiquidClass.List);
 
                 List<string> list = new List<string>();
-                foreach (var item in sandbox.AsyncPool)
+                foreach (var item in sandbox.Processes)
                 {
                     if (item != null)
                     {
-                        list.Add(item.UID);
+                        list.Add(item.Name);
                     }
                 }
 
@@ -623,7 +631,7 @@ namespace BrivoZo.Exec
                 if (fun != null)
                 {
                     int n = p.HeapGetInt(2);
-                    fun(p);
+                    fun(p, n);
                 }
             });
 
@@ -705,7 +713,7 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "Evolve", "()", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                p.HasErrors = false;
+                p.ClearError();
                 int i = 0;
                 while (p.Evolve())
                 {
@@ -724,7 +732,7 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "EvolveOnce", "()", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                p.HasErrors = false;
+                p.ClearError();
                 p.Evolve();
                 p.UpdateGarbageNotice();
                 while (p.HeapGarbageCollector())
@@ -831,6 +839,7 @@ namespace BrivoZo.Exec
                 OnBackgroundImage fun = (OnBackgroundImage)p.Find("OnBackgroundImage");
                 if (fun != null)
                 {
+                    fun(p, p.HeapGetInt(2), 0);
                 }
             });
 
@@ -839,6 +848,7 @@ namespace BrivoZo.Exec
                 OnBackgroundImage fun = (OnBackgroundImage)p.Find("OnBackgroundImage");
                 if (fun != null)
                 {
+                    fun(p, p.HeapGetInt(2), p.HeapGetInt(3));
                 }
             });
 
@@ -847,6 +857,7 @@ namespace BrivoZo.Exec
                 OnBackgroundShader fun = (OnBackgroundShader)p.Find("OnBackgroundShader");
                 if (fun != null)
                 {
+                    fun(p, p.HeapGetInt(2));
                 }
             });
 
@@ -1037,7 +1048,7 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "Evolve", "()", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                p.HasErrors = false;
+                p.ClearError();
                 int i = 0;
                 while (p.Evolve())
                 {
@@ -1056,7 +1067,7 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "EvolveOnce", "()", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                p.HasErrors = false;
+                p.ClearError();
                 p.Evolve();
                 p.UpdateGarbageNotice();
                 while (p.HeapGarbageCollector())

@@ -233,9 +233,9 @@ namespace BrivoZo.Liquid {
 
 			// Check for path
 			if (path != "") {
-				// Load and run
+				// Load, and run from the interpreter's loop, which reports the program's errors
 				load(path, false, true);
-				run();
+				runFlag = true;
 			}
 
 		}

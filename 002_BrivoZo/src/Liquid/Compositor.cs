@@ -330,7 +330,7 @@ namespace BrivoZo.Liquid
 
 					// The process manager is skipped here and drawn after the loop, so its window
 					// always lands above every other applet window.
-					if (appletKit != null && appletKit != processManager)  // Composite all applets and kits except processManager
+					if (appletKit != null && appletKit != processManager && appletKit != Program.Exec.BasicInterpreter)  // Composite all applets and kits except processManager and the boot interpreter
 					{
 						windowKit.VRender(windowKit.LiquidClass, ortho);
 
@@ -522,7 +522,22 @@ namespace BrivoZo.Liquid
 		public void Composite()
 		{
 			this.refresh();
-			this.compositeBasicInterpreter();
+			// The boot interpreter's sandbox shows its BasicView; any other its background and
+			// screens. Windows, error reports and the switcher go over either.
+			if (sandbox == Program.Exec.Home && Program.Exec.BasicInterpreter != null)
+			{
+				this.compositeBasicInterpreter();
+				sandboxFramebuffer.Ortho.PushMatrix();
+				sandboxFramebuffer.Ortho.Translate(0, Program.Header);
+			}
+			else
+			{
+				compositeBegin(0xFF000000);
+				if (signalLost) compositeSignalLost(); else compositeScreens();
+			}
+			compositeWindows();
+			compositeErrorReports();
+			compositeEnd();
 		}
 
 		public SandboxFramebuffer SandboxFramebuffer { get { return sandboxFramebuffer; } }

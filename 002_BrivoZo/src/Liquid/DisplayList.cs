@@ -82,6 +82,15 @@ namespace BrivoZo.Liquid
 			}
 		}
 
+		public Font Font => font;
+
+		public TileSet TileSet => tileSet;
+
+		/// <summary>
+		/// The render context the GL registrations draw through; what is drawn through it is recorded.
+		/// </summary>
+		public Exec.GLContext context => new Exec.GLContext(this);
+
 		public DisplayList(Exec.Sandbox sandbox, int id)
 		: base(sandbox, id)
 		{
@@ -950,6 +959,15 @@ namespace BrivoZo.Liquid
 		public void ClipEnd()
 		{
 			clipEnd();
+		}
+
+		/// <summary>
+		/// A command draws through the context, which comes back to this list's own methods, so its
+		/// drawing is recorded now and drawn with the list.
+		/// </summary>
+		public void AddCommand(Action command)
+		{
+			command();
 		}
 
 		public void Compile()

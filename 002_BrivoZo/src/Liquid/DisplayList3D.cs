@@ -52,6 +52,11 @@ namespace BrivoZo.Liquid
 
         protected List<Image> images;
 
+        /// <summary>
+        /// The render context the GL registrations draw through; what is drawn through it is recorded.
+        /// </summary>
+        public GLContext context => new GLContext(this);
+
         public DisplayList3D(Sandbox sandbox, int id) : base(sandbox, id) { }
 
         public override string Inspect()
@@ -301,6 +306,15 @@ namespace BrivoZo.Liquid
 
             // count holds the vertices added since the last End, so it restarts for the next run.
             this.count = 0;
+        }
+
+        /// <summary>
+        /// A command draws through the context, which comes back to this list's own methods, so its
+        /// drawing is recorded now and drawn with the list.
+        /// </summary>
+        public void AddCommand(System.Action command)
+        {
+            command();
         }
 
         /// <summary>

@@ -16,6 +16,10 @@ namespace BrivoZo.Liquid
 		// Public pooperties.
 		public bool IsRunning { get { return this.isRunning; } }
 		public bool IncludeInUpdateTree { get { return this.includeInUpdateTree; } set { this.includeInUpdateTree = value; } }
+		// The render context the GL registrations lock drawing through, and the update routine (the
+		// virtual table's) a native Update runs.
+		public GLContext context => new GLContext(this);
+		public System.Action<int> vt => this.update;
 		// Constructor, destructor.
 		public Entity(Sandbox sandbox, int id) : base(sandbox, id) { }
 		public override string Inspect() { return "Entity"; }

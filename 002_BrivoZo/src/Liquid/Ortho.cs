@@ -94,6 +94,11 @@ namespace BrivoZo.Liquid
             }
         }
 
+        /// <summary>
+        /// The render context the GL registrations draw through; it binds this surface's target.
+        /// </summary>
+        public Exec.GLContext context => new Exec.GLContext( this, bind );
+
         public Ortho( Exec.Sandbox sandbox, int id ) : base( sandbox, id ) {}
 
         public override string Inspect()

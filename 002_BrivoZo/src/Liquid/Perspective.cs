@@ -22,6 +22,11 @@ namespace BrivoZo.Liquid {
 
 		public bool IsTextureMapped => Sprockets.Graphics.Perspective.IsTextureMapped;
 
+		/// <summary>
+		/// The render context the GL registrations draw through; it binds this object's framebuffer.
+		/// </summary>
+		public Exec.GLContext context => new Exec.GLContext( this, bind );
+
 		public Perspective( Sandbox sandbox, int id ) : base( sandbox, id ) {
 		}
 

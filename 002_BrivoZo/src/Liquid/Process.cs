@@ -67,6 +67,7 @@ namespace BrivoZo.Liquid
         protected long startTime;
         protected long endTime;
         protected long ar;
+        protected long tock;
 
         protected int[] stack;
         protected bool[] stackIsObject;
@@ -581,6 +582,7 @@ namespace BrivoZo.Liquid
         public int ErrorPC => errorPC;
 
         public int ExitCode => exitCode;
+        public ClassPool ClassPool => sandbox.ClassPool;
 
         public Process(Sandbox sandbox, int id) : base(sandbox, id)
         {
@@ -1223,6 +1225,20 @@ namespace BrivoZo.Liquid
             {
                 SetState(ProcessState.Running);
             }
+        }
+
+        /// <summary>
+        /// True once interval milliseconds have gone by since it last was.
+        /// </summary>
+        public bool Tock(int interval)
+        {
+            if (clock - tock < interval * 1000L)
+            {
+                return false;
+            }
+
+            tock = clock;
+            return true;
         }
 
         [Conditional("DEBUG")]

@@ -59,6 +59,11 @@ namespace BrivoZo.Liquid
             }
         }
 
+        /// <summary>
+        /// The render context the GL registrations lock drawing through.
+        /// </summary>
+        public Exec.GLContext context => new Exec.GLContext( this );
+
         public Shader( Exec.Sandbox sandbox, int id ) : base( sandbox, id ) { }
 
         public override string Inspect()

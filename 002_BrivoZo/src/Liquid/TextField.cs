@@ -7,6 +7,9 @@ namespace BrivoZo.Liquid
 	/// </summary>
 	public class TextField : TextEditor
 	{
+		// The most characters the field takes; 0 for no limit.
+		protected int maxLength;
+
 		public string Caption
 		{
 			get { return text.GetContents(); }
@@ -85,6 +88,11 @@ namespace BrivoZo.Liquid
 			}
 		}
 
+		public void SetMaxLength(int maxLength)
+		{
+			this.maxLength = maxLength;
+		}
+
 		public void SetText(string text)
 		{
 			this.text.Clear();
@@ -130,7 +138,10 @@ namespace BrivoZo.Liquid
 						case LiquidKey.Enter: break;
 						case LiquidKey.Tab: break;
 						case LiquidKey.ShiftTab: break;
-						default: base.onKeyDown(from, to, key); break;
+						default:
+							// Typed characters stop at the maximum length; other keys still work.
+							if (maxLength == 0 || key < 32 || GetText().Length < maxLength) base.onKeyDown(from, to, key);
+							break;
 					}
 				}
 			}

@@ -25,6 +25,10 @@ namespace BrivoZo.Liquid
         protected int maxWidth;
         protected int maxHeight;
         protected uint backgroundColor;
+        /// <summary>
+        /// The caption's colour when the window is active and when it is not, and the title's.
+        /// </summary>
+        protected uint[] titleBarColors = { 0xFF303030, 0xFF202020, 0xFFFFFFFF };
         protected Framebuffer backingStore;
         protected Shader blitShader;
         protected bool blitAlt;
@@ -159,6 +163,34 @@ namespace BrivoZo.Liquid
         public void MinMax(bool state)
         {
             windowFlags = state ? windowFlags | WindowBitFlag.MinMax : windowFlags & ~WindowBitFlag.MinMax;
+        }
+
+        /// <summary>
+        /// Turns the resize grip on or off.
+        /// </summary>
+        public void Resizable(bool state)
+        {
+            windowFlags = state ? windowFlags | WindowBitFlag.Resizable : windowFlags & ~WindowBitFlag.Resizable;
+        }
+
+        public void Maximize()
+        {
+            if (!isMaximized) maximize();
+        }
+
+        public void RestoreDown()
+        {
+            if (isMaximized) maximize();
+        }
+
+        public void SetTitleBarColor(uint color)
+        {
+            SetTitleBarColor(color, color, titleBarColors[2]);
+        }
+
+        public void SetTitleBarColor(uint activeColor, uint inactiveColor, uint titleColor)
+        {
+            titleBarColors = new[] { activeColor, inactiveColor, titleColor };
         }
 
         /// <summary>
@@ -370,12 +402,12 @@ namespace BrivoZo.Liquid
             if (has(WindowBitFlag.Caption))
             {
                 gl.DepthLink(thisId, 0);
-                gl.Ink = IsActive ? 0xFF303030 : 0xFF202020;
+                gl.Ink = IsActive ? titleBarColors[0] : titleBarColors[1];
                 gl.RectangleFill(0, 0, x2, HEADER - 1);
                 gl.Ink = 0xFF000000;
                 gl.Line(0, HEADER - 1, x2, HEADER - 1);
                 gl.SetFont(sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Bold));
-                gl.Ink = IsActive ? 0xFFFFFFFF : 0xFF808080;
+                gl.Ink = IsActive ? titleBarColors[2] : 0xFF808080;
                 gl.Print(8, HEADER / 2, title, HorizontalAlignment.Left, VerticalAlignment.Center);
 
                 // Buttons from the right: close, maximize, minimize.

@@ -191,10 +191,13 @@ namespace BrivoZo.Sprockets
 				GL.Disable(EnableCap.ScissorTest);
 			}
 
+			/// <summary>
+			/// Ortho's projection again; the matrix stays, so an element draws where its parents
+			/// moved it (a view's scroll offset, the compositor's header).
+			/// </summary>
 			public static void Reset()
 			{
 				UseOrtho();
-				GL.LoadIdentity();
 			}
 
 			private static void color(uint color)

@@ -1,0 +1,109 @@
+using System;
+using BrivoZo.Liquid;
+
+namespace BrivoZo.Exec
+{
+    public partial class StandardLibrary
+    {
+        /// <summary>
+        /// The receiver or one argument of a TileSet, TileMap or TextMap routine: its stack value,
+        /// read as the routine's signature says (an object, a colour, a bool, a long...).
+        /// </summary>
+        private class Document
+        {
+            public readonly NativeCall Call;
+            public readonly int Value;
+
+            public Document(NativeCall call, int value)
+            {
+                Call = call;
+                Value = value;
+            }
+
+            public bool Bool => Value != 0;
+            public long Int => Call.Sandbox.LongPool[Value];
+            public double Double => Call.Sandbox.DoublePool[Value];
+
+            public static explicit operator uint(Document d) => (uint)d.Value;
+            public static explicit operator Image(Document d) => d.Call.Sandbox.ObjectPool[d.Value] as Image;
+            public static explicit operator TileSet(Document d) => d.Call.Sandbox.ObjectPool[d.Value] as TileSet;
+            public static explicit operator TileMap(Document d) => d.Call.Sandbox.ObjectPool[d.Value] as TileMap;
+            public static explicit operator TextMap(Document d) => d.Call.Sandbox.ObjectPool[d.Value] as TextMap;
+        }
+
+        /// <summary>
+        /// The process whose TileSet, TileMap or TextMap routine runs now: it owns the objects the
+        /// routine makes.
+        /// </summary>
+        private Liquid.Process documentProcess;
+
+        private delegate object DocumentMethod(Document _this, Document[] arguments);
+        private delegate object DocumentFunction(Document[] arguments);
+
+        private static int Int32Value(Document document) => document.Value;
+        private static string StringValue(Document document) => document.Call.Sandbox.StringPool[document.Value];
+        private static long Int64Wrap(int value) => value;
+
+        /// <summary>
+        /// The routine's arguments, one for each parameter of its signature.
+        /// </summary>
+        private static Document[] documents(NativeCall call, string parameters)
+        {
+            int count = (parameters.Length > 2) ? parameters.Split(',').Length : 0;
+            var arguments = new Document[count];
+            for (int i = 0; i < count; i++)
+            {
+                arguments[i] = new Document(call, call.Int(i));
+            }
+            return arguments;
+        }
+
+        /// <summary>
+        /// A routine with a result may leave its process waiting (TextMap input): it runs again
+        /// then, and gives its result only once the process runs.
+        /// </summary>
+        private void addMethod(LiquidClass liquidClass, string name, string parameters, LiquidClass returnClass, LiquidClass returnSubclass, DocumentMethod method)
+        {
+            Func<NativeCall, object> body = call =>
+            {
+                documentProcess = call.Process;
+                return method(new Document(call, (name == "Constructor") ? construct(call).ThisId : call.ThisId), documents(call, parameters));
+            };
+            addMethod(liquidClass, name, parameters, returnClass, returnSubclass, (returnClass == LiquidClass.None) ? native(returnClass, body) : blocking(returnClass, body));
+        }
+
+        private void addFunction(LiquidClass liquidClass, string name, string parameters, LiquidClass returnClass, LiquidClass returnSubclass, DocumentFunction function)
+        {
+            addFunction(liquidClass, name, parameters, returnClass, returnSubclass, native(returnClass, call =>
+            {
+                documentProcess = call.Process;
+                return function(documents(call, parameters));
+            }));
+        }
+
+        /// <summary>
+        /// The object a constructor runs on: the VM's New gives it an id only, so the instance of
+        /// its nearest standard class is made here the first time.
+        /// </summary>
+        private static Liquid.Object construct(NativeCall call)
+        {
+            if (call.This != null) return call.This;
+
+            LiquidClass liquidClass = call.Sandbox.ObjectPool.GetLiquidClass(call.ThisId);
+            while (liquidClass > LiquidClass.Last)
+            {
+                liquidClass = call.Sandbox.ClassPool[liquidClass].BaseLiquidClass;
+            }
+            Type type = typeof(Liquid.Object).Assembly.GetType("BrivoZo.Liquid." + call.Sandbox.ClassPool.GetTag(liquidClass));
+            return call.Sandbox.ObjectPool[call.ThisId] = (Liquid.Object)Activator.CreateInstance(type, call.Sandbox, call.ThisId);
+        }
+
+        /// <summary>
+        /// The line typed at the text map's cursor: the first call starts the input and leaves the
+        /// process waiting; the call after Return gives the text.
+        /// </summary>
+        private static string InputLine(TextMap textMap) => textMap.InputLine() ? null : textMap.InputBuffer;
+
+        private static double InputNumber(TextMap textMap) => textMap.InputNumber() ? 0 : Util.Double(textMap.InputBuffer);
+    }
+}
