@@ -798,6 +798,9 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
+				// The compositor draws the window, so it leaves its process's render tree (as
+				// Applet.ShowModeless does).
+				kit.IncludeInRenderTree = false;
 				kit.Open();
 			});
 

@@ -10,8 +10,8 @@ namespace BrivoZo.Exec
 {
     /// <summary>
     /// The GL registrations (Ortho, Perspective, DisplayList, DisplayList3D, Entity, Framebuffer,
-    /// Shader) are written as bodies over data: data[0] is the object and data[1] on the arguments
-    /// of a method, data[0] on those of a function, each read by its signature (int, bool, float,
+    /// Shader) are written as bodies over data: a method's object is data[0] and its arguments
+    /// follow (a function's start at data[0]), each read by its signature (int, bool, float,
     /// double, string, color as a uint, an object as itself); what a body returns is pushed by the
     /// return class.
     /// </summary>
