@@ -470,6 +470,8 @@ namespace LiquidCompiler.Echoes
                             methodName = methodName.Substring(0, index);
 
                             Method method = SymbolTable.GetMethod(className, methodName, tag);
+                            if (method == null)
+                                throw new Exception("Method not found: " + key);
 
                             // A method with a stub is written as 1 with no address. Otherwise it
                             // is written as 2 followed by its code address.
