@@ -2944,9 +2944,11 @@ namespace LiquidCompiler.Echoes
                         {
                             codeBuckets.SubExpr.Emit(pCode.PushA0);
                             codeBuckets.SubExpr.Emit(operation == Operator.Equal ? pCode.Equal : pCode.NotEqual);
+                            codeBuckets.SubExpr.Emit(pCode.FreeA1);
                             codeBuckets.SubExpr.Emit(pCode.PopA1);
                             codeBuckets.SubExpr.Emit(pCode.FreeA1);
                             results = LiquidClass.Bool;
+                            codeBuckets.SubExpr.PushRegister0(results);
                             return results;
                         }
                     }

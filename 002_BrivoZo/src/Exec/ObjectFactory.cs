@@ -30,6 +30,23 @@ namespace BrivoZo.Exec
         }
 
         /// <summary>
+        /// A program's new: the object is stored under its id, and the program then calls its
+        /// Constructor. A program's class, or a class with no runtime type of its own, is made as
+        /// the nearest class up its base chain that has one. Returns the id.
+        /// </summary>
+        public int New(LiquidClass liquidClass, int parentId)
+        {
+            var id = sandbox.ObjectPool.New(parentId, liquidClass);
+            Type type = null;
+            for (var c = liquidClass; type == null; c = sandbox.ClassPool[c].BaseLiquidClass)
+            {
+                type = (c <= LiquidClass.Last) ? typeof(Object).Assembly.GetType("BrivoZo.Liquid." + sandbox.ClassPool.GetTag(c)) : null;
+            }
+            sandbox.ObjectPool[id] = (Object)Activator.CreateInstance(type, sandbox, id);
+            return id;
+        }
+
+        /// <summary>
         /// Top-level object: the pool entry is always created under parent 0, so no caller can
         /// attach an app to another object from here.
         /// </summary>

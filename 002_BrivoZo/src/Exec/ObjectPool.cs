@@ -328,6 +328,8 @@ namespace BrivoZo.Exec
         }
         public Liquid.Object Copy(Liquid.Object obj)
         {
+	        if (obj == null) return null;
+	        
 	        int id = obj.ThisId;
             IncReferenceCount(id);
             return obj;

@@ -302,7 +302,7 @@ namespace BrivoZo.Exec
         private void bindDocument()
         {
             var liquidType = this.sandbox.ClassPool.Find("Document", 0);
-            this.sandbox.ClassPool.Extends(liquidType, LiquidClass.Object);
+            this.sandbox.ClassPool.Extends(liquidType, LiquidClass.Data);
         }
 
         #endregion

@@ -116,7 +116,7 @@ public partial class StandardLibrary
     private void bindProcessManagerView()
     {
         LiquidClass _class = sandbox.ClassPool.Find("ProcessManagerView");
-        sandbox.ClassPool.Extends(_class, LiquidClass.View);
+        sandbox.ClassPool.Extends(_class, LiquidClass.TreeView);
     }
 
     private void bindAPI()

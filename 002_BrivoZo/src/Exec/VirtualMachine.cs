@@ -588,7 +588,7 @@ namespace BrivoZo.Exec
                         // The operand is an index into the alias table, which gives the class to
                         // create. The pool returns 0 when it cannot allocate.
                         a0Lasts = baliastbl[codeSegment[pc + 1]];
-                        a0      = sandbox.ObjectPool.New(id, (LiquidClass)a0Lasts);
+                        a0      = sandbox.ObjectFactory.New((LiquidClass)a0Lasts, id);
                         if (a0 == 0)
                         {
                             errorCode = ErrorCode.OutOfMemory;

@@ -84,6 +84,7 @@ namespace BrivoZo.Liquid
         
         public void SetCaption(string caption)  {
             this.caption = caption;
+            inSync = false;
         }
         
 		/// Toggles the current state of the checkbox.

@@ -939,7 +939,7 @@ namespace BrivoZo.Liquid
                 foreach (string entry in entries)
                 {
                     string dirName = entry;
-                    int pos = dirName.LastIndexOf('\\');
+                    int pos = dirName.LastIndexOf(Path.DirectorySeparatorChar);
                     if (pos != -1)
                     {
                         dirName = dirName.Substring(pos + 1);
@@ -965,7 +965,7 @@ namespace BrivoZo.Liquid
                 foreach (string entry in entries)
                 {
                     string dirName = entry;
-                    int pos = dirName.LastIndexOf('\\');
+                    int pos = dirName.LastIndexOf(Path.DirectorySeparatorChar);
                     if (pos != -1)
                     {
                         dirName = dirName.Substring(pos + 1);

@@ -92,6 +92,7 @@ namespace BrivoZo.Liquid
 			if (index < 0 || index > count - 1)
 			{
 				RaiseError(ErrorCode.IllegalQuantity, "");
+				return;
 			}
 
 			items[index] = caption;

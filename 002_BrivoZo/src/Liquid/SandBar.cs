@@ -109,7 +109,7 @@ namespace BrivoZo.Liquid {
 			rightToolBar.AddSeparator();
 			toolBarCreator = rightToolBar.AddButton("Creator", 103, "Creator");
 			toolBarSchema = rightToolBar.AddButton("Schema", 104, "Schema");
-			rightToolBar.AddButton("Trainer", 105, "Trainer");
+			toolBarTrainer = rightToolBar.AddButton("Trainer", 105, "Trainer");
 			rightToolBar.AddSeparator();
 			rightToolBar.AddButton("Home", 106, "Home");
 			rightToolBar.AddButton("Left", 107, "Previous Sandbox");

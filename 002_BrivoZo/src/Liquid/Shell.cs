@@ -487,13 +487,36 @@ namespace BrivoZo.Liquid {
 		}
 		public void fa(string parameters) {
 			Header(0xFF0000FF, "FILE ASSOCIATIONS");
+			// Associations are numbered by their place in the Root's list; "set" takes an extension
+			// and a tool and goes first, so it wins over an older one.
+			List<FileAssociation> associations = sandbox.Root.GetFileAssociations();
+			setKeyValueColors(0xFF00FFFF, TEXT_COLOR);
+			setKeyValueWidth(25);
 			if(parameters == "list") {
-
+				for(int i = 0; i < associations.Count; i++)
+					printKeyValue(string.Format("{0,3} {1}", i, associations[i].Extension), associations[i].Description ?? "");
 			} else if(parameters.StartsWith("get ")) {
 				parameters = parameters.Substring(4);
-
+				int i = Util.Int(parameters);
+				if(i < 0 || i >= associations.Count) {
+					printError("That is not a valid File Association");
+					return;
+				}
+				FileAssociation association = associations[i];
+				printKeyValue("Extension", association.Extension);
+				printKeyValue("Description", association.Description ?? "");
+				printKeyValue("Color", string.Format("{0:X8}", association.Color));
+				printKeyValue("Tool", association.Tool);
+				printKeyValue("View widget", association.ViewWidget);
+				printKeyValue("Editor widget", association.EditorWidget);
 			} else if(parameters.StartsWith("set ")) {
-				parameters = parameters.Substring(4);
+				string[] words = parameters.Substring(4).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+				if(words.Length != 2 || !words[0].StartsWith(".")) {
+					printError("Usage: fa set .extension tool");
+					return;
+				}
+				associations.Insert(0, sandbox.ObjectFactory.NewFileAssociation(words[0], words[1], sandbox.Root.ThisId));
+				printSuccess("Registered " + words[0]);
 			}
 		}
 		/// <summary>

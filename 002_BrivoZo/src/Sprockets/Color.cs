@@ -179,11 +179,12 @@ namespace BrivoZo.Sprockets
 		}
 
 		/// <summary>
-		/// Moves red, green and blue the fraction f of the way to white (1 gives white); alpha stays.
+		/// Scales red, green and blue by 1 + f, clipping at 255, as Darken scales them by 1 - f:
+		/// 1 doubles them (a text view's current line on its dark background); alpha stays.
 		/// </summary>
 		public static uint Lighten(uint c, float f)
 		{
-			return Gradient(c, c | 0x00FFFFFF, f);
+			return fromChannels(GetRed(c) * (1 + f), GetGreen(c) * (1 + f), GetBlue(c) * (1 + f), GetAlpha(c));
 		}
 
 		/// <summary>

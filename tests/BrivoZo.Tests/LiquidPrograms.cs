@@ -1,0 +1,111 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using Xunit;
+
+/// <summary>
+/// Compiles a Liquid program with the compiler and launches it in the program's Home sandbox
+/// (tests/LiquidHost starts the program as its Main does and launches it as the SandBar's Launch
+/// does); the program shows what it did in the file it writes.
+/// </summary>
+public static class LiquidPrograms {
+    private static readonly string host = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+        "../../../../LiquidHost/bin/Debug/net48/LiquidHost.exe"));
+
+    public static string Run(LiquidBasic basic, string name, string source, int seconds = 60) {
+        // the test runner's application base has no closing separator, which a program's has
+        typeof(LiquidCompiler.Program).GetField("assetsPath", BindingFlags.NonPublic | BindingFlags.Static)
+            .SetValue(null, AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/Assets/");
+        string path = Path.Combine(basic.Folder, name + ".ldc"), output = Path.Combine(basic.Folder, name + ".txt");
+        File.WriteAllText(path, source.Replace("{out}", output));
+        var result = LiquidCompiler.Program.Compile(path, true, false, false);
+        Assert.True(result.Success, result.ExceptionMessage + " at line " + result.TokenLineNumber);
+
+        using(var process = Process.Start(new ProcessStartInfo("mono", "\"" + host + "\" \"" + Path.ChangeExtension(path, ".ldx") + "\"") { UseShellExecute = false })) {
+            try {
+                for(int i = 0; i < seconds * 10 && !File.Exists(output); i++) {
+                    Thread.Sleep(100);
+                    Assert.False(process.HasExited, "the program ended before the Liquid program did");
+                }
+                Thread.Sleep(200);
+                return File.Exists(output) ? File.ReadAllText(output) : null;
+            } finally {
+                if(!process.HasExited) {
+                    process.Kill();
+                }
+            }
+        }
+    }
+}
+
+[Collection("program")]
+public class VirtualMachineTests {
+    private readonly LiquidBasic basic;
+
+    public VirtualMachineTests(LiquidBasic basic) {
+        this.basic = basic;
+    }
+
+    [Fact]
+    public void AConsoleProgramRunsToItsEnd() {
+        Assert.Equal("42 3", LiquidPrograms.Run(basic, "console", @"console ""Sums""
+
+class Counter
+{
+    public int Count;
+
+    public method Add(int n)
+    {
+        Count = Count + n;
+    }
+}
+
+main
+{
+    int x, i;
+    string s;
+    Counter c;
+    c = new Counter();
+    x = 0;
+    for (i = 1; i <= 3; i++)
+    {
+        c.Add(i * 7);
+    }
+    s = ""no"";
+    if (c.Count == 42)
+    {
+        s = ""42"";
+    }
+    while (i > 1) i -= 1;
+    s += "" "";
+    if (i == 1) s += ""3"";
+    Print(s);
+    WriteTextFile(""{out}"", s);
+}
+"));
+    }
+
+    [Fact]
+    public void AProgramDrawsIntoABitmap() {
+        Assert.Equal("red", LiquidPrograms.Run(basic, "bitmap", @"console ""Drawing""
+
+main
+{
+    Bitmap b;
+    b = new Bitmap(64, 64);
+    b.Ink(#FF0000);
+    b.RectangleFill(8, 8, 23, 23);
+    if (b.Peek(15 * 64 + 15) == #FF0000 && b.Peek(40 * 64 + 40) != #FF0000)
+    {
+        WriteTextFile(""{out}"", ""red"");
+    }
+    else
+    {
+        WriteTextFile(""{out}"", ""not red"");
+    }
+}
+"));
+    }
+}
