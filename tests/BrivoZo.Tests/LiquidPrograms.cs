@@ -108,4 +108,44 @@ main
 }
 "));
     }
+
+    [Fact]
+    public void ATextsLinesAreEnumeratedAsAnArray() {
+        Assert.Equal("one|two|three|", LiquidPrograms.Run(basic, "lines", @"console ""Lines""
+
+main
+{
+    Text t;
+    string all;
+    t = new Text();
+    t.WriteLine(""one"");
+    t.WriteLine(""two"");
+    t.Write(""three"");
+    all = """";
+    foreach (var line in t.GetLines())
+    {
+        all += line + ""|"";
+    }
+    WriteTextFile(""{out}"", all);
+}
+"));
+    }
+
+    [Fact]
+    public void AnAppletUsesADatabase() {
+        Assert.Equal("2 two", LiquidPrograms.Run(basic, "database", @"applet ""Store""
+
+main
+{
+    Database db;
+    string s;
+    db = new Database();
+    db.ExecuteCommand(""CREATE TABLE t (id INTEGER, name TEXT)"");
+    db.ExecuteCommand(""INSERT INTO t VALUES (1, 'one')"");
+    db.ExecuteCommand(""INSERT INTO t VALUES (2, 'two')"");
+    s = db.ExecuteScalar(""SELECT COUNT(*) FROM t"") + "" "" + db.ExecuteScalar(""SELECT name FROM t WHERE id = 2"");
+    WriteTextFile(""{out}"", s);
+}
+"));
+    }
 }
