@@ -148,4 +148,41 @@ main
 }
 "));
     }
+
+    [Fact]
+    public void AnAppletsFormHoldsItsControlsState() {
+        Assert.Equal("on typed 3", LiquidPrograms.Run(basic, "form", @"applet ""Controls"" (autoopen: 0)
+
+class DemoForm extends Form
+{
+    public Checkbox check;
+    public TextField field;
+    public ListView list;
+
+    public method Constructor(int width, int height) : base(width, height)
+    {
+        check = AddCheckbox(160, 30, ""Check me"");
+        field = AddTextField(300, 26, ""Type here"");
+        list = AddListView(300, 120);
+    }
+}
+
+main
+{
+    string s;
+    int last;
+    var form = new DemoForm(480, 340);
+    var window = new Window(""Controls"", form);
+    window.Open();
+    form.check.Toggle();
+    form.field.SetText(""typed"");
+    form.list.Add(""Apple"");
+    form.list.Add(""Banana"");
+    last = form.list.Add(""Cherry"");
+    s = ""off"";
+    if (form.check.GetState()) s = ""on"";
+    WriteTextFile(""{out}"", s + "" "" + form.field.GetText() + "" "" + (last as string));
+}
+"));
+    }
 }

@@ -24,26 +24,16 @@ namespace BrivoZo.Exec
                 return native(returnClass, c => body((T)c.This, c));
             }
 
-            /// <summary>
-            /// A constructor. The VM's New reserves the object's id and leaves its slot empty: the
-            /// object (of the class itself, or of a user class that extends it) is made here, as
-            /// ObjectFactory makes it, and then constructed.
-            /// </summary>
-            private static FunctionDelegate make<T>(Action<T, NativeCall> body) where T : Liquid.Object
-            {
-                return call<T>((o, c) => body(o ?? (T)(c.Sandbox.ObjectPool[c.ThisId] = (T)Activator.CreateInstance(typeof(T), c.Sandbox, c.ThisId)), c));
-            }
-
             // Image
 
-            public static readonly FunctionDelegate ImageConstructor = make<Image>((o, c) => o.Constructor());
-            public static readonly FunctionDelegate ImageConstructor2 = make<Image>((o, c) => o.Constructor(c.Int(0), c.Int(1)));
-            public static readonly FunctionDelegate ImageConstructor3 = make<Image>((o, c) => o.Constructor(c.String(0)));
-            public static readonly FunctionDelegate ImageConstructor4 = make<Image>((o, c) => o.Constructor(c.String(0), c.Int(1)));
-            public static readonly FunctionDelegate ImageConstructor5 = make<Image>((o, c) => o.Constructor(c.String(0), c.Int(1), c.Int(2)));
-            public static readonly FunctionDelegate ImageConstructor6 = make<Image>((o, c) => o.Constructor(c.Object(0) as Image));
-            public static readonly FunctionDelegate ImageConstructor7 = make<Image>((o, c) => o.Constructor(c.Object(0) as Image, c.Int(1)));
-            public static readonly FunctionDelegate ImageConstructor8 = make<Image>((o, c) => o.Constructor(c.Object(0) as Image, c.Int(1), c.Int(2)));
+            public static readonly FunctionDelegate ImageConstructor = call<Image>((o, c) => o.Constructor());
+            public static readonly FunctionDelegate ImageConstructor2 = call<Image>((o, c) => o.Constructor(c.Int(0), c.Int(1)));
+            public static readonly FunctionDelegate ImageConstructor3 = call<Image>((o, c) => o.Constructor(c.String(0)));
+            public static readonly FunctionDelegate ImageConstructor4 = call<Image>((o, c) => o.Constructor(c.String(0), c.Int(1)));
+            public static readonly FunctionDelegate ImageConstructor5 = call<Image>((o, c) => o.Constructor(c.String(0), c.Int(1), c.Int(2)));
+            public static readonly FunctionDelegate ImageConstructor6 = call<Image>((o, c) => o.Constructor(c.Object(0) as Image));
+            public static readonly FunctionDelegate ImageConstructor7 = call<Image>((o, c) => o.Constructor(c.Object(0) as Image, c.Int(1)));
+            public static readonly FunctionDelegate ImageConstructor8 = call<Image>((o, c) => o.Constructor(c.Object(0) as Image, c.Int(1), c.Int(2)));
             public static readonly FunctionDelegate ImageCastBase64 = call<Image>((o, c) => o.CastFromBase64(c.String(0)));
             public static readonly FunctionDelegate ImageCastToBase64 = get<Image>(LiquidClass.String, (o, c) => o.CastToBase64());
             public static readonly FunctionDelegate ImageClear = call<Image>((o, c) => o.Clear());
@@ -74,7 +64,7 @@ namespace BrivoZo.Exec
 
             // ImageFilter
 
-            public static readonly FunctionDelegate ImageFilterConstructor = make<ImageFilter>((o, c) => o.Constructor(c.Object(0) as Image));
+            public static readonly FunctionDelegate ImageFilterConstructor = call<ImageFilter>((o, c) => o.Constructor(c.Object(0) as Image));
             public static readonly FunctionDelegate ImageFilterAdjustHSV = call<ImageFilter>((o, c) => o.AdjustHSV(c.Float(0), c.Float(1), c.Float(2)));
             public static readonly FunctionDelegate ImageFilterAdjustRGB = call<ImageFilter>((o, c) => o.AdjustRGB(c.Float(0), c.Float(1), c.Float(2)));
             public static readonly FunctionDelegate ImageFilterBlur = call<ImageFilter>((o, c) => o.Blur());
@@ -110,11 +100,11 @@ namespace BrivoZo.Exec
 
             // Bitmap
 
-            public static readonly FunctionDelegate BitmapConstructor = make<Bitmap>((o, c) => o.Constructor());
-            public static readonly FunctionDelegate BitmapConstructor2 = make<Bitmap>((o, c) => o.Constructor(c.Int(0), c.Int(1)));
-            public static readonly FunctionDelegate BitmapConstructor3 = make<Bitmap>((o, c) => o.Constructor(c.String(0)));
-            public static readonly FunctionDelegate BitmapConstructor4 = make<Bitmap>((o, c) => o.Constructor(c.String(0), c.Int(1)));
-            public static readonly FunctionDelegate BitmapConstructor5 = make<Bitmap>((o, c) => o.Constructor(c.String(0), c.Int(1), c.Int(2)));
+            public static readonly FunctionDelegate BitmapConstructor = call<Bitmap>((o, c) => o.Constructor());
+            public static readonly FunctionDelegate BitmapConstructor2 = call<Bitmap>((o, c) => o.Constructor(c.Int(0), c.Int(1)));
+            public static readonly FunctionDelegate BitmapConstructor3 = call<Bitmap>((o, c) => o.Constructor(c.String(0)));
+            public static readonly FunctionDelegate BitmapConstructor4 = call<Bitmap>((o, c) => o.Constructor(c.String(0), c.Int(1)));
+            public static readonly FunctionDelegate BitmapConstructor5 = call<Bitmap>((o, c) => o.Constructor(c.String(0), c.Int(1), c.Int(2)));
             public static readonly FunctionDelegate BitmapBezierCurve = call<Bitmap>((o, c) => o.BezierCurve(c.Int(0), c.Int(1), c.Int(2), c.Int(3), c.Int(4), c.Int(5), c.Int(6), c.Int(7)));
             public static readonly FunctionDelegate BitmapBlend = call<Bitmap>((o, c) => o.Blend());
             public static readonly FunctionDelegate BitmapCircle = call<Bitmap>((o, c) => o.Circle(c.Int(0), c.Int(1), c.Int(2)));
@@ -163,8 +153,8 @@ namespace BrivoZo.Exec
 
             // Texture
 
-            public static readonly FunctionDelegate TextureConstructor = make<Texture>((o, c) => o.Constructor());
-            public static readonly FunctionDelegate TextureConstructor2 = make<Texture>((o, c) => o.Constructor(c.String(0)));
+            public static readonly FunctionDelegate TextureConstructor = call<Texture>((o, c) => o.Constructor());
+            public static readonly FunctionDelegate TextureConstructor2 = call<Texture>((o, c) => o.Constructor(c.String(0)));
             public static readonly FunctionDelegate TextureBlobs = call<Texture>((o, c) => o.Blobs(c.Int(0), c.Int(1), c.Bool(2)));
             public static readonly FunctionDelegate TextureCellMachine = call<Texture>((o, c) => o.CellMachine(c.Int(0), c.Int(1)));
             public static readonly FunctionDelegate TextureCheckerboard = call<Texture>((o, c) => o.Checkerboard(c.Int(0), c.Int(1), c.Color(2), c.Color(3)));

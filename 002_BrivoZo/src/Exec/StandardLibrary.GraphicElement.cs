@@ -17,7 +17,7 @@ namespace BrivoZo.Exec
 
         // A program's class draws by its Render(Ortho) or Render(Perspective) method, which the
         // class's Render routine runs (ClassPool.BindMethod) when the element is shown.
-        private void bindGraphicElementX()
+        private void bindGraphicElement()
         {
             var liquidClass = LiquidClass.GraphicElement;
             var none = LiquidClass.None;
