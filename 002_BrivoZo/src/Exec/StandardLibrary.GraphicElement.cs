@@ -27,6 +27,9 @@ namespace BrivoZo.Exec
             addMethod(liquidClass, "AlphaTo", "(float,int)", none, none, act<GraphicElement>((o, c) => o.AlphaTo(c.Float(0), c.Int(1))));
             addMethod(liquidClass, "Center", "()", none, none, act<GraphicElement>((o, c) => o.Center()));
             addMethod(liquidClass, "Hide", "()", none, none, act<GraphicElement>((o, c) => o.Hide()));
+            addMethod(liquidClass, "IsClicked", "()", LiquidClass.Bool, none, native(LiquidClass.Bool, c => ((GraphicElement)c.This).IsClicked));
+            addMethod(liquidClass, "IsHover", "()", LiquidClass.Bool, none, native(LiquidClass.Bool, c => ((GraphicElement)c.This).IsHover));
+            addMethod(liquidClass, "IsVisible", "()", LiquidClass.Bool, none, native(LiquidClass.Bool, c => ((GraphicElement)c.This).IsVisible));
             addMethod(liquidClass, "Move", "(int,int)", none, none, act<GraphicElement>((o, c) => o.Move(c.Int(0), c.Int(1))));
             addMethod(liquidClass, "MoveDirection", "(double,double)", none, none, act<GraphicElement>((o, c) => o.MoveDirection(c.Double(0), c.Double(1))));
             addMethod(liquidClass, "MoveRelative", "(int,int)", none, none, act<GraphicElement>((o, c) => o.MoveRelative(c.Int(0), c.Int(1))));

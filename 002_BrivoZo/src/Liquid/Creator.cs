@@ -580,7 +580,9 @@ namespace BrivoZo.Liquid
       {
         printLine("Compiling file '" + caption + "'...");
         sandbox.Root.Compile(document.Path);
-        printLine("Done");
+        // A failed compile leaves the compiler's exception in LoadError; its first line is the
+        // message.
+        printLine(sandbox.Root.LoadError == "" ? "Done" : sandbox.Root.LoadError.Split('\n')[0]);
       }
       else
         printLine("Can't compile file '" + caption + "'");
