@@ -82,20 +82,11 @@ namespace BrivoZo.Exec
         }
 
         /// <summary>
-        /// The object a constructor runs on: the VM's New gives it an id only, so the instance of
-        /// its nearest standard class is made here the first time.
+        /// The object a constructor runs on, which the VM's New has made.
         /// </summary>
         private static Liquid.Object construct(NativeCall call)
         {
-            if (call.This != null) return call.This;
-
-            LiquidClass liquidClass = call.Sandbox.ObjectPool.GetLiquidClass(call.ThisId);
-            while (liquidClass > LiquidClass.Last)
-            {
-                liquidClass = call.Sandbox.ClassPool[liquidClass].BaseLiquidClass;
-            }
-            Type type = typeof(Liquid.Object).Assembly.GetType("BrivoZo.Liquid." + call.Sandbox.ClassPool.GetTag(liquidClass));
-            return call.Sandbox.ObjectPool[call.ThisId] = (Liquid.Object)Activator.CreateInstance(type, call.Sandbox, call.ThisId);
+            return call.This;
         }
 
         /// <summary>
