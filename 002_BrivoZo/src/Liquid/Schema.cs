@@ -700,6 +700,9 @@ namespace BrivoZo.Liquid
             // single-quoted text, so runCommand can move the cursor to and highlight the statement
             // it is executing.
             commands = Util.SplitSQL(selectedText, ';', '\n', '\'', lineNumber).ToArray();
+            // printMoreOutput checks HasErrors before the first statement runs, so an error left
+            // by an earlier run is cleared.
+            database.ClearError();
         }
 
         /// <summary>
@@ -806,9 +809,11 @@ namespace BrivoZo.Liquid
                     {
                         int result = database.ExecuteNonQuery(selectedBText);
                         // A result of -1 is read as failure; the error is printed and true ends
-                        // the run, leaving any later statements unexecuted.
+                        // the run, leaving any later statements unexecuted. The BadSQL the
+                        // database raised on this process is cleared, as DocumentKit does.
                         if (result == -1)
                         {
+                            ClearError();
                             string errorDescription = database.GetError();
                             printError(errorDescription);
                             return true;

@@ -43,7 +43,8 @@ namespace BrivoZo.Liquid
 
         /// <summary>
         /// Rebuilds the "database" section from scratch, so no stale keys remain. Only the file
-        /// name is stored, leaving out the folder.
+        /// name is stored, leaving out the folder; a new warehouse has no database until
+        /// AddDatabase.
         /// </summary>
         private void buildDatabaseSection()
         {
@@ -57,7 +58,7 @@ namespace BrivoZo.Liquid
             }
 
             // grab the actual name of the database, leaving the path out
-            string filename = System.IO.Path.GetFileName(database.Path);
+            string filename = System.IO.Path.GetFileName(database?.Path);
 
             // overwrite the database section
             data["database"].AddKey("filename", filename);
