@@ -522,19 +522,20 @@ namespace BrivoZo.Liquid
 		public void Composite()
 		{
 			this.refresh();
-			// The boot interpreter's sandbox shows its BasicView; any other its background and
-			// screens. Windows, error reports and the switcher go over either.
+			// The boot interpreter's sandbox shows its BasicView where any other shows the rotating
+			// background. Screens, windows, error reports and the switcher go over either.
 			if (sandbox == Program.Exec.Home && Program.Exec.BasicInterpreter != null)
 			{
 				this.compositeBasicInterpreter();
 				sandboxFramebuffer.Ortho.PushMatrix();
 				sandboxFramebuffer.Ortho.Translate(0, Program.Header);
+				drawBackground = false;
 			}
 			else
 			{
 				compositeBegin(0xFF000000);
-				if (signalLost) compositeSignalLost(); else compositeScreens();
 			}
+			if (signalLost) compositeSignalLost(); else compositeScreens();
 			compositeWindows();
 			compositeErrorReports();
 			compositeEnd();
