@@ -78,20 +78,8 @@ namespace BrivoZo.Liquid {
         }
 
         protected override void calcScrollBars() {
-            viewWidth = width;
-            viewHeight = height;
-            if (hasHSB) { viewHeight -= 17; }
-            if (hasVSB) { viewWidth -= 17; }
-            if (hasStatusBar) { viewHeight -= STATUSBAR; }
-
-            hsbLeft = xOffset;
-            hsbRight = xOffset + viewWidth - 1;
-
             documentHeight = rootNode != null ? count(rootNode) * rowHeight : 0;
-            vsbTop = at;
-            vsbBottom = at + viewHeight - 1;
-
-            updateScrollBars();
+            base.calcScrollBars();
         }
 
         /// <summary>
