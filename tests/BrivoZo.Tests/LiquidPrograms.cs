@@ -38,6 +38,42 @@ public static class LiquidPrograms {
             }
         }
     }
+
+    /// <summary>
+    /// Runs a scenario of tests/LiquidHost in the program's window and gives the lines it wrote.
+    /// </summary>
+    public static string[] Scenario(string name, int seconds = 60) {
+        string output = Path.Combine(Path.GetTempPath(), "liquid-" + name + "-" + Guid.NewGuid().ToString("N") + ".txt");
+        using(var process = Process.Start(new ProcessStartInfo("mono", "\"" + host + "\" " + name + " \"" + output + "\"") { UseShellExecute = false })) {
+            try {
+                for(int i = 0; i < seconds * 10 && !File.Exists(output); i++) {
+                    Thread.Sleep(100);
+                    Assert.False(process.HasExited, "the program ended before the scenario did");
+                }
+                Assert.True(File.Exists(output), name + " did not finish");
+                string[] lines = File.ReadAllLines(output);
+                File.Delete(output);
+                return lines;
+            } finally {
+                if(!process.HasExited) {
+                    process.Kill();
+                }
+            }
+        }
+    }
+}
+
+[Collection("program")]
+public class SprocketsTests {
+    [Fact]
+    public void OrthoFillsAndLinksARectangleInAFramebuffer() {
+        Assert.Equal(new[] { "#FF0000FF #FF0000FF #000000FF", "77 3", "0" }, LiquidPrograms.Scenario("OrthoDrawing"));
+    }
+
+    [Fact]
+    public void AnImageIsSavedAndLoadedBackAndAFontsGlyphsAreMeasured() {
+        Assert.Equal(new[] { "True 2x2 #FF0000FF #00FF00FF #0000FF80 #FFFFFFFF", "True True True True" }, LiquidPrograms.Scenario("ImagesAndFonts"));
+    }
 }
 
 [Collection("program")]
