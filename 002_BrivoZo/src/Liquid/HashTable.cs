@@ -17,17 +17,6 @@ namespace BrivoZo.Liquid
         protected int count;
 
         /// <summary>
-        /// The number of the keys in the table.
-        /// </summary>
-        public int Count
-        {
-            get
-            {
-                return count;
-            }
-        }
-
-        /// <summary>
         /// HashTable constructor.
         /// </summary>
         public HashTable(Sandbox sandbox, int id)
@@ -78,28 +67,6 @@ namespace BrivoZo.Liquid
                 return index;
 
             return -1;
-        }
-
-        /// <summary>
-        /// Adds a copy of the item under a new key. A key already present raises DuplicateKey.
-        /// </summary>
-        public void Add(string key, int item)
-        {
-            if (keys.ContainsKey(key))
-            {
-                RaiseError(ErrorCode.DuplicateKey, key);
-                return;
-            }
-
-            if (count == items.Length)
-                System.Array.Resize(ref items, count * 3 / 2);
-
-            if (copyDelegate != null && item != 0)
-                item = copyDelegate(thisId, item);
-
-            items[count] = item;
-            keys[key] = count++;
-            isModified = true;
         }
 
         protected override void shutdown()
