@@ -40,6 +40,35 @@ public static class LiquidPrograms {
     }
 
     /// <summary>
+    /// Compiles a Liquid program (an app, glapp, applet or widget), launches it as Run does and
+    /// gives the window's pixels 90 frames later: a row per line, top row first, hex RGB.
+    /// </summary>
+    public static string[] Screen(LiquidBasic basic, string name, string source, int seconds = 60) {
+        typeof(LiquidCompiler.Program).GetField("assetsPath", BindingFlags.NonPublic | BindingFlags.Static)
+            .SetValue(null, AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/Assets/");
+        string path = Path.Combine(basic.Folder, name + ".ldc"), screen = Path.Combine(basic.Folder, name + "-screen.txt");
+        File.WriteAllText(path, source);
+        var result = LiquidCompiler.Program.Compile(path, true, false, false);
+        Assert.True(result.Success, result.ExceptionMessage + " at line " + result.TokenLineNumber);
+
+        string program = Path.Combine(basic.Folder, result.OutputFile);
+        using(var process = Process.Start(new ProcessStartInfo("mono", "\"" + host + "\" \"" + program + "\" \"" + screen + "\"") { UseShellExecute = false })) {
+            try {
+                for(int i = 0; i < seconds * 10 && !File.Exists(screen); i++) {
+                    Thread.Sleep(100);
+                    Assert.False(process.HasExited, "the program ended before its screen was read");
+                }
+                Assert.True(File.Exists(screen), name + "'s screen was not read");
+                return File.ReadAllLines(screen);
+            } finally {
+                if(!process.HasExited) {
+                    process.Kill();
+                }
+            }
+        }
+    }
+
+    /// <summary>
     /// Runs a scenario of tests/LiquidHost in the program's window and gives the lines it wrote.
     /// </summary>
     public static string[] Scenario(string name, int seconds = 60) {

@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using OpenTK.Graphics.OpenGL;
 
-// usage: LiquidHost program.ldx [screen.rgb] — the program is launched once the window runs its frames,
+// usage: LiquidHost program.ldx|.ldw [screen.txt] — the program is launched once the window runs its frames,
 //          as the SandBar's Launch does; with a second path, the window's pixels 90 frames later go there.
 //        LiquidHost Scenario out.txt — a scenario of Scenarios runs in the program's window, a step a
 //          frame (after the frame is shown), and its lines go to out.txt.
@@ -14,7 +14,7 @@ public static class LiquidHost {
             while(BrivoZo.Program.GameWindow == null || BrivoZo.Program.Exec?.Home == null) {
                 Thread.Sleep(100);
             }
-            IEnumerator<string> steps = (args[0].EndsWith(".ldx") ? Launch(args[0], args.Length > 1) :
+            IEnumerator<string> steps = (args[0].EndsWith(".ldx") || args[0].EndsWith(".ldw") ? Launch(args[0], args.Length > 1) :
                 (IEnumerable<string>)typeof(Scenarios).GetMethod(args[0]).Invoke(null, null)).GetEnumerator();
             var lines = new List<string>();
             bool done = false;
@@ -62,10 +62,11 @@ public static class LiquidHost {
         int width = BrivoZo.Program.GameWindow.Width, height = BrivoZo.Program.GameWindow.Height;
         var pixels = new byte[width * height * 3];
         BrivoZo.Sprockets.Graphics.Bind(null);
-        GL.ReadBuffer(ReadBufferMode.Front);
+        // under Xvfb (Mesa) the front buffer reads back black; the back buffer still holds the
+        // frame just swapped
+        GL.ReadBuffer(ReadBufferMode.Back);
         GL.PixelStore(PixelStoreParameter.PackAlignment, 1);
         GL.ReadPixels(0, 0, width, height, PixelFormat.Rgb, PixelType.UnsignedByte, pixels);
-        GL.ReadBuffer(ReadBufferMode.Back);
         var rows = new string[height];
         for(int y = 0; y < height; y++) {
             rows[height - 1 - y] = BitConverter.ToString(pixels, y * width * 3, width * 3).Replace("-", "");
