@@ -38,6 +38,11 @@ namespace BrivoZo.Exec
             addMethod<Message>(c, "GetParameters", "()", LiquidClass.String, (m, call) => m.Parameters);
         }
 
+        private void bindCommandLine()
+        {
+            addMethod<CommandLine>(LiquidClass.CommandLine, "GetArgument", "(int)", LiquidClass.String, (o, call) => o.GetArgument(call.Int(0)));
+        }
+
         private void bindControl()
         {
             var c = LiquidClass.Control;

@@ -1,0 +1,9 @@
+using Xunit;
+
+[Collection("program")]
+public class AssociationTests {
+    [Fact]
+    public void ATextFileOpensInTheNotepadTool() {
+        Assert.Equal(new[] { "True", "first line|second line" }, LiquidPrograms.Scenario("TextFileOpensInNotepad"));
+    }
+}

@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using System.IO;
+using BrivoZo.Liquid;
+
+public static partial class Scenarios {
+    // A .txt file launched through its association opens in the Notepad tool, compiled from the
+    // program's Assets/Tools and put in Studio 3's Tools as the README deploys it.
+    public static IEnumerable<string> TextFileOpensInNotepad() {
+        string tools = BrivoZo.Program.LiquidPath + "Tools", source = Path.Combine(tools, "Notepad.ldc");
+        string file = Path.Combine(BrivoZo.Program.LiquidPath, "User", "hello.txt");
+        Directory.CreateDirectory(tools);
+        File.Copy(Path.Combine(BrivoZo.Program.AssetsPath, "Tools", "Notepad.ldc"), source, true);
+        yield return LiquidCompiler.Program.Compile(source, true, false, false).Success.ToString();
+        File.WriteAllText(file, "first line\nsecond line");
+
+        var home = BrivoZo.Program.Exec.Home;
+        home.Root.Launch(file, "");
+        for(int frame = 0; frame < 60; frame++) {
+            yield return null;
+        }
+        for(int id = 1; id < home.ObjectPool.Capacity; id++) {
+            if(home.ObjectPool[id] is TextEditor editor) {
+                yield return string.Join("|", editor.Text.ToStream());
+            }
+        }
+    }
+}
