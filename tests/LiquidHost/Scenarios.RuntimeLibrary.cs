@@ -80,12 +80,6 @@ main
         return box;
     }
 
-    private static IEnumerable<string> frames(int count) {
-        for(int i = 0; i < count; i++) {
-            yield return null;
-        }
-    }
-
     // A left click at x, y of the window, through the program's mouse handlers: the object under
     // the pointer is picked from the depth links of the frames drawn after the move.
     private static IEnumerable<string> click(int x, int y) {
@@ -95,15 +89,6 @@ main
         foreach(var step in frames(5)) yield return step;
         BrivoZo.Program.Exec.MouseUp(false, 0);
         foreach(var step in frames(5)) yield return step;
-    }
-
-    private static IEnumerable<string> type(string text) {
-        foreach(char c in text) {
-            BrivoZo.Program.Exec.KeyDown(c);
-            foreach(var step in frames(2)) yield return step;
-            BrivoZo.Program.Exec.KeyUp(c);
-            foreach(var step in frames(2)) yield return step;
-        }
     }
 
     // The applet is compiled and launched from its source, as the Shell's run does; the checkbox
@@ -127,7 +112,8 @@ main
         // the list's items are 28 pixels high from its top: the second one
         foreach(var step in click((list[0] + list[2]) / 2, list[1] + 28 + 14)) yield return step;
         foreach(var step in click((field[0] + field[2]) / 2, (field[1] + field[3]) / 2)) yield return step;
-        foreach(var step in type("ok")) yield return step;
+        type("ok");
+        foreach(var step in frames(5)) yield return step;
         foreach(var step in click((button[0] + button[2]) / 2, (button[1] + button[3]) / 2)) yield return step;
 
         for(int i = 0; i < 300 && !File.Exists(output); i++) {

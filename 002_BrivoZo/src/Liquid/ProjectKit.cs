@@ -855,7 +855,7 @@ namespace BrivoZo.Liquid
                         }
                     }
                 }
-                else if (message.Type == "fieldSubmit")
+                else if (message.Type == "textFieldSubmit")
                 {
                     TextField field = message.From as TextField;
                     // Enter in the name field acts the same as the Next button.
