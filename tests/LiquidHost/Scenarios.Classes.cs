@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.Reflection;
+using BrivoZo;
+using BrivoZo.Liquid;
+
+/// <summary>
+/// The BASIC interpreter the program boots, driven by the keys its window passes on
+/// (Exec.KeyDown/KeyUp): its LIST highlighting and its EDIT editor's undo and redo.
+/// </summary>
+public static partial class Scenarios {
+    private static BasicView classesBasicView() {
+        var interpreter = Program.Exec.BasicInterpreter;
+        return (BasicView)typeof(BasicInterpreter).GetField("basicView", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(interpreter);
+    }
+
+    private static void classesKeys(string keys) {
+        foreach(char c in keys) {
+            int code = c == '\n' ? (int)LiquidKey.Enter : c;
+            Program.Exec.KeyDown(code);
+            Program.Exec.KeyUp(code);
+        }
+    }
+
+    private static string classesRow(TextMap map, int y) {
+        var row = new char[map.Columns];
+        for(int x = 0; x < map.Columns; x++) {
+            row[x] = (char)map.ScreenData[y * map.Columns + x];
+        }
+        return new string(row).TrimEnd();
+    }
+
+    // Waits (a frame at a time) until count rows of the BASIC screen start with text; gives the
+    // lowest of them, or -1.
+    private static IEnumerable<string> classesUntilRows(string text, int count, int[] found, int frames = 900) {
+        for(int i = 0; i < frames; i++) {
+            var map = classesBasicView().TextMap;
+            int matches = 0;
+            for(int y = map.Rows - 1; y >= 0; y--) {
+                if(classesRow(map, y).StartsWith(text) && matches++ == 0) {
+                    found[0] = y;
+                }
+            }
+            if(matches >= count) {
+                yield break;
+            }
+            yield return null;
+        }
+        found[0] = -1;
+        yield return "no row " + text;
+    }
+
+    // A numbered line typed at the prompt and LISTed: its characters and the colour of each.
+    public static IEnumerable<string> BasicLineHighlighted() {
+        var row = new int[1];
+        foreach(var step in classesUntilRows("Ready.", 1, row)) yield return step;
+        // the line typed is shown again highlighted where it was typed, and LIST shows it below
+        classesKeys("10 print \"hi\"; abs(42) ' note\n");
+        foreach(var step in classesUntilRows("00010", 1, row)) yield return step;
+        classesKeys("list\n");
+        foreach(var step in classesUntilRows("00010", 2, row)) yield return step;
+        var map = classesBasicView().TextMap;
+        yield return classesRow(map, row[0]);
+        var colours = new List<string>();
+        for(int x = 0; x < classesRow(map, row[0]).Length; x++) {
+            colours.Add(map.ColorData[row[0] * map.Columns + x].ToString("X8"));
+        }
+        yield return string.Join(" ", colours);
+    }
+
+    private static string classesEditorText() {
+        return string.Join("|", classesBasicView().CodeEditor.Text.GetLines());
+    }
+
+    // Keys for the editor (with Ctrl held while they are handled), then the editor's text once it
+    // changed: the interpreter handles its messages on its next turn.
+    private static IEnumerable<string> classesEdit(string keys, bool control = false) {
+        string before = classesEditorText();
+        typeof(BrivoZo.Sprockets.Input).GetField("controlLeft", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, control);
+        classesKeys(keys);
+        for(int i = 0; i < 120 && classesEditorText() == before; i++) {
+            yield return null;
+        }
+        typeof(BrivoZo.Sprockets.Input).GetField("controlLeft", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+        yield return classesEditorText();
+    }
+
+    // EDIT opens the editor; typed keys are recorded, Ctrl+Z undoes and Ctrl+Y redoes them, and a
+    // new edit after an undo leaves nothing to redo.
+    public static IEnumerable<string> UndoRedoInTheBasicEditor() {
+        var row = new int[1];
+        foreach(var step in classesUntilRows("Ready.", 1, row)) yield return step;
+        classesKeys("edit\n");
+        for(int i = 0; i < 300 && !(classesBasicView().EditMode && Program.RenderEngine.ActualSandbox.Focus == classesBasicView().CodeEditor); i++) {
+            yield return null;
+        }
+        foreach(var step in classesEdit("ab\b")) yield return step;
+        foreach(var step in classesEdit("z", true)) yield return step;
+        foreach(var step in classesEdit("z", true)) yield return step;
+        foreach(var step in classesEdit("y", true)) yield return step;
+        foreach(var step in classesEdit("c")) yield return step;
+        foreach(var step in classesEdit("y", true)) yield return step;
+    }
+}
