@@ -78,4 +78,29 @@ main
 }
 "));
     }
+
+    [Fact]
+    public void CollectionsAreMadeWithNewAndAnArrayFromItsInitializer() {
+        Assert.Equal("15 10 0", LiquidPrograms.Run(basic, "new", @"console ""New""
+
+main
+{
+    int sum, n;
+    var a = new int[] { 4, 5, 6 };
+    var l = new List<string>();
+    sum = 0;
+    foreach (var x in a)
+    {
+        sum += x;
+    }
+    a[1] = 10;
+    n = 0;
+    foreach (var y in l)
+    {
+        n++;
+    }
+    WriteTextFile(""{out}"", (sum as string) + "" "" + (a[1] as string) + "" "" + (n as string));
+}
+"));
+    }
 }

@@ -18,6 +18,22 @@ namespace BrivoZo.Exec
         }
 
         /// <summary>
+        /// A collection's Constructor() (new int[] { … }, new List<string>()) takes its item class
+        /// from the Subclass the VM was given before New.
+        /// </summary>
+        private void bindCollection()
+        {
+            addMethod<Liquid.Array>(LiquidClass.Array, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC, null));
+            addMethod<Liquid.List>(LiquidClass.List, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
+            addMethod<Liquid.HashTable>(LiquidClass.HashTable, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
+            addMethod<Liquid.HashSet>(LiquidClass.HashSet, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
+            addMethod<Liquid.Stack>(LiquidClass.Stack, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
+            addMethod<Liquid.Queue>(LiquidClass.Queue, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
+            addMethod<Liquid.Deque>(LiquidClass.Deque, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
+            addMethod<Liquid.PriorityQueue>(LiquidClass.PriorityQueue, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
+        }
+
+        /// <summary>
         /// The Constructor() of the standard class called (or of the nearest one below a program's
         /// class), where that class registers one; Object's own otherwise.
         /// </summary>
