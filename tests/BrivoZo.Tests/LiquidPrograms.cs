@@ -11,32 +11,13 @@ using Xunit;
 /// does); the program shows what it did in the file it writes.
 /// </summary>
 public static class LiquidPrograms {
-    private static readonly string host = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+    private static readonly string hostPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
         "../../../../LiquidHost/bin/Debug/net48/LiquidHost.exe"));
 
     public static string Run(LiquidBasic basic, string name, string source, int seconds = 60) {
-        // the test runner's application base has no closing separator, which a program's has
-        typeof(LiquidCompiler.Program).GetField("assetsPath", BindingFlags.NonPublic | BindingFlags.Static)
-            .SetValue(null, AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/Assets/");
-        string path = Path.Combine(basic.Folder, name + ".ldc"), output = Path.Combine(basic.Folder, name + ".txt");
-        File.WriteAllText(path, source.Replace("{out}", output));
-        var result = LiquidCompiler.Program.Compile(path, true, false, false);
-        Assert.True(result.Success, result.ExceptionMessage + " at line " + result.TokenLineNumber);
-
-        using(var process = Process.Start(new ProcessStartInfo("mono", "\"" + host + "\" \"" + Path.ChangeExtension(path, ".ldx") + "\"") { UseShellExecute = false })) {
-            try {
-                for(int i = 0; i < seconds * 10 && !File.Exists(output); i++) {
-                    Thread.Sleep(100);
-                    Assert.False(process.HasExited, "the program ended before the Liquid program did");
-                }
-                Thread.Sleep(200);
-                return File.Exists(output) ? File.ReadAllText(output) : null;
-            } finally {
-                if(!process.HasExited) {
-                    process.Kill();
-                }
-            }
-        }
+        string output = Path.Combine(basic.Folder, name + ".txt");
+        string program = compile(basic, name, source.Replace("{out}", output));
+        return host("\"" + program + "\"", output, seconds, "the Liquid program", false);
     }
 
     /// <summary>
@@ -44,28 +25,8 @@ public static class LiquidPrograms {
     /// gives the window's pixels 90 frames later: a row per line, top row first, hex RGB.
     /// </summary>
     public static string[] Screen(LiquidBasic basic, string name, string source, int seconds = 60) {
-        typeof(LiquidCompiler.Program).GetField("assetsPath", BindingFlags.NonPublic | BindingFlags.Static)
-            .SetValue(null, AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/Assets/");
-        string path = Path.Combine(basic.Folder, name + ".ldc"), screen = Path.Combine(basic.Folder, name + "-screen.txt");
-        File.WriteAllText(path, source);
-        var result = LiquidCompiler.Program.Compile(path, true, false, false);
-        Assert.True(result.Success, result.ExceptionMessage + " at line " + result.TokenLineNumber);
-
-        string program = Path.Combine(basic.Folder, result.OutputFile);
-        using(var process = Process.Start(new ProcessStartInfo("mono", "\"" + host + "\" \"" + program + "\" \"" + screen + "\"") { UseShellExecute = false })) {
-            try {
-                for(int i = 0; i < seconds * 10 && !File.Exists(screen); i++) {
-                    Thread.Sleep(100);
-                    Assert.False(process.HasExited, "the program ended before its screen was read");
-                }
-                Assert.True(File.Exists(screen), name + "'s screen was not read");
-                return File.ReadAllLines(screen);
-            } finally {
-                if(!process.HasExited) {
-                    process.Kill();
-                }
-            }
-        }
+        string screen = Path.Combine(basic.Folder, name + "-screen.txt");
+        return host("\"" + compile(basic, name, source) + "\" \"" + screen + "\"", screen, seconds, name + "'s screen", true).TrimEnd('\n').Split('\n');
     }
 
     /// <summary>
@@ -73,16 +34,34 @@ public static class LiquidPrograms {
     /// </summary>
     public static string[] Scenario(string name, int seconds = 60) {
         string output = Path.Combine(Path.GetTempPath(), "liquid-" + name + "-" + Guid.NewGuid().ToString("N") + ".txt");
-        using(var process = Process.Start(new ProcessStartInfo("mono", "\"" + host + "\" " + name + " \"" + output + "\"") { UseShellExecute = false })) {
+        string lines = host(name + " \"" + output + "\"", output, seconds, name, true);
+        File.Delete(output);
+        return lines.TrimEnd('\n').Split('\n');
+    }
+
+    private static string compile(LiquidBasic basic, string name, string source) {
+        // the test runner's application base has no closing separator, which a program's has
+        typeof(LiquidCompiler.Program).GetField("assetsPath", BindingFlags.NonPublic | BindingFlags.Static)
+            .SetValue(null, AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/Assets/");
+        string path = Path.Combine(basic.Folder, name + ".ldc");
+        File.WriteAllText(path, source);
+        var result = LiquidCompiler.Program.Compile(path, true, false, false);
+        Assert.True(result.Success, result.ExceptionMessage + " at line " + result.TokenLineNumber);
+        return Path.Combine(basic.Folder, result.OutputFile);
+    }
+
+    // Starts the host with the arguments and gives the text of the output file once it is there
+    // (required, or null when it does not come).
+    private static string host(string arguments, string output, int seconds, string what, bool required) {
+        using(var process = Process.Start(new ProcessStartInfo("mono", "\"" + hostPath + "\" " + arguments) { UseShellExecute = false })) {
             try {
                 for(int i = 0; i < seconds * 10 && !File.Exists(output); i++) {
                     Thread.Sleep(100);
-                    Assert.False(process.HasExited, "the program ended before the scenario did");
+                    Assert.False(process.HasExited, "the program ended before " + what + " did");
                 }
-                Assert.True(File.Exists(output), name + " did not finish");
-                string[] lines = File.ReadAllLines(output);
-                File.Delete(output);
-                return lines;
+                Assert.True(!required || File.Exists(output), what + " did not finish");
+                Thread.Sleep(200);
+                return File.Exists(output) ? File.ReadAllText(output) : null;
             } finally {
                 if(!process.HasExited) {
                     process.Kill();
