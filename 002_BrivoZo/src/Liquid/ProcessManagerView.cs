@@ -134,6 +134,7 @@ namespace BrivoZo.Liquid
             {
             int removeNode = treeNodes[processId];
             Remove(removeNode);
+            treeNodes.Remove(processId);
             }
           }
         }
