@@ -82,6 +82,11 @@ public class SprocketsTests {
     public void AnImageIsSavedAndLoadedBackAndAFontsGlyphsAreMeasured() {
         Assert.Equal(new[] { "True 2x2 #FF0000FF #00FF00FF #0000FF80 #FFFFFFFF", "True True True True" }, LiquidPrograms.Scenario("ImagesAndFonts"));
     }
+
+    [Fact]
+    public void AModifierKeyStaysDownWhileItIsHeld() {
+        Assert.Equal(new[] { "True", "False" }, LiquidPrograms.Scenario("ControlHeld"));
+    }
 }
 
 [Collection("program")]

@@ -51,4 +51,18 @@ public static partial class Scenarios {
         yield return (w.Advance > i.Advance) + " " + (w.Size.Y > 16 && w.Size.Y <= 32) + " " + (g.Size.Y > g.Bearing.Y) + " " + (font.Characters.ContainsKey('~') && !font.Characters.ContainsKey(127));
         font.Free();
     }
+
+    // Ctrl held on the X display (xdotool) stays held until it is released.
+    public static IEnumerable<string> ControlHeld() {
+        foreach(string command in new[] { "mousemove 400 400", "keydown ctrl", null, "keyup ctrl", null }) {
+            if(command == null) {
+                yield return Input.ControlKey.ToString();
+                continue;
+            }
+            System.Diagnostics.Process.Start("xdotool", command).WaitForExit();
+            for(int frame = 0; frame < 20; frame++) {
+                yield return null;
+            }
+        }
+    }
 }

@@ -49,12 +49,14 @@ namespace BrivoZo.Sprockets
 
 		/// <summary>
 		/// Follows the window's modifier keys, which TranslateKey answers with 0 so they never reach
-		/// KeyDown. Graphics.InitGL attaches the program's window.
+		/// KeyDown. Graphics.InitGL attaches the program's window. Under X11 the window also sends a
+		/// key-up for a modifier just after its key-down, so a key-up counts only for a key the
+		/// keyboard's own state has released.
 		/// </summary>
 		internal static void Attach(GameWindow window)
 		{
 			window.KeyDown += (sender, e) => modifier(e.Key, true);
-			window.KeyUp += (sender, e) => modifier(e.Key, false);
+			window.KeyUp += (sender, e) => { if (!Keyboard.GetState().IsKeyDown(e.Key)) modifier(e.Key, false); };
 		}
 
 		private static void modifier(Key key, bool down)
