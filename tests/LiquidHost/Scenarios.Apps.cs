@@ -7,6 +7,7 @@ using System.Threading;
 using WinForms = System.Windows.Forms;
 using BrivoZo;
 using BrivoZo.Liquid;
+using static Scenarios;
 
 // The apps' scenarios (tests/BrivoZo.Tests/AppTests.Shell.cs); their steps are in ShellApps.
 public static partial class Scenarios {
@@ -24,33 +25,6 @@ public static partial class Scenarios {
 /// picked), showing what they show.
 /// </summary>
 internal static class ShellApps {
-    private static T field<T>(object o, string name) {
-        for(var type = o.GetType(); type != null; type = type.BaseType) {
-            var f = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
-            if(f != null) {
-                return (T)f.GetValue(o);
-            }
-        }
-        throw new MissingFieldException(o.GetType().Name, name);
-    }
-
-    // A key pressed and let go in the program's window, as Program's KeyDown/KeyUp pass it on.
-    private static void key(int code) {
-        Program.Exec.KeyDown(code);
-        Program.Exec.KeyUp(code);
-    }
-
-    // Ctrl held down: the window's modifier state that Input.ControlKey reads.
-    private static void control(bool down) {
-        typeof(BrivoZo.Sprockets.Input).GetField("controlLeft", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, down);
-    }
-
-    private static void type(string text) {
-        foreach(char c in text) {
-            key(c == '\n' ? (int)LiquidKey.Enter : c);
-        }
-    }
-
     // A click on one of the SandBar's buttons, as Exec.MouseUp sends it to the toolbar picked (the
     // button is the toolbar's region).
     private static void clickSandBar(string toolBar, int region) {

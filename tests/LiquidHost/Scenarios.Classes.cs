@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using BrivoZo;
 using BrivoZo.Liquid;
 
@@ -9,16 +8,7 @@ using BrivoZo.Liquid;
 /// </summary>
 public static partial class Scenarios {
     private static BasicView classesBasicView() {
-        var interpreter = Program.Exec.BasicInterpreter;
-        return (BasicView)typeof(BasicInterpreter).GetField("basicView", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(interpreter);
-    }
-
-    private static void classesKeys(string keys) {
-        foreach(char c in keys) {
-            int code = c == '\n' ? (int)LiquidKey.Enter : c;
-            Program.Exec.KeyDown(code);
-            Program.Exec.KeyUp(code);
-        }
+        return field<BasicView>(Program.Exec.BasicInterpreter, "basicView");
     }
 
     private static string classesRow(TextMap map, int y) {
@@ -54,9 +44,9 @@ public static partial class Scenarios {
         var row = new int[1];
         foreach(var step in classesUntilRows("Ready.", 1, row)) yield return step;
         // the line typed is shown again highlighted where it was typed, and LIST shows it below
-        classesKeys("10 print \"hi\"; abs(42) ' note\n");
+        type("10 print \"hi\"; abs(42) ' note\n");
         foreach(var step in classesUntilRows("00010", 1, row)) yield return step;
-        classesKeys("list\n");
+        type("list\n");
         foreach(var step in classesUntilRows("00010", 2, row)) yield return step;
         var map = classesBasicView().TextMap;
         yield return classesRow(map, row[0]);
@@ -75,12 +65,12 @@ public static partial class Scenarios {
     // changed: the interpreter handles its messages on its next turn.
     private static IEnumerable<string> classesEdit(string keys, bool control = false) {
         string before = classesEditorText();
-        typeof(BrivoZo.Sprockets.Input).GetField("controlLeft", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, control);
-        classesKeys(keys);
+        Scenarios.control(control);
+        type(keys);
         for(int i = 0; i < 120 && classesEditorText() == before; i++) {
             yield return null;
         }
-        typeof(BrivoZo.Sprockets.Input).GetField("controlLeft", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+        Scenarios.control(false);
         yield return classesEditorText();
     }
 
@@ -89,7 +79,7 @@ public static partial class Scenarios {
     public static IEnumerable<string> UndoRedoInTheBasicEditor() {
         var row = new int[1];
         foreach(var step in classesUntilRows("Ready.", 1, row)) yield return step;
-        classesKeys("edit\n");
+        type("edit\n");
         for(int i = 0; i < 300 && !(classesBasicView().EditMode && Program.RenderEngine.ActualSandbox.Focus == classesBasicView().CodeEditor); i++) {
             yield return null;
         }

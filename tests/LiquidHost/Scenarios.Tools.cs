@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using BrivoZo;
 using BrivoZo.Exec;
@@ -27,16 +26,6 @@ public static partial class Scenarios {
         return sandbox.ObjectPool.GetAll().Select(id => sandbox.ObjectPool[id]).OfType<T>();
     }
 
-    private static T field<T>(object o, string name) {
-        for(var type = o.GetType(); type != null; type = type.BaseType) {
-            var info = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            if(info != null) {
-                return (T)info.GetValue(o);
-            }
-        }
-        throw new MissingFieldException(o.GetType().Name, name);
-    }
-
     private static bool inside(LObject o, LObject ancestor) {
         for(; o != null; o = o.GetParent()) {
             if(o == ancestor) {
@@ -56,19 +45,6 @@ public static partial class Scenarios {
     // right, Add 101, Project 102, Creator 103, Schema 104, Trainer 105, Dashboard 109.
     private static void sandBar(bool right, int region) {
         click(field<ToolBar>(Program.RenderEngine.ActualSandbox.Compositor.SandBar, right ? "rightToolBar" : "leftToolBar"), region);
-    }
-
-    private static void key(int code, int times = 1) {
-        for(int i = 0; i < times; i++) {
-            Program.Exec.KeyDown(code);
-            Program.Exec.KeyUp(code);
-        }
-    }
-
-    private static void type(string text) {
-        foreach(char c in text) {
-            key(c == '\n' ? (int)LiquidKey.Enter : c);
-        }
     }
 
     private static IEnumerable<string> waitFor(Func<bool> done, int frames = 600) {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BrivoZo.Sprockets;
 using FreeImageAPI;
 using OpenTK.Graphics.OpenGL;
@@ -9,6 +10,36 @@ using OpenTK.Graphics.OpenGL;
 /// What the tests run in the program's window, with its GL context, sandboxes and apps.
 /// </summary>
 public static partial class Scenarios {
+    // A field of an object or of one of its bases, whatever its access.
+    internal static T field<T>(object o, string name) {
+        for(var type = o.GetType(); type != null; type = type.BaseType) {
+            var info = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            if(info != null) {
+                return (T)info.GetValue(o);
+            }
+        }
+        throw new MissingFieldException(o.GetType().Name, name);
+    }
+
+    // A key pressed and let go in the program's window, as Program's KeyDown/KeyUp pass it on.
+    internal static void key(int code, int times = 1) {
+        for(int i = 0; i < times; i++) {
+            BrivoZo.Program.Exec.KeyDown(code);
+            BrivoZo.Program.Exec.KeyUp(code);
+        }
+    }
+
+    internal static void type(string text) {
+        foreach(char c in text) {
+            key(c == '\n' ? (int)BrivoZo.LiquidKey.Enter : c);
+        }
+    }
+
+    // Ctrl held down: the window's modifier state that Input.ControlKey reads.
+    internal static void control(bool down) {
+        typeof(Input).GetField("controlLeft", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, down);
+    }
+
     private static string pixel(int x, int y, int height = 64) {
         uint value = 0;
         GL.ReadPixels(x, height - 1 - y, 1, 1, PixelFormat.Rgba, PixelType.UnsignedByte, ref value);
