@@ -75,7 +75,7 @@ internal static class ShellApps {
     }
 
     private static string documents(params string[] parts) {
-        string path = Path.Combine(new[] { Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Liquid", "Studio 3" }.Concat(parts).ToArray());
+        string path = Path.Combine(new[] { studio }.Concat(parts).ToArray());
         Directory.CreateDirectory(path);
         return path;
     }

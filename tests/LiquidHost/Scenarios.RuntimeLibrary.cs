@@ -96,10 +96,8 @@ main
     // each found by its colour in the window. The program's answer is the last line.
     public static IEnumerable<string> AppletControls() {
         string folder = Path.Combine(Path.GetTempPath(), "liquid-controls-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        string source = Path.Combine(folder, "controls.ldc"), output = Path.Combine(folder, "controls.txt");
-        File.WriteAllText(source, controlsSource.Replace("{out}", output));
-        yield return BrivoZo.Program.Exec.Home.Root.LoadAndRun(source, "") != null ? "launched" : "not launched";
+        string output = Path.Combine(folder, "controls.txt");
+        yield return launch(folder, "controls", controlsSource.Replace("{out}", output)) != null ? "launched" : "not launched";
 
         string[] rows = null;
         for(int i = 0; i < 300 && (rows == null || find(rows, "6040A0")[2] < 0); i += 10) {
@@ -116,9 +114,7 @@ main
         foreach(var step in frames(5)) yield return step;
         foreach(var step in click((button[0] + button[2]) / 2, (button[1] + button[3]) / 2)) yield return step;
 
-        for(int i = 0; i < 300 && !File.Exists(output); i++) {
-            yield return null;
-        }
+        foreach(var step in waitFor(() => File.Exists(output), 300)) yield return step;
         yield return File.Exists(output) ? File.ReadAllText(output) : "no answer";
         Directory.Delete(folder, true);
     }

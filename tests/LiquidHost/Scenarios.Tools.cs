@@ -14,7 +14,7 @@ using LObject = BrivoZo.Liquid.Object;
 /// what Exec.KeyDown/KeyUp send to the focused object.
 /// </summary>
 public static partial class Scenarios {
-    private static readonly string studio = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Liquid", "Studio 3");
+    internal static readonly string studio = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Liquid", "Studio 3");
 
     private static void folders(params string[] paths) {
         foreach(string path in paths) {
