@@ -25,7 +25,6 @@ namespace BrivoZo.Exec
         {
             addMethod<Liquid.Array>(LiquidClass.Array, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC, null));
             addMethod<Liquid.List>(LiquidClass.List, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
-            addMethod<Liquid.HashTable>(LiquidClass.HashTable, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
             addMethod<Liquid.HashSet>(LiquidClass.HashSet, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
             addMethod<Liquid.Stack>(LiquidClass.Stack, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
             addMethod<Liquid.Queue>(LiquidClass.Queue, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
