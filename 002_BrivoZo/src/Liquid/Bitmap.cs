@@ -118,19 +118,19 @@ namespace BrivoZo.Liquid {
         public void SetPattern(Bitmap pattern) {
             if (pattern == this.pattern) return;
             sandbox.ObjectPool.Free(this.pattern);
-            this.pattern = pattern == null ? null : sandbox.ObjectPool.Copy(pattern) as Bitmap;
+            this.pattern = sandbox.ObjectPool.Copy(pattern) as Bitmap;
         }
 
         public void SetTileSet(TileSet tileSet) {
             if (tileSet == this.tileSet) return;
             sandbox.ObjectPool.Free(this.tileSet);
-            this.tileSet = tileSet == null ? null : sandbox.ObjectPool.Copy(tileSet) as TileSet;
+            this.tileSet = sandbox.ObjectPool.Copy(tileSet) as TileSet;
         }
 
         public void SetFont(Font font) {
             if (font == this.font) return;
             sandbox.ObjectPool.Free(this.font);
-            this.font = font == null ? null : sandbox.ObjectPool.Copy(font) as Font;
+            this.font = sandbox.ObjectPool.Copy(font) as Font;
         }
 
         /// <summary>
@@ -172,7 +172,11 @@ namespace BrivoZo.Liquid {
             if (sa == 255) return src;
             if (sa == 0) return dst;
             int da = (int) (dst >> 24);
-            uint rgb = channels(dst, src, (x, y) => x + (y - x) * sa / 255) & 0x00FFFFFF;
+            uint rgb = 0;
+            for (int s = 0; s < 24; s += 8) {
+                int x = (int) (dst >> s) & 255, y = (int) (src >> s) & 255;
+                rgb |= (uint) ((x + (y - x) * sa / 255) & 255) << s;
+            }
             return rgb | ((uint) (sa + da * (255 - sa) / 255) << 24);
         }
 
@@ -754,7 +758,7 @@ namespace BrivoZo.Liquid {
         /// this bitmap; overlapping areas copy correctly.
         /// </summary>
         public void Copy(Image source, int x, int y, int width, int height, int cx, int cy) {
-            uint[] pixels = (uint[]) source.Data.Clone();
+            uint[] pixels = source == this ? (uint[]) Data.Clone() : source.Data;
             int sw = source.Width, sh = source.Height;
             for (int j = 0; j < height; j++) {
                 for (int i = 0; i < width; i++) {
@@ -907,8 +911,9 @@ namespace BrivoZo.Liquid {
 
         /// <summary>
         /// Draws source as a floor seen in perspective from (worldX, worldY) in source pixels,
-        /// facing worldA degrees with a field of view of twice fovHalf, from near to far. The top
-        /// row of the area is the far edge, the bottom row the near one; the floor repeats.
+        /// facing worldA degrees with a field of view of twice fovHalf. The bottom row of the area
+        /// samples the line at far; each row above reaches further beyond near (the top row rows
+        /// times (far - near)), as a Mode-7 floor does; the floor repeats.
         /// </summary>
         public void BlitFrustum(Image source, double worldX, double worldY, double worldA, double near, double far, double fovHalf, int x1, int y1, int x2, int y2) {
             if (source == null) {

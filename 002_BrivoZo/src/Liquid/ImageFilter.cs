@@ -60,7 +60,7 @@ namespace BrivoZo.Liquid {
         /// Sets each pixel from its position and the pixels as they were.
         /// </summary>
         private void apply(Func<int, int, uint[], uint> filter) {
-            uint[] pixels = image.GetData();
+            uint[] pixels = image.Data;
             var result = new uint[pixels.Length];
             for (int y = 0; y < height; y++) {
                 for (int x = 0; x < width; x++) {
@@ -174,7 +174,7 @@ namespace BrivoZo.Liquid {
         /// Spreads each channel's levels so that they are used evenly (histogram equalization).
         /// </summary>
         public void EqualizeFull() {
-            uint[] pixels = image.GetData();
+            uint[] pixels = image.Data;
             var lookup = new int[3, 256];
             for (int k = 0; k < 3; k++) {
                 var histogram = new int[256];
@@ -193,7 +193,7 @@ namespace BrivoZo.Liquid {
         /// Stretches each channel so its darkest level becomes 0 and its brightest 255.
         /// </summary>
         public void EqualizeStretch() {
-            uint[] pixels = image.GetData();
+            uint[] pixels = image.Data;
             int[] low = {255, 255, 255}, high = {0, 0, 0};
             foreach (uint c in pixels) {
                 for (int k = 0; k < 3; k++) {
@@ -211,7 +211,7 @@ namespace BrivoZo.Liquid {
         /// at its median until there are 16, and each pixel takes its box's average.
         /// </summary>
         public void MedianCut() {
-            uint[] pixels = image.GetData();
+            uint[] pixels = image.Data;
             var boxes = new List<List<int>> {Enumerable.Range(0, pixels.Length).ToList()};
             Func<List<int>, int, int> range = (box, k) => box.Max(i => channel(pixels[i], k * 8)) - box.Min(i => channel(pixels[i], k * 8));
             while (boxes.Count < 16) {

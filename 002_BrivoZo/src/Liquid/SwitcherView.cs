@@ -183,7 +183,6 @@ namespace BrivoZo.Liquid {
             }
 
             calcScrollBars();
-            inSync = false;
         }
 
         protected override void eventHandler(Event evt) {
@@ -205,8 +204,7 @@ namespace BrivoZo.Liquid {
                         string caption = screen != null ?
                             (screen.Process != null ? screen.Process.Name : screen.Title) :
                             windowKit.Title;
-                        int nodeId = Add(rootNode.NodeId, -1, screen != null ? SCREEN_COLOR : WINDOW_COLOR, caption, false);
-                        FindUsing(nodeId).Element = element;
+                        add(rootNode.NodeId, new SwitcherNode() { Icon = -1, Color = screen != null ? SCREEN_COLOR : WINDOW_COLOR, Caption = caption, Element = element });
                     }
                     break;
 

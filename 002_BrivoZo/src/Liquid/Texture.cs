@@ -20,10 +20,6 @@ namespace BrivoZo.Liquid {
             Constructor(256, 256);
         }
 
-        public void Constructor(string path) {
-            base.Constructor(path);
-        }
-
         /// <summary>
         /// The ink scaled by a brightness in 0..1, opaque.
         /// </summary>

@@ -188,12 +188,6 @@ namespace BrivoZo.Liquid
             if (hasVSB) { viewWidth -= 17; }
             if (hasStatusBar) { viewHeight -= STATUSBAR; }
 
-            hsbLeft = xOffset;
-            hsbRight = xOffset + viewWidth - 1;
-
-            vsbTop = at;
-            vsbBottom = at + viewHeight - 1;
-
             updateScrollBars();
         }
 
