@@ -16,7 +16,7 @@ namespace BrivoZo.Sprockets
 			public int Handle;
 			public int Width;
 			public int Height;
-			public int Size;
+			public int Size => Width * Height;
 			public uint[] Data;
 			public bool LinearFilter;
 			public TextureWrapMode TextureWrapMode;
@@ -38,7 +38,6 @@ namespace BrivoZo.Sprockets
 			{
 				Width = width;
 				Height = height;
-				Size = width * height;
 				Data = data;
 				TextureWrapMode = textureWrapMode;
 				LinearFilter = smooth;
@@ -155,6 +154,8 @@ namespace BrivoZo.Sprockets
 		public class GLShader
 		{
 			internal int Handle;
+			// the uniforms' locations, -1 where the program doesn't declare them
+			internal int Time, Resolution;
 
 			internal GLShader(string vertexCode, string fragmentCode)
 			{
@@ -173,6 +174,8 @@ namespace BrivoZo.Sprockets
 					GL.DeleteProgram(Handle);
 					throw new InvalidOperationException("Shader link: " + log);
 				}
+				Time = GL.GetUniformLocation(Handle, "time");
+				Resolution = GL.GetUniformLocation(Handle, "resolution");
 			}
 
 			private static int compile(ShaderType type, string code)

@@ -422,12 +422,10 @@ namespace BrivoZo.Sprockets
 				if (shader != null)
 				{
 					GL.UseProgram(shader.Handle);
-					int time = GL.GetUniformLocation(shader.Handle, "time");
-					if (time >= 0)
-						GL.Uniform1(time, (float)clock.Elapsed.TotalSeconds);
-					int resolution = GL.GetUniformLocation(shader.Handle, "resolution");
-					if (resolution >= 0)
-						GL.Uniform2(resolution, (float)width, (float)height);
+					if (shader.Time >= 0)
+						GL.Uniform1(shader.Time, (float)clock.Elapsed.TotalSeconds);
+					if (shader.Resolution >= 0)
+						GL.Uniform2(shader.Resolution, (float)width, (float)height);
 				}
 				GL.Enable(EnableCap.Texture2D);
 				GL.BindTexture(TextureTarget.Texture2D, handle);

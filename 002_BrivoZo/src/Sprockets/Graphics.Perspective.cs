@@ -28,11 +28,13 @@ namespace BrivoZo.Sprockets
 				public bool IsTextureMapped;
 			}
 
-			// x, y, z, normal x, y, z, r, g, b, a, u, v
-			private const int STRIDE = 12;
+			private struct Point
+			{
+				public float X, Y, Z, NX, NY, NZ, R, G, B, A, U, V;
+			}
 
 			private static PrimitiveType mode;
-			private static readonly List<float> vertices = new List<float>();
+			private static readonly List<Point> vertices = new List<Point>();
 			private static float r = 1f, g = 1f, b = 1f, a = 1f;
 			private static float nx, ny, nz = 1f;
 			private static float u, v;
@@ -44,7 +46,7 @@ namespace BrivoZo.Sprockets
 			/// <summary>
 			/// The vertices given since Begin.
 			/// </summary>
-			public static int VertexCount => vertices.Count / STRIDE;
+			public static int VertexCount => vertices.Count;
 
 			public static void Begin(PrimitiveType mode)
 			{
@@ -54,7 +56,7 @@ namespace BrivoZo.Sprockets
 
 			public static void Vertex(float x, float y, float z)
 			{
-				vertices.AddRange(new[] { x, y, z, nx, ny, nz, r, g, b, a, u, v });
+				vertices.Add(new Point { X = x, Y = y, Z = z, NX = nx, NY = ny, NZ = nz, R = r, G = g, B = b, A = a, U = u, V = v });
 			}
 
 			public static void End()
@@ -68,12 +70,12 @@ namespace BrivoZo.Sprockets
 				uint tint = GlobalTint;
 				float tr = Sprockets.Color.GetRed(tint) / 255f, tg = Sprockets.Color.GetGreen(tint) / 255f, tb = Sprockets.Color.GetBlue(tint) / 255f, ta = Sprockets.Color.GetAlpha(tint) / 255f;
 				GL.Begin(mode);
-				for (int i = 0; i < vertices.Count; i += STRIDE)
+				foreach (Point p in vertices)
 				{
-					GL.Color4(vertices[i + 6] * tr, vertices[i + 7] * tg, vertices[i + 8] * tb, vertices[i + 9] * ta);
-					GL.Normal3(vertices[i + 3], vertices[i + 4], vertices[i + 5]);
-					GL.TexCoord2(vertices[i + 10], vertices[i + 11]);
-					GL.Vertex3(vertices[i], vertices[i + 1], vertices[i + 2]);
+					GL.Color4(p.R * tr, p.G * tg, p.B * tb, p.A * ta);
+					GL.Normal3(p.NX, p.NY, p.NZ);
+					GL.TexCoord2(p.U, p.V);
+					GL.Vertex3(p.X, p.Y, p.Z);
 				}
 				GL.End();
 				vertices.Clear();
@@ -193,12 +195,13 @@ namespace BrivoZo.Sprockets
 				return data;
 			var tinted = new float[count * stride];
 			Array.Copy(data, index * stride, tinted, 0, tinted.Length);
+			float tr = Color.GetRed(GlobalTint) / 255f, tg = Color.GetGreen(GlobalTint) / 255f, tb = Color.GetBlue(GlobalTint) / 255f, ta = Color.GetAlpha(GlobalTint) / 255f;
 			for (int i = colorOffset; i < tinted.Length; i += stride)
 			{
-				tinted[i] *= Color.GetRed(GlobalTint) / 255f;
-				tinted[i + 1] *= Color.GetGreen(GlobalTint) / 255f;
-				tinted[i + 2] *= Color.GetBlue(GlobalTint) / 255f;
-				tinted[i + 3] *= Color.GetAlpha(GlobalTint) / 255f;
+				tinted[i] *= tr;
+				tinted[i + 1] *= tg;
+				tinted[i + 2] *= tb;
+				tinted[i + 3] *= ta;
 			}
 			first = 0;
 			return tinted;

@@ -25,7 +25,6 @@ namespace BrivoZo.Sprockets
 		private static bool isPerspective;
 		private static Matrix4d perspectiveMatrix = Matrix4d.Identity;
 		private static DepthFunction perspectiveDepthFunction = DepthFunction.Less;
-		private static int maxTextureSize;
 		private static bool isWindowDepth24Stencil8;
 
 		/// <summary>
@@ -38,20 +37,10 @@ namespace BrivoZo.Sprockets
 		/// </summary>
 		public static uint Ink { get; set; } = 0xFFFFFFFF;
 
-		public static int MaxTextureSize
-		{
-			get
-			{
-				if (maxTextureSize == 0)
-					maxTextureSize = GL.GetInteger(GetPName.MaxTextureSize);
-				return maxTextureSize;
-			}
-		}
+		public static int MaxTextureSize { get; private set; }
 
-		// The window's size; without the program's window, the viewport the context started with.
-		private static readonly int[] windowViewport = new int[4];
-		private static int windowWidth => Program.GameWindow?.ClientSize.Width ?? windowViewport[2];
-		private static int windowHeight => Program.GameWindow?.ClientSize.Height ?? windowViewport[3];
+		private static int windowWidth => Program.GameWindow.ClientSize.Width;
+		private static int windowHeight => Program.GameWindow.ClientSize.Height;
 
 		/// <summary>
 		/// Blending by alpha (the destination alpha accumulates, so framebuffers stay opaque where
@@ -70,13 +59,11 @@ namespace BrivoZo.Sprockets
 			GL.ClearColor(0f, 0f, 0f, 0f);
 			GL.ClearDepth(1.0);
 			GL.ClearStencil(0);
-			maxTextureSize = GL.GetInteger(GetPName.MaxTextureSize);
-			GL.GetInteger(GetPName.Viewport, windowViewport);
+			MaxTextureSize = GL.GetInteger(GetPName.MaxTextureSize);
 			GL.BindFramebuffer(FramebufferTarget.Framebuffer, 0);
 			isWindowDepth24Stencil8 = GL.GetInteger(GetPName.DepthBits) == 24 && GL.GetInteger(GetPName.StencilBits) == 8;
 			isBound = false;
-			if (Program.GameWindow != null)
-				Input.Attach(Program.GameWindow);
+			Input.Attach(Program.GameWindow);
 		}
 
 		public static void FreeGL()
@@ -283,9 +270,9 @@ namespace BrivoZo.Sprockets
 		/// </summary>
 		public static void DepthFunc(DepthFunction function)
 		{
-			GL.DepthFunc(function);
+			perspectiveDepthFunction = function;
 			if (isPerspective)
-				perspectiveDepthFunction = function;
+				GL.DepthFunc(function);
 		}
 
 		/// <summary>
