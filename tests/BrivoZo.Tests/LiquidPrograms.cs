@@ -137,6 +137,33 @@ main
     }
 
     [Fact]
+    public void ANestedShortCircuitSkipsItsWholeRightOperand() {
+        Assert.Equal("FTFTFT 12", LiquidPrograms.Run(basic, "shortcircuit", @"console ""Logic""
+
+main
+{
+    bool a, b, c, r;
+    int i, n;
+    string s;
+    a = false;
+    b = true;
+    c = true;
+    s = """";
+    n = 0;
+    for (i = 0; i < 3; i++)
+    {
+        r = a && (b && c);
+        if (r) s += ""T""; else s += ""F"";
+        r = b || (a || c);
+        if (r) s += ""T""; else s += ""F"";
+        n = n + i * 4;
+    }
+    WriteTextFile(""{out}"", s + "" "" + (n as string));
+}
+"));
+    }
+
+    [Fact]
     public void AProgramDrawsIntoABitmap() {
         Assert.Equal("red", LiquidPrograms.Run(basic, "bitmap", @"console ""Drawing""
 

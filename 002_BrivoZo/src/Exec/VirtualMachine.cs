@@ -2614,12 +2614,15 @@ namespace BrivoZo.Exec
                         pc++;
                         if (a0 == 0)
                         {
-                            int saveOpCode;
+                            // a nested ShortCircuitAnd in the right operand has its own LAnd
+                            int saveOpCode, depth = 1;
                             do
                             {
                                 saveOpCode = codeSegment[pc];
                                 pc += Program.Microcode[saveOpCode].Size;
-                            } while (saveOpCode != (int)pCode.LAnd);
+                                if (saveOpCode == (int)pCode.ShortCircuitAnd) depth++;
+                                else if (saveOpCode == (int)pCode.LAnd) depth--;
+                            } while (depth > 0);
                         }
                         break;  // skip over right operand; (&&)
 
@@ -2628,12 +2631,15 @@ namespace BrivoZo.Exec
                         pc++;
                         if (a0 != 0)
                         {
-                            int saveOpCode;
+                            // a nested ShortCircuitOr in the right operand has its own LOr
+                            int saveOpCode, depth = 1;
                             do
                             {
                                 saveOpCode = codeSegment[pc];
                                 pc += Program.Microcode[saveOpCode].Size;
-                            } while (saveOpCode != (int)pCode.LOr);
+                                if (saveOpCode == (int)pCode.ShortCircuitOr) depth++;
+                                else if (saveOpCode == (int)pCode.LOr) depth--;
+                            } while (depth > 0);
                         }
                         break; // skip over right operand; (||)
 
