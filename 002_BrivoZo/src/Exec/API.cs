@@ -6,11 +6,8 @@ namespace BrivoZo.Exec
     /// </summary>
     public class API
     {
-        private readonly Sandbox sandbox;
-
         public API(Sandbox sandbox)
         {
-            this.sandbox = sandbox;
         }
     }
 }

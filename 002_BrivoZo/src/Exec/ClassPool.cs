@@ -65,10 +65,11 @@ namespace BrivoZo.Exec
             standard.Add("subclass", LiquidClass.Subclass);
 
             Assembly assembly = typeof(ClassPool).Assembly;
+            types[(int)LiquidClass.Object] = typeof(Liquid.Object);
             for (var liquidClass = LiquidClass.Object + 1; liquidClass <= LiquidClass.Last; liquidClass++)
             {
                 LiquidClass baseClass = LiquidClass.Object;
-                Type type = assembly.GetType("BrivoZo.Liquid." + this[liquidClass].Tag);
+                Type type = types[(int)liquidClass] = assembly.GetType("BrivoZo.Liquid." + this[liquidClass].Tag);
                 if (type != null)
                 {
                     baseClass = LiquidClass.None;
@@ -79,6 +80,18 @@ namespace BrivoZo.Exec
                 }
                 this[liquidClass].BaseLiquidClass = baseClass;
             }
+        }
+
+        // the C# class of each standard class, null where it has none
+        private readonly Type[] types = new Type[(int)LiquidClass.Last + 1];
+
+        /// <summary>
+        /// The C# class a standard class's objects are made as; null for a program's class or a
+        /// standard class without one of its own.
+        /// </summary>
+        public Type RuntimeType(LiquidClass liquidClass)
+        {
+            return liquidClass > LiquidClass.None && liquidClass <= LiquidClass.Last ? types[(int)liquidClass] : null;
         }
 
         private static RuntimeClass newClass(string tag, int processId)
@@ -106,12 +119,7 @@ namespace BrivoZo.Exec
         /// </summary>
         public LiquidClass Find(string tag, int processId)
         {
-            LiquidClass liquidClass = Find(tag);
-            for (int i = classes.Count - 1; liquidClass == LiquidClass.None && i > (int)LiquidClass.Last; i--)
-            {
-                if (classes[i] != null && classes[i].Tag == tag && classes[i].ProcessId == processId) liquidClass = (LiquidClass)i;
-            }
-            return liquidClass;
+            return find(tag, processId);
         }
 
         /// <summary>
@@ -124,18 +132,21 @@ namespace BrivoZo.Exec
             int start = tag.IndexOf('<');
             if (start != -1)
             {
-                liquidSubclass = findAny(tag.Substring(start + 1).Trim(' ', '<', '>'));
+                liquidSubclass = find(tag.Substring(start + 1).Trim(' ', '<', '>'), null);
                 tag = tag.Substring(0, start);
             }
-            liquidClass = findAny(tag);
+            liquidClass = find(tag, null);
         }
 
-        private LiquidClass findAny(string tag)
+        /// <summary>
+        /// A standard class, else the latest program class of that tag (of processId, if given).
+        /// </summary>
+        private LiquidClass find(string tag, int? processId)
         {
             LiquidClass liquidClass = Find(tag);
             for (int i = classes.Count - 1; liquidClass == LiquidClass.None && i > (int)LiquidClass.Last; i--)
             {
-                if (classes[i] != null && classes[i].Tag == tag) liquidClass = (LiquidClass)i;
+                if (classes[i] != null && classes[i].Tag == tag && (processId == null || classes[i].ProcessId == processId)) liquidClass = (LiquidClass)i;
             }
             return liquidClass;
         }
@@ -147,9 +158,12 @@ namespace BrivoZo.Exec
                 case LiquidClass.None: return "";
                 case LiquidClass.Null: return "null";
             }
-            foreach (var pair in standard)
+            if (liquidClass < LiquidClass.None)
             {
-                if (pair.Value == liquidClass && liquidClass < LiquidClass.None) return pair.Key;
+                foreach (var pair in standard)
+                {
+                    if (pair.Value == liquidClass) return pair.Key;
+                }
             }
             return this[liquidClass]?.Tag ?? "";
         }

@@ -37,10 +37,9 @@ namespace BrivoZo.Exec
         public int New(LiquidClass liquidClass, int parentId)
         {
             var id = sandbox.ObjectPool.New(parentId, liquidClass);
-            Type type = null;
-            for (var c = liquidClass; type == null; c = sandbox.ClassPool[c].BaseLiquidClass)
+            Type type;
+            for (var c = liquidClass; (type = sandbox.ClassPool.RuntimeType(c)) == null; c = sandbox.ClassPool[c].BaseLiquidClass)
             {
-                type = (c <= LiquidClass.Last) ? typeof(Object).Assembly.GetType("BrivoZo.Liquid." + sandbox.ClassPool.GetTag(c)) : null;
             }
             sandbox.ObjectPool[id] = (Object)Activator.CreateInstance(type, sandbox, id);
             return id;

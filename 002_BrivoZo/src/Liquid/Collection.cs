@@ -182,11 +182,16 @@ namespace BrivoZo.Liquid
         }
 
         /// <summary>
+        /// The slots enumerated: all of them, or the live ones where a collection counts them.
+        /// </summary>
+        protected virtual int enumCount => items == null ? 0 : items.Length;
+
+        /// <summary>
         /// Moves to the next slot. Returns false past the last one.
         /// </summary>
         public virtual bool EnumNext()
         {
-            if (items == null || enumIndex >= items.Length - 1)
+            if (enumIndex >= enumCount - 1)
                 return false;
 
             enumIndex++;

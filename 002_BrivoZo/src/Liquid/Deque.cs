@@ -95,15 +95,7 @@ namespace BrivoZo.Liquid
 			return (head + enumIndex) % capacity;
 		}
 		
-		public override bool EnumNext ()
-		{
-			if (enumIndex >= count - 1) {
-				return false;
-			}
-			
-			enumIndex++;
-			return true;
-		}
+		protected override int enumCount => count;
 		
 		public void Clear ()
 		{

@@ -89,7 +89,8 @@ namespace BrivoZo.Liquid
 		/// <summary>
 		/// The render context the GL registrations draw through; what is drawn through it is recorded.
 		/// </summary>
-		public Exec.GLContext context => new Exec.GLContext(this);
+		private Exec.GLContext glContext;
+		public Exec.GLContext context => glContext ?? (glContext = new Exec.GLContext(this));
 
 		public DisplayList(Exec.Sandbox sandbox, int id)
 		: base(sandbox, id)

@@ -55,7 +55,8 @@ namespace BrivoZo.Liquid
         /// <summary>
         /// The render context the GL registrations draw through; what is drawn through it is recorded.
         /// </summary>
-        public GLContext context => new GLContext(this);
+        private GLContext glContext;
+        public GLContext context => glContext ?? (glContext = new GLContext(this));
 
         public DisplayList3D(Sandbox sandbox, int id) : base(sandbox, id) { }
 

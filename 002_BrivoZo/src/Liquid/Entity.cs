@@ -18,8 +18,10 @@ namespace BrivoZo.Liquid
 		public bool IncludeInUpdateTree { get { return this.includeInUpdateTree; } set { this.includeInUpdateTree = value; } }
 		// The render context the GL registrations lock drawing through, and the update routine (the
 		// virtual table's) a native Update runs.
-		public GLContext context => new GLContext(this);
-		public System.Action<int> vt => this.update;
+		private GLContext glContext;
+		private System.Action<int> updateRoutine;
+		public GLContext context => glContext ?? (glContext = new GLContext(this));
+		public System.Action<int> vt => updateRoutine ?? (updateRoutine = this.update);
 		// Constructor, destructor.
 		public Entity(Sandbox sandbox, int id) : base(sandbox, id) { }
 		public override string Inspect() { return "Entity"; }

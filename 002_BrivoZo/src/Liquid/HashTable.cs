@@ -47,14 +47,7 @@ namespace BrivoZo.Liquid
             RaiseError(ErrorCode.NotInitializable, "");
         }
 
-        public override bool EnumNext()
-        {
-            if (enumIndex >= count - 1)
-                return false;
-
-            enumIndex++;
-            return true;
-        }
+        protected override int enumCount => count;
 
         /// <summary>
         /// Returns the slot of the key's item, or -1 when the key is absent.

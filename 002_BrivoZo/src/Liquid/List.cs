@@ -92,14 +92,7 @@ namespace BrivoZo.Liquid
             Enqueue(item);
         }
 
-        public override bool EnumNext()
-        {
-            if (enumIndex >= count - 1)
-                return false;
-
-            enumIndex++;
-            return true;
-        }
+        protected override int enumCount => count;
 
         /// <summary>
         /// Appends the item itself: the list takes it over (PriorityQueue hands over the copy it

@@ -97,7 +97,8 @@ namespace BrivoZo.Liquid
         /// <summary>
         /// The render context the GL registrations draw through; it binds this surface's target.
         /// </summary>
-        public Exec.GLContext context => new Exec.GLContext( this, bind );
+        private Exec.GLContext glContext;
+        public Exec.GLContext context => glContext ?? (glContext = new Exec.GLContext( this, bind ));
 
         public Ortho( Exec.Sandbox sandbox, int id ) : base( sandbox, id ) {}
 

@@ -134,14 +134,7 @@ namespace BrivoZo.Liquid
             return (head + enumIndex) % capacity;
         }
 
-        public override bool EnumNext()
-        {
-            if (enumIndex >= count - 1)
-                return false;
-
-            enumIndex++;
-            return true;
-        }
+        protected override int enumCount => count;
 
 
         /// <summary>

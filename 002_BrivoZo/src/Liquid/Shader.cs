@@ -62,7 +62,8 @@ namespace BrivoZo.Liquid
         /// <summary>
         /// The render context the GL registrations lock drawing through.
         /// </summary>
-        public Exec.GLContext context => new Exec.GLContext( this );
+        private Exec.GLContext glContext;
+        public Exec.GLContext context => glContext ?? (glContext = new Exec.GLContext( this ));
 
         public Shader( Exec.Sandbox sandbox, int id ) : base( sandbox, id ) { }
 

@@ -108,14 +108,7 @@ namespace BrivoZo.Liquid
             return count - 1 - enumIndex;
         }
 
-        public override bool EnumNext()
-        {
-            if (enumIndex >= count - 1)
-                return false;
-
-            enumIndex++;
-            return true;
-        }
+        protected override int enumCount => count;
 
 
         /// <summary>
