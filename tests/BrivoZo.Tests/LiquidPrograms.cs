@@ -164,6 +164,27 @@ main
     }
 
     [Fact]
+    public void AnEmptyFoldersFileListIsAnEmptyList() {
+        string empty = Path.Combine(basic.Folder, "empty");
+        Directory.CreateDirectory(empty);
+        Assert.Equal("0", LiquidPrograms.Run(basic, "nofiles", @"console ""Files""
+
+main
+{
+    List<string> files;
+    int n;
+    files = GetFileList(""" + empty + @""");
+    n = 0;
+    foreach (var f in files)
+    {
+        n++;
+    }
+    WriteTextFile(""{out}"", n as string);
+}
+"));
+    }
+
+    [Fact]
     public void AProgramDrawsIntoABitmap() {
         Assert.Equal("red", LiquidPrograms.Run(basic, "bitmap", @"console ""Drawing""
 

@@ -415,7 +415,13 @@ namespace BrivoZo.Exec
 
         private static FunctionDelegate heap(LiquidClass returnClass, Action<Process> body, bool isFunction)
         {
-            return native(returnClass, call => ProcessHeap.Run(call, isFunction ? call.Process : call.This as Process ?? call.Process, body));
+            return native(returnClass, call =>
+            {
+                object result = ProcessHeap.Run(call, isFunction ? call.Process : call.This as Process ?? call.Process, body);
+                // a list is made on its first item: a body that found none hands on only its handle
+                return returnClass == LiquidClass.List && result is int handle && handle < 0 ?
+                    call.Sandbox.ObjectFactory.NewList(LiquidClass.String, call.Process.ThisId).ThisId : result;
+            });
         }
     }
 }
