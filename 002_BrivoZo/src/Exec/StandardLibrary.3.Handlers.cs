@@ -11,19 +11,6 @@ namespace BrivoZo.Exec
         /// </summary>
         private static class LiquidVirtualMachine
         {
-            /// <summary>
-            /// A routine with no result on the object of class T.
-            /// </summary>
-            private static FunctionDelegate call<T>(Action<T, NativeCall> body) where T : Liquid.Object
-            {
-                return native(LiquidClass.None, c => { body((T)c.This, c); return null; });
-            }
-
-            private static FunctionDelegate get<T>(LiquidClass returnClass, Func<T, NativeCall, object> body) where T : Liquid.Object
-            {
-                return native(returnClass, c => body((T)c.This, c));
-            }
-
             // Image
 
             public static readonly FunctionDelegate ImageConstructor = call<Image>((o, c) => o.Constructor());

@@ -31,12 +31,6 @@ namespace BrivoZo.Exec
             public static explicit operator TextMap(Document d) => d.Call.Sandbox.ObjectPool[d.Value] as TextMap;
         }
 
-        /// <summary>
-        /// The process whose TileSet, TileMap or TextMap routine runs now: it owns the objects the
-        /// routine makes.
-        /// </summary>
-        private Liquid.Process documentProcess;
-
         private delegate object DocumentMethod(Document _this, Document[] arguments);
         private delegate object DocumentFunction(Document[] arguments);
 
@@ -45,11 +39,15 @@ namespace BrivoZo.Exec
         private static long Int64Wrap(int value) => value;
 
         /// <summary>
+        /// How many parameters a signature such as "(int,string)" has.
+        /// </summary>
+        private static int arguments(string parameters) => (parameters.Length > 2) ? parameters.Split(',').Length : 0;
+
+        /// <summary>
         /// The routine's arguments, one for each parameter of its signature.
         /// </summary>
-        private static Document[] documents(NativeCall call, string parameters)
+        private static Document[] documents(NativeCall call, int count)
         {
-            int count = (parameters.Length > 2) ? parameters.Split(',').Length : 0;
             var arguments = new Document[count];
             for (int i = 0; i < count; i++)
             {
@@ -64,29 +62,23 @@ namespace BrivoZo.Exec
         /// </summary>
         private void addMethod(LiquidClass liquidClass, string name, string parameters, LiquidClass returnClass, LiquidClass returnSubclass, DocumentMethod method)
         {
+            int count = arguments(parameters);
             Func<NativeCall, object> body = call =>
             {
-                documentProcess = call.Process;
-                return method(new Document(call, (name == "Constructor") ? construct(call).ThisId : call.ThisId), documents(call, parameters));
+                caller = call.Process;
+                return method(new Document(call, call.ThisId), documents(call, count));
             };
-            addMethod(liquidClass, name, parameters, returnClass, returnSubclass, (returnClass == LiquidClass.None) ? native(returnClass, body) : blocking(returnClass, body));
+            addMethod(liquidClass, name, parameters, returnClass, returnSubclass, native(returnClass, body));
         }
 
         private void addFunction(LiquidClass liquidClass, string name, string parameters, LiquidClass returnClass, LiquidClass returnSubclass, DocumentFunction function)
         {
+            int count = arguments(parameters);
             addFunction(liquidClass, name, parameters, returnClass, returnSubclass, native(returnClass, call =>
             {
-                documentProcess = call.Process;
-                return function(documents(call, parameters));
+                caller = call.Process;
+                return function(documents(call, count));
             }));
-        }
-
-        /// <summary>
-        /// The object a constructor runs on, which the VM's New has made.
-        /// </summary>
-        private static Liquid.Object construct(NativeCall call)
-        {
-            return call.This;
         }
 
         /// <summary>

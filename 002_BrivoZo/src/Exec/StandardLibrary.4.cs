@@ -79,25 +79,25 @@ namespace BrivoZo.Exec
             addFunction(tileSetClass, "C64", "()", LiquidClass.TileSet, LiquidClass.None,
                 delegate (Document[] arguments)
                 {
-                    TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("c64"), documentProcess.ThisId);
+                    TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("c64"), caller.ThisId);
                     return result.ThisId;
                 });
             addFunction(tileSetClass, "Icons", "()", LiquidClass.TileSet, LiquidClass.None,
                 delegate (Document[] arguments)
                 {
-                    TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("icons"), documentProcess.ThisId);
+                    TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("icons"), caller.ThisId);
                     return result.ThisId;
                 });
             addFunction(tileSetClass, "PC", "()", LiquidClass.TileSet, LiquidClass.None,
                 delegate (Document[] arguments)
                 {
-                    TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("pc"), documentProcess.ThisId);
+                    TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("pc"), caller.ThisId);
                     return result.ThisId;
                 });
             addFunction(tileSetClass, "Retro", "()", LiquidClass.TileSet, LiquidClass.None,
                 delegate (Document[] arguments)
                 {
-                    TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("retro"), documentProcess.ThisId);
+                    TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("retro"), caller.ThisId);
                     return result.ThisId;
                 });
             addMethod(tileSetClass, "ClearTile", "(int)", LiquidClass.None, LiquidClass.None,
@@ -130,7 +130,7 @@ namespace BrivoZo.Exec
                     TileSet tileset = (TileSet)_this;
                     // A clone is returned so that a script which edits the returned image does not
                     // change the tile set's own source image.
-                    return sandbox.ObjectFactory.NewImage(tileset.Image, documentProcess.ThisId).ThisId;
+                    return sandbox.ObjectFactory.NewImage(tileset.Image, caller.ThisId).ThisId;
                 });
             addMethod(tileSetClass, "GetWidth", "()", LiquidClass.Int, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)

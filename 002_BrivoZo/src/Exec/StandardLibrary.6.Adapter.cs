@@ -53,12 +53,11 @@ namespace BrivoZo.Exec
         /// </summary>
         internal object pushed;
 
-        private FunctionDelegate viewRoutine(string name, LiquidClass returnClass, Action<FunctionArguments> routine)
+        private FunctionDelegate viewRoutine(LiquidClass returnClass, Action<FunctionArguments> routine)
         {
             return native(returnClass, call =>
             {
                 pushed = null;
-                if (name == "Constructor") construct(call);
                 routine(new FunctionArguments(call));
                 return pushed;
             });
@@ -66,12 +65,12 @@ namespace BrivoZo.Exec
 
         private void addMethod(LiquidClass liquidClass, string name, string parameters, LiquidClass returnClass, LiquidClass returnSubclass, Action<FunctionArguments> routine)
         {
-            addMethod(liquidClass, name, parameters, returnClass, returnSubclass, viewRoutine(name, returnClass, routine));
+            addMethod(liquidClass, name, parameters, returnClass, returnSubclass, viewRoutine(returnClass, routine));
         }
 
         private void addVirtualMethod(LiquidClass liquidClass, string name, string parameters, LiquidClass returnClass, LiquidClass returnSubclass, Action<FunctionArguments> routine)
         {
-            addVirtualMethod(liquidClass, name, parameters, returnClass, returnSubclass, viewRoutine(name, returnClass, routine));
+            addVirtualMethod(liquidClass, name, parameters, returnClass, returnSubclass, viewRoutine(returnClass, routine));
         }
     }
 

@@ -16,21 +16,6 @@ namespace BrivoZo.Exec
         private static class _
         {
             /// <summary>
-            /// A routine with no result on the object of class T.
-            /// </summary>
-            internal static FunctionDelegate call<T>(Action<T, NativeCall> body) where T : Liquid.Object =>
-                native(LiquidClass.None, c => { body((T)c.This, c); return null; });
-
-            internal static FunctionDelegate get<T>(LiquidClass returnClass, Func<T, NativeCall, object> body) where T : Liquid.Object =>
-                native(returnClass, c => body((T)c.This, c));
-
-            /// <summary>
-            /// A constructor: the VM's New gives the object an id only, so it is made first.
-            /// </summary>
-            internal static FunctionDelegate make<T>(Action<T, NativeCall> body) where T : Liquid.Object =>
-                native(LiquidClass.None, c => { body((T)construct(c), c); return null; });
-
-            /// <summary>
             /// A List, HashSet or Array of the strings, for the process; it holds its own copies.
             /// </summary>
             internal static int strings(NativeCall c, LiquidClass collectionClass, IEnumerable<string> values)
@@ -65,8 +50,6 @@ namespace BrivoZo.Exec
             internal static string[] strings(NativeCall c, int i) =>
                 ((Liquid.Array)c.Object(i)).Items.Select(id => c.Sandbox.StringPool[id]).ToArray();
 
-            private static FunctionDelegate function(LiquidClass returnClass, Func<NativeCall, object> body) => native(returnClass, body);
-
             /// <summary>
             /// The characters s[start..end) with negative positions counted from the end, both
             /// kept within the string.
@@ -80,7 +63,7 @@ namespace BrivoZo.Exec
 
             // ShellOutput
 
-            internal static readonly FunctionDelegate ShellOutput_Constructor = make<ShellOutput>((o, c) => o.Constructor());
+            internal static readonly FunctionDelegate ShellOutput_Constructor = call<ShellOutput>((o, c) => o.Constructor());
             internal static readonly FunctionDelegate ShellOutput_Content_color_string = call<ShellOutput>((o, c) => o.Content(c.Color(0), c.String(1)));
             internal static readonly FunctionDelegate ShellOutput_Content_image_string = call<ShellOutput>((o, c) => o.Content((Image)c.Object(0), c.String(1)));
             internal static readonly FunctionDelegate ShellOutput_Details_color_string = call<ShellOutput>((o, c) => o.Details(c.Color(0), c.String(1)));
@@ -112,74 +95,74 @@ namespace BrivoZo.Exec
 
             // Global functions: the BASIC's HASH, and the values of the number types
 
-            internal static readonly FunctionDelegate API_GetHashCode = function(LiquidClass.Int, c => Util.Hash(c.String(0)));
-            internal static readonly FunctionDelegate Int_MaxValue = function(LiquidClass.Int, c => int.MaxValue);
-            internal static readonly FunctionDelegate Int_MinValue = function(LiquidClass.Int, c => int.MinValue);
-            internal static readonly FunctionDelegate Long_MaxValue = function(LiquidClass.Long, c => long.MaxValue);
-            internal static readonly FunctionDelegate Long_MinValue = function(LiquidClass.Long, c => long.MinValue);
-            internal static readonly FunctionDelegate Double_Epsilon = function(LiquidClass.Double, c => double.Epsilon);
-            internal static readonly FunctionDelegate Double_MaxValue = function(LiquidClass.Double, c => double.MaxValue);
-            internal static readonly FunctionDelegate Double_MinValue = function(LiquidClass.Double, c => double.MinValue);
-            internal static readonly FunctionDelegate Double_NaN = function(LiquidClass.Double, c => double.NaN);
-            internal static readonly FunctionDelegate Double_NegativeInfinity = function(LiquidClass.Double, c => double.NegativeInfinity);
-            internal static readonly FunctionDelegate Double_PositiveInfinity = function(LiquidClass.Double, c => double.PositiveInfinity);
+            internal static readonly FunctionDelegate API_GetHashCode = native(LiquidClass.Int, c => Util.Hash(c.String(0)));
+            internal static readonly FunctionDelegate Int_MaxValue = native(LiquidClass.Int, c => int.MaxValue);
+            internal static readonly FunctionDelegate Int_MinValue = native(LiquidClass.Int, c => int.MinValue);
+            internal static readonly FunctionDelegate Long_MaxValue = native(LiquidClass.Long, c => long.MaxValue);
+            internal static readonly FunctionDelegate Long_MinValue = native(LiquidClass.Long, c => long.MinValue);
+            internal static readonly FunctionDelegate Double_Epsilon = native(LiquidClass.Double, c => double.Epsilon);
+            internal static readonly FunctionDelegate Double_MaxValue = native(LiquidClass.Double, c => double.MaxValue);
+            internal static readonly FunctionDelegate Double_MinValue = native(LiquidClass.Double, c => double.MinValue);
+            internal static readonly FunctionDelegate Double_NaN = native(LiquidClass.Double, c => double.NaN);
+            internal static readonly FunctionDelegate Double_NegativeInfinity = native(LiquidClass.Double, c => double.NegativeInfinity);
+            internal static readonly FunctionDelegate Double_PositiveInfinity = native(LiquidClass.Double, c => double.PositiveInfinity);
 
             // String: a character is its code
 
-            internal static readonly FunctionDelegate String_Character_int = function(LiquidClass.String, c => ((char)c.Int(0)).ToString());
-            internal static readonly FunctionDelegate String_Count = function(LiquidClass.Int, c => c.String(0).Count(ch => ch == c.Int(1)));
-            internal static readonly FunctionDelegate String_EndsWith = function(LiquidClass.Bool, c => c.String(0).EndsWith(c.String(1), StringComparison.Ordinal));
-            internal static readonly FunctionDelegate String_Format_decimal = function(LiquidClass.String, c => c.Double(0).ToString(c.String(1)));
-            internal static readonly FunctionDelegate String_GetCharacter = function(LiquidClass.Int, c => c.Int(1) >= 0 && c.Int(1) < c.String(0).Length ? c.String(0)[c.Int(1)] : 0);
-            internal static readonly FunctionDelegate String_GetLength = function(LiquidClass.Int, c => c.String(0).Length);
-            internal static readonly FunctionDelegate String_IndexOf = function(LiquidClass.Int, c => c.String(0).IndexOf(c.String(1), StringComparison.Ordinal));
-            internal static readonly FunctionDelegate String_IndexOf_2 = function(LiquidClass.Int, c => c.String(0).IndexOf(c.String(1), Math.Max(0, Math.Min(c.String(0).Length, c.Int(2))), StringComparison.Ordinal));
-            internal static readonly FunctionDelegate String_Join = function(LiquidClass.String, c => string.Join(((char)c.Int(1)).ToString(), strings(c, 0)));
-            internal static readonly FunctionDelegate String_Left = function(LiquidClass.String, c => slice(c.String(0), 0, Math.Max(0, c.Int(1))));
-            internal static readonly FunctionDelegate String_Pad = function(LiquidClass.String, c => c.String(0).PadRight(Math.Max(0, c.Int(1))));
-            internal static readonly FunctionDelegate String_Repeat = function(LiquidClass.String, c => string.Concat(Enumerable.Repeat(c.String(0), Math.Max(0, c.Int(1)))));
-            internal static readonly FunctionDelegate String_Replace = function(LiquidClass.String, c => c.String(1) == "" ? c.String(0) : c.String(0).Replace(c.String(1), c.String(2)));
-            internal static readonly FunctionDelegate String_Right = function(LiquidClass.String, c => slice(c.String(0), c.String(0).Length - Math.Max(0, c.Int(1)), c.String(0).Length));
-            internal static readonly FunctionDelegate String_Slice = function(LiquidClass.String, c => slice(c.String(0), c.Int(1), c.String(0).Length));
-            internal static readonly FunctionDelegate String_Slice_2 = function(LiquidClass.String, c => slice(c.String(0), c.Int(1), c.Int(2)));
-            internal static readonly FunctionDelegate String_Space = function(LiquidClass.String, c => new string(' ', Math.Max(0, c.Int(0))));
-            internal static readonly FunctionDelegate String_Split = function(LiquidClass.Array, c => strings(c, LiquidClass.Array, c.String(0).Split((char)c.Int(1))));
-            internal static readonly FunctionDelegate String_StartsWith = function(LiquidClass.Bool, c => c.String(0).StartsWith(c.String(1), StringComparison.Ordinal));
-            internal static readonly FunctionDelegate String_ToBin = function(LiquidClass.String, c => Convert.ToString(c.Int(0), 2));
-            internal static readonly FunctionDelegate String_ToHex = function(LiquidClass.String, c => c.Int(0).ToString("X"));
-            internal static readonly FunctionDelegate String_ToLower = function(LiquidClass.String, c => c.String(0).ToLower());
-            internal static readonly FunctionDelegate String_ToUpper = function(LiquidClass.String, c => c.String(0).ToUpper());
-            internal static readonly FunctionDelegate String_Trim = function(LiquidClass.String, c => c.String(0).Trim());
-            internal static readonly FunctionDelegate String_TrimEnd = function(LiquidClass.String, c => c.String(0).TrimEnd());
-            internal static readonly FunctionDelegate String_TrimStart = function(LiquidClass.String, c => c.String(0).TrimStart());
+            internal static readonly FunctionDelegate String_Character_int = native(LiquidClass.String, c => ((char)c.Int(0)).ToString());
+            internal static readonly FunctionDelegate String_Count = native(LiquidClass.Int, c => c.String(0).Count(ch => ch == c.Int(1)));
+            internal static readonly FunctionDelegate String_EndsWith = native(LiquidClass.Bool, c => c.String(0).EndsWith(c.String(1), StringComparison.Ordinal));
+            internal static readonly FunctionDelegate String_Format_decimal = native(LiquidClass.String, c => c.Double(0).ToString(c.String(1)));
+            internal static readonly FunctionDelegate String_GetCharacter = native(LiquidClass.Int, c => c.Int(1) >= 0 && c.Int(1) < c.String(0).Length ? c.String(0)[c.Int(1)] : 0);
+            internal static readonly FunctionDelegate String_GetLength = native(LiquidClass.Int, c => c.String(0).Length);
+            internal static readonly FunctionDelegate String_IndexOf = native(LiquidClass.Int, c => c.String(0).IndexOf(c.String(1), StringComparison.Ordinal));
+            internal static readonly FunctionDelegate String_IndexOf_2 = native(LiquidClass.Int, c => c.String(0).IndexOf(c.String(1), Math.Max(0, Math.Min(c.String(0).Length, c.Int(2))), StringComparison.Ordinal));
+            internal static readonly FunctionDelegate String_Join = native(LiquidClass.String, c => string.Join(((char)c.Int(1)).ToString(), strings(c, 0)));
+            internal static readonly FunctionDelegate String_Left = native(LiquidClass.String, c => slice(c.String(0), 0, Math.Max(0, c.Int(1))));
+            internal static readonly FunctionDelegate String_Pad = native(LiquidClass.String, c => c.String(0).PadRight(Math.Max(0, c.Int(1))));
+            internal static readonly FunctionDelegate String_Repeat = native(LiquidClass.String, c => string.Concat(Enumerable.Repeat(c.String(0), Math.Max(0, c.Int(1)))));
+            internal static readonly FunctionDelegate String_Replace = native(LiquidClass.String, c => c.String(1) == "" ? c.String(0) : c.String(0).Replace(c.String(1), c.String(2)));
+            internal static readonly FunctionDelegate String_Right = native(LiquidClass.String, c => slice(c.String(0), c.String(0).Length - Math.Max(0, c.Int(1)), c.String(0).Length));
+            internal static readonly FunctionDelegate String_Slice = native(LiquidClass.String, c => slice(c.String(0), c.Int(1), c.String(0).Length));
+            internal static readonly FunctionDelegate String_Slice_2 = native(LiquidClass.String, c => slice(c.String(0), c.Int(1), c.Int(2)));
+            internal static readonly FunctionDelegate String_Space = native(LiquidClass.String, c => new string(' ', Math.Max(0, c.Int(0))));
+            internal static readonly FunctionDelegate String_Split = native(LiquidClass.Array, c => strings(c, LiquidClass.Array, c.String(0).Split((char)c.Int(1))));
+            internal static readonly FunctionDelegate String_StartsWith = native(LiquidClass.Bool, c => c.String(0).StartsWith(c.String(1), StringComparison.Ordinal));
+            internal static readonly FunctionDelegate String_ToBin = native(LiquidClass.String, c => Convert.ToString(c.Int(0), 2));
+            internal static readonly FunctionDelegate String_ToHex = native(LiquidClass.String, c => c.Int(0).ToString("X"));
+            internal static readonly FunctionDelegate String_ToLower = native(LiquidClass.String, c => c.String(0).ToLower());
+            internal static readonly FunctionDelegate String_ToUpper = native(LiquidClass.String, c => c.String(0).ToUpper());
+            internal static readonly FunctionDelegate String_Trim = native(LiquidClass.String, c => c.String(0).Trim());
+            internal static readonly FunctionDelegate String_TrimEnd = native(LiquidClass.String, c => c.String(0).TrimEnd());
+            internal static readonly FunctionDelegate String_TrimStart = native(LiquidClass.String, c => c.String(0).TrimStart());
 
             // Color: the named colours and the mixes of Sprockets.Color
 
-            internal static readonly FunctionDelegate Color_Black = function(LiquidClass.Color, c => Color.Cast("black"));
-            internal static readonly FunctionDelegate Color_Gray = function(LiquidClass.Color, c => Color.Cast("gray"));
-            internal static readonly FunctionDelegate Color_Silver = function(LiquidClass.Color, c => Color.Cast("silver"));
-            internal static readonly FunctionDelegate Color_White = function(LiquidClass.Color, c => Color.Cast("white"));
-            internal static readonly FunctionDelegate Color_Red = function(LiquidClass.Color, c => Color.Cast("red"));
-            internal static readonly FunctionDelegate Color_Orange = function(LiquidClass.Color, c => Color.Cast("orange"));
-            internal static readonly FunctionDelegate Color_Yellow = function(LiquidClass.Color, c => Color.Cast("yellow"));
-            internal static readonly FunctionDelegate Color_Green = function(LiquidClass.Color, c => Color.Cast("green"));
-            internal static readonly FunctionDelegate Color_Blue = function(LiquidClass.Color, c => Color.Cast("blue"));
-            internal static readonly FunctionDelegate Color_Purple = function(LiquidClass.Color, c => Color.Cast("purple"));
-            internal static readonly FunctionDelegate Color_Darken = function(LiquidClass.Color, c => Color.Darken(c.Color(0), c.Float(1)));
-            internal static readonly FunctionDelegate Color_Get = function(LiquidClass.Color, c => Color.Cast(c.String(0)));
-            internal static readonly FunctionDelegate Color_GetPlasma = function(LiquidClass.Color, c => Color.Plasma);
-            internal static readonly FunctionDelegate Color_GetRandom = function(LiquidClass.Color, c => Color.Random);
-            internal static readonly FunctionDelegate Color_GetRandom_alpha = function(LiquidClass.Color, c => Color.WithAlpha(Color.Random, c.Float(0)));
-            internal static readonly FunctionDelegate Color_Gradient = function(LiquidClass.Color, c => Color.Gradient(c.Color(0), c.Color(1), c.Float(2)));
-            internal static readonly FunctionDelegate Color_Gray_byte = function(LiquidClass.Color, c => Color.Cast((byte)c.Int(0), (byte)c.Int(0), (byte)c.Int(0), 1f));
-            internal static readonly FunctionDelegate Color_Lighten = function(LiquidClass.Color, c => Color.Lighten(c.Color(0), c.Float(1)));
-            internal static readonly FunctionDelegate Color_Negative = function(LiquidClass.Color, c => Color.Negative(c.Color(0)));
-            internal static readonly FunctionDelegate Color_RGB = function(LiquidClass.Color, c => Color.Cast((byte)c.Int(0), (byte)c.Int(1), (byte)c.Int(2), 1f));
-            internal static readonly FunctionDelegate Color_RGBA = function(LiquidClass.Color, c => Color.Cast((byte)c.Int(0), (byte)c.Int(1), (byte)c.Int(2), c.Float(3)));
-            internal static readonly FunctionDelegate Color_WithAlpha = function(LiquidClass.Color, c => Color.WithAlpha(c.Color(0), c.Float(1)));
-            internal static readonly FunctionDelegate Color_WithBlue = function(LiquidClass.Color, c => Color.Cast(Color.GetRed(c.Color(0)), Color.GetGreen(c.Color(0)), (byte)c.Int(1), Color.GetAlpha(c.Color(0)) / 255f));
-            internal static readonly FunctionDelegate Color_WithGreen = function(LiquidClass.Color, c => Color.Cast(Color.GetRed(c.Color(0)), (byte)c.Int(1), Color.GetBlue(c.Color(0)), Color.GetAlpha(c.Color(0)) / 255f));
-            internal static readonly FunctionDelegate Color_WithRed = function(LiquidClass.Color, c => Color.Cast((byte)c.Int(1), Color.GetGreen(c.Color(0)), Color.GetBlue(c.Color(0)), Color.GetAlpha(c.Color(0)) / 255f));
+            internal static readonly FunctionDelegate Color_Black = native(LiquidClass.Color, c => Color.Cast("black"));
+            internal static readonly FunctionDelegate Color_Gray = native(LiquidClass.Color, c => Color.Cast("gray"));
+            internal static readonly FunctionDelegate Color_Silver = native(LiquidClass.Color, c => Color.Cast("silver"));
+            internal static readonly FunctionDelegate Color_White = native(LiquidClass.Color, c => Color.Cast("white"));
+            internal static readonly FunctionDelegate Color_Red = native(LiquidClass.Color, c => Color.Cast("red"));
+            internal static readonly FunctionDelegate Color_Orange = native(LiquidClass.Color, c => Color.Cast("orange"));
+            internal static readonly FunctionDelegate Color_Yellow = native(LiquidClass.Color, c => Color.Cast("yellow"));
+            internal static readonly FunctionDelegate Color_Green = native(LiquidClass.Color, c => Color.Cast("green"));
+            internal static readonly FunctionDelegate Color_Blue = native(LiquidClass.Color, c => Color.Cast("blue"));
+            internal static readonly FunctionDelegate Color_Purple = native(LiquidClass.Color, c => Color.Cast("purple"));
+            internal static readonly FunctionDelegate Color_Darken = native(LiquidClass.Color, c => Color.Darken(c.Color(0), c.Float(1)));
+            internal static readonly FunctionDelegate Color_Get = native(LiquidClass.Color, c => Color.Cast(c.String(0)));
+            internal static readonly FunctionDelegate Color_GetPlasma = native(LiquidClass.Color, c => Color.Plasma);
+            internal static readonly FunctionDelegate Color_GetRandom = native(LiquidClass.Color, c => Color.Random);
+            internal static readonly FunctionDelegate Color_GetRandom_alpha = native(LiquidClass.Color, c => Color.WithAlpha(Color.Random, c.Float(0)));
+            internal static readonly FunctionDelegate Color_Gradient = native(LiquidClass.Color, c => Color.Gradient(c.Color(0), c.Color(1), c.Float(2)));
+            internal static readonly FunctionDelegate Color_Gray_byte = native(LiquidClass.Color, c => Color.Cast((byte)c.Int(0), (byte)c.Int(0), (byte)c.Int(0), 1f));
+            internal static readonly FunctionDelegate Color_Lighten = native(LiquidClass.Color, c => Color.Lighten(c.Color(0), c.Float(1)));
+            internal static readonly FunctionDelegate Color_Negative = native(LiquidClass.Color, c => Color.Negative(c.Color(0)));
+            internal static readonly FunctionDelegate Color_RGB = native(LiquidClass.Color, c => Color.Cast((byte)c.Int(0), (byte)c.Int(1), (byte)c.Int(2), 1f));
+            internal static readonly FunctionDelegate Color_RGBA = native(LiquidClass.Color, c => Color.Cast((byte)c.Int(0), (byte)c.Int(1), (byte)c.Int(2), c.Float(3)));
+            internal static readonly FunctionDelegate Color_WithAlpha = native(LiquidClass.Color, c => Color.WithAlpha(c.Color(0), c.Float(1)));
+            internal static readonly FunctionDelegate Color_WithBlue = native(LiquidClass.Color, c => (c.Color(0) & 0xFF00FFFF) | ((uint)(byte)c.Int(1) << 16));
+            internal static readonly FunctionDelegate Color_WithGreen = native(LiquidClass.Color, c => (c.Color(0) & 0xFFFF00FF) | ((uint)(byte)c.Int(1) << 8));
+            internal static readonly FunctionDelegate Color_WithRed = native(LiquidClass.Color, c => (c.Color(0) & 0xFFFFFF00) | (byte)c.Int(1));
         }
     }
 }

@@ -25,28 +25,10 @@ namespace BrivoZo.Exec
 
             // Input is polled: the console sets the process Waiting, and the virtual machine calls
             // the routine again until the line or key is in. The result is what was typed.
-            addMethod(liquidClass, "InputLine", "()", LiquidClass.String, LiquidClass.None, blocking(LiquidClass.String, call => (call.This as Console).InputLine() ? null : (call.This as Console).InputBuffer));
-            addMethod(liquidClass, "InputNumber", "()", LiquidClass.Double, LiquidClass.None, blocking(LiquidClass.Double, call => (call.This as Console).InputNumber() ? 0 : Util.Double((call.This as Console).InputBuffer)));
-            addMethod(liquidClass, "WaitKey", "()", LiquidClass.Int, LiquidClass.None, blocking(LiquidClass.Int, call => (call.This as Console).WaitKey()));
-            addMethod(liquidClass, "WaitKey", "(int)", LiquidClass.Int, LiquidClass.None, blocking(LiquidClass.Int, call => (call.This as Console).WaitKey(call.Int(0))));
-        }
-
-        /// <summary>
-        /// A native routine that may block: while it leaves the process waiting, the virtual
-        /// machine calls it again with the same arguments, so it pushes its result only once the
-        /// process runs again.
-        /// </summary>
-        private static FunctionDelegate blocking(LiquidClass returnClass, Func<NativeCall, object> body)
-        {
-            return (Sandbox sandbox, Liquid.Process process, LiquidClass liquidClass, int a0, int[] stack, ref int sp) =>
-            {
-                var call = new NativeCall(sandbox, process, a0, stack, sp);
-                object result = body(call);
-                if (process.IsRunning)
-                {
-                    stack[++sp] = call.Result(returnClass, result);
-                }
-            };
+            addMethod(liquidClass, "InputLine", "()", LiquidClass.String, LiquidClass.None, native(LiquidClass.String, call => (call.This as Console).InputLine() ? null : (call.This as Console).InputBuffer));
+            addMethod(liquidClass, "InputNumber", "()", LiquidClass.Double, LiquidClass.None, native(LiquidClass.Double, call => (call.This as Console).InputNumber() ? 0 : Util.Double((call.This as Console).InputBuffer)));
+            addMethod(liquidClass, "WaitKey", "()", LiquidClass.Int, LiquidClass.None, native(LiquidClass.Int, call => (call.This as Console).WaitKey()));
+            addMethod(liquidClass, "WaitKey", "(int)", LiquidClass.Int, LiquidClass.None, native(LiquidClass.Int, call => (call.This as Console).WaitKey(call.Int(0))));
         }
 
         #endregion

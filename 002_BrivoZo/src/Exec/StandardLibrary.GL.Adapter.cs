@@ -18,7 +18,8 @@ namespace BrivoZo.Exec
     public partial class StandardLibrary
     {
         /// <summary>
-        /// The process whose program made the current GL call.
+        /// The process whose program made the current GL, TileSet, TileMap or TextMap call: it owns
+        /// the objects the call makes.
         /// </summary>
         private Liquid.Process caller;
 

@@ -14,15 +14,15 @@ namespace BrivoZo.Exec
             var liquidClass = LiquidClass.GLApp;
             var none = LiquidClass.None;
 
-            addMethod(liquidClass, "ClearMessageQueue", "()", none, none, act<GLApp>((o, c) => o.ClearMessageQueue()));
+            addMethod(liquidClass, "ClearMessageQueue", "()", none, none, call<GLApp>((o, c) => o.ClearMessageQueue()));
             addMethod(liquidClass, "DequeueMessage", "()", LiquidClass.Message, none, native(LiquidClass.Message, c => ((GLApp)c.This).DequeueMessage()?.ThisId ?? 0));
-            addMethod(liquidClass, "Evolve", "()", none, none, act<GLApp>((o, c) => o.Evolve()));
-            addMethod(liquidClass, "EvolveOnce", "()", none, none, act<GLApp>((o, c) => o.EvolveOnce()));
+            addMethod(liquidClass, "Evolve", "()", none, none, call<GLApp>((o, c) => o.Evolve()));
+            addMethod(liquidClass, "EvolveOnce", "()", none, none, call<GLApp>((o, c) => o.EvolveOnce()));
             addMethod(liquidClass, "IsMessageQueueEmpty", "()", LiquidClass.Bool, none, native(LiquidClass.Bool, c => ((GLApp)c.This).IsMessageQueueEmpty()));
             addMethod(liquidClass, "PeekMessage", "()", LiquidClass.Message, none, native(LiquidClass.Message, c => ((GLApp)c.This).PeekMessage()?.ThisId ?? 0));
-            addMethod(liquidClass, "ShowModal", "(Window)", LiquidClass.Int, none, blocking(LiquidClass.Int, c => ((GLApp)c.This).ShowModal(c.Object(0) as Window)));
-            addMethod(liquidClass, "ShowModeless", "(Window)", none, none, act<GLApp>((o, c) => o.ShowModeless(c.Object(0) as Window)));
-            addMethod(liquidClass, "WaitMessage", "()", LiquidClass.Message, none, blocking(LiquidClass.Message, c => ((GLApp)c.This).WaitMessage()?.ThisId ?? 0));
+            addMethod(liquidClass, "ShowModal", "(Window)", LiquidClass.Int, none, native(LiquidClass.Int, c => ((GLApp)c.This).ShowModal(c.Object(0) as Window)));
+            addMethod(liquidClass, "ShowModeless", "(Window)", none, none, call<GLApp>((o, c) => o.ShowModeless(c.Object(0) as Window)));
+            addMethod(liquidClass, "WaitMessage", "()", LiquidClass.Message, none, native(LiquidClass.Message, c => ((GLApp)c.This).WaitMessage()?.ThisId ?? 0));
         }
 
         #endregion

@@ -73,8 +73,26 @@ namespace BrivoZo.Exec
     public partial class StandardLibrary
     {
         /// <summary>
+        /// A routine with no result on the object of class T.
+        /// </summary>
+        private static FunctionDelegate call<T>(Action<T, NativeCall> body) where T : Liquid.Object
+        {
+            return native(LiquidClass.None, c => { body((T)c.This, c); return null; });
+        }
+
+        /// <summary>
+        /// A routine giving the result of a body on the object of class T.
+        /// </summary>
+        private static FunctionDelegate get<T>(LiquidClass returnClass, Func<T, NativeCall, object> body) where T : Liquid.Object
+        {
+            return native(returnClass, c => body((T)c.This, c));
+        }
+
+        /// <summary>
         /// A native routine from a body that reads its arguments through a NativeCall and returns
-        /// its result (anything for a routine without one).
+        /// its result (anything for a routine without one). While the body leaves the process
+        /// waiting, the virtual machine calls it again with the same arguments, so the result is
+        /// pushed only once the process runs.
         /// </summary>
         private static FunctionDelegate native(LiquidClass returnClass, Func<NativeCall, object> body)
         {
@@ -82,7 +100,7 @@ namespace BrivoZo.Exec
             {
                 var call = new NativeCall(sandbox, process, a0, stack, sp);
                 object result = body(call);
-                if (returnClass != LiquidClass.None)
+                if (returnClass != LiquidClass.None && process.IsRunning)
                 {
                     stack[++sp] = call.Result(returnClass, result);
                 }

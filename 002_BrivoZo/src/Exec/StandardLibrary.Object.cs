@@ -12,7 +12,7 @@ namespace BrivoZo.Exec
         {
             var liquidClass = LiquidClass.Object;
 
-            addVirtualMethod(liquidClass, "Constructor", "()", LiquidClass.None, LiquidClass.None, constructor);
+            addVirtualMethod(liquidClass, "Constructor", "()", LiquidClass.None, LiquidClass.None, objectConstructor = constructor);
             // The native teardown of the object's runtime class.
             addVirtualMethod(liquidClass, "Shutdown", "()", LiquidClass.None, LiquidClass.None, native(LiquidClass.None, call => { call.This.VShutdown(LiquidClass.Object); return null; }));
         }
@@ -32,6 +32,9 @@ namespace BrivoZo.Exec
             addMethod<Liquid.PriorityQueue>(LiquidClass.PriorityQueue, "Constructor", "()", (o, call) => o.Constructor(call.Process.PCB.SC));
         }
 
+        // Object's own Constructor() routine, as registered
+        private FunctionDelegate objectConstructor;
+
         /// <summary>
         /// The Constructor() of the standard class called (or of the nearest one below a program's
         /// class), where that class registers one; Object's own otherwise.
@@ -43,7 +46,7 @@ namespace BrivoZo.Exec
                 liquidClass = sandbox.ClassPool[liquidClass].BaseLiquidClass;
             }
             FunctionDelegate function = GetFunctionDelegate(sandbox.ClassPool.GetTag(liquidClass) + "|:Constructor()");
-            if (function != (FunctionDelegate)constructor)
+            if (function != objectConstructor)
             {
                 function(sandbox, process, liquidClass, a0, stack, ref sp);
             }
