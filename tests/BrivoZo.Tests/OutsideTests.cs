@@ -25,11 +25,17 @@ public class OutsideTests {
     }
 
     [Fact]
-    public void AMissingSoundIsAnError() {
-        var lines = basic.Run("sound", "TRAP oops\nOPEN \"{out}\" FOR OUTPUT AS #1\nSOUND 1 LOAD \"{folder}/missing.wav\"\nPRINT #1, \"END\"\nCLOSE #1" + Trap);
+    public void ASoundPlaysAndStopsAndAMissingOneIsAnError() {
+        // a second of silence: 8 kHz, 8-bit mono PCM
+        using(var wav = new BinaryWriter(File.Create(Path.Combine(basic.Folder, "tone.wav")))) {
+            wav.Write("RIFF".ToCharArray()); wav.Write(36 + 8000); wav.Write("WAVEfmt ".ToCharArray());
+            wav.Write(16); wav.Write((short)1); wav.Write((short)1); wav.Write(8000); wav.Write(8000); wav.Write((short)1); wav.Write((short)8);
+            wav.Write("data".ToCharArray()); wav.Write(8000); wav.Write(new byte[8000]);
+        }
+        var lines = basic.Run("sound", "TRAP oops\nOPEN \"{out}\" FOR OUTPUT AS #1\nSOUND 1 LOAD \"{folder}/tone.wav\"\nSOUND 1 VOLUME 80 PLAY\nPRINT #1, FREESOUND\n" +
+            "SOUND 1 PAUSE RESUME STOP FREE\nPRINT #1, FREESOUND\nSOUND 1 LOAD \"{folder}/missing.wav\"\nPRINT #1, \"END\"\nCLOSE #1" + Trap);
 
-        Assert.StartsWith("trapped", lines[0]);
-        Assert.Equal("END", lines[1]);
+        Assert.Equal(new[] { "2", "1", "trapped File Not Found error", "END" }, lines);
     }
 
     [Fact]
