@@ -46,6 +46,11 @@ public class ShellAppTests {
     }
 
     [Fact]
+    public void TheShellsBasicShowsInAWindowAtItsPromptAndRunsATypedLine() {
+        Assert.Equal(new[] { "> basic", "BasicInterpreter 0,32 1280x800", "Ready.|PRINT 6*7|42" }, LiquidPrograms.Scenario("ShellBasic"));
+    }
+
+    [Fact]
     public void TheProcessManagerListsTheProcessesAsTheyComeAndGo() {
         Assert.Equal(new[] {
             "> pm",

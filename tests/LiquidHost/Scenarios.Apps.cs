@@ -17,6 +17,7 @@ public static partial class Scenarios {
     public static IEnumerable<string> MonitorWatches() => ShellApps.MonitorWatches();
     public static IEnumerable<string> CreatorUndo() => ShellApps.CreatorUndo();
     public static IEnumerable<string> CreatorSolution() => ShellApps.CreatorSolution();
+    public static IEnumerable<string> ShellBasic() => ShellApps.ShellBasic();
 }
 
 /// <summary>
@@ -192,6 +193,22 @@ internal static class ShellApps {
         type("quit\n");
         foreach(var s in until(() => !sandbox.Processes.Any(p => p is BrivoZo.Liquid.Monitor), "the Monitor to close")) yield return s;
         yield return "monitors left: " + sandbox.Processes.OfType<BrivoZo.Liquid.Monitor>().Count();
+    }
+
+    // The Shell's basic opens a second interpreter in a captioned window on the screen below the
+    // SandBar, at its prompt and with the keyboard: a line typed runs in it.
+    public static IEnumerable<string> ShellBasic() {
+        foreach(var s in openShell()) yield return s;
+        foreach(var s in command("basic")) yield return s;
+        var basic = Program.Exec.Home.Processes.OfType<BasicInterpreter>().Last(b => b != Program.Exec.BasicInterpreter);
+        var window = field<Window>(basic, "window");
+        yield return window.Title.Split(' ')[0] + " " + (window.GetAttribute("x-position").CastToInt() - window.WindowWidth / 2) + ","
+            + (window.GetAttribute("y-position").CastToInt() - window.WindowHeight / 2) + " " + window.WindowWidth + "x" + window.WindowHeight;
+        var map = field<BasicView>(basic, "basicView").TextMap;
+        Func<IEnumerable<string>> rows = () => Enumerable.Range(0, map.Rows).Select(y => classesRow(map, y)).SkipWhile(row => row != "Ready.").Where(row => row != "");
+        type("print 6*7\n");
+        foreach(var s in until(() => rows().Contains("42"), "the line to run")) yield return s;
+        yield return string.Join("|", rows());
     }
 
     private static IEnumerable<string> output(Text text, int from) {

@@ -11,7 +11,7 @@ public static partial class Scenarios {
         return field<BasicView>(Program.Exec.BasicInterpreter, "basicView");
     }
 
-    private static string classesRow(TextMap map, int y) {
+    internal static string classesRow(TextMap map, int y) {
         var row = new char[map.Columns];
         for(int x = 0; x < map.Columns; x++) {
             row[x] = (char)map.ScreenData[y * map.Columns + x];

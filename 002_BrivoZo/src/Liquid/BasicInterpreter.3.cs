@@ -252,9 +252,10 @@ namespace BrivoZo.Liquid {
 		/// Init the view.
 		/// </summary>
 		protected override void initView() {
-			// Get dimensions
+			// Get dimensions: the boot interpreter's view is the screen itself; any other (opened
+			// once Exec has its boot interpreter) has a window whose caption fits above it
 			int width = WIDTH;
-			int height = HEIGHT;
+			int height = Program.Exec.BasicInterpreter == null ? HEIGHT : HEIGHT - Window.HEADER;
 
 			// Create special basic view
 			basicView = sandbox.ObjectFactory.NewBasicView(width, height, thisId);
@@ -268,9 +269,11 @@ namespace BrivoZo.Liquid {
 		/// Init the window.
 		/// </summary>
 		protected override void initWindow() {
-			// Create the window
-			WindowKitBitFlag windowKitBits = WindowKitBitFlag.None;
-			WindowBitFlag windowBits = WindowBitFlag.None;
+			// Create the window: a bare one for the boot interpreter, a captioned one centred on
+			// the screen for any other
+			bool windowed = Program.Exec.BasicInterpreter != null;
+			WindowKitBitFlag windowKitBits = windowed ? WindowKitBitFlag.Default : WindowKitBitFlag.None;
+			WindowBitFlag windowBits = windowed ? WindowBitFlag.Default : WindowBitFlag.None;
 			window = sandbox.ObjectFactory.NewWindow(
 				name + $" {thisId}",  // Name not optional
 				basicView,  // Initial view not optional

@@ -314,8 +314,10 @@ namespace BrivoZo.Liquid {
 					state = State.GetCommands;
 					return;
 				case "basic":
+					// The prompt is armed (taking the keyboard) before the interpreter opens, so
+					// the interpreter keeps the keyboard
+					getCommands();
 					sandbox.Root.OpenBasicInterpreter("");
-					state = State.GetCommands;
 					return;
 				case "whoami":
 					whoAmI();
