@@ -51,6 +51,11 @@ public class ShellAppTests {
     }
 
     [Fact]
+    public void AConsoleProgramRunFromTheShellGetsTheKeyItWaitsFor() {
+        Assert.Equal(new[] { "107" }, LiquidPrograms.Scenario("ShellWaitKey"));
+    }
+
+    [Fact]
     public void TheProcessManagerListsTheProcessesAsTheyComeAndGo() {
         Assert.Equal(new[] {
             "> pm",

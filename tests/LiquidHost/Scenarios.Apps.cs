@@ -17,6 +17,7 @@ public static partial class Scenarios {
     public static IEnumerable<string> MonitorWatches() => ShellApps.MonitorWatches();
     public static IEnumerable<string> CreatorUndo() => ShellApps.CreatorUndo();
     public static IEnumerable<string> CreatorSolution() => ShellApps.CreatorSolution();
+    public static IEnumerable<string> ShellWaitKey() => ShellApps.ShellWaitKey();
     public static IEnumerable<string> ShellBasic() => ShellApps.ShellBasic();
 }
 
@@ -209,6 +210,20 @@ internal static class ShellApps {
         type("print 6*7\n");
         foreach(var s in until(() => rows().Contains("42"), "the line to run")) yield return s;
         yield return string.Join("|", rows());
+    }
+
+    // A console program run by name from the Shell gets the key typed while it waits in WaitKey.
+    public static IEnumerable<string> ShellWaitKey() {
+        string output = Path.Combine(Path.GetTempPath(), "liquid-key-" + Guid.NewGuid().ToString("N") + ".txt");
+        string source = Path.Combine(documents("Tools"), "key.ldc");
+        File.WriteAllText(source, "console \"Key\"\n\nmain\n{\n    int k;\n    k = WaitKey();\n    WriteTextFile(\"" + output + "\", k as string);\n}\n");
+        LiquidCompiler.Program.Compile(source, true, false, false);
+        foreach(var s in openShell()) yield return s;
+        type("key\n");
+        foreach(var s in until(() => Program.Exec.Home.Processes.OfType<BrivoZo.Liquid.Console>().Any(c => field<ConsoleView>(c, "consoleView").State == -1), "WaitKey")) yield return s;
+        type("k");
+        foreach(var s in until(() => File.Exists(output), "the key")) yield return s;
+        yield return File.ReadAllText(output);
     }
 
     private static IEnumerable<string> output(Text text, int from) {

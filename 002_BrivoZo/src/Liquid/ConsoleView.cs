@@ -207,10 +207,11 @@ namespace BrivoZo.Liquid
         public void WaitKey(int key)
         {
             // State -1 makes onKeyDown store the next matching key in saveKey; key 0 matches any
-            // key.
+            // key. The view takes the keyboard, as InputLine does.
             state = -1;
             saveKey = 0;
             waitKey = key;
+            sandbox.Focus = this;
         }
 
         public override void onKeyDown(Object from, Object to, int key)
