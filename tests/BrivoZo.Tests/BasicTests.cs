@@ -146,4 +146,16 @@ CLOSE #1
             Assert.NotEqual(bitmap.GetPixel(15, 15), bitmap.GetPixel(40, 40));
         }
     }
+
+    [Fact]
+    public void ABreakpointPausesTheProgramWithTheDebuggerShown() {
+        // the panel shown, the program paused, A as the statement before the breakpoint left it
+        Assert.Equal(new[] { "True True 1" }, LiquidPrograms.Scenario("BasicBreakpoint"));
+    }
+
+    [Fact]
+    public void ScanBlitzAndBangListTokensCompileAndRun() {
+        Assert.Equal(new[] { "00003 -- 00010 @   9: 7|00004 -- 00010 @  10: EOL", "00005 Halt|42", "00003 Halt|5" },
+            LiquidPrograms.Scenario("BasicScanBlitzBang"));
+    }
 }

@@ -4,7 +4,8 @@ using BrivoZo.Liquid;
 
 /// <summary>
 /// The BASIC interpreter the program boots, driven by the keys its window passes on
-/// (Exec.KeyDown/KeyUp): its LIST highlighting and its EDIT editor's undo and redo.
+/// (Exec.KeyDown/KeyUp): its LIST highlighting, its EDIT editor's undo and redo, its debugger and
+/// its SCAN, BLITZ and ! commands.
 /// </summary>
 public static partial class Scenarios {
     private static BasicView classesBasicView() {
@@ -89,5 +90,51 @@ public static partial class Scenarios {
         foreach(var step in classesEdit("y", true)) yield return step;
         foreach(var step in classesEdit("c")) yield return step;
         foreach(var step in classesEdit("y", true)) yield return step;
+    }
+
+    // A line typed once the program has stopped, and the frames until a row starts with text.
+    private static IEnumerable<string> classesCommand(string line, string text, int[] row) {
+        for(int i = 0; i < 300 && Program.Exec.BasicInterpreter.IsProgramRunning; i++) {
+            yield return null;
+        }
+        type(line + "\n");
+        foreach(var step in classesUntilRows(text, 1, row)) yield return step;
+    }
+
+    // A row found and the row above it.
+    private static string classesRows(int[] row) {
+        return classesRow(classesBasicView().TextMap, row[0] - 1) + "|" + classesRow(classesBasicView().TextMap, row[0]);
+    }
+
+    // A BREAKPOINT pauses the program there with the debugger panel shown: the panel, the pause
+    // and A as the statement before the breakpoint left it, 30 frames on.
+    public static IEnumerable<string> BasicBreakpoint() {
+        var row = new int[1];
+        foreach(var step in classesUntilRows("Ready.", 1, row)) yield return step;
+        foreach(var step in classesCommand("10 a = 1 : breakpoint : a = 2", "00010", row)) yield return step;
+        type("run\n");
+        var panel = field<BasicDebuggerView>(classesBasicView(), "basicDebuggerView");
+        for(int i = 0; i < 300 && !panel.IsVisible; i++) {
+            yield return null;
+        }
+        for(int i = 0; i < 30; i++) {
+            yield return null;
+        }
+        var basic = Program.Exec.BasicInterpreter;
+        yield return panel.IsVisible + " " + basic.IsProgramPaused + " " + basic.Variables["a"].Value;
+    }
+
+    // SCAN lists a line's tokens, BLITZ lists the program compiled and runs it, and ! lists an
+    // expression compiled and prints its value.
+    public static IEnumerable<string> BasicScanBlitzBang() {
+        var row = new int[1];
+        foreach(var step in classesUntilRows("Ready.", 1, row)) yield return step;
+        foreach(var step in classesCommand("10 print 6*7", "00010", row)) yield return step;
+        foreach(var step in classesCommand("scan 10", "00004 --", row)) yield return step;
+        yield return classesRows(row);
+        foreach(var step in classesCommand("blitz", "42", row)) yield return step;
+        yield return classesRows(row);
+        foreach(var step in classesCommand("! 2+3", "5", row)) yield return step;
+        yield return classesRows(row);
     }
 }

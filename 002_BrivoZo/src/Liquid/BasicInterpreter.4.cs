@@ -1416,6 +1416,14 @@ namespace BrivoZo.Liquid
                     basicReset(); break;
                 case Token.Quit:
                     basicQuit(); break;
+                case Token.Debug:
+                    basicDebug(); break;
+                case Token.Scan:
+                    basicScan(); break;
+                case Token.Blitz:
+                    basicBlitz(blitzed: true); break;
+                case Token.Bang:
+                    basicBang(); break;
                 default:
                     runCode(code);
                     GetNextToken();

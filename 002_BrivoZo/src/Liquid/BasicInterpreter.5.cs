@@ -403,6 +403,9 @@ namespace BrivoZo.Liquid
                 case Token.Trace:
                     basicTrace();
                     break;
+                case Token.Breakpoint:
+                    basicBreakpoint();
+                    break;
 
                 // Core
                 case Token.Clr:

@@ -885,6 +885,8 @@ namespace BrivoZo.Liquid
             addInstruction(pCode.Halt);
             dump();
             pc = 0;
+            // A program that ran before leaves done set, and vm would return without running.
+            done = false;
             vm(true);
             Value v = vmStack.Pop();
             basicView.TextPrintLine(String.Format("{0}", v), false);
