@@ -158,4 +158,10 @@ CLOSE #1
         Assert.Equal(new[] { "00003 -- 00010 @   9: 7|00004 -- 00010 @  10: EOL", "00005 Halt|42", "00003 Halt|5" },
             LiquidPrograms.Scenario("BasicScanBlitzBang"));
     }
+
+    [Fact]
+    public void RestoreToALabelAfterAPartialReadReadsTheDataThere() {
+        Assert.Equal(new[] { "1 4", "END" }, basic.Run("restore",
+            "TRAP oops\nOPEN \"{out}\" FOR OUTPUT AS #1\nREAD A\nRESTORE there\nREAD B\nPRINT #1, A; \" \"; B\nPRINT #1, \"END\"\nCLOSE #1\nDATA 1, 2, 3\nthere:\nDATA 4, 5" + Trap));
+    }
 }

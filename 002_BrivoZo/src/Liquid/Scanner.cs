@@ -375,13 +375,13 @@ namespace BrivoZo.Liquid
         }
 
         /// <summary>
-        /// Sets the position for later reads. While the current DATA statement still has items, the
-        /// next Read takes the token at marker directly. Once it is exhausted, the search for the
-        /// next DATA statement begins at marker.
+        /// Makes the next Read start from the first DATA statement at or after marker, whether or
+        /// not the current DATA statement still has items.
         /// </summary>
         public void Restore(int marker)
         {
             restoreMarker = marker;
+            endOfData = true;
         }
 
         /// <summary>
