@@ -54,6 +54,19 @@ public class OutsideTests {
         }
     }
 
+    [Fact]
+    public void AnImageOfARefusedSizeIsATrappedError() {
+        string key = Path.Combine(Path.GetDirectoryName(LiquidBasic.Exe), "OpenAI API Key.txt");
+        try {
+            File.WriteAllText(key, "sk-" + new string('x', 48));
+            // the error is trapped, and BASIC still runs the program a second later
+            Assert.Equal(new[] { "trapped Unable To Generate Image error", "END" }, basic.Run("image",
+                "TRAP oops\nOPEN \"{out}\" FOR OUTPUT AS #1\nBITMAP 2 NEW IMAGE \"blue\", 300\nPAUSE 1000\nPRINT #1, \"END\"\nCLOSE #1" + Trap));
+        } finally {
+            File.Delete(key);
+        }
+    }
+
     private static int freePort() {
         var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();

@@ -2594,7 +2594,12 @@ namespace BrivoZo.Liquid {
             // The image generator is created only when OpenAI is available, so this check must
             // come before it is used.
             if (!Program.HasOpenAI) throw new BasicException(BasicError.NoCopilot);
-            if (!imageGenerator.CreateImageFile(path, prompt, size)) throw new BasicException(BasicError.UnableToGenerateImage);
+            if (!imageGenerator.CreateImageFile(path, prompt, size)) {
+                // The generator raised its error on the process, which would crash it: this BASIC
+                // error takes its place.
+                process.ClearError();
+                throw new BasicException(BasicError.UnableToGenerateImage);
+            }
             // Both the generator's result and the file's existence are checked before returning.
             if (!File.Exists(path)) throw new BasicException(BasicError.FileNotFound);
         }
