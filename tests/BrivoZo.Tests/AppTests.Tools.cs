@@ -30,6 +30,11 @@ public class ToolsAppTests {
     }
 
     [Fact]
+    public void ProjectAppsToolBarButtonAnswersAClick() {
+        Assert.Equal(new[] { "MessageBox ProjectApp: Are you sure you want to go back to the Start Menu? " }, LiquidPrograms.Scenario("ProjectAppToolBarClicked"));
+    }
+
+    [Fact]
     public void TrainerMakesANewModel() {
         Assert.Equal(new[] {
             "Create a new Model,Open an existing Model,Quit",

@@ -154,6 +154,19 @@ public static partial class Scenarios {
         yield return lines(File.ReadAllText(file)).Replace(name, "NAME") + " | " + string.Join(",", all<Button>(app).Select(b => b.Caption).OrderBy(c => c, StringComparer.Ordinal));
     }
 
+    // ProjectApp's toolbar below its menu bar: its first button (Back), clicked where it shows
+    // through the program's mouse handlers once the pointer is seen over it, shows Back's MessageBox.
+    public static IEnumerable<string> ProjectAppToolBarClicked() {
+        folders("User/Projects");
+        Sandbox app = null;
+        foreach(var s in newProject(102, "ProjectApp", "t" + Guid.NewGuid().ToString("N").Substring(0, 8), opened => app = opened)) yield return s;
+        Program.Exec.MouseMove(12, Program.Header + 48);
+        foreach(var s in waitFor(() => app.MouseHoverRegion == 500)) yield return s;
+        foreach(var s in click(12, Program.Header + 48)) yield return s;
+        foreach(var s in waitFor(() => dialog(app).Contains("Yes"))) yield return s;
+        yield return dialog(app).Split('[')[0];
+    }
+
     // Trainer: its start form, and a new model made from a template.
     public static IEnumerable<string> TrainerModel() {
         folders("Templates/Trainer/Regression", "User/Models");

@@ -128,21 +128,21 @@ namespace BrivoZo.Liquid
       int tabControlWidth = screenWidth - EXPLORER_WIDTH - 16 - 8;
       // Same margins vertically, plus the menu bar and tool bar above. The output pane takes
       // OUTPUT_HEIGHT below.
-      int tabControlHeight = screenHeight - OUTPUT_HEIGHT - 16 - 8 - Program.MenuBarHeight - Program.ToolBarHeight;
+      int tabControlHeight = screenHeight - OUTPUT_HEIGHT - 16 - 8 - MenuBar.HEIGHT - Program.ToolBarHeight;
 
       tabControl = sandbox.ObjectFactory.NewTabControl(tabControlWidth, tabControlHeight, thisId);
       tabControl.Show();
       tabControl.HAlign(HorizontalAlignment.Left);
       tabControl.VAlign(VerticalAlignment.Top);
-      tabControl.Move(8, Program.MenuBarHeight + Program.ToolBarHeight + 8);
+      tabControl.Move(8, MenuBar.HEIGHT + Program.ToolBarHeight + 8);
       tabControl.SetBorderColor(TAB_INACTIVE);
       tabControl.SetBackgroundColor(0x400080ff);
 
-      solutionExplorer = sandbox.ObjectFactory.NewSolutionExplorer(EXPLORER_WIDTH, screenHeight - 16 - Program.MenuBarHeight - Program.ToolBarHeight, projectTerm, thisId);
+      solutionExplorer = sandbox.ObjectFactory.NewSolutionExplorer(EXPLORER_WIDTH, screenHeight - 16 - MenuBar.HEIGHT - Program.ToolBarHeight, projectTerm, thisId);
       solutionExplorer.Show();
       solutionExplorer.HAlign(HorizontalAlignment.Right);
       solutionExplorer.VAlign(VerticalAlignment.Top);
-      solutionExplorer.Move(screenWidth - 8, Program.MenuBarHeight + Program.ToolBarHeight + 8);
+      solutionExplorer.Move(screenWidth - 8, MenuBar.HEIGHT + Program.ToolBarHeight + 8);
       solutionExplorer.SetBorderColor(TAB_INACTIVE);
       solutionExplorer.SetBackgroundColor(0xff303030);
 
@@ -170,13 +170,13 @@ namespace BrivoZo.Liquid
       // pixels longer than the explorer so it covers both border rows.
       verticalDivider = sandbox.ObjectFactory.NewVerticalDivider(solutionExplorer.Height + 2, 6, thisId);
       verticalDivider.Show();
-      verticalDivider.Move(8 + tabControlWidth + 1, Program.MenuBarHeight + Program.ToolBarHeight + 8 - 1);
+      verticalDivider.Move(8 + tabControlWidth + 1, MenuBar.HEIGHT + Program.ToolBarHeight + 8 - 1);
 
       // Starts at x = 7 and is 2 pixels longer than the tab control, one pixel past each side.
       // Resizes keep this +2.
       horizontalDivider = sandbox.ObjectFactory.NewHorizontalDivider(tabControl.Width + 2, 6, thisId);
       horizontalDivider.Show();
-      horizontalDivider.Move(7, Program.MenuBarHeight + Program.ToolBarHeight + 8 + tabControlHeight + 1);
+      horizontalDivider.Move(7, MenuBar.HEIGHT + Program.ToolBarHeight + 8 + tabControlHeight + 1);
 
       TreeView treeView = solutionExplorer.TreeView;
       SubscribeEvent(treeView, "treeViewSelected");
@@ -922,7 +922,7 @@ namespace BrivoZo.Liquid
 
             // The editors fill from below the menu bar, tool bar and 8-pixel margin down to 1
             // pixel above the divider.
-            int h = horizontalDivider.GetAttribute("y-position").CastToInt() - Program.MenuBarHeight - Program.ToolBarHeight - 8 - 1;
+            int h = horizontalDivider.GetAttribute("y-position").CastToInt() - MenuBar.HEIGHT - Program.ToolBarHeight - 8 - 1;
             tabControl.Resize(tabControl.Width, h);
             textView.Hide();
             break;

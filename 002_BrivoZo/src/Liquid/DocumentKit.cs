@@ -118,7 +118,7 @@ protected virtual void init()
 
     toolBar = sandbox.ObjectFactory.NewToolBar(width, Program.ToolBarHeight, HorizontalAlignment.Left, thisId);
     toolBar.Show();
-    toolBar.Move(0, Program.MenuBarHeight);
+    toolBar.Move(0, MenuBar.HEIGHT);
 
     document = null;
     allowEditing = true;
@@ -213,7 +213,7 @@ protected virtual void initControls()
     // An 8-pixel margin on each side. With a 800x600 backing store, a 24-pixel menu bar and a
     // 32-pixel toolbar, this gives w = 784 and h = 600 - 16 - 24 - 32 = 528.
     int w = width - 16;
-    int h = height - 16 - Program.MenuBarHeight - Program.ToolBarHeight;
+    int h = height - 16 - MenuBar.HEIGHT - Program.ToolBarHeight;
 
     tabControl = sandbox.ObjectFactory.NewTabControl(w, h, thisId);
     tabControl.Show();
@@ -221,7 +221,7 @@ protected virtual void initControls()
     tabControl.VAlign(VerticalAlignment.Top);
     // Placed 8 pixels in and 8 pixels below the toolbar, which itself sits directly under the menu
     // bar.
-    tabControl.Move(8, Program.MenuBarHeight + Program.ToolBarHeight + 8);
+    tabControl.Move(8, MenuBar.HEIGHT + Program.ToolBarHeight + 8);
     tabControl.SetBorderColor(TAB_INACTIVE);
     tabControl.SetBackgroundColor(0x400080FF);
 

@@ -23,6 +23,11 @@ namespace BrivoZo.Liquid {
 	// Note: Constants must have 'Type' and 'Value' attribute set
 	public class MenuBar : GraphicElement {
 		public const uint BACKGROUND_COLOR = 0xFFFFFFFF;
+		/// <summary>
+		/// The bar's height, drawn whatever Program.MenuBarHeight says (the boot leaves that 0 so
+		/// the BASIC screen keeps its place); what lies below an app's or a window's bar counts it.
+		/// </summary>
+		public const int HEIGHT = 32;
 
 		protected const int GAP = 4;
 
@@ -313,9 +318,8 @@ namespace BrivoZo.Liquid {
 
 		protected override void render(Ortho gl) {
 			int w = ScreenWidth - 1;
-			// Bar height is fixed here at 32 pixels. The fill stops two rows above the bottom line
-			// at h - 1.
-			int h = 32;
+			// The fill stops two rows above the bottom line at h - 1.
+			int h = HEIGHT;
 
 			// Background
 			gl.Ink = BACKGROUND_COLOR;

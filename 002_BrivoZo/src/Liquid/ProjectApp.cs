@@ -62,28 +62,28 @@ namespace BrivoZo.Liquid
             const int EdgeMargin = 8;
             //Tab Control
             var width = screenWidth - EXPLORER_WIDTH - EdgeMargin - EdgeMargin - EdgeMargin;
-            var height = screenHeight - EdgeMargin - EdgeMargin - Program.MenuBarHeight - Program.ToolBarHeight;
+            var height = screenHeight - EdgeMargin - EdgeMargin - MenuBar.HEIGHT - Program.ToolBarHeight;
             tabControl = sandbox.ObjectFactory.NewTabControl(width, height, thisId);
             tabControl.Show();
             tabControl.HAlign(HorizontalAlignment.Left);
             tabControl.VAlign(VerticalAlignment.Top);
-            tabControl.Move(8, Program.MenuBarHeight + Program.ToolBarHeight + 8);
+            tabControl.Move(8, MenuBar.HEIGHT + Program.ToolBarHeight + 8);
             tabControl.SetBorderColor(TAB_INACTIVE);
             tabControl.SetBackgroundColor(0x400080FF);
             //Project Explorer
-            projectExplorer = sandbox.ObjectFactory.NewProjectExplorer(EXPLORER_WIDTH, screenHeight - EdgeMargin - EdgeMargin - Program.MenuBarHeight - Program.ToolBarHeight, projectTerm, thisId);
+            projectExplorer = sandbox.ObjectFactory.NewProjectExplorer(EXPLORER_WIDTH, screenHeight - EdgeMargin - EdgeMargin - MenuBar.HEIGHT - Program.ToolBarHeight, projectTerm, thisId);
             projectExplorer.Show();
             projectExplorer.HAlign(HorizontalAlignment.Right);
             projectExplorer.VAlign(VerticalAlignment.Top);
             // Right-aligned, so x is the explorer's right edge. This leaves an 8-pixel gap after
             // the tab control: 1584 to 1592 on a 1920 screen.
-            projectExplorer.Move(screenWidth - EdgeMargin, Program.MenuBarHeight + Program.ToolBarHeight + EdgeMargin);
+            projectExplorer.Move(screenWidth - EdgeMargin, MenuBar.HEIGHT + Program.ToolBarHeight + EdgeMargin);
             projectExplorer.SetBorderColor(TAB_INACTIVE);
             projectExplorer.SetBackgroundColor(0xFF303030);
             //Vertical divider
             verticalDivider = sandbox.ObjectFactory.NewVerticalDivider(projectExplorer.Height + 2, 6, thisId);
             verticalDivider.Show();
-            verticalDivider.Move(8 + width + 1, Program.MenuBarHeight + Program.ToolBarHeight + 7);
+            verticalDivider.Move(8 + width + 1, MenuBar.HEIGHT + Program.ToolBarHeight + 7);
 
             var treeView = projectExplorer.TreeView;
             SubscribeEvent(treeView, "treeViewSelected");

@@ -98,23 +98,23 @@ namespace BrivoZo.Liquid
 
             // TabControl
             tabx = width - EXPLORER_WIDTH - 16 - 8;
-            taby = height - 16 - Program.MenuBarHeight - Program.ToolBarHeight;
+            taby = height - 16 - MenuBar.HEIGHT - Program.ToolBarHeight;
             tabControl = sandbox.ObjectFactory.NewTabControl(tabx, taby, thisId);
             tabControl.Show();
             tabControl.HAlign(HorizontalAlignment.Left);
             tabControl.VAlign(VerticalAlignment.Top);
-            tabControl.Move(8 + EXPLORER_WIDTH + 8, Program.MenuBarHeight + Program.ToolBarHeight + 8);
+            tabControl.Move(8 + EXPLORER_WIDTH + 8, MenuBar.HEIGHT + Program.ToolBarHeight + 8);
             tabControl.SetBorderColor(TAB_INACTIVE);
             tabControl.SetBackgroundColor(0x400080FF);
 
             // WarehouseExplorer
             warehouseExplorer = sandbox.ObjectFactory.NewWarehouseExplorer(EXPLORER_WIDTH,
-                    height - 16 - Program.MenuBarHeight - Program.ToolBarHeight,
+                    height - 16 - MenuBar.HEIGHT - Program.ToolBarHeight,
                     projectTerm, thisId);
             warehouseExplorer.Show();
             warehouseExplorer.HAlign(HorizontalAlignment.Left);
             warehouseExplorer.VAlign(VerticalAlignment.Top);
-            warehouseExplorer.Move(8, Program.MenuBarHeight + Program.ToolBarHeight + 8);
+            warehouseExplorer.Move(8, MenuBar.HEIGHT + Program.ToolBarHeight + 8);
             warehouseExplorer.SetBorderColor(TAB_INACTIVE);
             warehouseExplorer.SetBackgroundColor(0xFF303030);
 
@@ -123,7 +123,7 @@ namespace BrivoZo.Liquid
             verticalDivider.Show();
             // Puts the divider one pixel into the 8-pixel gap between the explorer and the tabs.
             divx = 8 + EXPLORER_WIDTH + 1;
-            verticalDivider.Move(divx, Program.MenuBarHeight + Program.ToolBarHeight + 8 - 1);
+            verticalDivider.Move(divx, MenuBar.HEIGHT + Program.ToolBarHeight + 8 - 1);
 
             var treeView = warehouseExplorer.TreeView;
             SubscribeEvent(treeView, "treeViewSelected");
@@ -983,7 +983,7 @@ namespace BrivoZo.Liquid
                     verticalDivider.ReturnMove(deltaPane);
                     warehouseExplorer.Resize(left, warehouseExplorer.Height);
                     tabControl.Resize(right, tabControl.Height);
-                    tabControl.Move(8 + left + 8, Program.MenuBarHeight + Program.ToolBarHeight + 8);
+                    tabControl.Move(8 + left + 8, MenuBar.HEIGHT + Program.ToolBarHeight + 8);
                 }
                 else if (evt.Type == "dividerCollapsed")
                 {
@@ -995,14 +995,14 @@ namespace BrivoZo.Liquid
                     verticalDivider.ForceMove(8);
                     var right = Program.ScreenWidth - 8 - 8 - 8 + 1;
                     tabControl.Resize(right, tabControl.Height);
-                    tabControl.Move(8 + 6 + 1, Program.MenuBarHeight + Program.ToolBarHeight + 8);
+                    tabControl.Move(8 + 6 + 1, MenuBar.HEIGHT + Program.ToolBarHeight + 8);
                     warehouseExplorer.Hide();
                 }
                 else if (evt.Type == "dividerExpanded")
                 {
                     verticalDivider.ForceMove(dividerX);
                     tabControl.Resize(rightPaneWidthCollapsed, tabControl.Height);
-                    tabControl.Move(dividerX + 8 - 1, Program.MenuBarHeight + Program.ToolBarHeight + 8);
+                    tabControl.Move(dividerX + 8 - 1, MenuBar.HEIGHT + Program.ToolBarHeight + 8);
                     warehouseExplorer.Show();
                 }
             }

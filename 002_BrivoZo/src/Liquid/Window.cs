@@ -115,11 +115,10 @@ namespace BrivoZo.Liquid
             (windowFlags & flag) != 0;
 
         /// <summary>
-        /// Height above the view: the caption, and the menu bar (32 pixels, as MenuBar draws it)
-        /// when the window has one.
+        /// Height above the view: the caption, and the menu bar when the window has one.
         /// </summary>
         protected int header() =>
-            (has(WindowBitFlag.Caption) ? HEADER : 0) + (has(WindowBitFlag.HasMenuBar) ? 32 : 0);
+            (has(WindowBitFlag.Caption) ? HEADER : 0) + (has(WindowBitFlag.HasMenuBar) ? MenuBar.HEIGHT : 0);
 
         /// <summary>
         /// Takes a pool reference to the view (the old one is released) and sizes the window to it.
