@@ -6,4 +6,9 @@ public class AssociationTests {
     public void ATextFileOpensInTheNotepadTool() {
         Assert.Equal(new[] { "True", "first line|second line" }, LiquidPrograms.Scenario("TextFileOpensInNotepad"));
     }
+
+    [Fact]
+    public void NotepadSavesAnEditWhenItsWindowCloses() {
+        Assert.Equal(new[] { "True", "first line|second line", "new first line|second line" }, LiquidPrograms.Scenario("NotepadSavesAnEdit"));
+    }
 }

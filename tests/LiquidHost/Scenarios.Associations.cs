@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using BrivoZo.Liquid;
 
@@ -23,5 +24,18 @@ public static partial class Scenarios {
                 yield return string.Join("|", editor.Text.ToStream());
             }
         }
+    }
+
+    // Notepad saves an edit typed in its editor when its window's close button is clicked.
+    public static IEnumerable<string> NotepadSavesAnEdit() {
+        foreach(var s in TextFileOpensInNotepad()) yield return s;
+        var editor = all<TextEditor>(BrivoZo.Program.Exec.Home).Single();
+        click(editor);
+        foreach(var s in frames(2)) yield return s;
+        type("new ");
+        click(editor.Window, 2);
+        string file = Path.Combine(BrivoZo.Program.LiquidPath, "User", "hello.txt");
+        foreach(var s in waitFor(() => File.ReadAllText(file).StartsWith("new"))) yield return s;
+        yield return File.ReadAllText(file).Replace("\n", "|");
     }
 }
