@@ -94,9 +94,7 @@ public static partial class Scenarios {
 
     // A line typed once the program has stopped, and the frames until a row starts with text.
     private static IEnumerable<string> classesCommand(string line, string text, int[] row) {
-        for(int i = 0; i < 300 && Program.Exec.BasicInterpreter.IsProgramRunning; i++) {
-            yield return null;
-        }
+        foreach(var step in waitFor(() => !Program.Exec.BasicInterpreter.IsProgramRunning, 300)) yield return step;
         type(line + "\n");
         foreach(var step in classesUntilRows(text, 1, row)) yield return step;
     }
@@ -114,12 +112,8 @@ public static partial class Scenarios {
         foreach(var step in classesCommand("10 a = 1 : breakpoint : a = 2", "00010", row)) yield return step;
         type("run\n");
         var panel = field<BasicDebuggerView>(classesBasicView(), "basicDebuggerView");
-        for(int i = 0; i < 300 && !panel.IsVisible; i++) {
-            yield return null;
-        }
-        for(int i = 0; i < 30; i++) {
-            yield return null;
-        }
+        foreach(var step in waitFor(() => panel.IsVisible, 300)) yield return step;
+        foreach(var step in frames(30)) yield return step;
         var basic = Program.Exec.BasicInterpreter;
         yield return panel.IsVisible + " " + basic.IsProgramPaused + " " + basic.Variables["a"].Value;
     }
