@@ -160,6 +160,11 @@ CLOSE #1
     }
 
     [Fact]
+    public void MouseXAndMouseYCountFromTheBootScreenAndFromAWindowedInterpretersView() {
+        Assert.Equal(new[] { "at300,300", "at300,300" }, LiquidPrograms.Scenario("BasicMousePosition"));
+    }
+
+    [Fact]
     public void RestoreToALabelAfterAPartialReadReadsTheDataThere() {
         Assert.Equal(new[] { "1 4", "END" }, basic.Run("restore",
             "TRAP oops\nOPEN \"{out}\" FOR OUTPUT AS #1\nREAD A\nRESTORE there\nREAD B\nPRINT #1, A; \" \"; B\nPRINT #1, \"END\"\nCLOSE #1\nDATA 1, 2, 3\nthere:\nDATA 4, 5" + Trap));

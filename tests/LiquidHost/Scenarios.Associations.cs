@@ -38,4 +38,18 @@ public static partial class Scenarios {
         foreach(var s in waitFor(() => File.ReadAllText(file).StartsWith("new"))) yield return s;
         yield return File.ReadAllText(file).Replace("\n", "|");
     }
+    // A click in Notepad's window puts the cursor on the character under the pointer: Q typed
+    // after a click on the third character of "first line" goes before it.
+    public static IEnumerable<string> NotepadClickPlacesTheCursor() {
+        foreach(var s in TextFileOpensInNotepad()) yield return s;
+        var editor = all<TextEditor>(BrivoZo.Program.Exec.Home).Single();
+        var window = editor.Window;
+        int left = window.GetAttribute("x-position").CastToInt() - window.WindowWidth / 2;
+        int top = window.GetAttribute("y-position").CastToInt() - window.WindowHeight / 2 + Window.HEADER;
+        int cell = editor.Text.GetCellWidth(0);
+        foreach(var s in click(left + cell * 2 + cell / 2, top + 8)) yield return s;
+        type("Q");
+        foreach(var s in waitFor(() => editor.Text.GetContents().Contains("Q"))) yield return s;
+        yield return string.Join("|", editor.Text.ToStream());
+    }
 }

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using BrivoZo;
 using BrivoZo.Liquid;
 
@@ -130,5 +132,25 @@ public static partial class Scenarios {
         yield return classesRows(row);
         foreach(var step in classesCommand("! 2+3", "5", row)) yield return step;
         yield return classesRows(row);
+    }
+
+    // MOUSEX and MOUSEY give the pointer's pixel counted from the interpreter's screen: the boot
+    // screen below the SandBar, then a second interpreter (the SandBar's Liquid BASIC) in its
+    // window at the top of the screen, below its caption. Each answer's row.
+    public static IEnumerable<string> BasicMousePosition() {
+        var row = new int[1];
+        foreach(var step in classesUntilRows("Ready.", 1, row)) yield return step;
+        Program.Exec.MouseMove(300, Program.Header + 300);
+        foreach(var step in classesCommand("print \"at\";mousex;\",\";mousey", "at", row)) yield return step;
+        yield return classesRow(classesBasicView().TextMap, row[0]);
+        foreach(var step in click(112, 16)) yield return step;  // the SandBar's Liquid BASIC button
+        TextMap map = null;
+        Func<string> answer = () => Enumerable.Range(0, map.Rows).Select(y => classesRow(map, y)).LastOrDefault(r => r.StartsWith("at"));
+        foreach(var step in waitFor(() => Program.Exec.Home.Processes.OfType<BasicInterpreter>().Any(b => b != Program.Exec.BasicInterpreter
+            && Enumerable.Range(0, (map = field<BasicView>(b, "basicView").TextMap).Rows).Any(y => classesRow(map, y) == "Ready.")))) yield return step;
+        Program.Exec.MouseMove(300, Program.Header + Window.HEADER + 300);
+        type("print \"at\";mousex;\",\";mousey\n");
+        foreach(var step in waitFor(() => answer() != null)) yield return step;
+        yield return answer();
     }
 }

@@ -216,13 +216,14 @@ namespace BrivoZo.Liquid
             window.BackgroundColor;
 
         /// <summary>
-        /// Converts the pointer to view coordinates using the window position and scroll offset.
-        /// Pointer 300, window x 100 and offset 20 give 220.
+        /// Converts the pointer to view coordinates using the view's top-left and scroll offset. A
+        /// window's position is its centre and its view fills it below the header, so pointer 300,
+        /// a window 200 wide at x 200 and offset 20 give 220.
         /// </summary>
         public override int GetMouseX()
         {
             int mouseX = Input.MouseXPosition;
-            int windowX = window.GetAttribute("x-position").CastToInt();
+            int windowX = window.GetAttribute("x-position").CastToInt() - window.WindowWidth / 2;
             int xOffset = window.View.XOffset;
             return mouseX - (windowX - xOffset);
         }
@@ -230,7 +231,7 @@ namespace BrivoZo.Liquid
         public override int GetMouseY()
         {
             int mouseY = Input.MouseYPosition;
-            int windowY = window.GetAttribute("y-position").CastToInt();
+            int windowY = window.GetAttribute("y-position").CastToInt() + window.WindowHeight / 2 - window.View.Height;
             int yOffset = window.View.YOffset;
             return mouseY - (windowY - yOffset);
         }

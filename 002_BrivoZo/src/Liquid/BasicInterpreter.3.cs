@@ -282,6 +282,12 @@ namespace BrivoZo.Liquid {
 				thisId
 			);
 
+			// The boot interpreter's bare window is never drawn: it stands where the Compositor
+			// shows its view, below the header, so its pointer position counts from there
+			if(!windowed) {
+				window.Move(window.WindowWidth / 2, Program.Header + window.WindowHeight / 2);
+			}
+
 			// Minimum window size
 			window.SetMinSize(BasicInterpreter.MAX_FILES, BasicInterpreter.MAX_FILES);
 

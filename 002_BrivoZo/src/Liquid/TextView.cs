@@ -105,8 +105,8 @@ namespace BrivoZo.Liquid {
 
 		/// <summary>
 		/// Turns a screen x into a view-local x by adding x-positions up the parent chain. An
-		/// AppletKit parent contributes only its window's position, and a Control is shifted left
-		/// by Width times AnchorX.
+		/// AppletKit parent contributes only its window's left edge (its position is its centre),
+		/// and a Control is shifted left by Width times AnchorX.
 		/// </summary>
 		protected int mapScreenCoordsX(int mouseX, int offset = 0) {
 			int screenX = GetAttribute("x-position").CastToInt();
@@ -114,7 +114,7 @@ namespace BrivoZo.Liquid {
 
 			var window = parent as AppletKit;
 			if(window != null) {
-				int windowX = window.Window.GetAttribute("x-position").CastToInt();
+				int windowX = window.Window.GetAttribute("x-position").CastToInt() - window.Window.WindowWidth / 2;
 				screenX += windowX;
 			}
 			else {
