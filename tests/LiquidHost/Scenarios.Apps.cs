@@ -206,7 +206,7 @@ internal static class ShellApps {
         yield return window.Title.Split(' ')[0] + " " + (window.GetAttribute("x-position").CastToInt() - window.WindowWidth / 2) + ","
             + (window.GetAttribute("y-position").CastToInt() - window.WindowHeight / 2) + " " + window.WindowWidth + "x" + window.WindowHeight;
         var map = field<BasicView>(basic, "basicView").TextMap;
-        Func<IEnumerable<string>> rows = () => Enumerable.Range(0, map.Rows).Select(y => classesRow(map, y)).SkipWhile(row => row != "Ready.").Where(row => row != "");
+        Func<IEnumerable<string>> rows = () => classesRows(map).SkipWhile(row => row != "Ready.").Where(row => row != "");
         type("print 6*7\n");
         foreach(var s in until(() => rows().Contains("42"), "the line to run")) yield return s;
         yield return string.Join("|", rows());

@@ -22,6 +22,11 @@ public static partial class Scenarios {
         return new string(row).TrimEnd();
     }
 
+    // Every row of a BASIC screen, top to bottom.
+    internal static IEnumerable<string> classesRows(TextMap map) {
+        return Enumerable.Range(0, map.Rows).Select(y => classesRow(map, y));
+    }
+
     // Waits (a frame at a time) until count rows of the BASIC screen start with text; gives the
     // lowest of them, or -1.
     private static IEnumerable<string> classesUntilRows(string text, int count, int[] found, int frames = 900) {
@@ -144,13 +149,13 @@ public static partial class Scenarios {
         foreach(var step in classesCommand("print \"at\";mousex;\",\";mousey", "at", row)) yield return step;
         yield return classesRow(classesBasicView().TextMap, row[0]);
         foreach(var step in click(112, 16)) yield return step;  // the SandBar's Liquid BASIC button
-        TextMap map = null;
-        Func<string> answer = () => Enumerable.Range(0, map.Rows).Select(y => classesRow(map, y)).LastOrDefault(r => r.StartsWith("at"));
-        foreach(var step in waitFor(() => Program.Exec.Home.Processes.OfType<BasicInterpreter>().Any(b => b != Program.Exec.BasicInterpreter
-            && Enumerable.Range(0, (map = field<BasicView>(b, "basicView").TextMap).Rows).Any(y => classesRow(map, y) == "Ready.")))) yield return step;
+        BasicInterpreter basic = null;
+        Func<IEnumerable<string>> rows = () => classesRows(field<BasicView>(basic, "basicView").TextMap);
+        foreach(var step in waitFor(() => (basic = Program.Exec.Home.Processes.OfType<BasicInterpreter>().LastOrDefault(b => b != Program.Exec.BasicInterpreter)) != null
+            && rows().Contains("Ready."))) yield return step;
         Program.Exec.MouseMove(300, Program.Header + Window.HEADER + 300);
         type("print \"at\";mousex;\",\";mousey\n");
-        foreach(var step in waitFor(() => answer() != null)) yield return step;
-        yield return answer();
+        foreach(var step in waitFor(() => rows().Any(r => r.StartsWith("at")))) yield return step;
+        yield return rows().LastOrDefault(r => r.StartsWith("at"));
     }
 }
