@@ -205,10 +205,9 @@ namespace LiquidCompiler.Echoes
                         case LiquidClass.Int:
                         case LiquidClass.Short:
                         case LiquidClass.Byte:
-                            // An int widened to long gets 0 as its second word; this matches sign
-                            // extension only for non-negative values, given how Util.Long2Int
-                            // splits a long.
-                            Emit(pCode.QConstC0, data, 0);
+                            // An int widened to long is split by Util.Long2Int, so negative values
+                            // keep their sign in the second word.
+                            Emit(pCode.QConstC0, Util.Long2Int((long) data).Item1, Util.Long2Int((long) data).Item2);
                             return LiquidClass.Long;
                         case LiquidClass.Long:
                             Emit(pCode.QConstC0, data, extraData);
