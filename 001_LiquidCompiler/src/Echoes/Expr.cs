@@ -826,8 +826,6 @@ namespace LiquidCompiler.Echoes
                         codeBuckets.SubExpr.Append(codeBuckets.Expr);
                         codeBuckets.SubExpr.PushRegister0(results);
 
-                        parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseParen);
-
                         codeBuckets.Expr.Set(source);
 
                         return results;
@@ -885,9 +883,16 @@ namespace LiquidCompiler.Echoes
 
                         codeBuckets.SubExpr.Append(codeBuckets.Target);
 
-                        // A postfix ++ or -- on a field loads, changes and stores the field before
-                        // the value is loaded for the expression. The expression therefore sees
-                        // the updated value.
+                        // The field's value is loaded with the caller's hint, which can change the
+                        // class that gets reported. exprLiquidSubclass carries the field's
+                        // subclass out to ParseExprTo.
+                        results = codeBuckets.SubExpr.LoadRegister0(field.LiquidType.Class, hint);
+                        exprLiquidSubclass = field.LiquidType.Subclass;
+                        codeBuckets.SubExpr.PushRegister0(results);
+
+                        // A postfix ++ or -- on a field loads, changes and stores the field after
+                        // the value is pushed for the expression. The expression therefore sees
+                        // the original value.
                         if (isIncrement == true)
                         {
                             codeBuckets.SubExpr.LoadRegister0(field.LiquidType.Class);
@@ -900,13 +905,6 @@ namespace LiquidCompiler.Echoes
                             codeBuckets.SubExpr.DecRegister0(field.LiquidType.Class);
                             codeBuckets.SubExpr.StoreRegister0(field.LiquidType.Class);
                         }
-
-                        // The field's value is loaded with the caller's hint, which can change the
-                        // class that gets reported. exprLiquidSubclass carries the field's
-                        // subclass out to ParseExprTo.
-                        results = codeBuckets.SubExpr.LoadRegister0(field.LiquidType.Class, hint);
-                        exprLiquidSubclass = field.LiquidType.Subclass;
-                        codeBuckets.SubExpr.PushRegister0(results);
 
                         return results;
                     }
@@ -2980,6 +2978,7 @@ namespace LiquidCompiler.Echoes
                 // kind before it is cast and pushed.
                 switch (rightOperand)
                 {
+                    case LiquidClass.Float:
                     case LiquidClass.Double:
                         codeBuckets.SubExpr.Emit(pCode.MoveD0D1);
                         break;
