@@ -53,6 +53,10 @@ namespace LiquidCompiler {
             // this one table. A missing Assets file or a listing that fails is a failed result.
             CompilerResults result;
             try {
+                // A bare or relative name is made absolute first, so the output and listing paths
+                // taken from its folder are never empty.
+                fileName = Path.GetFullPath(fileName);
+
                 var microcode = new Microcode();
 
                 var echo = new Compiler(microcode);

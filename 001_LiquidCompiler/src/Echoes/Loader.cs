@@ -40,6 +40,7 @@ namespace LiquidCompiler.Echoes
             // paths resolve against it; it is restored after preprocessing, but not if loading or
             // preprocessing throws.
             string pathOriginal = Directory.GetCurrentDirectory();
+            path = Path.GetFullPath(path);
             Directory.SetCurrentDirectory(Path.GetDirectoryName(path));
 
             string fileName = Path.GetFileName(path);
@@ -128,7 +129,7 @@ namespace LiquidCompiler.Echoes
 
                 // A double quote toggles string state, so a slash-star inside a literal does not
                 // start a comment.
-                if (ch == (int)Char.Parse(("\""))) // '"'
+                if (inComment == false && ch == (int)Char.Parse(("\""))) // '"'
                     allowComment = !allowComment;
                 else if (allowComment == false && ch == (int)Char.Parse(("/")) && sourceCode[cursor] == '*')
                     inComment = true;
