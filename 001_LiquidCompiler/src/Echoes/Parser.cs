@@ -356,7 +356,7 @@ namespace LiquidCompiler.Echoes
                 if (token.Type == TokenType.EndOfStream)
                     throw new CompilerException("EndOfStream not expected");
             }
-            while (token.Type != type || token.Data != data);
+            while (token.Type != type || (data != 0 && token.Data != data));
         }
 
         /// <summary>
