@@ -15,7 +15,7 @@ namespace LiquidCompiler
             int NEW_LINE = 0; // 10 = 0x0A; 13 = 0x0D
             int data = 0;
 
-            using (BinaryReader reader = new BinaryReader(File.Open(path, FileMode.Open)))
+            using (BinaryReader reader = new BinaryReader(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 int len = 0;
                 while ((len = reader.Read(buf, 0, buf.Length)) > 0)

@@ -56,7 +56,7 @@ namespace LiquidCompiler.Echoes
             using (System.IO.BinaryWriter output = new System.IO.BinaryWriter(System.IO.File.Create(outputFileName)))
             {
                 // open a stream to the executable file
-                using (System.IO.BinaryReader input = new System.IO.BinaryReader(System.IO.File.Open(sourceFilePath + "\\" + sourceFileName, System.IO.FileMode.Open)))
+                using (System.IO.BinaryReader input = new System.IO.BinaryReader(System.IO.File.OpenRead(sourceFilePath + "\\" + sourceFileName)))
                 {
                     // read IRIS signature "LDXv3.00"
                     string signature = Reader.ReadString(input);

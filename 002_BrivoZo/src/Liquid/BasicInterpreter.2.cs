@@ -867,7 +867,7 @@ namespace BrivoZo.Liquid
                 switch (fileAccess)
                 {
                     case FileAccess.Input:
-                        fs = File.Open(path, FileMode.Open);
+                        fs = File.OpenRead(path);
                         break;
                     case FileAccess.Output:
                         fs = File.Open(path, FileMode.Create);
