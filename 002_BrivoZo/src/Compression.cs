@@ -50,11 +50,11 @@ namespace BrivoZo
             if (string.IsNullOrWhiteSpace(destinationFile))
                 throw new ArgumentNullException("destinationFile");
 
-            // OpenOrCreate means a missing source is created empty rather than failing, and an
-            // existing destination is overwritten from the start without being truncated.
+            // OpenOrCreate means a missing source is created empty rather than failing; an
+            // existing destination is truncated first.
             using (FileStream sourceStream = new FileStream(sourceFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.None, 4096))
             {
-                using (FileStream destStream = new FileStream(destinationFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 4096))
+                using (FileStream destStream = new FileStream(destinationFile, FileMode.Create, FileAccess.Write, FileShare.None, 4096))
                 {
                     var l = sourceStream.Length;
                     byte[] bytes = BitConverter.GetBytes(l);
@@ -101,7 +101,7 @@ namespace BrivoZo
 
             using (FileStream sourceStream = new FileStream(sourceFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.None, 4096))
             {
-                using (FileStream destStream = new FileStream(destinationFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 4096))
+                using (FileStream destStream = new FileStream(destinationFile, FileMode.Create, FileAccess.Write, FileShare.None, 4096))
                 {
                     byte[] bytes = new byte[8];
                     sourceStream.Read(bytes, 0, bytes.Length);
@@ -123,9 +123,10 @@ namespace BrivoZo
                         zipStream = new GZipStream(memoryStream, CompressionMode.Decompress);
                     using (zipStream)
                     {
-                        // A single Read call fills b with at most what the stream returns at once;
-                        // the byte count it returns is not checked.
-                        zipStream.Read(b, 0, b.Length);
+                        // Read repeatedly until b is full or the stream ends.
+                        int read = 0, n;
+                        while (read < b.Length && (n = zipStream.Read(b, read, b.Length - read)) > 0)
+                            read += n;
                     }
 
                     destStream.Write(b, 0, b.Length);
