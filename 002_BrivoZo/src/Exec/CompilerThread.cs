@@ -63,13 +63,15 @@ namespace BrivoZo.Exec
             {
                 if (!isPaused)
                 {
-                    // The queue count is read outside the lock, and only this thread dequeues, so
-                    // a job seen here is still there when the lock is taken.
-                    while (jobQueue.Count > 0)
+                    // The queue count is read outside the lock, and ClearJobs may empty the queue
+                    // before the lock is taken, so it is checked again under the lock.
+                    while (isRunning && !isPaused && jobQueue.Count > 0)
                     {
                         Ticket ticket;
                         lock (syncLock)
                         {
+                            if (jobQueue.Count == 0)
+                                break;
                             ticket = jobQueue.Dequeue();
                             jobsPending--;
                         }
@@ -171,6 +173,9 @@ namespace BrivoZo.Exec
             {
                 lock (syncLock)
                 {
+                    // The worker's shutdown may clear the queue before the lock is taken.
+                    if (resultsQueue.Count == 0)
+                        return null;
                     LiquidCompiler.Echoes.CompilerResults results = resultsQueue.Dequeue();
                     resultsPending--;
                     return results;
