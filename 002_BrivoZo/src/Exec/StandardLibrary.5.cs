@@ -372,10 +372,10 @@ namespace BrivoZo.Exec
 				String cap = (String)args[1].Value;
 
 				lab.Text = cap;
-				// The caption is always re-rendered with the default font, not with lab.Font.
+				// The caption is re-rendered with the label's own font, lab.Font.
 				// Height and width are recomputed from the new bitmap, and ReBuffer is raised so
 				// the change is drawn.
-				lab.TextBuffer = (new TextImageBuffer(cap, Constants.DEFAULT_FORECOLOR, Constants.DEFAULT_FONT)).ToArray();
+				lab.TextBuffer = (new TextImageBuffer(cap, Constants.DEFAULT_FORECOLOR, lab.Font)).ToArray();
 				lab.Height = lab.TextBuffer.GetLength(0);
 				lab.Width = lab.TextBuffer.GetLength(1);
 
@@ -1227,6 +1227,7 @@ namespace BrivoZo.Exec
 				TextFieldElement tf = new TextFieldElement();
 				tf.Width = w;
 				tf.Height = h;
+				tf.Text = cap;
 				// The text field is created with IsEnabled set to false.
 				tf.IsEnabled = false;
 				sandbox.VM.AddElement(win, tf);
@@ -1262,7 +1263,7 @@ namespace BrivoZo.Exec
 			addMethod(form, "Remove", "(GraphicElement)", LiquidClass.None, LiquidClass.None, delegate (List<Variable> args)
 			{
 				WindowElement win = (WindowElement)args[0].Value;
-				LiquidClass element = (LiquidClass)args[1].Value;
+				GraphicElement element = (GraphicElement)args[1].Value;
 
 				win.DestroyElement(element);
 				
