@@ -87,7 +87,8 @@ namespace BrivoZo.Liquid
         gl.Translate(x1, y1);
 
       // Renders the children of the owning process, not those of this view.
-      sandbox.ObjectTrees.RenderChildren(appKit.ThisId, gl);
+      if (appKit != null)
+        sandbox.ObjectTrees.RenderChildren(appKit.ThisId, gl);
 
       gl.PopMatrix();
     }

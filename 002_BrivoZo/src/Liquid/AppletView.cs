@@ -38,7 +38,8 @@ namespace BrivoZo.Liquid
                 gl.Translate(x1 - xOffset, y1 - at);
             else
                 gl.Translate(x1, y1);
-            sandbox.ObjectTrees.RenderChildren(appletKit.ThisId, gl);
+            if (appletKit != null)
+                sandbox.ObjectTrees.RenderChildren(appletKit.ThisId, gl);
             gl.PopMatrix();
         }
 

@@ -140,7 +140,8 @@ namespace BrivoZo.Liquid
       else
         gl.Translate(x1, y1);
 
-      sandbox.ObjectTrees.RenderChildren(appKit.ThisId, gl);
+      if (appKit != null)
+        sandbox.ObjectTrees.RenderChildren(appKit.ThisId, gl);
 
       gl.PopMatrix();
     }

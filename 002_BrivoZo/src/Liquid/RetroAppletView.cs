@@ -69,7 +69,8 @@ namespace BrivoZo.Liquid
             else
                 gl.Translate(x1, y1);
             // Renders the owning applet's children, not this view's own.
-            sandbox.ObjectTrees.RenderChildren(appletKit.ThisId, gl);
+            if (appletKit != null)
+                sandbox.ObjectTrees.RenderChildren(appletKit.ThisId, gl);
             gl.PopMatrix();
         }
 
