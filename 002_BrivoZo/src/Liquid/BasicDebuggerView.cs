@@ -923,7 +923,7 @@ namespace BrivoZo.Liquid
 		}
 		public override void onMouseWheel(Object from, Object to, int delta)
 		{
-			if (to == this)
+			if (to == this && this.vsbs[this.tab] != null)
 			{
 				int sy = this.vsbs[this.tab].Position;
 				// Each wheel unit scrolls 200 pixels (800/4). Only the lower bound is clamped
