@@ -1275,14 +1275,14 @@ namespace BrivoZo.Liquid
                 throw new BasicException(BasicError.IllegalQuantity);
             }
 
-            // Every field is unquoted before the requested one is picked. The first-character
-            // check assumes no field is empty.
+            // Every field is unquoted before the requested one is picked. Empty fields are kept
+            // as they are.
             for (int i = 0; i < parts.Length; ++i)
             {
                 string part = parts[i];
 
                 // Remove delimiters.
-                if (part[0] == '"' && part[part.Length - 1] == '"')
+                if (part.Length >= 2 && part[0] == '"' && part[part.Length - 1] == '"')
                 {
                     part = part.Substring(1, part.Length - 2);
                 }

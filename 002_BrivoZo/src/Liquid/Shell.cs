@@ -332,7 +332,7 @@ namespace BrivoZo.Liquid {
 				int n = parameters.Length;
 				// Parameters wrapped in a matching pair of double quotes have the quotes removed,
 				// so a quoted path with spaces reaches the command as one value.
-				if(parameters[0] == '"' && parameters[n - 1] == '"') {
+				if(n >= 2 && parameters[0] == '"' && parameters[n - 1] == '"') {
 					parameters = parameters.Substring(1, n - 2);
 				}
 				switch(command.ToLower()) {
