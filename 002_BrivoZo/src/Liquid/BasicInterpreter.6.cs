@@ -925,7 +925,7 @@ namespace BrivoZo.Liquid
         /// Operators are parsed by precedence: the loop continues only while the next operator
         /// binds tighter than min. Both operands must have the same type. Strings accept only the
         /// relational operators and +, which becomes Concatenate. The returned type is that of the
-        /// left operand.
+        /// left operand, except that a comparison always yields a number.
         /// </summary>
         public ValueType gExpr(int min = 0)
         {
@@ -970,6 +970,8 @@ namespace BrivoZo.Liquid
                 if (!relational && type2 == ValueType.String)
                     throw new BasicException(BasicError.InvalidOperator);
                 addInstruction(opCode);
+                if (relational && op != Token.Add)
+                    type = ValueType.Real;
 
             }
             return type;
