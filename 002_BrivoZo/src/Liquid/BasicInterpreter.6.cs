@@ -856,6 +856,7 @@ namespace BrivoZo.Liquid
             gosubStack = new Stack<int>();
             blockCount = 0;
             blocks = new Stack<Block>();
+            blockNumbers.Clear();
             initCommands();
         }
 

@@ -225,6 +225,9 @@ namespace BrivoZo.Liquid
 
         private delegate void command();
 
+        // Number of each open block, kept in step with the blocks stack.
+        private readonly Stack<int> blockNumbers = new Stack<int>();
+
         /// <summary>
         /// Emits code for one operand and returns its static type. A name ending in '$' is a
         /// string. Unary + is checked without emitting code. Unary - and NOT are rejected for
@@ -814,6 +817,7 @@ namespace BrivoZo.Liquid
         {
             int num = blockCount++;
             blocks.Push(Block.If);
+            blockNumbers.Push(num);
             int num2 = 0;
             gExprReal();
             // Else labels are numbered per IF. The first condition jumps to else0, and each ELSE
@@ -836,6 +840,7 @@ namespace BrivoZo.Liquid
                     // the current else label here and tests the next condition.
                     if (currToken != Token.If)
                     {
+                        addTarget($"@if{num}:else{num2++}");
                         beginScope();
                         parseBlock();
                         endScope();
@@ -873,12 +878,14 @@ namespace BrivoZo.Liquid
             addTarget($"@if{num}:break");
             addTarget($"@if{num}:end");
             blocks.Pop();
+            blockNumbers.Pop();
         }
 
         private void blitzSelect()
         {
             int num = blockCount++;
             blocks.Push(Block.Select);
+            blockNumbers.Push(num);
             int num2 = 0;
             Match(Token.Case);
             GetNextToken();
@@ -947,12 +954,14 @@ namespace BrivoZo.Liquid
             // jumps to break, which also sits before this Discard.
             addInstruction(pCode.Discard);
             blocks.Pop();
+            blockNumbers.Pop();
         }
 
         private void blitzWhile()
         {
             int num = blockCount++;
             blocks.Push(Block.While);
+            blockNumbers.Push(num);
             addTarget($"@while{num}:start");
             // Start and continue share a position: each pass re-evaluates the condition at the
             // top.
@@ -974,12 +983,14 @@ namespace BrivoZo.Liquid
             addTarget($"@while{num}:break");
             addTarget($"@while{num}:end");
             blocks.Pop();
+            blockNumbers.Pop();
         }
 
         private void blitzDo()
         {
             int num = blockCount++;
             blocks.Push(Block.Do);
+            blockNumbers.Push(num);
             addTarget($"@do{num}:start");
             addTarget($"@do{num}:continue");
             // An optional WHILE/UNTIL after DO tests before the body. An optional one after LOOP
@@ -1028,6 +1039,7 @@ namespace BrivoZo.Liquid
             addTarget($"@do{num}:break");
             addTarget($"@do{num}:end");
             blocks.Pop();
+            blockNumbers.Pop();
         }
 
         private void blitzFor()
@@ -1037,6 +1049,7 @@ namespace BrivoZo.Liquid
             // variable against them each pass.
             int defaultStepMarker = blockCount++;
             blocks.Push(Block.For);
+            blockNumbers.Push(defaultStepMarker);
             addTarget($"@for{defaultStepMarker}:start");
             Match(Token.Identifier);
             string value = scanner.Identifier.ToLower();
@@ -1096,14 +1109,14 @@ namespace BrivoZo.Liquid
             addInstruction(pCode.Discard);
             addInstruction(pCode.Discard);
             blocks.Pop();
+            blockNumbers.Pop();
         }
 
         private void blitzExit()
         {
-            // Starts from the most recently opened block number. This assumes the innermost open
-            // block was also the last one allocated, which holds because nested blocks take their
-            // numbers in order.
-            int num = blockCount - 1;
+            // Counts the open blocks passed, from the innermost outward. The matching block's
+            // number is then taken from blockNumbers at that depth.
+            int num = 0;
             Block block = Block.None;
             switch (currToken)
             {
@@ -1129,9 +1142,8 @@ namespace BrivoZo.Liquid
             // enclosing parsers pop on exit.
             Stack<Block> stack = blocks.Clone();
             // Walks outward from the innermost open block to the nearest block of the requested
-            // kind, emitting the stack cleanup for each block it leaves. This relies on block
-            // numbers being consecutive with nesting depth, since num is decremented once per
-            // block passed.
+            // kind, emitting the stack cleanup for each block it leaves. num is incremented once
+            // per block passed.
             for (Block block2 = ((stack.Count <= 0) ? Block.None : stack.Pop()); block2 != block; block2 = stack.Pop())
             {
                 // No enclosing block of the requested kind was found before the stack ran out, so
@@ -1166,8 +1178,9 @@ namespace BrivoZo.Liquid
                         addInstruction(pCode.Discard);
                         break;
                 }
-                num--;
+                num++;
             }
+            num = blockNumbers.ElementAt(num);
             switch (block)
             {
                 case Block.Do:
