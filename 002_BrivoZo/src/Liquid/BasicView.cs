@@ -2162,6 +2162,7 @@ namespace BrivoZo.Liquid {
         }
 
         public void TileSetCopy(int tileSetId) {
+            if (activeTileSet == 1) throw new BasicException(BasicError.TileSetIsReadOnly);
             if (tileSetId < 1 || tileSetId > MAX_TILESETS) throw new BasicException(BasicError.IllegalQuantity);
             TileSet tileSet = tileSets[tileSetId].TileSet;
             if (tileSet == null) throw new BasicException(BasicError.NoTileSet);
@@ -2179,6 +2180,7 @@ namespace BrivoZo.Liquid {
 
             TileSet tileSet = tileSets[activeTileSet].TileSet;
             sandbox.ObjectPool.Free(tileSet);
+            tileSets[activeTileSet].TileSet = null;
             tileSet = null;
             tileSet = sandbox.ObjectFactory.NewTileSet(path, thisId);
 
@@ -2389,6 +2391,7 @@ namespace BrivoZo.Liquid {
 
             Font font = fonts[activeFont].Font;
             sandbox.ObjectPool.Free(font);
+            fonts[activeFont].Font = null;
             font = null;
             font = sandbox.ObjectFactory.NewFont(path, fontSize, thisId);
             fonts[activeFont].Font = font;
