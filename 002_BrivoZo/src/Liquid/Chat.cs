@@ -17,6 +17,7 @@ namespace BrivoZo.Liquid
         protected Conversation chat;
         protected string response;
         protected string error;
+        private volatile bool responded;
 
         public string Error =>
             error;
@@ -59,9 +60,11 @@ namespace BrivoZo.Liquid
         {
             error = "";
             response = "";
+            responded = false;
             try
             {
                 response = await chat.GetResponseFromChatbotAsync();
+                responded = true;
             }
             catch (Exception exception)
             {
@@ -195,7 +198,7 @@ namespace BrivoZo.Liquid
             try
             {
                 getResponse();
-                while (response == "")
+                while (!responded)
                 {
                     // Gives up the time slice while spinning on fields set by the async
                     // continuation.
