@@ -5,7 +5,7 @@ namespace BrivoZo.Liquid
 {
     /// <summary>
     /// A text document with optional syntax colouring. The highlighter is created once, in
-    /// Constructor, and only when colouring is requested.
+    /// Constructor or through IsSyntaxHighlighted, and only when colouring is requested.
     /// </summary>
     public class Code : Text
     {
@@ -15,7 +15,12 @@ namespace BrivoZo.Liquid
         public bool IsSyntaxHighlighted
         {
             get { return isSyntaxHighlighted; }
-            set { isSyntaxHighlighted = value; }
+            set
+            {
+                isSyntaxHighlighted = value;
+                if (value && syntaxHighlighter == null)
+                    syntaxHighlighter = sandbox.ObjectFactory.NewSyntaxHighlighter(thisId);
+            }
         }
 
         public Code(Sandbox sandbox, int id) : base(sandbox, id)
