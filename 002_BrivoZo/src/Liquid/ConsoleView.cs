@@ -312,6 +312,10 @@ namespace BrivoZo.Liquid
                                 dirty = true;
                                 break;
                             case LiquidKey.Enter:
+                                // A selection would be deleted by the newline and shorten the
+                                // text below the endIndex the buffer is read to.
+                                text.Unselect();
+                                text.MoveCursorTo(false, endIndex);
                                 text.Print('\n');
                                 inputBuffer = text.GetContents(startIndex, endIndex);
                                 // State 2 makes the next InputLine or InputNumber call return
@@ -337,8 +341,8 @@ namespace BrivoZo.Liquid
                                             break;
                                         case 1: // Number
                                             if ((key >= '0' && key <= '9') ||
-                                                (key == '-' && inputBuffer.Length == 0) ||
-                                                (key == '.' && inputBuffer.IndexOf('.') == -1))
+                                                (key == '-' && text.GetContents(startIndex, endIndex).Length == 0) ||
+                                                (key == '.' && text.GetContents(startIndex, endIndex).IndexOf('.') == -1))
                                             {
                                                 include = true;
                                             }
