@@ -450,6 +450,7 @@ namespace BrivoZo.Liquid
           compiler.SubmitJob(path, true);
         }
 
+      ctrlC = false;
       compiler.Start();
       state = State.RunCompiler;
     }
