@@ -271,6 +271,10 @@ namespace BrivoZo.Liquid
 
             loadFile(path);
 
+            // loadFile raises an error and loads nothing when the media cannot be found.
+            if (process.FileManager.FindMedia(path) == "")
+                return false;
+
             return true;
         }
 
