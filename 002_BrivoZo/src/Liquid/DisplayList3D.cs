@@ -124,6 +124,8 @@ namespace BrivoZo.Liquid
 
             drawInstructions.Clear();
 
+            index = 0;
+
             data1 = null;
             data2 = null;
         }
@@ -209,8 +211,8 @@ namespace BrivoZo.Liquid
         {
             this.mode = mode;
             // A vertex index, not a float index: 30 floats in list1 gives index 3. It is taken
-            // from list1 even when the vertices go to list2.
-            index = list1.Count / 10;
+            // from the list the vertices go to.
+            index = (isTextureMapped ? list2.Count : list1.Count) / 10;
         }
 
         public void Vertex(float x, float y, float z)
@@ -346,11 +348,10 @@ namespace BrivoZo.Liquid
         }
 
         /// <summary>
-        /// Releases the bound image and every image kept by addImage before the base shutdown.
+        /// Releases every image kept by addImage, the bound image included, before the base shutdown.
         /// </summary>
         protected override void shutdown()
         {
-            sandbox.ObjectPool.Free(image);
             image = null;
 
             clearImages();
