@@ -239,7 +239,7 @@ protected virtual void openFirstDocument(string arguments)
     if (arguments == "")
         throw new System.NotSupportedException();
 
-    openDocument(arguments);
+    loadDocument(arguments);
 }
 
 /// <summary>
