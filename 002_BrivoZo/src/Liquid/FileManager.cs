@@ -257,7 +257,7 @@ namespace BrivoZo.Liquid {
 		#region GetExecutableType
 		
     public string GetExecutableType (string path) {
-      using (BinaryReader r = new BinaryReader (File.Open (path, FileMode.Open))) {
+      using (BinaryReader r = new BinaryReader (File.Open (GetFullPath (path), FileMode.Open, FileAccess.Read))) {
         string header = Reader.ReadString (r);
         if (header.Substring (0, 4) != "LDXv") {
           RaiseError (ErrorCode.Denied, "File header is corrupted");

@@ -510,7 +510,7 @@ namespace BrivoZo.Liquid
 
         private void loadProcess(string path)
         {
-            using (BinaryReader reader = new BinaryReader(File.Open(path, FileMode.Open)))
+            using (BinaryReader reader = new BinaryReader(File.Open(path, FileMode.Open, FileAccess.Read)))
             {
                 parseHeader(reader);
                 loadProcessProperties(reader);

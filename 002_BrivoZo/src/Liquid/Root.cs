@@ -227,7 +227,7 @@ namespace BrivoZo.Liquid
     /// </summary>
     public ProcessType ParseHeader(string path)
     {
-      using (var reader = new BinaryReader(File.Open(path, FileMode.Open)))
+      using (var reader = new BinaryReader(File.Open(path, FileMode.Open, FileAccess.Read)))
       {
         string unit = Reader.ReadString(reader);
         if (unit.Substring(0, 4) != "LDXv")
