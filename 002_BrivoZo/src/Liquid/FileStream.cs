@@ -176,6 +176,8 @@ namespace BrivoZo.Liquid {
 
       try {
         fileStream.SetLength (length);
+        this.length = fileStream.Length;
+        this.position = fileStream.Position;
       } catch {
         RaiseError (ErrorCode.Denied, "");
       }
@@ -190,6 +192,7 @@ namespace BrivoZo.Liquid {
       try {
         fileStream.WriteByte (ch);
         position++;
+        length = fileStream.Length;
       } catch {
         RaiseError (ErrorCode.Denied, "");
       }
@@ -205,6 +208,7 @@ namespace BrivoZo.Liquid {
         int nb = data.Length;
         fileStream.Write (data, 0, nb);
         position += nb;
+        length = fileStream.Length;
       } catch {
         RaiseError (ErrorCode.Denied, "");
       }
