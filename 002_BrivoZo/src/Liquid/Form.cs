@@ -70,14 +70,14 @@ namespace BrivoZo.Liquid
 
         /// <summary>
         /// Expects at least width, height and caption, and fewer entries throw
-        /// IndexOutOfRangeException. Load splits on commas, so a caption saved with a comma comes
-        /// back cut at the first comma. A semicolon in it breaks the line's split.
+        /// IndexOutOfRangeException. Load splits on commas, so entries after the third are joined
+        /// back into the caption. Load splits the line at its last semicolon.
         /// </summary>
         protected Button addButton(string[] arguments)
         {
             int width = Util.Int(arguments[0]);
             int height = Util.Int(arguments[1]);
-            string caption = arguments[2];
+            string caption = arguments[2] + string.Concat(arguments.Skip(3).Select(a => "," + a));
             return AddButton(width, height, caption);
         }
 
@@ -95,7 +95,7 @@ namespace BrivoZo.Liquid
         {
             int width = Util.Int(arguments[0]);
             int height = Util.Int(arguments[1]);
-            string caption = arguments[2];
+            string caption = arguments[2] + string.Concat(arguments.Skip(3).Select(a => "," + a));
             return AddCheckbox(width, height, caption);
         }
 
@@ -248,7 +248,7 @@ namespace BrivoZo.Liquid
         {
             int width = Util.Int(arguments[0]);
             int height = Util.Int(arguments[1]);
-            string text = arguments[2];
+            string text = arguments[2] + string.Concat(arguments.Skip(3).Select(a => "," + a));
             return AddTextField(width, height, text);
         }
 
@@ -314,7 +314,7 @@ namespace BrivoZo.Liquid
                 int i = newInst.IndexOf(':');
                 string type = newInst.Substring(0, i);
                 newInst = newInst.Substring(i + 1);
-                i = newInst.IndexOf(';');
+                i = newInst.LastIndexOf(';');
                 string[] parameters1 = newInst.Substring(0, i).Split(',');
                 string[] parameters2 = newInst.Substring(i + 1).Split(',');
                 GraphicElement graphicElement = null;
