@@ -267,7 +267,6 @@ namespace BrivoZo.Liquid
             globalTint = gl.GlobalTint;
 
             gl.PushMatrix();
-            gl.Reset();
 
             // This element's tint is combined with the inherited one, so children are tinted by
             // every ancestor.
