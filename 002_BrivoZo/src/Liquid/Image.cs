@@ -217,6 +217,7 @@ namespace BrivoZo.Liquid {
 
             if (!Graphics.ResourceManager.SaveImage(imageFormat, saveFormat, path, Width, Height, Data)) {
                 RaiseError(ErrorCode.Denied, "");
+                return;
             }
 
             isModified = false;
@@ -585,6 +586,11 @@ namespace BrivoZo.Liquid {
         /// offset of 25 on both axes.
         /// </summary>
         public void Rescale(int size, bool pad = true) {
+            if (size < 1 || size > maxTextureSize) {
+                RaiseError(ErrorCode.IllegalQuantity, "");
+                return;
+            }
+
             int width = Width;
             int height = Height;
             if (width > size || height > size) {
@@ -601,6 +607,7 @@ namespace BrivoZo.Liquid {
             }
 
             Rescale(width, height);
+            if (process.IsErrorRaised) return;
             // Only an exact square of the target size skips padding. In that case the flags are
             // left as the inner Rescale set them.
             if (width == size && height == size) return;
