@@ -95,9 +95,13 @@ namespace BrivoZo.Liquid
 			int width = ap.GetWidth(caption);
 			int height = ap.GetHeight();
 
-			// y is the top of the text, placed so the text centres on cy. For example, height 16
-			// and cy 100 give y 92.
+			// y is the top of the text; when centred vertically it is placed so the text centres
+			// on cy. For example, height 16 and cy 100 give y 92.
 			int y = cy - height / 2;
+			if (textVerticalAlignment == VerticalAlignment.Top)
+				y = y1 + 1;
+			else if (textVerticalAlignment != VerticalAlignment.Center)
+				y = y2 - 1 - height;
 			switch (textHorizontalAlignment)
 			{
 				case HorizontalAlignment.Left:
