@@ -137,18 +137,18 @@ namespace BrivoZo.Liquid
 
                     if (freeDelegate != null)
                     {
-                        for (int i = 0; i < height - 1; i++)
+                        for (int i = 0; i < height; i++)
                         {
                             // Element (i, j) sits at i * width + j. Moving from width 5 to width
                             // 3, row 2 starts at 10 in the old array and at 6 in the new one.
                             int newOffset = i * newWidth;
                             int offset = i * width;
 
-                            for (int j = 0; j < width - 1; j++)
+                            for (int j = 0; j < width; j++)
                             {
                                 int item = items[offset + j];
 
-                                if (j < width && i < height)
+                                if (j < newWidth && i < newHeight)
                                     newItems[newOffset + j] = item;
                                 else
                                     freeDelegate(item);
@@ -157,20 +157,22 @@ namespace BrivoZo.Liquid
                     }
                     else
                     {
-                        for (int i = 0; i < height - 1; i++)
+                        for (int i = 0; i < height; i++)
                         {
                             int newOffset = i * newWidth;
                             int offset = i * width;
 
-                            for (int j = 0; j < width - 1; j++)
+                            for (int j = 0; j < width; j++)
                             {
                                 int item = items[offset + j];
 
-                                if (j < width && i < height)
+                                if (j < newWidth && i < newHeight)
                                     newItems[newOffset + j] = item;
                             }
                         }
                     }
+
+                    items = newItems;
                 }
                 else
                 {
@@ -629,6 +631,10 @@ namespace BrivoZo.Liquid
                 RaiseError(ErrorCode.Denied, "");
                 return null;
             }
+
+            LiquidClass itemLiquidClass = lhs.ItemLiquidClass;
+            int width = lhs.Width;
+            int height = lhs.Height;
 
             int parentId = lhs.GetParent().ThisId;
             Matrix result = sandbox.ObjectFactory.NewMatrix(itemLiquidClass, width, height, parentId);
