@@ -19,13 +19,12 @@ namespace BrivoZo.Liquid {
         }
 
         /// <summary>
-        /// A new stream starts with length BUFFER_SIZE over a zeroed buffer, so reads from position
-        /// 0 return 4096 zero bytes before reaching the end.
+        /// A new stream starts empty, with length 0 over a zeroed buffer of BUFFER_SIZE bytes.
         /// </summary>
         public new void Constructor() {
             base.Constructor();
             canSeek = true;
-            length = BUFFER_SIZE;
+            length = 0;
             position = 0;
             capacity = BUFFER_SIZE;
             buffer = new byte[capacity];
