@@ -275,10 +275,10 @@ namespace BrivoZo.Liquid {
 			// with no error.
 			if (broadcast) {
 				// A fresh event object is made and freed for each receiver, so no handler shares
-				// an event with another. The native handler is called directly here.
+				// an event with another. Each receiver handles it through its virtual event handler.
 				foreach (Object receiver in events[type]) {
 					Event evt = this.sandbox.ObjectFactory.NewEvent(this, type, arguments, thisId);
-					receiver.eventHandler(evt);
+					receiver.VEventHandler(receiver.LiquidClass, evt);
 					this.sandbox.ObjectPool.Free(evt);
 					evt = null;
 				}
@@ -311,12 +311,12 @@ namespace BrivoZo.Liquid {
 				Dictionary<string, List<Object>> broadcasterEvents = broadcaster.events;
 				if (!broadcasterEvents.ContainsKey(type)) {
 					RaiseError(ErrorCode.EventNotRegistered, type);
-					return;
+					continue;
 				}
 				List<Object> subscribers = broadcasterEvents[type];
 				if (!subscribers.Contains(this)) {
 					RaiseError(ErrorCode.EventNotSubscribed, type);
-					return;
+					continue;
 				}
 				subscribers.Remove(this);
 			}
@@ -458,6 +458,9 @@ namespace BrivoZo.Liquid {
 			if (!events.ContainsKey(type)) {
 				RaiseError(ErrorCode.EventNotRegistered, type);
 				return;
+			}
+			foreach (Object subscriber in events[type]) {
+				subscriber.Subscriptions.Remove(Tuple.Create(this, type));
 			}
 			events.Remove(type);
 		}
