@@ -32,6 +32,20 @@ namespace BrivoZo.Liquid {
             return ch == TAB || ch == LINEFEED || ch == ENTER || (ch >= ' ' && ch <= '~');
         }
 
+        private bool hasEndMarker() {
+            var skipId = false;
+            foreach (var ch in buffer) {
+                if (skipId) {
+                    skipId = false;
+                } else if (ch == OBJECT) {
+                    skipId = true;
+                } else if (ch == END_OF_STREAM) {
+                    return true;
+                }
+            }
+            return false;
+        }
+
         public override void Close() {
             Flush();
             isOpen = false;
@@ -71,6 +85,7 @@ namespace BrivoZo.Liquid {
                     sandbox.ObjectPool.Free(id);
                 }
             }
+            length = 0;
         }
 
         public override bool IsObjectNext() {
@@ -103,7 +118,7 @@ namespace BrivoZo.Liquid {
 
             // Sets isBlocked instead of returning END_OF_STREAM, so callers can retry once a
             // writer adds data.
-            if (length < 1) {
+            if (length < 1 && buffer.Count == 0) {
                 isBlocked = true;
                 return 0;
             }
@@ -149,9 +164,9 @@ namespace BrivoZo.Liquid {
                 return null;
             }
 
-            // Waits until at least count items are queued, so there are no partial reads while a
-            // writer is still active. Fewer bytes come back only when an end marker is reached.
-            if (length < count) {
+            // Waits until at least count items or an end marker are queued, so there are no partial
+            // reads while a writer is still active. Fewer bytes come back only when an end marker is reached.
+            if (length < count && !hasEndMarker()) {
                 isBlocked = true;
                 return null;
             }
