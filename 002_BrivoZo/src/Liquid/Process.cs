@@ -513,6 +513,8 @@ namespace BrivoZo.Liquid
             using (BinaryReader reader = new BinaryReader(File.Open(path, FileMode.Open, FileAccess.Read)))
             {
                 parseHeader(reader);
+                // A rejected header leaves the process crashed; the rest of the file is not read.
+                if (IsCrashed) return;
                 loadProcessProperties(reader);
                 loadFileTable(reader);
                 loadStringTable(reader);
@@ -616,17 +618,17 @@ namespace BrivoZo.Liquid
 
             string fullPath = System.IO.Path.GetFullPath(path);
 
-            if (!System.IO.File.Exists(fullPath))
-            {
-                RaiseError(ErrorCode.FileNotFound, System.IO.Path.GetFileName(fullPath));
-                return;
-            }
-
             Constructor();
             setLiquidClass();
 
             // Script process initialization
             init(fullPath, arguments, System.IO.Path.GetDirectoryName(fullPath));
+
+            if (!System.IO.File.Exists(fullPath))
+            {
+                RaiseError(ErrorCode.FileNotFound, System.IO.Path.GetFileName(fullPath));
+                return;
+            }
 
             loadProcess(fullPath);
 
@@ -722,7 +724,7 @@ namespace BrivoZo.Liquid
             switch (oldState)
             {
                 case ProcessState.Ready:
-                    if (state != ProcessState.Running && state != ProcessState.Stopped)
+                    if (state != ProcessState.Running && state != ProcessState.Stopped && state != ProcessState.Crashed)
                         invalidTransition = true;
                     break;
                 case ProcessState.Crashed:
