@@ -169,7 +169,7 @@ namespace BrivoZo.Liquid
                 var caption = data["opentabs"][string.Format("tab{0}", i + 1)];
                 openTabs.Add(caption);
             }
-            activeTab = data["lastsession"]["activetab"];
+            activeTab = data.Sections.ContainsSection("lastsession") ? data["lastsession"]["activetab"] : null;
         }
 
         protected virtual void save()

@@ -120,7 +120,7 @@ namespace BrivoZo.Liquid
             }
 
             // grab the active tab from when the project was last used
-            activeTab = data["lastsession"]["activetab"];
+            activeTab = data.Sections.ContainsSection("lastsession") ? data["lastsession"]["activetab"] : null;
         }
 
         protected override void save()
