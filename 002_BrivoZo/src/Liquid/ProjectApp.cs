@@ -312,11 +312,11 @@ namespace BrivoZo.Liquid
             if (projectExplorer != null && evt.From == projectExplorer.TreeView && evt.Type == "treeViewDoubleClicked")
             {
                 var caption = projectExplorer.GetSelected();
-                var contents = project.Contents;
+                var contents = project?.Contents;
 
                 // Only item nodes open a document; the root node and an empty selection fall
                 // through.
-                if (contents.Contains(caption))
+                if (contents != null && contents.Contains(caption))
                 {
                     projectExplorerDoubleClicked(caption);
                     return;
