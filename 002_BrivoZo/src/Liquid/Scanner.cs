@@ -264,6 +264,8 @@ namespace BrivoZo.Liquid
 
             int len = fatTokens.Count;
 
+            int[] newIndex = new int[len];
+
             for (int i = 0; i < len; ++i)
             {
                 if (i != 0)
@@ -280,10 +282,16 @@ namespace BrivoZo.Liquid
                     }
                 }
 
+                newIndex[i] = cleaned.Count;
                 cleaned.Add(fatTokens[i]);
             }
 
             fatTokens = cleaned;
+
+            foreach (string key in new List<string>(labels.Keys))
+            {
+                labels[key] = newIndex[labels[key]];
+            }
         }
 
         // -----------------------------------------------------------------------
@@ -498,6 +506,11 @@ namespace BrivoZo.Liquid
                         // For a line starting "120 PRINT", this gives lineNumber 120 and lexeme
                         // "120", and scanning then resumes at 'P'.
                         lineNumber = Util.Int(lexeme);
+
+                        // Step back so the character that ended the number is read again below, counted once.
+                        sourceIndex--;
+                        sourceLength++;
+                        charPosition--;
 
                         // After the line number, skip white space
                         while (true)
