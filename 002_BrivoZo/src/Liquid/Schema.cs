@@ -392,12 +392,13 @@ namespace BrivoZo.Liquid
         /// </summary>
         private void printError(string line)
         {
-            if (outputText.ViewCursorX != 0)
-                outputText.WriteLine("");
+            var output = runningTabPage != null ? redirectOutput : outputText;
+            if (output.ViewCursorX != 0)
+                output.WriteLine("");
 
-            outputText.Ink = 0xFF0000FF;  // Red
-            outputText.WriteLine(line);
-            outputText.Ink = 0xFFFFFFFF;  // White
+            output.Ink = 0xFF0000FF;  // Red
+            output.WriteLine(line);
+            output.Ink = 0xFFFFFFFF;  // White
 
             stopRunning();
         }
@@ -440,6 +441,7 @@ namespace BrivoZo.Liquid
             sandbox.Focus = databaseView.TextView;
 
             runningTabPage = activeTab;
+            runningSQL = inputSQL;
 
             // Cleared so a stop request made before this run does not break it at once.
             ctrlC = false;
@@ -479,8 +481,12 @@ namespace BrivoZo.Liquid
 
             ctrlC = false;
             commands = null;
-            // inputSQL must be set here; it is null when the active tab holds no SQL code.
-            inputSQL.HighlightLine = -1;
+            // The highlight is cleared in the code the run began in, or in the active tab's code
+            // when nothing was running.
+            var sql = runningSQL ?? inputSQL;
+            if (sql != null)
+                sql.HighlightLine = -1;
+            runningSQL = null;
 
             enableRunMenu();
 
@@ -801,8 +807,8 @@ namespace BrivoZo.Liquid
 
                 lineNumber = commands[commandIndex].Item1;
                 selectedBText = commands[commandIndex].Item2;
-                inputSQL.MoveCursorToLine(lineNumber);
-                inputSQL.HighlightLine = lineNumber;
+                runningSQL.MoveCursorToLine(lineNumber);
+                runningSQL.HighlightLine = lineNumber;
 
                 {
                     if (selectedBText.Trim().ToLower() != "")
@@ -1044,6 +1050,7 @@ namespace BrivoZo.Liquid
         protected Text outputText;
         protected Text redirectOutput;
         protected TabPage runningTabPage;
+        private Code runningSQL;
         protected bool padded;
         protected int fieldWidth;
         protected int commandIndex;
