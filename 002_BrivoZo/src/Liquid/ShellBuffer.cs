@@ -794,9 +794,10 @@ namespace BrivoZo.Liquid
                 }
                 else
                 {
-                    int count = cursorX - text.Length - 1;
+                    int count = cursorX - text.Length;
                     text.Append(new string(' ', count));
                     text.Append(ch);
+                    color[cursorX] = ink;
                 }
             }
 
