@@ -540,12 +540,11 @@ namespace BrivoZo.Liquid
               string label = this.history[this.currentHistoryItem - 1].Substring(10);
               this.inputBuffer = label;
               this.inputBufferLength = this.inputBuffer.Length;
-              this.shellBuffer.CursorX = 0;
-              // This redraws the row from column 0 with the recalled text padded by spaces to 255
-              // columns (length + 256 - length - 1), so a longer line shown earlier leaves no
-              // stray characters.
-              write(this.inputBuffer + new string(' ', 256 - this.inputBufferLength - 1));
-              cursorX = this.inputBufferLength;
+              this.shellBuffer.CursorX = this.cursorStart;
+              // This redraws the row from cursorStart with the recalled text padded by spaces to
+              // 255 columns, so a longer line shown earlier leaves no stray characters.
+              write(this.inputBuffer + new string(' ', System.Math.Max(0, 256 - this.cursorStart - this.inputBufferLength - 1)));
+              cursorX = this.cursorStart + this.inputBufferLength;
               break;
             }
             case LiquidKey.CloseSquareBracket:
@@ -568,9 +567,9 @@ namespace BrivoZo.Liquid
                 }
               }
               this.inputBufferLength = this.inputBuffer.Length;
-              this.shellBuffer.CursorX = 0;
-              write(this.inputBuffer + new string(' ', 256 - this.inputBufferLength - 1));
-              cursorX = this.inputBufferLength;
+              this.shellBuffer.CursorX = this.cursorStart;
+              write(this.inputBuffer + new string(' ', System.Math.Max(0, 256 - this.cursorStart - this.inputBufferLength - 1)));
+              cursorX = this.cursorStart + this.inputBufferLength;
               break;
             }
           }
