@@ -18,11 +18,11 @@ namespace BrivoZo.Liquid
 
         public string Path => path;
 
-        public bool IsPlaying => outputDevice.PlaybackState == PlaybackState.Playing;
+        public bool IsPlaying => outputDevice?.PlaybackState == PlaybackState.Playing;
 
-        public bool IsPaused => outputDevice.PlaybackState == PlaybackState.Paused;
+        public bool IsPaused => outputDevice?.PlaybackState == PlaybackState.Paused;
 
-        public bool IsStopped => outputDevice.PlaybackState == PlaybackState.Stopped;
+        public bool IsStopped => outputDevice?.PlaybackState == PlaybackState.Stopped;
 
         public Sound(Sandbox sandbox, int id) : base(sandbox, id) { }
 
@@ -117,6 +117,11 @@ namespace BrivoZo.Liquid
 
             // Any failure while opening or initializing is reported as Denied. The path is updated
             // only after both steps succeed.
+            outputDevice?.Dispose();
+            outputDevice = null;
+            audioFile?.Dispose();
+            audioFile = null;
+
             try
             {
                 audioFile = new AudioFileReader(realPath);
@@ -221,7 +226,10 @@ namespace BrivoZo.Liquid
         {
             base.shutdown();
 
-            // Let the garbage collector release those resources
+            // Release the output device and the reader
+
+            outputDevice?.Dispose();
+            audioFile?.Dispose();
 
             audioFile = null;
             outputDevice = null;
