@@ -280,10 +280,10 @@ namespace BrivoZo.Liquid
             
             int x1 = x;
             int y1 = y;
-            // The last pixel is inclusive, for example x 16 and w 16 in a 64-wide image give tx1
-            // 0.25 and tx2 31/64.
-            int x2 = x + w - 1;
-            int y2 = y + h - 1;
+            // The end edge is exclusive, for example x 16 and w 16 in a 64-wide image give tx1
+            // 0.25 and tx2 0.5.
+            int x2 = x + w;
+            int y2 = y + h;
 
             this.tx1 = (float)x1 / this.image.Width;
             this.ty1 = (float)y1 / this.image.Height;
