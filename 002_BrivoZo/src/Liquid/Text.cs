@@ -741,6 +741,7 @@ namespace BrivoZo.Liquid
             {
                 this.sandbox.ObjectPool.Free(image);
             }
+            imagesUsed.Clear();
         }
 
         private void init()
@@ -2114,7 +2115,7 @@ namespace BrivoZo.Liquid
 
         public override bool FindNext()
         {
-            int start = isTextSelected ? selectionEnd + 1 : cursorIndex + 1;
+            int start = isTextSelected ? selectionEnd : cursorIndex;
             int index = find(lastFind, start);
             if (index == -1)
             {
@@ -2311,7 +2312,7 @@ namespace BrivoZo.Liquid
                         if (newCell.Image != null) oldImage = new Cell(newCell.Image);
                         else oldImage = new Cell(newCell.Char, newCell.FontFamily, newCell.FontSize, newCell.IsBold, newCell.IsItalic, newCell.IsUnderline, newCell.Font, newCell.Ink, newCell.Paper);
                         Cell cell = oldImage;
-                        insertAt(index, cell);
+                        poke(index, cell);
                         this.MoveCursorRight();
                         break;
                     }
@@ -2796,7 +2797,7 @@ namespace BrivoZo.Liquid
                 DeleteToRight();
                 return;
             }
-            Select(startIndex, endIndex + 1);
+            Select(startIndex, Math.Min(endIndex + 1, cells.Count));
             DeleteToRight(false);
         }
 
@@ -2840,8 +2841,9 @@ namespace BrivoZo.Liquid
                 // The old cells are captured before indentSelected changes the selection. The new
                 // range is read afterwards from the rebuilt selection.
                 bool tail = cursorIndex >= selectionEnd;
-                int count = selectionEnd - selectionStart;
-                Cell[] oldCells = GetCells(selectionStart, count);
+                int oldStart = GetStartIndex(selectionStart);
+                int count = GetLineAt(selectionEnd).EndIndex - oldStart;
+                Cell[] oldCells = GetCells(oldStart, count);
                 indentSelected();
                 count = selectionEnd - selectionStart;
                 Cell[] newCells = GetCells(selectionStart, count);
@@ -2896,8 +2898,11 @@ namespace BrivoZo.Liquid
                 case BACKSPACE:
                     // The character to the left is deleted by moving onto it and deleting at the
                     // cursor.
-                    this.MoveCursorLeft();
-                    this.mementoDelete();
+                    if (cursorIndex > 0)
+                    {
+                        this.MoveCursorLeft();
+                        this.mementoDelete();
+                    }
                     break;
                 default:
                     if (!font.IsAvailable(ch))
@@ -2938,8 +2943,9 @@ namespace BrivoZo.Liquid
             if (isTextSelected)
             {
                 bool tail = cursorIndex >= selectionEnd;
-                int count = selectionEnd - selectionStart;
-                Cell[] oldCells = GetCells(selectionStart, count);
+                int oldStart = GetStartIndex(selectionStart);
+                int count = GetLineAt(selectionEnd).EndIndex - oldStart;
+                Cell[] oldCells = GetCells(oldStart, count);
                 unindentSelected();
                 count = selectionEnd - selectionStart;
                 Cell[] newCells = GetCells(selectionStart, count);
