@@ -97,6 +97,7 @@ namespace BrivoZo.Liquid
 		{
 			this.text.Clear();
 			this.text.Write(text);
+			inSync = false;
 		}
 
 		public override void VAlign(VerticalAlignment vAlignment)
