@@ -884,7 +884,7 @@ namespace BrivoZo.Liquid
 		public void Center(string text)
 		{
 			// Integer division: 11 characters on 40 columns start at column 14.
-			int x = (columns - text.Length) / 2;
+			int x = Math.Max(0, (columns - text.Length) / 2);
 			cursorX = x;
 			PrintLine(text);
 		}
@@ -1289,6 +1289,13 @@ namespace BrivoZo.Liquid
 
 				tileWidth = tileSet.TileWidth;
 				tileHeight = tileSet.TileHeight;
+				// A map that already has a bitmap is resized to the new tile size. While a file loads
+				// there is no bitmap yet, and the stored width and height stand for loadFile's check.
+				if (bitmap != null) {
+					width = (columns * tileWidth);
+					height = (rows * tileHeight);
+					alloc();
+				}
 				
 				isModified = true;
 			}
@@ -1579,7 +1586,7 @@ namespace BrivoZo.Liquid
 					}
 				}
 				if (cursorInsertMode) {
-					if (inputBufferLength < maximumInputBufferLength) {
+					if (inputBufferLength < (maximumInputBufferLength - 1)) {
 						// Reprints the new character and the shifted tail, then puts the cursor
 						// just after the inserted character.
 						Print(((char)key).ToString() + inputBuffer.Substring(realIndex));
@@ -1745,6 +1752,9 @@ namespace BrivoZo.Liquid
 							if (!logicalLine[cursorY]) {
 								move(cursorY * columns, size - columns - 1, lf + 1);
 								fill(lf + 1, lf + columns);
+								for (int r = rows - 1; r > cursorY; r--) {
+									logicalLine[r] = logicalLine[r - 1];
+								}
 								logicalLine[cursorY] = true;
 							}
 						}
