@@ -196,7 +196,7 @@ namespace BrivoZo.Liquid {
 			int old = at;
 			// Scrolls by the first visible line's height; firstVisibleLine comes from the last
 			// refreshDisplayList.
-			at -= text.GetLineHeight(firstVisibleLine);
+			at -= text.GetLineHeight(Math.Max(firstVisibleLine - 1, 0));
 			if(at < 0) { at = 0; }
 			calcScrollBars();
 		}
