@@ -337,6 +337,9 @@ namespace BrivoZo.Liquid {
 			bitmap      = sandbox.ObjectFactory.NewBitmap(tileMap.bitmap, thisId);
 			bitmap.Reset();
 			bitmap.Blend();
+			background  = sandbox.ObjectFactory.NewBitmap(tileMap.background, thisId);
+			background.Reset();
+			background.Write();
 			// The copied bitmap holds the source's pixels, so a redraw from this map's own cells
 			// is forced.
 			inSync      = false;
@@ -348,13 +351,15 @@ namespace BrivoZo.Liquid {
 		//
 
 		private void init() {
+			columns = 80;
+			rows    = 50;
+			initTileSet();
+
 			tileWidth  = tileSet.TileWidth;
 			tileHeight = tileSet.TileHeight;
 			width      = columns * tileWidth;
 			height     = rows * tileHeight;
 
-			columns = 80;
-			rows    = 50;
 			size    = columns * rows;
 			ink     = uint.MaxValue;
 			highlight = 0u;
@@ -368,7 +373,6 @@ namespace BrivoZo.Liquid {
 			colorData.Fill(uint.MaxValue);
 			highlightData.Fill(0u);
 
-			initTileSet();
 			alloc();
 			isModified = true;
 		}
@@ -1088,11 +1092,11 @@ namespace BrivoZo.Liquid {
 		/// <param name="y2">The y-position.</param>
 		/// <param name="count">The scroll count.</param>
 		public void Roll(ScrollDirection scrollDirection, int x1, int y1, int x2, int y2, int count = 1) {
-			if (x1 < 0 || x1 >= Width || x2 < 0 || x2 >= Width) {
+			if (x1 < 0 || x1 >= columns || x2 < 0 || x2 >= columns) {
 				RaiseError(ErrorCode.IllegalQuantity);
 				return;
 			}
-			if (y1 < 0 || y1 >= Height || y2 < 0 || y2 >= Height) {
+			if (y1 < 0 || y1 >= rows || y2 < 0 || y2 >= rows) {
 				RaiseError(ErrorCode.IllegalQuantity);
 				return;
 			}
@@ -1155,11 +1159,11 @@ namespace BrivoZo.Liquid {
 		/// <param name="y2">The y-position.</param>
 		/// <param name="count">The scroll count.</param>
 		public void Scroll(ScrollDirection scrollDirection, int x1, int y1, int x2, int y2, int count = 1) {
-			if (x1 < 0 || x1 >= Width || x2 < 0 || x2 >= Width) {
+			if (x1 < 0 || x1 >= columns || x2 < 0 || x2 >= columns) {
 				RaiseError(ErrorCode.IllegalQuantity);
 				return;
 			}
-			if (y1 < 0 || y1 >= Height || y2 < 0 || y2 >= Height) {
+			if (y1 < 0 || y1 >= rows || y2 < 0 || y2 >= rows) {
 				RaiseError(ErrorCode.IllegalQuantity);
 				return;
 			}
