@@ -171,8 +171,8 @@ namespace BrivoZo.Liquid
             this.tileSpaceY = tileSpaceY;
             // Integer division drops any partial tile at the right or bottom edge. A
             // 130-pixel-wide image with 16-pixel tiles gives 8 across.
-            tilesAcross = image.Width / tileWidth;
-            tilesDown = image.Height / tileHeight;
+            tilesAcross = (image.Width + tileSpaceX) / (tileWidth + tileSpaceX);
+            tilesDown = (image.Height + tileSpaceY) / (tileHeight + tileSpaceY);
             // With default sizes this is always 8 x 8 = 64 tiles.
             maxTileCount = tilesAcross * tilesDown;
 
@@ -590,7 +590,7 @@ namespace BrivoZo.Liquid
             Int32 width = 0;
             foreach (char ch in tiles)
             {
-                if (!isAvailable[ch])
+                if (ch >= maxTileCount || !isAvailable[ch])
                 {
                     RaiseError(ErrorCode.Denied, "");
                     return 0;
@@ -628,7 +628,15 @@ namespace BrivoZo.Liquid
         {
             String str = "";
             foreach (Char ch in text)
+            {
+                if (ch > 255)
+                {
+                    RaiseError(ErrorCode.IllegalQuantity, "");
+                    return "";
+                }
+
                 str += ((char)characterMap[ch]).ToString();
+            }
 
             return str;
         }
