@@ -448,10 +448,15 @@ namespace BrivoZo.Liquid {
                 return;
             }
             TreeNode parent = child.Parent;
-            parent.Nodes.Remove(child);
+            if (parent == null) {
+                rootNode = null;
+            }
+            else {
+                parent.Nodes.Remove(child);
+            }
             // An emptied child list is set back to null and collapsed, so the parent loses its
             // arrow.
-            if (parent.Nodes.Count == 0) {
+            if (parent != null && parent.Nodes.Count == 0) {
                 parent.Nodes = null;
                 parent.Expanded = false;
             }
@@ -459,7 +464,11 @@ namespace BrivoZo.Liquid {
             freeIds.Push(nodeId);
 
             // Listeners are told the selection is gone through an empty payload.
-            if (selected == child) {
+            TreeNode ancestor = selected;
+            while (ancestor != null && ancestor != child) {
+                ancestor = ancestor.Parent;
+            }
+            if (ancestor != null) {
                 selected = null;
                 BroadcastEvent("treeViewSelected", "");
             }
@@ -762,6 +771,7 @@ namespace BrivoZo.Liquid {
         /// </summary>
         private void addIndex(ref int index, List<TreeNode> nodes) {
             foreach (TreeNode node in nodes) {
+                node.Region = 0;
                 if (node.Nodes != null) {
                     addIndex(ref index, node.Nodes);
                 }
