@@ -64,7 +64,7 @@ namespace BrivoZo.Liquid
 				this.RaiseError(ErrorCode.IllegalQuantity);
 				return;
 			}
-			if (!double.TryParse(components[1], out double maxValue))
+			if (components.Length < 2 || !double.TryParse(components[1], out double maxValue))
 			{
 				this.RaiseError(ErrorCode.IllegalQuantity);
 				return;
