@@ -101,7 +101,7 @@ namespace BrivoZo.Liquid
             }
 
             // grab the info from the "database" section
-            string databasePath = data["database"]["filename"];
+            string databasePath = System.IO.Path.Combine(directoryName, data["database"]["filename"]);
             database = sandbox.ObjectFactory.NewDatabase(databasePath, thisId);
 
             // grab the other project components
@@ -155,7 +155,7 @@ namespace BrivoZo.Liquid
             database = null;
 
             // create a new database object
-            database = sandbox.ObjectFactory.NewDatabase(path, thisId);
+            database = sandbox.ObjectFactory.NewDatabase(System.IO.Path.Combine(directoryName, filename), thisId);
 
             // update the project file database entry
             buildDatabaseSection();
