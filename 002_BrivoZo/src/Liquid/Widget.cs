@@ -106,7 +106,7 @@ public class Widget : WidgetKit
         else if (IsRunning)
             SetState(ProcessState.Waiting);
 
-        if (view.Window.IsClosed)
+        if (view.Window != null && view.Window.IsClosed)
         {
             SetState(ProcessState.Running);
             return;
