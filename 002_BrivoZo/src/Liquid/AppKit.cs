@@ -1086,8 +1086,8 @@ namespace BrivoZo.Liquid
       {
         case "mouseMove":
           {
-            int x = 0;
-            int y = 0;
+            int x = GetMouseX();
+            int y = GetMouseY();
 
             onMouseMove(from, to, x, y);
             break;

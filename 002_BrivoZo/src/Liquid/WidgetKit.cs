@@ -280,7 +280,7 @@ public class WidgetKit : Process
         {
             case "mouseMove":
                 {
-                    int x = 0, y = 0;
+                    int x = GetMouseX(), y = GetMouseY();
                     onMouseMove(from, to, x, y);
                 }
                 break;
