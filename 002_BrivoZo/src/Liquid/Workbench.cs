@@ -81,8 +81,11 @@ namespace BrivoZo.Liquid
                 // same 500 ms delay, so the hide lands when the fade ends.
                 if (message.Type == "fadeOutLogo")
                 {
-                    sprite.AlphaTo(0.0f, 500);
-                    sandbox.Router.DelayMessage(this, this, "hideLogo", "", thisId, 500);
+                    if (sprite != null)
+                    {
+                        sprite.AlphaTo(0.0f, 500);
+                        sandbox.Router.DelayMessage(this, this, "hideLogo", "", thisId, 500);
+                    }
                     return;
                 }
 
