@@ -51,8 +51,8 @@ public class ShellAppTests {
     }
 
     [Fact]
-    public void AConsoleProgramRunFromTheShellGetsTheKeyItWaitsFor() {
-        Assert.Equal(new[] { "107" }, LiquidPrograms.Scenario("ShellWaitKey"));
+    public void AConsoleProgramRunFromTheShellGetsTheKeyItWaitsForAndTheLineItInputs() {
+        Assert.Equal(new[] { "107|abc" }, LiquidPrograms.Scenario("ShellWaitKey"));
     }
 
     [Fact]

@@ -42,6 +42,8 @@ READ D1, D$
 PRINT #1, UCASE$(D$) + MID$(""abcdef"", 2, 3)
 SQ(D1) TO R
 PRINT #1, R
+PRINT #1, ""["" + PARSE$(""a,,b"", 2) + ""]""
+PRINT CENTER SPACE$(100)
 PRINT #1, ""END""
 CLOSE #1
 END
@@ -50,7 +52,7 @@ FUNCTION SQ(X)
 SQ = X * X
 END FUNCTION
 ");
-        Assert.Equal(new[] { "55", "three", "case three", "LIQUIDbcd", "49", "END" }, lines);
+        Assert.Equal(new[] { "55", "three", "case three", "LIQUIDbcd", "49", "[]", "END" }, lines);
     }
 
     [Fact]
@@ -155,7 +157,7 @@ CLOSE #1
 
     [Fact]
     public void ScanBlitzAndBangListTokensCompileAndRun() {
-        Assert.Equal(new[] { "00003 -- 00010 @   9: 7|00004 -- 00010 @  10: EOL", "00005 Halt|42", "00003 Halt|5" },
+        Assert.Equal(new[] { "00003 -- 00010 @   9: 7|00004 -- 00010 @  10: EOL", "00005 Halt|42", "no|same", "00003 Halt|5" },
             LiquidPrograms.Scenario("BasicScanBlitzBang"));
     }
 

@@ -80,6 +80,24 @@ main
     }
 
     [Fact]
+    public void APostfixIncrementACastAndANegativeLongConstantGiveTheirValues() {
+        Assert.Equal("5 6 2 -1", LiquidPrograms.Run(basic, "values", @"console ""Values""
+
+main
+{
+    int x, y;
+    long v;
+    double d;
+    x = 5;
+    y = x++;
+    d = 2.5;
+    v = 0xFFFFFFFF;
+    WriteTextFile(""{out}"", (y as string) + "" "" + (x as string) + "" "" + ((int: d) as string) + "" "" + (v as string));
+}
+"));
+    }
+
+    [Fact]
     public void CollectionsAreMadeWithNewAndAnArrayFromItsInitializer() {
         Assert.Equal("15 10 0", LiquidPrograms.Run(basic, "new", @"console ""New""
 

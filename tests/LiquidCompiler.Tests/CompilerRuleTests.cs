@@ -20,6 +20,8 @@ public class CompilerRuleTests {
         // a single statement as a loop or branch body, then more statements
         compiles("single.ldc", "int c;\nc = 3;\nwhile (c > 0) c -= 1;\nif (c == 0) c = 5;\nPrint(c);");
         // a do block without a condition, then a statement that starts with a keyword
+        // a double quote inside a block comment, then another block comment
+        compiles("comments.ldc", "/* it\"s */\nint c;\n/* two */\nc = 1;");
         compiles("doloop.ldc", "int c;\nc = 0;\ndo\n{\n    c += 1;\n    break;\n}\nif (c > 0)\n{\n    Print(c);\n}");
     }
 

@@ -212,17 +212,22 @@ internal static class ShellApps {
         yield return string.Join("|", rows());
     }
 
-    // A console program run by name from the Shell gets the key typed while it waits in WaitKey.
+    // A console program run by name from the Shell gets the key typed while it waits in WaitKey,
+    // then the whole line typed into InputLine, Enter pressed with the cursor moved back into it.
     public static IEnumerable<string> ShellWaitKey() {
         string output = Path.Combine(Path.GetTempPath(), "liquid-key-" + Guid.NewGuid().ToString("N") + ".txt");
         string source = Path.Combine(documents("Tools"), "key.ldc");
-        File.WriteAllText(source, "console \"Key\"\n\nmain\n{\n    int k;\n    k = WaitKey();\n    WriteTextFile(\"" + output + "\", k as string);\n}\n");
+        File.WriteAllText(source, "console \"Key\"\n\nmain\n{\n    int k;\n    string s;\n    k = WaitKey();\n    s = InputLine();\n    WriteTextFile(\"" + output + "\", (k as string) + \"|\" + s);\n}\n");
         LiquidCompiler.Program.Compile(source, true, false, false);
         foreach(var s in openShell()) yield return s;
         type("key\n");
         foreach(var s in until(() => Program.Exec.Home.Processes.OfType<BrivoZo.Liquid.Console>().Any(c => field<ConsoleView>(c, "consoleView").State == -1), "WaitKey")) yield return s;
         type("k");
-        foreach(var s in until(() => File.Exists(output), "the key")) yield return s;
+        foreach(var s in until(() => Program.Exec.Home.Processes.OfType<BrivoZo.Liquid.Console>().Any(c => field<ConsoleView>(c, "consoleView").State == 1), "InputLine")) yield return s;
+        type("abc");
+        key((int)BrivoZo.LiquidKey.Left);
+        type("\n");
+        foreach(var s in until(() => File.Exists(output), "the key and the line")) yield return s;
         yield return File.ReadAllText(output);
     }
 

@@ -135,6 +135,14 @@ public static partial class Scenarios {
         yield return classesRows(row);
         foreach(var step in classesCommand("blitz", "42", row)) yield return step;
         yield return classesRows(row);
+        // a bare ELSE's branch, an EXIT DO after a finished IF, a string comparison as a condition
+        string[] lines = { "10 if a then", "11 print \"yes\"", "12 else", "13 print \"no\"", "14 end if", "15 do",
+            "16 if 1 then a = 1", "17 exit do", "18 loop", "19 if \"a\" = \"a\" then print \"same\"" };
+        foreach(var line in lines) {
+            foreach(var step in classesCommand(line, "000" + line.Substring(0, 3) + line.Split(' ')[1].ToUpper(), row)) yield return step;
+        }
+        foreach(var step in classesCommand("blitz", "same", row)) yield return step;
+        yield return classesRows(row);
         foreach(var step in classesCommand("! 2+3", "5", row)) yield return step;
         yield return classesRows(row);
     }
