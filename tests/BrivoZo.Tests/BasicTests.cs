@@ -43,7 +43,7 @@ PRINT #1, UCASE$(D$) + MID$(""abcdef"", 2, 3)
 SQ(D1) TO R
 PRINT #1, R
 PRINT #1, ""["" + PARSE$(""a,,b"", 2) + ""]""
-PRINT CENTER SPACE$(100)
+PRINT CENTER SPACE$(200)
 PRINT #1, ""END""
 CLOSE #1
 END
