@@ -56,13 +56,13 @@ namespace BrivoZo
             {
                 using (FileStream destStream = new FileStream(destinationFile, FileMode.Create, FileAccess.Write, FileShare.None, 4096))
                 {
-                    var l = sourceStream.Length;
-                    byte[] bytes = BitConverter.GetBytes(l);
+                    var sourceLength = sourceStream.Length;
+                    byte[] bytes = BitConverter.GetBytes(sourceLength);
                     destStream.Write(bytes, 0, bytes.Length);
 
                     // The whole source is held in memory, so its length must fit in an array.
-                    var b = new byte[l];
-                    sourceStream.Read(b, 0, b.Length);
+                    var source = new byte[sourceLength];
+                    sourceStream.Read(source, 0, source.Length);
 
                     MemoryStream memoryStream = new MemoryStream();
                     Stream zipStream;
@@ -74,7 +74,7 @@ namespace BrivoZo
                     // only after this block for that reason.
                     using (zipStream)
                     {
-                        zipStream.Write(b, 0, b.Length);
+                        zipStream.Write(source, 0, source.Length);
                     }
 
                     var data = memoryStream.ToArray();
@@ -105,17 +105,17 @@ namespace BrivoZo
                 {
                     byte[] bytes = new byte[8];
                     sourceStream.Read(bytes, 0, bytes.Length);
-                    var l = BitConverter.ToInt64(bytes, 0);
+                    var originalLength = BitConverter.ToInt64(bytes, 0);
 
                     bytes = new byte[4];
                     sourceStream.Read(bytes, 0, bytes.Length);
-                    var l2 = BitConverter.ToInt32(bytes, 0);
+                    var compressedLength = BitConverter.ToInt32(bytes, 0);
 
-                    var b = new byte[l];
-                    var z = new byte[l2];
+                    var original = new byte[originalLength];
+                    var compressed = new byte[compressedLength];
 
-                    sourceStream.Read(z, 0, z.Length);
-                    MemoryStream memoryStream = new MemoryStream(z);
+                    sourceStream.Read(compressed, 0, compressed.Length);
+                    MemoryStream memoryStream = new MemoryStream(compressed);
                     Stream zipStream;
                     if (compressionType == CompressionType.Deflate)
                         zipStream = new DeflateStream(memoryStream, CompressionMode.Decompress);
@@ -123,13 +123,13 @@ namespace BrivoZo
                         zipStream = new GZipStream(memoryStream, CompressionMode.Decompress);
                     using (zipStream)
                     {
-                        // Read repeatedly until b is full or the stream ends.
+                        // Read repeatedly until original is full or the stream ends.
                         int read = 0, n;
-                        while (read < b.Length && (n = zipStream.Read(b, read, b.Length - read)) > 0)
+                        while (read < original.Length && (n = zipStream.Read(original, read, original.Length - read)) > 0)
                             read += n;
                     }
 
-                    destStream.Write(b, 0, b.Length);
+                    destStream.Write(original, 0, original.Length);
                 }
             }
         }
