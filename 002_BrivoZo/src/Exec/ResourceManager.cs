@@ -83,10 +83,10 @@ namespace BrivoZo.Exec
             // The icon sheet is cut into 31 by 41 pixel cells. The tile set is built from the
             // image and the image is then freed right away, so the tile set has to keep its own
             // copy of the pixels.
-            TileSet ts = sandbox.ObjectFactory.NewTileSet(image, 31, 41, 31, 41, parentId);
+            TileSet tileSet = sandbox.ObjectFactory.NewTileSet(image, 31, 41, 31, 41, parentId);
             sandbox.ObjectPool.Free(image);
             image = null; 
-            return ts;
+            return tileSet;
 
         }
 
@@ -95,62 +95,62 @@ namespace BrivoZo.Exec
 
             Image image;
             image = sandbox.ObjectFactory.NewImage(Program.AssetsPath + "CharacterSets\\C64.png", parentId);
-            TileSet t = sandbox.ObjectFactory.NewTileSet(image, 8, 8, 8, 8, parentId);
+            TileSet tileSet = sandbox.ObjectFactory.NewTileSet(image, 8, 8, 8, 8, parentId);
             // Each string is mapped from the given start index one character per tile in order, so
             // the position of a character in the string is its tile offset. The backslash is
             // escaped and counts as one character.
-            t.MapTheseCharacters("@abcdefghijklmno", 0);
-            t.MapTheseCharacters("pqrstuvwxyz[\\]^_", 16);
-            t.MapTheseCharacters(" !\"#$%&'()*+,-./", 32);
-            t.MapTheseCharacters("0123456789:;<=>?", 48);
+            tileSet.MapTheseCharacters("@abcdefghijklmno", 0);
+            tileSet.MapTheseCharacters("pqrstuvwxyz[\\]^_", 16);
+            tileSet.MapTheseCharacters(" !\"#$%&'()*+,-./", 32);
+            tileSet.MapTheseCharacters("0123456789:;<=>?", 48);
             // This string has 15 letters starting at 65, so index 64 keeps the '@' mapped on the
             // first row.
-            t.MapTheseCharacters("ABCDEFGHIJKLMNO", 65);
-            t.MapTheseCharacters("PQRSTUVWXYZ", 80);
+            tileSet.MapTheseCharacters("ABCDEFGHIJKLMNO", 65);
+            tileSet.MapTheseCharacters("PQRSTUVWXYZ", 80);
             // These calls map a run of character codes to a run of tiles starting at the second
             // value, for the count given as the third. For example, (192, 320, 32) sends codes 192
             // to 223 to tiles 320 to 351.
-            t.MapCharacters(192, 320, 32); // PETSCII Symbols
-            t.MapCharacters(149, 341, 7);  // High Line and Quad Contours
-            t.MapCharacters(224, 352, 12); // Box Elements and Shadow
-            t.MapCharacters(236, 364, 16); // Blocks
-            t.MapCharacters(252, 380, 4);  // Keys
+            tileSet.MapCharacters(192, 320, 32); // PETSCII Symbols
+            tileSet.MapCharacters(149, 341, 7);  // High Line and Quad Contours
+            tileSet.MapCharacters(224, 352, 12); // Box Elements and Shadow
+            tileSet.MapCharacters(236, 364, 16); // Blocks
+            tileSet.MapCharacters(252, 380, 4);  // Keys
             // The source image is only needed while the tile set is built, and it is freed once
             // the mapping is done. The same order is used in the other loaders.
             sandbox.ObjectPool.Free(image);
             image = null;
-            return t;
+            return tileSet;
         }
 
         private TileSet loadPCTileSet(int parentId)
         {
             Image image;
             image = sandbox.ObjectFactory.NewImage(Program.AssetsPath + "CharacterSets\\MS-DOS.png", parentId);
-            TileSet t = sandbox.ObjectFactory.NewTileSet(image, 8, 16, 8, 16, parentId);
+            TileSet tileSet = sandbox.ObjectFactory.NewTileSet(image, 8, 16, 8, 16, parentId);
             // This maps codes 32 to 255 onto tiles 32 to 255, a one-to-one layout with a sheet of
             // 8 by 16 cells.
-            t.MapCharacters(32, 32, 224); // Characters 32...256
+            tileSet.MapCharacters(32, 32, 224); // Characters 32...256
             sandbox.ObjectPool.Free(image);
             image = null;
-            return t;
+            return tileSet;
         }
 
         private TileSet loadRetroTileSet(int parentId)
         {
             Image image;
             image = sandbox.ObjectFactory.NewImage(Program.AssetsPath + "CharacterSets\\Retro.png", parentId);
-            TileSet t = sandbox.ObjectFactory.NewTileSet(image, 8, 16, 8, 16, parentId);
+            TileSet tileSet = sandbox.ObjectFactory.NewTileSet(image, 8, 16, 8, 16, parentId);
             // Codes map to tiles of the same number, so the sheet keeps the ASCII positions of 32
             // to 127.
-            t.MapCharacters(32, 32, 16);  // SPACE ! " # $ % & ' ( ) * + , - . /
-            t.MapCharacters(48, 48, 16);  // 0 1 2 3 4 5 6 7 8 9 : ; < = > ?
-            t.MapCharacters(64, 64, 16);  // @ A B C D E F G H I J K L M N O
-            t.MapCharacters(80, 80, 16);  // P Q R S T U V W X Y Z [ \ ] ^ _
-            t.MapCharacters(96, 96, 16);  // ` a b c d e f g h i j k l m n o
-            t.MapCharacters(112, 112, 16); // p q r s t u v w x y z { | } ~ DEL
+            tileSet.MapCharacters(32, 32, 16);  // SPACE ! " # $ % & ' ( ) * + , - . /
+            tileSet.MapCharacters(48, 48, 16);  // 0 1 2 3 4 5 6 7 8 9 : ; < = > ?
+            tileSet.MapCharacters(64, 64, 16);  // @ A B C D E F G H I J K L M N O
+            tileSet.MapCharacters(80, 80, 16);  // P Q R S T U V W X Y Z [ \ ] ^ _
+            tileSet.MapCharacters(96, 96, 16);  // ` a b c d e f g h i j k l m n o
+            tileSet.MapCharacters(112, 112, 16); // p q r s t u v w x y z { | } ~ DEL
             sandbox.ObjectPool.Free(image);
             image = null;
-            return t;
+            return tileSet;
         }
         /// <summary>
         /// Tile width and height are used both as the cell size and as the spacing, so the sheet
@@ -160,13 +160,13 @@ namespace BrivoZo.Exec
         {
             Image image;
             image = sandbox.ObjectFactory.NewImage(path, parentId);
-            TileSet t = sandbox.ObjectFactory.NewTileSet(image, tileWidth, tileHeight, tileWidth, tileHeight, parentId);
+            TileSet tileSet = sandbox.ObjectFactory.NewTileSet(image, tileWidth, tileHeight, tileWidth, tileHeight, parentId);
             // Codes 32 to 127 map to tiles 0 to 95, so the sheet at path must start with the space
             // character in its first cell.
-            t.MapCharacters(32, 0, 96);
+            tileSet.MapCharacters(32, 0, 96);
             sandbox.ObjectPool.Free(image);
             image = null;
-            return t;
+            return tileSet;
         }
 
         /// <summary>
@@ -190,8 +190,7 @@ namespace BrivoZo.Exec
             // each entry.
             foreach (KeyValuePair<string, Shader> kv in shaders)
             {
-                Shader t = kv.Value;
-                sandbox.ObjectPool.Copy(t);
+                sandbox.ObjectPool.Copy(kv.Value);
             }
 
             // IMAGES
@@ -264,12 +263,12 @@ namespace BrivoZo.Exec
             // Moving this loop would change which icons get inverted.
             foreach (KeyValuePair<string, Image> kv in images)
             {
-                ImageFilter t2 = sandbox.ObjectFactory.NewImageFilter(kv.Value, parentId);
-                t2.Invert();
+                ImageFilter filter = sandbox.ObjectFactory.NewImageFilter(kv.Value, parentId);
+                filter.Invert();
                 // The filter only wraps the image to invert it in place, so it is freed right
                 // away, while the image stays in the table.
-                sandbox.ObjectPool.Free(t2);
-                t2 = null;
+                sandbox.ObjectPool.Free(filter);
+                filter = null;
             }
 
             images["checkmark"] = sandbox.ObjectFactory.NewImage(p + "Icons\\GUI\\Checkmark.png", parentId);
@@ -304,8 +303,7 @@ namespace BrivoZo.Exec
             // non-inverted ones.
             foreach (KeyValuePair<string, Image> kv in images)
             {
-                Image t = kv.Value;
-                sandbox.ObjectPool.Copy(t);
+                sandbox.ObjectPool.Copy(kv.Value);
             }
 
             // FONTS
@@ -314,8 +312,7 @@ namespace BrivoZo.Exec
 
             foreach (KeyValuePair<string, Font> kv in fonts)
             {
-                Font t = kv.Value;
-                sandbox.ObjectPool.Copy(t);
+                sandbox.ObjectPool.Copy(kv.Value);
             }
 
             // FONT FAMILIES
@@ -327,8 +324,7 @@ namespace BrivoZo.Exec
 
             foreach (KeyValuePair<string, FontFamily> kv in fontFamilies)
             {
-                FontFamily t = kv.Value;
-                sandbox.ObjectPool.Copy(t);
+                sandbox.ObjectPool.Copy(kv.Value);
             }
 
             // TILE SETS
@@ -340,8 +336,7 @@ namespace BrivoZo.Exec
 
             foreach (KeyValuePair<string, TileSet> kv in tileSets)
             {
-                TileSet t = kv.Value;
-                sandbox.ObjectPool.Copy(t);
+                sandbox.ObjectPool.Copy(kv.Value);
             }
 
         }
@@ -420,11 +415,11 @@ namespace BrivoZo.Exec
 
             foreach (KeyValuePair<string, Shader> kv in shaders)
             {
-                Shader t = kv.Value;
-                sandbox.ObjectPool.Free(t);
+                Shader shader = kv.Value;
+                sandbox.ObjectPool.Free(shader);
                 // Clearing the loop variable has no effect on the table; the entries are cleared
                 // below.
-                t = null;
+                shader = null;
             }
 
             shaders.Clear();
@@ -432,9 +427,9 @@ namespace BrivoZo.Exec
 
             foreach (KeyValuePair<string, Image> kv in images)
             {
-                Image t = kv.Value;
-                sandbox.ObjectPool.Free(t);
-                t = null;
+                Image image = kv.Value;
+                sandbox.ObjectPool.Free(image);
+                image = null;
             }
 
             images.Clear();
@@ -442,9 +437,9 @@ namespace BrivoZo.Exec
 
             foreach (KeyValuePair<string, Font> kv in fonts)
             {
-                Font t = kv.Value;
-                sandbox.ObjectPool.Free(t);
-                t = null;
+                Font font = kv.Value;
+                sandbox.ObjectPool.Free(font);
+                font = null;
             }
 
             fonts.Clear();
@@ -452,9 +447,9 @@ namespace BrivoZo.Exec
 
             foreach (KeyValuePair<string, FontFamily> kv in fontFamilies)
             {
-                FontFamily t = kv.Value;
-                sandbox.ObjectPool.Free(t);
-                t = null;
+                FontFamily fontFamily = kv.Value;
+                sandbox.ObjectPool.Free(fontFamily);
+                fontFamily = null;
             }
 
             fontFamilies.Clear();
@@ -462,9 +457,9 @@ namespace BrivoZo.Exec
 
             foreach (KeyValuePair<string, TileSet> kv in tileSets)
             {
-                TileSet t = kv.Value;
-                sandbox.ObjectPool.Free(t);
-                t = null;
+                TileSet tileSet = kv.Value;
+                sandbox.ObjectPool.Free(tileSet);
+                tileSet = null;
             }
 
             tileSets.Clear();
