@@ -324,17 +324,17 @@ namespace BrivoZo.Exec
          if (inactiveSandbox != null)
          {
             // draw the sandbox to the blitter
-            var sb_com = inactiveSandbox.Compositor.SandboxFramebuffer;
-            var sb_fb = sb_com.GLFramebuffer;
-            int x = sb_com.XPosition;
-            int y = sb_com.YPosition;
-            int w = sb_fb.Width;
-            int h = sb_fb.Height;
+            var sandboxFramebuffer = inactiveSandbox.Compositor.SandboxFramebuffer;
+            var glFramebuffer = sandboxFramebuffer.GLFramebuffer;
+            int x = sandboxFramebuffer.XPosition;
+            int y = sandboxFramebuffer.YPosition;
+            int w = glFramebuffer.Width;
+            int h = glFramebuffer.Height;
 
-            Graphics.Ortho.BlitFramebuffer(sb_fb, null, x, y, w, h, false);
+            Graphics.Ortho.BlitFramebuffer(glFramebuffer, null, x, y, w, h, false);
 
             // until the transition completes
-            if (!sb_com.InterruptsEnabled)
+            if (!sandboxFramebuffer.InterruptsEnabled)
             {
                inTransition = false;
                inactiveSandbox = null;
@@ -348,24 +348,24 @@ namespace BrivoZo.Exec
       private void renderSandbox()
       {
          // blit the active sandbox
-         var sb = ActualSandbox;
-         if (sb != null)
+         var sandbox = ActualSandbox;
+         if (sandbox != null)
          {
             long start = Program.AtomicClock;
-            sb.Composite();
-            sb.RenderTime = Program.AtomicClock - start;
+            sandbox.Composite();
+            sandbox.RenderTime = Program.AtomicClock - start;
 
-            var com = sb.Compositor.SandboxFramebuffer;
-            var fb = com.GLFramebuffer;
-            int x = com.XPosition;
-            int y = com.YPosition;
-            int w = fb.Width;
-            int h = fb.Height;
+            var sandboxFramebuffer = sandbox.Compositor.SandboxFramebuffer;
+            var glFramebuffer = sandboxFramebuffer.GLFramebuffer;
+            int x = sandboxFramebuffer.XPosition;
+            int y = sandboxFramebuffer.YPosition;
+            int w = glFramebuffer.Width;
+            int h = glFramebuffer.Height;
 
-            Graphics.Ortho.BlitFramebuffer(fb, null, x, y, w, h, true);
+            Graphics.Ortho.BlitFramebuffer(glFramebuffer, null, x, y, w, h, true);
 
             // until the transition completes
-            if (!com.InterruptsEnabled)
+            if (!sandboxFramebuffer.InterruptsEnabled)
                inTransition = false;
          }
       }
@@ -378,15 +378,15 @@ namespace BrivoZo.Exec
       {
          if (isDashboardActive && Input.ControlKey)
          {
-            foreach (var sb in Program.Exec.Sandboxes)
+            foreach (var sandbox in Program.Exec.Sandboxes)
             {
                // The object casts force a reference comparison, bypassing any overloaded operator
                // on Sandbox.
-               if ((object)sb != (object)Program.Exec.Admin)
+               if ((object)sandbox != (object)Program.Exec.Admin)
                {
                   long start = Program.AtomicClock;
-                  sb.Composite();
-                  sb.RenderTime = Program.AtomicClock - start;
+                  sandbox.Composite();
+                  sandbox.RenderTime = Program.AtomicClock - start;
                }
             }
          }
@@ -421,7 +421,7 @@ namespace BrivoZo.Exec
             }
             else
             {
-               ortho.Ink = 0xFF000000;
+               ortho.Ink = Color.Black;
                ortho.Line(0, 0, width, 0);
             }
             // render titlebar
@@ -433,12 +433,12 @@ namespace BrivoZo.Exec
                int height = Program.TitleBarHeight;
                ortho.Ink = Color.LiquidRed;
                ortho.RectangleFill(0, 0, width, height - 2);
-               ortho.Ink = 0xFF000000;
+               ortho.Ink = Color.Black;
                ortho.Line(0, height - 1, width, height - 1);
                Font font = sandbox.GetResourceFont("Sans", 20, Liquid.FontFamily.Style.Bold);
                ortho.SetFont(font);
                string name = "Liquid BASIC 3";
-               ortho.Ink = 0xFF000000;
+               ortho.Ink = Color.Black;
                // Each label is printed twice, first in black offset by one pixel, to give a drop
                // shadow behind the coloured text.
                ortho.Print(width / 2 + 1, height / 2 + 1, name, HorizontalAlignment.Center, VerticalAlignment.Center);
@@ -464,7 +464,7 @@ namespace BrivoZo.Exec
             // right-aligned 10 pixels from the edge.
             int systemOffset = Program.Header + Program.MenuBarHeight + 10;
 
-            ortho.Ink = 0xFF000000;
+            ortho.Ink = Color.Black;
             ortho.Print(width - 10 + 1, systemOffset + 1, string.Format("Evolve Time: {0,10}ns", sandbox.EvolveTime), HorizontalAlignment.Right, VerticalAlignment.Top);
             ortho.Print(width - 10 + 1, systemOffset + 25 + 1, string.Format("GC Time: {0,10}ns", sandbox.GCTime), HorizontalAlignment.Right, VerticalAlignment.Top);
             ortho.Print(width - 10 + 1, systemOffset + 50 + 1, string.Format("Render Time: {0,10}ns", sandbox.RenderTime), HorizontalAlignment.Right, VerticalAlignment.Top);
@@ -482,7 +482,7 @@ namespace BrivoZo.Exec
             {
                font = sandbox.GetResourceFont("Sans", 20, Liquid.FontFamily.Style.Bold);
                ortho.SetFont(font);
-               ortho.Ink = 0xFF000000;
+               ortho.Ink = Color.Black;
                ortho.Print(10 + 1, height - 10 + 1, Program.TracerL ?? "", HorizontalAlignment.Left, VerticalAlignment.Bottom);
                ortho.Ink = 0xFF00FFFF;
                ortho.Print(10, height - 10, Program.TracerL ?? "", HorizontalAlignment.Left, VerticalAlignment.Bottom);
@@ -491,7 +491,7 @@ namespace BrivoZo.Exec
             {
                font = sandbox.GetResourceFont("Sans", 20, Liquid.FontFamily.Style.Bold);
                ortho.SetFont(font);
-               ortho.Ink = 0xFF000000;
+               ortho.Ink = Color.Black;
                ortho.Print(width - 10 + 1, height - 10 + 1, Program.TracerR ?? "", HorizontalAlignment.Right, VerticalAlignment.Bottom);
                ortho.Ink = 0xFF00FFFF;
                ortho.Print(width - 10, height - 10, Program.TracerR ?? "", HorizontalAlignment.Right, VerticalAlignment.Bottom);
