@@ -73,9 +73,9 @@ namespace BrivoZo.Exec
             // queued before the process itself and swept with bruteForce.
             if (abort)
             {
-               var objs = sandbox.ObjectPool.GetLeftoverChildren(id, LiquidClass.Object);
+               var children = sandbox.ObjectPool.GetLeftoverChildren(id, LiquidClass.Object);
 
-               foreach (var child in objs)
+               foreach (var child in children)
                {
                   gcQueue.Enqueue(child);
                }
@@ -113,10 +113,10 @@ namespace BrivoZo.Exec
             // update the object pool bitmap
             if (sandbox.ShowObjectPool)
             {
-               var com = sandbox.Compositor;
-               if (com != null)
+               var compositor = sandbox.Compositor;
+               if (compositor != null)
                {
-                  com.RefreshObjectPoolBitmap();
+                  compositor.RefreshObjectPoolBitmap();
                }
             }
 

@@ -61,11 +61,11 @@ namespace BrivoZo.Exec
 	        
 	        if ( !interruptTree.ContainsKey( parentId ) )
 	        {
-		        List<Object> objs = new List<Object>
+		        List<Object> children = new List<Object>
 		        {
 			        obj
 		        };
-		        interruptTree.Add( parentId, objs );
+		        interruptTree.Add( parentId, children );
 	        }
 	        else
 	        {
