@@ -195,7 +195,7 @@ namespace BrivoZo.Exec
         /// </summary>
         public List<int> GetLeftoverOrphans(int id)
         {
-            List<int> processChildren = new List<int>();
+            List<int> orphans = new List<int>();
 
             bag.Head();
             int resultId = bag.Cursor;
@@ -210,13 +210,13 @@ namespace BrivoZo.Exec
 			        resultItem.Process.ThisId == id 
 		        )
                 {
-                    processChildren.Add( resultId );
+                    orphans.Add( resultId );
                 }
 
                 resultId = bag.Next();
             }
 
-            return processChildren;
+            return orphans;
         }
         
         public Liquid.Object GetParent( Liquid.Object obj )
@@ -323,7 +323,6 @@ namespace BrivoZo.Exec
         public int Copy(int id)
         {
             IncReferenceCount(id);
-            var obj = bag[id];
             return id;
         }
         public Liquid.Object Copy(Liquid.Object obj)
