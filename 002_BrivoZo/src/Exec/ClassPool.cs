@@ -73,9 +73,9 @@ namespace BrivoZo.Exec
                 if (type != null)
                 {
                     baseClass = LiquidClass.None;
-                    for (Type b = type.BaseType; b != null; b = b.BaseType)
+                    for (Type baseType = type.BaseType; baseType != null; baseType = baseType.BaseType)
                     {
-                        if (b.Namespace == "BrivoZo.Liquid" && standard.TryGetValue(b.Name, out baseClass)) break;
+                        if (baseType.Namespace == "BrivoZo.Liquid" && standard.TryGetValue(baseType.Name, out baseClass)) break;
                     }
                 }
                 this[liquidClass].BaseLiquidClass = baseClass;
