@@ -631,8 +631,7 @@ namespace BrivoZo.Exec {
 				var diff = current.Except(snapshot).ToList();
 				var evolvedList = new List<Object>();
 				foreach (var objectId in diff) {
-					var evolv3d = objectPool[objectId];
-					evolvedList.Add(evolv3d);
+					evolvedList.Add(objectPool[objectId]);
 				}
 			}
 			snapshot = current;
