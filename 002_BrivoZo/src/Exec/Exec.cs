@@ -302,7 +302,7 @@ namespace BrivoZo.Exec
                 {
                     // Releasing space while the signal is lost clears the lost flag. The return
                     // keeps keySandbox set, so the next key up from this sandbox is still matched.
-                    if (key == 32 /* space */)
+                    if (key == (int)LiquidKey.Space)
                     {
                         sandbox.Compositor.SignalLost = false;
                     }
@@ -561,7 +561,7 @@ namespace BrivoZo.Exec
 
             // The time check comes before each burst, so one burst can run past the budget.
             // Sandboxes not reached stay in thisQueue and run first next epoch.
-            while (Program.AtomicClock < (stopTime + 13333))
+            while (Program.AtomicClock < (stopTime + Program.EPOCH))
             {
                 if (thisQueue.Count == 0)
                 {
@@ -570,7 +570,7 @@ namespace BrivoZo.Exec
                 Sandbox sandbox = thisQueue.Dequeue();
                 // The sandbox on screen gets 10000 cycles per burst and background sandboxes get
                 // 3333.
-                int burstCycles = sandbox == Program.RenderEngine.ActiveSandbox ? 10000 : 3333;
+                int burstCycles = sandbox == Program.RenderEngine.ActiveSandbox ? Program.QUANTUM_ACTIVE_SANDBOX : Program.QUANTUM_INACTIVE_SANDBOX;
                 sandbox.Evolve(burstCycles);
                 sandbox.Sweep();
                 if (sandbox.IsDone)
