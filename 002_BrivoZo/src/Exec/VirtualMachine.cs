@@ -44,8 +44,8 @@ namespace BrivoZo.Exec
             this.sandbox = sandbox;
 
             // 4096 slots bound synchronous calls, because S is set from this length.
-            vmStack         = new int[4096];
-            vmStackIsObject = new bool[4096];
+            vmStack         = new int[Program.VM_STACK_SIZE];
+            vmStackIsObject = new bool[Program.VM_STACK_SIZE];
 
             vmCallStack = new Stack<CallFrame>();
         }
@@ -401,10 +401,10 @@ namespace BrivoZo.Exec
                         // stack and is read but not popped.
                         if (a0 != 0)
                         {
-                            var array1 = sandbox.ObjectPool[a0] as Liquid.Array;
-                            if (array1 != null)
+                            var array = sandbox.ObjectPool[a0] as Liquid.Array;
+                            if (array != null)
                             {
-                                if (!array1.IsDimensioned)
+                                if (!array.IsDimensioned)
                                 {
                                     errorCode = ErrorCode.NotDimensioned;
                                     pc++;
@@ -416,7 +416,7 @@ namespace BrivoZo.Exec
                                     // Valid subscripts run from 0 to Capacity - 1. A failed check
                                     // still advances pc, so the error is reported past this
                                     // instruction.
-                                    if ((a0Lasts < 0) || (a0Lasts >= array1.Capacity))
+                                    if ((a0Lasts < 0) || (a0Lasts >= array.Capacity))
                                     {
                                         errorCode = ErrorCode.BadSubscript;
                                         pc++;
@@ -430,7 +430,7 @@ namespace BrivoZo.Exec
                                         pointHiAddress   = a0Lasts;
                                         bx.LoAddress = pointLoAddress;
                                         bx.HiAddress = pointHiAddress;
-                                        b0           = array1.Items[pointHiAddress];
+                                        b0           = array.Items[pointHiAddress];
                                         pc++;
                                     }
                                 }
@@ -453,14 +453,14 @@ namespace BrivoZo.Exec
                     case pCode.PointMatrix:
                         if (a0 != 0)
                         {
-                            var matrix1 = sandbox.ObjectPool[a0] as Liquid.Matrix;
-                            if (matrix1 != null)
+                            var matrix = sandbox.ObjectPool[a0] as Liquid.Matrix;
+                            if (matrix != null)
                             {
                                 // Column is on top of the stack with the row just below it.
                                 // Neither is popped.
-                                int j1 = vmStack[sp];
-                                int i1 = vmStack[sp - 1];
-                                if ((j1 < 0) || (j1 >= matrix1.Width) || (i1 < 0) || (i1 >= matrix1.Height))
+                                int column = vmStack[sp];
+                                int row = vmStack[sp - 1];
+                                if ((column < 0) || (column >= matrix.Width) || (row < 0) || (row >= matrix.Height))
                                 {
                                     errorCode = ErrorCode.BadSubscript;
                                     pc++;
@@ -471,10 +471,10 @@ namespace BrivoZo.Exec
                                     pointLoAddress   = -a0;
                                     // Row-major layout. Example: width 4, row 2, column 3 gives
                                     // item 11.
-                                    pointHiAddress   = (i1 * matrix1.Width) + j1;
+                                    pointHiAddress   = (row * matrix.Width) + column;
                                     bx.LoAddress = pointLoAddress;
                                     bx.HiAddress = pointHiAddress;
-                                    b0           = matrix1.Items[pointHiAddress];
+                                    b0           = matrix.Items[pointHiAddress];
                                     pc++;
                                 }
                             }
@@ -496,11 +496,11 @@ namespace BrivoZo.Exec
                     case pCode.PointList:
                         if (a0 != 0)
                         {
-                            var list1 = sandbox.ObjectPool[a0] as Liquid.List;
-                            if (list1 != null)
+                            var list = sandbox.ObjectPool[a0] as Liquid.List;
+                            if (list != null)
                             {
                                 a0Lasts = vmStack[sp];
-                                if ((a0Lasts < 0) || (a0Lasts >= list1.Count))
+                                if ((a0Lasts < 0) || (a0Lasts >= list.Count))
                                 {
                                     errorCode = ErrorCode.BadSubscript;
                                     pc++;
@@ -512,7 +512,7 @@ namespace BrivoZo.Exec
                                     pointHiAddress   = a0Lasts;
                                     bx.LoAddress = pointLoAddress;
                                     bx.HiAddress = pointHiAddress;
-                                    b0           = list1.Items[pointHiAddress];
+                                    b0           = list.Items[pointHiAddress];
                                     pc++;
                                 }
                             }
@@ -534,13 +534,13 @@ namespace BrivoZo.Exec
                     case pCode.PointHashTable:
                         if (a0 != 0)
                         {
-                            var table1 = sandbox.ObjectPool[a0] as Liquid.HashTable;
-                            if (table1 != null)
+                            var table = sandbox.ObjectPool[a0] as Liquid.HashTable;
+                            if (table != null)
                             {
                                 // The key is a string handle on top of the stack. The hash table
                                 // maps it to an item index, and -1 means the key is absent.
                                 string key = sandbox.GetString(vmStack[sp]);
-                                a0Lasts = table1.Index(key);
+                                a0Lasts = table.Index(key);
                                 if (a0Lasts == -1)
                                 {
                                     errorCode = ErrorCode.KeyNotFound;
@@ -553,7 +553,7 @@ namespace BrivoZo.Exec
                                     pointHiAddress   = a0Lasts;
                                     bx.LoAddress = pointLoAddress;
                                     bx.HiAddress = pointHiAddress;
-                                    b0           = table1.Items[pointHiAddress];
+                                    b0           = table.Items[pointHiAddress];
                                     pc++;
                                 }
                             }
@@ -879,12 +879,12 @@ namespace BrivoZo.Exec
                     case pCode.Abs:
                         // Math.Abs on int.MinValue throws OverflowException, because +2147483648
                         // does not fit in an int.
-                        a0 = Math.Abs((int)a0);
+                        a0 = Math.Abs(a0);
                         pc++;
                         break;
 
                     case pCode.Sign:
-                        a0 = Math.Sign((int)a0);
+                        a0 = Math.Sign(a0);
                         pc++;
                         break;
 
@@ -1709,7 +1709,7 @@ namespace BrivoZo.Exec
                             pc    += 2;
                             quit  = true;
                         }
-                        else if (vmCallStack.Count == 64)
+                        else if (vmCallStack.Count == Program.VM_CALL_STACK_SIZE)
                         {
                             errorCode = ErrorCode.StackOverflow;
                             pc    += 2;
@@ -1791,7 +1791,7 @@ namespace BrivoZo.Exec
                                 // without an error.
                                 if (a0Lasts != 0)
                                 {
-                                    if (vmCallStack.Count == 64)
+                                    if (vmCallStack.Count == Program.VM_CALL_STACK_SIZE)
                                     {
                                         errorCode = ErrorCode.StackOverflow;
                                         pc    += 2;
@@ -1879,7 +1879,7 @@ namespace BrivoZo.Exec
                             pc    += 3;
                             quit  = true;
                         }
-                        else if (vmCallStack.Count == 64)
+                        else if (vmCallStack.Count == Program.VM_CALL_STACK_SIZE)
                         {
                             errorCode = ErrorCode.StackOverflow;
                             pc    += 3;
@@ -1956,7 +1956,7 @@ namespace BrivoZo.Exec
                                 a0Lasts = sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.Address;
                                 if (a0Lasts != 0)
                                 {
-                                    if (vmCallStack.Count == 64)
+                                    if (vmCallStack.Count == Program.VM_CALL_STACK_SIZE)
                                     {
                                         errorCode = ErrorCode.StackOverflow;
                                         pc    += 3;
@@ -2405,8 +2405,8 @@ namespace BrivoZo.Exec
                         {
                             sandbox.LongPool.Free(b0);
                         }
-                        var getB0 = sandbox.LongPool.New(id, c0);
-                        b0        = saveBX(bx, vmStack, vmStackIsObject, dataSegment, getB0);
+                        var newLong = sandbox.LongPool.New(id, c0);
+                        b0        = saveBX(bx, vmStack, vmStackIsObject, dataSegment, newLong);
                         pc++;
                         break;
 
@@ -2615,13 +2615,13 @@ namespace BrivoZo.Exec
                         if (a0 == 0)
                         {
                             // a nested ShortCircuitAnd in the right operand has its own LAnd
-                            int saveOpCode, depth = 1;
+                            int opCode, depth = 1;
                             do
                             {
-                                saveOpCode = codeSegment[pc];
-                                pc += Program.Microcode[saveOpCode].Size;
-                                if (saveOpCode == (int)pCode.ShortCircuitAnd) depth++;
-                                else if (saveOpCode == (int)pCode.LAnd) depth--;
+                                opCode = codeSegment[pc];
+                                pc += Program.Microcode[opCode].Size;
+                                if (opCode == (int)pCode.ShortCircuitAnd) depth++;
+                                else if (opCode == (int)pCode.LAnd) depth--;
                             } while (depth > 0);
                         }
                         break;  // skip over right operand; (&&)
@@ -2632,13 +2632,13 @@ namespace BrivoZo.Exec
                         if (a0 != 0)
                         {
                             // a nested ShortCircuitOr in the right operand has its own LOr
-                            int saveOpCode, depth = 1;
+                            int opCode, depth = 1;
                             do
                             {
-                                saveOpCode = codeSegment[pc];
-                                pc += Program.Microcode[saveOpCode].Size;
-                                if (saveOpCode == (int)pCode.ShortCircuitOr) depth++;
-                                else if (saveOpCode == (int)pCode.LOr) depth--;
+                                opCode = codeSegment[pc];
+                                pc += Program.Microcode[opCode].Size;
+                                if (opCode == (int)pCode.ShortCircuitOr) depth++;
+                                else if (opCode == (int)pCode.LOr) depth--;
                             } while (depth > 0);
                         }
                         break; // skip over right operand; (||)
