@@ -236,9 +236,9 @@ namespace BrivoZo
             get
             {
                 var clock = hiResTimer.Value - startTime;
-                double ticksPerMS = ((double)hiResTimer.Frequency / 1000000);
-                long clockMS = (long)((double)clock / ticksPerMS);
-                return clockMS;
+                double ticksPerMicrosecond = ((double)hiResTimer.Frequency / 1000000);
+                long clockMicroseconds = (long)((double)clock / ticksPerMicrosecond);
+                return clockMicroseconds;
             }
         }
 
@@ -376,10 +376,10 @@ namespace BrivoZo
             microcode = new Microcode();
 
             // Initialize our OpenTK environment
-            ToolkitOptions Options = new ToolkitOptions();
-            Options.EnableHighResolution = IS_HIRES;
+            ToolkitOptions options = new ToolkitOptions();
+            options.EnableHighResolution = IS_HIRES;
 
-            using (var toolKit = Toolkit.Init(Options))
+            using (var toolKit = Toolkit.Init(options))
             {
                 isFullScreen = IS_FULLSCREEN;
                 // The title bar flag follows the full-screen setting, so Header and ScreenHeight
@@ -438,9 +438,9 @@ namespace BrivoZo
         }
 
         // Handle thread exceptions something not on the main thread
-        public static void OnThreadException(object sender, System.Threading.ThreadExceptionEventArgs t)
+        public static void OnThreadException(object sender, System.Threading.ThreadExceptionEventArgs e)
         {
-            var message = "OnThreadException: " + t.Exception.ToString();
+            var message = "OnThreadException: " + e.Exception.ToString();
             WriteLog(message);
             MessageBox.Show(message, "Guru Meditation Error");
         }
@@ -568,14 +568,14 @@ namespace BrivoZo
         {
             var screenWidth = Screen.PrimaryScreen.Bounds.Width;
             var screenHeight = Screen.PrimaryScreen.Bounds.Height;
-            var c = new OpenTK.Graphics.ColorFormat(8, 8, 8, 8);
-            var g = new OpenTK.Graphics.GraphicsMode(c, 24, 8);  // depth, stencil buffer and alpha
+            var colorFormat = new OpenTK.Graphics.ColorFormat(8, 8, 8, 8);
+            var graphicsMode = new OpenTK.Graphics.GraphicsMode(colorFormat, 24, 8);  // depth, stencil buffer and alpha
 
             GameWindow gameWindow;
 
             if (isFullScreen)
             {
-                gameWindow = new GameWindow(width, height, g);
+                gameWindow = new GameWindow(width, height, graphicsMode);
                 gameWindow.WindowState = OpenTK.WindowState.Fullscreen;
                 gameWindow.WindowBorder = OpenTK.WindowBorder.Fixed;
                 
@@ -586,7 +586,7 @@ namespace BrivoZo
             }
             else
             {
-                gameWindow = new GameWindow(width, height, g);
+                gameWindow = new GameWindow(width, height, graphicsMode);
                 gameWindow.WindowState = OpenTK.WindowState.Normal;
                 gameWindow.WindowBorder = OpenTK.WindowBorder.Fixed;
                 gameWindow.Icon = new Icon("LiquidBasic.ico");
