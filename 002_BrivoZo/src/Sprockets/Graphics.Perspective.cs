@@ -191,7 +191,7 @@ namespace BrivoZo.Sprockets
 		internal static float[] Tinted(float[] data, int index, int count, int stride, int colorOffset, out int first)
 		{
 			first = index;
-			if (GlobalTint == 0xFFFFFFFF)
+			if (GlobalTint == Color.White)
 				return data;
 			var tinted = new float[count * stride];
 			Array.Copy(data, index * stride, tinted, 0, tinted.Length);

@@ -30,12 +30,12 @@ namespace BrivoZo.Sprockets
 		/// <summary>
 		/// Multiplies every colour drawn (Color.Mix), white leaves colours as they are.
 		/// </summary>
-		public static uint GlobalTint { get; set; } = 0xFFFFFFFF;
+		public static uint GlobalTint { get; set; } = Color.White;
 
 		/// <summary>
 		/// The colour of the next shapes, sprites and text.
 		/// </summary>
-		public static uint Ink { get; set; } = 0xFFFFFFFF;
+		public static uint Ink { get; set; } = Color.White;
 
 		public static int MaxTextureSize { get; private set; }
 
