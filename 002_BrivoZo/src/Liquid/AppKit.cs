@@ -618,22 +618,22 @@ namespace BrivoZo.Liquid
         Form form = sandbox.ObjectFactory.NewForm(width, height, thisId);
 
         // Sizes 40, 20 and 15 go to the first, second and third line.
-        Font serifFont = sandbox.GetResourceFont("Sans", 40, FontFamily.Style.Bold);
-        Font sansFont = sandbox.GetResourceFont("Sans", 20, FontFamily.Style.Regular);
-        Font serifFont2 = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
+        Font line1Font = sandbox.GetResourceFont("Sans", 40, FontFamily.Style.Bold);
+        Font line2Font = sandbox.GetResourceFont("Sans", 20, FontFamily.Style.Regular);
+        Font line3Font = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
 
-        Label label = form.AddLabel(aboutLine1, serifFont);
+        Label label = form.AddLabel(aboutLine1, line1Font);
         label.Show();
         // Labels sit at half the form width, 240 of 480, at heights 40, 100 and 130.
         label.Move((width / 2), 40);
         sandbox.ObjectPool.Free(label);
 
-        label = form.AddLabel(aboutLine2, sansFont);
+        label = form.AddLabel(aboutLine2, line2Font);
         label.Show();
         label.Move((width / 2), 100);
         sandbox.ObjectPool.Free(label);
 
-        label = form.AddLabel(aboutLine3, serifFont2);
+        label = form.AddLabel(aboutLine3, line3Font);
         label.Show();
         label.Move((width / 2), 130);
         sandbox.ObjectPool.Free(label);
@@ -821,12 +821,12 @@ namespace BrivoZo.Liquid
     {
       int x = Input.MouseXPosition;
       Framebuffer frameBuffer = screen.BackingStore;
-      int wx = (screen.GetAttribute("x-position")).CastToInt();
+      int screenX = (screen.GetAttribute("x-position")).CastToInt();
 
       // Removes the centring offset and the screen's x-position. Example: program width 1024,
       // framebuffer 800, x-position 10 and mouse at 300 give 300 - 112 - 10 = 178. Results are
       // clamped to 0..799.
-      return Util.Clamp(x - (Program.ScreenWidth - frameBuffer.Width) / 2 - wx
+      return Util.Clamp(x - (Program.ScreenWidth - frameBuffer.Width) / 2 - screenX
         , 0, frameBuffer.Width - 1);
     }
 
@@ -838,11 +838,11 @@ namespace BrivoZo.Liquid
     {
       int y = Input.MouseYPosition;
       Framebuffer frameBuffer = screen.BackingStore;
-      int wy = (screen.GetAttribute("y-position")).CastToInt();
+      int screenY = (screen.GetAttribute("y-position")).CastToInt();
 
       // As for X, but the menu bar height is also subtracted. Example: program height 768,
       // framebuffer 600, y-position 0, menu bar 24 and mouse at 200 give 200 - 84 - 0 - 24 = 92.
-      return Util.Clamp(y - (Program.ScreenHeight - frameBuffer.Height) / 2 - wy - Program.MenuBarHeight,
+      return Util.Clamp(y - (Program.ScreenHeight - frameBuffer.Height) / 2 - screenY - Program.MenuBarHeight,
                         0, frameBuffer.Height - 1);
     }
 
@@ -1079,10 +1079,10 @@ namespace BrivoZo.Liquid
     {
       Object from = message.From;
       Object to = message.To;
-      string T = message.Type;
-      string P = message.Parameters;
+      string type = message.Type;
+      string parameters = message.Parameters;
 
-      switch (T)
+      switch (type)
       {
         case "mouseMove":
           {
@@ -1101,24 +1101,24 @@ namespace BrivoZo.Liquid
 
             // Parameters carry the region as decimal text. The same holds for mouseUp, clicked and
             // doubleClicked, and for mouseWheel, where the value is the delta.
-            onMouseDown(from, to, Util.Int(P));
+            onMouseDown(from, to, Util.Int(parameters));
             break;
           } // mouseDown
 
         case "mouseUp":
-          onMouseUp(from, to, Util.Int(P));
+          onMouseUp(from, to, Util.Int(parameters));
           break;
 
         case "clicked":
-          onClicked(from, to, Util.Int(P));
+          onClicked(from, to, Util.Int(parameters));
           break;
 
         case "doubleClicked":
-          onDoubleClicked(from, to, Util.Int(P));
+          onDoubleClicked(from, to, Util.Int(parameters));
           break;
 
         case "mouseWheel":
-          onMouseWheel(from, to, Util.Int(P));
+          onMouseWheel(from, to, Util.Int(parameters));
           break;
 
         default:
