@@ -899,7 +899,7 @@ namespace BrivoZo.Liquid
         window.ReturnValue = 0;
         window.Open();
 
-        modalWindow = sandbox.ObjectPool.Copy((Object)window) as Window;
+        modalWindow = sandbox.ObjectPool.Copy(window) as Window;
 
         this.dimScreen = dimScreen;
         this.windowHandler = windowHandler;
