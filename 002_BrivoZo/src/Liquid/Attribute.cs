@@ -33,7 +33,7 @@ namespace BrivoZo.Liquid
 		/// Reading this property clears the flag, so it returns true at most once per change and a
 		/// second read returns false.
 		/// </summary>
-		public bool HasChanged { get { bool r = hasChanged; hasChanged = false; return r; } }
+		public bool HasChanged { get { bool changed = hasChanged; hasChanged = false; return changed; } }
 		public bool IsInTransition { get { return currentTransition != null; } }
 		public bool IsValid { get { return isValid; } }
 		// Constructor, destructor.
