@@ -228,14 +228,14 @@ namespace BrivoZo.Liquid
             int key = basicInterpreter.GetKey();
             // A key code of 0 means no key is waiting, and in that case an empty string is
             // returned instead of a NUL character.
-            char s = (char)key;
+            char ch = (char)key;
             if (key == 0)
             {
                 return Value.Empty;
             }
             else
             {
-                return new Value(s.ToString());
+                return new Value(ch.ToString());
             }
         }
 
@@ -1103,10 +1103,10 @@ namespace BrivoZo.Liquid
                     {
                         parseArguments("$$", args);
 
-                        string str1 = args[0].String;
-                        string str2 = args[1].String;
+                        string source = args[0].String;
+                        string search = args[1].String;
 
-                        return new Value(str1.IndexOf(str2) + 1);
+                        return new Value(source.IndexOf(search) + 1);
                     }
 
                 case 3:
@@ -1114,21 +1114,21 @@ namespace BrivoZo.Liquid
                         parseArguments("#$$", args);
 
                         int startIndex = (int)args[0].Real;
-                        string str1 = args[1].String;
-                        string str2 = args[2].String;
+                        string source = args[1].String;
+                        string search = args[2].String;
 
                         // An empty source string skips the range check. IndexOf is then called at
                         // index 0, so an empty search string gives 1 and anything else gives 0.
-                        if (str1 != "")
+                        if (source != "")
                         {
-                            if (startIndex < 1 || startIndex > str1.Length)
+                            if (startIndex < 1 || startIndex > source.Length)
                             {
                                 throw new BasicException(BasicError.IllegalQuantity);
                             }
                         }
                         // IndexOf returns -1 when there is no match, so adding 1 gives 0 for "not
                         // found" and 1-based positions otherwise.
-                        return new Value(str1.IndexOf(str2, Math.Max(startIndex - 1, 0)) + 1);
+                        return new Value(source.IndexOf(search, Math.Max(startIndex - 1, 0)) + 1);
                     }
 
                 default:
@@ -1324,9 +1324,9 @@ namespace BrivoZo.Liquid
                         System.Text.RegularExpressions.Regex rg =
                             new System.Text.RegularExpressions.Regex(regex, System.Text.RegularExpressions.RegexOptions.None,
                             TimeSpan.FromSeconds(1));
-                        System.Text.RegularExpressions.Match findstr = rg.Match(str, 0);
+                        System.Text.RegularExpressions.Match match = rg.Match(str, 0);
 
-                        return new Value((findstr.Success) ? findstr.Index + 1 : 0);
+                        return new Value((match.Success) ? match.Index + 1 : 0);
                     }
 
                 case 3:
@@ -1335,12 +1335,12 @@ namespace BrivoZo.Liquid
 
                         // The BASIC start position is 1-based and the Regex start is 0-based.
                         int startIndex = (int)args[0].Real - 1;
-                        string findstr = args[1].String;
+                        string str = args[1].String;
                         string regex = args[2].String;
 
-                        if (findstr != "")
+                        if (str != "")
                         {
-                            if (startIndex < 0 || startIndex >= findstr.Length)
+                            if (startIndex < 0 || startIndex >= str.Length)
                             {
                                 throw new BasicException(BasicError.IllegalQuantity);
                             }
@@ -1349,7 +1349,7 @@ namespace BrivoZo.Liquid
                         System.Text.RegularExpressions.Regex rg =
                             new System.Text.RegularExpressions.Regex(regex, System.Text.RegularExpressions.RegexOptions.None,
                             TimeSpan.FromSeconds(1));
-                        System.Text.RegularExpressions.Match result = rg.Match(findstr, startIndex);
+                        System.Text.RegularExpressions.Match result = rg.Match(str, startIndex);
 
                         return new Value((result.Success) ? result.Index + 1 : 0);
                     }
@@ -1574,22 +1574,22 @@ namespace BrivoZo.Liquid
             }
 
             string format = args[0].String;
-            Value result = args[1];
+            Value value = args[1];
 
-            string v2 = "";
+            string result = "";
 
             // The value's type chooses between the numeric and string masks. The same format
             // string will reject characters from the other mask family.
-            if (result.Type == ValueType.Real)
+            if (value.Type == ValueType.Real)
             {
-                v2 = printUsing(format, result.Real);
+                result = printUsing(format, value.Real);
             }
             else
             {
-                v2 = printUsing(format, result.String);
+                result = printUsing(format, value.String);
             }
 
-            return new Value(v2);
+            return new Value(result);
         }
 
         public static Value DirS(BasicInterpreter basicInterpreter, List<Value> args)
@@ -1687,8 +1687,8 @@ namespace BrivoZo.Liquid
                 throw new BasicException(BasicError.IllegalQuantity);
             }
 
-            BasicInterpreter.FileInfo f = basicInterpreter.Files[fileno];
-            System.IO.FileStream fs = f.FileStream;
+            BasicInterpreter.FileInfo fileInfo = basicInterpreter.Files[fileno];
+            System.IO.FileStream fs = fileInfo.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -1712,8 +1712,8 @@ namespace BrivoZo.Liquid
                 throw new BasicException(BasicError.IllegalQuantity);
             }
 
-            BasicInterpreter.FileInfo f = basicInterpreter.Files[fileno];
-            System.IO.FileStream fs = f.FileStream;
+            BasicInterpreter.FileInfo fileInfo = basicInterpreter.Files[fileno];
+            System.IO.FileStream fs = fileInfo.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -1732,8 +1732,8 @@ namespace BrivoZo.Liquid
                 throw new BasicException(BasicError.IllegalQuantity);
             }
 
-            BasicInterpreter.FileInfo f = basicInterpreter.Files[fileno];
-            System.IO.FileStream fs = f.FileStream;
+            BasicInterpreter.FileInfo fileInfo = basicInterpreter.Files[fileno];
+            System.IO.FileStream fs = fileInfo.FileStream;
             if (fs == null)
             {
                 throw new BasicException(BasicError.FileNotOpen);
@@ -2064,22 +2064,22 @@ namespace BrivoZo.Liquid
         public static Value PeekTile(BasicInterpreter basicInterpreter, List<Value> args)
         {
             parseArguments("#", args);
-            int ascii = (int)args[0].Real;
-            return new Value(basicInterpreter.BasicView.PeekTile(ascii));
+            int index = (int)args[0].Real;
+            return new Value(basicInterpreter.BasicView.PeekTile(index));
         }
 
         public static Value PeekInk(BasicInterpreter basicInterpreter, List<Value> args)
         {
             parseArguments("#", args);
-            int ascii = (int)args[0].Real;
-            return new Value(basicInterpreter.BasicView.PeekInk(ascii));
+            int index = (int)args[0].Real;
+            return new Value(basicInterpreter.BasicView.PeekInk(index));
         }
 
         public static Value PeekHighlight(BasicInterpreter basicInterpreter, List<Value> args)
         {
             parseArguments("#", args);
-            int ascii = (int)args[0].Real;
-            return new Value(basicInterpreter.BasicView.PeekHighlight(ascii));
+            int index = (int)args[0].Real;
+            return new Value(basicInterpreter.BasicView.PeekHighlight(index));
         }
 
         public static Value GetTile(BasicInterpreter basicInterpreter, List<Value> args)
@@ -2177,8 +2177,8 @@ namespace BrivoZo.Liquid
         public static Value Peek(BasicInterpreter basicInterpreter, List<Value> args)
         {
             parseArguments("#", args);
-            int ascii = (int)args[0].Real;
-            return new Value(basicInterpreter.BasicView.Peek(ascii));
+            int index = (int)args[0].Real;
+            return new Value(basicInterpreter.BasicView.Peek(index));
         }
 
         public static Value Point(BasicInterpreter basicInterpreter, List<Value> args)
