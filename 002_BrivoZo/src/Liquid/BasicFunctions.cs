@@ -1607,18 +1607,15 @@ namespace BrivoZo.Liquid
                 case 1:
                     {
                         parseArguments("$", args);
-                        Value v1 = args[0];
-                        filespec = v1.String;
+                        filespec = args[0].String;
                     }
                     break;
 
                 case 2:
                     {
                         parseArguments("$#", args);
-                        Value v1 = args[0];
-                        filespec = v1.String;
-                        v1 = args[1];
-                        attr = (int)v1.Real;
+                        filespec = args[0].String;
+                        attr = (int)args[1].Real;
 
                         if (attr < 1 || attr > 3)
                         {
