@@ -258,15 +258,14 @@ namespace BrivoZo.Liquid {
             // Id of zero is reserved as a null.
             activeTileSet = 1;
             // Index 0 is left unused so that 0 can mean "no slot". Each table holds MAX + 1
-            // entries and ids run from 1 to MAX. The literal sizes here and in the Clear* methods
-            // must stay in step with the MAX_ constants.
-            tileSets = new FatTileSet[65];
+            // entries and ids run from 1 to MAX.
+            tileSets = new FatTileSet[MAX_TILESETS + 1];
             // Slot 1 always holds the built-in set. Commands that change a set refuse slot 1, and
             // FreeTileSet starts searching at 2.
             buildTileSets();
 
             activeTileMap = 1;
-            tileMaps = new FatTileMap[257];
+            tileMaps = new FatTileMap[MAX_TILEMAPS + 1];
 
             activeFont = 1;
             fonts = new FatFont[MAX_FONTS + 1];
@@ -275,19 +274,19 @@ namespace BrivoZo.Liquid {
             bitmaps = new FatBitmap[BasicView.MAX_BITMAPS + 1];
 
             activePattern = 1;
-            patterns = new FatPattern[64 + 1];
+            patterns = new FatPattern[MAX_PATTERNS + 1];
             // buildPatterns fills the table allocated just above. resetPattern, called later,
             // reads slot 1 from it, so this must come first.
             buildPatterns();
 
             activeLayer = 1;
-            layers = new FatLayer[8 + 1];
+            layers = new FatLayer[MAX_LAYERS + 1];
 
             activeSprite = 1;
-            sprites = new FatSprite[256 + 1];
+            sprites = new FatSprite[MAX_SPRITES + 1];
 
             activeSound = 1;
-            sounds = new FatSound[256 + 1];
+            sounds = new FatSound[MAX_SOUNDS + 1];
 
             voice = sandbox.ObjectFactory.NewVoice(thisId);
 
@@ -576,7 +575,7 @@ namespace BrivoZo.Liquid {
             clearTileSets();
             tileSets = null;
             activeTileSet = 1;
-            tileSets = new FatTileSet[65];
+            tileSets = new FatTileSet[MAX_TILESETS + 1];
             buildTileSets();
             resetTileSet();
         }
@@ -586,7 +585,7 @@ namespace BrivoZo.Liquid {
             clearTileMaps();
             tileMaps = null;
             activeTileMap = 1;
-            tileMaps = new FatTileMap[257];
+            tileMaps = new FatTileMap[MAX_TILEMAPS + 1];
         }
 
         // Font Commands.
@@ -594,7 +593,7 @@ namespace BrivoZo.Liquid {
             clearFonts();
             fonts = null;
             activeFont = 1;
-            fonts = new FatFont[17];
+            fonts = new FatFont[MAX_FONTS + 1];
             // There is no built-in font slot. resetFont reloads the default into the held font
             // only, leaving every slot empty.
             resetFont();
@@ -605,7 +604,7 @@ namespace BrivoZo.Liquid {
             clearBitmaps();
             bitmaps = null;
             activeBitmap = 1;
-            bitmaps = new FatBitmap[1025];
+            bitmaps = new FatBitmap[MAX_BITMAPS + 1];
         }
 
         // Pattern Commands.
@@ -613,7 +612,7 @@ namespace BrivoZo.Liquid {
             clearPatterns();
             patterns = null;
             activePattern = 1;
-            patterns = new FatPattern[65];
+            patterns = new FatPattern[MAX_PATTERNS + 1];
             // Brushes 1 to 32 are rebuilt, slots 33 to 64 come back blank, and the held pattern
             // returns to slot 1.
             buildPatterns();
@@ -625,7 +624,7 @@ namespace BrivoZo.Liquid {
             clearLayers();
             layers = null;
             activeLayer = 1;
-            layers = new FatLayer[9];
+            layers = new FatLayer[MAX_LAYERS + 1];
         }
 
         // Sprite Commands.
@@ -633,7 +632,7 @@ namespace BrivoZo.Liquid {
             clearSprites();
             sprites = null;
             activeSprite = 1;
-            sprites = new FatSprite[257];
+            sprites = new FatSprite[MAX_SPRITES + 1];
         }
 
         // Sound Commands.
@@ -645,7 +644,7 @@ namespace BrivoZo.Liquid {
             clearSounds();
             sounds = null;
             activeSound = 1;
-            sounds = new FatSound[257];
+            sounds = new FatSound[MAX_SOUNDS + 1];
         }
 
         public void ClearVoice() {
