@@ -308,8 +308,7 @@ namespace BrivoZo.Liquid {
         #region Reset Assets
 
         void resetPattern() {
-            Bitmap pattern = patterns[1].Bitmap;
-            setPattern(pattern);
+            setPattern(patterns[1].Bitmap);
         }
 
         void resetTileSet() {
@@ -320,8 +319,7 @@ namespace BrivoZo.Liquid {
         }
 
         void resetFont() {
-            Font font = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
-            setFont(font);
+            setFont(sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular));
         }
 
         #endregion Reset Assets
