@@ -2851,22 +2851,22 @@ namespace BrivoZo.Liquid {
             if (sprite.SubTexture != null) throw new BasicException(BasicError.ModifierNotForSubtextures);
             Bitmap image = sprite.Image as Bitmap;
 
-            int tmWidth = image.Width;
-            int tmHeight = image.Height;
+            int imageWidth = image.Width;
+            int imageHeight = image.Height;
             // Natural size means scale 1, no rotation, and texture coordinates reset to the whole
             // image.
-            double ox = 1.0;
-            double oy = 1.0;
+            double xSize = 1.0;
+            double ySize = 1.0;
 
 
             sprite.Move(width / 2, height / 2);
-            sprite.Scale(ox, oy);
+            sprite.Scale(xSize, ySize);
             sprite.Rotate(0.0);
-            sprite.SetTextureCoordinates(0, 0, 1, 1, tmWidth, tmHeight);
+            sprite.SetTextureCoordinates(0, 0, 1, 1, imageWidth, imageHeight);
             layers[activeLayer].XStep = 1.0;
             layers[activeLayer].YStep = 1.0;
-            layers[activeLayer].XSize = ox;
-            layers[activeLayer].YSize = oy;
+            layers[activeLayer].XSize = xSize;
+            layers[activeLayer].YSize = ySize;
         }
 
         public void LayerStretch() {
@@ -2875,21 +2875,21 @@ namespace BrivoZo.Liquid {
             if (sprite.SubTexture != null) throw new BasicException(BasicError.ModifierNotForSubtextures);
             Bitmap image = sprite.Image as Bitmap;
 
-            int tmWidth = image.Width;
-            int tmHeight = image.Height;
+            int imageWidth = image.Width;
+            int imageHeight = image.Height;
             // Each axis is scaled to the view independently; a 640 x 400 view and a 320 x 100
             // image give 2 and 4.
-            double ox = width / (double)tmWidth;
-            double oy = height / (double)tmHeight;
+            double xSize = width / (double)imageWidth;
+            double ySize = height / (double)imageHeight;
 
             sprite.Move(width / 2, height / 2);
-            sprite.Scale(ox, oy);
+            sprite.Scale(xSize, ySize);
             sprite.Rotate(0.0);
-            sprite.SetTextureCoordinates(0, 0, 1, 1, tmWidth, tmHeight);
+            sprite.SetTextureCoordinates(0, 0, 1, 1, imageWidth, imageHeight);
             layers[activeLayer].XStep = 1.0;
             layers[activeLayer].YStep = 1.0;
-            layers[activeLayer].XSize = ox;
-            layers[activeLayer].YSize = oy;
+            layers[activeLayer].XSize = xSize;
+            layers[activeLayer].YSize = ySize;
         }
 
         public void LayerFill() {
@@ -2898,24 +2898,24 @@ namespace BrivoZo.Liquid {
             if (sprite.SubTexture != null) throw new BasicException(BasicError.ModifierNotForSubtextures);
             Bitmap image = sprite.Image as Bitmap;
 
-            int tmWidth = image.Width;
-            int tmHeight = image.Height;
-            double sox = width / (double)tmWidth;
-            double soy = height / (double)tmHeight;
+            int imageWidth = image.Width;
+            int imageHeight = image.Height;
+            double ratioX = width / (double)imageWidth;
+            double ratioY = height / (double)imageHeight;
             // The larger ratio makes the image cover the view and crop the other axis; the example
             // above gives 4 on both axes.
-            double ratio = Math.Max(sox, soy);
-            double ox = ratio;
-            double oy = ratio;
+            double ratio = Math.Max(ratioX, ratioY);
+            double xSize = ratio;
+            double ySize = ratio;
 
             sprite.Move(width / 2, height / 2);
-            sprite.Scale(ox, oy);
+            sprite.Scale(xSize, ySize);
             sprite.Rotate(0.0);
-            sprite.SetTextureCoordinates(0, 0, 1, 1, tmWidth, tmHeight);
+            sprite.SetTextureCoordinates(0, 0, 1, 1, imageWidth, imageHeight);
             layers[activeLayer].XStep = 1.0;
             layers[activeLayer].YStep = 1.0;
-            layers[activeLayer].XSize = ox;
-            layers[activeLayer].YSize = oy;
+            layers[activeLayer].XSize = xSize;
+            layers[activeLayer].YSize = ySize;
         }
 
         public void LayerFit() {
@@ -2924,24 +2924,24 @@ namespace BrivoZo.Liquid {
             if (sprite.SubTexture != null) throw new BasicException(BasicError.ModifierNotForSubtextures);
             Bitmap image = sprite.Image as Bitmap;
 
-            int tmWidth = image.Width;
-            int tmHeight = image.Height;
-            double sox = width / (double)tmWidth;
-            double soy = height / (double)tmHeight;
+            int imageWidth = image.Width;
+            int imageHeight = image.Height;
+            double ratioX = width / (double)imageWidth;
+            double ratioY = height / (double)imageHeight;
             // The smaller ratio keeps the whole image visible; the example above gives 2 on both
             // axes.
-            double ratio = Math.Min(sox, soy);
-            double ox = ratio;
-            double oy = ratio;
+            double ratio = Math.Min(ratioX, ratioY);
+            double xSize = ratio;
+            double ySize = ratio;
 
             sprite.Move(width / 2, height / 2);
-            sprite.Scale(ox, oy);
+            sprite.Scale(xSize, ySize);
             sprite.Rotate(0.0);
-            sprite.SetTextureCoordinates(0, 0, 1, 1, tmWidth, tmHeight);
+            sprite.SetTextureCoordinates(0, 0, 1, 1, imageWidth, imageHeight);
             layers[activeLayer].XStep = 1.0;
             layers[activeLayer].YStep = 1.0;
-            layers[activeLayer].XSize = ox;
-            layers[activeLayer].YSize = oy;
+            layers[activeLayer].XSize = xSize;
+            layers[activeLayer].YSize = ySize;
         }
 
         public void LayerTile() {
@@ -2950,23 +2950,23 @@ namespace BrivoZo.Liquid {
             if (sprite.SubTexture != null) throw new BasicException(BasicError.ModifierNotForSubtextures);
             Bitmap image = sprite.Image as Bitmap;
 
-            int tmWidth = image.Width;
-            int tmHeight = image.Height;
+            int imageWidth = image.Width;
+            int imageHeight = image.Height;
             // Scale stays 1 and the texture repeats view size / image size times over a view-sized
             // quad. A 64 x 64 image in a 640 x 400 view repeats 10 x 6.25 times.
-            double offsetX = width / (double)tmWidth;
-            double offsetY = height / (double)tmHeight;
-            double ox = 1.0;
-            double oy = 1.0;
+            double offsetX = width / (double)imageWidth;
+            double offsetY = height / (double)imageHeight;
+            double xSize = 1.0;
+            double ySize = 1.0;
 
             sprite.Move(width / 2, height / 2);
-            sprite.Scale(ox, oy);
+            sprite.Scale(xSize, ySize);
             sprite.Rotate(0.0);
             sprite.SetTextureCoordinates(0, 0, (float)offsetX, (float)offsetY, width, height);
             layers[activeLayer].XStep = 1.0;
             layers[activeLayer].YStep = 1.0;
-            layers[activeLayer].XSize = ox;
-            layers[activeLayer].YSize = oy;
+            layers[activeLayer].XSize = xSize;
+            layers[activeLayer].YSize = ySize;
         }
 
         public void LayerXYSize(double xSize, double ySize) {
