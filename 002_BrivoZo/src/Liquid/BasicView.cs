@@ -2037,9 +2037,9 @@ namespace BrivoZo.Liquid {
                     filter.MoveDistort(xShift, yShift);
                     break;
                 case "noise":
-                    int params1 = Util.Int(arguments[0]);
-                    int params2 = Util.Int(arguments[1]);
-                    filter.Noise(params1, params2);
+                    int amount = Util.Int(arguments[0]);
+                    int density = Util.Int(arguments[1]);
+                    filter.Noise(amount, density);
                     break;
                 case "pixels":
                     uint colorKey = Util.UInt(arguments[0]);
@@ -2083,8 +2083,8 @@ namespace BrivoZo.Liquid {
                     filter.Twirl(degrees, speed);
                     break;
                 case "wood":
-                    int filter_colorKey = Util.Int(arguments[0]);
-                    filter.Wood(filter_colorKey);
+                    int ringCount = Util.Int(arguments[0]);
+                    filter.Wood(ringCount);
                     break;
                 default:
                     throw new BasicException(BasicError.ValidModifierExpected);
@@ -2472,11 +2472,11 @@ namespace BrivoZo.Liquid {
 
         public void BitmapCopy(int bitmapId) {
             if (bitmapId < 1 || bitmapId > MAX_BITMAPS) throw new BasicException(BasicError.IllegalQuantity);
-            Bitmap srcbitmap = bitmaps[bitmapId].Bitmap;
-            if (srcbitmap == null) throw new BasicException(BasicError.NoBitmap);
+            Bitmap srcBitmap = bitmaps[bitmapId].Bitmap;
+            if (srcBitmap == null) throw new BasicException(BasicError.NoBitmap);
 
             Bitmap oldBitmap = bitmaps[activeBitmap].Bitmap;
-            Bitmap newBitmap = sandbox.ObjectFactory.NewBitmap(srcbitmap, thisId);
+            Bitmap newBitmap = sandbox.ObjectFactory.NewBitmap(srcBitmap, thisId);
             replaceBitmap(oldBitmap, newBitmap);
         }
 
@@ -3651,7 +3651,7 @@ namespace BrivoZo.Liquid {
             image = null;
 
             // Add cursor.
-            int halfTileheight = tileHeight / 2;
+            int halfTileHeight = tileHeight / 2;
             // The cursor rows sit in pairs, a tenth of the tile height either side of the middle.
             // A tile height of 25 gives middle 12 and offset 2, so rows 9, 10, 14 and 15. Tile
             // 0x5F is the last of the 96 tiles, the one code 127 maps to.
@@ -3659,10 +3659,10 @@ namespace BrivoZo.Liquid {
             tileSet.Palette(88, 0xffffffff);
             string line = new string('X', tileWidth);
             tileSet.ClearTile(0x5F, 0x000000000);
-            tileSet.CustomTile(0x5F, halfTileheight - offset, line);
-            tileSet.CustomTile(0x5F, halfTileheight - offset - 1, line);
-            tileSet.CustomTile(0x5F, halfTileheight + offset + 1, line);
-            tileSet.CustomTile(0x5F, halfTileheight + offset, line);
+            tileSet.CustomTile(0x5F, halfTileHeight - offset, line);
+            tileSet.CustomTile(0x5F, halfTileHeight - offset - 1, line);
+            tileSet.CustomTile(0x5F, halfTileHeight + offset + 1, line);
+            tileSet.CustomTile(0x5F, halfTileHeight + offset, line);
             tileSet.Palette(88, 0x00000000);
             // No scaling is applied here, unlike mode 0: 10 x 25 tiles in a 640 x 400 view give 64
             // x 16.
