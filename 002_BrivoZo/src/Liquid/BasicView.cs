@@ -3403,32 +3403,32 @@ namespace BrivoZo.Liquid {
             return sprites[spriteId].Sprite.GetAttribute("y-position").CastToInt();
         }
 
-        public bool SpriteInside(int a, int b) {
-            if (a < 1 || a > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
-            if (b < 1 || b > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
+        public bool SpriteInside(int spriteId, int otherSpriteId) {
+            if (spriteId < 1 || spriteId > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
+            if (otherSpriteId < 1 || otherSpriteId > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
             // Both slots must be in use before the sprites are compared.
-            if (sprites[a].Mode == Mode.None || sprites[b].Mode == Mode.None) throw new BasicException(BasicError.NoSprite);
-            Sprite one = sprites[a].Sprite;
-            Sprite two = sprites[b].Sprite;
-            return one.Inside(two);
+            if (sprites[spriteId].Mode == Mode.None || sprites[otherSpriteId].Mode == Mode.None) throw new BasicException(BasicError.NoSprite);
+            Sprite sprite = sprites[spriteId].Sprite;
+            Sprite other = sprites[otherSpriteId].Sprite;
+            return sprite.Inside(other);
         }
 
-        public bool SpriteIntersect(int a, int b) {
-            if (a < 1 || a > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
-            if (b < 1 || b > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
-            if (sprites[a].Mode == Mode.None || sprites[b].Mode == Mode.None) throw new BasicException(BasicError.NoSprite);
-            Sprite one = sprites[a].Sprite;
-            Sprite two = sprites[b].Sprite;
-            return one.Intersect(two);
+        public bool SpriteIntersect(int spriteId, int otherSpriteId) {
+            if (spriteId < 1 || spriteId > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
+            if (otherSpriteId < 1 || otherSpriteId > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
+            if (sprites[spriteId].Mode == Mode.None || sprites[otherSpriteId].Mode == Mode.None) throw new BasicException(BasicError.NoSprite);
+            Sprite sprite = sprites[spriteId].Sprite;
+            Sprite other = sprites[otherSpriteId].Sprite;
+            return sprite.Intersect(other);
         }
 
-        public bool SpriteTouch(int a, int b) {
-            if (a < 1 || a > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
-            if (b < 1 || b > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
-            if (sprites[a].Mode == Mode.None || sprites[b].Mode == Mode.None) throw new BasicException(BasicError.NoSprite);
-            Sprite one = sprites[a].Sprite;
-            Sprite two = sprites[b].Sprite;
-            return one.Touch(two);
+        public bool SpriteTouch(int spriteId, int otherSpriteId) {
+            if (spriteId < 1 || spriteId > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
+            if (otherSpriteId < 1 || otherSpriteId > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
+            if (sprites[spriteId].Mode == Mode.None || sprites[otherSpriteId].Mode == Mode.None) throw new BasicException(BasicError.NoSprite);
+            Sprite sprite = sprites[spriteId].Sprite;
+            Sprite other = sprites[otherSpriteId].Sprite;
+            return sprite.Touch(other);
         }
 
         public bool SpriteHover(int spriteId) {
