@@ -196,14 +196,14 @@ namespace BrivoZo.Liquid
 				this.currLineNumber = lineNumber;
 				if (this.lineMappings.ContainsKey(lineNumber))
 				{
-					int cLineNumber = this.lineMappings[lineNumber];
+					int codeLineNumber = this.lineMappings[lineNumber];
 					// The cursor follows only while paused or single stepping, so a running
 					// program does not keep scrolling the listing. The highlight moves either way.
 					if (this.basicInterpreter.IsProgramPaused || this.basicInterpreter.IsProgramSingleStepping)
 					{
-						this.code.MoveCursorToLine(cLineNumber);
+						this.code.MoveCursorToLine(codeLineNumber);
 					}
-					this.code.HighlightLine = cLineNumber;
+					this.code.HighlightLine = codeLineNumber;
 				}
 				else
 				{
@@ -725,9 +725,9 @@ namespace BrivoZo.Liquid
 					switch (mode)
 					{
 						case BasicView.Mode.TileMap:
-							TileMapSprite tms = fatLayer.TileMapSprite;
-							TileMap tileMap = tms.TileMap;
-							this.renderTileMap(gl, xx1, yy, tileMap, tms.TX1, tms.TY1, tms.TX2, tms.TY2);
+							TileMapSprite tileMapSprite = fatLayer.TileMapSprite;
+							TileMap tileMap = tileMapSprite.TileMap;
+							this.renderTileMap(gl, xx1, yy, tileMap, tileMapSprite.TX1, tileMapSprite.TY1, tileMapSprite.TX2, tileMapSprite.TY2);
 							gl.Ink = 0xffffffff;
 							gl.Print(this.cx, yy+256+16, string.Format("Layer {0} {1} {2} ({3}x{4})", i, mode, fatLayer.TileMapId, tileMap.Columns, tileMap.Rows), HorizontalAlignment.Center, VerticalAlignment.Center);
 							break;
@@ -779,9 +779,9 @@ namespace BrivoZo.Liquid
 					switch (mode)
 					{
 						case BasicView.Mode.TileMap:
-							TileMapSprite tms = fatSprite.TileMapSprite;
-							TileMap tileMap = tms.TileMap;
-							this.renderTileMap(gl, xx, yy, tileMap, tms.TX1, tms.TY1, tms.TX2, tms.TY2);
+							TileMapSprite tileMapSprite = fatSprite.TileMapSprite;
+							TileMap tileMap = tileMapSprite.TileMap;
+							this.renderTileMap(gl, xx, yy, tileMap, tileMapSprite.TX1, tileMapSprite.TY1, tileMapSprite.TX2, tileMapSprite.TY2);
 							gl.Ink = 0xffffffff;
 							gl.Print(this.cx, yy+256+16, string.Format("Sprite {0} {1} {2} ({3}x{4})", i, mode, fatSprite.TileMapId, tileMap.Columns, tileMap.Rows), HorizontalAlignment.Center, VerticalAlignment.Center);
 							break;
@@ -859,9 +859,9 @@ namespace BrivoZo.Liquid
 							// Moves the cursor to the paused line so it is in view.
 							if (this.lineMappings.ContainsKey(currLineNumber))
 							{
-								int cLineNumber = this.lineMappings[currLineNumber];
-								this.code.MoveCursorToLine(cLineNumber);
-								this.code.HighlightLine = cLineNumber;
+								int codeLineNumber = this.lineMappings[currLineNumber];
+								this.code.MoveCursorToLine(codeLineNumber);
+								this.code.HighlightLine = codeLineNumber;
 							}
 							else
 							{
@@ -878,9 +878,9 @@ namespace BrivoZo.Liquid
 						{
 							if (this.lineMappings.ContainsKey(currLineNumber))
 							{
-								int cLineNumber = this.lineMappings[currLineNumber];
-								this.code.MoveCursorToLine(cLineNumber);
-								this.code.HighlightLine = cLineNumber;
+								int codeLineNumber = this.lineMappings[currLineNumber];
+								this.code.MoveCursorToLine(codeLineNumber);
+								this.code.HighlightLine = codeLineNumber;
 							}
 							else
 							{
@@ -1065,17 +1065,17 @@ namespace BrivoZo.Liquid
 			gl.RectangleFill(0, 0, width-1, 39);
 			gl.RectangleFill(0, height-40, width-1, height-1);
 
-			Image archow = this.sandbox.GetResourceImage("left");
+			Image arrow = this.sandbox.GetResourceImage("left");
 			// Region ids -1 to -6 are bound with DepthLink and match the cases in onMouseDown and
 			// onClicked. DepthLink(thisId, 0) afterwards keeps later drawing out of those regions.
 			gl.Ink = this.IsHoverOnly ? ((this.GetHoverRegion == -1) ? 0xff00ffff : 0xffffffff) : 0xffffffff;
-			gl.Stamp(x1+4, y1+y-6, archow, false);
+			gl.Stamp(x1+4, y1+y-6, arrow, false);
 			gl.DepthLink(this.thisId, -1);
 			gl.GhostRectangle(x1, y1+y, x1+24, y1+y+24);
 
-			archow = this.sandbox.GetResourceImage("right");
+			arrow = this.sandbox.GetResourceImage("right");
 			gl.Ink = this.IsHoverOnly ? ((this.GetHoverRegion == -2) ? 0xff00ffff : 0xffffffff) : 0xffffffff;
-			gl.Stamp(x2-24+4, y1+y-6, archow, false);
+			gl.Stamp(x2-24+4, y1+y-6, arrow, false);
 			gl.DepthLink(this.thisId, -2);
 			gl.GhostRectangle(x2-24-1, y1+y, x2-1, y1+y+24);
 
