@@ -76,37 +76,37 @@ namespace BrivoZo.Liquid
 						vsbMin = 0;
 						// Each entry takes a 256-pixel preview plus a 32-pixel label strip, with
 						// 16 pixels of top padding. 64 tile sets give 64*288+16 = 18448.
-						vsbMax = 64*(256+32)+16;
+						vsbMax = BasicView.MAX_TILESETS*(256+32)+16;
 						break;
 					case 3:		// TileMaps
 						vsbMin = 0;
-						vsbMax = 256*(256+32)+16;
+						vsbMax = BasicView.MAX_TILEMAPS*(256+32)+16;
 						break;
 					case 4:		// Fonts
 						vsbMin = 0;
-						vsbMax = 16*(256+32)+16;
+						vsbMax = BasicView.MAX_FONTS*(256+32)+16;
 						break;
 					case 5:		// Bitmaps
 						vsbMin = 0;
-						vsbMax = 1024*(256+32)+16;
+						vsbMax = BasicView.MAX_BITMAPS*(256+32)+16;
 						break;
 					case 6:		// Patterns
 						vsbMin = 0;
-						vsbMax = 64*(256+32)+16;
+						vsbMax = BasicView.MAX_PATTERNS*(256+32)+16;
 						break;
 					case 7:		// Layers
 						vsbMin = 0;
 						// Layers lists the copper, then 8 layers, then the text map, which makes
 						// 10 entries.
-						vsbMax = (1+8+1)*(256+32)+16;
+						vsbMax = (1+BasicView.MAX_LAYERS+1)*(256+32)+16;
 						break;
 					case 8:		// Sprites
 						vsbMin = 0;
-						vsbMax = 256*(256+32)+16;
+						vsbMax = BasicView.MAX_SPRITES*(256+32)+16;
 						break;
 					case 9:		// Sounds
 						vsbMin = 0;
-						vsbMax = 256*(256+32)+16;
+						vsbMax = BasicView.MAX_SOUNDS*(256+32)+16;
 						break;
 				}
 				VSB vsb = this.sandbox.ObjectFactory.NewVSB(16, vsbHeight, 0, vsbHeight, vsbMin, vsbMax, this.thisId);
@@ -531,7 +531,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=64; i++)
+			for (int i=1; i<=BasicView.MAX_TILESETS; i++)
 			{
 				// Entries whose 288-pixel slot ends above the top edge y1 are skipped without
 				// fetching their resource. The loop ends once the next slot starts below y2.
@@ -571,7 +571,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=256; i++)
+			for (int i=1; i<=BasicView.MAX_TILEMAPS; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -605,7 +605,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=16; i++)
+			for (int i=1; i<=BasicView.MAX_FONTS; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -634,7 +634,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=1024; i++)
+			for (int i=1; i<=BasicView.MAX_BITMAPS; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -668,7 +668,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=64; i++)
+			for (int i=1; i<=BasicView.MAX_PATTERNS; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -716,7 +716,7 @@ namespace BrivoZo.Liquid
 				gl.Rectangle(xx1, yy, xx2, yy+256);
 			}
 			yy += 256+32;
-			for (int i=1; i<=8; i++)
+			for (int i=1; i<=BasicView.MAX_LAYERS; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -770,7 +770,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=256; i++)
+			for (int i=1; i<=BasicView.MAX_SPRITES; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -814,7 +814,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=256; i++)
+			for (int i=1; i<=BasicView.MAX_SOUNDS; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
