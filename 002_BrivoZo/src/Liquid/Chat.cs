@@ -14,7 +14,7 @@ namespace BrivoZo.Liquid
     public class Chat : Object
     {
         protected OpenAIAPI api;
-        protected Conversation chat;
+        protected Conversation conversation;
         protected string response;
         protected string error;
         private volatile bool responded;
@@ -63,7 +63,7 @@ namespace BrivoZo.Liquid
             responded = false;
             try
             {
-                response = await chat.GetResponseFromChatbotAsync();
+                response = await conversation.GetResponseFromChatbotAsync();
                 responded = true;
             }
             catch (Exception exception)
@@ -135,13 +135,13 @@ namespace BrivoZo.Liquid
 
         /// <summary>
         /// Must be called before the Append-based methods and GetResponseFromChatbot. Until then
-        /// chat is null, and those calls end in their catch blocks with Denied.
+        /// conversation is null, and those calls end in their catch blocks with Denied.
         /// </summary>
         public void CreateConversation()
         {
             try
             {
-                chat = api.Chat.CreateConversation(null);
+                conversation = api.Chat.CreateConversation(null);
             }
             catch (Exception exception)
             {
@@ -154,7 +154,7 @@ namespace BrivoZo.Liquid
         {
             try
             {
-                chat.AppendSystemMessage(content);
+                conversation.AppendSystemMessage(content);
             }
             catch (Exception exception)
             {
@@ -167,7 +167,7 @@ namespace BrivoZo.Liquid
         {
             try
             {
-                chat.AppendUserInput(content);
+                conversation.AppendUserInput(content);
             }
             catch (Exception exception)
             {
@@ -180,7 +180,7 @@ namespace BrivoZo.Liquid
         {
             try
             {
-                chat.AppendExampleChatbotOutput(content);
+                conversation.AppendExampleChatbotOutput(content);
             }
             catch (Exception exception)
             {
@@ -223,7 +223,7 @@ namespace BrivoZo.Liquid
         {
             base.shutdown();
             api = null;
-            chat = null;
+            conversation = null;
         }
     }
 }
