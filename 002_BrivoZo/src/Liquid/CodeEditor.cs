@@ -188,8 +188,8 @@ namespace BrivoZo.Liquid
 
                 else
                 {
-                    LiquidKey _key = (LiquidKey)key;
-                    switch (_key)
+                    LiquidKey liquidKey = (LiquidKey)key;
+                    switch (liquidKey)
                     {
                         case LiquidKey.Insert:
                             code.ToggleInsertMode();
