@@ -147,8 +147,7 @@ namespace BrivoZo.Liquid
             // ones.
             if (window.ReturnValue == 1)
             {
-                var arguments = inputBox.GetInput();
-                codeArguments = arguments;
+                codeArguments = inputBox.GetInput();
             }
         }
         #endregion
