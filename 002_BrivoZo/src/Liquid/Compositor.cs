@@ -112,9 +112,9 @@ namespace BrivoZo.Liquid
 				}
 				else if (this.switcher.IsVisible)
 				{
-					SwitcherView.SwitcherNode p = switcher.SwitcherView.FindUsing(screen, null);
+					SwitcherView.SwitcherNode node = switcher.SwitcherView.FindUsing(screen, null);
 
-					if (p != null && p.Parent.Expanded)
+					if (node != null && node.Parent.Expanded)
 					{
 						this.draw[i] = true;
 					}
@@ -379,7 +379,7 @@ namespace BrivoZo.Liquid
 				this.objectPoolBitmap.Write();
 
 				ObjectPool objectPool = sandbox.ObjectPool;
-				int thisId = 0;
+				int poolId = 0;
 				int capacity = objectPool.Capacity;
 
 				// Each slot of slotSize pixels stands for one pool id, read row by row, so the
@@ -390,30 +390,30 @@ namespace BrivoZo.Liquid
 					for (int x = 0; x < 256; x += slotSize)
 					{
 						// Id 0 gets its own colour; no pool lookup is made for it.
-						if (thisId == 0)
+						if (poolId == 0)
 						{
 							this.objectPoolBitmap.Ink = BrivoZo.Sprockets.Color.Negative(BrivoZo.Sprockets.Color.Plasma);
 							// The "- 2" leaves a gap between neighbouring slots so each one stays
 							// apart from the next.
 							this.objectPoolBitmap.RectangleFill(x, y, x + slotSize - 2, y + slotSize - 2);
 						}
-						else if (thisId < capacity)
+						else if (poolId < capacity)
 						{
-							Object thisObject = sandbox.ObjectPool[thisId];
+							Object poolObject = sandbox.ObjectPool[poolId];
 
-							if (thisObject == null)
+							if (poolObject == null)
 							{
 								this.objectPoolBitmap.Ink = 0xff303030;
 							}
 							else
 							{
-								if (thisObject.IsMarked)
+								if (poolObject.IsMarked)
 								{
-									if (thisObject.IsA(LiquidClass.Process))
+									if (poolObject.IsA(LiquidClass.Process))
 									{
 										this.objectPoolBitmap.Ink = 0xff00ffff;
 									}
-									else if (thisObject.IsA(LiquidClass.GraphicElement))
+									else if (poolObject.IsA(LiquidClass.GraphicElement))
 									{
 										this.objectPoolBitmap.Ink = 0xff0080ff;
 									}
@@ -422,11 +422,11 @@ namespace BrivoZo.Liquid
 										this.objectPoolBitmap.Ink = 0xff00ff00;
 									}
 								}
-								else if (thisObject.IsA(LiquidClass.Message) || thisObject.IsA(LiquidClass.Event) || thisObject.IsA(LiquidClass.Attribute) || thisObject.IsA(LiquidClass.Stream))
+								else if (poolObject.IsA(LiquidClass.Message) || poolObject.IsA(LiquidClass.Event) || poolObject.IsA(LiquidClass.Attribute) || poolObject.IsA(LiquidClass.Stream))
 								{
 									this.objectPoolBitmap.Ink = 0xff800000;
 								}
-								else if (thisObject.LiquidClass < LiquidClass.Value)
+								else if (poolObject.LiquidClass < LiquidClass.Value)
 								{
 									this.objectPoolBitmap.Ink = 0xffff8000;
 								}
@@ -439,7 +439,7 @@ namespace BrivoZo.Liquid
 							objectPoolBitmap.RectangleFill(x, y, x + slotSize - 2, y + slotSize - 2);
 						}
 
-						thisId++;
+						poolId++;
 					}
 				}
 			}
@@ -563,11 +563,11 @@ namespace BrivoZo.Liquid
 		/// </summary>
 		private void reprioritize()
 		{
-			int n = this.PRIORITY;
+			int priority = this.PRIORITY;
 
 			foreach (WindowKit windowKit in windowKits)
 			{
-				windowKit.Priority = n++;
+				windowKit.Priority = priority++;
 			}
 		}
 
