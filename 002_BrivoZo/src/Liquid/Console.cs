@@ -68,10 +68,10 @@ namespace BrivoZo.Liquid
 
             // Cells take the space glyph's advance as width and ascender plus descender as height.
             // Example: an 8-pixel space with 12+4 gives 640x480 for 80x30.
-            int w = font.Width[(int)' '];
-            int h = font.Ascender + font.Descender;
-            int width = 80 * w;
-            int height = 30 * h;
+            int cellWidth = font.Width[(int)' '];
+            int cellHeight = font.Ascender + font.Descender;
+            int width = 80 * cellWidth;
+            int height = 30 * cellHeight;
 
             consoleView = sandbox.ObjectFactory.NewConsoleView(width, height, text, thisId);
             view = sandbox.ObjectPool.Copy(consoleView) as View;
