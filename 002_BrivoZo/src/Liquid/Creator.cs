@@ -735,8 +735,8 @@ namespace BrivoZo.Liquid
         if (message.Type == "tabClose")
         {
           // The parameters carry the pool id of the tab that asked to close.
-          int pid = Util.Int(message.Parameters);
-          TabPage tabPage = sandbox.ObjectPool[pid] as TabPage;
+          int tabPageId = Util.Int(message.Parameters);
+          TabPage tabPage = sandbox.ObjectPool[tabPageId] as TabPage;
 
           Document document = tabPage.Document;
           if (document != null && document.IsModified)
@@ -854,10 +854,10 @@ namespace BrivoZo.Liquid
 
             // The editor fills up to the divider, less the 8-pixel left margin and the 1-pixel
             // gap.
-            int w = verticalDivider.GetAttribute("x-position").CastToInt() - 8 - 1;
-            horizontalDivider.SetLength(w + 2);
-            tabControl.Resize(w, tabControl.Height);
-            textView.Resize(w, textView.Height);
+            int editorWidth = verticalDivider.GetAttribute("x-position").CastToInt() - 8 - 1;
+            horizontalDivider.SetLength(editorWidth + 2);
+            tabControl.Resize(editorWidth, tabControl.Height);
+            textView.Resize(editorWidth, textView.Height);
             solutionExplorer.Hide();
             break;
 
@@ -923,8 +923,8 @@ namespace BrivoZo.Liquid
 
             // The editors fill from below the menu bar, tool bar and 8-pixel margin down to 1
             // pixel above the divider.
-            int h = horizontalDivider.GetAttribute("y-position").CastToInt() - MenuBar.HEIGHT - Program.ToolBarHeight - 8 - 1;
-            tabControl.Resize(tabControl.Width, h);
+            int editorHeight = horizontalDivider.GetAttribute("y-position").CastToInt() - MenuBar.HEIGHT - Program.ToolBarHeight - 8 - 1;
+            tabControl.Resize(tabControl.Width, editorHeight);
             textView.Hide();
             break;
 
