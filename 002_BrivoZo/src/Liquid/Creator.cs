@@ -85,9 +85,7 @@ namespace BrivoZo.Liquid
 
       compiler = new CompilerThread();
 
-      Root root = sandbox.Root;
-
-      SubscribeEvent(root, "processRemove");
+      SubscribeEvent(sandbox.Root, "processRemove");
     }
 
     protected override void initProjectTerms()
@@ -500,8 +498,7 @@ namespace BrivoZo.Liquid
           }
         }
 
-        string published = solution.Name;
-        printLine("Published '" + published + "'");
+        printLine("Published '" + solution.Name + "'");
         lineBreak();
       }
     }
