@@ -1679,7 +1679,7 @@ namespace BrivoZo.Liquid
             int fileno = (int)args[0].Real;
 
             // File numbers 1 to 256 index Files directly, so slot 0 is never used from BASIC.
-            if (fileno < 1 || fileno > 256)
+            if (fileno < 1 || fileno > BasicInterpreter.MAX_FILES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
@@ -1704,7 +1704,7 @@ namespace BrivoZo.Liquid
             parseArguments("#", args);
 
             int fileno = (int)args[0].Real;
-            if (fileno < 1 || fileno > 256)
+            if (fileno < 1 || fileno > BasicInterpreter.MAX_FILES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
@@ -1724,7 +1724,7 @@ namespace BrivoZo.Liquid
             parseArguments("#", args);
 
             int fileno = (int)args[0].Real;
-            if (fileno < 1 || fileno > 256)
+            if (fileno < 1 || fileno > BasicInterpreter.MAX_FILES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
