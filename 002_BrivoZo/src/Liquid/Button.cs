@@ -72,8 +72,8 @@ namespace BrivoZo.Liquid
             // In display-list mode the caption is drawn by refreshDisplayList, so render's
             // RealTime branch returns early.
             UseDisplayList();
-            var spodFont = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
-            SetFont(spodFont);
+            var captionFont = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
+            SetFont(captionFont);
             
             
             this.caption = caption;
