@@ -297,9 +297,9 @@ namespace BrivoZo.Liquid
 
             // A font that is already set is kept. Otherwise Sans 15 is loaded as the default.
             if (ap == null) {
-                var spodFont = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
+                var defaultFont = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
 
-                SetFont(spodFont);
+                SetFont(defaultFont);
             }
 
             regions = new Dictionary<int, Rect>();
