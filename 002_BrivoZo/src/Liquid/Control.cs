@@ -340,12 +340,12 @@ namespace BrivoZo.Liquid
             else if (hover)
                 key = "hover:" + key;
 
-            var aColor = attribute.CastToColor();
-            var bColor = GetAttribute(key).CastToColor();
+            var currentColor = attribute.CastToColor();
+            var targetColor = GetAttribute(key).CastToColor();
 
             // If the colour already matches the target, no transition is created.
-            if (aColor != bColor) {
-                var transition = sandbox.ObjectFactory.NewTransition(bColor, 80, thisId);
+            if (currentColor != targetColor) {
+                var transition = sandbox.ObjectFactory.NewTransition(targetColor, 80, thisId);
 
                 attribute.SetTransition(transition);
                 sandbox.ObjectPool.Free(transition);
