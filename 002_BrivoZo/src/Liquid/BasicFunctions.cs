@@ -2229,8 +2229,8 @@ namespace BrivoZo.Liquid
         {
             parseArguments("##", args);
             int sprite = (int)args[0].Real;
-            int sprite2 = (int)args[1].Real;
-            return (basicInterpreter.BasicView.SpriteInside(sprite, sprite2)) ?
+            int otherSprite = (int)args[1].Real;
+            return (basicInterpreter.BasicView.SpriteInside(sprite, otherSprite)) ?
                 Value.One : Value.Zero;
         }
 
@@ -2238,8 +2238,8 @@ namespace BrivoZo.Liquid
         {
             parseArguments("##", args);
             int sprite = (int)args[0].Real;
-            int sprite2 = (int)args[1].Real;
-            return (basicInterpreter.BasicView.SpriteIntersect(sprite, sprite2)) ?
+            int otherSprite = (int)args[1].Real;
+            return (basicInterpreter.BasicView.SpriteIntersect(sprite, otherSprite)) ?
                 Value.One : Value.Zero;
         }
 
@@ -2247,8 +2247,8 @@ namespace BrivoZo.Liquid
         {
             parseArguments("##", args);
             int sprite = (int)args[0].Real;
-            int sprite2 = (int)args[1].Real;
-            return (basicInterpreter.BasicView.SpriteTouch(sprite, sprite2)) ?
+            int otherSprite = (int)args[1].Real;
+            return (basicInterpreter.BasicView.SpriteTouch(sprite, otherSprite)) ?
                 Value.One : Value.Zero;
         }
 
