@@ -900,16 +900,16 @@ namespace BrivoZo.Liquid
         public static Value Range(BasicInterpreter basicInterpreter, List<Value> args)
         {
             parseArguments("##", args);
-            int range1 = (int)args[0].Real;
-            int range2 = (int)args[1].Real;
-            if (range1 > range2)
+            int low = (int)args[0].Real;
+            int high = (int)args[1].Real;
+            if (low > high)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
 
-            // The upper bound of Next is exclusive, so the +1 makes range2 reachable. For example,
+            // The upper bound of Next is exclusive, so the +1 makes high reachable. For example,
             // RANGE(1,6) returns a value from 1 to 6.
-            return new Value(basicInterpreter.RNG.Next(range1, range2 + 1));
+            return new Value(basicInterpreter.RNG.Next(low, high + 1));
         }
 
         /// <summary>
