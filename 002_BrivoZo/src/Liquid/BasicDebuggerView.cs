@@ -76,37 +76,37 @@ namespace BrivoZo.Liquid
 						vsbMin = 0;
 						// Each entry takes a 256-pixel preview plus a 32-pixel label strip, with
 						// 16 pixels of top padding. 64 tile sets give 64*288+16 = 18448.
-						vsbMax = 64*(256+32)+16;
+						vsbMax = BasicView.MAX_TILESETS*(256+32)+16;
 						break;
 					case 3:		// TileMaps
 						vsbMin = 0;
-						vsbMax = 256*(256+32)+16;
+						vsbMax = BasicView.MAX_TILEMAPS*(256+32)+16;
 						break;
 					case 4:		// Fonts
 						vsbMin = 0;
-						vsbMax = 16*(256+32)+16;
+						vsbMax = BasicView.MAX_FONTS*(256+32)+16;
 						break;
 					case 5:		// Bitmaps
 						vsbMin = 0;
-						vsbMax = 1024*(256+32)+16;
+						vsbMax = BasicView.MAX_BITMAPS*(256+32)+16;
 						break;
 					case 6:		// Patterns
 						vsbMin = 0;
-						vsbMax = 64*(256+32)+16;
+						vsbMax = BasicView.MAX_PATTERNS*(256+32)+16;
 						break;
 					case 7:		// Layers
 						vsbMin = 0;
 						// Layers lists the copper, then 8 layers, then the text map, which makes
 						// 10 entries.
-						vsbMax = (1+8+1)*(256+32)+16;
+						vsbMax = (1+BasicView.MAX_LAYERS+1)*(256+32)+16;
 						break;
 					case 8:		// Sprites
 						vsbMin = 0;
-						vsbMax = 256*(256+32)+16;
+						vsbMax = BasicView.MAX_SPRITES*(256+32)+16;
 						break;
 					case 9:		// Sounds
 						vsbMin = 0;
-						vsbMax = 256*(256+32)+16;
+						vsbMax = BasicView.MAX_SOUNDS*(256+32)+16;
 						break;
 				}
 				VSB vsb = this.sandbox.ObjectFactory.NewVSB(16, vsbHeight, 0, vsbHeight, vsbMin, vsbMax, this.thisId);
@@ -196,14 +196,14 @@ namespace BrivoZo.Liquid
 				this.currLineNumber = lineNumber;
 				if (this.lineMappings.ContainsKey(lineNumber))
 				{
-					int cLineNumber = this.lineMappings[lineNumber];
+					int codeLineNumber = this.lineMappings[lineNumber];
 					// The cursor follows only while paused or single stepping, so a running
 					// program does not keep scrolling the listing. The highlight moves either way.
 					if (this.basicInterpreter.IsProgramPaused || this.basicInterpreter.IsProgramSingleStepping)
 					{
-						this.code.MoveCursorToLine(cLineNumber);
+						this.code.MoveCursorToLine(codeLineNumber);
 					}
-					this.code.HighlightLine = cLineNumber;
+					this.code.HighlightLine = codeLineNumber;
 				}
 				else
 				{
@@ -531,7 +531,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=64; i++)
+			for (int i=1; i<=BasicView.MAX_TILESETS; i++)
 			{
 				// Entries whose 288-pixel slot ends above the top edge y1 are skipped without
 				// fetching their resource. The loop ends once the next slot starts below y2.
@@ -571,7 +571,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=256; i++)
+			for (int i=1; i<=BasicView.MAX_TILEMAPS; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -605,7 +605,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=16; i++)
+			for (int i=1; i<=BasicView.MAX_FONTS; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -634,7 +634,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=1024; i++)
+			for (int i=1; i<=BasicView.MAX_BITMAPS; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -668,7 +668,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=64; i++)
+			for (int i=1; i<=BasicView.MAX_PATTERNS; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -716,7 +716,7 @@ namespace BrivoZo.Liquid
 				gl.Rectangle(xx1, yy, xx2, yy+256);
 			}
 			yy += 256+32;
-			for (int i=1; i<=8; i++)
+			for (int i=1; i<=BasicView.MAX_LAYERS; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -725,9 +725,9 @@ namespace BrivoZo.Liquid
 					switch (mode)
 					{
 						case BasicView.Mode.TileMap:
-							TileMapSprite tms = fatLayer.TileMapSprite;
-							TileMap tileMap = tms.TileMap;
-							this.renderTileMap(gl, xx1, yy, tileMap, tms.TX1, tms.TY1, tms.TX2, tms.TY2);
+							TileMapSprite tileMapSprite = fatLayer.TileMapSprite;
+							TileMap tileMap = tileMapSprite.TileMap;
+							this.renderTileMap(gl, xx1, yy, tileMap, tileMapSprite.TX1, tileMapSprite.TY1, tileMapSprite.TX2, tileMapSprite.TY2);
 							gl.Ink = 0xffffffff;
 							gl.Print(this.cx, yy+256+16, string.Format("Layer {0} {1} {2} ({3}x{4})", i, mode, fatLayer.TileMapId, tileMap.Columns, tileMap.Rows), HorizontalAlignment.Center, VerticalAlignment.Center);
 							break;
@@ -770,7 +770,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=256; i++)
+			for (int i=1; i<=BasicView.MAX_SPRITES; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -779,9 +779,9 @@ namespace BrivoZo.Liquid
 					switch (mode)
 					{
 						case BasicView.Mode.TileMap:
-							TileMapSprite tms = fatSprite.TileMapSprite;
-							TileMap tileMap = tms.TileMap;
-							this.renderTileMap(gl, xx, yy, tileMap, tms.TX1, tms.TY1, tms.TX2, tms.TY2);
+							TileMapSprite tileMapSprite = fatSprite.TileMapSprite;
+							TileMap tileMap = tileMapSprite.TileMap;
+							this.renderTileMap(gl, xx, yy, tileMap, tileMapSprite.TX1, tileMapSprite.TY1, tileMapSprite.TX2, tileMapSprite.TY2);
 							gl.Ink = 0xffffffff;
 							gl.Print(this.cx, yy+256+16, string.Format("Sprite {0} {1} {2} ({3}x{4})", i, mode, fatSprite.TileMapId, tileMap.Columns, tileMap.Rows), HorizontalAlignment.Center, VerticalAlignment.Center);
 							break;
@@ -814,7 +814,7 @@ namespace BrivoZo.Liquid
 			int xx = this.cx-128;
 			gl.Ink = 0xffffffff;
 			int yy = y-sy+16;
-			for (int i=1; i<=256; i++)
+			for (int i=1; i<=BasicView.MAX_SOUNDS; i++)
 			{
 				if ((yy+256+32) > y1)
 				{
@@ -859,9 +859,9 @@ namespace BrivoZo.Liquid
 							// Moves the cursor to the paused line so it is in view.
 							if (this.lineMappings.ContainsKey(currLineNumber))
 							{
-								int cLineNumber = this.lineMappings[currLineNumber];
-								this.code.MoveCursorToLine(cLineNumber);
-								this.code.HighlightLine = cLineNumber;
+								int codeLineNumber = this.lineMappings[currLineNumber];
+								this.code.MoveCursorToLine(codeLineNumber);
+								this.code.HighlightLine = codeLineNumber;
 							}
 							else
 							{
@@ -878,9 +878,9 @@ namespace BrivoZo.Liquid
 						{
 							if (this.lineMappings.ContainsKey(currLineNumber))
 							{
-								int cLineNumber = this.lineMappings[currLineNumber];
-								this.code.MoveCursorToLine(cLineNumber);
-								this.code.HighlightLine = cLineNumber;
+								int codeLineNumber = this.lineMappings[currLineNumber];
+								this.code.MoveCursorToLine(codeLineNumber);
+								this.code.HighlightLine = codeLineNumber;
 							}
 							else
 							{
@@ -1065,17 +1065,17 @@ namespace BrivoZo.Liquid
 			gl.RectangleFill(0, 0, width-1, 39);
 			gl.RectangleFill(0, height-40, width-1, height-1);
 
-			Image archow = this.sandbox.GetResourceImage("left");
+			Image arrow = this.sandbox.GetResourceImage("left");
 			// Region ids -1 to -6 are bound with DepthLink and match the cases in onMouseDown and
 			// onClicked. DepthLink(thisId, 0) afterwards keeps later drawing out of those regions.
 			gl.Ink = this.IsHoverOnly ? ((this.GetHoverRegion == -1) ? 0xff00ffff : 0xffffffff) : 0xffffffff;
-			gl.Stamp(x1+4, y1+y-6, archow, false);
+			gl.Stamp(x1+4, y1+y-6, arrow, false);
 			gl.DepthLink(this.thisId, -1);
 			gl.GhostRectangle(x1, y1+y, x1+24, y1+y+24);
 
-			archow = this.sandbox.GetResourceImage("right");
+			arrow = this.sandbox.GetResourceImage("right");
 			gl.Ink = this.IsHoverOnly ? ((this.GetHoverRegion == -2) ? 0xff00ffff : 0xffffffff) : 0xffffffff;
-			gl.Stamp(x2-24+4, y1+y-6, archow, false);
+			gl.Stamp(x2-24+4, y1+y-6, arrow, false);
 			gl.DepthLink(this.thisId, -2);
 			gl.GhostRectangle(x2-24-1, y1+y, x2-1, y1+y+24);
 

@@ -258,15 +258,14 @@ namespace BrivoZo.Liquid {
             // Id of zero is reserved as a null.
             activeTileSet = 1;
             // Index 0 is left unused so that 0 can mean "no slot". Each table holds MAX + 1
-            // entries and ids run from 1 to MAX. The literal sizes here and in the Clear* methods
-            // must stay in step with the MAX_ constants.
-            tileSets = new FatTileSet[65];
+            // entries and ids run from 1 to MAX.
+            tileSets = new FatTileSet[MAX_TILESETS + 1];
             // Slot 1 always holds the built-in set. Commands that change a set refuse slot 1, and
             // FreeTileSet starts searching at 2.
             buildTileSets();
 
             activeTileMap = 1;
-            tileMaps = new FatTileMap[257];
+            tileMaps = new FatTileMap[MAX_TILEMAPS + 1];
 
             activeFont = 1;
             fonts = new FatFont[MAX_FONTS + 1];
@@ -275,19 +274,19 @@ namespace BrivoZo.Liquid {
             bitmaps = new FatBitmap[BasicView.MAX_BITMAPS + 1];
 
             activePattern = 1;
-            patterns = new FatPattern[64 + 1];
+            patterns = new FatPattern[MAX_PATTERNS + 1];
             // buildPatterns fills the table allocated just above. resetPattern, called later,
             // reads slot 1 from it, so this must come first.
             buildPatterns();
 
             activeLayer = 1;
-            layers = new FatLayer[8 + 1];
+            layers = new FatLayer[MAX_LAYERS + 1];
 
             activeSprite = 1;
-            sprites = new FatSprite[256 + 1];
+            sprites = new FatSprite[MAX_SPRITES + 1];
 
             activeSound = 1;
-            sounds = new FatSound[256 + 1];
+            sounds = new FatSound[MAX_SOUNDS + 1];
 
             voice = sandbox.ObjectFactory.NewVoice(thisId);
 
@@ -309,8 +308,7 @@ namespace BrivoZo.Liquid {
         #region Reset Assets
 
         void resetPattern() {
-            Bitmap pattern = patterns[1].Bitmap;
-            setPattern(pattern);
+            setPattern(patterns[1].Bitmap);
         }
 
         void resetTileSet() {
@@ -321,8 +319,7 @@ namespace BrivoZo.Liquid {
         }
 
         void resetFont() {
-            Font font = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
-            setFont(font);
+            setFont(sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular));
         }
 
         #endregion Reset Assets
@@ -576,7 +573,7 @@ namespace BrivoZo.Liquid {
             clearTileSets();
             tileSets = null;
             activeTileSet = 1;
-            tileSets = new FatTileSet[65];
+            tileSets = new FatTileSet[MAX_TILESETS + 1];
             buildTileSets();
             resetTileSet();
         }
@@ -586,7 +583,7 @@ namespace BrivoZo.Liquid {
             clearTileMaps();
             tileMaps = null;
             activeTileMap = 1;
-            tileMaps = new FatTileMap[257];
+            tileMaps = new FatTileMap[MAX_TILEMAPS + 1];
         }
 
         // Font Commands.
@@ -594,7 +591,7 @@ namespace BrivoZo.Liquid {
             clearFonts();
             fonts = null;
             activeFont = 1;
-            fonts = new FatFont[17];
+            fonts = new FatFont[MAX_FONTS + 1];
             // There is no built-in font slot. resetFont reloads the default into the held font
             // only, leaving every slot empty.
             resetFont();
@@ -605,7 +602,7 @@ namespace BrivoZo.Liquid {
             clearBitmaps();
             bitmaps = null;
             activeBitmap = 1;
-            bitmaps = new FatBitmap[1025];
+            bitmaps = new FatBitmap[MAX_BITMAPS + 1];
         }
 
         // Pattern Commands.
@@ -613,7 +610,7 @@ namespace BrivoZo.Liquid {
             clearPatterns();
             patterns = null;
             activePattern = 1;
-            patterns = new FatPattern[65];
+            patterns = new FatPattern[MAX_PATTERNS + 1];
             // Brushes 1 to 32 are rebuilt, slots 33 to 64 come back blank, and the held pattern
             // returns to slot 1.
             buildPatterns();
@@ -625,7 +622,7 @@ namespace BrivoZo.Liquid {
             clearLayers();
             layers = null;
             activeLayer = 1;
-            layers = new FatLayer[9];
+            layers = new FatLayer[MAX_LAYERS + 1];
         }
 
         // Sprite Commands.
@@ -633,7 +630,7 @@ namespace BrivoZo.Liquid {
             clearSprites();
             sprites = null;
             activeSprite = 1;
-            sprites = new FatSprite[257];
+            sprites = new FatSprite[MAX_SPRITES + 1];
         }
 
         // Sound Commands.
@@ -645,7 +642,7 @@ namespace BrivoZo.Liquid {
             clearSounds();
             sounds = null;
             activeSound = 1;
-            sounds = new FatSound[257];
+            sounds = new FatSound[MAX_SOUNDS + 1];
         }
 
         public void ClearVoice() {
@@ -2040,9 +2037,9 @@ namespace BrivoZo.Liquid {
                     filter.MoveDistort(xShift, yShift);
                     break;
                 case "noise":
-                    int params1 = Util.Int(arguments[0]);
-                    int params2 = Util.Int(arguments[1]);
-                    filter.Noise(params1, params2);
+                    int amount = Util.Int(arguments[0]);
+                    int density = Util.Int(arguments[1]);
+                    filter.Noise(amount, density);
                     break;
                 case "pixels":
                     uint colorKey = Util.UInt(arguments[0]);
@@ -2086,8 +2083,8 @@ namespace BrivoZo.Liquid {
                     filter.Twirl(degrees, speed);
                     break;
                 case "wood":
-                    int filter_colorKey = Util.Int(arguments[0]);
-                    filter.Wood(filter_colorKey);
+                    int ringCount = Util.Int(arguments[0]);
+                    filter.Wood(ringCount);
                     break;
                 default:
                     throw new BasicException(BasicError.ValidModifierExpected);
@@ -2475,11 +2472,11 @@ namespace BrivoZo.Liquid {
 
         public void BitmapCopy(int bitmapId) {
             if (bitmapId < 1 || bitmapId > MAX_BITMAPS) throw new BasicException(BasicError.IllegalQuantity);
-            Bitmap srcbitmap = bitmaps[bitmapId].Bitmap;
-            if (srcbitmap == null) throw new BasicException(BasicError.NoBitmap);
+            Bitmap srcBitmap = bitmaps[bitmapId].Bitmap;
+            if (srcBitmap == null) throw new BasicException(BasicError.NoBitmap);
 
             Bitmap oldBitmap = bitmaps[activeBitmap].Bitmap;
-            Bitmap newBitmap = sandbox.ObjectFactory.NewBitmap(srcbitmap, thisId);
+            Bitmap newBitmap = sandbox.ObjectFactory.NewBitmap(srcBitmap, thisId);
             replaceBitmap(oldBitmap, newBitmap);
         }
 
@@ -2854,22 +2851,22 @@ namespace BrivoZo.Liquid {
             if (sprite.SubTexture != null) throw new BasicException(BasicError.ModifierNotForSubtextures);
             Bitmap image = sprite.Image as Bitmap;
 
-            int tmWidth = image.Width;
-            int tmHeight = image.Height;
+            int imageWidth = image.Width;
+            int imageHeight = image.Height;
             // Natural size means scale 1, no rotation, and texture coordinates reset to the whole
             // image.
-            double ox = 1.0;
-            double oy = 1.0;
+            double xSize = 1.0;
+            double ySize = 1.0;
 
 
             sprite.Move(width / 2, height / 2);
-            sprite.Scale(ox, oy);
+            sprite.Scale(xSize, ySize);
             sprite.Rotate(0.0);
-            sprite.SetTextureCoordinates(0, 0, 1, 1, tmWidth, tmHeight);
+            sprite.SetTextureCoordinates(0, 0, 1, 1, imageWidth, imageHeight);
             layers[activeLayer].XStep = 1.0;
             layers[activeLayer].YStep = 1.0;
-            layers[activeLayer].XSize = ox;
-            layers[activeLayer].YSize = oy;
+            layers[activeLayer].XSize = xSize;
+            layers[activeLayer].YSize = ySize;
         }
 
         public void LayerStretch() {
@@ -2878,21 +2875,21 @@ namespace BrivoZo.Liquid {
             if (sprite.SubTexture != null) throw new BasicException(BasicError.ModifierNotForSubtextures);
             Bitmap image = sprite.Image as Bitmap;
 
-            int tmWidth = image.Width;
-            int tmHeight = image.Height;
+            int imageWidth = image.Width;
+            int imageHeight = image.Height;
             // Each axis is scaled to the view independently; a 640 x 400 view and a 320 x 100
             // image give 2 and 4.
-            double ox = width / (double)tmWidth;
-            double oy = height / (double)tmHeight;
+            double xSize = width / (double)imageWidth;
+            double ySize = height / (double)imageHeight;
 
             sprite.Move(width / 2, height / 2);
-            sprite.Scale(ox, oy);
+            sprite.Scale(xSize, ySize);
             sprite.Rotate(0.0);
-            sprite.SetTextureCoordinates(0, 0, 1, 1, tmWidth, tmHeight);
+            sprite.SetTextureCoordinates(0, 0, 1, 1, imageWidth, imageHeight);
             layers[activeLayer].XStep = 1.0;
             layers[activeLayer].YStep = 1.0;
-            layers[activeLayer].XSize = ox;
-            layers[activeLayer].YSize = oy;
+            layers[activeLayer].XSize = xSize;
+            layers[activeLayer].YSize = ySize;
         }
 
         public void LayerFill() {
@@ -2901,24 +2898,24 @@ namespace BrivoZo.Liquid {
             if (sprite.SubTexture != null) throw new BasicException(BasicError.ModifierNotForSubtextures);
             Bitmap image = sprite.Image as Bitmap;
 
-            int tmWidth = image.Width;
-            int tmHeight = image.Height;
-            double sox = width / (double)tmWidth;
-            double soy = height / (double)tmHeight;
+            int imageWidth = image.Width;
+            int imageHeight = image.Height;
+            double ratioX = width / (double)imageWidth;
+            double ratioY = height / (double)imageHeight;
             // The larger ratio makes the image cover the view and crop the other axis; the example
             // above gives 4 on both axes.
-            double ratio = Math.Max(sox, soy);
-            double ox = ratio;
-            double oy = ratio;
+            double ratio = Math.Max(ratioX, ratioY);
+            double xSize = ratio;
+            double ySize = ratio;
 
             sprite.Move(width / 2, height / 2);
-            sprite.Scale(ox, oy);
+            sprite.Scale(xSize, ySize);
             sprite.Rotate(0.0);
-            sprite.SetTextureCoordinates(0, 0, 1, 1, tmWidth, tmHeight);
+            sprite.SetTextureCoordinates(0, 0, 1, 1, imageWidth, imageHeight);
             layers[activeLayer].XStep = 1.0;
             layers[activeLayer].YStep = 1.0;
-            layers[activeLayer].XSize = ox;
-            layers[activeLayer].YSize = oy;
+            layers[activeLayer].XSize = xSize;
+            layers[activeLayer].YSize = ySize;
         }
 
         public void LayerFit() {
@@ -2927,24 +2924,24 @@ namespace BrivoZo.Liquid {
             if (sprite.SubTexture != null) throw new BasicException(BasicError.ModifierNotForSubtextures);
             Bitmap image = sprite.Image as Bitmap;
 
-            int tmWidth = image.Width;
-            int tmHeight = image.Height;
-            double sox = width / (double)tmWidth;
-            double soy = height / (double)tmHeight;
+            int imageWidth = image.Width;
+            int imageHeight = image.Height;
+            double ratioX = width / (double)imageWidth;
+            double ratioY = height / (double)imageHeight;
             // The smaller ratio keeps the whole image visible; the example above gives 2 on both
             // axes.
-            double ratio = Math.Min(sox, soy);
-            double ox = ratio;
-            double oy = ratio;
+            double ratio = Math.Min(ratioX, ratioY);
+            double xSize = ratio;
+            double ySize = ratio;
 
             sprite.Move(width / 2, height / 2);
-            sprite.Scale(ox, oy);
+            sprite.Scale(xSize, ySize);
             sprite.Rotate(0.0);
-            sprite.SetTextureCoordinates(0, 0, 1, 1, tmWidth, tmHeight);
+            sprite.SetTextureCoordinates(0, 0, 1, 1, imageWidth, imageHeight);
             layers[activeLayer].XStep = 1.0;
             layers[activeLayer].YStep = 1.0;
-            layers[activeLayer].XSize = ox;
-            layers[activeLayer].YSize = oy;
+            layers[activeLayer].XSize = xSize;
+            layers[activeLayer].YSize = ySize;
         }
 
         public void LayerTile() {
@@ -2953,23 +2950,23 @@ namespace BrivoZo.Liquid {
             if (sprite.SubTexture != null) throw new BasicException(BasicError.ModifierNotForSubtextures);
             Bitmap image = sprite.Image as Bitmap;
 
-            int tmWidth = image.Width;
-            int tmHeight = image.Height;
+            int imageWidth = image.Width;
+            int imageHeight = image.Height;
             // Scale stays 1 and the texture repeats view size / image size times over a view-sized
             // quad. A 64 x 64 image in a 640 x 400 view repeats 10 x 6.25 times.
-            double offsetX = width / (double)tmWidth;
-            double offsetY = height / (double)tmHeight;
-            double ox = 1.0;
-            double oy = 1.0;
+            double offsetX = width / (double)imageWidth;
+            double offsetY = height / (double)imageHeight;
+            double xSize = 1.0;
+            double ySize = 1.0;
 
             sprite.Move(width / 2, height / 2);
-            sprite.Scale(ox, oy);
+            sprite.Scale(xSize, ySize);
             sprite.Rotate(0.0);
             sprite.SetTextureCoordinates(0, 0, (float)offsetX, (float)offsetY, width, height);
             layers[activeLayer].XStep = 1.0;
             layers[activeLayer].YStep = 1.0;
-            layers[activeLayer].XSize = ox;
-            layers[activeLayer].YSize = oy;
+            layers[activeLayer].XSize = xSize;
+            layers[activeLayer].YSize = ySize;
         }
 
         public void LayerXYSize(double xSize, double ySize) {
@@ -3406,32 +3403,32 @@ namespace BrivoZo.Liquid {
             return sprites[spriteId].Sprite.GetAttribute("y-position").CastToInt();
         }
 
-        public bool SpriteInside(int a, int b) {
-            if (a < 1 || a > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
-            if (b < 1 || b > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
+        public bool SpriteInside(int spriteId, int otherSpriteId) {
+            if (spriteId < 1 || spriteId > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
+            if (otherSpriteId < 1 || otherSpriteId > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
             // Both slots must be in use before the sprites are compared.
-            if (sprites[a].Mode == Mode.None || sprites[b].Mode == Mode.None) throw new BasicException(BasicError.NoSprite);
-            Sprite one = sprites[a].Sprite;
-            Sprite two = sprites[b].Sprite;
-            return one.Inside(two);
+            if (sprites[spriteId].Mode == Mode.None || sprites[otherSpriteId].Mode == Mode.None) throw new BasicException(BasicError.NoSprite);
+            Sprite sprite = sprites[spriteId].Sprite;
+            Sprite other = sprites[otherSpriteId].Sprite;
+            return sprite.Inside(other);
         }
 
-        public bool SpriteIntersect(int a, int b) {
-            if (a < 1 || a > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
-            if (b < 1 || b > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
-            if (sprites[a].Mode == Mode.None || sprites[b].Mode == Mode.None) throw new BasicException(BasicError.NoSprite);
-            Sprite one = sprites[a].Sprite;
-            Sprite two = sprites[b].Sprite;
-            return one.Intersect(two);
+        public bool SpriteIntersect(int spriteId, int otherSpriteId) {
+            if (spriteId < 1 || spriteId > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
+            if (otherSpriteId < 1 || otherSpriteId > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
+            if (sprites[spriteId].Mode == Mode.None || sprites[otherSpriteId].Mode == Mode.None) throw new BasicException(BasicError.NoSprite);
+            Sprite sprite = sprites[spriteId].Sprite;
+            Sprite other = sprites[otherSpriteId].Sprite;
+            return sprite.Intersect(other);
         }
 
-        public bool SpriteTouch(int a, int b) {
-            if (a < 1 || a > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
-            if (b < 1 || b > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
-            if (sprites[a].Mode == Mode.None || sprites[b].Mode == Mode.None) throw new BasicException(BasicError.NoSprite);
-            Sprite one = sprites[a].Sprite;
-            Sprite two = sprites[b].Sprite;
-            return one.Touch(two);
+        public bool SpriteTouch(int spriteId, int otherSpriteId) {
+            if (spriteId < 1 || spriteId > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
+            if (otherSpriteId < 1 || otherSpriteId > MAX_SPRITES) throw new BasicException(BasicError.IllegalQuantity);
+            if (sprites[spriteId].Mode == Mode.None || sprites[otherSpriteId].Mode == Mode.None) throw new BasicException(BasicError.NoSprite);
+            Sprite sprite = sprites[spriteId].Sprite;
+            Sprite other = sprites[otherSpriteId].Sprite;
+            return sprite.Touch(other);
         }
 
         public bool SpriteHover(int spriteId) {
@@ -3654,7 +3651,7 @@ namespace BrivoZo.Liquid {
             image = null;
 
             // Add cursor.
-            int halfTileheight = tileHeight / 2;
+            int halfTileHeight = tileHeight / 2;
             // The cursor rows sit in pairs, a tenth of the tile height either side of the middle.
             // A tile height of 25 gives middle 12 and offset 2, so rows 9, 10, 14 and 15. Tile
             // 0x5F is the last of the 96 tiles, the one code 127 maps to.
@@ -3662,10 +3659,10 @@ namespace BrivoZo.Liquid {
             tileSet.Palette(88, 0xffffffff);
             string line = new string('X', tileWidth);
             tileSet.ClearTile(0x5F, 0x000000000);
-            tileSet.CustomTile(0x5F, halfTileheight - offset, line);
-            tileSet.CustomTile(0x5F, halfTileheight - offset - 1, line);
-            tileSet.CustomTile(0x5F, halfTileheight + offset + 1, line);
-            tileSet.CustomTile(0x5F, halfTileheight + offset, line);
+            tileSet.CustomTile(0x5F, halfTileHeight - offset, line);
+            tileSet.CustomTile(0x5F, halfTileHeight - offset - 1, line);
+            tileSet.CustomTile(0x5F, halfTileHeight + offset + 1, line);
+            tileSet.CustomTile(0x5F, halfTileHeight + offset, line);
             tileSet.Palette(88, 0x00000000);
             // No scaling is applied here, unlike mode 0: 10 x 25 tiles in a 640 x 400 view give 64
             // x 16.

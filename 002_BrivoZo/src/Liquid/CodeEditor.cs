@@ -147,8 +147,7 @@ namespace BrivoZo.Liquid
             // ones.
             if (window.ReturnValue == 1)
             {
-                var arguments = inputBox.GetInput();
-                codeArguments = arguments;
+                codeArguments = inputBox.GetInput();
             }
         }
         #endregion
@@ -188,8 +187,8 @@ namespace BrivoZo.Liquid
 
                 else
                 {
-                    LiquidKey _key = (LiquidKey)key;
-                    switch (_key)
+                    LiquidKey liquidKey = (LiquidKey)key;
+                    switch (liquidKey)
                     {
                         case LiquidKey.Insert:
                             code.ToggleInsertMode();
