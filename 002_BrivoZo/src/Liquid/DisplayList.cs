@@ -29,9 +29,9 @@ namespace BrivoZo.Liquid
 
 		protected float a;
 
-		protected List<float> list1;
+		protected List<float> plainVertices;
 
-		protected List<float> list2;
+		protected List<float> texturedVertices;
 
 		protected List<DrawInstruction> drawInstructions;
 
@@ -109,8 +109,8 @@ namespace BrivoZo.Liquid
 			g = 1f;
 			b = 1f;
 			a = 1f;
-			list1 = new List<float>();
-			list2 = new List<float>();
+			plainVertices = new List<float>();
+			texturedVertices = new List<float>();
 			drawInstructions = new List<DrawInstruction>();
 			data1 = null;
 			data2 = null;
@@ -132,13 +132,13 @@ namespace BrivoZo.Liquid
 			// independent arrays. Both vertex lists are stored together because one instruction
 			// list indexes into both.
 			List<DrawInstruction> drawInstructions = Extensions.Clone(this.drawInstructions);
-			float[] data1 = list1.ToArray();
-			float[] data2 = list2.ToArray();
+			float[] data1 = plainVertices.ToArray();
+			float[] data2 = texturedVertices.ToArray();
 			nestedDrawInstructions.Add(drawInstructions);
 			nestedData1.Add(data1);
 			nestedData2.Add(data2);
-			list1.Clear();
-			list2.Clear();
+			plainVertices.Clear();
+			texturedVertices.Clear();
 			this.drawInstructions.Clear();
 			// A stale Compile() result would pair old arrays with the new empty instruction list,
 			// so Compile() must run again before the current chunk draws.
@@ -198,34 +198,34 @@ namespace BrivoZo.Liquid
 
 		private void addPosColor(float x, float y)
 		{
-			// Every vertex is 8 floats: x, y, r, g, b, a, u, v. Untextured vertices go to list1
-			// with u and v left at 0, so both lists share one stride and Index = Count / 8 is a
-			// vertex number.
-			list1.Add(x);
-			list1.Add(y);
-			list1.Add(r);
-			list1.Add(g);
-			list1.Add(b);
-			list1.Add(a);
-			list1.Add(0f);
-			list1.Add(0f);
+			// Every vertex is 8 floats: x, y, r, g, b, a, u, v. Untextured vertices go to
+			// plainVertices with u and v left at 0, so both lists share one stride and
+			// Index = Count / 8 is a vertex number.
+			plainVertices.Add(x);
+			plainVertices.Add(y);
+			plainVertices.Add(r);
+			plainVertices.Add(g);
+			plainVertices.Add(b);
+			plainVertices.Add(a);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
 		}
 
 		private void addPosColorTexCoord(float x, float y, float u, float v)
 		{
-			list2.Add(x);
-			list2.Add(y);
-			list2.Add(r);
-			list2.Add(g);
-			list2.Add(b);
-			list2.Add(a);
-			list2.Add(u);
-			list2.Add(v);
+			texturedVertices.Add(x);
+			texturedVertices.Add(y);
+			texturedVertices.Add(r);
+			texturedVertices.Add(g);
+			texturedVertices.Add(b);
+			texturedVertices.Add(a);
+			texturedVertices.Add(u);
+			texturedVertices.Add(v);
 		}
 
 		private void ghostRectangle(int x1, int y1, int x2, int y2)
 		{
-			if (list1.Count + 8 >= STACK_LIMIT)
+			if (plainVertices.Count + 8 >= STACK_LIMIT)
 				nest();
 			// Count stays 0. The 8-float slot at Index holds the corners x1, y1, x2, y2 instead of
 			// a position and colour.
@@ -233,20 +233,20 @@ namespace BrivoZo.Liquid
 			{
 				Tool = Tool.GhostRectangle,
 				PrimitiveType = PrimitiveType.Points,
-				Index = list1.Count / 8,
+				Index = plainVertices.Count / 8,
 				Count = 0,
 				IsTextureMapped = false,
 				Handle = 0
 			};
 			drawInstructions.Add(drawInstruction);
-			list1.Add(x1);
-			list1.Add(y1);
-			list1.Add(x2);
-			list1.Add(y2);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
+			plainVertices.Add(x1);
+			plainVertices.Add(y1);
+			plainVertices.Add(x2);
+			plainVertices.Add(y2);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
 		}
 
 		private void sprite(int x, int y, GLTexture texture,
@@ -255,7 +255,7 @@ namespace BrivoZo.Liquid
 		{
 			// The chunk is split before the merge check. nest() empties drawInstructions, so the
 			// new vertices can never be added to an instruction from the previous chunk.
-			if (list2.Count + 48 >= STACK_LIMIT)
+			if (texturedVertices.Count + 48 >= STACK_LIMIT)
 				nest();
 			int handle = texture.Handle;
 			int numDrawInstructions = drawInstructions.Count;
@@ -274,7 +274,7 @@ namespace BrivoZo.Liquid
 				{
 					Tool = Tool.Sprite,
 					PrimitiveType = PrimitiveType.Triangles,
-					Index = list2.Count / 8,
+					Index = texturedVertices.Count / 8,
 					Count = 6,
 					IsTextureMapped = true,
 					Handle = handle
@@ -300,7 +300,7 @@ namespace BrivoZo.Liquid
 
 		private void tile(int x, int y, GLTileSet tileSet, int index)
 		{
-			if (list2.Count + 48 >= STACK_LIMIT)
+			if (texturedVertices.Count + 48 >= STACK_LIMIT)
 				nest();
 			int handle = tileSet.Texture.Handle;
 			int numDrawInstructions = drawInstructions.Count;
@@ -316,7 +316,7 @@ namespace BrivoZo.Liquid
 				{
 					Tool = Tool.Tile,
 					PrimitiveType = PrimitiveType.Triangles,
-					Index = list2.Count / 8,
+					Index = texturedVertices.Count / 8,
 					Count = 6,
 					IsTextureMapped = true,
 					Handle = handle
@@ -342,7 +342,7 @@ namespace BrivoZo.Liquid
 
 		private void tiles(int x, int y, GLTileSet tileSet, string tiles)
 		{
-			if (list2.Count + tiles.Length * 6 * 8 >= STACK_LIMIT)
+			if (texturedVertices.Count + tiles.Length * 6 * 8 >= STACK_LIMIT)
 				nest();
 			int handle = tileSet.Texture.Handle;
 			int numDrawInstructions = drawInstructions.Count;
@@ -358,7 +358,7 @@ namespace BrivoZo.Liquid
 				{
 					Tool = Tool.Tile,
 					PrimitiveType = PrimitiveType.Triangles,
-					Index = list2.Count / 8,
+					Index = texturedVertices.Count / 8,
 					Count = tiles.Length * 6,
 					IsTextureMapped = true,
 					Handle = handle
@@ -389,7 +389,7 @@ namespace BrivoZo.Liquid
 
 		private void print(int x, int y, GLFont font, string text)
 		{
-			if (list2.Count + text.Length * 6 * 8 >= STACK_LIMIT)
+			if (texturedVertices.Count + text.Length * 6 * 8 >= STACK_LIMIT)
 				nest();
 			int handle = font.Texture.Handle;
 			int numDrawInstructions = drawInstructions.Count;
@@ -405,7 +405,7 @@ namespace BrivoZo.Liquid
 				{
 					Tool = Tool.Text,
 					PrimitiveType = PrimitiveType.Triangles,
-					Index = list2.Count / 8,
+					Index = texturedVertices.Count / 8,
 					Count = text.Length * 6,
 					IsTextureMapped = true,
 					Handle = handle
@@ -438,56 +438,56 @@ namespace BrivoZo.Liquid
 
 		private void depthLink(int id, int region = 0)
 		{
-			if (list1.Count + 8 >= STACK_LIMIT)
+			if (plainVertices.Count + 8 >= STACK_LIMIT)
 				nest();
 			DrawInstruction drawInstruction = new DrawInstruction()
 			{
 				Tool = Tool.DepthLink,
 				PrimitiveType = PrimitiveType.Points,
-				Index = list1.Count / 8,
+				Index = plainVertices.Count / 8,
 				Count = 0,
 				IsTextureMapped = false,
 				Handle = 0,
 			};
 			drawInstructions.Add(drawInstruction);
-			list1.Add(id);
-			list1.Add(region);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
+			plainVertices.Add(id);
+			plainVertices.Add(region);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
 		}
 
 		private void depthRegion(int region = 0)
 		{
-			if (list1.Count + 8 >= STACK_LIMIT)
+			if (plainVertices.Count + 8 >= STACK_LIMIT)
 				nest();
 			DrawInstruction drawInstruction = new DrawInstruction()
 			{
 				Tool = Tool.DepthRegion,
 				PrimitiveType = PrimitiveType.Points,
-				Index = list1.Count / 8,
+				Index = plainVertices.Count / 8,
 				Count = 0,
 				IsTextureMapped = false,
 				Handle = 0,
 			};
 			drawInstructions.Add(drawInstruction);
-			list1.Add(region);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
+			plainVertices.Add(region);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
 		}
 
 		private void clipBegin(int x1, int y1, int x2, int y2, uint color,
 			int id, int region = 0)
 		{
-			if (list2.Count + 16 >= STACK_LIMIT)
+			if (texturedVertices.Count + 16 >= STACK_LIMIT)
 				nest();
 			// This marker takes two slots (16 floats): corners and colour first, then id and
 			// region.
@@ -495,7 +495,7 @@ namespace BrivoZo.Liquid
 			{
 				Tool = Tool.ClipBegin,
 				PrimitiveType = PrimitiveType.Points,
-				Index = list1.Count / 8,
+				Index = plainVertices.Count / 8,
 				Count = 0,
 				IsTextureMapped = false,
 				Handle = 0
@@ -506,22 +506,22 @@ namespace BrivoZo.Liquid
 			uint g = (color >> 8) & 0xFF;
 			uint b = (color >> 16) & 0xFF;
 			uint a = color >> 24;
-			list1.Add(x1);
-			list1.Add(y1);
-			list1.Add(x2);
-			list1.Add(y2);
-			list1.Add((float)r / 255f);
-			list1.Add((float)g / 255f);
-			list1.Add((float)b / 255f);
-			list1.Add((float)a / 255f);
-			list1.Add((float)id);
-			list1.Add((float)region);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
-			list1.Add(0f);
+			plainVertices.Add(x1);
+			plainVertices.Add(y1);
+			plainVertices.Add(x2);
+			plainVertices.Add(y2);
+			plainVertices.Add((float)r / 255f);
+			plainVertices.Add((float)g / 255f);
+			plainVertices.Add((float)b / 255f);
+			plainVertices.Add((float)a / 255f);
+			plainVertices.Add((float)id);
+			plainVertices.Add((float)region);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
+			plainVertices.Add(0f);
 		}
 
 		private void clipEnd()
@@ -530,7 +530,7 @@ namespace BrivoZo.Liquid
 			{
 				Tool = Tool.ClipEnd,
 				PrimitiveType = PrimitiveType.Quads,
-				Index = list1.Count / 8,
+				Index = plainVertices.Count / 8,
 				Count = 0,
 				IsTextureMapped = false,
 				Handle = 0
@@ -548,8 +548,8 @@ namespace BrivoZo.Liquid
 			g = 1f;
 			b = 1f;
 			a = 1f;
-			list1.Clear();
-			list2.Clear();
+			plainVertices.Clear();
+			texturedVertices.Clear();
 			drawInstructions.Clear();
 			data1 = null;
 			data2 = null;
@@ -563,7 +563,7 @@ namespace BrivoZo.Liquid
 
 		public void Plot(int x, int y)
 		{
-			if (list1.Count + 8 >= STACK_LIMIT)
+			if (plainVertices.Count + 8 >= STACK_LIMIT)
 				nest();
 			int numDrawInstructions = drawInstructions.Count;
 			if (numDrawInstructions > 0 &&
@@ -577,7 +577,7 @@ namespace BrivoZo.Liquid
 				{
 					Tool = Tool.Point,
 					PrimitiveType = PrimitiveType.Points,
-					Index = list1.Count / 8,
+					Index = plainVertices.Count / 8,
 					Count = 1,
 					IsTextureMapped = false,
 					Handle = 0
@@ -589,7 +589,7 @@ namespace BrivoZo.Liquid
 
 		public void Line(int x1, int y1, int x2, int y2)
 		{
-			if (list1.Count + 16 >= STACK_LIMIT)
+			if (plainVertices.Count + 16 >= STACK_LIMIT)
 				nest();
 			int numDrawInstructions = drawInstructions.Count;
 			if (numDrawInstructions > 0 &&
@@ -603,7 +603,7 @@ namespace BrivoZo.Liquid
 				{
 					Tool = Tool.Line,
 					PrimitiveType = PrimitiveType.Lines,
-					Index = list1.Count / 8,
+					Index = plainVertices.Count / 8,
 					Count = 2,
 					IsTextureMapped = false,
 					Handle = 0
@@ -616,13 +616,13 @@ namespace BrivoZo.Liquid
 
 		public void Triangle(int x1, int y1, int x2, int y2, int x3, int y3)
 		{
-			if (list1.Count + 24 >= STACK_LIMIT)
+			if (plainVertices.Count + 24 >= STACK_LIMIT)
 				nest();
 			DrawInstruction drawInstruction = new DrawInstruction()
 			{
 				Tool = Tool.Triangle,
 				PrimitiveType = PrimitiveType.LineLoop,
-				Index = list1.Count / 8,
+				Index = plainVertices.Count / 8,
 				Count = 3,
 				IsTextureMapped = false,
 				Handle = 0
@@ -635,7 +635,7 @@ namespace BrivoZo.Liquid
 
 		public void TriangleFill(int x1, int y1, int x2, int y2, int x3, int y3)
 		{
-			if (list1.Count + 24 >= STACK_LIMIT)
+			if (plainVertices.Count + 24 >= STACK_LIMIT)
 				nest();
 			int numDrawInstructions = drawInstructions.Count;
 			if (numDrawInstructions > 0 &&
@@ -649,7 +649,7 @@ namespace BrivoZo.Liquid
 				{
 					Tool = Tool.TriangleFill,
 					PrimitiveType = PrimitiveType.Triangles,
-					Index = list1.Count / 8,
+					Index = plainVertices.Count / 8,
 					Count = 3,
 					IsTextureMapped = false,
 					Handle = 0
@@ -663,13 +663,13 @@ namespace BrivoZo.Liquid
 
 		public void Rectangle(int x1, int y1, int x2, int y2)
 		{
-			if (list1.Count + 32 >= STACK_LIMIT)
+			if (plainVertices.Count + 32 >= STACK_LIMIT)
 				nest();
 			DrawInstruction drawInstruction = new DrawInstruction()
 			{
 				Tool = Tool.Rectangle,
 				PrimitiveType = PrimitiveType.LineLoop,
-				Index = list1.Count / 8,
+				Index = plainVertices.Count / 8,
 				Count = 4,
 				IsTextureMapped = false,
 				Handle = 0
@@ -683,7 +683,7 @@ namespace BrivoZo.Liquid
 
 		public void RectangleFill(int x1, int y1, int x2, int y2)
 		{
-			if (list1.Count + 48 >= STACK_LIMIT)
+			if (plainVertices.Count + 48 >= STACK_LIMIT)
 				nest();
 			int numDrawInstructions = drawInstructions.Count;
 			if (numDrawInstructions > 0 &&
@@ -697,7 +697,7 @@ namespace BrivoZo.Liquid
 				{
 					Tool = Tool.RectangleFill,
 					PrimitiveType = PrimitiveType.Triangles,
-					Index = list1.Count / 8,
+					Index = plainVertices.Count / 8,
 					Count = 6,
 					IsTextureMapped = false,
 					Handle = 0
@@ -737,12 +737,12 @@ namespace BrivoZo.Liquid
 
 		public void Ellipse(int cx, int cy, int xRadius, int yRadius)
 		{
-			if (list1.Count + 72 * 8 >= STACK_LIMIT)
+			if (plainVertices.Count + 72 * 8 >= STACK_LIMIT)
 				nest();
 			DrawInstruction drawInstruction = new DrawInstruction();
 			drawInstruction.Tool = Tool.Ellipse;
 			drawInstruction.PrimitiveType = PrimitiveType.LineLoop;
-			drawInstruction.Index = list1.Count / 8;
+			drawInstruction.Index = plainVertices.Count / 8;
 			drawInstruction.Count = 72;
 			drawInstruction.IsTextureMapped = false;
 			drawInstruction.Handle = 0;
@@ -760,12 +760,12 @@ namespace BrivoZo.Liquid
 
 		public void EllipseFill(int cx, int cy, int xRadius, int yRadius)
 		{
-			if (list1.Count + 74 * 8 >= STACK_LIMIT)
+			if (plainVertices.Count + 74 * 8 >= STACK_LIMIT)
 				nest();
 			DrawInstruction drawInstruction = new DrawInstruction();
 			drawInstruction.Tool = Tool.EllipseFill;
 			drawInstruction.PrimitiveType = PrimitiveType.TriangleFan;
-			drawInstruction.Index = list1.Count / 8;
+			drawInstruction.Index = plainVertices.Count / 8;
 			// Centre vertex plus 73 rim points. i runs 0..72 inclusive so the last rim point
 			// repeats the first and the fan closes.
 			drawInstruction.Count = 74;
@@ -785,12 +785,12 @@ namespace BrivoZo.Liquid
 		public void BezierCurve(
 			int x0, int y0, int x1, int y1, int x2, int y2, int x3, int y3)
 		{
-			if (list1.Count + 32 * 8 >= STACK_LIMIT)
+			if (plainVertices.Count + 32 * 8 >= STACK_LIMIT)
 				nest();
 			DrawInstruction drawInstruction = new DrawInstruction();
 			drawInstruction.Tool = Tool.BezierCurve;
 			drawInstruction.PrimitiveType = PrimitiveType.LineStrip;
-			drawInstruction.Index = list1.Count / 8;
+			drawInstruction.Index = plainVertices.Count / 8;
 			drawInstruction.Count = 32;
 			drawInstruction.IsTextureMapped = false;
 			drawInstruction.Handle = 0;
@@ -975,8 +975,8 @@ namespace BrivoZo.Liquid
 		{
 			// Snapshot of the current chunk. Later additions are not drawn until Compile() runs
 			// again. Earlier chunks were already stored as arrays by nest().
-			data1 = list1.ToArray();
-			data2 = list2.ToArray();
+			data1 = plainVertices.ToArray();
+			data2 = texturedVertices.ToArray();
 		}
 
 		public void DrawList()
@@ -1006,8 +1006,8 @@ namespace BrivoZo.Liquid
 			clearTileSets();
 			clearFonts();
 			base.shutdown();
-			list1 = null;
-			list2 = null;
+			plainVertices = null;
+			texturedVertices = null;
 			drawInstructions = null;
 			data1 = null;
 			data2 = null;

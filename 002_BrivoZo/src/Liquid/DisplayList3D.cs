@@ -7,14 +7,15 @@ namespace BrivoZo.Liquid
 {
     /// <summary>
     /// Batches vertices for drawing. Each vertex takes 10 floats: x, y, z, w (always 1), r, g, b,
-    /// a, u, v. Untextured vertices go to list1 and textured ones to list2. Draw instructions
-    /// record runs of vertices that share a primitive type and a texture handle.
+    /// a, u, v. Untextured vertices go to plainVertices and textured ones to texturedVertices.
+    /// Draw instructions record runs of vertices that share a primitive type and a texture
+    /// handle.
     /// </summary>
     public class DisplayList3D : Object
     {
         /// <summary>
-        /// A limit in floats, so 655360 / 10 = 65536 vertices. Only list1's count is checked
-        /// against it.
+        /// A limit in floats, so 655360 / 10 = 65536 vertices. Only the count of plainVertices is
+        /// checked against it.
         /// </summary>
         private const int STACK_LIMIT = 655360;
 
@@ -36,8 +37,8 @@ namespace BrivoZo.Liquid
 
         protected int handle;
 
-        protected List<float> list1;
-        protected List<float> list2;
+        protected List<float> plainVertices;
+        protected List<float> texturedVertices;
 
         protected List<DrawInstruction> drawInstructions;
 
@@ -85,8 +86,8 @@ namespace BrivoZo.Liquid
 
             handle = 0;
 
-            list1 = new List<float>();
-            list2 = new List<float>();
+            plainVertices = new List<float>();
+            texturedVertices = new List<float>();
 
             drawInstructions = new List<DrawInstruction>();
 
@@ -112,15 +113,15 @@ namespace BrivoZo.Liquid
             End();
 
             List<DrawInstruction> tmpDrawInstructions = drawInstructions.Clone<DrawInstruction>();
-            float[] tmpData1 = list1.ToArray();
-            float[] tmpData2 = list2.ToArray();
+            float[] tmpData1 = plainVertices.ToArray();
+            float[] tmpData2 = texturedVertices.ToArray();
 
             nestedDrawInstructions.Add(tmpDrawInstructions);
             nestedData1.Add(tmpData1);
             nestedData2.Add(tmpData2);
 
-            list1.Clear();
-            list2.Clear();
+            plainVertices.Clear();
+            texturedVertices.Clear();
 
             drawInstructions.Clear();
 
@@ -154,34 +155,34 @@ namespace BrivoZo.Liquid
         /// </summary>
         private void addPosColor(float x, float y, float z)
         {
-            list1.Add(x);
-            list1.Add(y);
-            list1.Add(z);
-            list1.Add(1f);
+            plainVertices.Add(x);
+            plainVertices.Add(y);
+            plainVertices.Add(z);
+            plainVertices.Add(1f);
 
-            list1.Add(r);
-            list1.Add(g);
-            list1.Add(b);
-            list1.Add(a);
+            plainVertices.Add(r);
+            plainVertices.Add(g);
+            plainVertices.Add(b);
+            plainVertices.Add(a);
 
-            list1.Add(0f);
-            list1.Add(0f);
+            plainVertices.Add(0f);
+            plainVertices.Add(0f);
         }
 
         private void addPosColorTexCoord(float x, float y, float z, float u, float v)
         {
-            list2.Add(x);
-            list2.Add(y);
-            list2.Add(z);
-            list2.Add(1f);
+            texturedVertices.Add(x);
+            texturedVertices.Add(y);
+            texturedVertices.Add(z);
+            texturedVertices.Add(1f);
 
-            list2.Add(r);
-            list2.Add(g);
-            list2.Add(b);
-            list2.Add(a);
+            texturedVertices.Add(r);
+            texturedVertices.Add(g);
+            texturedVertices.Add(b);
+            texturedVertices.Add(a);
 
-            list2.Add(u);
-            list2.Add(v);
+            texturedVertices.Add(u);
+            texturedVertices.Add(v);
         }
 
         public void Clear()
@@ -192,8 +193,8 @@ namespace BrivoZo.Liquid
 
             a = 1f;
 
-            list1.Clear();
-            list2.Clear();
+            plainVertices.Clear();
+            texturedVertices.Clear();
 
             drawInstructions.Clear();
 
@@ -210,16 +211,16 @@ namespace BrivoZo.Liquid
         public void Begin(PrimitiveType mode)
         {
             this.mode = mode;
-            // A vertex index, not a float index: 30 floats in list1 gives index 3. It is taken
-            // from the list the vertices go to.
-            index = (isTextureMapped ? list2.Count : list1.Count) / 10;
+            // A vertex index, not a float index: 30 floats in plainVertices gives index 3. It is
+            // taken from the list the vertices go to.
+            index = (isTextureMapped ? texturedVertices.Count : plainVertices.Count) / 10;
         }
 
         public void Vertex(float x, float y, float z)
         {
             // Checked before appending, so a vertex never straddles a nested batch and the current
             // batch.
-            if (list1.Count + 10 >= STACK_LIMIT)
+            if (plainVertices.Count + 10 >= STACK_LIMIT)
             {
                 nest();
             }
@@ -326,8 +327,8 @@ namespace BrivoZo.Liquid
         /// </summary>
         public void Compile()
         {
-            data1 = list1.ToArray();
-            data2 = list2.ToArray();
+            data1 = plainVertices.ToArray();
+            data2 = texturedVertices.ToArray();
         }
 
         public void DrawList()
@@ -358,8 +359,8 @@ namespace BrivoZo.Liquid
 
             base.shutdown();
 
-            list1 = null;
-            list2 = null;
+            plainVertices = null;
+            texturedVertices = null;
 
             drawInstructions = null;
 
