@@ -70,10 +70,10 @@ namespace BrivoZo.Liquid
 
             // Only these codes are measured. Any other character is missing from isAvailable and
             // counts as width 0.
-            int range1 = 32;
-            int range2 = 127;
+            int firstCode = 32;
+            int lastCode = 127;
 
-            glFont = Sprockets.Graphics.ResourceManager.LoadFont(fullPath, fontSize, range1, range2);
+            glFont = Sprockets.Graphics.ResourceManager.LoadFont(fullPath, fontSize, firstCode, lastCode);
             isLoaded = true;
 
             this.path = fullPath;
@@ -94,12 +94,12 @@ namespace BrivoZo.Liquid
 
             height = 0;
 
-            for (int i = range1; i <= range2; i++) isAvailable[i] = true;
+            for (int i = firstCode; i <= lastCode; i++) isAvailable[i] = true;
 
             int minWidth = int.MaxValue;
             int maxWidth = int.MinValue;
 
-            for (int i = range1; i <= range2; i++)
+            for (int i = firstCode; i <= lastCode; i++)
             {
                 int w = glFont.Characters[i].Advance;
                 width[i] = w;
@@ -117,7 +117,7 @@ namespace BrivoZo.Liquid
 
             // ascender is the tallest glyph bitmap. descender is the largest bitmap height minus
             // the bearing Y.
-            for (int i = range1; i <= range2; i++)
+            for (int i = firstCode; i <= lastCode; i++)
             {
                 int characterAscender = glFont.Characters[i].Texture.Height;
                 if (characterAscender > ascender) ascender = characterAscender;
@@ -237,7 +237,7 @@ namespace BrivoZo.Liquid
                 return "";
             }
 
-            StringBuilder text2 = new StringBuilder();
+            StringBuilder trimmed = new StringBuilder();
 
             int width = 0;
 
@@ -247,28 +247,28 @@ namespace BrivoZo.Liquid
                 {
                     if (width + this.width[ch] + ellipsisWidth >= maxWidth)
                     {
-                        int length = text2.Length;
+                        int length = trimmed.Length;
                         if (length > 0)
                         {
                             // The last kept character becomes the first dot, so a trimmed result
                             // always ends in exactly three dots.
-                            text2[length - 1] = '.';
-                            text2.Append("..");
+                            trimmed[length - 1] = '.';
+                            trimmed.Append("..");
                         }
-                        else text2.Append("...");
+                        else trimmed.Append("...");
 
                         break;
                     }
                     else
                     {
-                        text2.Append((char)ch);
+                        trimmed.Append((char)ch);
                     }
 
                     width += this.width[ch];
                 }
             }
 
-            return text2.ToString();
+            return trimmed.ToString();
         }
 
         /// <summary>
@@ -283,7 +283,7 @@ namespace BrivoZo.Liquid
                 return "";
             }
 
-            StringBuilder text2 = new StringBuilder();
+            StringBuilder trimmed = new StringBuilder();
 
             int width = 0;
 
@@ -293,25 +293,25 @@ namespace BrivoZo.Liquid
                 {
                     if (width + this.width[ch] + ellipsisWidth >= maxWidth)
                     {
-                        if (text2.Length > 0)
+                        if (trimmed.Length > 0)
                         {
-                            text2[0] = '.';
-                            text2.Insert(0, "..");
+                            trimmed[0] = '.';
+                            trimmed.Insert(0, "..");
                         }
-                        else text2.Insert(0, "...");
+                        else trimmed.Insert(0, "...");
 
                         break;
                     }
                     else
                     {
-                        text2.Insert(0, (char)ch);
+                        trimmed.Insert(0, (char)ch);
                     }
 
                     width += this.width[ch];
                 }
             }
 
-            return text2.ToString();
+            return trimmed.ToString();
         }
 
         /// <summary>
