@@ -10,8 +10,8 @@ namespace BrivoZo.Liquid
 	public class FindBox: Window
 	{
 		protected TextField   textField;
-		protected Button      button1;
-		protected Button      button2;
+		protected Button      findNextButton;
+		protected Button      cancelButton;
 
 		protected Form        form;
 
@@ -34,16 +34,16 @@ namespace BrivoZo.Liquid
 		/// </summary>
 		public void Constructor(string defaultText)
 		{
-			this.textField   = null;
-			this.button1     = null;
-			this.button2     = null;
+			this.textField      = null;
+			this.findNextButton = null;
+			this.cancelButton   = null;
 			
 			this.form = createForm(defaultText);
 
-			WindowKitBitFlag flags1 = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
-			WindowBitFlag    flags2 = WindowBitFlag.ThreeD | WindowBitFlag.Caption;
+			WindowKitBitFlag windowKitFlags = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
+			WindowBitFlag    windowFlags = WindowBitFlag.ThreeD | WindowBitFlag.Caption;
 
-			base.Constructor("Find", form, flags1, flags2, false);
+			base.Constructor("Find", form, windowKitFlags, windowFlags, false);
 			sandbox.Focus = textField;
 		}
 		
@@ -70,14 +70,14 @@ namespace BrivoZo.Liquid
 			textField.Move(windowWidth / 2, 65);
 			textField.SetBackgroundColor(0xF0F0F0F0);
 			
-			button1 = form.AddButton(75, 30, "Find Next");
-			button2 = form.AddButton(75, 30, "Cancel");
+			findNextButton = form.AddButton(75, 30, "Find Next");
+			cancelButton = form.AddButton(75, 30, "Cancel");
 
 			// Button x values act as centres: two 75-wide buttons 90 apart leave a 15 gap.
-			button1.Move(windowWidth / 2 - 45, 120);
-			button2.Move(windowWidth / 2 + 45, 120);
+			findNextButton.Move(windowWidth / 2 - 45, 120);
+			cancelButton.Move(windowWidth / 2 + 45, 120);
 
-			button1.SetBorderColor(0xFF000000);
+			findNextButton.SetBorderColor(0xFF000000);
 
 			return form;
 		}
@@ -105,10 +105,10 @@ namespace BrivoZo.Liquid
 		{
 			if(to == form)
 			{
-				if(from == button1)
+				if(from == findNextButton)
 					actionValue = 1;
 
-				if(from == button2)
+				if(from == cancelButton)
 					Close(2);
 
 				return;
@@ -122,11 +122,11 @@ namespace BrivoZo.Liquid
 			sandbox.ObjectPool.Free(textField);
 			textField = null;
 
-			sandbox.ObjectPool.Free(button1);
-			button1 = null;
+			sandbox.ObjectPool.Free(findNextButton);
+			findNextButton = null;
 			
-			sandbox.ObjectPool.Free(button2);
-			button2 = null;
+			sandbox.ObjectPool.Free(cancelButton);
+			cancelButton = null;
 			
 			sandbox.ObjectPool.Free(form);
 			form = null;

@@ -10,8 +10,8 @@ namespace BrivoZo.Liquid
 	public class InputBox: Window
 	{
 		protected TextField   textField;
-		protected Button      button1;
-		protected Button      button2;
+		protected Button      okButton;
+		protected Button      cancelButton;
 
 		protected Form        form;
 
@@ -31,16 +31,16 @@ namespace BrivoZo.Liquid
 
 		public void Constructor(string caption, string title, string defaultText)
 		{
-			this.textField   = null;
-			this.button1     = null;
-			this.button2     = null;
+			this.textField    = null;
+			this.okButton     = null;
+			this.cancelButton = null;
 
 			this.form = createForm(caption, defaultText);
 
-			WindowKitBitFlag flags1 = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
-			WindowBitFlag    flags2 = WindowBitFlag.ThreeD | WindowBitFlag.Caption;
+			WindowKitBitFlag windowKitFlags = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
+			WindowBitFlag    windowFlags = WindowBitFlag.ThreeD | WindowBitFlag.Caption;
 
-			base.Constructor(title, form, flags1, flags2, false);
+			base.Constructor(title, form, windowKitFlags, windowFlags, false);
 			// Focus is given to the text field once the window has been built.
 			sandbox.Focus = textField;
 		}
@@ -74,13 +74,13 @@ namespace BrivoZo.Liquid
 			textField.Move(windowWidth / 2, 80);
 			textField.SetBackgroundColor(0xF0F0F0F0);
 			
-			button1 = form.AddButton(75, 30, "Ok");
-			button2 = form.AddButton(75, 30, "Cancel");
+			okButton = form.AddButton(75, 30, "Ok");
+			cancelButton = form.AddButton(75, 30, "Cancel");
 
-			button1.Move(windowWidth / 2 - 45, 135);
-			button2.Move(windowWidth / 2 + 45, 135);
+			okButton.Move(windowWidth / 2 - 45, 135);
+			cancelButton.Move(windowWidth / 2 + 45, 135);
 
-			button1.SetBorderColor(0xFF000000);
+			okButton.SetBorderColor(0xFF000000);
 
 			return form;
 		}
@@ -107,13 +107,13 @@ namespace BrivoZo.Liquid
 		{
 			if(to == form)
 			{
-				if(from == button1)
+				if(from == okButton)
 				{
 					EchoMessage("inputBoxSubmit", GetInput());
 					Close(1);
 				}
 
-				if(from == button2)
+				if(from == cancelButton)
 					Close(2);
 
 				return;
@@ -127,11 +127,11 @@ namespace BrivoZo.Liquid
 			sandbox.ObjectPool.Free(textField);
 			textField = null;
 
-			sandbox.ObjectPool.Free(button1);
-			button1 = null;
+			sandbox.ObjectPool.Free(okButton);
+			okButton = null;
 			
-			sandbox.ObjectPool.Free(button2);
-			button2 = null;
+			sandbox.ObjectPool.Free(cancelButton);
+			cancelButton = null;
 			
 			sandbox.ObjectPool.Free(form);
 			form = null;
