@@ -27,16 +27,16 @@ namespace BrivoZo.Liquid
             Background(0xFF000000);
             Background(Program.AssetsPath + "Wallpaper\\Dashboard.jpg", true);
 
-            int cx = screen.BackingStore.Width;
-            int cy = screen.BackingStore.Height;
+            int screenWidth = screen.BackingStore.Width;
+            int screenHeight = screen.BackingStore.Height;
 
             // The view is 100 pixels narrower and shorter than the screen, e.g. 1920x1080 gives
             // 1820x980.
-            dashboardView = sandbox.ObjectFactory.NewDashboardView(cx - 100, cy - 100, thisId);
+            dashboardView = sandbox.ObjectFactory.NewDashboardView(screenWidth - 100, screenHeight - 100, thisId);
             dashboardView.Show();
             // Centres the view on the screen, lowered by half the menu bar height so it sits in
             // the area below the bar.
-            dashboardView.Move(cx / 2, cy / 2 + Program.MenuBarHeight / 2);
+            dashboardView.Move(screenWidth / 2, screenHeight / 2 + Program.MenuBarHeight / 2);
         }
 
         protected override void setLiquidClass()

@@ -13,9 +13,9 @@ namespace BrivoZo.Liquid
 
         public static string Finish()
         {
-            var t = "[" + field + "]";
+            var bracketed = "[" + field + "]";
             field = string.Empty;
-            return t;
+            return bracketed;
         }
 
         private static string field = string.Empty;
