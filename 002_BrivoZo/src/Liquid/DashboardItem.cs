@@ -50,27 +50,27 @@ namespace BrivoZo.Liquid
         /// </summary>
         private void renderStats(Ortho gl)
         {
-            int xoX = 320;
-            int cy = 20;
+            int textX = 320;
+            int lineY = 20;
 
             Font fontTitle = sandbox.GetResourceFont("Metropolis", 30, FontFamily.Style.Bold);
             gl.SetFont(fontTitle);
             gl.Ink = 0xFF000000;
             // A black copy offset by one pixel is drawn first so the white title reads as shadowed
             // on any wallpaper.
-            gl.Print(xoX + 1, cy + 1, monitor.Name, HorizontalAlignment.Left, VerticalAlignment.Top);
+            gl.Print(textX + 1, lineY + 1, monitor.Name, HorizontalAlignment.Left, VerticalAlignment.Top);
             gl.Ink = 0xFFFFFFFF;
-            gl.Print(xoX, cy, monitor.Name, HorizontalAlignment.Left, VerticalAlignment.Top);
+            gl.Print(textX, lineY, monitor.Name, HorizontalAlignment.Left, VerticalAlignment.Top);
 
-            cy += 30;
+            lineY += 30;
             // The blue underline marks only the workspace the render engine is currently showing.
             if (Program.RenderEngine.ActiveSandbox == monitor)
             {
                 gl.Ink = 0xFF0080FF;
-                gl.Line(xoX, cy, Width - 32, cy);
+                gl.Line(textX, lineY, Width - 32, lineY);
             }
 
-            cy += 8;
+            lineY += 8;
 
             Font fontStandard = sandbox.GetResourceFont("Code", 12, FontFamily.Style.Regular);
             gl.SetFont(fontStandard);
@@ -96,33 +96,33 @@ namespace BrivoZo.Liquid
             }
 
             gl.Ink = 0xFF000000;
-            gl.Print(xoX + 1, cy + 1, status, HorizontalAlignment.Left, VerticalAlignment.Top);
+            gl.Print(textX + 1, lineY + 1, status, HorizontalAlignment.Left, VerticalAlignment.Top);
             gl.Ink = color;
-            gl.Print(xoX, cy, status, HorizontalAlignment.Left, VerticalAlignment.Top);
+            gl.Print(textX, lineY, status, HorizontalAlignment.Left, VerticalAlignment.Top);
 
-            cy += 16;
+            lineY += 16;
             gl.Ink = 0xFFFFFFFF;
-            gl.Print(xoX, cy, monitor.GUID.ToString(), HorizontalAlignment.Left, VerticalAlignment.Top);
+            gl.Print(textX, lineY, monitor.GUID.ToString(), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-            cy += 16;
-            gl.Print(xoX, cy, string.Format("Objects In Use: {0}", monitor.ObjectPool.Count), HorizontalAlignment.Left, VerticalAlignment.Top);
+            lineY += 16;
+            gl.Print(textX, lineY, string.Format("Objects In Use: {0}", monitor.ObjectPool.Count), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-            cy += 16;
-            gl.Print(xoX, cy, string.Format("Processes: {0}", monitor.ProcessCount), HorizontalAlignment.Left, VerticalAlignment.Top);
+            lineY += 16;
+            gl.Print(textX, lineY, string.Format("Processes: {0}", monitor.ProcessCount), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-            cy += 16;
-            gl.Print(xoX, cy, string.Format("Background Processes: {0}", monitor.BackgroundProcessCount), HorizontalAlignment.Left, VerticalAlignment.Top);
+            lineY += 16;
+            gl.Print(textX, lineY, string.Format("Background Processes: {0}", monitor.BackgroundProcessCount), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-            cy += 16;
-            gl.Print(xoX, cy, string.Format("Evolve Time: {0}us", monitor.EvolveTime), HorizontalAlignment.Left, VerticalAlignment.Top);
+            lineY += 16;
+            gl.Print(textX, lineY, string.Format("Evolve Time: {0}us", monitor.EvolveTime), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-            cy += 16;
-            gl.Print(xoX, cy, string.Format("    GC Time: {0}us", monitor.GCTime), HorizontalAlignment.Left, VerticalAlignment.Top);
+            lineY += 16;
+            gl.Print(textX, lineY, string.Format("    GC Time: {0}us", monitor.GCTime), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-            cy += 16;
-            gl.Print(xoX, cy, string.Format("Render Time: {0}us", monitor.RenderTime), HorizontalAlignment.Left, VerticalAlignment.Top);
+            lineY += 16;
+            gl.Print(textX, lineY, string.Format("Render Time: {0}us", monitor.RenderTime), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-            cy += 16;
+            lineY += 16;
         }
 
         private void renderThumbnail(Ortho gl)
@@ -140,10 +140,10 @@ namespace BrivoZo.Liquid
 
             int thumbWidth = 256;
             int thumbHeight = 144;
-            int xoX = 160;
-            int cyY = 100;
-            int cx2 = thumbWidth / 2;
-            int cy2 = thumbHeight / 2;
+            int centerX = 160;
+            int centerY = 100;
+            int halfWidth = thumbWidth / 2;
+            int halfHeight = thumbHeight / 2;
 
             GLFramebuffer glFramebuffer = monitor.Compositor.SandboxFramebuffer.GLFramebuffer;
 
@@ -157,7 +157,7 @@ namespace BrivoZo.Liquid
                 out widthBar, out heightBar, out scaleX, out scaleY);
 
             gl.PushMatrix();
-            gl.Translate(xoX, cyY);
+            gl.Translate(centerX, centerY);
             gl.Ink = 0xFFFFFFFF;
             gl.Scale(scaleX, scaleY);
             gl.Put(0, 0, glFramebuffer.ColorTexture, glFramebuffer.Width, glFramebuffer.Height, true, true);
@@ -166,7 +166,7 @@ namespace BrivoZo.Liquid
             // The frame is drawn after PopMatrix, so it uses unscaled item coordinates around the
             // same centre.
             gl.Ink = 0xFF000000;
-            gl.Rectangle(xoX - cx2, cyY - cy2, xoX + cx2, cyY + cy2);
+            gl.Rectangle(centerX - halfWidth, centerY - halfHeight, centerX + halfWidth, centerY + halfHeight);
         }
 
         protected override void render(Ortho gl)
@@ -178,7 +178,7 @@ namespace BrivoZo.Liquid
             }
 
             // Hovering raises the background alpha from 0x80 to 0xC0.
-            gl.Ink = (uint)(IsHoverOnly ? 0xC0202020 : 0x80202020);
+            gl.Ink = IsHoverOnly ? 0xC0202020 : 0x80202020;
             // Stops one row short so the separator line below owns the last pixel row.
             gl.RectangleFill(0, 0, Width, Height - 1);
 
