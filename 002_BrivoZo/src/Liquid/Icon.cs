@@ -6,8 +6,8 @@ public class Icon : Control {
 	protected Image image;
 	protected string caption;
 
-	protected float dx;
-	protected float dy;
+	protected float imageScaleX;
+	protected float imageScaleY;
 
 	private byte ICON_HIGHLIGHT = 0xff;
 
@@ -38,8 +38,8 @@ public class Icon : Control {
 		int w = image.Width;
 		int h = image.Height;
 
-		dx = 1;
-		dy = 1;
+		imageScaleX = 1;
+		imageScaleY = 1;
 
 		draggable = false;
 		selectable = true;
@@ -153,24 +153,24 @@ public class Icon : Control {
 			gl.PushMatrix();
 			// Lifts the picture 12 px above the center to leave room for the caption below it.
 			gl.Translate(cx, cy-12);
-			gl.Scale(dx, dy);
+			gl.Scale(imageScaleX, imageScaleY);
 			gl.Ink = uint.MaxValue;
 			gl.Stamp(0, 0, image, true);
 			gl.PopMatrix();
 		}	
 
-		int cw = ap.GetWidth(caption);
-		int ch = ap.GetHeight();
+		int captionWidth = ap.GetWidth(caption);
+		int captionHeight = ap.GetHeight();
 
-		uint cs = Color.Darken(FG, 0.8f);	
+		uint shadowColor = Color.Darken(FG, 0.8f);	
 		gl.SetFont(ap);
 
 		// A darker copy drawn 1 px right and down under the main text gives the caption its
 		// shadow.
-		gl.Ink = cs;
-		gl.Print(cx - cw / 2+1, y2 - 24 + ch / 2 + 1, caption, HorizontalAlignment.Left, VerticalAlignment.Top);	
+		gl.Ink = shadowColor;
+		gl.Print(cx - captionWidth / 2+1, y2 - 24 + captionHeight / 2 + 1, caption, HorizontalAlignment.Left, VerticalAlignment.Top);	
 		gl.Ink = FG;
-		gl.Print(cx - cw / 2, y2 - 24 + ch / 2, caption, HorizontalAlignment.Left, VerticalAlignment.Top);	
+		gl.Print(cx - captionWidth / 2, y2 - 24 + captionHeight / 2, caption, HorizontalAlignment.Left, VerticalAlignment.Top);	
 	}
 
 	protected override void shutdown() {
