@@ -142,13 +142,13 @@ namespace BrivoZo.Liquid
 
         protected override void render(Ortho gl)
         {
-            uint col0 = 0xFFB0B0B0;
-            uint col1 = 0xFFD0D0D0;
-            uint col2 = 0xFFF0F0F0;
+            uint normalColor = 0xFFB0B0B0;
+            uint hoverColor = 0xFFD0D0D0;
+            uint pressedColor = 0xFFF0F0F0;
             int region = GetHoverRegion;
             // The pressed colour takes precedence over hover, and the hover colour applies only in
             // region 0.
-            gl.Ink = IsClicked ? col2 : (IsHoverOnly && region == 0 ? col1 : col0);
+            gl.Ink = IsClicked ? pressedColor : (IsHoverOnly && region == 0 ? hoverColor : normalColor);
             gl.RectangleFill(0, 0, length - 1, thickness - 1);
             gl.Ink = 0xFFFFFFFF;
             // The knob is centred on the bar: thickness 10 and length 300 give centre (150, 5) and
