@@ -126,11 +126,11 @@ namespace BrivoZo.Liquid {
             return false;
         }
 
-        public virtual bool Replace(string oldDate, string newData) {
+        public virtual bool Replace(string oldData, string newData) {
             return false;
         }
 
-        public virtual int ReplaceAll(string oldDate, string newData) {
+        public virtual int ReplaceAll(string oldData, string newData) {
             return 0;
         }
 
@@ -140,7 +140,6 @@ namespace BrivoZo.Liquid {
             base.eventHandler(evt);
 
             var type = evt.Type;
-            var parms = evt.Parameters;
 
             if (type == "documentModified") {
                 // Any new edit makes the redo history invalid, so it is discarded.
