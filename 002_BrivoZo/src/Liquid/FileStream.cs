@@ -119,14 +119,14 @@ namespace BrivoZo.Liquid {
 
       try {
         byte[] data = new byte[count];
-        int br = fileStream.Read (data, 0, count);
-        position += br;
-        count -= br;
+        int bytesRead = fileStream.Read (data, 0, count);
+        position += bytesRead;
+        count -= bytesRead;
         if (count == 0) {
           return data;
         }
         else {
-          return data.Take (br).ToArray();
+          return data.Take (bytesRead).ToArray();
         }
       } catch {
         RaiseError (ErrorCode.Denied, "");
@@ -205,9 +205,9 @@ namespace BrivoZo.Liquid {
       }
 
       try {
-        int nb = data.Length;
-        fileStream.Write (data, 0, nb);
-        position += nb;
+        int byteCount = data.Length;
+        fileStream.Write (data, 0, byteCount);
+        position += byteCount;
         length = fileStream.Length;
       } catch {
         RaiseError (ErrorCode.Denied, "");
