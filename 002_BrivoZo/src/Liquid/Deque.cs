@@ -135,14 +135,14 @@ namespace BrivoZo.Liquid
 			int top = tail != 0 ? tail : capacity;
 			top--;
 			
-			int v = items [top];
+			int item = items [top];
 			
 			// The caller gets its own copy. Zero is never passed to the copy handler.
-			if (copyDelegate != null && v != 0) {
-				v = copyDelegate (thisId, v);
+			if (copyDelegate != null && item != 0) {
+				item = copyDelegate (thisId, item);
 			}
 			
-			return v;
+			return item;
 		}
 		
 		public int PeekFront ()
@@ -152,13 +152,13 @@ namespace BrivoZo.Liquid
 				return 0;
 			}
 			
-			int v = items [head];
+			int item = items [head];
 			
-			if (copyDelegate != null && v != 0) {
-				v = copyDelegate (thisId, v);
+			if (copyDelegate != null && item != 0) {
+				item = copyDelegate (thisId, item);
 			}
 			
-			return v;
+			return item;
 		}
 		
 		public int PopBack ()
@@ -188,14 +188,14 @@ namespace BrivoZo.Liquid
 				
 			count--;
 			
-			int v = items [head];
+			int item = items [head];
 			head++;
 			
 			if (head == capacity) {
 				head = 0;
 			}
 			
-			return v;
+			return item;
 		}
 		
 		public void PushBack (int item)
