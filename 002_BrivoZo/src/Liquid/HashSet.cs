@@ -260,7 +260,7 @@ namespace BrivoZo.Liquid
 		{
 			// The list goes back to the pool, and the reference is dropped before the base shuts
 			// down.
-			sandbox.ObjectPool.Free ((BrivoZo.Liquid.Object) list);
+			sandbox.ObjectPool.Free (list);
 			list = null;			
 			base.shutdown ();
 		}
