@@ -82,12 +82,12 @@ namespace BrivoZo.Liquid
 			this.lineNumber = lineNumber;
 
 			// The call stack is captured once, here. Later changes to the process are not shown.
-			var spodLines = printCallStack();
-			var spodFont = sandbox.GetResourceFont("Code", 15, FontFamily.Style.Regular);
+			var callStackLines = printCallStack();
+			var font = sandbox.GetResourceFont("Code", 15, FontFamily.Style.Regular);
 
 			text = sandbox.ObjectFactory.NewText(thisId);
-			text.SetFont(spodFont);
-			text.SetLines(spodLines);
+			text.SetFont(font);
+			text.SetLines(callStackLines);
 
 			textView = sandbox.ObjectFactory.NewTextView(400, 190, text, thisId);
 			textView.SetBackgroundColor(0xC0000000);
@@ -225,8 +225,8 @@ namespace BrivoZo.Liquid
 			// (rule), 400 (rule), 420 and 450.
 			y = y - 240;
 
-			var spodFont = sandbox.GetResourceFont("Sans", 20, FontFamily.Style.Bold);
-			aq.SetFont(spodFont);
+			var font = sandbox.GetResourceFont("Sans", 20, FontFamily.Style.Bold);
+			aq.SetFont(font);
 
 			y = y + 30;
 			shadowPrint(x, y, "F A T A L   E R R O R !", 0xFFFFFFFF);
@@ -234,8 +234,8 @@ namespace BrivoZo.Liquid
 			y = y + 40;
 			aq.Ink = 0xFF000000;
 
-			spodFont = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
-			aq.SetFont(spodFont);
+			font = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
+			aq.SetFont(font);
 
 			aq.Print(x, y, "An error has been raised that cannot be handled.", HorizontalAlignment.Center, VerticalAlignment.Center);
 
@@ -249,15 +249,15 @@ namespace BrivoZo.Liquid
 
 			y = y + 20;
 
-			spodFont = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Bold);
-			aq.SetFont(spodFont);
+			font = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Bold);
+			aq.SetFont(font);
 
 			aq.Print(x, y, string.Format("{0}", errorCode), HorizontalAlignment.Center, VerticalAlignment.Center);
 
 			y = y + 30;
 
-			spodFont = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
-			aq.SetFont(spodFont);
+			font = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
+			aq.SetFont(font);
 
 			aq.Print(x, y, errorData ?? "", HorizontalAlignment.Center, VerticalAlignment.Center);
 
