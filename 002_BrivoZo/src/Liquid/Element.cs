@@ -294,7 +294,6 @@ namespace BrivoZo.Liquid
 			// Run base.
 			base.eventHandler(evt);
 			string eventType = evt.Type;
-			string parameters = evt.Parameters;
 			// for attributeChanged messages
 			if (eventType == "attributeChanged")
 				this.inSync = false;
