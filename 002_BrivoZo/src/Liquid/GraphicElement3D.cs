@@ -27,7 +27,7 @@ namespace BrivoZo.Liquid
             get { return priority; }
             // The tree holds the element by priority, so a visible element is hidden and shown
             // again to re-insert it. Nothing happens when the value is unchanged.
-            set { if (priority != value) { bool tmp = isVisible; if (tmp) Hide(); priority = value; if (tmp) Show(); } }
+            set { if (priority != value) { bool wasVisible = isVisible; if (wasVisible) Hide(); priority = value; if (wasVisible) Show(); } }
         }
 
         public GraphicElement3D(Sandbox sandbox, int id) : base(sandbox, id) { }
