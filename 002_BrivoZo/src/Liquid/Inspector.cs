@@ -245,9 +245,9 @@ namespace BrivoZo.Liquid {
 
             // Clicks on this view or its window are ignored, so the inspector never inspects
             // itself and keeps its current target.
-            int process = sandbox.MouseClicked;
-            if(process != 0 && process != thisId && process != window.ThisId) {
-                focusId = process;
+            int clickedId = sandbox.MouseClicked;
+            if(clickedId != 0 && clickedId != thisId && clickedId != window.ThisId) {
+                focusId = clickedId;
                 focusRegion = sandbox.MouseClickedRegion;
             }
             // When the id has no object, every field below keeps its zero or empty default.
@@ -274,17 +274,17 @@ namespace BrivoZo.Liquid {
             int subscriptions = 0;  // Not yet supported.
             
             if(theObject != null) {
-                Process process2 = theObject.Process;
+                Process objectProcess = theObject.Process;
                 
-                processName = process2.ToString();
-                clock = process2.Clock;
-                pc = process2.PCB.PC;
-                stack = process2.PCB.SP;
-                callStack = process2.CallStack.Count;
-                messages = process2.MessageQueue.Count;
-                updateUnits = process2.UpdateUnits.Count;
-                stdInput = process2.StandardInput.GetLength();
-                stdOutput = process2.StandardOutput.GetLength();
+                processName = objectProcess.ToString();
+                clock = objectProcess.Clock;
+                pc = objectProcess.PCB.PC;
+                stack = objectProcess.PCB.SP;
+                callStack = objectProcess.CallStack.Count;
+                messages = objectProcess.MessageQueue.Count;
+                updateUnits = objectProcess.UpdateUnits.Count;
+                stdInput = objectProcess.StandardInput.GetLength();
+                stdOutput = objectProcess.StandardOutput.GetLength();
 
                 objectName = theObject.ToString();
                 objectId = theObject.ThisId;
