@@ -303,8 +303,7 @@ namespace BrivoZo.Liquid
             }
             else
             {
-                string filter = fileFilter, ext = extension;
-                string dialogPath = Program.SaveFileDialog(filter, false, ext, 1, "");
+                string dialogPath = Program.SaveFileDialog(fileFilter, false, extension, 1, "");
 
                 process.LastTime = Program.AtomicClock;
 
@@ -328,8 +327,7 @@ namespace BrivoZo.Liquid
             // Unlike SaveFile, this saves even when nothing was modified.
             if (path == "")
             {
-                string ext = extension, filter = fileFilter;
-                path = Program.SaveFileDialog(filter, false, ext, 1, "");
+                path = Program.SaveFileDialog(fileFilter, false, extension, 1, "");
                 process.LastTime = Program.AtomicClock;
 
                 if (path == "")
