@@ -362,7 +362,6 @@ namespace BrivoZo.Liquid {
 					dl.RectangleFill(x1, y1 - PAD / 2, x2, y2 + PAD / 2);
 				}
 
-				int ascender =  ap.Ascender;
 				int descender = ap.Descender;
 				int captionBase = y + descender + 1;
 				dl.Ink = ink;
@@ -435,7 +434,6 @@ namespace BrivoZo.Liquid {
 					gl.RectangleFill(x1, y1 - PAD / 2, x2, y2 + PAD / 2);
 				}
 
-				int ascender =  ap.Ascender;
 				int descender = ap.Descender;
 				int captionBase = y + descender + 1;
 				gl.Ink = ink;
