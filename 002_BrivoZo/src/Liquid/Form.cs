@@ -305,35 +305,35 @@ namespace BrivoZo.Liquid
         {
             bool animate = false;
             int time = 1000;
-            IEnumerable<string> insts = File.ReadAllLines(process.FileManager.GetFullPath(path)).ToList();
-            foreach (string inst in insts)
+            IEnumerable<string> lines = File.ReadAllLines(process.FileManager.GetFullPath(path)).ToList();
+            foreach (string line in lines)
             {
-                string newInst = inst;
+                string rest = line;
                 // A line with no ':' (including an empty line) gives -1 here, and Substring throws
                 // ArgumentOutOfRangeException. A missing ';' below fails the same way.
-                int i = newInst.IndexOf(':');
-                string type = newInst.Substring(0, i);
-                newInst = newInst.Substring(i + 1);
-                i = newInst.LastIndexOf(';');
-                string[] parameters1 = newInst.Substring(0, i).Split(',');
-                string[] parameters2 = newInst.Substring(i + 1).Split(',');
+                int i = rest.IndexOf(':');
+                string type = rest.Substring(0, i);
+                rest = rest.Substring(i + 1);
+                i = rest.LastIndexOf(';');
+                string[] arguments = rest.Substring(0, i).Split(',');
+                string[] transform = rest.Substring(i + 1).Split(',');
                 GraphicElement graphicElement = null;
                 switch(type)
                 {
                     case "button":
-                        graphicElement = addButton(parameters1);
+                        graphicElement = addButton(arguments);
                         break;
                     case "checkbox":
-                        graphicElement = addCheckbox(parameters1);
+                        graphicElement = addCheckbox(arguments);
                         break;
                     case "hsb":
-                        graphicElement = addHSB(parameters1);
+                        graphicElement = addHSB(arguments);
                         break;
                     case "textfield":
-                        graphicElement = addTextField(parameters1);
+                        graphicElement = addTextField(arguments);
                         break;
                     case "vsb":
-                        graphicElement = addVSB(parameters1);
+                        graphicElement = addVSB(arguments);
                         break;
                     // These types are recognised so their saved lines load without error, but no
                     // element is created and their position part is ignored.
@@ -351,12 +351,12 @@ namespace BrivoZo.Liquid
                 // The element first appears at (cx, cy) and is then moved to the saved position.
                 if (graphicElement != null)
                 {
-                    int x = Util.Int(parameters2[0]);
-                    int y = Util.Int(parameters2[1]);
-                    double xScale = Util.Double(parameters2[2]);
-                    double yScale = Util.Double(parameters2[3]);
-                    double zRotate = Util.Double(parameters2[4]);
-                    uint tint = Color.Cast(parameters2[5]);
+                    int x = Util.Int(transform[0]);
+                    int y = Util.Int(transform[1]);
+                    double xScale = Util.Double(transform[2]);
+                    double yScale = Util.Double(transform[3]);
+                    double zRotate = Util.Double(transform[4]);
+                    uint tint = Color.Cast(transform[5]);
                     if (!animate)
                     {
                         graphicElement.Move(x, y);
@@ -411,49 +411,49 @@ namespace BrivoZo.Liquid
         /// </summary>
         public bool Save(string path)
         {
-            List<string> insts = new List<string>();
+            List<string> lines = new List<string>();
             foreach (GraphicElement graphicElement in graphicElements)
             {
-                string inst = "";
+                string line = "";
                 switch (graphicElement.LiquidClass)
                 {
                     case LiquidClass.Button:
                         Button btn = graphicElement as Button;
-                        inst = $"button:{btn.Width},{btn.Height},{btn.Caption}";
+                        line = $"button:{btn.Width},{btn.Height},{btn.Caption}";
                         break;
                     case LiquidClass.Checkbox:
                         Checkbox ckb = graphicElement as Checkbox;
-                        inst = $"checkbox:{ckb.Width},{ckb.Height},{ckb.Caption}";
+                        line = $"checkbox:{ckb.Width},{ckb.Height},{ckb.Caption}";
                         break;
                     case LiquidClass.HSB:
                         HSB hsb = graphicElement as HSB;
-                        inst = $"hsb:{hsb.Width},{hsb.Height},{hsb.Position},{hsb.EndPosition},{hsb.Min},{hsb.Max}";
+                        line = $"hsb:{hsb.Width},{hsb.Height},{hsb.Position},{hsb.EndPosition},{hsb.Min},{hsb.Max}";
                         break;
                     case LiquidClass.Icon:
-                        inst = $"icon:";
+                        line = $"icon:";
                         break;
                     case LiquidClass.ImageView:
-                        inst = $"imageview:";
+                        line = $"imageview:";
                         break;
                     case LiquidClass.Label:
-                        inst = $"label:";
+                        line = $"label:";
                         break;
                     case LiquidClass.ListView:
-                        inst = $"listview:";
+                        line = $"listview:";
                         break;
                     case LiquidClass.RadioButton:
-                        inst = $"radiobutton:";
+                        line = $"radiobutton:";
                         break;
                     case LiquidClass.Sprite:
-                        inst = $"sprite:";
+                        line = $"sprite:";
                         break;
                     case LiquidClass.TextField:
                         TextField txf = graphicElement as TextField;
-                        inst = $"textfield:{txf.Width},{txf.Height},{txf.Caption}";
+                        line = $"textfield:{txf.Width},{txf.Height},{txf.Caption}";
                         break;
                     case LiquidClass.VSB:
                         VSB vsb = graphicElement as VSB;
-                        inst = $"vsb:{vsb.Width},{vsb.Height},{vsb.Position},{vsb.EndPosition},{vsb.Min},{vsb.Max}";
+                        line = $"vsb:{vsb.Width},{vsb.Height},{vsb.Position},{vsb.EndPosition},{vsb.Min},{vsb.Max}";
                         break;
                     // A class with no case here throws before the file is touched, since writing
                     // happens only after every line is built.
@@ -467,11 +467,11 @@ namespace BrivoZo.Liquid
                 string yScale = graphicElement.GetAttribute("y-scale").CastToString();
                 string zRotate = graphicElement.GetAttribute("z-rotate").CastToString();
                 string tint = graphicElement.GetAttribute("tint").CastToString();
-                inst += $";{x},{y},{xScale},{yScale},{zRotate},{tint}";
-                insts.Add(inst);
+                line += $";{x},{y},{xScale},{yScale},{zRotate},{tint}";
+                lines.Add(line);
             }
             // WriteAllLines replaces any existing file at the resolved path.
-            File.WriteAllLines(process.FileManager.GetFullPath(path), insts);
+            File.WriteAllLines(process.FileManager.GetFullPath(path), lines);
             return true;
         }
 
