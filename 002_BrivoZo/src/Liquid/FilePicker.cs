@@ -23,8 +23,8 @@ namespace BrivoZo.Liquid
 		protected string metadata1;
 		protected string metadata2;
 
-		protected Font font1;
-		protected Font font2;
+		protected Font regularFont;
+		protected Font boldFont;
 
 		protected Label labelHeader;
 		protected Label labelFilename;
@@ -41,8 +41,8 @@ namespace BrivoZo.Liquid
 
 		protected Sprite thumbnail;
 
-		protected Button button1;
-		protected Button button2;
+		protected Button confirmButton;
+		protected Button cancelButton;
 
 		protected Form form;
 
@@ -60,11 +60,11 @@ namespace BrivoZo.Liquid
 		}
 
 		/// <summary>
-		/// Builds the picker for the folder in path. button1 is the caption of the confirming
-		/// button. The form is built first because base.Constructor receives it, and the events are
-		/// subscribed only once listView exists.
+		/// Builds the picker for the folder in path. confirmCaption is the caption of the
+		/// confirming button. The form is built first because base.Constructor receives it, and the
+		/// events are subscribed only once listView exists.
 		/// </summary>
-		public void Constructor(string path, string title, string button1)
+		public void Constructor(string path, string title, string confirmCaption)
 		{
 			this.path   = path;
 			this.filename = "";
@@ -78,8 +78,8 @@ namespace BrivoZo.Liquid
 			this.metadata1 = "";
 			this.metadata2 = "";
 
-			this.font1  = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
-			this.font2  = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Bold);
+			this.regularFont = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
+			this.boldFont = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Bold);
 
 			this.labelHeader = null;
 			this.labelFilename = null;
@@ -92,15 +92,15 @@ namespace BrivoZo.Liquid
 			this.listView = null;
 			this.textField = null;
 			this.thumbnail = null;
-			this.button1 = null;
-			this.button2 = null;
+			this.confirmButton = null;
+			this.cancelButton = null;
 			
-			this.form = createForm(path, button1);
+			this.form = createForm(path, confirmCaption);
 
-			WindowKitBitFlag flags1 = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
-			WindowBitFlag    flags2 = WindowBitFlag.ThreeD | WindowBitFlag.Caption | WindowBitFlag.MinMax | WindowBitFlag.Resizable | WindowBitFlag.UnlimitedX | WindowBitFlag.UnlimitedY;
+			WindowKitBitFlag windowKitFlags = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
+			WindowBitFlag    windowFlags = WindowBitFlag.ThreeD | WindowBitFlag.Caption | WindowBitFlag.MinMax | WindowBitFlag.Resizable | WindowBitFlag.UnlimitedX | WindowBitFlag.UnlimitedY;
 
-			base.Constructor(title, form, flags1, flags2, false);
+			base.Constructor(title, form, windowKitFlags, windowFlags, false);
 
 			SetMinSize(640, 480 + WindowKit.HEADER);
 
@@ -112,7 +112,7 @@ namespace BrivoZo.Liquid
 			reload();
 		}
 		
-		private Form createForm(string path, string button1)
+		private Form createForm(string path, string confirmCaption)
 		{
 			// These sizes apply only while the form is built. PositionControls later lays
 			// everything out again from the view's actual size.
@@ -121,43 +121,43 @@ namespace BrivoZo.Liquid
 
 			Form form = sandbox.ObjectFactory.NewForm(windowWidth, windowHeight, thisId);
 			
-			labelHeader = form.AddLabel(windowWidth, 24, " " + path, font1);
+			labelHeader = form.AddLabel(windowWidth, 24, " " + path, regularFont);
 			labelHeader.HAlign(HorizontalAlignment.Left);
 			labelHeader.VAlign(VerticalAlignment.Top);
 			labelHeader.HAlignText(HorizontalAlignment.Left);
 			labelHeader.SetBackgroundColor(0xFF101010);
 			labelHeader.SetForegroundColor(0xFFFFFFFF);
 
-			this.labelFilename = form.AddLabel("Filename:", font1);
+			this.labelFilename = form.AddLabel("Filename:", regularFont);
 			labelFilename.HAlign(HorizontalAlignment.Left);
 			labelFilename.VAlign(VerticalAlignment.Center);
 
-			labelFileType = form.AddLabel(windowWidth - 248, 30, "", font2);
+			labelFileType = form.AddLabel(windowWidth - 248, 30, "", boldFont);
 			labelFileType.HAlign(HorizontalAlignment.Left);
 			labelFileType.VAlign(VerticalAlignment.Top);
 			labelFileType.HAlignText(HorizontalAlignment.Left);
 			
-			labelFileSubType = form.AddLabel(windowWidth - 248, 30, "", font1);
+			labelFileSubType = form.AddLabel(windowWidth - 248, 30, "", regularFont);
 			labelFileSubType.HAlign(HorizontalAlignment.Left);
 			labelFileSubType.VAlign(VerticalAlignment.Top);
 			labelFileSubType.HAlignText(HorizontalAlignment.Left);
 			
-			labelFileSize = form.AddLabel(windowWidth - 248, 30, "File size: ", font1);
+			labelFileSize = form.AddLabel(windowWidth - 248, 30, "File size: ", regularFont);
 			labelFileSize.HAlign(HorizontalAlignment.Left);
 			labelFileSize.VAlign(VerticalAlignment.Top);
 			labelFileSize.HAlignText(HorizontalAlignment.Left);
 			
-			labelFileDate = form.AddLabel(windowWidth - 248, 30, "Last modified: ", font1);
+			labelFileDate = form.AddLabel(windowWidth - 248, 30, "Last modified: ", regularFont);
 			labelFileDate.HAlign(HorizontalAlignment.Left);
 			labelFileDate.VAlign(VerticalAlignment.Top);
 			labelFileDate.HAlignText(HorizontalAlignment.Left);
 
-			labelMetadata1 = form.AddLabel(112, 30, "", font1);
+			labelMetadata1 = form.AddLabel(112, 30, "", regularFont);
 			labelMetadata1.HAlign(HorizontalAlignment.Left);
 			labelMetadata1.VAlign(VerticalAlignment.Top);
 			labelMetadata1.HAlignText(HorizontalAlignment.Left);
 
-			labelMetadata2 = form.AddLabel(112, 30, "", font1);
+			labelMetadata2 = form.AddLabel(112, 30, "", regularFont);
 			labelMetadata2.HAlign(HorizontalAlignment.Left);
 			labelMetadata2.VAlign(VerticalAlignment.Top);
 			labelMetadata2.HAlignText(HorizontalAlignment.Left);
@@ -179,15 +179,15 @@ namespace BrivoZo.Liquid
 			thumbnail.VAlign(VerticalAlignment.Top);
 			thumbnail.ShowOutline = true;
 
-			this.button1 = form.AddButton(100, 30, button1);
-			this.button1.HAlign(HorizontalAlignment.Right);
-			this.button1.VAlign(VerticalAlignment.Center);
+			this.confirmButton = form.AddButton(100, 30, confirmCaption);
+			this.confirmButton.HAlign(HorizontalAlignment.Right);
+			this.confirmButton.VAlign(VerticalAlignment.Center);
 			// Same border colours MessageBox gives its default button.
-			this.button1.SetBorderColor(0xFF000000, 0xFFD77800, 0xFF995400);
+			this.confirmButton.SetBorderColor(0xFF000000, 0xFFD77800, 0xFF995400);
 
-			this.button2 = form.AddButton(100, 30, "Cancel");
-			this.button2.HAlign(HorizontalAlignment.Right);
-			this.button2.VAlign(VerticalAlignment.Center);
+			this.cancelButton = form.AddButton(100, 30, "Cancel");
+			this.cancelButton.HAlign(HorizontalAlignment.Right);
+			this.cancelButton.VAlign(VerticalAlignment.Center);
 
 			return form;
 		}
@@ -233,8 +233,8 @@ namespace BrivoZo.Liquid
 
 			thumbnail.Move(width - 140 + 1, height - 96 + 1);
 
-			button1.Move(width - 16, height - 120);
-			button2.Move(width - 16, height - 80);
+			confirmButton.Move(width - 16, height - 120);
+			cancelButton.Move(width - 16, height - 80);
 		}
 
 		/// <summary>
@@ -439,10 +439,10 @@ namespace BrivoZo.Liquid
 		{
 			if(to == form)
 			{
-				if(button1 != null && from == button1)
+				if(confirmButton != null && from == confirmButton)
 					Close(1);
 
-				if(button2 != null && from == button2)
+				if(cancelButton != null && from == cancelButton)
 					Close(2);
 
 				return;
@@ -459,10 +459,10 @@ namespace BrivoZo.Liquid
 			{
 				if(evt.Type == "listViewSelected")
 				{
-					// The event parameters carry the item index as text.
-					int index = Util.Int(evt.Parameters);
+					// The event parameters carry the item id as text.
+					int itemId = Util.Int(evt.Parameters);
 
-					ListView.ListItem listItem = listView.FindUsing(index);
+					ListView.ListItem listItem = listView.FindUsing(itemId);
 
 					// For ".." this gives "path\..", which GetFullPath normalises when the folder
 					// is entered.
@@ -472,9 +472,9 @@ namespace BrivoZo.Liquid
 				}
 				else if(evt.Type == "listViewDoubleClicked")
 				{
-					int index = Util.Int(evt.Parameters);
+					int itemId = Util.Int(evt.Parameters);
 
-					ListView.ListItem listItem = listView.FindUsing(index);
+					ListView.ListItem listItem = listView.FindUsing(itemId);
 
 					string path = this.path + "\\" + listItem.Caption;
 
@@ -534,11 +534,11 @@ namespace BrivoZo.Liquid
 			sandbox.ObjectPool.Free(thumbnail);
 			thumbnail = null;
 
-			sandbox.ObjectPool.Free(button1);
-			button1 = null;
+			sandbox.ObjectPool.Free(confirmButton);
+			confirmButton = null;
 
-			sandbox.ObjectPool.Free(button2);
-			button2 = null;
+			sandbox.ObjectPool.Free(cancelButton);
+			cancelButton = null;
 
 			sandbox.ObjectPool.Free(form);
 			form = null;
