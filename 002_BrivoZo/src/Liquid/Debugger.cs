@@ -460,10 +460,10 @@ namespace BrivoZo.Liquid {
         }
 
         protected override void render(Ortho gl) {
-            Process Batman = debugProcess;
+            Process debuggee = debugProcess;
             // pc is read once so the source line and the disassembly both show the same
             // instruction.
-            int pc = Batman.PCB.PC;
+            int pc = debuggee.PCB.PC;
         
             base.render(gl);
 
@@ -473,9 +473,9 @@ namespace BrivoZo.Liquid {
             gl.SetFont(sandbox.GetResourceFont("Metropolis", 30, FontFamily.Style.Bold));
             gl.Ink = 0xFF000000;
             // A black copy offset by one pixel, drawn before the text, gives a drop shadow.
-            gl.Print(x+1, y+1, Batman.Name ?? "", HorizontalAlignment.Left, VerticalAlignment.Top);
+            gl.Print(x+1, y+1, debuggee.Name ?? "", HorizontalAlignment.Left, VerticalAlignment.Top);
             gl.Ink = 0xFFFFFFFF;
-            gl.Print(x, y, Batman.Name ?? "", HorizontalAlignment.Left, VerticalAlignment.Top);
+            gl.Print(x, y, debuggee.Name ?? "", HorizontalAlignment.Left, VerticalAlignment.Top);
             y  = y + 36;
 
             gl.Ink = 0xFF0080FF;
@@ -488,19 +488,19 @@ namespace BrivoZo.Liquid {
             string statusText = "";
             // Checked in order, so a crashed process shows CRASHED even if other state flags are
             // also set.
-            if(Batman.IsCrashed) {
+            if(debuggee.IsCrashed) {
                 statusColor = 0xFF0000FF;
                 statusText = "(CRASHED!)";
-            } else if(Batman.IsStopped) {
+            } else if(debuggee.IsStopped) {
                 statusColor = 0xFF0000FF;
                 statusText = "(STOPPED)";
-            } else if(Batman.IsSuspended) {
+            } else if(debuggee.IsSuspended) {
                 statusColor = 0xFF00FFFF;
                 statusText = "(SUSPENDED)";
-            } else if(Batman.IsWaiting) {
+            } else if(debuggee.IsWaiting) {
                 statusColor = 0xFF00FFFF;
                 statusText = "(WAITING)";
-            } else if(Batman.IsYielding) {
+            } else if(debuggee.IsYielding) {
                 statusColor = 0xFF00FFFF;
                 statusText = "(YIELDING)";
             } else {
@@ -539,7 +539,7 @@ namespace BrivoZo.Liquid {
             gl.Ink = 0xFF404040;
             gl.RectangleFill(0, y-7, width-1, y+15);
             // The grey bar is drawn even when pc maps to no code segment.
-            CodeSegment codeSegment = Batman.GetCodeSegment(pc);
+            CodeSegment codeSegment = debuggee.GetCodeSegment(pc);
             if(codeSegment != null) {
                 gl.Ink = 0xFFFFFFFF;
                 gl.Print(x, y, codeSegment.SourceCode, HorizontalAlignment.Left, VerticalAlignment.Top);
