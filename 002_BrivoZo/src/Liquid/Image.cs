@@ -157,13 +157,13 @@ namespace BrivoZo.Liquid {
         /// unmodified and refreshed, so no upload is queued.
         /// </summary>
         protected override void loadFile(string path) {
-            string s = process.FileManager.FindMedia(path);
-            if (s == "") {
+            string fullPath = process.FileManager.FindMedia(path);
+            if (fullPath == "") {
                 RaiseError(ErrorCode.FileNotFound, System.IO.Path.GetFileName(path));
                 return;
             }
 
-            initFileStructure(s);
+            initFileStructure(fullPath);
 
             glTexture?.Free();
             glTexture = null;
@@ -243,20 +243,20 @@ namespace BrivoZo.Liquid {
             var data = new byte[Data.Length * 4 + 8];
 
             int count = 0;
-            var p = BitConverter.GetBytes(Width);
-            p.CopyTo(data, count);
+            var bytes = BitConverter.GetBytes(Width);
+            bytes.CopyTo(data, count);
             count += 4;
 
-            p = BitConverter.GetBytes(Height);
-            p.CopyTo(data, count);
+            bytes = BitConverter.GetBytes(Height);
+            bytes.CopyTo(data, count);
             count += 4;
 
             foreach (var color in Data) {
-                p = BitConverter.GetBytes(color);
-                data[count] = p[0];
-                data[count + 1] = p[1];
-                data[count + 2] = p[2];
-                data[count + 3] = p[3];
+                bytes = BitConverter.GetBytes(color);
+                data[count] = bytes[0];
+                data[count + 1] = bytes[1];
+                data[count + 2] = bytes[2];
+                data[count + 3] = bytes[3];
                 count += 4;
             }
 
@@ -613,8 +613,8 @@ namespace BrivoZo.Liquid {
             if (width == size && height == size) return;
 
             if (pad) {
-                var gls = new Graphics.GLTexture(size, size);
-                gls.Data.Fill(0U);
+                var padded = new Graphics.GLTexture(size, size);
+                padded.Data.Fill(0U);
 
                 int x1 = (size - width) / 2;
                 int y1 = (size - height) / 2;
@@ -623,13 +623,13 @@ namespace BrivoZo.Liquid {
                 for (int y = 0; y < height; y++) {
                     int h2 = (y + y1) * size + x1;
                     for (int x = 0; x < width; x++) {
-                        gls.Data[h2 + x] = glTexture.Data[h1++];
+                        padded.Data[h2 + x] = glTexture.Data[h1++];
                     }
                 }
 
                 glTexture.Free();
                 glTexture = null;
-                glTexture = gls;
+                glTexture = padded;
             }
 
             isModified = true;
@@ -651,9 +651,9 @@ namespace BrivoZo.Liquid {
                 return;
             }
 
-            var lsBitmap1 = FreeImageAPI.FreeImage.Allocate(Width, Height, 32);
+            var sourceBitmap = FreeImageAPI.FreeImage.Allocate(Width, Height, 32);
             int size = Width * Height;
-            var pixels = FreeImageAPI.FreeImage.GetBits(lsBitmap1);
+            var pixels = FreeImageAPI.FreeImage.GetBits(sourceBitmap);
             for (int i = 0; i < size; i++) {
                 uint c = Data[i];
                 uint r = c & 0xFFU;
@@ -666,10 +666,10 @@ namespace BrivoZo.Liquid {
                 Marshal.WriteInt32(pixels, i * 4, (int) ((b) | (g << 8) | (r << 16) | (a << 24)));
             }
 
-            var lsBitmap2 = FreeImageAPI.FreeImage.Rescale(lsBitmap1, width, height,
+            var rescaledBitmap = FreeImageAPI.FreeImage.Rescale(sourceBitmap, width, height,
                 FreeImageAPI.FREE_IMAGE_FILTER.FILTER_BOX);
             size = width * height;
-            pixels = FreeImageAPI.FreeImage.GetBits(lsBitmap2);
+            pixels = FreeImageAPI.FreeImage.GetBits(rescaledBitmap);
             var imageData = new uint[size];
             for (int i = 0; i < size; i++) {
                 // ReadInt32 gives a signed value, so the right shifts are arithmetic. The masks
@@ -683,8 +683,8 @@ namespace BrivoZo.Liquid {
                 imageData[i] = (b) | (g << 8) | (r << 16) | (a << 24);
             }
 
-            FreeImageAPI.FreeImage.Unload(lsBitmap1);
-            FreeImageAPI.FreeImage.Unload(lsBitmap2);
+            FreeImageAPI.FreeImage.Unload(sourceBitmap);
+            FreeImageAPI.FreeImage.Unload(rescaledBitmap);
 
             // The old texture is freed before it is replaced, so its GPU resource is released.
             glTexture.Free();
@@ -945,25 +945,25 @@ namespace BrivoZo.Liquid {
             var spriteSheet = new XmlDocument();
             // A null resolver stops the XML loader from fetching external DTDs or entities.
             spriteSheet.XmlResolver = null;
-            string s = process.FileManager.FindMedia(path);
-            if (s == "") {
+            string sheetPath = process.FileManager.FindMedia(path);
+            if (sheetPath == "") {
                 RaiseError(ErrorCode.FileNotFound, System.IO.Path.GetFileName(path));
                 return;
             }
 
-            spriteSheet.Load(s);
+            spriteSheet.Load(sheetPath);
 
             var rootNode = spriteSheet.DocumentElement.SelectSingleNode("/TextureAtlas");
 
             // Load the texture atlas image.
             string imagePath = rootNode.Attributes["imagePath"].InnerText;
-            string p = process.FileManager.FindMedia(imagePath);
-            if (p == "") {
+            string imageFullPath = process.FileManager.FindMedia(imagePath);
+            if (imageFullPath == "") {
                 RaiseError(ErrorCode.FileNotFound, System.IO.Path.GetFileName(imagePath));
                 return;
             }
 
-            loadFile(p);
+            loadFile(imageFullPath);
 
             // Load the sub-texture data.
             subTextures.Clear();
