@@ -96,11 +96,11 @@ namespace BrivoZo.Liquid {
     public int CopyFile (string source, string destination) {
       string sourcePath = GetFullPath (source);
       string destinationPath = GetFullPath (destination);
-      int r = 0;
+      int count = 0;
 
       try {
         File.Copy (sourcePath, destinationPath, true);
-        r++;
+        count++;
       } catch (FileNotFoundException) {
         RaiseError (ErrorCode.FileNotFound, Path.GetFileName (sourcePath));
         return 0;
@@ -112,7 +112,7 @@ namespace BrivoZo.Liquid {
         return 0;
       }
 
-      return r;
+      return count;
     }
 		#endregion
     
@@ -121,14 +121,14 @@ namespace BrivoZo.Liquid {
     public int CopyFiles (string searchPattern, string destination) {
       List<string> sourceFiles = Directory.GetFiles (process.CurrentDirectory, searchPattern).ToList();
       string destinationPath = GetFullPath (destination);
-      int r = 0;
+      int count = 0;
 
       if (sourceFiles.Count >= 1) {
         foreach (string path in sourceFiles) {
           string targetPath = Directory.Exists (destinationPath) ? Path.Combine (destinationPath, Path.GetFileName (path)) : destinationPath;
           try {
             File.Copy (path, targetPath, true);
-            r++;
+            count++;
           } catch (FileNotFoundException) {
             RaiseError (ErrorCode.FileNotFound, Path.GetFileName (path));
             return 0;
@@ -142,7 +142,7 @@ namespace BrivoZo.Liquid {
         }
       }
 
-      return r;
+      return count;
     }
 		#endregion
     
@@ -257,8 +257,8 @@ namespace BrivoZo.Liquid {
 		#region GetExecutableType
 		
     public string GetExecutableType (string path) {
-      using (BinaryReader r = new BinaryReader (File.Open (GetFullPath (path), FileMode.Open, FileAccess.Read))) {
-        string header = Reader.ReadString (r);
+      using (BinaryReader reader = new BinaryReader (File.Open (GetFullPath (path), FileMode.Open, FileAccess.Read))) {
+        string header = Reader.ReadString (reader);
         if (header.Substring (0, 4) != "LDXv") {
           RaiseError (ErrorCode.Denied, "File header is corrupted");
           return "";
@@ -267,14 +267,14 @@ namespace BrivoZo.Liquid {
           RaiseError (ErrorCode.Denied, "Unsupported file version");
           return "";
         }
-        int arch = Reader.ReadInt (r);
+        int arch = Reader.ReadInt (reader);
         if (arch != 32) {
           RaiseError (ErrorCode.Denied, "Unsupported architecture");
           return "";
         }
 
-        ProcessType t = (ProcessType)Reader.ReadInt (r);
-        switch (t) {
+        ProcessType processType = (ProcessType)Reader.ReadInt (reader);
+        switch (processType) {
           case ProcessType.Library:
             return "Library";
           case ProcessType.Process:
@@ -624,11 +624,11 @@ namespace BrivoZo.Liquid {
     public int MoveFile (string source, string destination) {
       string sourcePath = GetFullPath (source);
       string destinationPath = GetFullPath (destination);
-      int r = 0;
+      int count = 0;
 
       try {
         File.Move (sourcePath, destinationPath);
-        r++;
+        count++;
       } catch (FileNotFoundException) {
         RaiseError (ErrorCode.FileNotFound, Path.GetFileName (sourcePath));
         return 0;
@@ -640,7 +640,7 @@ namespace BrivoZo.Liquid {
         return 0;
       }
 
-      return r;
+      return count;
     }
 		#endregion
     
@@ -649,14 +649,14 @@ namespace BrivoZo.Liquid {
     public int MoveFiles (string searchPattern, string destination) {
       List<string> sourceFiles = Directory.GetFiles (process.CurrentDirectory, searchPattern).ToList();
       string destinationPath = GetFullPath (destination);
-      int r = 0;
+      int count = 0;
 
       if (sourceFiles.Count >= 1) {
         foreach (string path in sourceFiles) {
           string targetPath = Directory.Exists (destinationPath) ? Path.Combine (destinationPath, Path.GetFileName (path)) : destinationPath;
           try {
             File.Move (path, targetPath);
-            r++;
+            count++;
           } catch (FileNotFoundException) {
             RaiseError (ErrorCode.FileNotFound, Path.GetFileName (path));
             return 0;
@@ -670,7 +670,7 @@ namespace BrivoZo.Liquid {
         }
       }
 
-      return r;
+      return count;
     }
 		#endregion
     
@@ -698,11 +698,11 @@ namespace BrivoZo.Liquid {
 		
     public int RemoveFile (string source) {
       string sourcePath = GetFullPath (source);
-      int r = 0;
+      int count = 0;
 
       try {
         File.Delete (sourcePath);
-        r++;
+        count++;
       } catch (FileNotFoundException) {
         RaiseError (ErrorCode.FileNotFound, Path.GetFileName (sourcePath));
         return 0;
@@ -714,7 +714,7 @@ namespace BrivoZo.Liquid {
         return 0;
       }
 
-      return r;
+      return count;
     }
 		#endregion
     
@@ -722,13 +722,13 @@ namespace BrivoZo.Liquid {
 		
     public int RemoveFiles (string searchPattern) {
       List<string> sourceFiles = Directory.GetFiles (process.CurrentDirectory, searchPattern).ToList();
-      int r = 0;
+      int count = 0;
 
       if (sourceFiles.Count >= 1) {
         foreach (string path in sourceFiles) {
           try {
             File.Delete (path);
-            r++;
+            count++;
           } catch (FileNotFoundException) {
             RaiseError (ErrorCode.FileNotFound, Path.GetFileName (path));
             return 0;
@@ -742,7 +742,7 @@ namespace BrivoZo.Liquid {
         }
       }
 
-      return r;
+      return count;
     }
 		#endregion
 	}
