@@ -1195,7 +1195,7 @@ protected virtual void onPostProcessCloseRequest(int returnValue)
 
 public override void onKeyDown(Object from, Object to, int key)
 {
-    if (key == 20)
+    if (key == (int)LiquidKey.F3)
     {
         // Shift reverses the search direction. The key is still passed on to the base handler.
         if (Sprockets.Input.ShiftKey == false)
@@ -1420,9 +1420,9 @@ protected override void eventHandler(Event evt)
                                     // as the button's first argument. The position returned by the
                                     // toolbar is stored on the item.
                                     WidgetKit.ToolBarItem item = widget.ToolBarItems[index];
-                                    string state = item.Key;
+                                    string key = item.Key;
 
-                                    if (state == "|")
+                                    if (key == "|")
                                     {
                                         item.Index = toolBar.AddSeparator();
                                     }
@@ -1433,7 +1433,7 @@ protected override void eventHandler(Event evt)
                                         // Widget buttons use 1000 plus their index, while the
                                         // app's own buttons use 101 to 110. The command goes to
                                         // the widget, not to this app.
-                                        item.Index = toolBar.AddButton(state, 1000 + index, tag, widget, command);
+                                        item.Index = toolBar.AddButton(key, 1000 + index, tag, widget, command);
                                     }
 
                                     break;
