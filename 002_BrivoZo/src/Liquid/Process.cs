@@ -66,7 +66,7 @@ namespace BrivoZo.Liquid
         protected long clock;
         protected long startTime;
         protected long endTime;
-        protected long ar;
+        protected long lastClock;
         protected long tock;
 
         protected int[] stack;
@@ -561,7 +561,7 @@ namespace BrivoZo.Liquid
         public long Clock => clock;
         public long StartTime => startTime;
         public long EndTime => endTime;
-        public long LastTime { get => ar; set => ar = value; }
+        public long LastTime { get => lastClock; set => lastClock = value; }
 
         public int[] Stack => stack;
         public bool[] StackIsObject => stackIsObject;
@@ -663,7 +663,7 @@ namespace BrivoZo.Liquid
             clock = Program.AtomicClock;
             startTime = 0;
             endTime = 0;
-            ar = 0;
+            lastClock = 0;
 
             // Memory initialization
             fileTable = null;
