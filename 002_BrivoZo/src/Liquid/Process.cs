@@ -475,14 +475,14 @@ namespace BrivoZo.Liquid
 
             for (int i = 0; i < nCodeSegments; i++)
             {
-                int s = Reader.ReadInt(reader);
                 int fileNumber = Reader.ReadInt(reader);
                 int lineNumber = Reader.ReadInt(reader);
+                int linePosition = Reader.ReadInt(reader);
                 int startPosition = Reader.ReadInt(reader);
                 int endPosition = Reader.ReadInt(reader);
                 string sourceCode = Reader.ReadString(reader);
 
-                CodeSegment codeSegment = new CodeSegment(s, fileNumber, lineNumber)
+                CodeSegment codeSegment = new CodeSegment(fileNumber, lineNumber, linePosition)
                 {
                     StartPosition = startPosition,
                     EndPosition = endPosition,
