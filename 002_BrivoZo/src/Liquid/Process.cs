@@ -189,15 +189,15 @@ namespace BrivoZo.Liquid
 
         private int bindVirtualMethod(BinaryReader reader)
         {
-            string entityClass_constant = "";
+            string returnTypeConstant = "";
             LiquidClass entityClass = LiquidClass.None;
 
             // Get entity class
             string virtualMethod = Reader.ReadString(reader);
-            string typeString = virtualMethod;
+            string stubName = virtualMethod;
             int pos = virtualMethod.IndexOf('|');
-            string entityClass_name = virtualMethod.Substring(0, pos);
-            LiquidClass liquidClass = sandbox.ClassPool.Find(entityClass_name, thisId);
+            string className = virtualMethod.Substring(0, pos);
+            LiquidClass liquidClass = sandbox.ClassPool.Find(className, thisId);
             
             if ((int)liquidClass == (int)LiquidClass.None)
             {
@@ -216,8 +216,8 @@ namespace BrivoZo.Liquid
             }
             else
             {
-                entityClass_constant = virtualMethod.Substring(0, pos);
-                sandbox.ClassPool.Find(entityClass_constant, out returnType, out entityClass);
+                returnTypeConstant = virtualMethod.Substring(0, pos);
+                sandbox.ClassPool.Find(returnTypeConstant, out returnType, out entityClass);
 
                 if ((int)returnType == (int)LiquidClass.None)
                 {
@@ -234,65 +234,65 @@ namespace BrivoZo.Liquid
             // 1 = Defining method and overriding
             // 0 = Only method, no defining
             int virtual_mode = Reader.ReadInt(reader);
-            int pos_;
+            int methodIndex;
 
             if (virtual_mode == 1)
             {
                 // Entity could already be defined by the use of a interface implementation
                 // If not, create it, otherwise get the override itds
-                pos_ = sandbox.ClassPool.FindVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass));
+                methodIndex = sandbox.ClassPool.FindVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass));
                 
-                if (pos_ == -1)
+                if (methodIndex == -1)
                 {
                     // Entity not defined, create it
-                    FunctionDelegate function = sandbox.StandardLibrary.GetFunctionDelegate(typeString);
+                    FunctionDelegate function = sandbox.StandardLibrary.GetFunctionDelegate(stubName);
 
                     if (function == null)
                     {
                         throw new Exception("Virtual method not found");
                     }
 
-                    pos_ = sandbox.ClassPool.AddVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass), typeString, function);
+                    methodIndex = sandbox.ClassPool.AddVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass), stubName, function);
                 }
                 else
                 {
-                    typeString = sandbox.ClassPool[liquidClass].Methods[pos_].Stub;
-                    FunctionDelegate function = sandbox.StandardLibrary.GetFunctionDelegate(typeString);
+                    stubName = sandbox.ClassPool[liquidClass].Methods[methodIndex].Stub;
+                    FunctionDelegate function = sandbox.StandardLibrary.GetFunctionDelegate(stubName);
 
                     if (function == null)
                     {
                         throw new Exception("Virtual method not found");
                     }
 
-                    sandbox.ClassPool.SetVirtualMethodTarget(liquidClass, pos_, typeString, function);
+                    sandbox.ClassPool.SetVirtualMethodTarget(liquidClass, methodIndex, stubName, function);
                     sandbox.ClassPool.BindMethod(liquidClass, virtualMethod, -1);
                 }
             }
             else
             {
                 // Only method, no defining just overriding
-                pos_ = sandbox.ClassPool.FindVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass));
+                methodIndex = sandbox.ClassPool.FindVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass));
 
-                if (pos_ == -1)
+                if (methodIndex == -1)
                 {
                     int offset = Reader.ReadInt(reader);
-                    pos_ = sandbox.ClassPool.AddVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass), offset);
+                    methodIndex = sandbox.ClassPool.AddVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass), offset);
                 }
                 else
                 {
                     int offset = Reader.ReadInt(reader);
-                    sandbox.ClassPool.SetVirtualMethodTarget(liquidClass, pos_, offset);
+                    sandbox.ClassPool.SetVirtualMethodTarget(liquidClass, methodIndex, offset);
                     sandbox.ClassPool.BindMethod(liquidClass, virtualMethod, offset);
                 }
             }
 
-            if (pos_ == -1)
+            if (methodIndex == -1)
             {
 	            base.RaiseError(ErrorCode.OutOfMemory, "");
                 return -1;
             }
 
-            return pos_;
+            return methodIndex;
         }
 
         private int bindReservedFunction(BinaryReader reader)
@@ -304,8 +304,8 @@ namespace BrivoZo.Liquid
             int pos = reservedFunction.IndexOf('|');
 
             // Get entity class
-            string entityClass_name = reservedFunction.Substring(0, pos);
-            LiquidClass reservedFunction_class = sandbox.ClassPool.Find(entityClass_name, thisId);
+            string className = reservedFunction.Substring(0, pos);
+            LiquidClass reservedFunction_class = sandbox.ClassPool.Find(className, thisId);
             if ((int)reservedFunction_class == (int)LiquidClass.None)
             {
                 throw new Exception("Class not found");
@@ -336,20 +336,20 @@ namespace BrivoZo.Liquid
 
             // Bind the reserved function only if needed
             // If needed, add it to the reserved function entity
-            int pos_ = sandbox.ClassPool.FindFunction(reservedFunction_class, reservedFunction_name, sig, new LiquidType(returnClass, entityClass));
+            int functionIndex = sandbox.ClassPool.FindFunction(reservedFunction_class, reservedFunction_name, sig, new LiquidType(returnClass, entityClass));
             
-            if (pos_ == -1)
+            if (functionIndex == -1)
             {
-                pos_ = sandbox.ClassPool.AddFunction(reservedFunction_class, reservedFunction_name, sig, new LiquidType(returnClass, entityClass), offset);
+                functionIndex = sandbox.ClassPool.AddFunction(reservedFunction_class, reservedFunction_name, sig, new LiquidType(returnClass, entityClass), offset);
             }
 
-            if (pos_ == -1)
+            if (functionIndex == -1)
             {
                 base.RaiseError(ErrorCode.OutOfMemory, "");
                 return -1;
             }
 
-            return pos_;
+            return functionIndex;
         }
 
         private void parseHeader(BinaryReader reader)
