@@ -112,14 +112,14 @@ namespace BrivoZo.Liquid
             string classConstant = Reader.ReadString(reader);
             string parentName = Reader.ReadString(reader);
 
-            if (parentName != "" && (int)sandbox.ClassPool.Find(parentName, 0) == 0)
+            if (parentName != "" && sandbox.ClassPool.Find(parentName, 0) == LiquidClass.None)
             {
                 throw new Exception("Class not found");
             }
 
             LiquidClass liquidClass = sandbox.ClassPool.Find(classConstant, 0);
 
-            if ((int)liquidClass == (int)LiquidClass.None)
+            if (liquidClass == LiquidClass.None)
             {
                 base.RaiseError(ErrorCode.OutOfMemory, "");
                 return LiquidClass.None;
@@ -140,7 +140,7 @@ namespace BrivoZo.Liquid
             {
                 parentClass = sandbox.ClassPool.Find(parentName, thisId);
             
-                if ((int)parentClass == (int)LiquidClass.None)
+                if (parentClass == LiquidClass.None)
                 {
                     throw new Exception("Class not found");
                 }
@@ -151,7 +151,7 @@ namespace BrivoZo.Liquid
             // Create the class
             LiquidClass liquidClass = sandbox.ClassPool.New(className);
 
-            if ((int)liquidClass == (int)LiquidClass.None)
+            if (liquidClass == LiquidClass.None)
             {
                 base.RaiseError(ErrorCode.OutOfMemory, "");
                 return LiquidClass.None;
@@ -199,7 +199,7 @@ namespace BrivoZo.Liquid
             string className = virtualMethod.Substring(0, pos);
             LiquidClass liquidClass = sandbox.ClassPool.Find(className, thisId);
             
-            if ((int)liquidClass == (int)LiquidClass.None)
+            if (liquidClass == LiquidClass.None)
             {
                 throw new Exception("Class not found");
             }
@@ -219,7 +219,7 @@ namespace BrivoZo.Liquid
                 returnTypeConstant = virtualMethod.Substring(0, pos);
                 sandbox.ClassPool.Find(returnTypeConstant, out returnType, out entityClass);
 
-                if ((int)returnType == (int)LiquidClass.None)
+                if (returnType == LiquidClass.None)
                 {
                     throw new Exception("Class not found");
                 }
@@ -306,7 +306,7 @@ namespace BrivoZo.Liquid
             // Get entity class
             string className = reservedFunction.Substring(0, pos);
             LiquidClass reservedFunction_class = sandbox.ClassPool.Find(className, thisId);
-            if ((int)reservedFunction_class == (int)LiquidClass.None)
+            if (reservedFunction_class == LiquidClass.None)
             {
                 throw new Exception("Class not found");
             }
@@ -322,7 +322,7 @@ namespace BrivoZo.Liquid
             {
                 string returnClass_constant = reservedFunction.Substring(0, pos);
                 sandbox.ClassPool.Find(returnClass_constant, out returnClass, out entityClass);
-                if ((int)returnClass == (int)LiquidClass.None)
+                if (returnClass == LiquidClass.None)
                 {
                     throw new Exception("Class not found");
                 }
