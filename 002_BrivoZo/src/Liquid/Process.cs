@@ -845,15 +845,15 @@ namespace BrivoZo.Liquid
             {
                 if (isScripted)
                 {
-                    CodeSegment cs = GetCodeSegment(errorPC);
+                    CodeSegment codeSegment = GetCodeSegment(errorPC);
 
-                    if (cs == null)
+                    if (codeSegment == null)
                     {
                         sandbox.Compositor.CreateErrorReport(this, errorCode, errorData);
                     }
                     else
                     {
-                        sandbox.Compositor.CreateErrorReport(this, errorCode, errorData, fileTable[cs.FileNumber], cs.LineNumber);
+                        sandbox.Compositor.CreateErrorReport(this, errorCode, errorData, fileTable[codeSegment.FileNumber], codeSegment.LineNumber);
                     }
                 }
                 else
@@ -1055,7 +1055,7 @@ namespace BrivoZo.Liquid
         {
             if (messageQueue != null)
             {
-                Queue<Message> myMessages = new Queue<Message>(messageQueue.Count);
+                Queue<Message> keptMessages = new Queue<Message>(messageQueue.Count);
 
                 while (messageQueue.Count != 0)
                 {
@@ -1066,7 +1066,7 @@ namespace BrivoZo.Liquid
                     {
                         if (message.To != to)
                         {
-                            myMessages.Enqueue(message);
+                            keptMessages.Enqueue(message);
                         }
                         else
                         {
@@ -1075,7 +1075,7 @@ namespace BrivoZo.Liquid
                     }
                 }
 
-                messageQueue = myMessages;
+                messageQueue = keptMessages;
             }
         }
 
