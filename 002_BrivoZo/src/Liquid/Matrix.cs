@@ -317,7 +317,7 @@ namespace BrivoZo.Liquid
                 case LiquidClass.Int:
                     for (int i = 0; i < lhs.capacity; i++)
                     {
-                        result.items[i] = (int)(lhs.items[i] + rhs.items[i]);
+                        result.items[i] = lhs.items[i] + rhs.items[i];
                     }
                     break;
                 case LiquidClass.Long:
@@ -337,7 +337,7 @@ namespace BrivoZo.Liquid
                         // converted out and back around the arithmetic.
                         float lhsFloat = Util.Int2Float(lhs.items[i]);
                         float rhsFloat = Util.Int2Float(rhs.items[i]);
-                        result.items[i] = Util.Float2Int((float)(lhsFloat + rhsFloat));
+                        result.items[i] = Util.Float2Int(lhsFloat + rhsFloat);
                     }
                     break;
                 case LiquidClass.Double:
@@ -442,8 +442,6 @@ namespace BrivoZo.Liquid
                 RaiseError(ErrorCode.Denied, "");
                 return;
             }
-
-            LiquidClass itemLiquidClass = this.itemLiquidClass;
 
             switch (itemLiquidClass)
             {
@@ -572,7 +570,7 @@ namespace BrivoZo.Liquid
                 case LiquidClass.Int:
                     for (int i = 0; i < lhs.capacity; i++)
                     {
-                        result.items[i] = (int)(lhs.items[i] * rhs.items[i]);
+                        result.items[i] = lhs.items[i] * rhs.items[i];
                     }
                     break;
                 case LiquidClass.Long:
@@ -589,7 +587,7 @@ namespace BrivoZo.Liquid
                     {
                         float lhsFloat = Util.Int2Float(lhs.items[i]);
                         float rhsFloat = Util.Int2Float(rhs.items[i]);
-                        result.items[i] = Util.Float2Int((float)(lhsFloat * rhsFloat));
+                        result.items[i] = Util.Float2Int(lhsFloat * rhsFloat);
                     }
                     break;
                 case LiquidClass.Double:
@@ -758,7 +756,7 @@ namespace BrivoZo.Liquid
                     {
                         float lhsFloat = Util.Int2Float(lhs.items[i]);
                         float rhsFloat = Util.Int2Float(rhs.items[i]);
-                        result.items[i] = Util.Float2Int((float)(lhsFloat - rhsFloat));
+                        result.items[i] = Util.Float2Int(lhsFloat - rhsFloat);
                     }
                     break;
                 case LiquidClass.Double:
