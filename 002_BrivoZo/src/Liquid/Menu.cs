@@ -287,11 +287,10 @@ namespace BrivoZo.Liquid
                         // set submenu's coords
                         if ( subMenu != 0 )
                         {
-                            int _subMenu = subMenu;
-                            Menu _menu = sandbox.ObjectPool[_subMenu] as Menu;
+                            Menu menu = sandbox.ObjectPool[subMenu] as Menu;
                             // The submenu is placed at this menu's right edge, aligned with the
                             // hovered option's top.
-                            _menu.Move( x2 - x1, optionY - 1 );
+                            menu.Move( x2 - x1, optionY - 1 );
                         }
                     }
                 }
@@ -308,8 +307,7 @@ namespace BrivoZo.Liquid
             // The submenu renders after all options so it is drawn over this menu.
             if ( subMenu != 0 )
             {
-                int _subMenu = subMenu;
-                Menu menu = sandbox.ObjectPool[_subMenu] as Menu;
+                Menu menu = sandbox.ObjectPool[subMenu] as Menu;
                 menu.VRender( menu.LiquidClass, gl );
             }
         }
