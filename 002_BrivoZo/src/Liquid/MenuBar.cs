@@ -37,8 +37,8 @@ namespace BrivoZo.Liquid {
 		public bool
 			IsBackdrop {
 			get {
-				var ak = process as AppKit;
-				return ak?.IsBackdrop ?? true;
+				var appKit = process as AppKit;
+				return appKit?.IsBackdrop ?? true;
 			}
 		}
 
@@ -117,7 +117,7 @@ namespace BrivoZo.Liquid {
 			currOption = 0;
 			subMenu = 0;
 			lostFocus = null;
-			menus = new List<Menu>(); ;
+			menus = new List<Menu>();
 
 			// Dashboard bars get no right toolbar. Button ids 101-103 must match the cases in
 			// onClicked.
@@ -294,9 +294,9 @@ namespace BrivoZo.Liquid {
 				if (region == 0) {
 					// Toggles the screen between ceiling and floor.
 					if (draggable) {
-						AppKit p = process as AppKit;
-						if (p != null) {
-							p.Screen.Bounce();
+						AppKit appKit = process as AppKit;
+						if (appKit != null) {
+							appKit.Screen.Bounce();
 						}
 					}
 				}
@@ -428,10 +428,10 @@ namespace BrivoZo.Liquid {
 			// If submenu, render it
 			if (subMenu >= 1) {
 				// subMenu is 1-based; 0 means no menu is open.
-				int n = subMenu - 1;
-				Menu menuToShow = menus[n];
-				x = menuXMap[n];
-				x2 = n < menus.Count - 1 ? menuXMap[n + 1] : prevX2;
+				int menuIndex = subMenu - 1;
+				Menu menuToShow = menus[menuIndex];
+				x = menuXMap[menuIndex];
+				x2 = menuIndex < menus.Count - 1 ? menuXMap[menuIndex + 1] : prevX2;
 
 				// Highlight area
 				gl.Ink = 0x55C46830;
