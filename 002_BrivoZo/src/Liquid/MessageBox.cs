@@ -47,10 +47,10 @@ namespace BrivoZo.Liquid
 
 			this.form = createForm(caption, messageBoxButtons, messageBoxIcon);
 
-			WindowKitBitFlag flags1 = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
-			WindowBitFlag    flags2 = WindowBitFlag.ThreeD | WindowBitFlag.Caption;
+			WindowKitBitFlag kitFlags = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
+			WindowBitFlag    windowFlags = WindowBitFlag.ThreeD | WindowBitFlag.Caption;
 
-			base.Constructor(title, form, flags1, flags2, false);
+			base.Constructor(title, form, kitFlags, windowFlags, false);
 		}
 
 		private Form createForm(string caption, MessageBoxButtons messageBoxButtons, MessageBoxIcon messageBoxIcon)

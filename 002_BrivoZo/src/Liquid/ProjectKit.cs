@@ -181,11 +181,11 @@ namespace BrivoZo.Liquid
 
             form = createStartForm(640, 480);
 
-            WindowKitBitFlag flags = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
-            WindowBitFlag bitFlags = WindowBitFlag.Caption | WindowBitFlag.NotClosable | WindowBitFlag.NotCollapsable;
+            WindowKitBitFlag kitFlags = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
+            WindowBitFlag windowFlags = WindowBitFlag.Caption | WindowBitFlag.NotClosable | WindowBitFlag.NotCollapsable;
             // The window is handed to InternalShowModal and this local reference is released
             // straight after.
-            Window modalWindow = sandbox.ObjectFactory.NewWindow("Let's get started...", form, flags, bitFlags, thisId);
+            Window modalWindow = sandbox.ObjectFactory.NewWindow("Let's get started...", form, kitFlags, windowFlags, thisId);
 
             this.InternalShowModal(modalWindow, false, onStart, onPostStart);
 
@@ -281,9 +281,9 @@ namespace BrivoZo.Liquid
 
             form = createNewProjectForm(800, 600);
 
-            WindowKitBitFlag flags = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
-            WindowBitFlag bitFlags = WindowBitFlag.Caption | WindowBitFlag.NotClosable | WindowBitFlag.NotCollapsable;
-            Window modalWindow = sandbox.ObjectFactory.NewWindow("Let's get started...", form, flags, bitFlags, thisId);
+            WindowKitBitFlag kitFlags = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
+            WindowBitFlag windowFlags = WindowBitFlag.Caption | WindowBitFlag.NotClosable | WindowBitFlag.NotCollapsable;
+            Window modalWindow = sandbox.ObjectFactory.NewWindow("Let's get started...", form, kitFlags, windowFlags, thisId);
             
             this.InternalShowModal(modalWindow, false, onNewProject, onPostNewProject);
 

@@ -45,10 +45,10 @@ namespace BrivoZo.Liquid
 			
 			this.form = createForm(defaultText1, defaultText2);
 
-			WindowKitBitFlag flags1 = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
-			WindowBitFlag    flags2 = WindowBitFlag.ThreeD | WindowBitFlag.Caption;
+			WindowKitBitFlag kitFlags = WindowKitBitFlag.Switcher | WindowKitBitFlag.Center | WindowKitBitFlag.Movable;
+			WindowBitFlag    windowFlags = WindowBitFlag.ThreeD | WindowBitFlag.Caption;
 
-			base.Constructor("Replace", form, flags1, flags2, false);
+			base.Constructor("Replace", form, kitFlags, windowFlags, false);
 			sandbox.Focus = textField1;
 		}
 		
