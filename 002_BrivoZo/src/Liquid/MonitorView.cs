@@ -116,8 +116,8 @@ namespace BrivoZo.Liquid
     private void print(Ortho gl, int x, ref int y, string key, string value)
       {
       int halfWidth = x + (width / 2) - 8;
-      Font f = gl.Font;
-      string newKey = f.TrimEnd(key, halfWidth - 2);
+      Font font = gl.Font;
+      string newKey = font.TrimEnd(key, halfWidth - 2);
       gl.Print(x, y, newKey, HorizontalAlignment.Left, VerticalAlignment.Top);
       gl.Print(halfWidth + 2, y, ": " + value, HorizontalAlignment.Left, VerticalAlignment.Top);
       y += 16;
@@ -130,11 +130,11 @@ namespace BrivoZo.Liquid
     private void print(Ortho gl, int x, ref int y, string key, uint value)
       {
       int halfWidth = x + width / 2 - 8;
-      Font f = gl.Font;
-      string newKey = f.TrimEnd(key, halfWidth - 2);
+      Font font = gl.Font;
+      string newKey = font.TrimEnd(key, halfWidth - 2);
       gl.Print(x, y, newKey, HorizontalAlignment.Left, VerticalAlignment.Top);
       gl.Print(halfWidth + 2, y, ": ", HorizontalAlignment.Left, VerticalAlignment.Top);
-      int x1 = halfWidth + 2 + f.GetWidth(": ");
+      int x1 = halfWidth + 2 + font.GetWidth(": ");
       int y1 = y;
       int x2 = x1 + 64;
       int y2 = y1 + 12;
@@ -175,8 +175,8 @@ namespace BrivoZo.Liquid
       int x = 8;
       int y = 8;
 
-      Font f = sandbox.GetResourceFont("Metropolis", 30, FontFamily.Style.Bold);
-      gl.SetFont(f);
+      Font font = sandbox.GetResourceFont("Metropolis", 30, FontFamily.Style.Bold);
+      gl.SetFont(font);
       gl.Ink = 0xff000000;
       // The name is drawn twice, in black 1 px down and right and then in white, to give a shadow.
       // A null name prints as empty.
@@ -191,8 +191,8 @@ namespace BrivoZo.Liquid
       y += 8;
       y += 2;
 
-      f = sandbox.GetResourceFont("Code", 12, FontFamily.Style.Regular);
-      gl.SetFont(f);
+      font = sandbox.GetResourceFont("Code", 12, FontFamily.Style.Regular);
+      gl.SetFont(font);
       gl.Ink = 0xffffffff;
 
       printKeyValue(gl, x, y, "Clock", string.Format("{0}", debug.Clock)); y += 16;
