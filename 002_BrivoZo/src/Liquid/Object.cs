@@ -414,9 +414,9 @@ namespace BrivoZo.Liquid {
 		public void SendMessage(Object to, string type, string parameters = "") {
 			// The message is queued on the owning process and then freed. The queue has to keep
 			// its own reference for the message to survive.
-			Message m = this.sandbox.ObjectFactory.NewMessage(this, to, type, parameters, thisId);
-			this.process.EnqueueMessage(m);
-			this.sandbox.ObjectPool.Free(m);
+			Message message = this.sandbox.ObjectFactory.NewMessage(this, to, type, parameters, thisId);
+			this.process.EnqueueMessage(message);
+			this.sandbox.ObjectPool.Free(message);
 		}
 
 		public void SetParent(Object parent) {

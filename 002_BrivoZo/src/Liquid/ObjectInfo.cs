@@ -30,14 +30,14 @@ public class ObjectInfo : Info {
     public override void Refresh() {
         base.Refresh();
 
-        Object p = target.GetParent();
+        Object parent = target.GetParent();
         // An object with no parent reports this info object's own id as its parentid.
-        if (p == null) {
-            p = this;
+        if (parent == null) {
+            parent = this;
         }
 
         Set("id", target.ThisId);
-        Set("parentid", p.ThisId);
+        Set("parentid", parent.ThisId);
         Set("processid", target.Process.ThisId);
         Set("referencecount", target.GetReferenceCount());
         Set("born", (double)target.Born);
