@@ -544,10 +544,10 @@ namespace BrivoZo.Liquid {
 				int result = this.sandbox.VirtualMachine.Run(this.thisId, functionId, 2);
 				// The VM may have changed the slots during the run, so the ids to free are read
 				// back after the run rather than reused.
-				int lhsPtr = this.sandbox.VirtualMachine.Peek(1);
-				int rhsPtr = this.sandbox.VirtualMachine.Peek(2);
-				this.sandbox.ObjectPool.Free(lhsPtr);
-				this.sandbox.ObjectPool.Free(rhsPtr);
+				int slot1Id = this.sandbox.VirtualMachine.Peek(1);
+				int slot2Id = this.sandbox.VirtualMachine.Peek(2);
+				this.sandbox.ObjectPool.Free(slot1Id);
+				this.sandbox.ObjectPool.Free(slot2Id);
 				if (this.process.PCB.State == ProcessState.Crashed) {
 					this.process.CreateErrorReport();
 					return 0;
