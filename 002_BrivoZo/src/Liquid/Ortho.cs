@@ -728,13 +728,13 @@ namespace BrivoZo.Liquid
 
             // Each character is mapped through the tile set's lookup, and the tile number is
             // packed back as a char code. The result holds tile indices, not text.
-            string ascii = "";
+            string tileCodes = "";
             foreach ( char c in text )
             {
-                int tilenum = tileSet.LookupChar( c );
-                ascii += ( (char)tilenum ).ToString();
+                int tileIndex = tileSet.LookupChar( c );
+                tileCodes += ( (char)tileIndex ).ToString();
             }
-            Graphics.Ortho.Tiles( x, y, tileSet.GLTileSet, ascii );
+            Graphics.Ortho.Tiles( x, y, tileSet.GLTileSet, tileCodes );
             unbind();
         }
 
