@@ -67,27 +67,27 @@ namespace BrivoZo.Liquid
         /// Moves the item toward the root while compareDelegate ranks it above its parent. Items
         /// that compare greater therefore come out first.
         /// </summary>
-        private void bubbleUp(int fromInx)
+        private void bubbleUp(int index)
         {
-            int item = list.GetItem(fromInx);
+            int item = list.GetItem(index);
             // Integer division truncates toward zero, so index 5 has parent 2, index 2 has parent
-            // 0, and index 0 maps to 0. The loop's fromInx > 0 test stops at the root.
-            int toInx = (fromInx - 1) / 2;
-            int toItem = list.GetItem(toInx);
-            int result = compareDelegate(item, toItem);
+            // 0, and index 0 maps to 0. The loop's index > 0 test stops at the root.
+            int parentIndex = (index - 1) / 2;
+            int parentItem = list.GetItem(parentIndex);
+            int result = compareDelegate(item, parentItem);
 
-            while ((fromInx > 0) && (result > 0))
+            while ((index > 0) && (result > 0))
             {
                 // Parents are shifted down into the hole, and the item itself is written only
                 // once, after the loop.
-                list.SetItem(fromInx, toItem);
-                fromInx = toInx;
-                toInx = (fromInx - 1) / 2;
-                toItem = list.GetItem(toInx);
-                result = compareDelegate(item, toItem);
+                list.SetItem(index, parentItem);
+                index = parentIndex;
+                parentIndex = (index - 1) / 2;
+                parentItem = list.GetItem(parentIndex);
+                result = compareDelegate(item, parentItem);
             }
 
-            list.SetItem(fromInx, item);
+            list.SetItem(index, item);
         }
 
         /// <summary>
@@ -96,28 +96,28 @@ namespace BrivoZo.Liquid
         /// </summary>
         private void trickleDown()
         {
-            int tmpInx = 0;
+            int holeIndex = 0;
             int item = list.GetItem(0);
             int last = list.Count - 1;
-            int useInx = tmpInx * 2 + 1;
+            int childIndex = holeIndex * 2 + 1;
 
-            while (useInx <= last)
+            while (childIndex <= last)
             {
                 // The right child is taken when the left compares lower, so the greater child
                 // fills the hole.
-                if (useInx + 1 <= last && compareDelegate(list.GetItem(useInx), list.GetItem(useInx + 1)) < 0)
+                if (childIndex + 1 <= last && compareDelegate(list.GetItem(childIndex), list.GetItem(childIndex + 1)) < 0)
                 {
-                    useInx++;
+                    childIndex++;
                 }
 
-                list.SetItem(tmpInx, list.GetItem(useInx));
-                tmpInx = useInx;
-                useInx = tmpInx * 2 + 1;
+                list.SetItem(holeIndex, list.GetItem(childIndex));
+                holeIndex = childIndex;
+                childIndex = holeIndex * 2 + 1;
             }
 
-            list.SetItem(tmpInx, item);
+            list.SetItem(holeIndex, item);
 
-            bubbleUp(tmpInx);
+            bubbleUp(holeIndex);
         }
 
 
