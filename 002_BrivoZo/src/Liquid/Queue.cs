@@ -89,14 +89,14 @@ namespace BrivoZo.Liquid
 
             // Otherwise the elements from head to count - 1 are copied so they end at capacity -
             // 1, and head moves to the first of them.
-            int tmp = capacity, src = count - 1;
+            int dest = capacity, src = count - 1;
 
             while (src >= head)
             {
-                items[--tmp] = items[src--];
+                items[--dest] = items[src--];
             }
 
-            head = tmp;
+            head = dest;
         }
 
 
