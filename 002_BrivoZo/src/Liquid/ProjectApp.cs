@@ -199,10 +199,10 @@ namespace BrivoZo.Liquid
             {
                 var caption = window.GetProperty("*passThru");
                 var newCaption = inputBox.GetInput();
-                var n = currentDirectory + "\\" + newCaption;
+                var newPath = currentDirectory + "\\" + newCaption;
                 // The clash is checked before anything is renamed, because File.Move in
                 // Project.Rename throws on an existing target.
-                if (File.Exists(n))
+                if (File.Exists(newPath))
                 {
                     passThruError = true;
                     return;
@@ -335,52 +335,52 @@ namespace BrivoZo.Liquid
                         break;
                     case "dividerMoved":
                         {
-                            var d = Util.Int(evt.Parameters);
+                            var offset = Util.Int(evt.Parameters);
 
-                            var lw = leftPaneWidth + d;
-                            var rw = rightPaneWidth - d;
+                            var leftWidth = leftPaneWidth + offset;
+                            var rightWidth = rightPaneWidth - offset;
                             // The left pane keeps at least half the screen, and the explorer at
                             // least EXPLORER_WIDTH unless collapsed. On a 1920 screen (min 960),
-                            // with start widths 1576 and 320 and d = -700: lw = 876, so d becomes
-                            // -616, lw = 960 and rw = 936. The left limit wins when both are
-                            // broken.
-                            var min = Program.ScreenWidth / 2;
+                            // with start widths 1576 and 320 and offset = -700: leftWidth = 876,
+                            // so offset becomes -616, leftWidth = 960 and rightWidth = 936. The
+                            // left limit wins when both are broken.
+                            var minLeftWidth = Program.ScreenWidth / 2;
 
-                            if (lw < min || rw < EXPLORER_WIDTH)
+                            if (leftWidth < minLeftWidth || rightWidth < EXPLORER_WIDTH)
                             {
-                                if (lw < min)
+                                if (leftWidth < minLeftWidth)
                                 {
-                                    d += min - lw;
-                                    lw = min;
-                                    rw = rightPaneWidth - d;
+                                    offset += minLeftWidth - leftWidth;
+                                    leftWidth = minLeftWidth;
+                                    rightWidth = rightPaneWidth - offset;
                                 }
                                 else if (!verticalDivider.IsCollapsed)
                                 {
-                                    d -= EXPLORER_WIDTH - rw;
-                                    lw = leftPaneWidth + d;
-                                    rw = EXPLORER_WIDTH;
+                                    offset -= EXPLORER_WIDTH - rightWidth;
+                                    leftWidth = leftPaneWidth + offset;
+                                    rightWidth = EXPLORER_WIDTH;
                                 }
                             }
 
                             // The clamped offset is handed back so the divider stops where the
                             // panes do.
-                            verticalDivider.ReturnMove(d);
+                            verticalDivider.ReturnMove(offset);
 
-                            tabControl.Resize(lw, tabControl.Height);
-                            projectExplorer.Resize(rw, projectExplorer.Height);
+                            tabControl.Resize(leftWidth, tabControl.Height);
+                            projectExplorer.Resize(rightWidth, projectExplorer.Height);
                         }
                         break;
                     case "dividerCollapsed":
                         // Position and tab width are kept for dividerExpanded to restore.
                         dividerX = verticalDivider.GetAttribute("x-position").CastToInt();
                         leftPaneWidthCollapsed = tabControl.Width;
-                        verticalDivider.ForceMove(screen.BackingStore.Width - 8 - (int)verticalDivider.Thickness);
+                        verticalDivider.ForceMove(screen.BackingStore.Width - 8 - verticalDivider.Thickness);
                         {
                             // The tab control reaches from its 8-pixel left margin to one pixel
                             // short of the divider. With width 1920 and thickness 6 the divider
-                            // sits at 1906 and lw = 1897.
-                            int lw = verticalDivider.GetAttribute("x-position").CastToInt() - 8 - 1;
-                            tabControl.Resize(lw, tabControl.Height);
+                            // sits at 1906 and leftWidth = 1897.
+                            int leftWidth = verticalDivider.GetAttribute("x-position").CastToInt() - 8 - 1;
+                            tabControl.Resize(leftWidth, tabControl.Height);
                         }
                         projectExplorer.Hide();
                         break;
