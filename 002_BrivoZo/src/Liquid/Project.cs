@@ -156,9 +156,9 @@ namespace BrivoZo.Liquid
             // at the project folder first. Files ending in the settings file's extension are
             // skipped, which keeps the project file itself out of the list.
             var files = Directory.GetFiles(process.CurrentDirectory);
-            foreach (var f in files)
+            foreach (var file in files)
             {
-                var caption = System.IO.Path.GetFileName(f);
+                var caption = System.IO.Path.GetFileName(file);
                 if (!caption.EndsWith(extension)) { contents.Add(caption); }
             }
             openTabs = new List<string>();
