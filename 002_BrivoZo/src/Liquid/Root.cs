@@ -127,20 +127,20 @@ namespace BrivoZo.Liquid
 
     private void addFileAssociation(string extension, string description, uint color, Image image, string tool)
     {
-      var fa = sandbox.ObjectFactory.NewFileAssociation(extension, tool, thisId);
-      fa.Describe(description);
-      fa.Describe(color);
-      fa.Describe(image);
-      fileAssociations.Add(fa);
+      var fileAssociation = sandbox.ObjectFactory.NewFileAssociation(extension, tool, thisId);
+      fileAssociation.Describe(description);
+      fileAssociation.Describe(color);
+      fileAssociation.Describe(image);
+      fileAssociations.Add(fileAssociation);
     }
 
     private void addFileAssociation(string extension, string description, uint color, Image image, string viewWidget, string editorWidget)
     {
-      var fa = sandbox.ObjectFactory.NewFileAssociation(extension, viewWidget, editorWidget, thisId);
-      fa.Describe(description);
-      fa.Describe(color);
-      fa.Describe(image);
-      fileAssociations.Add(fa);
+      var fileAssociation = sandbox.ObjectFactory.NewFileAssociation(extension, viewWidget, editorWidget, thisId);
+      fileAssociation.Describe(description);
+      fileAssociation.Describe(color);
+      fileAssociation.Describe(image);
+      fileAssociations.Add(fileAssociation);
     }
 
     private void addFileAssociations(List<string> extensions, string description, uint color, Image image, string tool)
@@ -161,9 +161,9 @@ namespace BrivoZo.Liquid
 
     private void ClearFileAssociations()
     {
-      foreach (var fa in fileAssociations)
+      foreach (var fileAssociation in fileAssociations)
       {
-        sandbox.ObjectPool.Free(fa);
+        sandbox.ObjectPool.Free(fileAssociation);
       }
     }
 
@@ -173,9 +173,9 @@ namespace BrivoZo.Liquid
     /// </summary>
     public bool ContainsFileAssociation(string extension)
     {
-      foreach (var fa in fileAssociations)
+      foreach (var fileAssociation in fileAssociations)
       {
-        if (fa.Extension == extension)
+        if (fileAssociation.Extension == extension)
           return true;
       }
       return false;
@@ -187,10 +187,10 @@ namespace BrivoZo.Liquid
     /// </summary>
     public FileAssociation GetFileAssociation(string extension)
     {
-      foreach (var fa in fileAssociations)
+      foreach (var fileAssociation in fileAssociations)
       {
-        if (fa.Extension == extension)
-          return fa;
+        if (fileAssociation.Extension == extension)
+          return fileAssociation;
       }
       return null;
     }
@@ -229,19 +229,19 @@ namespace BrivoZo.Liquid
     {
       using (var reader = new BinaryReader(File.Open(path, FileMode.Open, FileAccess.Read)))
       {
-        string unit = Reader.ReadString(reader);
-        if (unit.Substring(0, 4) != "LDXv")
+        string magic = Reader.ReadString(reader);
+        if (magic.Substring(0, 4) != "LDXv")
         {
           loadError = "File header is corrupted";
           return ProcessType.None;
         }
-        else if (unit.Substring(4, 4) != "3.00")
+        else if (magic.Substring(4, 4) != "3.00")
         {
           loadError = "Unsupported file version";
           return ProcessType.None;
         }
-        int xa = Reader.ReadInt(reader);
-        if (xa != 32)
+        int sizeOfCell = Reader.ReadInt(reader);
+        if (sizeOfCell != 32)
         {
           loadError = "Unsupported architecture";
           return ProcessType.None;
@@ -542,10 +542,10 @@ namespace BrivoZo.Liquid
 
     public void OpenBasicInterpreter(string arguments = "")
     {
-      var bas = sandbox.ObjectFactory.NewBasicInterpreter(arguments, thisId);
-      bas.SetCurrentDirectory(Program.LiquidBasicPath);
-      sandbox.AddProcess(bas);
-      bas.Run();
+      var basicInterpreter = sandbox.ObjectFactory.NewBasicInterpreter(arguments, thisId);
+      basicInterpreter.SetCurrentDirectory(Program.LiquidBasicPath);
+      sandbox.AddProcess(basicInterpreter);
+      basicInterpreter.Run();
     }
 
     public void OpenShell(string arguments = "")
