@@ -305,8 +305,7 @@ namespace BrivoZo.Liquid
       if (loadError != "")
         return null;
 
-      var p = this.process;
-      process.SetCurrentDirectory(p.CurrentDirectory);
+      process.SetCurrentDirectory(this.process.CurrentDirectory);
       return process;
     }
 
@@ -396,8 +395,7 @@ namespace BrivoZo.Liquid
       if (loadError != "")
         return null;
 
-      var p = this.process;
-      process.SetCurrentDirectory(p.CurrentDirectory);
+      process.SetCurrentDirectory(this.process.CurrentDirectory);
 
       // The host is added before its widget, and the widget runs before the host's Run is called.
       sandbox.AddProcess(process);
@@ -423,8 +421,7 @@ namespace BrivoZo.Liquid
       if (extension == ".bas")
       {
         process = sandbox.ObjectFactory.NewBasicInterpreter(path, arguments, 0);
-        var p = this.process;
-        process.SetCurrentDirectory(p.CurrentDirectory);
+        process.SetCurrentDirectory(this.process.CurrentDirectory);
         sandbox.AddProcess(process);
         process.Run();
         return process;
