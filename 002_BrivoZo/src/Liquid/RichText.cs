@@ -105,64 +105,64 @@ namespace BrivoZo.Liquid
             uint paper = 0;
 
             List<Cell> cells = new List<Cell>();
-            string txt = Util.CleanText(File.ReadAllText(this.path));
-            for (int i = 0; i < txt.Length;)
+            string content = Util.CleanText(File.ReadAllText(this.path));
+            for (int i = 0; i < content.Length;)
             {
-                char c = txt[i++];
+                char c = content[i++];
                 if (c == '<')
                 {
-                    int p = txt.IndexOf('>', i);
-                    string str = txt.Substring(i, p - i);
+                    int tagEnd = content.IndexOf('>', i);
+                    string tag = content.Substring(i, tagEnd - i);
                     // "font family=" is 12 characters, so `font family="Mono"` gives "Mono" once
                     // the quotes are trimmed. The same applies to "font size=" (10), "ink=" (4)
                     // and "paper=" (6).
-                    if (str.StartsWith("font family="))
+                    if (tag.StartsWith("font family="))
                     {
-                        family = str.Substring(12).Trim('"');
+                        family = tag.Substring(12).Trim('"');
                         ffamily = sandbox.GetResourceFontFamily(family);
                     }
-                    else if (str.StartsWith("font size="))
+                    else if (tag.StartsWith("font size="))
                     {
-                        size = Util.Int(str.Substring(10).Trim('"'));
+                        size = Util.Int(tag.Substring(10).Trim('"'));
                     }
-                    else if (str == "b")
+                    else if (tag == "b")
                     {
                         bold = true;
                     }
-                    else if (str == "/b")
+                    else if (tag == "/b")
                     {
                         bold = false;
                     }
-                    else if (str == "i")
+                    else if (tag == "i")
                     {
                         italic = true;
                     }
-                    else if (str == "/i")
+                    else if (tag == "/i")
                     {
                         italic = false;
                     }
-                    else if (str == "u")
+                    else if (tag == "u")
                     {
                         underline = true;
                     }
-                    else if (str == "/u")
+                    else if (tag == "/u")
                     {
                         underline = false;
                     }
-                    else if (str.StartsWith("ink="))
+                    else if (tag.StartsWith("ink="))
                     {
-                        ink = Color.Cast(str.Substring(4).Trim('"'));
+                        ink = Color.Cast(tag.Substring(4).Trim('"'));
                     }
-                    else if (str.StartsWith("paper="))
+                    else if (tag.StartsWith("paper="))
                     {
-                        paper = Color.Cast(str.Substring(6).Trim('"'));
+                        paper = Color.Cast(tag.Substring(6).Trim('"'));
                     }
-                    else if (str.StartsWith("image "))
+                    else if (tag.StartsWith("image "))
                     {
                         // For `image data="QUJD"`, data is `data="QUJD"`. Substring(6, Length - 7)
                         // drops the 6-character `data="` and the closing quote, leaving QUJD. In
                         // any other form the image gets an empty string.
-                        string data = str.Substring(6);
+                        string data = tag.Substring(6);
                         string base64String = "";
                         if (data.StartsWith("data=\""))
                         {
@@ -176,22 +176,22 @@ namespace BrivoZo.Liquid
                     }
 
                     // i already points just past '<', so this skips the tag text and its '>'. For
-                    // "<b>x": i=1, str="b", i becomes 3, which is 'x'. Unknown tags are skipped
+                    // "<b>x": i=1, tag="b", i becomes 3, which is 'x'. Unknown tags are skipped
                     // the same way and have no effect.
-                    i += str.Length + 1;
+                    i += tag.Length + 1;
                 }
                 else
                 {
                     // Decodes the two escapes saveFile writes, "&lt;" and "&rt;". At least three
                     // characters must follow '&'. Any other '&' is kept as a literal character.
-                    if (c == '&' && txt.Length >= i + 3)
+                    if (c == '&' && content.Length >= i + 3)
                     {
-                        if (txt.Substring(i, 3) == "lt;")
+                        if (content.Substring(i, 3) == "lt;")
                         {
                             c = '<';
                             i += 3;
                         }
-                        else if (txt.Substring(i, 3) == "rt;")
+                        else if (content.Substring(i, 3) == "rt;")
                         {
                             c = '>';
                             i += 3;
@@ -229,7 +229,7 @@ namespace BrivoZo.Liquid
             uint ink = uint.MaxValue;
             uint paper = 0;
 
-            StringBuilder str = new StringBuilder();
+            StringBuilder output = new StringBuilder();
             foreach (Cell cell in GetCells())
             {
                 Image image = cell.Image;
@@ -239,53 +239,53 @@ namespace BrivoZo.Liquid
                     // tag text is what gets saved, and loadFile resolves it back by name.
                     if (cell.FontFamily != ffamily)
                     {
-                        str.Append("<font family=\"" + cell.FontFamily.Tag + "\">");
+                        output.Append("<font family=\"" + cell.FontFamily.Tag + "\">");
                         family = cell.FontFamily.Tag;
                         ffamily = sandbox.GetResourceFontFamily(family);
                     }
 
                     if (cell.FontSize != size)
                     {
-                        str.Append($"<font size=\"{cell.FontSize}\">");
+                        output.Append($"<font size=\"{cell.FontSize}\">");
                         size = cell.FontSize;
                     }
 
                     if (cell.IsBold != bold)
                     {
                         if (cell.IsBold)
-                            str.Append("<b>");
+                            output.Append("<b>");
                         else
-                            str.Append("</b>");
+                            output.Append("</b>");
                         bold = cell.IsBold;
                     }
 
                     if (cell.IsItalic != italic)
                     {
                         if (cell.IsItalic)
-                            str.Append("<i>");
+                            output.Append("<i>");
                         else
-                            str.Append("</i>");
+                            output.Append("</i>");
                         italic = cell.IsItalic;
                     }
 
                     if (cell.IsUnderline != underline)
                     {
                         if (cell.IsUnderline)
-                            str.Append("<u>");
+                            output.Append("<u>");
                         else
-                            str.Append("</u>");
+                            output.Append("</u>");
                         underline = cell.IsUnderline;
                     }
 
                     if (cell.Ink != ink)
                     {
-                        str.Append("<ink=\"" + Color.Cast(cell.Ink) + "\">");
+                        output.Append("<ink=\"" + Color.Cast(cell.Ink) + "\">");
                         ink = cell.Ink;
                     }
 
                     if (cell.Paper != paper)
                     {
-                        str.Append("<paper=\"" + Color.Cast(cell.Paper) + "\">");
+                        output.Append("<paper=\"" + Color.Cast(cell.Paper) + "\">");
                         paper = cell.Paper;
                     }
 
@@ -295,13 +295,13 @@ namespace BrivoZo.Liquid
                     switch (chr)
                     {
                         case '<':
-                            str.Append("&lt;");
+                            output.Append("&lt;");
                             break;
                         case '>':
-                            str.Append("&rt;");
+                            output.Append("&rt;");
                             break;
                         default:
-                            str.Append(chr);
+                            output.Append(chr);
                             break;
                     }
                 }
@@ -310,13 +310,13 @@ namespace BrivoZo.Liquid
                     // Image cells write no style tags and leave the running style unchanged, just
                     // as loadFile does not touch the style for images.
                     string base64 = image.CastToBase64(true);
-                    str.Append("<image data=\"" + base64 + "\">");
+                    output.Append("<image data=\"" + base64 + "\">");
                 }
             }
 
             using (StreamWriter sw = File.CreateText(path))
             {
-                sw.Write(str.ToString());
+                sw.Write(output.ToString());
             }
 
             // The document is marked saved only after the write completes. Listeners are notified
