@@ -168,8 +168,8 @@ namespace BrivoZo.Liquid
 
     public void PurgeMessagesTo(int id)
     {
-      var o = sandbox.ObjectPool[id];
-      if (transactionCount.ContainsKey(o))
+      var recipient = sandbox.ObjectPool[id];
+      if (transactionCount.ContainsKey(recipient))
       {
         // Rebuilds the queue without the given recipient's transactions. This only happens when
         // the count shows some are queued.
@@ -180,7 +180,7 @@ namespace BrivoZo.Liquid
           if (transaction.To.ThisId != id)
             reducedQueue.Add(transaction);
         }
-        transactionCount.Remove(o);
+        transactionCount.Remove(recipient);
         transactionQueue = reducedQueue;
       }
     }
