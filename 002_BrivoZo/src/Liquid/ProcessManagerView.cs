@@ -22,8 +22,8 @@ namespace BrivoZo.Liquid
     /// <summary>
     /// These are the node ids of the two group nodes that new entries are added under.
     /// </summary>
-    protected int backgroundProcesses;
-    protected int processes;
+    protected int backgroundProcessesNode;
+    protected int processesNode;
     //------------------------------------------------------------------------
     // Constructor
     //------------------------------------------------------------------------
@@ -81,12 +81,12 @@ namespace BrivoZo.Liquid
         // "Processes".
         if (process is BackgroundProcess backgroundProcess)
           {
-          int newNode = Add(backgroundProcesses, icon, backgroundProcess.Name, false);
+          int newNode = Add(backgroundProcessesNode, icon, backgroundProcess.Name, false);
           treeNodes.Add(backgroundProcess.ThisId, newNode);
           }
         else
           {
-          int newNode = Add(processes, icon, process.Name, false);
+          int newNode = Add(processesNode, icon, process.Name, false);
           treeNodes.Add(process.ThisId, newNode);
           }
         }
@@ -99,8 +99,8 @@ namespace BrivoZo.Liquid
       // Parent 0 makes a top-level node. Each call adds a new root and group nodes and stores the
       // group ids for addProcess.
       int root = Add(0, (int)CustomBmp.ProcessManager, "Process Manager", true);
-      backgroundProcesses = Add(root, (int)CustomBmp.ProcessManager, "Background Processes", true);
-      processes = Add(root, (int)CustomBmp.ProcessManager, "Processes", true);
+      backgroundProcessesNode = Add(root, (int)CustomBmp.ProcessManager, "Background Processes", true);
+      processesNode = Add(root, (int)CustomBmp.ProcessManager, "Processes", true);
       foreach (Process process in sandbox.Processes)
         {
         addProcess(process);
