@@ -414,9 +414,9 @@ namespace BrivoZo.Liquid {
 		public void SendMessage(Object to, string type, string parameters = "") {
 			// The message is queued on the owning process and then freed. The queue has to keep
 			// its own reference for the message to survive.
-			Message m = this.sandbox.ObjectFactory.NewMessage(this, to, type, parameters, thisId);
-			this.process.EnqueueMessage(m);
-			this.sandbox.ObjectPool.Free(m);
+			Message message = this.sandbox.ObjectFactory.NewMessage(this, to, type, parameters, thisId);
+			this.process.EnqueueMessage(message);
+			this.sandbox.ObjectPool.Free(message);
 		}
 
 		public void SetParent(Object parent) {
@@ -544,10 +544,10 @@ namespace BrivoZo.Liquid {
 				int result = this.sandbox.VirtualMachine.Run(this.thisId, functionId, 2);
 				// The VM may have changed the slots during the run, so the ids to free are read
 				// back after the run rather than reused.
-				int lhsPtr = this.sandbox.VirtualMachine.Peek(1);
-				int rhsPtr = this.sandbox.VirtualMachine.Peek(2);
-				this.sandbox.ObjectPool.Free(lhsPtr);
-				this.sandbox.ObjectPool.Free(rhsPtr);
+				int slot1Id = this.sandbox.VirtualMachine.Peek(1);
+				int slot2Id = this.sandbox.VirtualMachine.Peek(2);
+				this.sandbox.ObjectPool.Free(slot1Id);
+				this.sandbox.ObjectPool.Free(slot2Id);
 				if (this.process.PCB.State == ProcessState.Crashed) {
 					this.process.CreateErrorReport();
 					return 0;

@@ -66,7 +66,7 @@ namespace BrivoZo.Liquid
         protected long clock;
         protected long startTime;
         protected long endTime;
-        protected long ar;
+        protected long lastClock;
         protected long tock;
 
         protected int[] stack;
@@ -112,14 +112,14 @@ namespace BrivoZo.Liquid
             string classConstant = Reader.ReadString(reader);
             string parentName = Reader.ReadString(reader);
 
-            if (parentName != "" && (int)sandbox.ClassPool.Find(parentName, 0) == 0)
+            if (parentName != "" && sandbox.ClassPool.Find(parentName, 0) == LiquidClass.None)
             {
                 throw new Exception("Class not found");
             }
 
             LiquidClass liquidClass = sandbox.ClassPool.Find(classConstant, 0);
 
-            if ((int)liquidClass == (int)LiquidClass.None)
+            if (liquidClass == LiquidClass.None)
             {
                 base.RaiseError(ErrorCode.OutOfMemory, "");
                 return LiquidClass.None;
@@ -140,7 +140,7 @@ namespace BrivoZo.Liquid
             {
                 parentClass = sandbox.ClassPool.Find(parentName, thisId);
             
-                if ((int)parentClass == (int)LiquidClass.None)
+                if (parentClass == LiquidClass.None)
                 {
                     throw new Exception("Class not found");
                 }
@@ -151,7 +151,7 @@ namespace BrivoZo.Liquid
             // Create the class
             LiquidClass liquidClass = sandbox.ClassPool.New(className);
 
-            if ((int)liquidClass == (int)LiquidClass.None)
+            if (liquidClass == LiquidClass.None)
             {
                 base.RaiseError(ErrorCode.OutOfMemory, "");
                 return LiquidClass.None;
@@ -189,17 +189,17 @@ namespace BrivoZo.Liquid
 
         private int bindVirtualMethod(BinaryReader reader)
         {
-            string entityClass_constant = "";
+            string returnTypeConstant = "";
             LiquidClass entityClass = LiquidClass.None;
 
             // Get entity class
             string virtualMethod = Reader.ReadString(reader);
-            string typeString = virtualMethod;
+            string stubName = virtualMethod;
             int pos = virtualMethod.IndexOf('|');
-            string entityClass_name = virtualMethod.Substring(0, pos);
-            LiquidClass liquidClass = sandbox.ClassPool.Find(entityClass_name, thisId);
+            string className = virtualMethod.Substring(0, pos);
+            LiquidClass liquidClass = sandbox.ClassPool.Find(className, thisId);
             
-            if ((int)liquidClass == (int)LiquidClass.None)
+            if (liquidClass == LiquidClass.None)
             {
                 throw new Exception("Class not found");
             }
@@ -216,10 +216,10 @@ namespace BrivoZo.Liquid
             }
             else
             {
-                entityClass_constant = virtualMethod.Substring(0, pos);
-                sandbox.ClassPool.Find(entityClass_constant, out returnType, out entityClass);
+                returnTypeConstant = virtualMethod.Substring(0, pos);
+                sandbox.ClassPool.Find(returnTypeConstant, out returnType, out entityClass);
 
-                if ((int)returnType == (int)LiquidClass.None)
+                if (returnType == LiquidClass.None)
                 {
                     throw new Exception("Class not found");
                 }
@@ -234,65 +234,65 @@ namespace BrivoZo.Liquid
             // 1 = Defining method and overriding
             // 0 = Only method, no defining
             int virtual_mode = Reader.ReadInt(reader);
-            int pos_;
+            int methodIndex;
 
             if (virtual_mode == 1)
             {
                 // Entity could already be defined by the use of a interface implementation
                 // If not, create it, otherwise get the override itds
-                pos_ = sandbox.ClassPool.FindVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass));
+                methodIndex = sandbox.ClassPool.FindVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass));
                 
-                if (pos_ == -1)
+                if (methodIndex == -1)
                 {
                     // Entity not defined, create it
-                    FunctionDelegate function = sandbox.StandardLibrary.GetFunctionDelegate(typeString);
+                    FunctionDelegate function = sandbox.StandardLibrary.GetFunctionDelegate(stubName);
 
                     if (function == null)
                     {
                         throw new Exception("Virtual method not found");
                     }
 
-                    pos_ = sandbox.ClassPool.AddVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass), typeString, function);
+                    methodIndex = sandbox.ClassPool.AddVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass), stubName, function);
                 }
                 else
                 {
-                    typeString = sandbox.ClassPool[liquidClass].Methods[pos_].Stub;
-                    FunctionDelegate function = sandbox.StandardLibrary.GetFunctionDelegate(typeString);
+                    stubName = sandbox.ClassPool[liquidClass].Methods[methodIndex].Stub;
+                    FunctionDelegate function = sandbox.StandardLibrary.GetFunctionDelegate(stubName);
 
                     if (function == null)
                     {
                         throw new Exception("Virtual method not found");
                     }
 
-                    sandbox.ClassPool.SetVirtualMethodTarget(liquidClass, pos_, typeString, function);
+                    sandbox.ClassPool.SetVirtualMethodTarget(liquidClass, methodIndex, stubName, function);
                     sandbox.ClassPool.BindMethod(liquidClass, virtualMethod, -1);
                 }
             }
             else
             {
                 // Only method, no defining just overriding
-                pos_ = sandbox.ClassPool.FindVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass));
+                methodIndex = sandbox.ClassPool.FindVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass));
 
-                if (pos_ == -1)
+                if (methodIndex == -1)
                 {
                     int offset = Reader.ReadInt(reader);
-                    pos_ = sandbox.ClassPool.AddVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass), offset);
+                    methodIndex = sandbox.ClassPool.AddVirtualMethod(liquidClass, virtualMethod, sig, new LiquidType(returnType, entityClass), offset);
                 }
                 else
                 {
                     int offset = Reader.ReadInt(reader);
-                    sandbox.ClassPool.SetVirtualMethodTarget(liquidClass, pos_, offset);
+                    sandbox.ClassPool.SetVirtualMethodTarget(liquidClass, methodIndex, offset);
                     sandbox.ClassPool.BindMethod(liquidClass, virtualMethod, offset);
                 }
             }
 
-            if (pos_ == -1)
+            if (methodIndex == -1)
             {
 	            base.RaiseError(ErrorCode.OutOfMemory, "");
                 return -1;
             }
 
-            return pos_;
+            return methodIndex;
         }
 
         private int bindReservedFunction(BinaryReader reader)
@@ -304,9 +304,9 @@ namespace BrivoZo.Liquid
             int pos = reservedFunction.IndexOf('|');
 
             // Get entity class
-            string entityClass_name = reservedFunction.Substring(0, pos);
-            LiquidClass reservedFunction_class = sandbox.ClassPool.Find(entityClass_name, thisId);
-            if ((int)reservedFunction_class == (int)LiquidClass.None)
+            string className = reservedFunction.Substring(0, pos);
+            LiquidClass reservedFunction_class = sandbox.ClassPool.Find(className, thisId);
+            if (reservedFunction_class == LiquidClass.None)
             {
                 throw new Exception("Class not found");
             }
@@ -322,7 +322,7 @@ namespace BrivoZo.Liquid
             {
                 string returnClass_constant = reservedFunction.Substring(0, pos);
                 sandbox.ClassPool.Find(returnClass_constant, out returnClass, out entityClass);
-                if ((int)returnClass == (int)LiquidClass.None)
+                if (returnClass == LiquidClass.None)
                 {
                     throw new Exception("Class not found");
                 }
@@ -336,20 +336,20 @@ namespace BrivoZo.Liquid
 
             // Bind the reserved function only if needed
             // If needed, add it to the reserved function entity
-            int pos_ = sandbox.ClassPool.FindFunction(reservedFunction_class, reservedFunction_name, sig, new LiquidType(returnClass, entityClass));
+            int functionIndex = sandbox.ClassPool.FindFunction(reservedFunction_class, reservedFunction_name, sig, new LiquidType(returnClass, entityClass));
             
-            if (pos_ == -1)
+            if (functionIndex == -1)
             {
-                pos_ = sandbox.ClassPool.AddFunction(reservedFunction_class, reservedFunction_name, sig, new LiquidType(returnClass, entityClass), offset);
+                functionIndex = sandbox.ClassPool.AddFunction(reservedFunction_class, reservedFunction_name, sig, new LiquidType(returnClass, entityClass), offset);
             }
 
-            if (pos_ == -1)
+            if (functionIndex == -1)
             {
                 base.RaiseError(ErrorCode.OutOfMemory, "");
                 return -1;
             }
 
-            return pos_;
+            return functionIndex;
         }
 
         private void parseHeader(BinaryReader reader)
@@ -475,14 +475,14 @@ namespace BrivoZo.Liquid
 
             for (int i = 0; i < nCodeSegments; i++)
             {
-                int s = Reader.ReadInt(reader);
                 int fileNumber = Reader.ReadInt(reader);
                 int lineNumber = Reader.ReadInt(reader);
+                int linePosition = Reader.ReadInt(reader);
                 int startPosition = Reader.ReadInt(reader);
                 int endPosition = Reader.ReadInt(reader);
                 string sourceCode = Reader.ReadString(reader);
 
-                CodeSegment codeSegment = new CodeSegment(s, fileNumber, lineNumber)
+                CodeSegment codeSegment = new CodeSegment(fileNumber, lineNumber, linePosition)
                 {
                     StartPosition = startPosition,
                     EndPosition = endPosition,
@@ -561,7 +561,7 @@ namespace BrivoZo.Liquid
         public long Clock => clock;
         public long StartTime => startTime;
         public long EndTime => endTime;
-        public long LastTime { get => ar; set => ar = value; }
+        public long LastTime { get => lastClock; set => lastClock = value; }
 
         public int[] Stack => stack;
         public bool[] StackIsObject => stackIsObject;
@@ -663,7 +663,7 @@ namespace BrivoZo.Liquid
             clock = Program.AtomicClock;
             startTime = 0;
             endTime = 0;
-            ar = 0;
+            lastClock = 0;
 
             // Memory initialization
             fileTable = null;
@@ -845,15 +845,15 @@ namespace BrivoZo.Liquid
             {
                 if (isScripted)
                 {
-                    CodeSegment cs = GetCodeSegment(errorPC);
+                    CodeSegment codeSegment = GetCodeSegment(errorPC);
 
-                    if (cs == null)
+                    if (codeSegment == null)
                     {
                         sandbox.Compositor.CreateErrorReport(this, errorCode, errorData);
                     }
                     else
                     {
-                        sandbox.Compositor.CreateErrorReport(this, errorCode, errorData, fileTable[cs.FileNumber], cs.LineNumber);
+                        sandbox.Compositor.CreateErrorReport(this, errorCode, errorData, fileTable[codeSegment.FileNumber], codeSegment.LineNumber);
                     }
                 }
                 else
@@ -1055,7 +1055,7 @@ namespace BrivoZo.Liquid
         {
             if (messageQueue != null)
             {
-                Queue<Message> myMessages = new Queue<Message>(messageQueue.Count);
+                Queue<Message> keptMessages = new Queue<Message>(messageQueue.Count);
 
                 while (messageQueue.Count != 0)
                 {
@@ -1066,7 +1066,7 @@ namespace BrivoZo.Liquid
                     {
                         if (message.To != to)
                         {
-                            myMessages.Enqueue(message);
+                            keptMessages.Enqueue(message);
                         }
                         else
                         {
@@ -1075,7 +1075,7 @@ namespace BrivoZo.Liquid
                     }
                 }
 
-                messageQueue = myMessages;
+                messageQueue = keptMessages;
             }
         }
 
