@@ -82,7 +82,7 @@ namespace BrivoZo.Liquid
       // Unless the view is locked, children shift by the scroll offsets; a locked view draws them
       // at its origin.
       if (!isLocked)
-        gl.Translate(x1 - xOffset, y1 - at);
+        gl.Translate(x1 - xOffset, y1 - yOffset);
       else
         gl.Translate(x1, y1);
 

@@ -3930,7 +3930,7 @@ namespace BrivoZo.Liquid {
             gl.PushMatrix();
             // A locked view draws at its own origin, while an unlocked one is shifted by its
             // scroll offset.
-            if (!isLocked) gl.Translate(x1 - xOffset, y1 - at);
+            if (!isLocked) gl.Translate(x1 - xOffset, y1 - yOffset);
             else gl.Translate(x1, y1);
 
             // Render the layers and sprites in the view.

@@ -61,10 +61,10 @@ namespace BrivoZo.Liquid
             hsbRight = xOffset + viewWidth - 1;
 
             documentHeight = code.SumHeight;
-            vsbTop = at;
-            // vsbTop..vsbBottom are the visible document rows. For example, at = 100 with
+            vsbTop = yOffset;
+            // vsbTop..vsbBottom are the visible document rows. For example, yOffset = 100 with
             // viewHeight 300 gives 100..399.
-            vsbBottom = at + viewHeight - 1;
+            vsbBottom = yOffset + viewHeight - 1;
 
             updateScrollBars();
         }
@@ -86,9 +86,9 @@ namespace BrivoZo.Liquid
             int top = text.GetCellY(index);
             int bottom = top + text.GetCellHeight(index) - 1;
             if (top < vsbTop)
-                at = top;
+                yOffset = top;
             else if (bottom > vsbBottom)
-                at = vsbTop + (bottom - vsbBottom);
+                yOffset = vsbTop + (bottom - vsbBottom);
         }
 
         protected override void updateSelectionEnd()
@@ -207,7 +207,7 @@ namespace BrivoZo.Liquid
 
             int startLineIndex, baseYCoord;
             // Finds the first visible line and how far it starts above the view top.
-            startLineIndex = text.GetLineNumberUsingCoord(at, out baseYCoord);
+            startLineIndex = text.GetLineNumberUsingCoord(yOffset, out baseYCoord);
 
             int y = -baseYCoord;
 

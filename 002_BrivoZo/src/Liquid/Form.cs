@@ -480,10 +480,10 @@ namespace BrivoZo.Liquid
             // Push and Pop keep the scroll translation from leaking into whatever is drawn after
             // the children.
             gl.PushMatrix();
-            // Unlocked forms shift children by the scroll offsets (xOffset, at). A locked form
+            // Unlocked forms shift children by the scroll offsets (xOffset, yOffset). A locked form
             // draws them at the origin regardless of scrolling.
             if (!isLocked)
-                gl.Translate(x1 - xOffset, y1 - at);
+                gl.Translate(x1 - xOffset, y1 - yOffset);
             else
                 gl.Translate(x1, y1);
             // Children draw in list order, so later additions are drawn after earlier ones.

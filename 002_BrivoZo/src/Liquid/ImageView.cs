@@ -96,8 +96,8 @@ namespace BrivoZo.Liquid
             hsbLeft = xOffset;
             hsbRight = xOffset + viewWidth - 1;
             documentHeight = sprite != null ? (int)Math.Round(image.Height * zoom) : 0;
-            vsbTop = at;
-            vsbBottom = at + viewHeight - 1;
+            vsbTop = yOffset;
+            vsbBottom = yOffset + viewHeight - 1;
             updateScrollBars();
         }
 
@@ -195,9 +195,9 @@ namespace BrivoZo.Liquid
                 if (!Input.ControlKey)
                 {
                     // Each wheel step scrolls 100 pixels; only the lower bound is clamped here.
-                    at -= delta * 10 * 10;
-                    if (at < 0)
-                        at = 0;
+                    yOffset -= delta * 10 * 10;
+                    if (yOffset < 0)
+                        yOffset = 0;
                     calcScrollBars();
                 }
                 else

@@ -84,7 +84,7 @@ namespace BrivoZo.Liquid {
 		
 		/// <summary>
 		/// Reserves 17 pixels for each visible scroll bar and STATUSBAR for the status line, then
-		/// derives the scroll ranges from xOffset and the vertical offset at.
+		/// derives the scroll ranges from xOffset and the vertical offset yOffset.
 		/// </summary>
 		protected override void calcScrollBars() {
 			viewWidth =               width;
@@ -98,8 +98,8 @@ namespace BrivoZo.Liquid {
 			hsbRight =                xOffset + viewWidth - 1;
 
 			documentHeight =          GetHeight();
-			vsbTop =                  at;
-			vsbBottom =               at + viewHeight - 1;
+			vsbTop =                  yOffset;
+			vsbBottom =               yOffset + viewHeight - 1;
 
 			updateScrollBars();
 		}
@@ -313,8 +313,8 @@ namespace BrivoZo.Liquid {
 			if(to == this) {
 				// Each wheel step scrolls five text heights, without padding. This is clamped only
 				// at the top.
-				at -= delta * 5 * fontHeightInPixels;
-				if(at < 0) { at = 0; }
+				yOffset -= delta * 5 * fontHeightInPixels;
+				if(yOffset < 0) { yOffset = 0; }
 				calcScrollBars();
 			}
 			else {
@@ -335,7 +335,7 @@ namespace BrivoZo.Liquid {
 			
 			/* Draw the items. */
             int x = -xOffset;
-			int y = -at;
+			int y = -yOffset;
 			if(y >= viewHeight) { return; }
 			// The row band is at least as wide as the view, so the highlight and hit area reach
 			// the right edge even for short captions.
@@ -412,7 +412,7 @@ namespace BrivoZo.Liquid {
 			
 			/* Draw the items. */
             int x = -xOffset;
-			int y = -at;
+			int y = -yOffset;
 			if(y >= viewHeight) { return; }
 			int w = Math.Max(viewWidth, documentWidth);
 

@@ -64,8 +64,8 @@ namespace BrivoZo.Liquid
       hsbLeft = xOffset;
       hsbRight = xOffset + viewWidth - 1;
       documentHeight = viewHeight;
-      vsbTop = at;
-      vsbBottom = at + viewHeight - 1;
+      vsbTop = yOffset;
+      vsbBottom = yOffset + viewHeight - 1;
       updateScrollBars();
       }
 

@@ -65,7 +65,7 @@ namespace BrivoZo.Liquid
         {
             gl.PushMatrix();
             if (!isLocked)
-                gl.Translate(x1 - xOffset, y1 - at);
+                gl.Translate(x1 - xOffset, y1 - yOffset);
             else
                 gl.Translate(x1, y1);
             // Renders the owning applet's children, not this view's own.

@@ -36,8 +36,8 @@ namespace BrivoZo.Liquid {
 			hsbRight =                xOffset + viewWidth - 1;
 
 			documentHeight =          richText.SumHeight;
-			vsbTop =                  at;
-			vsbBottom =               at + viewHeight - 1;
+			vsbTop =                  yOffset;
+			vsbBottom =               yOffset + viewHeight - 1;
 
 			updateScrollBars();
 		}

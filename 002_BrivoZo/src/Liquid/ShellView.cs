@@ -123,8 +123,8 @@ namespace BrivoZo.Liquid
       // The extra 1 pixel keeps the height positive when there are no lines.
       documentHeight= shellBuffer.Lines.Count * fontHeightInPixels + 1;
 
-      vsbTop        = at;
-      vsbBottom     = at + viewHeight - 1;
+      vsbTop        = yOffset;
+      vsbBottom     = yOffset + viewHeight - 1;
 
       updateScrollBars();
     }
@@ -134,7 +134,7 @@ namespace BrivoZo.Liquid
     //===============================================================
     protected void gotoTop()
     {
-      at = 0;
+      yOffset = 0;
     }
 
     //===============================================================
@@ -150,11 +150,11 @@ namespace BrivoZo.Liquid
 
       documentHeight = shellBuffer.Lines.Count * fontHeightInPixels + 1;
 
-      // If the document is shorter than the view, at becomes 0. Otherwise the last pixel row sits
+      // If the document is shorter than the view, yOffset becomes 0. Otherwise the last pixel row sits
       // at the bottom, for example viewHeight 300 and 20 rows of 18 pixels give documentHeight 361
-      // and at = 61.
+      // and yOffset = 61.
       int max_at = System.Math.Max(viewHeight - 1, documentHeight - 1);
-      at = max_at - viewHeight + 1;
+      yOffset = max_at - viewHeight + 1;
     }
 
     //===============================================================
@@ -197,7 +197,7 @@ namespace BrivoZo.Liquid
     protected void snap()
     {
       // Any output first jumps to the bottom and follows the cursor, then recomputes the scroll
-      // bars from the new at and xOffset. The order matters because calcScrollBars reads both.
+      // bars from the new yOffset and xOffset. The order matters because calcScrollBars reads both.
       gotoCursor();
       calcScrollBars();
     }
@@ -771,10 +771,10 @@ namespace BrivoZo.Liquid
       if (to == this)
       {
         // Each wheel step scrolls 10 rows. Only the top is clamped here.
-        this.at -= delta * 10 * fontHeightInPixels;
-        if (this.at < 0)
+        this.yOffset -= delta * 10 * fontHeightInPixels;
+        if (this.yOffset < 0)
         {
-          this.at = 0;
+          this.yOffset = 0;
         }
         calcScrollBars();
       }
@@ -793,11 +793,11 @@ namespace BrivoZo.Liquid
       int yy = fontHeightInPixels;
 
       // This is the first row that is at least partly visible. y0 is how far that row sticks out
-      // above the top. For example, at = 40 with 18-pixel rows gives row 2 and y0 = -4.
-      int row = (int)System.Math.Floor(this.at / (float)fontHeightInPixels);
+      // above the top. For example, yOffset = 40 with 18-pixel rows gives row 2 and y0 = -4.
+      int row = (int)System.Math.Floor(this.yOffset / (float)fontHeightInPixels);
 
       int x0 = -this.xOffset;
-      int y0 = -this.at + row * fontHeightInPixels;
+      int y0 = -this.yOffset + row * fontHeightInPixels;
       string text = "";
       CircularBuffer<ShellBuffer.Line> lines = this.shellBuffer.Lines;
       // Header, image and tile blocks span several rows, and only the RowStart row draws them.

@@ -250,7 +250,7 @@ namespace BrivoZo.Liquid {
 
         public override void onMouseWheel(Object from, Object to, int delta) {
             if (to == this) {
-                at -= delta * rowHeight;
+                yOffset -= delta * rowHeight;
                 calcScrollBars();
 
                 return;
@@ -266,7 +266,7 @@ namespace BrivoZo.Liquid {
             gl.SetTileSet(sandbox.GetResourceTileSet("Icons"));
 
             int index = 1;
-            int y = -at;
+            int y = -yOffset;
             if (rootNode != null) {
                 renderNode(gl, ref index, rootNode, 0, ref y);
             }

@@ -51,8 +51,8 @@ namespace BrivoZo.Liquid {
 			hsbRight =                xOffset + viewWidth - 1;
 
 			documentHeight =          textMap != null ? (textMap.Rows * textMap.TileSet.TileHeight) : 0;
-			vsbTop =                  at;
-			vsbBottom =               at + viewHeight - 1;
+			vsbTop =                  yOffset;
+			vsbBottom =               yOffset + viewHeight - 1;
 
 			updateScrollBars();
 		}

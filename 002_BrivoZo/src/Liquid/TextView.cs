@@ -56,8 +56,8 @@ namespace BrivoZo.Liquid {
 			hsbRight =                xOffset + viewWidth - 1;
 
 			documentHeight =          text.SumHeight;
-			vsbTop =                  at;
-			vsbBottom =               at + viewHeight - 1;
+			vsbTop =                  yOffset;
+			vsbBottom =               yOffset + viewHeight - 1;
 
 			updateScrollBars();
 		}
@@ -95,11 +95,11 @@ namespace BrivoZo.Liquid {
 			int y = text.GetCellY(index);   /* top coord of cursor */
 			int y2 = y + text.GetCellHeight(index) - 1;
 			if(y < vsbTop) {
-				at = y;
+				yOffset = y;
 			}
 			else if(y2 > vsbBottom) {
-				// Bottom-aligns the cursor row: at grows by the overshoot.
-				at = vsbTop + (y2 - vsbBottom);
+				// Bottom-aligns the cursor row: yOffset grows by the overshoot.
+				yOffset = vsbTop + (y2 - vsbBottom);
 			}
 		}
 
@@ -182,43 +182,43 @@ namespace BrivoZo.Liquid {
 
 
 		public void GoToTop() {
-			at = 0;
+			yOffset = 0;
 			calcScrollBars();
 		}
 
 		public void GoPageUp() {
-			at -= viewHeight;
-			if(at < 0) { at = 0; }
+			yOffset -= viewHeight;
+			if(yOffset < 0) { yOffset = 0; }
 			calcScrollBars();
 		}
 
 		public void GoUp() {
-			int old = at;
+			int old = yOffset;
 			// Scrolls by the first visible line's height; firstVisibleLine comes from the last
 			// refreshDisplayList.
-			at -= text.GetLineHeight(Math.Max(firstVisibleLine - 1, 0));
-			if(at < 0) { at = 0; }
+			yOffset -= text.GetLineHeight(Math.Max(firstVisibleLine - 1, 0));
+			if(yOffset < 0) { yOffset = 0; }
 			calcScrollBars();
 		}
 
 		public void GoDown() {
-			at += text.GetLineHeight(lastVisibleLine);
+			yOffset += text.GetLineHeight(lastVisibleLine);
 			// Clamped so the document's last pixel rests at the bottom of the view.
 			int atMax = getVsbMax() - viewHeight + 1;
-			if(at > atMax) { at = atMax; }
+			if(yOffset > atMax) { yOffset = atMax; }
 			calcScrollBars();
 		}
 
 		public void GoPageDown() {
-			at += viewHeight;
+			yOffset += viewHeight;
 			int atMax = getVsbMax() - viewHeight + 1;
-			if(at > atMax) { at = atMax; }
+			if(yOffset > atMax) { yOffset = atMax; }
 			calcScrollBars();
 		}
 
 		public void GoToBottom() {
 			int atMax = getVsbMax() - viewHeight + 1;
-			at = atMax;
+			yOffset = atMax;
 			calcScrollBars();
 		}
 
@@ -335,8 +335,8 @@ namespace BrivoZo.Liquid {
 		public override void onMouseWheel(Object from, Object to, int delta) {
 			if(to == this) {
 				// A fixed 200 pixels per wheel step, whatever the line height.
-				at -= delta * 10 * 20;
-				if(at < 0) { at = 0; }
+				yOffset -= delta * 10 * 20;
+				if(yOffset < 0) { yOffset = 0; }
 				calcScrollBars();
 			}
 			else {
@@ -398,7 +398,7 @@ namespace BrivoZo.Liquid {
 			Text.Line curLine   = text.GetLine(curLineNo);       /* line object                       */
 
 			int lineNo, y;
-			lineNo = text.GetLineNumberUsingCoord(at, out y);
+			lineNo = text.GetLineNumberUsingCoord(yOffset, out y);
 
 			int x = -xOffset;
 			// The returned y is negated to become the first line's draw position.
@@ -567,7 +567,7 @@ namespace BrivoZo.Liquid {
 				bool curState = (Program.GameWindow.Focused && HasFocus) ? ((process.Clock / 1000) % 1000) >= 500 : false;
 				if(curState) {
 					int x1c = -xOffset + text.GetCellX(cursorIndex);
-					int y1c = -at      + text.GetCellY(cursorIndex);
+					int y1c = -yOffset + text.GetCellY(cursorIndex);
 
 					/* If the text view is single-line, then center it vertically.
 					 */

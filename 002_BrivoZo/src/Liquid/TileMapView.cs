@@ -83,8 +83,8 @@ namespace BrivoZo.Liquid {
             hsbLeft = xOffset;
             hsbRight = xOffset + viewWidth - 1;
             documentHeight = tileMap != null ? (tileMap.Rows * tileMap.TileSet.TileHeight) : 0;
-            vsbTop = at;
-            vsbBottom = at + viewHeight - 1;
+            vsbTop = yOffset;
+            vsbBottom = yOffset + viewHeight - 1;
             updateScrollBars();
         }
 

@@ -167,8 +167,8 @@ namespace BrivoZo.Liquid {
             hsbLeft = xOffset;
             hsbRight = xOffset + viewWidth - 1;
             documentHeight = GetHeight();
-            vsbTop = at; 
-            vsbBottom = at + viewHeight - 1;
+            vsbTop = yOffset; 
+            vsbBottom = yOffset + viewHeight - 1;
             updateScrollBars();
         }
 
@@ -562,9 +562,9 @@ namespace BrivoZo.Liquid {
             if (to == this) {
                 // Each wheel step scrolls five font heights without the row padding. A delta of 1
                 // with font height 18 moves 90 pixels. Only the top is clamped here.
-                at -= delta * 5 * fontHeightInPixels;
-                if (at < 0) {
-                    at = 0;
+                yOffset -= delta * 5 * fontHeightInPixels;
+                if (yOffset < 0) {
+                    yOffset = 0;
                 }
                 calcScrollBars();
 
@@ -583,7 +583,7 @@ namespace BrivoZo.Liquid {
 
             // Indices start at 1 so region 0 stays free for the background.
             int index = 1;
-            int x = -xOffset, y = -at;
+            int x = -xOffset, y = -yOffset;
             if (y >= viewHeight) {
                 return;
             }
@@ -687,7 +687,7 @@ namespace BrivoZo.Liquid {
             gl.SetTileSet(this.sandbox.GetResourceTileSet("Icons"));
 
             int index = 1;
-            int x = -xOffset, y = -at;
+            int x = -xOffset, y = -yOffset;
             if (y >= viewHeight) {
                 return;
             }

@@ -11,7 +11,7 @@ namespace BrivoZo.Liquid
     /// A scroll view (Constructor(width, height, documentWidth, documentHeight)) shows both scroll
     /// bars. Each bar takes 17 pixels from the visible area and the status bar takes STATUSBAR.
     ///
-    /// Children are drawn shifted by the scroll offsets (xOffset, at) unless the view is locked.
+    /// Children are drawn shifted by the scroll offsets (xOffset, yOffset) unless the view is locked.
     /// The bars and the status bar are not in the render tree; the view draws them over its
     /// children.
     ///
@@ -30,11 +30,11 @@ namespace BrivoZo.Liquid
         protected int documentHeight;
 
         /// <summary>
-        /// The scroll offsets: xOffset is the first visible document column and at the first
+        /// The scroll offsets: xOffset is the first visible document column and yOffset the first
         /// visible document row.
         /// </summary>
         protected int xOffset;
-        protected int at;
+        protected int yOffset;
 
         /// <summary>
         /// The visible document range, inclusive, as handed to the bars: hsbLeft..hsbRight and
@@ -90,7 +90,7 @@ namespace BrivoZo.Liquid
         }
 
         public int YOffset {
-            get { return at; }
+            get { return yOffset; }
         }
 
         public bool IsScrollView {
@@ -156,7 +156,7 @@ namespace BrivoZo.Liquid
             this.isScrollView = isScrollView;
 
             xOffset = 0;
-            at = 0;
+            yOffset = 0;
 
             hasHSB = false;
             hasVSB = false;
@@ -197,12 +197,12 @@ namespace BrivoZo.Liquid
         /// </summary>
         protected void updateScrollBars() {
             xOffset = Util.Clamp(xOffset, 0, Math.Max(documentWidth - viewWidth, 0));
-            at = Util.Clamp(at, 0, Math.Max(documentHeight - viewHeight, 0));
+            yOffset = Util.Clamp(yOffset, 0, Math.Max(documentHeight - viewHeight, 0));
 
             hsbLeft = xOffset;
             hsbRight = xOffset + viewWidth - 1;
-            vsbTop = at;
-            vsbBottom = at + viewHeight - 1;
+            vsbTop = yOffset;
+            vsbBottom = yOffset + viewHeight - 1;
 
             // Bars are 16 pixels thick, drawn one pixel past the visible area so that their
             // border line is the 17th pixel.
@@ -318,7 +318,7 @@ namespace BrivoZo.Liquid
                 calcScrollBars();
             }
             else if (vsb != null && message.From == vsb && message.Type == "vsbChanged") {
-                at = Util.Int(message.Parameters);
+                yOffset = Util.Int(message.Parameters);
                 calcScrollBars();
             }
             else {
@@ -331,7 +331,7 @@ namespace BrivoZo.Liquid
             gl.PushMatrix();
 
             if (!isLocked)
-                gl.Translate(x1 - xOffset, y1 - at);
+                gl.Translate(x1 - xOffset, y1 - yOffset);
             else
                 gl.Translate(x1, y1);
 

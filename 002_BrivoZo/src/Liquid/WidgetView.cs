@@ -128,7 +128,7 @@ public class WidgetView : View
         // Unlocked views scroll their content. A locked view, as set by WidgetKit.SyncToView,
         // draws at its origin. The push/pop keeps the translation from reaching later rendering.
         if (!isLocked)
-            gl.Translate(x1 - xOffset, y1 - at);
+            gl.Translate(x1 - xOffset, y1 - yOffset);
         else
             gl.Translate(x1, y1);
         sandbox.ObjectTrees.RenderChildren(widget.ThisId, gl);
