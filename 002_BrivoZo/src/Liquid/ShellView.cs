@@ -153,8 +153,8 @@ namespace BrivoZo.Liquid
       // If the document is shorter than the view, yOffset becomes 0. Otherwise the last pixel row sits
       // at the bottom, for example viewHeight 300 and 20 rows of 18 pixels give documentHeight 361
       // and yOffset = 61.
-      int max_at = System.Math.Max(viewHeight - 1, documentHeight - 1);
-      yOffset = max_at - viewHeight + 1;
+      int lastRow = System.Math.Max(viewHeight - 1, documentHeight - 1);
+      yOffset = lastRow - viewHeight + 1;
     }
 
     //===============================================================

@@ -64,8 +64,8 @@ namespace BrivoZo.Liquid {
 
 		/// <summary>
 		/// Same height rules as calcScrollBars but ignores the vertical bar. Returns the last
-		/// scroll pixel, never below viewHeight - 1, so callers' atMax is never negative. Example:
-		/// view 200, document 500 gives 499, and atMax is 300.
+		/// scroll pixel, never below viewHeight - 1, so callers' maxYOffset is never negative. Example:
+		/// view 200, document 500 gives 499, and maxYOffset is 300.
 		/// </summary>
 		protected virtual int getVsbMax() {
 			viewHeight = height;
@@ -173,10 +173,10 @@ namespace BrivoZo.Liquid {
 
 		protected virtual void updateStatusBar() {
 			int index =        text.CursorIndex;
-			int rOne =         text.GetCursorX() + 1;
-			int cOne =         text.GetLineNumberAt(index) + 1;
+			int column =       text.GetCursorX() + 1;
+			int row =          text.GetLineNumberAt(index) + 1;
 			string insertText = text.InsertMode ? "INS" : "OVR";
-			statusBar = string.Format("Lines: {0}  Col: {1:D3}  Row: {2:D5}  {3}", text.LineCount, rOne, cOne, insertText);
+			statusBar = string.Format("Lines: {0}  Col: {1:D3}  Row: {2:D5}  {3}", text.LineCount, column, row, insertText);
 		}
 
 
@@ -204,21 +204,21 @@ namespace BrivoZo.Liquid {
 		public void GoDown() {
 			yOffset += text.GetLineHeight(lastVisibleLine);
 			// Clamped so the document's last pixel rests at the bottom of the view.
-			int atMax = getVsbMax() - viewHeight + 1;
-			if(yOffset > atMax) { yOffset = atMax; }
+			int maxYOffset = getVsbMax() - viewHeight + 1;
+			if(yOffset > maxYOffset) { yOffset = maxYOffset; }
 			calcScrollBars();
 		}
 
 		public void GoPageDown() {
 			yOffset += viewHeight;
-			int atMax = getVsbMax() - viewHeight + 1;
-			if(yOffset > atMax) { yOffset = atMax; }
+			int maxYOffset = getVsbMax() - viewHeight + 1;
+			if(yOffset > maxYOffset) { yOffset = maxYOffset; }
 			calcScrollBars();
 		}
 
 		public void GoToBottom() {
-			int atMax = getVsbMax() - viewHeight + 1;
-			yOffset = atMax;
+			int maxYOffset = getVsbMax() - viewHeight + 1;
+			yOffset = maxYOffset;
 			calcScrollBars();
 		}
 
@@ -572,8 +572,8 @@ namespace BrivoZo.Liquid {
 					/* If the text view is single-line, then center it vertically.
 					 */
 					if(!text.IsMultiLine) {
-						Text.Line curLine0 = text.Lines[0];
-						y1c = (height - curLine0.Height) / 2;
+						Text.Line firstLine = text.Lines[0];
+						y1c = (height - firstLine.Height) / 2;
 					}
 
 					/* Compute various cursor options.
