@@ -21,7 +21,7 @@ namespace BrivoZo.Liquid
         protected bool mirrorX, mirrorY;
         protected bool showOutline;
         protected bool showCollisionCircle;
-        protected int collisionSphere;
+        protected int collisionRadius;
 
 		public Image Image
 		{
@@ -101,8 +101,8 @@ namespace BrivoZo.Liquid
 
         public int CollisionCircle
 		{
-			get { return this.collisionSphere; }
-			set { this.collisionSphere = value; }
+			get { return this.collisionRadius; }
+			set { this.collisionRadius = value; }
 		}
 
         public Sprite(Sandbox sandbox, int id) : base(sandbox, id)
@@ -148,7 +148,7 @@ namespace BrivoZo.Liquid
             this.showCollisionCircle = false;
 
             // The radius is half the larger side less one, for example 64x32 gives 31.
-            this.collisionSphere = Math.Max(vWidth / 2, vHeight / 2) - 1;
+            this.collisionRadius = Math.Max(vWidth / 2, vHeight / 2) - 1;
         }
 
         public void Constructor(Image image)
@@ -187,7 +187,7 @@ namespace BrivoZo.Liquid
             this.showOutline = false;
             this.showCollisionCircle = false;
 
-            this.collisionSphere = Math.Max(vWidth / 2, vHeight / 2) - 1;
+            this.collisionRadius = Math.Max(vWidth / 2, vHeight / 2) - 1;
         }
 
         /// <summary>
@@ -196,20 +196,20 @@ namespace BrivoZo.Liquid
         /// </summary>
         public bool Intersect(Sprite otherSprite)
         {
-            int p1 = GetAttribute("x-position").CastToInt();
-            int p2 = GetAttribute("y-position").CastToInt();
-            int r1 = this.collisionSphere;
+            int thisX = GetAttribute("x-position").CastToInt();
+            int thisY = GetAttribute("y-position").CastToInt();
+            int r1 = this.collisionRadius;
             double scale1 = Math.Max(GetAttribute("x-scale").CastToDouble(), GetAttribute("y-scale").CastToDouble());
 
-            int p3 = otherSprite.GetAttribute("x-position").CastToInt();
-            int p4 = otherSprite.GetAttribute("y-position").CastToInt();
+            int otherX = otherSprite.GetAttribute("x-position").CastToInt();
+            int otherY = otherSprite.GetAttribute("y-position").CastToInt();
             int r2 = otherSprite.CollisionCircle;
             double scale2 = Math.Max(otherSprite.GetAttribute("x-scale").CastToDouble(), otherSprite.GetAttribute("y-scale").CastToDouble());
 
-            var dp = Math.Sqrt(Math.Pow(p1 - p3, 2) + Math.Pow(p2 - p4, 2));
+            var distance = Math.Sqrt(Math.Pow(thisX - otherX, 2) + Math.Pow(thisY - otherY, 2));
             var r = r1 * scale1 + r2 * scale2;
 
-            return (dp < r);
+            return (distance < r);
         }
 
         public void HAlign(HorizontalAlignment horizontalAlignment)
@@ -230,22 +230,22 @@ namespace BrivoZo.Liquid
 
         public bool Inside(Sprite otherSprite)
         {
-            int p1 = GetAttribute("x-position").CastToInt();
-            int p2 = GetAttribute("y-position").CastToInt();
-            int r1 = this.collisionSphere;
+            int thisX = GetAttribute("x-position").CastToInt();
+            int thisY = GetAttribute("y-position").CastToInt();
+            int r1 = this.collisionRadius;
             double scale1 = Math.Max(GetAttribute("x-scale").CastToDouble(), GetAttribute("y-scale").CastToDouble());
 
-            int p3 = otherSprite.GetAttribute("x-position").CastToInt();
-            int p4 = otherSprite.GetAttribute("y-position").CastToInt();
+            int otherX = otherSprite.GetAttribute("x-position").CastToInt();
+            int otherY = otherSprite.GetAttribute("y-position").CastToInt();
             int r2 = otherSprite.CollisionCircle;
             double scale2 = Math.Max(otherSprite.GetAttribute("x-scale").CastToDouble(), otherSprite.GetAttribute("y-scale").CastToDouble());
 
-            var dp = Math.Sqrt(Math.Pow(p1 - p3, 2) + Math.Pow(p2 - p4, 2));
+            var distance = Math.Sqrt(Math.Pow(thisX - otherX, 2) + Math.Pow(thisY - otherY, 2));
             // This is negative when this sprite's circle is the larger one, so the result is then
             // false.
             var r = r2 * scale2 - r1 * scale1;
 
-            return (dp <= r);
+            return (distance <= r);
         }
 
         public bool HasSubTexture(string name)
@@ -342,7 +342,7 @@ namespace BrivoZo.Liquid
 				this.vWidth = image.Width;
 				this.vHeight = image.Height;
 
-				this.collisionSphere = Math.Max(vWidth / 2, vHeight / 2) - 1;
+				this.collisionRadius = Math.Max(vWidth / 2, vHeight / 2) - 1;
 			}
         }
 
@@ -381,27 +381,27 @@ namespace BrivoZo.Liquid
             this.vWidth = vWidth;
             this.vHeight = vHeight;
             // Only this overload recomputes the collision radius from the new visible size.
-            this.collisionSphere = Math.Max(vWidth / 2, vHeight / 2) - 1;
+            this.collisionRadius = Math.Max(vWidth / 2, vHeight / 2) - 1;
         }
 
         public bool Touch(Sprite otherSprite)
         {
-            int p1 = GetAttribute("x-position").CastToInt();
-            int p2 = GetAttribute("y-position").CastToInt();
-            int r1 = this.collisionSphere;
+            int thisX = GetAttribute("x-position").CastToInt();
+            int thisY = GetAttribute("y-position").CastToInt();
+            int r1 = this.collisionRadius;
             double scale1 = Math.Max(GetAttribute("x-scale").CastToDouble(), GetAttribute("y-scale").CastToDouble());
             
-            int p3 = otherSprite.GetAttribute("x-position").CastToInt();
-            int p4 = otherSprite.GetAttribute("y-position").CastToInt();
+            int otherX = otherSprite.GetAttribute("x-position").CastToInt();
+            int otherY = otherSprite.GetAttribute("y-position").CastToInt();
             int r2 = otherSprite.CollisionCircle;
             double scale2 = Math.Max(otherSprite.GetAttribute("x-scale").CastToDouble(), otherSprite.GetAttribute("y-scale").CastToDouble());
 
-            var dp = Math.Sqrt(Math.Pow(p1 - p3, 2) + Math.Pow(p2 - p4, 2));
+            var distance = Math.Sqrt(Math.Pow(thisX - otherX, 2) + Math.Pow(thisY - otherY, 2));
             var r = r1 * scale1 + r2 * scale2;
 
             // Edges count as touching when the distance and the radius sum round to the same
             // integer. For example, 61.6 and 62 are both 62.
-            return (Math.Round(dp) == Math.Round(r));
+            return (Math.Round(distance) == Math.Round(r));
         }
 
         public void VAlign(VerticalAlignment verticalAlignment)
@@ -465,7 +465,7 @@ namespace BrivoZo.Liquid
 
                 gl.Ink = BrivoZo.Sprockets.Color.Negative(BrivoZo.Sprockets.Color.Plasma);
                 gl.LineWidth(4);
-                gl.Circle(cx, cy, this.collisionSphere);
+                gl.Circle(cx, cy, this.collisionRadius);
                 gl.LineWidth(1);
             }
 
