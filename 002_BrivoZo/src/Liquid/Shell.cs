@@ -71,10 +71,10 @@ namespace BrivoZo.Liquid {
 			Font font = sandbox.GetResourceFont("Code", 15, FontFamily.Style.Regular);
 			// The view is sized to 80 by 30 character cells. Cell width is the width of a space
 			// and cell height is ascender plus descender.
-			int x = font.Width[32]; // 32 = ' '
-			int y = font.Ascender + font.Descender;
-			int w = x * 80;
-			int h = y * 30;
+			int cellWidth = font.Width[32]; // 32 = ' '
+			int cellHeight = font.Ascender + font.Descender;
+			int w = cellWidth * 80;
+			int h = cellHeight * 30;
 			shellView = sandbox.ObjectFactory.NewShellView(w, h, shellBuffer, thisId);
 			view = sandbox.ObjectPool.Copy(shellView) as View;
 		}
@@ -240,8 +240,8 @@ namespace BrivoZo.Liquid {
 		/// it reports that the line is done.
 		/// </summary>
 		private void inputLine() {
-			bool b = InputLine();
-			if(!b) {
+			bool stillTyping = InputLine();
+			if(!stillTyping) {
 				Ink = TEXT_COLOR;
 				state = State.ParseInput;
 			}
@@ -435,13 +435,13 @@ namespace BrivoZo.Liquid {
 		private void history() {
 			Header(0xFF0000FF, "HISTORY");
 			for(int i = 0; i < shellView.History.Count; i++) {
-				string s = shellView.History[i];
+				string entry = shellView.History[i];
 				Ink = 0xFF00FFFF;
 				// Each history entry is printed with its first 10 characters in a separate colour,
 				// so every entry needs to be at least 10 characters long.
-				Write(s.Substring(0, 10));
+				Write(entry.Substring(0, 10));
 				Ink = TEXT_COLOR;
-				WriteLine(s.Substring(10));
+				WriteLine(entry.Substring(10));
 			}
 		}
 		private void version() {
@@ -574,11 +574,11 @@ namespace BrivoZo.Liquid {
 					WriteLine(line);
 					Ink = TEXT_COLOR;
 				} else if(i < lines.Length - 2 && line == new string('-', 50)) {
-					string s = lines[i + 1];
+					string heading = lines[i + 1];
 					Ink = 0xFFFF0000;
 					LineBreak();
 					Ink = 0xFF00FFFF;
-					WriteLine(s);
+					WriteLine(heading);
 					Ink = 0xFFFF0000;
 					LineBreak();
 					Ink = TEXT_COLOR;
@@ -762,12 +762,12 @@ namespace BrivoZo.Liquid {
 		//---------------------------------------------------------------------------
 		private bool[] isQuoted(string input) {
 			int n = input.Length;
-			bool flag = false;
+			bool inQuotes = false;
 			bool [] quoted = new bool [n];
 			for(int i = 0; i < n; i++) {
 				if(input[i] == '"')
-					flag = !flag;
-				quoted[i] = flag;
+					inQuotes = !inQuotes;
+				quoted[i] = inQuotes;
 			}
 			return quoted;
 		}
@@ -926,49 +926,49 @@ namespace BrivoZo.Liquid {
 		private bool printOutput(Process process) {
 			Stream stream = process.StandardOutput;
 			TextReader reader = sandbox.ObjectFactory.NewTextReader(stream, thisId);
-			bool Break = false;
-			long t = Program.AtomicClock;
+			bool stopped = false;
+			long start = Program.AtomicClock;
 			do {
 				if(ctrlC) {
 					printError("Break");
 					ctrlC = false;
-					Break = true;
+					stopped = true;
 					break;
 				}
 				if(process.HasErrors) {
 					process.Stop();
 					string error = process.ReadErrorStream();
 					printError(error);
-					Break = true;
+					stopped = true;
 					break;
 				}
 				// Objects in the stream are shown by type: text, images with their path, and rich
 				// shell output. Any other object prints just its id. Each object is freed once
 				// shown.
 				if(stream.IsObjectNext()) {
-					Object obj = stream.ReadObject();
-					Text textObject = obj as Text;
+					Object item = stream.ReadObject();
+					Text textObject = item as Text;
 					if(textObject != null) {
 						Insert(textObject);
 					} else {
-						Image image = obj as Image;
+						Image image = item as Image;
 						if(image != null) {
 							WriteLine(image.Path);
 							Insert(image);
 							WriteLine();
 						} else {
-							ShellOutput shellOutput = obj as ShellOutput;
+							ShellOutput shellOutput = item as ShellOutput;
 							if(shellOutput != null) {
 								Insert(shellOutput);
 							} else {
-								uint tmp = Ink;
+								uint savedInk = Ink;
 								Ink = 0xFFFFFF00;
-								WriteLine(string.Format("[{0}]", obj.ThisId));
-								Ink = tmp;
+								WriteLine(string.Format("[{0}]", item.ThisId));
+								Ink = savedInk;
 							}
 						}
 					}
-					sandbox.ObjectPool.Free(obj);
+					sandbox.ObjectPool.Free(item);
 				} else {
 					// An empty stream ends this slice early. The caller comes back on a later Next
 					// call.
@@ -976,10 +976,10 @@ namespace BrivoZo.Liquid {
 						break;
 					WriteLine(reader.ReadLine());
 				}
-			} while(Program.AtomicClock < t + 3333L && !reader.EndOfStream() && !window.IsClosed);
+			} while(Program.AtomicClock < start + 3333L && !reader.EndOfStream() && !window.IsClosed);
 			sandbox.ObjectPool.Free(reader);
 			reader = null;
-			return Break;
+			return stopped;
 		}
 		/// <summary>
 		/// Stays in PrintOutput until the last process's output is drained and every process in the
