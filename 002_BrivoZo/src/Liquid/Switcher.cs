@@ -68,10 +68,10 @@ namespace BrivoZo.Liquid
 
         public void Toggle()
         {
-            int num = this.GetAttribute("y-position").CastToInt();
+            int y = this.GetAttribute("y-position").CastToInt();
             if (this.isVisible)
             {
-                this.MoveTo(-this.width, num, 125, false);
+                this.MoveTo(-this.width, y, DURATION, false);
                 // Hiding waits 225 ms, longer than the 125 ms slide, so the panel is hidden only
                 // after it has fully left the screen.
                 this.sandbox.Router.DelayMessage(this, this, "hideSwitcher", "", this.thisId, 225);
@@ -80,7 +80,7 @@ namespace BrivoZo.Liquid
             base.Show();
             // Show comes before the slide so the panel is visible while it moves in. Stopping at x
             // -1 keeps its left column off screen.
-            this.MoveTo(-1, num, 125, false);
+            this.MoveTo(-1, y, DURATION, false);
         }
 
         protected override void messageHandler(Message message)
@@ -108,14 +108,14 @@ namespace BrivoZo.Liquid
             int width = resourceFont.GetWidth(text);
             // Centres the title. For example, a panel width of 320 and a text width of 120 give x
             // 100.
-            int num = (this.width - width) / 2;
+            int x = (this.width - width) / 2;
             int y = 16;
             gl.SetFont(resourceFont);
             gl.Ink = 4278190080u;
             // The offset copy is drawn first so it shows as a shadow beneath the title.
-            gl.Print(num + 1, y + 1, text, HorizontalAlignment.Left, VerticalAlignment.Top);
+            gl.Print(x + 1, y + 1, text, HorizontalAlignment.Left, VerticalAlignment.Top);
             gl.Ink = 4278242559u;
-            gl.Print(num, y, text, HorizontalAlignment.Left, VerticalAlignment.Top);
+            gl.Print(x, y, text, HorizontalAlignment.Left, VerticalAlignment.Top);
         }
 
         protected override void shutdown()
