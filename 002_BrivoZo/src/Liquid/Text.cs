@@ -1255,11 +1255,11 @@ namespace BrivoZo.Liquid
             return new Cell(ch, fontFamily, fontSize, isBold, isItalic, isUnderline, font, ink, paper);
         }
 
-        public Cell GetCell(string s)
+        public Cell GetCell(string base64Image)
         {
             // The decoded image is tracked in imagesUsed so clearImages releases it.
             Image image = sandbox.ObjectFactory.NewImage(thisId);
-            image.CastFromBase64(s, true);
+            image.CastFromBase64(base64Image, true);
             imagesUsed.Add(image);
             return new Cell(image);
         }
@@ -2001,7 +2001,7 @@ namespace BrivoZo.Liquid
                 {
                     return -1;
                 }
-                bool flag = true;
+                bool matched = true;
                 int j = index;
                 if (!ignoreCase)
                 {
@@ -2009,7 +2009,7 @@ namespace BrivoZo.Liquid
                     {
                         if (j >= cells.Count || cells[j++].Char != ch)
                         {
-                            flag = false;
+                            matched = false;
                             break;
                         }
                     }
@@ -2020,12 +2020,12 @@ namespace BrivoZo.Liquid
                     {
                         if (j >= cells.Count || char.ToUpper(cells[j++].Char) != char.ToUpper(ch))
                         {
-                            flag = false;
+                            matched = false;
                             break;
                         }
                     }
                 }
-                if (flag)
+                if (matched)
                 {
                     return index;
                 }
@@ -2049,7 +2049,7 @@ namespace BrivoZo.Liquid
                 {
                     return -1;
                 }
-                bool flag = true;
+                bool matched = true;
                 int j = index;
                 if (!ignoreCase)
                 {
@@ -2057,7 +2057,7 @@ namespace BrivoZo.Liquid
                     {
                         if (j >= cells.Count || cells[j++].Char != ch)
                         {
-                            flag = false;
+                            matched = false;
                             break;
                         }
                     }
@@ -2068,12 +2068,12 @@ namespace BrivoZo.Liquid
                     {
                         if (j >= cells.Count || char.ToUpper(cells[j++].Char) != char.ToUpper(ch))
                         {
-                            flag = false;
+                            matched = false;
                             break;
                         }
                     }
                 }
-                if (flag)
+                if (matched)
                 {
                     return index;
                 }
@@ -2205,23 +2205,22 @@ namespace BrivoZo.Liquid
         #region Memento
         private void concreteUndoDelegate(Memento memento)
         {
-            TextMemento m = memento as TextMemento;
-            int index = m.Index;
-            int selectionStart = m.SelectionStart;
-            int selectionEnd = m.SelectionEnd;
-            bool tail = m.Tail;
-            switch (m.Action)
+            TextMemento textMemento = memento as TextMemento;
+            int index = textMemento.Index;
+            int selectionStart = textMemento.SelectionStart;
+            int selectionEnd = textMemento.SelectionEnd;
+            bool tail = textMemento.Tail;
+            switch (textMemento.Action)
             {
                 case "edit":
                     {
-                        Cell oldCell = m.OldCell;
-                        Cell oldImage;
+                        Cell oldCell = textMemento.OldCell;
+                        Cell rebuilt;
                         // Rebuilding through the constructor recomputes width and height from the
                         // cell's font, and IsCapitalized goes back to false.
-                        if (oldCell.Image != null) oldImage = new Cell(oldCell.Image);
-                        else oldImage = new Cell(oldCell.Char, oldCell.FontFamily, oldCell.FontSize, oldCell.IsBold, oldCell.IsItalic, oldCell.IsUnderline, oldCell.Font, oldCell.Ink, oldCell.Paper);
-                        Cell cell = oldImage;
-                        poke(index, cell);
+                        if (oldCell.Image != null) rebuilt = new Cell(oldCell.Image);
+                        else rebuilt = new Cell(oldCell.Char, oldCell.FontFamily, oldCell.FontSize, oldCell.IsBold, oldCell.IsItalic, oldCell.IsUnderline, oldCell.Font, oldCell.Ink, oldCell.Paper);
+                        poke(index, rebuilt);
                     }
                     break;
                 case "insert":
@@ -2229,17 +2228,16 @@ namespace BrivoZo.Liquid
                     break;
                 case "delete":
                     {
-                        Cell oldCell = m.OldCell;
-                        Cell oldImage;
-                        if (oldCell.Image != null) oldImage = new Cell(oldCell.Image);
-                        else oldImage = new Cell(oldCell.Char, oldCell.FontFamily, oldCell.FontSize, oldCell.IsBold, oldCell.IsItalic, oldCell.IsUnderline, oldCell.Font, oldCell.Ink, oldCell.Paper);
-                        Cell cell = oldImage;
-                        insertAt(index, cell);
+                        Cell oldCell = textMemento.OldCell;
+                        Cell rebuilt;
+                        if (oldCell.Image != null) rebuilt = new Cell(oldCell.Image);
+                        else rebuilt = new Cell(oldCell.Char, oldCell.FontFamily, oldCell.FontSize, oldCell.IsBold, oldCell.IsItalic, oldCell.IsUnderline, oldCell.Font, oldCell.Ink, oldCell.Paper);
+                        insertAt(index, rebuilt);
                     }
                     break;
                 case "deleteText":
                     {
-                        Cell[] oldCells = m.OldCells;
+                        Cell[] oldCells = textMemento.OldCells;
                         int count = oldCells.Length;
                         insertRange(index, oldCells);
                         // textSelect is broadcast after insertRange. insertRange's textAllChanged
@@ -2259,19 +2257,19 @@ namespace BrivoZo.Liquid
                     break;
                 case "change":
                     {
-                        Cell[] foundCells = m.OldCells;
-                        int count1 = foundCells.Length;
-                        int count2 = m.NewCells.Length;
-                        deleteAt(index, count2);
+                        Cell[] foundCells = textMemento.OldCells;
+                        int oldCount = foundCells.Length;
+                        int newCount = textMemento.NewCells.Length;
+                        deleteAt(index, newCount);
                         insertRange(index, foundCells);
                         // The stored range spans the new cells. Undo puts the old cells back, so
                         // the end is moved by the difference. Example: "hello" replaced by "hi"
                         // stored start..start+2, and undo selects start..start+5.
-                        selectionEnd += count1 - count2;
+                        selectionEnd += oldCount - newCount;
                         this.BroadcastEvent("textSelect", string.Format("{0},{1}", selectionStart, selectionEnd));
                         if (tail)
                         {
-                            MoveCursorTo(index + count1, true);
+                            MoveCursorTo(index + oldCount, true);
                         }
                         else
                         {
@@ -2281,7 +2279,7 @@ namespace BrivoZo.Liquid
                     break;
                 case "paste":
                     {
-                        Cell[] oldCells = m.OldCells;
+                        Cell[] oldCells = textMemento.OldCells;
                         int count = oldCells.Length;
                         deleteAt(index, count);
                     }
@@ -2295,35 +2293,33 @@ namespace BrivoZo.Liquid
 
         private void concreteRedoDelegate(Memento memento)
         {
-            TextMemento m = memento as TextMemento;
-            int index = m.Index;
-            int selectionStart = m.SelectionStart;
-            int selectionEnd = m.SelectionEnd;
-            bool tail = m.Tail;
+            TextMemento textMemento = memento as TextMemento;
+            int index = textMemento.Index;
+            int selectionStart = textMemento.SelectionStart;
+            int selectionEnd = textMemento.SelectionEnd;
+            bool tail = textMemento.Tail;
             // The cursor is placed first, because the single-cell cases below read it through
             // MoveCursorRight.
             cursorIndex = index;
-            switch (m.Action)
+            switch (textMemento.Action)
             {
                 case "edit":
                     {
-                        Cell newCell = m.NewCell;
-                        Cell oldImage;
-                        if (newCell.Image != null) oldImage = new Cell(newCell.Image);
-                        else oldImage = new Cell(newCell.Char, newCell.FontFamily, newCell.FontSize, newCell.IsBold, newCell.IsItalic, newCell.IsUnderline, newCell.Font, newCell.Ink, newCell.Paper);
-                        Cell cell = oldImage;
-                        poke(index, cell);
+                        Cell newCell = textMemento.NewCell;
+                        Cell rebuilt;
+                        if (newCell.Image != null) rebuilt = new Cell(newCell.Image);
+                        else rebuilt = new Cell(newCell.Char, newCell.FontFamily, newCell.FontSize, newCell.IsBold, newCell.IsItalic, newCell.IsUnderline, newCell.Font, newCell.Ink, newCell.Paper);
+                        poke(index, rebuilt);
                         this.MoveCursorRight();
                         break;
                     }
                 case "insert":
                     {
-                        Cell newCell = m.NewCell;
-                        Cell oldImage;
-                        if (newCell.Image != null) oldImage = new Cell(newCell.Image);
-                        else oldImage = new Cell(newCell.Char, newCell.FontFamily, newCell.FontSize, newCell.IsBold, newCell.IsItalic, newCell.IsUnderline, newCell.Font, newCell.Ink, newCell.Paper);
-                        Cell cell = oldImage;
-                        insertAt(index, cell);
+                        Cell newCell = textMemento.NewCell;
+                        Cell rebuilt;
+                        if (newCell.Image != null) rebuilt = new Cell(newCell.Image);
+                        else rebuilt = new Cell(newCell.Char, newCell.FontFamily, newCell.FontSize, newCell.IsBold, newCell.IsItalic, newCell.IsUnderline, newCell.Font, newCell.Ink, newCell.Paper);
+                        insertAt(index, rebuilt);
                         // insertAt leaves the cursor before the new cell, so it is moved right to
                         // sit after the cell.
                         this.MoveCursorRight();
@@ -2334,24 +2330,24 @@ namespace BrivoZo.Liquid
                     break;
                 case "deleteText":
                     {
-                        Cell[] oldCells = m.OldCells;
+                        Cell[] oldCells = textMemento.OldCells;
                         int count = oldCells.Length;
                         deleteAt(index, count);
                     }
                     break;
                 case "change":
                     {
-                        int count1 = m.OldCells.Length;
-                        Cell[] newCells = m.NewCells;
-                        int count2 = newCells.Length;
-                        deleteAt(index, count1);
+                        int oldCount = textMemento.OldCells.Length;
+                        Cell[] newCells = textMemento.NewCells;
+                        int newCount = newCells.Length;
+                        deleteAt(index, oldCount);
                         insertRange(index, newCells);
                         // The stored range already covers the new cells, so unlike undo it needs
                         // no adjustment.
                         this.BroadcastEvent("textSelect", string.Format("{0},{1}", selectionStart, selectionEnd));
                         if (tail)
                         {
-                            MoveCursorTo(index + count2, true);
+                            MoveCursorTo(index + newCount, true);
                         }
                         else
                         {
@@ -2361,7 +2357,7 @@ namespace BrivoZo.Liquid
                     break;
                 case "paste":
                     {
-                        Cell[] oldCells = m.OldCells;
+                        Cell[] oldCells = textMemento.OldCells;
                         int count = oldCells.Length;
                         insertRange(index, oldCells);
                         if (tail)
@@ -2756,8 +2752,8 @@ namespace BrivoZo.Liquid
                 // a line end never joins two lines.
                 if (ch != NEWLINE)
                 {
-                    Cell tmpCell = cells[cursorIndex];
-                    if (tmpCell.Char != NEWLINE)
+                    Cell cellUnderCursor = cells[cursorIndex];
+                    if (cellUnderCursor.Char != NEWLINE)
                     {
                         var oldCell = cells[cursorIndex];
                         var newCell = new Cell(ch, fontFamily, fontSize, isBold, isItalic, isUnderline, font, ink, paper);
@@ -2767,20 +2763,20 @@ namespace BrivoZo.Liquid
                         return;
                     }
                 }
-                Text.Cell oldCell1 = default;
-                Text.Cell newCell1 = new Text.Cell(ch, fontFamily, fontSize, isBold, isItalic, isUnderline, font, ink, paper);
-                TextMemento memento1 = new TextMemento("insert", cursorIndex, oldCell1, newCell1);
-                undoManager.PushMemento(memento1);
+                Text.Cell noCell = default;
+                Text.Cell insertedCell = new Text.Cell(ch, fontFamily, fontSize, isBold, isItalic, isUnderline, font, ink, paper);
+                TextMemento insertMemento = new TextMemento("insert", cursorIndex, noCell, insertedCell);
+                undoManager.PushMemento(insertMemento);
                 this.insert(ch);
             }
             else
             {
-                Text.Cell oldCell1 = default;
-                Text.Cell newCell1 = new Text.Cell(ch, fontFamily, fontSize, isBold, isItalic, isUnderline, font, ink, paper);
+                Text.Cell noCell = default;
+                Text.Cell insertedCell = new Text.Cell(ch, fontFamily, fontSize, isBold, isItalic, isUnderline, font, ink, paper);
                 // At the end of the text the memento records cells.Count, which is where add will
                 // put the cell.
-                TextMemento memento1 = new TextMemento("insert", cells.Count, oldCell1, newCell1);
-                undoManager.PushMemento(memento1);
+                TextMemento insertMemento = new TextMemento("insert", cells.Count, noCell, insertedCell);
+                undoManager.PushMemento(insertMemento);
                 this.add(ch);
             }
         }
@@ -2990,8 +2986,8 @@ namespace BrivoZo.Liquid
                     cells.Add(cell);
                 }
             }
-            var newCell1 = new Text.Cell(NEWLINE, fontFamily, fontSize, isBold, isItalic, isUnderline, font, ink, paper);
-            cells.Add(newCell1);
+            var closingNewline = new Text.Cell(NEWLINE, fontFamily, fontSize, isBold, isItalic, isUnderline, font, ink, paper);
+            cells.Add(closingNewline);
             while (cellIndex < cells.Count)
             {
                 Text.Line lastLine = lines[lines.Count - 1];
