@@ -79,10 +79,10 @@ namespace BrivoZo.Liquid
 
 				int cx, cy;
 				// The line is read out before Clear so it can be written back.
-				string stuff = text.GetLine(0, out cx, out cy);
+				string line = text.GetLine(0, out cx, out cy);
 				text.SetFont(font);
 				text.Clear();
-				text.Write(stuff);
+				text.Write(line);
 
 				inSync = false;
 			}
