@@ -400,10 +400,10 @@ namespace BrivoZo.Liquid
 		/// </summary>
 		private void initTileSet()
 		{
-			TileSet temp = sandbox.ResourceManager.LoadC64TileSet(thisId);
-			SetTileSet(temp);
-			sandbox.ObjectPool.Free(temp);
-			temp = null;
+			TileSet c64TileSet = sandbox.ResourceManager.LoadC64TileSet(thisId);
+			SetTileSet(c64TileSet);
+			sandbox.ObjectPool.Free(c64TileSet);
+			c64TileSet = null;
 		}
 		
 		protected override void create()
@@ -906,7 +906,7 @@ namespace BrivoZo.Liquid
 				text = text.Substring(0, columns);
 			}
 
-			bool ascroll = autoScroll;
+			bool savedAutoScroll = autoScroll;
 			
 			int x = (columns - text.Length) / 2;
 			cursorX = x;
@@ -915,7 +915,7 @@ namespace BrivoZo.Liquid
 			
 			PrintLine(text);
 			
-			autoScroll = ascroll;
+			autoScroll = savedAutoScroll;
 			
 			for (int i = lineStart; i < lineEnd; ++i) {
 				highlightData[i] = highlight;
@@ -1711,8 +1711,8 @@ namespace BrivoZo.Liquid
 		
 		/// <summary>
 		/// BASIC screen editing works on a logical line: a run of rows joined by logicalLine flags.
-		/// ss and sf are its first and last rows, ls and lf its first and last cell indices, and e
-		/// the character in its last cell.
+		/// firstRow and lastRow are its first and last rows, firstCell and lastCell its first and last
+		/// cell indices, and lastChar the character in its last cell.
 		/// </summary>
 		protected void onKeyDownBasic(int key)
 		{
@@ -1720,24 +1720,24 @@ namespace BrivoZo.Liquid
 				return;
 			}
 			
-			int c = cursorY * columns + cursorX;
+			int cursorCell = cursorY * columns + cursorX;
 			
-			int ss = cursorY;
-			while (ss > 0 && logicalLine[ss - 1]) --ss;
-			int ls = ss * columns;
+			int firstRow = cursorY;
+			while (firstRow > 0 && logicalLine[firstRow - 1]) --firstRow;
+			int firstCell = firstRow * columns;
 			
-			int sf = cursorY;
-			while (sf < rows - 1 && logicalLine[sf]) ++sf;
-			int lf = sf * columns + columns - 1;
+			int lastRow = cursorY;
+			while (lastRow < rows - 1 && logicalLine[lastRow]) ++lastRow;
+			int lastCell = lastRow * columns + columns - 1;
 			
-			int e = screenData[lf];
+			int lastChar = screenData[lastCell];
 			
 			if (key >= 0x20 && key <= 0x7e) {
 				if (cursorInsertMode) {
 					// Insert only when the logical line's last cell is 0x20, so shifting right
 					// never pushes a character off the end.
-					if (c < lf && e == 0x20) {
-						move(c, lf - 1, c + 1);
+					if (cursorCell < lastCell && lastChar == 0x20) {
+						move(cursorCell, lastCell - 1, cursorCell + 1);
 						Print((char)key);
 					}
 				} else {
@@ -1750,8 +1750,8 @@ namespace BrivoZo.Liquid
 							logicalLine[cursorY] = true;
 						} else {
 							if (!logicalLine[cursorY]) {
-								move(cursorY * columns, size - columns - 1, lf + 1);
-								fill(lf + 1, lf + columns);
+								move(cursorY * columns, size - columns - 1, lastCell + 1);
+								fill(lastCell + 1, lastCell + columns);
 								for (int r = rows - 1; r > cursorY; r--) {
 									logicalLine[r] = logicalLine[r - 1];
 								}
@@ -1770,21 +1770,21 @@ namespace BrivoZo.Liquid
 				break;
 			case LiquidKey.Delete:
 				// Pulls the rest of the logical line left by one; move blanks the freed last cell.
-				move(c + 1, lf, c);
+				move(cursorCell + 1, lastCell, cursorCell);
 				break;
 			case LiquidKey.Home:
 				cursorX = 0;
-				cursorY = ss;
+				cursorY = firstRow;
 				break;
 			// Starts at the logical line's last cell and steps back over trailing 0x20 cells. The
 			// cursor ends just after the last non-blank character.
 			case LiquidKey.End:
 				cursorX = columns - 1;
-				cursorY = sf;
-				if (e == 0x20) {
-					while (lf > ls) {
-						--lf;
-						if (screenData[lf] != 0x20) {
+				cursorY = lastRow;
+				if (lastChar == 0x20) {
+					while (lastCell > firstCell) {
+						--lastCell;
+						if (screenData[lastCell] != 0x20) {
 							break;
 						}
 						if (cursorX > 0) {
@@ -1799,8 +1799,8 @@ namespace BrivoZo.Liquid
 			case LiquidKey.Backspace:
 				// Never deletes past the start of the logical line; from column 0 the cursor wraps
 				// to the previous row's last column.
-				if (c > ls) {
-					move(c, lf, c - 1);
+				if (cursorCell > firstCell) {
+					move(cursorCell, lastCell, cursorCell - 1);
 					if (cursorX > 0) {
 						--cursorX;
 					} else {
@@ -1814,13 +1814,13 @@ namespace BrivoZo.Liquid
 			// when autoScroll is off. State 2 ends the wait in InputBasicLine.
 			case LiquidKey.Enter:
 				inputBuffer = "";
-				while (ls <= lf) {
-					int ch = screenData[ls];
+				while (firstCell <= lastCell) {
+					int ch = screenData[firstCell];
 					inputBuffer += ((char)ch).ToString();
-					++ls;
+					++firstCell;
 				}
 				cursorX = 0;
-				cursorY = sf;
+				cursorY = lastRow;
 				if (cursorY < rows - 1) {
 					++cursorY;
 				} else {
