@@ -677,8 +677,7 @@ namespace BrivoZo.Liquid
                     var sbline = new StringBuilder();
                     foreach (var name in names)
                     {
-                        var text2 = clean(name, fieldWidth);
-                        sbline.Append(text2 + " ");
+                        sbline.Append(clean(name, fieldWidth) + " ");
                     }
                     redirectOutput.WriteLine(sbline.ToString());
                     redirectOutput.Ink = 0xFFFFFFFF; // White

@@ -50,8 +50,7 @@ namespace BrivoZo.Liquid
     //===============================================================
     public override string Inspect()
     {
-      string text = "ShellView (Size: " + this.documentWidth + "x" + this.documentHeight + ")";
-      return text;
+      return "ShellView (Size: " + this.documentWidth + "x" + this.documentHeight + ")";
     }
 
     //===============================================================

@@ -110,8 +110,7 @@ namespace BrivoZo.Liquid {
                 return "";
             }
 
-            var str = Encoding.ASCII.GetString(data);
-            return str;
+            return Encoding.ASCII.GetString(data);
         }
 
         public abstract void Seek(long position);

@@ -213,8 +213,7 @@ namespace BrivoZo.Liquid
 		
 		public override string Inspect()
 		{
-			string str = String.Format("TextMap (Resolution: {0}x{1})", columns, rows);
-			return str;
+			return String.Format("TextMap (Resolution: {0}x{1})", columns, rows);
 		}
 		
 		public void Constructor()
