@@ -65,7 +65,7 @@ namespace BrivoZo.Liquid
       this.fontHeightInPixels = font.Ascender + font.Descender;
 
       // The view works on its own pooled copy of the buffer and frees it in shutdown.
-      this.shellBuffer        = this.sandbox.ObjectPool.Copy((Object)shellBuffer) as ShellBuffer;
+      this.shellBuffer        = this.sandbox.ObjectPool.Copy(shellBuffer) as ShellBuffer;
       this.state              = 0; // READY
       this.saveKey            = 0;
       this.waitKey            = 0;

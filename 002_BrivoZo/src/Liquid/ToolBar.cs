@@ -347,7 +347,7 @@ namespace BrivoZo.Liquid
 
         private void renderButton(Ortho gl, bool enabled, int x, int w, int h, uint background, int region, Image button)
         {
-            bool is_dashboard_active = Program.RenderEngine.IsDashboardActive;
+            bool isDashboardActive = Program.RenderEngine.IsDashboardActive;
 
             int x2 = x + w;
             // Centres the image vertically, for example h 28 and an image 16 high gives y1 = 6.
@@ -360,11 +360,11 @@ namespace BrivoZo.Liquid
                 gl.RectangleFill(x + 2, 3, x + w - 2, h - 5);
             }
 
-            uint ink = (uint) (enabled ? 0xFF000000 : 0xFF808080);
+            uint ink = enabled ? 0xFF000000 : 0xFF808080;
 
             // The hover colour is shown only for an enabled button while the dashboard is
             // inactive.
-            if (enabled && !is_dashboard_active && this.IsHoverOnly && this.GetHoverRegion == region)
+            if (enabled && !isDashboardActive && this.IsHoverOnly && this.GetHoverRegion == region)
                 ink = BrivoZo.Sprockets.Color.Negative(BrivoZo.Sprockets.Color.Plasma);
 
             gl.Ink = ink;
