@@ -145,14 +145,14 @@ namespace BrivoZo.Liquid {
 			string label = "";
 			// Ids no longer in the pool, 0, and negatives other than -1 leave the label empty.
 			if (id > 0 && sandbox.ObjectPool[id] != null) {
-				Object o = sandbox.ObjectPool[id];
-				ToolBar tb = o as ToolBar;
-				if (tb != null) {
+				Object pointedAt = sandbox.ObjectPool[id];
+				ToolBar toolBar = pointedAt as ToolBar;
+				if (toolBar != null) {
 					// A toolbar describes the item under the pointer rather than itself.
-					label = tb.Inspect(region);
+					label = toolBar.Inspect(region);
 				}
 				else {
-					label = o.ToString();
+					label = pointedAt.ToString();
 				}
 			}
 			else if (id == -1) {
@@ -166,8 +166,8 @@ namespace BrivoZo.Liquid {
 			// always samples. The Process handle is disposed after each read.
 			if (lastTime == 0 || sandbox.Clock >= lastTime + 5000000L) {
 				using (System.Diagnostics.Process p = System.Diagnostics.Process.GetCurrentProcess()) {
-					long m = p.PrivateMemorySize64;
-					leftToolBar.SetText(toolBarMemoryInUseIndex, Util.FormatMemory(m) ?? "");
+					long memory = p.PrivateMemorySize64;
+					leftToolBar.SetText(toolBarMemoryInUseIndex, Util.FormatMemory(memory) ?? "");
 				}
 				lastTime = sandbox.Clock;
 			}
