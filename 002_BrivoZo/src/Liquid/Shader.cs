@@ -81,9 +81,9 @@ namespace BrivoZo.Liquid
 
 			// FindMedia returns "" when nothing is found. The error then reports only the file
 			// name, not the searched path.
-			string _fragmentPath = process.FileManager.FindMedia( fragmentPath );
+			string foundFragmentPath = process.FileManager.FindMedia( fragmentPath );
 
-            if ( _fragmentPath == "" )
+            if ( foundFragmentPath == "" )
             {
                 RaiseError( ErrorCode.FileNotFound, Path.GetFileName( fragmentPath ) );
                 return;
@@ -92,15 +92,15 @@ namespace BrivoZo.Liquid
             // Paths are stored before reading, so they stay set even if reading or loading fails
             // below.
             vertexPath = "";
-            this.fragmentPath = _fragmentPath;
+            this.fragmentPath = foundFragmentPath;
 
             vertexCode = "";
             // Any failure while reading or loading raises Denied. glShader can then remain null.
             try
             {
-                fragmentCode = File.ReadAllText( _fragmentPath );
+                fragmentCode = File.ReadAllText( foundFragmentPath );
 
-                glShader = Graphics.Ortho.LoadShader( _fragmentPath );
+                glShader = Graphics.Ortho.LoadShader( foundFragmentPath );
             }
             catch
             {
@@ -116,31 +116,31 @@ namespace BrivoZo.Liquid
         {
             Constructor();
 
-            string _vertexPath = process.FileManager.FindMedia( vertexPath );
+            string foundVertexPath = process.FileManager.FindMedia( vertexPath );
 
-            if ( _vertexPath == "" )
+            if ( foundVertexPath == "" )
             {
                 RaiseError( ErrorCode.FileNotFound, Path.GetFileName( vertexPath ) );
                 return;
             }
 
-            string _fragmentPath = process.FileManager.FindMedia( fragmentPath );
+            string foundFragmentPath = process.FileManager.FindMedia( fragmentPath );
 
-            if ( _fragmentPath == "" )
+            if ( foundFragmentPath == "" )
             {
                 RaiseError( ErrorCode.FileNotFound, Path.GetFileName( fragmentPath ) );
                 return;
             }
 
-            this.vertexPath = _vertexPath;
-            this.fragmentPath = _fragmentPath;
+            this.vertexPath = foundVertexPath;
+            this.fragmentPath = foundFragmentPath;
 
             try
             {
-                vertexCode = File.ReadAllText( _vertexPath );
-                fragmentCode = File.ReadAllText( _fragmentPath );
+                vertexCode = File.ReadAllText( foundVertexPath );
+                fragmentCode = File.ReadAllText( foundFragmentPath );
 
-                glShader = Graphics.Ortho.LoadShader( _vertexPath, _fragmentPath );
+                glShader = Graphics.Ortho.LoadShader( foundVertexPath, foundFragmentPath );
             }
             catch
             {
