@@ -128,19 +128,19 @@ public class WidgetKit : Process
     public override int GetMouseX()
     {
         int x = Sprockets.Input.MouseXPosition;
-        GraphicElement e = view;
-        while (e != null)
+        GraphicElement element = view;
+        while (element != null)
         {
-            int eX = e.GetAttribute("x-position").CastToInt();
-            View asView = e as View;
+            int elementX = element.GetAttribute("x-position").CastToInt();
+            View asView = element as View;
             if (asView != null)
                 x += asView.XOffset;
-            Control asControl = e as Control;
+            Control asControl = element as Control;
             if (asControl != null)
                 x -= (int)(asControl.Width * asControl.AnchorX);
-            x -= eX;
+            x -= elementX;
 
-            e = e.GetParent() as GraphicElement;
+            element = element.GetParent() as GraphicElement;
         }
         return x;
     }
@@ -148,19 +148,19 @@ public class WidgetKit : Process
     public override int GetMouseY()
     {
         int y = Sprockets.Input.MouseYPosition;
-        GraphicElement e = view;
-        while (e != null)
+        GraphicElement element = view;
+        while (element != null)
         {
-            int eY = e.GetAttribute("y-position").CastToInt();
-            View asView = e as View;
+            int elementY = element.GetAttribute("y-position").CastToInt();
+            View asView = element as View;
             if (asView != null)
                 y += asView.YOffset;
-            Control asControl = e as Control;
+            Control asControl = element as Control;
             if (asControl != null)
                 y -= (int)(asControl.Height * asControl.AnchorY);
-            y -= eY;
+            y -= elementY;
             
-            e = e.GetParent() as GraphicElement;
+            element = element.GetParent() as GraphicElement;
         }
 
         // The final correction depends on whether the process is hosted in a WidgetHost.
