@@ -20,7 +20,7 @@ namespace BrivoZo.Liquid
 		protected double pixels2Units;
 
 		// clicking stuff
-		protected int value;	// 0 = not down;  1 = up down;  2 = down down;  3 = slider down
+		protected int pressedRegion;	// 0 = not down;  1 = up down;  2 = down down;  3 = slider down
 		protected int inc;		// increment of the up/down arrows
 
 		// slider dragging stuff
@@ -65,7 +65,7 @@ namespace BrivoZo.Liquid
 		{
 			Constructor(width, height);
 			Change(top, bottom, min, max);
-			value = 0;
+			pressedRegion = 0;
 			inc = 1;
 			clickedY = 0;
 			clickedAt = 0;
@@ -195,7 +195,7 @@ namespace BrivoZo.Liquid
 				clickedAt = top;
 
 				// 1 = up button;  2 = down button;  3 = slider
-				value = region;
+				pressedRegion = region;
 
 				EchoMessage("clicked", String.Format("{0}", top));
 			}
@@ -209,7 +209,7 @@ namespace BrivoZo.Liquid
 		{
 			if (to == this)
 			{
-				value = 0;
+				pressedRegion = 0;
 			}
 			else
 			{
@@ -229,7 +229,7 @@ namespace BrivoZo.Liquid
 
 			int hoverRegion = GetHoverRegion;
 
-			switch (value)
+			switch (pressedRegion)
 			{
 				case 1:
 					// An arrow steps once per tick only while the pointer stays over the pressed
@@ -260,7 +260,7 @@ namespace BrivoZo.Liquid
 					break;
 			}
 
-			if (value != 0)
+			if (pressedRegion != 0)
 			{
 				// Arrow steps and drags may push the thumb past min or max, so it is clamped
 				// before the change is reported.
@@ -284,15 +284,15 @@ namespace BrivoZo.Liquid
 
 			int hoverRegion = GetHoverRegion;
 
-			gl.Ink = (value == 1) ? pushed : ((IsHoverOnly && hoverRegion == 1) ? normal : dark);
+			gl.Ink = (pressedRegion == 1) ? pushed : ((IsHoverOnly && hoverRegion == 1) ? normal : dark);
 			gl.RectangleFill(x1, y2 - 32, x2, y2 - 17);
 			gl.Ink = 0xffffffff;
 			gl.Stamp(cx - 8, y2 - 32, sandbox.GetResourceImage("ArrowUp"), false);
-			// Depth ids 1, 2 and 3 are the regions that onMouseDown stores in value.
+			// Depth ids 1, 2 and 3 are the regions that onMouseDown stores in pressedRegion.
 			gl.DepthLink(thisId, 1);
 			gl.GhostRectangle(x1, y2 - 32, x2, y2 - 17);
 
-			gl.Ink = (value == 2) ? pushed : ((IsHoverOnly && hoverRegion == 2) ? normal : dark);
+			gl.Ink = (pressedRegion == 2) ? pushed : ((IsHoverOnly && hoverRegion == 2) ? normal : dark);
 			gl.RectangleFill(x1, y2 - 15, x2, y2);
 			gl.Ink = 0xffffffff;
 			gl.Stamp(cx - 8, y2 - 15, sandbox.GetResourceImage("ArrowDown"), false);
@@ -300,13 +300,13 @@ namespace BrivoZo.Liquid
 			gl.GhostRectangle(x1, y2 - 15, x2, y2);
 
 			// The thumb is drawn size + 15 pixels tall from its scaled offset below y1.
-			int tempTop = y1 + (int)Math.Round((top - min) * units2Pixels);
-			int tempBottom = tempTop + size + 15;
+			int thumbTop = y1 + (int)Math.Round((top - min) * units2Pixels);
+			int thumbBottom = thumbTop + size + 15;
 
-			gl.Ink = (value == 3) ? pushed :
+			gl.Ink = (pressedRegion == 3) ? pushed :
 						((IsHoverOnly && hoverRegion == 3) ? normal : dark);
 			gl.DepthLink(thisId, 3);
-			gl.RectangleFill(x1, tempTop, x2, tempBottom);
+			gl.RectangleFill(x1, thumbTop, x2, thumbBottom);
 		}
 
 		protected override void shutdown()
