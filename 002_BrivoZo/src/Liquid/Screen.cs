@@ -122,8 +122,8 @@ namespace BrivoZo.Liquid {
 		protected bool
 			blitAlt;
 		protected int
-			X,
-			Y,
+			dragStartX,
+			dragStartY,
 			clickedX,
 			clickedY,
 			depthValue;
@@ -411,12 +411,12 @@ namespace BrivoZo.Liquid {
 					}
 					break;
 				// Follows vertical pointer movement since dragDown, clamped between ceiling and
-				// floor; x stays put. Y 0, a click at 100 and the pointer at 160 give 60.
+				// floor; x stays put. dragStartY 0, a click at 100 and the pointer at 160 give 60.
 				case ScreenState.Moving: {
 						int yMouse = Input.MouseYPosition - clickedY;
-						int newY = Y + yMouse;
+						int newY = dragStartY + yMouse;
 						newY = Util.Clamp(newY, ceiling, floor);
-						Move(X, newY);
+						Move(dragStartX, newY);
 					}
 					break;
 				case ScreenState.Closing:
@@ -437,8 +437,8 @@ namespace BrivoZo.Liquid {
 					// Snapshot of position and pointer that Moving offsets from.
 					case "dragDown":
 						changeState(ScreenState.Moving);
-						X = GetAttribute("x-position").CastToInt();
-						Y = GetAttribute("y-position").CastToInt();
+						dragStartX = GetAttribute("x-position").CastToInt();
+						dragStartY = GetAttribute("y-position").CastToInt();
 						clickedX = Input.MouseXPosition;
 						clickedY = Input.MouseYPosition;
 						break;

@@ -298,8 +298,8 @@ namespace BrivoZo.Liquid
                 {
                     Activate();
                     changeState(WindowState.Resizing);
-                    X = GetAttribute("x-position").CastToInt();
-                    Y = GetAttribute("y-position").CastToInt();
+                    savedX = GetAttribute("x-position").CastToInt();
+                    savedY = GetAttribute("y-position").CastToInt();
                     clickedX = Input.MouseXPosition;
                     clickedY = Input.MouseYPosition;
                     resizeWidth = windowWidth;
@@ -362,7 +362,7 @@ namespace BrivoZo.Liquid
             if (state == WindowState.Resizing)
             {
                 ResizeWindow(resizeWidth + Input.MouseXPosition - clickedX, resizeHeight + Input.MouseYPosition - clickedY, true);
-                Move(X + (windowWidth - resizeWidth) / 2, Y + (windowHeight - resizeHeight) / 2);
+                Move(savedX + (windowWidth - resizeWidth) / 2, savedY + (windowHeight - resizeHeight) / 2);
             }
         }
 

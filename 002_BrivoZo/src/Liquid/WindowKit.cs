@@ -29,8 +29,8 @@ namespace BrivoZo.Liquid
         protected WindowKitBitFlag windowKitFlags;
         protected int actionValue;
         protected int returnValue;
-        protected int X;
-        protected int Y;
+        protected int savedX;
+        protected int savedY;
         protected int clickedX;
         protected int clickedY;
 
@@ -108,8 +108,8 @@ namespace BrivoZo.Liquid
             this.windowKitFlags = windowKitFlags;
             actionValue = 0;
             returnValue = 0;
-            X = 0;
-            Y = 0;
+            savedX = 0;
+            savedY = 0;
             clickedX = 0;
             clickedY = 0;
             // Starts fully transparent. The EFX open fades up from alpha 0, and the Opening checks
@@ -229,8 +229,8 @@ namespace BrivoZo.Liquid
                     if ((windowKitFlags & WindowKitBitFlag.Movable) != 0)
                     {
                         changeState(WindowState.Moving);
-                        X = GetAttribute("x-position").CastToInt();
-                        Y = GetAttribute("y-position").CastToInt();
+                        savedX = GetAttribute("x-position").CastToInt();
+                        savedY = GetAttribute("y-position").CastToInt();
                         clickedX = Input.MouseXPosition;
                         clickedY = Input.MouseYPosition;
                     }
@@ -346,15 +346,15 @@ namespace BrivoZo.Liquid
                     // (120,195).
                     int deltaX = Math.Max(Math.Min(Input.MouseXPosition, Program.GameWindow.Width), 0) - clickedX;
                     int deltaY = Math.Max(Math.Min(Input.MouseYPosition, Program.GameWindow.Height), minimumYPosition) - clickedY;
-                    Move(X + deltaX, Y + deltaY);
+                    Move(savedX + deltaX, savedY + deltaY);
                     break;
                 case WindowState.Minimizing:
                     if (!hasEFX)
                     {
                         // Saves the position before shrinking to the origin, so that Restore can
                         // move back to it.
-                        X = GetAttribute("x-position").CastToInt();
-                        Y = GetAttribute("y-position").CastToInt();
+                        savedX = GetAttribute("x-position").CastToInt();
+                        savedY = GetAttribute("y-position").CastToInt();
                         Alpha(0.0f);
                         Move(0, 0);
                         Scale(0.0);
@@ -370,8 +370,8 @@ namespace BrivoZo.Liquid
                             // zero, the minimize completes.
                             if ((tint.CastToColor() & 0xff000000) != 0)
                             {
-                                X = GetAttribute("x-position").CastToInt();
-                                Y = GetAttribute("y-position").CastToInt();
+                                savedX = GetAttribute("x-position").CastToInt();
+                                savedY = GetAttribute("y-position").CastToInt();
                                 AlphaTo(0.0f, DURATION);
                                 MoveTo(0, 0, DURATION, false);
                                 ScaleTo(0.0, DURATION, false);
@@ -392,7 +392,7 @@ namespace BrivoZo.Liquid
                     {
                         Show();
                         Alpha(1.0f);
-                        Move(X, Y);
+                        Move(savedX, savedY);
                         Scale(1.0);
                         Activate();
                         changeState(WindowState.Restored);
@@ -405,7 +405,7 @@ namespace BrivoZo.Liquid
                             {
                                 Show();
                                 AlphaTo(1.0f, DURATION);
-                                MoveTo(X, Y, DURATION, false);
+                                MoveTo(savedX, savedY, DURATION, false);
                                 ScaleTo(1.0, DURATION, false);
                                 Activate();
                             }
