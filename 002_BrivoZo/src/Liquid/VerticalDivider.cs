@@ -9,7 +9,7 @@ namespace BrivoZo.Liquid {
         protected int length;
         protected int thickness;
         protected bool moving;
-        protected int X, Y;
+        protected int dragStartX, dragStartY;
         protected int clickedX, clickedY;
 
         public bool IsCollapsed {
@@ -47,17 +47,17 @@ namespace BrivoZo.Liquid {
         }
 
         /// <summary>
-        /// Y is the position recorded at the last mouse down, so before any press it is 0.
+        /// dragStartY is the position recorded at the last mouse down, so before any press it is 0.
         /// </summary>
         public void ForceMove(int x) {
-            Move(x, Y);
+            Move(x, dragStartY);
         }
         /// <summary>
-        /// dx is measured from the X recorded at mouse down, so a cumulative drag distance can be
-        /// passed on each call without adding up.
+        /// dx is measured from the dragStartX recorded at mouse down, so a cumulative drag distance
+        /// can be passed on each call without adding up.
         /// </summary>
         public void ReturnMove(int dx) {
-            Move(X + dx, Y);
+            Move(dragStartX + dx, dragStartY);
         }
 
         public void SetLength(int length) {
@@ -70,8 +70,8 @@ namespace BrivoZo.Liquid {
                     moving = true;
                     // Position and pointer are recorded here, and every dx reported until release
                     // is measured against them.
-                    X = GetAttribute("x-position").CastToInt();
-                    Y = GetAttribute("y-position").CastToInt();
+                    dragStartX = GetAttribute("x-position").CastToInt();
+                    dragStartY = GetAttribute("y-position").CastToInt();
                     clickedX = Input.MouseXPosition;
                     clickedY = Input.MouseYPosition;
                     BroadcastEvent("dividerMove");
