@@ -445,11 +445,11 @@ namespace BrivoZo.Liquid {
 					case "dragUp":
 						if (state == ScreenState.Moving) {
 							changeState(ScreenState.Opened);
-							AppKit ak = process as AppKit;
-							if (ak != null) {
+							AppKit appKit = process as AppKit;
+							if (appKit != null) {
 								// A Control-drag of a non-draggable bar is snapped back to the
 								// ceiling on release.
-								if (!ak.MenuBar.Draggable) {
+								if (!appKit.MenuBar.Draggable) {
 									Home();
 								}
 							}
@@ -473,21 +473,21 @@ namespace BrivoZo.Liquid {
 		/// blitter mode is switched for the duration of Draw and then set back to Fill.
 		/// </summary>
 		public void Refresh(bool force = false) {
-			if (process is AppKit ak) {
-				if (ak.IsRunning || ak.IsWaiting || ak.IsYielding || force) {
+			if (process is AppKit appKit) {
+				if (appKit.IsRunning || appKit.IsWaiting || appKit.IsYielding || force) {
 					RenderMode mode = Program.RenderEngine.GetRenderMode();
 					if (Program.RenderEngine.ActiveSandbox == sandbox && mode != RenderMode.Fill) {
 						Program.RenderEngine.SetBlitterMode(mode);
 					}
-					ak.Draw();
+					appKit.Draw();
 					if (Program.RenderEngine.ActiveSandbox == sandbox && mode != RenderMode.Fill) {
 						Program.RenderEngine.SetBlitterMode(RenderMode.Fill);
 					}
 				}
-				else if (ak.IsSuspended || ak.IsCrashed) {
+				else if (appKit.IsSuspended || appKit.IsCrashed) {
 					// Suspended or crashed apps are not drawn; their saved depth value is restored
 					// instead.
-					ak.RestoreEndDepthValue();
+					appKit.RestoreEndDepthValue();
 				}
 			}
 		}
@@ -495,7 +495,7 @@ namespace BrivoZo.Liquid {
 		protected override void render(Ortho gl) {
 			int xCenter, yCenter, xPos, yPos, bgWidth, bgHeight, offX, offY;
 			// Requires an AppKit process, whose MenuBar is drawn below.
-			AppKit ak = process as AppKit;
+			AppKit appKit = process as AppKit;
 			BrivoZo.Sprockets.Graphics.GLFramebuffer glFB;
 			MenuBar menu;
 
@@ -561,7 +561,7 @@ namespace BrivoZo.Liquid {
 			}
 
 			// Draw menu bar on top
-			menu = ak.MenuBar;
+			menu = appKit.MenuBar;
 			menu.VRender(menu.LiquidClass, gl);
 
 			// Draw title bar
