@@ -536,8 +536,7 @@ namespace BrivoZo.Liquid
               // Each history entry starts with an eight-character "HH:mm:ss" stamp and ": ", so
               // Substring(10) drops those 10 characters and leaves only the typed text. This
               // depends on the format used at Enter.
-              string label = this.history[this.currentHistoryItem - 1].Substring(10);
-              this.inputBuffer = label;
+              this.inputBuffer = this.history[this.currentHistoryItem - 1].Substring(10);
               this.inputBufferLength = this.inputBuffer.Length;
               this.shellBuffer.CursorX = this.cursorStart;
               // This redraws the row from cursorStart with the recalled text padded by spaces to
@@ -561,8 +560,7 @@ namespace BrivoZo.Liquid
                 }
                 else
                 {
-                  string label = this.history[this.currentHistoryItem - 1].Substring(10);
-                  this.inputBuffer = label;
+                  this.inputBuffer = this.history[this.currentHistoryItem - 1].Substring(10);
                 }
               }
               this.inputBufferLength = this.inputBuffer.Length;
@@ -788,8 +786,8 @@ namespace BrivoZo.Liquid
       Font font = this.sandbox.GetResourceFont("Code", 15, FontFamily.Style.Regular);
       gl.SetFont(font);
 
-      int xx = fontWidthInPixels;
-      int yy = fontHeightInPixels;
+      int cellWidth = fontWidthInPixels;
+      int cellHeight = fontHeightInPixels;
 
       // This is the first row that is at least partly visible. y0 is how far that row sticks out
       // above the top. For example, yOffset = 40 with 18-pixel rows gives row 2 and y0 = -4.
@@ -838,13 +836,13 @@ namespace BrivoZo.Liquid
         if (line.Type == ShellLineType.LineBreak)
         {
           gl.Ink = color[0];
-          gl.Line(clipX0, clipY0 + yy / 2, clipX1, clipY0 + yy / 2);
+          gl.Line(clipX0, clipY0 + cellHeight / 2, clipX1, clipY0 + cellHeight / 2);
         }
         else if (line.Type == ShellLineType.PlasmaLineBreak)
         {
           gl.Ink = Color.Negative(Color.Plasma);
-          gl.Line(clipX0, clipY0 + yy / 2 - 2, clipX1, clipY0 + yy / 2 - 2);
-          gl.Line(clipX0, clipY0 + yy / 2 + 2, clipX1, clipY0 + yy / 2 + 2);
+          gl.Line(clipX0, clipY0 + cellHeight / 2 - 2, clipX1, clipY0 + cellHeight / 2 - 2);
+          gl.Line(clipX0, clipY0 + cellHeight / 2 + 2, clipX1, clipY0 + cellHeight / 2 + 2);
         }
         else
         {
@@ -1005,18 +1003,18 @@ namespace BrivoZo.Liquid
         // of Clock / 1000, and only while the window and this view both have focus.
         if (Program.GameWindow.Focused && this.HasFocus && (this.process.Clock / 1000L) % 1000 >= 500)
         {
-          int xx2 = x0 + font.GetWidth(text.Substring(0, this.shellBuffer.CursorX));
-          int yy2 = y0;
+          int cursorLeft = x0 + font.GetWidth(text.Substring(0, this.shellBuffer.CursorX));
+          int cursorTop = y0;
           gl.Ink = 0xFF00FFFF;
           // In insert mode the cursor fills the lower half of the cell, and in overwrite mode it
           // fills the whole cell.
           if (this.cursorInsertMode)
           {
-            gl.RectangleFill(xx2, yy2 + yy / 2, xx2 + xx, yy2 + yy - 1);
+            gl.RectangleFill(cursorLeft, cursorTop + cellHeight / 2, cursorLeft + cellWidth, cursorTop + cellHeight - 1);
           }
           else
           {
-            gl.RectangleFill(xx2, yy2, xx2 + xx, yy2 + yy - 1);
+            gl.RectangleFill(cursorLeft, cursorTop, cursorLeft + cellWidth, cursorTop + cellHeight - 1);
           }
         }
       }
