@@ -94,12 +94,12 @@ namespace BrivoZo.Liquid
         {
             int width = screen.BackingStore.Width;
             int height = screen.BackingStore.Height;
-            int divx, tabx, taby;
+            int divx, tabControlWidth, tabControlHeight;
 
             // TabControl
-            tabx = width - EXPLORER_WIDTH - 16 - 8;
-            taby = height - 16 - MenuBar.HEIGHT - Program.ToolBarHeight;
-            tabControl = sandbox.ObjectFactory.NewTabControl(tabx, taby, thisId);
+            tabControlWidth = width - EXPLORER_WIDTH - 16 - 8;
+            tabControlHeight = height - 16 - MenuBar.HEIGHT - Program.ToolBarHeight;
+            tabControl = sandbox.ObjectFactory.NewTabControl(tabControlWidth, tabControlHeight, thisId);
             tabControl.Show();
             tabControl.HAlign(HorizontalAlignment.Left);
             tabControl.VAlign(VerticalAlignment.Top);
@@ -802,17 +802,17 @@ namespace BrivoZo.Liquid
             if (commandIndex < commands.Length)
             {
                 int lineNumber;
-                string selectedBText;
+                string statement;
 
                 lineNumber = commands[commandIndex].Item1;
-                selectedBText = commands[commandIndex].Item2;
+                statement = commands[commandIndex].Item2;
                 runningSQL.MoveCursorToLine(lineNumber);
                 runningSQL.HighlightLine = lineNumber;
 
                 {
-                    if (selectedBText.Trim().ToLower() != "")
+                    if (statement.Trim().ToLower() != "")
                     {
-                        int result = database.ExecuteNonQuery(selectedBText);
+                        int result = database.ExecuteNonQuery(statement);
                         // A result of -1 is read as failure; the error is printed and true ends
                         // the run, leaving any later statements unexecuted. The BadSQL the
                         // database raised on this process is cleared, as DocumentKit does.
