@@ -29,12 +29,12 @@ namespace BrivoZo.Liquid {
 			SetBackgroundColor( 0xff000000);
 
 			TileSet tiles = textMap.TileSet;
-			int framerbufferWidth = tiles.PixelWidth;
+			int framebufferWidth =  tiles.PixelWidth;
 			int framebufferHeight = tiles.PixelHeight;
 			int tileWidth =         tiles.TileWidth;
 			int tileHeight =        tiles.TileHeight;
 			// Example: a 640-pixel framebuffer with 8-pixel tiles scales by 80.
-			Scale((double)framerbufferWidth / tileWidth, (double)framebufferHeight / tileHeight);
+			Scale((double)framebufferWidth / tileWidth, (double)framebufferHeight / tileHeight);
 		}
 
 		protected override void calcScrollBars() {
