@@ -362,7 +362,7 @@ namespace BrivoZo.Liquid
 			}
 
 			// xOffset shifts the whole strip left, and the clip hides what falls outside.
-			int xx = x1 - xOffset;
+			int tabX = x1 - xOffset;
 
 			for (int i = 0; i < tabPages.Count; i++)
 			{
@@ -382,13 +382,13 @@ namespace BrivoZo.Liquid
 					}
 				}
 				gl.Ink = tabColor;
-				gl.RectangleFill(xx, y1, xx + TAB_WIDTH - 1, y1 + TAB_HEIGHT - 1);
+				gl.RectangleFill(tabX, y1, tabX + TAB_WIDTH - 1, y1 + TAB_HEIGHT - 1);
 
 				gl.Ink = Sprockets.Color.Lighten(tabColor, 0.25f);
-				gl.Line(xx, y1, xx + TAB_WIDTH - 1, y1);
+				gl.Line(tabX, y1, tabX + TAB_WIDTH - 1, y1);
 				gl.Ink = 0xFF000000;
-				gl.Line(xx, y1 + TAB_HEIGHT, xx + TAB_WIDTH - 1, y1 + TAB_HEIGHT);
-				gl.Line(xx+TAB_WIDTH, y1, xx+TAB_WIDTH, y1+TAB_HEIGHT-1);
+				gl.Line(tabX, y1 + TAB_HEIGHT, tabX + TAB_WIDTH - 1, y1 + TAB_HEIGHT);
+				gl.Line(tabX+TAB_WIDTH, y1, tabX+TAB_WIDTH, y1+TAB_HEIGHT-1);
 
 				string text = tabPage.Caption;
 				// An asterisk marks an unsaved document. The text is trimmed to leave room for the
@@ -397,20 +397,20 @@ namespace BrivoZo.Liquid
 				text = font.TrimEnd(text, TAB_WIDTH - 24);
 				gl.Ink = 0xFF000000;
 				// A black copy one pixel down and right shadows the white text.
-				gl.Print(xx + 4 + 1, y1 + TAB_HEIGHT / 2 + 1, text, HorizontalAlignment.Left, VerticalAlignment.Center);
+				gl.Print(tabX + 4 + 1, y1 + TAB_HEIGHT / 2 + 1, text, HorizontalAlignment.Left, VerticalAlignment.Center);
 				gl.Ink = 0xFFFFFFFF;
-				gl.Print(xx + 4, y1 + TAB_HEIGHT / 2, text, HorizontalAlignment.Left, VerticalAlignment.Center);
+				gl.Print(tabX + 4, y1 + TAB_HEIGHT / 2, text, HorizontalAlignment.Left, VerticalAlignment.Center);
 
 				// close button
 				gl.Ink = (IsHoverOnly && GetHoverRegion == index + 1) ? 0xFFFFFFFF : 0xFF000000;
-				gl.Print(xx + TAB_WIDTH - (2 + 4), y1 + TAB_HEIGHT / 2, "X", HorizontalAlignment.Right, VerticalAlignment.Center);
+				gl.Print(tabX + TAB_WIDTH - (2 + 4), y1 + TAB_HEIGHT / 2, "X", HorizontalAlignment.Right, VerticalAlignment.Center);
 
 				gl.DepthLink(thisId, index + 1);
-				gl.GhostRectangle(xx + TAB_WIDTH - (2 + 4 + 8), y1 + 1, xx + TAB_WIDTH - (2 + 4), y1 + TAB_HEIGHT - 1);
+				gl.GhostRectangle(tabX + TAB_WIDTH - (2 + 4 + 8), y1 + 1, tabX + TAB_WIDTH - (2 + 4), y1 + TAB_HEIGHT - 1);
 
 				// Each tab advances 1 pixel past its width to make room for the separator line
-				// drawn at xx + TAB_WIDTH.
-				xx += (TAB_WIDTH + 1);
+				// drawn at tabX + TAB_WIDTH.
+				tabX += (TAB_WIDTH + 1);
 			}
 
 			gl.ClipEnd();
