@@ -115,11 +115,11 @@ namespace BrivoZo.Liquid
 				case "inRange":
 					{
 						string[] components = this.parameters.Split(',');
-						bool parsed0 = Double.TryParse(components[0], out double minValue);
-						bool parsed1 = Double.TryParse(components[1], out double maxValue);
-						bool parsed2 = Double.TryParse(data, out double value);
+						bool minParsed = Double.TryParse(components[0], out double minValue);
+						bool maxParsed = Double.TryParse(components[1], out double maxValue);
+						bool valueParsed = Double.TryParse(data, out double value);
 						// Bounds are inclusive, and text that does not parse as a number fails.
-						if (!(parsed0 && parsed1 && parsed2) || (value < minValue || value > maxValue))
+						if (!(minParsed && maxParsed && valueParsed) || (value < minValue || value > maxValue))
 							result = false;
 					}
 					break;
