@@ -61,12 +61,12 @@ namespace BrivoZo.Liquid
                 {
                     case ValueType.Real:
                         {
-                            double tmp;
+                            double parsed;
                             // Parsing always uses en-US number rules, so "1.5" reads as 1.5
                             // whatever the machine culture. An unparsable or null string becomes 0
                             // instead of raising an error.
-                            if (double.TryParse(this.String, NumberStyles.Float, new CultureInfo("en-US"), out tmp))
-                                this.Real = tmp;
+                            if (double.TryParse(this.String, NumberStyles.Float, new CultureInfo("en-US"), out parsed))
+                                this.Real = parsed;
                             else
                                 this.Real = 0;
                             this.Type = type;
@@ -74,8 +74,7 @@ namespace BrivoZo.Liquid
                         break;
                     case ValueType.String:
                         {
-                            double tmp = this.Real;
-                            this.String = tmp.ToString();
+                            this.String = this.Real.ToString();
                             this.Type = type;
                         }
                         break;
