@@ -563,11 +563,11 @@ namespace BrivoZo.Liquid
 
                     lexeme = code.Substring(startIndex, endIndex - startIndex);
 
-                    double d;
+                    double number;
 
                     // The en-US culture keeps '.' as the decimal separator whatever the machine's
                     // regional settings are, so the same source always scans to the same value.
-                    if (double.TryParse(lexeme, NumberStyles.Float, new CultureInfo("en-US"), out d))
+                    if (double.TryParse(lexeme, NumberStyles.Float, new CultureInfo("en-US"), out number))
                     {
                         // IsInt records whether the literal was written without a fraction part.
                         // The stored Value is always a double either way.
@@ -576,7 +576,7 @@ namespace BrivoZo.Liquid
                             Token = Token.Value,
                             Lexeme = lexeme,
                             IsInt = !isFloat,
-                            Value = new Value(d),
+                            Value = new Value(number),
                             LineNumber = lineNumber,
                             LinePosition = linePosition
                         });
@@ -1594,15 +1594,15 @@ namespace BrivoZo.Liquid
 
                         if (c == '"')
                         {
-                            // Strips one character from each end. For lexeme "\"ab\"", s is ab,
-                            // and for "\"\"", s is the empty string.
-                            string s = lexeme.Substring(1, lexeme.Length - 2);
+                            // Strips one character from each end. For lexeme "\"ab\"", unquoted is ab, and
+                            // for "\"\"", unquoted is the empty string.
+                            string unquoted = lexeme.Substring(1, lexeme.Length - 2);
 
                             fatTokens.Add(new FatToken()
                             {
                                 Token = Token.Value,
                                 Lexeme = lexeme,
-                                Value = new Value(s),
+                                Value = new Value(unquoted),
                                 LineNumber = lineNumber,
                                 LinePosition = linePosition
                             });
