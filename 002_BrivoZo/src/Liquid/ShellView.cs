@@ -50,8 +50,7 @@ namespace BrivoZo.Liquid
     //===============================================================
     public override string Inspect()
     {
-      string text = "ShellView (Size: " + this.documentWidth + "x" + this.documentHeight + ")";
-      return text;
+      return "ShellView (Size: " + this.documentWidth + "x" + this.documentHeight + ")";
     }
 
     //===============================================================
@@ -66,7 +65,7 @@ namespace BrivoZo.Liquid
       this.fontHeightInPixels = font.Ascender + font.Descender;
 
       // The view works on its own pooled copy of the buffer and frees it in shutdown.
-      this.shellBuffer        = this.sandbox.ObjectPool.Copy((Object)shellBuffer) as ShellBuffer;
+      this.shellBuffer        = this.sandbox.ObjectPool.Copy(shellBuffer) as ShellBuffer;
       this.state              = 0; // READY
       this.saveKey            = 0;
       this.waitKey            = 0;
@@ -123,8 +122,8 @@ namespace BrivoZo.Liquid
       // The extra 1 pixel keeps the height positive when there are no lines.
       documentHeight= shellBuffer.Lines.Count * fontHeightInPixels + 1;
 
-      vsbTop        = at;
-      vsbBottom     = at + viewHeight - 1;
+      vsbTop        = yOffset;
+      vsbBottom     = yOffset + viewHeight - 1;
 
       updateScrollBars();
     }
@@ -134,7 +133,7 @@ namespace BrivoZo.Liquid
     //===============================================================
     protected void gotoTop()
     {
-      at = 0;
+      yOffset = 0;
     }
 
     //===============================================================
@@ -150,11 +149,11 @@ namespace BrivoZo.Liquid
 
       documentHeight = shellBuffer.Lines.Count * fontHeightInPixels + 1;
 
-      // If the document is shorter than the view, at becomes 0. Otherwise the last pixel row sits
+      // If the document is shorter than the view, yOffset becomes 0. Otherwise the last pixel row sits
       // at the bottom, for example viewHeight 300 and 20 rows of 18 pixels give documentHeight 361
-      // and at = 61.
-      int max_at = System.Math.Max(viewHeight - 1, documentHeight - 1);
-      at = max_at - viewHeight + 1;
+      // and yOffset = 61.
+      int lastRow = System.Math.Max(viewHeight - 1, documentHeight - 1);
+      yOffset = lastRow - viewHeight + 1;
     }
 
     //===============================================================
@@ -197,7 +196,7 @@ namespace BrivoZo.Liquid
     protected void snap()
     {
       // Any output first jumps to the bottom and follows the cursor, then recomputes the scroll
-      // bars from the new at and xOffset. The order matters because calcScrollBars reads both.
+      // bars from the new yOffset and xOffset. The order matters because calcScrollBars reads both.
       gotoCursor();
       calcScrollBars();
     }
@@ -537,8 +536,7 @@ namespace BrivoZo.Liquid
               // Each history entry starts with an eight-character "HH:mm:ss" stamp and ": ", so
               // Substring(10) drops those 10 characters and leaves only the typed text. This
               // depends on the format used at Enter.
-              string label = this.history[this.currentHistoryItem - 1].Substring(10);
-              this.inputBuffer = label;
+              this.inputBuffer = this.history[this.currentHistoryItem - 1].Substring(10);
               this.inputBufferLength = this.inputBuffer.Length;
               this.shellBuffer.CursorX = this.cursorStart;
               // This redraws the row from cursorStart with the recalled text padded by spaces to
@@ -562,8 +560,7 @@ namespace BrivoZo.Liquid
                 }
                 else
                 {
-                  string label = this.history[this.currentHistoryItem - 1].Substring(10);
-                  this.inputBuffer = label;
+                  this.inputBuffer = this.history[this.currentHistoryItem - 1].Substring(10);
                 }
               }
               this.inputBufferLength = this.inputBuffer.Length;
@@ -771,10 +768,10 @@ namespace BrivoZo.Liquid
       if (to == this)
       {
         // Each wheel step scrolls 10 rows. Only the top is clamped here.
-        this.at -= delta * 10 * fontHeightInPixels;
-        if (this.at < 0)
+        this.yOffset -= delta * 10 * fontHeightInPixels;
+        if (this.yOffset < 0)
         {
-          this.at = 0;
+          this.yOffset = 0;
         }
         calcScrollBars();
       }
@@ -789,15 +786,15 @@ namespace BrivoZo.Liquid
       Font font = this.sandbox.GetResourceFont("Code", 15, FontFamily.Style.Regular);
       gl.SetFont(font);
 
-      int xx = fontWidthInPixels;
-      int yy = fontHeightInPixels;
+      int cellWidth = fontWidthInPixels;
+      int cellHeight = fontHeightInPixels;
 
       // This is the first row that is at least partly visible. y0 is how far that row sticks out
-      // above the top. For example, at = 40 with 18-pixel rows gives row 2 and y0 = -4.
-      int row = (int)System.Math.Floor(this.at / (float)fontHeightInPixels);
+      // above the top. For example, yOffset = 40 with 18-pixel rows gives row 2 and y0 = -4.
+      int row = (int)System.Math.Floor(this.yOffset / (float)fontHeightInPixels);
 
       int x0 = -this.xOffset;
-      int y0 = -this.at + row * fontHeightInPixels;
+      int y0 = -this.yOffset + row * fontHeightInPixels;
       string text = "";
       CircularBuffer<ShellBuffer.Line> lines = this.shellBuffer.Lines;
       // Header, image and tile blocks span several rows, and only the RowStart row draws them.
@@ -839,13 +836,13 @@ namespace BrivoZo.Liquid
         if (line.Type == ShellLineType.LineBreak)
         {
           gl.Ink = color[0];
-          gl.Line(clipX0, clipY0 + yy / 2, clipX1, clipY0 + yy / 2);
+          gl.Line(clipX0, clipY0 + cellHeight / 2, clipX1, clipY0 + cellHeight / 2);
         }
         else if (line.Type == ShellLineType.PlasmaLineBreak)
         {
           gl.Ink = Color.Negative(Color.Plasma);
-          gl.Line(clipX0, clipY0 + yy / 2 - 2, clipX1, clipY0 + yy / 2 - 2);
-          gl.Line(clipX0, clipY0 + yy / 2 + 2, clipX1, clipY0 + yy / 2 + 2);
+          gl.Line(clipX0, clipY0 + cellHeight / 2 - 2, clipX1, clipY0 + cellHeight / 2 - 2);
+          gl.Line(clipX0, clipY0 + cellHeight / 2 + 2, clipX1, clipY0 + cellHeight / 2 + 2);
         }
         else
         {
@@ -1006,18 +1003,18 @@ namespace BrivoZo.Liquid
         // of Clock / 1000, and only while the window and this view both have focus.
         if (Program.GameWindow.Focused && this.HasFocus && (this.process.Clock / 1000L) % 1000 >= 500)
         {
-          int xx2 = x0 + font.GetWidth(text.Substring(0, this.shellBuffer.CursorX));
-          int yy2 = y0;
+          int cursorLeft = x0 + font.GetWidth(text.Substring(0, this.shellBuffer.CursorX));
+          int cursorTop = y0;
           gl.Ink = 0xFF00FFFF;
           // In insert mode the cursor fills the lower half of the cell, and in overwrite mode it
           // fills the whole cell.
           if (this.cursorInsertMode)
           {
-            gl.RectangleFill(xx2, yy2 + yy / 2, xx2 + xx, yy2 + yy - 1);
+            gl.RectangleFill(cursorLeft, cursorTop + cellHeight / 2, cursorLeft + cellWidth, cursorTop + cellHeight - 1);
           }
           else
           {
-            gl.RectangleFill(xx2, yy2, xx2 + xx, yy2 + yy - 1);
+            gl.RectangleFill(cursorLeft, cursorTop, cursorLeft + cellWidth, cursorTop + cellHeight - 1);
           }
         }
       }
