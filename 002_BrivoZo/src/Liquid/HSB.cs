@@ -43,7 +43,7 @@ namespace BrivoZo.Liquid
         /// The region held down: 0 for none, 1 for the left arrow, 2 for the right arrow, 3 for the
         /// thumb.
         /// </summary>
-        protected int value;
+        protected int pressedRegion;
         protected int inc;
 
         protected int clickedX;
@@ -107,7 +107,7 @@ namespace BrivoZo.Liquid
             // Change needs Width, so it must run after the base constructor has stored the size.
             Change(left, right, min, max);
 
-            value = 0;
+            pressedRegion = 0;
             inc = 1;
 
             clickedX = 0;
@@ -261,7 +261,7 @@ namespace BrivoZo.Liquid
                 clickedAt = left;
 
                 // The region pressed decides what interrupt does until the mouse is released.
-                value = region;
+                pressedRegion = region;
 
                 // The echo carries the thumb position at press time, before any movement.
                 EchoMessage("clicked", string.Format("{0}", left));
@@ -273,7 +273,7 @@ namespace BrivoZo.Liquid
 
         public override void onMouseUp(Liquid.Object from, Liquid.Object to, int region) {
             if (to == this) {
-                value = 0;
+                pressedRegion = 0;
             }
             else {
                 base.onMouseUp(from, to, region);
@@ -292,7 +292,7 @@ namespace BrivoZo.Liquid
             // the pointer stays over that same arrow.
             var hrc = GetHoverRegion;
 
-            switch (value) {
+            switch (pressedRegion) {
                 case 1:
                     if (hrc == 1) {
                         left -= inc;
@@ -322,7 +322,7 @@ namespace BrivoZo.Liquid
 
             // After any movement the thumb is clamped. hsbChanged is echoed only when the left
             // edge actually changed.
-            if (value != 0) {
+            if (pressedRegion != 0) {
                 calcThumb();
 
                 if (left != lastLeft) {
@@ -343,7 +343,7 @@ namespace BrivoZo.Liquid
             var hrc = GetHoverRegion;
 
             // Pressed takes priority over hover-only, which takes priority over normal.
-            gl.Ink = (value == 1) ? active : ((IsHoverOnly && (hrc == 1)) ? hover : normal);
+            gl.Ink = (pressedRegion == 1) ? active : ((IsHoverOnly && (hrc == 1)) ? hover : normal);
             // The left arrow spans x2-32..x2-17 and the right arrow x2-15..x2. Each is 16 px wide,
             // with a 1 px gap between them.
             gl.RectangleFill(x2 - 32, y1, x2 - 17, y2);
@@ -356,7 +356,7 @@ namespace BrivoZo.Liquid
             gl.DepthLink(thisId, 1);
             gl.GhostRectangle(x2 - 32, y1, x2 - 17, y2);
 
-            gl.Ink = (value == 2) ? active : ((IsHoverOnly && (hrc == 2)) ? hover : normal);
+            gl.Ink = (pressedRegion == 2) ? active : ((IsHoverOnly && (hrc == 2)) ? hover : normal);
             gl.RectangleFill(x2 - 15, y1, x2, y2);
 
             gl.Ink = 0xFFFFFFFF;
@@ -370,7 +370,7 @@ namespace BrivoZo.Liquid
             var x = x1 + (int) Math.Round((left - min) * units2Pixels);
             var x2pix = x + size + 15;
 
-            gl.Ink = (value == 3) ? active : ((IsHoverOnly && (hrc == 3)) ? hover : normal);
+            gl.Ink = (pressedRegion == 3) ? active : ((IsHoverOnly && (hrc == 3)) ? hover : normal);
 
             gl.DepthLink(thisId, 3);
             gl.RectangleFill(x, y1, x2pix, y2);
