@@ -31,11 +31,11 @@ namespace BrivoZo.Liquid
 		protected bool isMoving;
 
 		/// <summary>
-		/// X and Y hold the report's position when the mouse was pressed. clickedX and clickedY
-		/// hold the pointer position at that moment.
+		/// dragStartX and dragStartY hold the report's position when the mouse was pressed. clickedX
+		/// and clickedY hold the pointer position at that moment.
 		/// </summary>
-		protected int X;
-		protected int Y;
+		protected int dragStartX;
+		protected int dragStartY;
 
 		protected int clickedX;
 		protected int clickedY;
@@ -170,8 +170,8 @@ namespace BrivoZo.Liquid
 
 				isMoving = true;
 
-				X = GetAttribute("x-position").CastToInt();
-				Y = GetAttribute("y-position").CastToInt();
+				dragStartX = GetAttribute("x-position").CastToInt();
+				dragStartY = GetAttribute("y-position").CastToInt();
 
 				clickedX = Sprockets.Input.MouseXPosition;
 				clickedY = Sprockets.Input.MouseYPosition;
@@ -285,7 +285,7 @@ namespace BrivoZo.Liquid
 
 				// For example, a report at (100, 50) pressed at pointer (300, 200) and dragged to
 				// (320, 190) moves to (120, 40).
-				Move(X + offsetX, Y + offsetY);
+				Move(dragStartX + offsetX, dragStartY + offsetY);
 			}
 		}
 

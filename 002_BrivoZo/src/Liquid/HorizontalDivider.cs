@@ -16,11 +16,11 @@ namespace BrivoZo.Liquid
         protected int thickness;
         protected bool moving;
         /// <summary>
-        /// X and Y hold the divider's position and clickedX and clickedY the mouse position, all
-        /// captured at mouse down. They stay 0 until the first press.
+        /// dragStartX and dragStartY hold the divider's position and clickedX and clickedY the mouse
+        /// position, all captured at mouse down. They stay 0 until the first press.
         /// </summary>
-        protected int X;
-        protected int Y;
+        protected int dragStartX;
+        protected int dragStartY;
         protected int clickedX;
         protected int clickedY;
 
@@ -62,7 +62,7 @@ namespace BrivoZo.Liquid
         /// </summary>
         public void ForceMove(int y)
         {
-            Move(X, y);
+            Move(dragStartX, y);
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace BrivoZo.Liquid
         /// </summary>
         public void ReturnMove(int dy)
         {
-            Move(X, Y + dy);
+            Move(dragStartX, dragStartY + dy);
         }
 
         public void SetLength(int length)
@@ -88,8 +88,8 @@ namespace BrivoZo.Liquid
                 if (draggable)
                 {
                     moving = true;
-                    X = GetAttribute("x-position").CastToInt();
-                    Y = GetAttribute("y-position").CastToInt();
+                    dragStartX = GetAttribute("x-position").CastToInt();
+                    dragStartY = GetAttribute("y-position").CastToInt();
                     clickedX = Input.MouseXPosition;
                     clickedY = Input.MouseYPosition;
                     BroadcastEvent("dividerMove", "");
