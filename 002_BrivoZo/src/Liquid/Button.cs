@@ -104,10 +104,10 @@ namespace BrivoZo.Liquid
 
             var aFgColor = aForegroundColor.CastToColor();
 
-            dlist.SetFont(ap);
+            dlist.SetFont(fontCopy);
 
-            var captionWidth =ap.GetWidth(caption);
-            var captionHeight = ap.GetHeight();
+            var captionWidth =fontCopy.GetWidth(caption);
+            var captionHeight = fontCopy.GetHeight();
 
             // This centres the text vertically. For example, height 24 gives y2 = 23 and cy = 12;
             // a 16 px font then gives captionY = 4.
@@ -131,10 +131,10 @@ namespace BrivoZo.Liquid
 
             var aFgColor = aForegroundColor.CastToColor();
 
-            gl.SetFont(ap);
+            gl.SetFont(fontCopy);
 
-            var captionWidth = ap.GetWidth(caption);
-            var captionHeight = ap.GetHeight();
+            var captionWidth = fontCopy.GetWidth(caption);
+            var captionHeight = fontCopy.GetHeight();
 
             var captionY = cy - captionHeight / 2;
 

@@ -127,9 +127,9 @@ namespace BrivoZo.Liquid
 
 			var aFgColor = aForegroundColor.CastToColor();
 
-			dlist.SetFont(ap);
+			dlist.SetFont(fontCopy);
 
-			var captionHeight = ap.GetHeight();
+			var captionHeight = fontCopy.GetHeight();
 
 			var captionY = cy - captionHeight / 2;
 

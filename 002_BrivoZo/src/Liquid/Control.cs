@@ -74,16 +74,16 @@ namespace BrivoZo.Liquid
         /// <summary>
         /// The control owns a pooled copy of its font. It is freed when replaced or on shutdown.
         /// </summary>
-        protected Font ap;
+        protected Font fontCopy;
 
         /// <summary>
         /// This bitmap exists only in Bitmap mode. UseRealTime and UseDisplayList free it and set
         /// it to null.
         /// </summary>
-        protected Bitmap aq;
+        protected Bitmap canvas;
 
         /// <summary>
-        /// These texture coordinates are used when stamping aq. alloc resets them to the full 0..1
+        /// These texture coordinates are used when stamping canvas. alloc resets them to the full 0..1
         /// range.
         /// </summary>
         protected float tx1;
@@ -224,7 +224,7 @@ namespace BrivoZo.Liquid
         /// Current Font: 1
         /// @endcode
         public Font Font {
-            get { return ap; }
+            get { return fontCopy; }
         }
 
         /// Gets the Bitmap currently set to the widget.
@@ -239,7 +239,7 @@ namespace BrivoZo.Liquid
         /// Current Bitmap: 1
         /// @endcode
         public Bitmap Bitmap {
-            get { return aq; }
+            get { return canvas; }
         }
 
         public Control(Sandbox sandbox, int id) :
@@ -293,10 +293,10 @@ namespace BrivoZo.Liquid
             // derive from them.
             calcCoordinates();
 
-            aq = null;
+            canvas = null;
 
             // A font that is already set is kept. Otherwise Sans 15 is loaded as the default.
-            if (ap == null) {
+            if (fontCopy == null) {
                 var defaultFont = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
 
                 SetFont(defaultFont);
@@ -373,22 +373,22 @@ namespace BrivoZo.Liquid
         /// clears it. Corners are recomputed whenever the bitmap is created or resized.
         /// </summary>
         protected void alloc() {
-            if (aq == null) {
-                aq = sandbox.ObjectFactory.NewBitmap(width, height, thisId);
+            if (canvas == null) {
+                canvas = sandbox.ObjectFactory.NewBitmap(width, height, thisId);
 
                 calcCoordinates();
             }
-            else if (width != aq.Width || height != aq.Height) {
-                aq.Resize(width, height);
+            else if (width != canvas.Width || height != canvas.Height) {
+                canvas.Resize(width, height);
 
                 calcCoordinates();
             }
             else {
-                aq.Clear();
+                canvas.Clear();
             }
 
-            aq.Reset();
-            aq.Blend();
+            canvas.Reset();
+            canvas.Blend();
 
             tx1 = 0;
             ty1 = 0;
@@ -416,8 +416,8 @@ namespace BrivoZo.Liquid
         public void UseRealTime() {
             renderComponent = RenderComponent.RealTime;
 
-            sandbox.ObjectPool.Free(aq);
-            aq = null;
+            sandbox.ObjectPool.Free(canvas);
+            canvas = null;
 
             sandbox.ObjectPool.Free(displayList);
             displayList = null;
@@ -444,8 +444,8 @@ namespace BrivoZo.Liquid
         public void UseDisplayList() {
             renderComponent = RenderComponent.DisplayList;
 
-            sandbox.ObjectPool.Free(aq);
-            aq = null;
+            sandbox.ObjectPool.Free(canvas);
+            canvas = null;
 
             // The existing list is freed first, so calling this again replaces the list instead of
             // keeping two.
@@ -581,13 +581,13 @@ namespace BrivoZo.Liquid
 
             // Passing the font already held does nothing. Otherwise the old copy is freed and a
             // new copy taken, so the caller keeps ownership of the font it passed.
-            if (ap != font) {
+            if (fontCopy != font) {
                 /* Free existing font, if present */
-                sandbox.ObjectPool.Free(ap);
-                ap = null;
+                sandbox.ObjectPool.Free(fontCopy);
+                fontCopy = null;
 
                 /* Copy and assign a copy of font to widget */
-                ap = sandbox.ObjectPool.Copy(font) as Font;
+                fontCopy = sandbox.ObjectPool.Copy(font) as Font;
 
                 inSync = false;
             }
@@ -669,9 +669,9 @@ namespace BrivoZo.Liquid
 
         /// Clears the control bitmap before it is redrawn.
         protected virtual void refreshBitmap() {
-            aq.Clear();
-            aq.Reset();
-            aq.Blend();
+            canvas.Clear();
+            canvas.Reset();
+            canvas.Blend();
         }
 
         /// Refreshes widgets with display list renderers.
@@ -716,7 +716,7 @@ namespace BrivoZo.Liquid
                 }
 
                 gl.Ink = uint.MaxValue;
-                gl.Stamp(x1, y1, aq, tx1, ty1, tx2, ty2, false);
+                gl.Stamp(x1, y1, canvas, tx1, ty1, tx2, ty2, false);
             }
             else if (renderComponent == RenderComponent.DisplayList) {
                 if (!inSync) {
@@ -749,11 +749,11 @@ namespace BrivoZo.Liquid
         protected override void shutdown() {
             // All pooled objects are freed before base.shutdown. regions is dropped only after
             // base.shutdown has run.
-            sandbox.ObjectPool.Free(ap);
-            ap = null;
+            sandbox.ObjectPool.Free(fontCopy);
+            fontCopy = null;
 
-            sandbox.ObjectPool.Free(aq);
-            aq = null;
+            sandbox.ObjectPool.Free(canvas);
+            canvas = null;
 
             sandbox.ObjectPool.Free(displayList);
             displayList = null;

@@ -153,13 +153,13 @@ namespace BrivoZo.Liquid
 		}
 
 		private void shadowPrint(int x, int y, string text, uint color = 0xFFFFFFFF) {
-			aq.Ink = 0xE0000000;
+			canvas.Ink = 0xE0000000;
 			// The shadow is drawn first, 1 px down and right, in translucent black. The text then
 			// goes on top in the given colour.
-			aq.Print(x + 1, y + 1, text, HorizontalAlignment.Center, VerticalAlignment.Center);
+			canvas.Print(x + 1, y + 1, text, HorizontalAlignment.Center, VerticalAlignment.Center);
 
-			aq.Ink = color;
-			aq.Print(x, y, text, HorizontalAlignment.Center, VerticalAlignment.Center);
+			canvas.Ink = color;
+			canvas.Print(x, y, text, HorizontalAlignment.Center, VerticalAlignment.Center);
 		}
 
 		public override void onMouseDown(Liquid.Object from, Liquid.Object to, int region) {
@@ -218,62 +218,62 @@ namespace BrivoZo.Liquid
 			// An empty class name suppresses the two lines that mention it.
 			var className = (crashedProcess != null) ? crashedProcess.LiquidClass.ToString() : "";
 
-			var x = aq.Width / 2;
-			var y = aq.Height / 2;
+			var x = canvas.Width / 2;
+			var y = canvas.Height / 2;
 
 			// Running y values are 30 (title), 70, 100, 120 (rule), 140 (code), 170 (data), 190
 			// (rule), 400 (rule), 420 and 450.
 			y = y - 240;
 
 			var font = sandbox.GetResourceFont("Sans", 20, FontFamily.Style.Bold);
-			aq.SetFont(font);
+			canvas.SetFont(font);
 
 			y = y + 30;
 			shadowPrint(x, y, "F A T A L   E R R O R !", 0xFFFFFFFF);
 
 			y = y + 40;
-			aq.Ink = 0xFF000000;
+			canvas.Ink = 0xFF000000;
 
 			font = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
-			aq.SetFont(font);
+			canvas.SetFont(font);
 
-			aq.Print(x, y, "An error has been raised that cannot be handled.", HorizontalAlignment.Center, VerticalAlignment.Center);
+			canvas.Print(x, y, "An error has been raised that cannot be handled.", HorizontalAlignment.Center, VerticalAlignment.Center);
 
 			y = y + 30;
 
 			if (className != "")
-				aq.Print(x, y, "IOW, the " + className + " crashed.", HorizontalAlignment.Center, VerticalAlignment.Center);
+				canvas.Print(x, y, "IOW, the " + className + " crashed.", HorizontalAlignment.Center, VerticalAlignment.Center);
 
 			y = y + 20;
-			aq.HLine(x - 200, x + 200, y);
+			canvas.HLine(x - 200, x + 200, y);
 
 			y = y + 20;
 
 			font = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Bold);
-			aq.SetFont(font);
+			canvas.SetFont(font);
 
-			aq.Print(x, y, string.Format("{0}", errorCode), HorizontalAlignment.Center, VerticalAlignment.Center);
+			canvas.Print(x, y, string.Format("{0}", errorCode), HorizontalAlignment.Center, VerticalAlignment.Center);
 
 			y = y + 30;
 
 			font = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
-			aq.SetFont(font);
+			canvas.SetFont(font);
 
-			aq.Print(x, y, errorData ?? "", HorizontalAlignment.Center, VerticalAlignment.Center);
+			canvas.Print(x, y, errorData ?? "", HorizontalAlignment.Center, VerticalAlignment.Center);
 
 			y = y + 20;
-			aq.HLine(x - 200, x + 200, y);
+			canvas.HLine(x - 200, x + 200, y);
 
 			y = y + 210;
-			aq.HLine(x - 200, x + 200, y);
+			canvas.HLine(x - 200, x + 200, y);
 
 			y = y + 20;
 
 			if (className != "")
-				aq.Print(x, y, "The " + className + " will be automatically unloaded.", HorizontalAlignment.Center, VerticalAlignment.Center);
+				canvas.Print(x, y, "The " + className + " will be automatically unloaded.", HorizontalAlignment.Center, VerticalAlignment.Center);
 
 			y = y + 30;
-			aq.Print(x, y, "Double click this box to discard the error.", HorizontalAlignment.Center, VerticalAlignment.Center);
+			canvas.Print(x, y, "Double click this box to discard the error.", HorizontalAlignment.Center, VerticalAlignment.Center);
 		}
 
 		protected override void interrupt(int deltaTime) {

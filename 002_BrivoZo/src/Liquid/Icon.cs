@@ -159,11 +159,11 @@ public class Icon : Control {
 			gl.PopMatrix();
 		}	
 
-		int captionWidth = ap.GetWidth(caption);
-		int captionHeight = ap.GetHeight();
+		int captionWidth = fontCopy.GetWidth(caption);
+		int captionHeight = fontCopy.GetHeight();
 
 		uint shadowColor = Color.Darken(FG, 0.8f);	
-		gl.SetFont(ap);
+		gl.SetFont(fontCopy);
 
 		// A darker copy drawn 1 px right and down under the main text gives the caption its
 		// shadow.

@@ -90,10 +90,10 @@ namespace BrivoZo.Liquid
 			base.render(gl);
 
 			uint foreColor = aForegroundColor.CastToColor();
-			gl.SetFont(ap);
+			gl.SetFont(fontCopy);
 
-			int width = ap.GetWidth(caption);
-			int height = ap.GetHeight();
+			int width = fontCopy.GetWidth(caption);
+			int height = fontCopy.GetHeight();
 
 			// y is the top of the text; when centred vertically it is placed so the text centres
 			// on cy. For example, height 16 and cy 100 give y 92.

@@ -120,7 +120,7 @@ namespace BrivoZo.Liquid {
 
 			foreach(ListItem item in listItems) {
 				string caption = item.Caption;
-				int captionPxW = ap.GetWidth(caption);
+				int captionPxW = fontCopy.GetWidth(caption);
 				// Example: a 100-pixel caption with icons shown needs 8 + 24 + 100 + 8 = 140.
 				int w = PAD + iconW + captionPxW + PAD;
 				if(w > maxWidth) { maxWidth = w; }
@@ -329,7 +329,7 @@ namespace BrivoZo.Liquid {
 			// Regions are cleared first, so rows scrolled out of view keep no stale numbers that
 			// findRegion could match.
 			resetRegions();
-			dl.SetFont(ap);
+			dl.SetFont(fontCopy);
 			dl.SetTileSet(sandbox.GetResourceTileSet("Icons"));
 			uint ink = GetAttribute("foreground-color").CastToColor();
 			
@@ -362,7 +362,7 @@ namespace BrivoZo.Liquid {
 					dl.RectangleFill(x1, y1 - PAD / 2, x2, y2 + PAD / 2);
 				}
 
-				int descender = ap.Descender;
+				int descender = fontCopy.Descender;
 				int captionBase = y + descender + 1;
 				dl.Ink = ink;
 
@@ -405,7 +405,7 @@ namespace BrivoZo.Liquid {
 			if(renderComponent != RenderComponent.RealTime) { return; }
 
 			resetRegions();
-			gl.SetFont(ap);
+			gl.SetFont(fontCopy);
 			gl.SetTileSet(sandbox.GetResourceTileSet("Icons"));
 			uint ink = GetAttribute("foreground-color").CastToColor();
 			
@@ -434,7 +434,7 @@ namespace BrivoZo.Liquid {
 					gl.RectangleFill(x1, y1 - PAD / 2, x2, y2 + PAD / 2);
 				}
 
-				int descender = ap.Descender;
+				int descender = fontCopy.Descender;
 				int captionBase = y + descender + 1;
 				gl.Ink = ink;
 				

@@ -143,10 +143,10 @@ namespace BrivoZo.Liquid
 
 			uint ink = aForegroundColor.CastToColor();
 
-			dl.SetFont(ap);
+			dl.SetFont(fontCopy);
 			// Each row is twice the font height. With font height 10 and lineGap 8, row tops are
 			// 28 apart and the first yy is y1 + 10.
-			int height = ap.GetHeight() * 2;
+			int height = fontCopy.GetHeight() * 2;
 
 			int index = 1;
 			int yy = y1 + height / 2;

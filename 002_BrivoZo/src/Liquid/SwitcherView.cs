@@ -74,7 +74,7 @@ namespace BrivoZo.Liquid {
         }
 
         private int rowHeight {
-            get { return ap.Ascender + ap.Descender + PAD; }
+            get { return fontCopy.Ascender + fontCopy.Descender + PAD; }
         }
 
         protected override void calcScrollBars() {
@@ -262,7 +262,7 @@ namespace BrivoZo.Liquid {
         protected override void render(Ortho gl) {
             base.render(gl);
 
-            gl.SetFont(ap);
+            gl.SetFont(fontCopy);
             gl.SetTileSet(sandbox.GetResourceTileSet("Icons"));
 
             int index = 1;

@@ -71,11 +71,11 @@ namespace BrivoZo.Liquid
 			// Passing the current font does nothing. Otherwise the old pooled font is released, a
 			// reference to the new one is taken, and the contents are rewritten under the new
 			// font.
-			if (ap != font)
+			if (fontCopy != font)
 			{
-				sandbox.ObjectPool.Free(ap);
-				ap = null;
-				ap = sandbox.ObjectPool.Copy(font) as Font;
+				sandbox.ObjectPool.Free(fontCopy);
+				fontCopy = null;
+				fontCopy = sandbox.ObjectPool.Copy(font) as Font;
 
 				int cx, cy;
 				// The line is read out before Clear so it can be written back.

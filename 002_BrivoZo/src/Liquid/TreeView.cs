@@ -211,7 +211,7 @@ namespace BrivoZo.Liquid {
             int icon = treeNode.Icon;
             int tileWidthInPixels = showIcons && icon != -1 ? 24 : 0;
             string caption = treeNode.Caption;
-            int stringWidthInPixels = ap.GetWidth(caption);
+            int stringWidthInPixels = fontCopy.GetWidth(caption);
             // The 24 pixels for an icon match the offset the caption gets when icons are drawn.
             int thisWidth = PAD + indent + PAD + tileWidthInPixels + stringWidthInPixels + PAD;
             if (thisWidth > width) {
@@ -578,7 +578,7 @@ namespace BrivoZo.Liquid {
             DisplayList dl = displayList;
 
             dl.Clear();
-            dl.SetFont(ap);
+            dl.SetFont(fontCopy);
             dl.SetTileSet(this.sandbox.GetResourceTileSet("Icons"));
 
             // Indices start at 1 so region 0 stays free for the background.
@@ -623,7 +623,7 @@ namespace BrivoZo.Liquid {
             List<TreeNode> nodes = treeNode.Nodes;
             Image image = expanded ? this.sandbox.GetResourceImage("Down") : this.sandbox.GetResourceImage("Right");
 
-            int vAscender = y + ap.Ascender + 1, vDescender = y + ap.Descender + 1;
+            int vAscender = y + fontCopy.Ascender + 1, vDescender = y + fontCopy.Descender + 1;
 
             dl.Ink = ink;
             if (nodes != null) {
@@ -683,7 +683,7 @@ namespace BrivoZo.Liquid {
                 return;
             }
 
-            gl.SetFont(ap);
+            gl.SetFont(fontCopy);
             gl.SetTileSet(this.sandbox.GetResourceTileSet("Icons"));
 
             int index = 1;
@@ -724,7 +724,7 @@ namespace BrivoZo.Liquid {
             List<TreeNode> nodes = treeNode.Nodes;
             Image image = expanded ? this.sandbox.GetResourceImage("Down") : this.sandbox.GetResourceImage("Right");
 
-            int vAscender = y + ap.Ascender + 1, vDescender = y + ap.Descender + 1;
+            int vAscender = y + fontCopy.Ascender + 1, vDescender = y + fontCopy.Descender + 1;
 
             gl.Ink = ink;
             if (nodes != null) {

@@ -364,7 +364,7 @@ namespace BrivoZo.Liquid
                 gl.Ink = 0xFF000000;
                 gl.Line(x1, top, x2, top);
 
-                gl.SetFont(ap);
+                gl.SetFont(fontCopy);
                 gl.Ink = 0xFFC0C0C0;
                 gl.Print(x1 + 4, top + STATUSBAR / 2, statusBar, HorizontalAlignment.Left, VerticalAlignment.Center);
                 gl.Print(x2 - 4, top + STATUSBAR / 2, secondaryStatusBar, HorizontalAlignment.Right, VerticalAlignment.Center);
