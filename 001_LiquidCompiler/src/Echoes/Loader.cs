@@ -94,14 +94,14 @@ namespace LiquidCompiler.Echoes
         /// </summary>
         /// <param name="sourceCode"></param>
         /// <param name="fileNumber"></param>
-        private void preProcessor(string sourceCode, int fileNumber = (int)1)
+        private void preProcessor(string sourceCode, int fileNumber = 1)
         {
             //remove /* comments */ by replacing then with space. Newlines are still retained
             int cursor = 0;
             // The first pass blanks block comments in place with spaces, keeping the NUL line ends
             // so line numbers stay aligned for the second pass.
             int left = sourceCode.Length;
-            int ch = (int)0;
+            int ch = 0;
             bool allowComment = false;
             bool inComment = false;
             StringBuilder sb = new StringBuilder();
@@ -118,13 +118,13 @@ namespace LiquidCompiler.Echoes
 
                 if (left == 0)
                 {
-                    ch = (int)0;
+                    ch = 0;
                     break;
                 }
 
                 // NUL line ends are skipped but not reset, so a block comment or an open string
                 // carries across lines.
-                if (ch == (int)0)
+                if (ch == 0)
                     continue;
 
                 // A double quote toggles string state, so a slash-star inside a literal does not
@@ -159,14 +159,14 @@ namespace LiquidCompiler.Echoes
             //remove // comments, build multi-line excessions
             cursor = 0;
             left = sourceCode.Length;
-            ch = (int)0;
+            ch = 0;
             allowComment = false;
             inComment = false;
-            int iStart = (int)0;
-            int iEnd = (int)0;
+            int iStart = 0;
+            int iEnd = 0;
 
             string sourceCodeLine = "";
-            int index = (int)0;
+            int index = 0;
 
             // Each iteration consumes one NUL-terminated line; index counts all physical lines,
             // including empty and include lines, so LineNumber matches the file.
@@ -186,7 +186,7 @@ namespace LiquidCompiler.Echoes
 
                     if (left == 0)
                     {
-                        ch = (int)0;
+                        ch = 0;
                         break;
                     }
 
@@ -206,7 +206,7 @@ namespace LiquidCompiler.Echoes
                 iEnd = cursor - 1;
                 sourceCodeLine = sourceCode.Substring(iStart, iEnd - iStart);
 
-                while (ch != (int)0)
+                while (ch != 0)
                 {
                     ch = sourceCode[cursor++];
                     left--;
@@ -220,24 +220,24 @@ namespace LiquidCompiler.Echoes
                 // "include\t..." does not.
                 if (tmp.Length >= 8 && tmp.Substring(0, 8).ToLower() == "include ")
                 {
-                    tmp = tmp.Substring((int)8).TrimStart(new char[] { });
-                    bool once = (bool)false;
+                    tmp = tmp.Substring(8).TrimStart(new char[] { });
+                    bool once = false;
 
-                    if (tmp.Length >= 5 && tmp.Substring((int)0, (int)5).ToLower() == "once ")
+                    if (tmp.Length >= 5 && tmp.Substring(0, 5).ToLower() == "once ")
                     {
-                        tmp = tmp.Substring((int)5).TrimStart(new char[] { });
-                        once = (bool)true;
+                        tmp = tmp.Substring(5).TrimStart(new char[] { });
+                        once = true;
                     }
 
                     // The directive must end with ';' and then be a quoted name, e.g. include once
                     // "x.lq"; gives x.lq with once set; a lone ';' or a missing quote throws.
                     if (tmp[tmp.Length - 1] == ';')
-                        tmp = tmp.Substring((int)0, (int)tmp.Length - (int)1); // Right(tmp,1)==";" removes ';'                        
+                        tmp = tmp.Substring(0, tmp.Length - 1); // Right(tmp,1)==";" removes ';'                        
                     else
                         throw new System.Exception(";" + " expected");
 
                     if (tmp[0] == '"' && tmp[tmp.Length - 1] == '"')
-                        tmp = tmp.Substring((int)1, (int)tmp.Length - (int)2); // Right(Left(tmp,Len(tmp)-1),Len(tmp)-2) removes '"'
+                        tmp = tmp.Substring(1, tmp.Length - 2); // Right(Left(tmp,Len(tmp)-1),Len(tmp)-2) removes '"'
                     else
                         throw new System.Exception("Invalid FileName");
 
@@ -251,7 +251,7 @@ namespace LiquidCompiler.Echoes
                 // terminator.
                 if (tmp != "") //ignore empty lines
                     lines.Add(new LiquidCompiler.Echoes.Line() { Data = sourceCodeLine + (char)0, FileNumber = fileNumber, LineNumber = index });
-            } while (left != (int)0);
+            } while (left != 0);
         }
 
         /// <summary>

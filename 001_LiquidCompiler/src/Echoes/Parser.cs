@@ -79,7 +79,7 @@ namespace LiquidCompiler.Echoes
         /// <returns></returns>
         public Token Goto(int index)
         {
-            if (index >= (int)0 && index <= tokens.Count - (int)1)
+            if (index >= 0 && index <= tokens.Count - 1)
                 cursor = index;
             else
                 throw new System.Exception("Bad index");                
@@ -102,8 +102,8 @@ namespace LiquidCompiler.Echoes
         /// <returns></returns>
         public Token PeekAhead()
         {
-            if (cursor < tokens.Count - (int)1) 
-                return tokens[cursor + (int)1];
+            if (cursor < tokens.Count - 1) 
+                return tokens[cursor + 1];
             
             throw new System.Exception("Bad index");
         }
@@ -113,15 +113,15 @@ namespace LiquidCompiler.Echoes
         /// </summary>
         /// <param name="token"></param>
         /// <param name="removeNext"></param>
-        public void Poke(Token token, int removeNext = (int)0)
+        public void Poke(Token token, int removeNext = 0)
         {
             // Removal always happens at cursor+1, so removeNext tokens after the current one are
             // dropped; too many throws from the list.
             tokens[cursor] = token;
 
-            if (removeNext > (int)0)
-                for (int i = (int)1; i <= removeNext; i++)
-                    tokens.RemoveAt(cursor + (int)1);
+            if (removeNext > 0)
+                for (int i = 1; i <= removeNext; i++)
+                    tokens.RemoveAt(cursor + 1);
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace LiquidCompiler.Echoes
         /// <returns></returns>
         public Token Next()
         {
-            if (cursor < tokens.Count - (int)1)
+            if (cursor < tokens.Count - 1)
                 cursor++;
             else
                 throw new System.Exception("Bad index");
@@ -144,7 +144,7 @@ namespace LiquidCompiler.Echoes
         /// <returns></returns>
         public Token Previous()
         {
-            if (cursor > (int)0)
+            if (cursor > 0)
                 cursor--;
             else
                 throw new System.Exception("Bad index");
@@ -174,15 +174,15 @@ namespace LiquidCompiler.Echoes
         /// <param name="type"></param>
         /// <param name="data"></param>
         /// <returns></returns>
-        public bool IsNextToken(TokenType type, int data = (int)0)
+        public bool IsNextToken(TokenType type, int data = 0)
         {
             // Asking about the next token at the last token throws rather than returning false.
-            if (cursor < tokens.Count - (int)1)
+            if (cursor < tokens.Count - 1)
             {
                 // A data value of 0 matches any data, so the data check cannot test for a zero
                 // value.
-                if (tokens[cursor + (int)1].Type == type)
-                    if (data == 0 || tokens[cursor + (int)1].Data == data)
+                if (tokens[cursor + 1].Type == type)
+                    if (data == 0 || tokens[cursor + 1].Data == data)
                         return true;
 
                 return false;
@@ -197,12 +197,12 @@ namespace LiquidCompiler.Echoes
         /// <param name="type"></param>
         /// <param name="data"></param>
         /// <returns></returns>
-        public bool IsPreviousToken(TokenType type, int data = (int)0)
+        public bool IsPreviousToken(TokenType type, int data = 0)
         {
             if (cursor > 0)
             {
-                if (tokens[cursor - (int)1].Type == type)
-                    if (data == 0 || tokens[cursor - (int)1].Data == data)
+                if (tokens[cursor - 1].Type == type)
+                    if (data == 0 || tokens[cursor - 1].Data == data)
                         return true;
 
                 return false;
@@ -287,7 +287,7 @@ namespace LiquidCompiler.Echoes
         /// <param name="type"></param>
         /// <param name="data"></param>
         /// <returns></returns>
-        public Token RequireToken(TokenType type, int data = (int)0)
+        public Token RequireToken(TokenType type, int data = 0)
         {
             string tokenName = "";
             var token = Next();
@@ -345,7 +345,7 @@ namespace LiquidCompiler.Echoes
         /// </summary>
         /// <param name="type"></param>
         /// <param name="data"></param>
-        public void ConsumeUntil(TokenType type, int data = (int)0)
+        public void ConsumeUntil(TokenType type, int data = 0)
         {
             Token token;
 
