@@ -343,39 +343,39 @@ namespace LiquidCompiler.Echoes
                 switch (ProcessClass)
                 {
                     case LiquidClass.Library:
-                        Writer.Write(binayWriter, 1);
+                        Writer.Write(binayWriter, (int)ProcessType.Library);
                         break;
 
                     case LiquidClass.Process:
-                        Writer.Write(binayWriter, 2);
+                        Writer.Write(binayWriter, (int)ProcessType.Process);
                         break;
 
                     case LiquidClass.Widget:
-                        Writer.Write(binayWriter, 3);
+                        Writer.Write(binayWriter, (int)ProcessType.Widget);
                         break;
 
                     case LiquidClass.App:
-                        Writer.Write(binayWriter, 4);
+                        Writer.Write(binayWriter, (int)ProcessType.App);
                         break;
 
                     case LiquidClass.RetroApp:
-                        Writer.Write(binayWriter, 5);
+                        Writer.Write(binayWriter, (int)ProcessType.RetroApp);
                         break;
 
                     case LiquidClass.Applet:
-                        Writer.Write(binayWriter, 6);
+                        Writer.Write(binayWriter, (int)ProcessType.Applet);
                         break;
 
                     case LiquidClass.RetroApplet:
-                        Writer.Write(binayWriter, 7);
+                        Writer.Write(binayWriter, (int)ProcessType.RetroApplet);
                         break;
 
                     case LiquidClass.GLApp:
-                        Writer.Write(binayWriter, 8);
+                        Writer.Write(binayWriter, (int)ProcessType.GLApp);
                         break;
 
                     case LiquidClass.Console:
-                        Writer.Write(binayWriter, 9);
+                        Writer.Write(binayWriter, (int)ProcessType.Console);
                         break;
 
                     default:
@@ -579,12 +579,12 @@ namespace LiquidCompiler.Echoes
             {
                 // Folds a run of stack adjustments into one instruction carrying the sum of the
                 // operands. For example, operands 2, 1 and 3 become a single DecrSP 6.
-                if (codeBucket[cursor] == 3 && codeBucket[cursor + 2] == 3) // IncSP #, IncSP #
+                if (codeBucket[cursor] == (int)pCode.DecrSP && codeBucket[cursor + 2] == (int)pCode.DecrSP) // DecrSP #, DecrSP #
                 {
                     int sum = codeBucket[cursor + 1] + codeBucket[cursor + 3];
                     cursor += 4;
 
-                    while (codeBucket[cursor] == 3) // IncSP #
+                    while (codeBucket[cursor] == (int)pCode.DecrSP) // DecrSP #
                     {
                         sum += codeBucket[cursor + 1];
                         cursor += 2;
@@ -592,130 +592,130 @@ namespace LiquidCompiler.Echoes
 
                     result.Emit(pCode.DecrSP, sum);
                 }
-                else if (codeBucket[cursor] == 35 && codeBucket[cursor + 1] == 40) // LoadA1, StoreA1
+                else if (codeBucket[cursor] == (int)pCode.PushA0 && codeBucket[cursor + 1] == (int)pCode.PopA1) // PushA0, PopA1
                 {
                     result.Emit(pCode.MoveA1A0);
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 86 && codeBucket[cursor + 1] == 89) // LoadD1, StoreD1
+                else if (codeBucket[cursor] == (int)pCode.DPushD0Float && codeBucket[cursor + 1] == (int)pCode.DPopD1Float) // DPushD0Float, DPopD1Float
                 {
                     result.Emit(pCode.MoveD1D0);
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 186 && codeBucket[cursor + 1] == 189) // LoadC1, StoreC1
+                else if (codeBucket[cursor] == (int)pCode.QPushC0 && codeBucket[cursor + 1] == (int)pCode.QPopC1) // QPushC0, QPopC1
                 {
                     result.Emit(pCode.MoveC1C0);
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 234 && codeBucket[cursor + 1] == 237) // LoadD1, StoreD1
+                else if (codeBucket[cursor] == (int)pCode.DPushD0 && codeBucket[cursor + 1] == (int)pCode.DPopD1) // DPushD0, DPopD1
                 {
                     result.Emit(pCode.MoveD1D0);
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 35 && codeBucket[cursor + 1] == 26 &&
-                         codeBucket[cursor + 2] == 1 && codeBucket[cursor + 3] == 35 &&
-                         codeBucket[cursor + 4] == 40 && codeBucket[cursor + 5] == 39 &&
-                         codeBucket[cursor + 6] == 53) // ConstA0 1, AddA0, LoadA1, StoreA0)
+                else if (codeBucket[cursor] == (int)pCode.PushA0 && codeBucket[cursor + 1] == (int)pCode.ConstA0 &&
+                         codeBucket[cursor + 2] == 1 && codeBucket[cursor + 3] == (int)pCode.PushA0 &&
+                         codeBucket[cursor + 4] == (int)pCode.PopA1 && codeBucket[cursor + 5] == (int)pCode.PopA0 &&
+                         codeBucket[cursor + 6] == (int)pCode.Add) // PushA0, ConstA0 1, PushA0, PopA1, PopA0, Add
                 {
                     result.Emit(pCode.IncA0);
                     cursor += 7;
                 }
-                else if (codeBucket[cursor] == 35 && codeBucket[cursor + 1] == 26 &&
-                         codeBucket[cursor + 2] == 1 && codeBucket[cursor + 3] == 35 &&
-                         codeBucket[cursor + 4] == 40 && codeBucket[cursor + 5] == 39 &&
-                         codeBucket[cursor + 6] == 54) // ConstA0 1, SubA0, LoadA1, StoreA0
+                else if (codeBucket[cursor] == (int)pCode.PushA0 && codeBucket[cursor + 1] == (int)pCode.ConstA0 &&
+                         codeBucket[cursor + 2] == 1 && codeBucket[cursor + 3] == (int)pCode.PushA0 &&
+                         codeBucket[cursor + 4] == (int)pCode.PopA1 && codeBucket[cursor + 5] == (int)pCode.PopA0 &&
+                         codeBucket[cursor + 6] == (int)pCode.Sub) // PushA0, ConstA0 1, PushA0, PopA1, PopA0, Sub
                 {
                     result.Emit(pCode.DecA0);
                     cursor += 7;
                 }
-                else if (codeBucket[cursor] == 35 && codeBucket[cursor + 1] == 26 &&
-                         codeBucket[cursor + 3] == 35 && codeBucket[cursor + 4] == 40 &&
-                         codeBucket[cursor + 5] == 39 && codeBucket[cursor + 6] == 59) // ConstA0, ShlA0, LoadA1, StoreA0
+                else if (codeBucket[cursor] == (int)pCode.PushA0 && codeBucket[cursor + 1] == (int)pCode.ConstA0 &&
+                         codeBucket[cursor + 3] == (int)pCode.PushA0 && codeBucket[cursor + 4] == (int)pCode.PopA1 &&
+                         codeBucket[cursor + 5] == (int)pCode.PopA0 && codeBucket[cursor + 6] == (int)pCode.Shl) // PushA0, ConstA0 #, PushA0, PopA1, PopA0, Shl
                 {
                     result.Emit(pCode.ShlConst, codeBucket[cursor + 2]);
                     cursor += 7;
                 }
-                else if (codeBucket[cursor] == 35 && codeBucket[cursor + 1] == 26 &&
-                         codeBucket[cursor + 3] == 35 && codeBucket[cursor + 4] == 40 &&
-                         codeBucket[cursor + 5] == 39 && codeBucket[cursor + 6] == 60) // ConstA0, ShrA0, LoadA1, StoreA0
+                else if (codeBucket[cursor] == (int)pCode.PushA0 && codeBucket[cursor + 1] == (int)pCode.ConstA0 &&
+                         codeBucket[cursor + 3] == (int)pCode.PushA0 && codeBucket[cursor + 4] == (int)pCode.PopA1 &&
+                         codeBucket[cursor + 5] == (int)pCode.PopA0 && codeBucket[cursor + 6] == (int)pCode.Shr) // PushA0, ConstA0 #, PushA0, PopA1, PopA0, Shr
                 {
                     result.Emit(pCode.ShrConst, codeBucket[cursor + 2]);
                     cursor += 7;
                 }
-                else if (codeBucket[cursor] == 26 && // ConstA1
-                         codeBucket[cursor + 2] == 35 && codeBucket[cursor + 3] == 40) // StoreA1
+                else if (codeBucket[cursor] == (int)pCode.ConstA0 && // ConstA0 #
+                         codeBucket[cursor + 2] == (int)pCode.PushA0 && codeBucket[cursor + 3] == (int)pCode.PopA1) // PushA0, PopA1
                 {
                     result.Emit(pCode.ConstA1, codeBucket[cursor + 1]);
                     cursor += 4;
                 }
-                else if (codeBucket[cursor] == 76 && codeBucket[cursor + 2] == 86 && // ConstF
-                         codeBucket[cursor + 3] == 89) // StoreD1
+                else if (codeBucket[cursor] == (int)pCode.DConstD0Float && codeBucket[cursor + 2] == (int)pCode.DPushD0Float && // DConstD0Float #, DPushD0Float
+                         codeBucket[cursor + 3] == (int)pCode.DPopD1Float) // DPopD1Float
                 {
                     result.Emit(pCode.DConstD1Float, codeBucket[cursor + 1]);
                     cursor += 4;
                 }
-                else if (codeBucket[cursor] == 180 && // ConstQ
-                         codeBucket[cursor + 3] == 186 && codeBucket[cursor + 4] == 189) // StoreC1
+                else if (codeBucket[cursor] == (int)pCode.QConstC0 && // QConstC0 # #
+                         codeBucket[cursor + 3] == (int)pCode.QPushC0 && codeBucket[cursor + 4] == (int)pCode.QPopC1) // QPushC0, QPopC1
                 {
                     result.Emit(pCode.QConstC1, codeBucket[cursor + 1], codeBucket[cursor + 2]);
                     cursor += 5;
                 }
-                else if (codeBucket[cursor] == 228 && // ConstD
-                         codeBucket[cursor + 3] == 234 && codeBucket[cursor + 4] == 237) // StoreD1
+                else if (codeBucket[cursor] == (int)pCode.DConstD0 && // DConstD0 # #
+                         codeBucket[cursor + 3] == (int)pCode.DPushD0 && codeBucket[cursor + 4] == (int)pCode.DPopD1) // DPushD0, DPopD1
                 {
                     result.Emit(pCode.DConstD1, codeBucket[cursor + 1], codeBucket[cursor + 2]);
                     cursor += 5;
                 }
-                else if (codeBucket[cursor] == 28 && // LoadA
-                         codeBucket[cursor + 1] == 35 && codeBucket[cursor + 2] == 40) // StoreA1
+                else if (codeBucket[cursor] == (int)pCode.LoadA0 && // LoadA0
+                         codeBucket[cursor + 1] == (int)pCode.PushA0 && codeBucket[cursor + 2] == (int)pCode.PopA1) // PushA0, PopA1
                 {
                     result.Emit(pCode.LoadA1);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 78 && // LoadF
-                         codeBucket[cursor + 1] == 86 && codeBucket[cursor + 2] == 89) // LoadD1
+                else if (codeBucket[cursor] == (int)pCode.DLoadD0Float && // DLoadD0Float
+                         codeBucket[cursor + 1] == (int)pCode.DPushD0Float && codeBucket[cursor + 2] == (int)pCode.DPopD1Float) // DPushD0Float, DPopD1Float
                 {
                     result.Emit(pCode.DLoadD1Float);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 79 && // LoadI
-                         codeBucket[cursor + 1] == 86 && codeBucket[cursor + 2] == 89) // LoadD1
+                else if (codeBucket[cursor] == (int)pCode.DLoadD0Int && // DLoadD0Int
+                         codeBucket[cursor + 1] == (int)pCode.DPushD0Float && codeBucket[cursor + 2] == (int)pCode.DPopD1Float) // DPushD0Float, DPopD1Float
                 {
                     result.Emit(pCode.DLoadD1Int);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 231 && // LoadL
-                         codeBucket[cursor + 1] == 234 && codeBucket[cursor + 2] == 237) // LoadD1
+                else if (codeBucket[cursor] == (int)pCode.DLoadD0Int64 && // DLoadD0Int64
+                         codeBucket[cursor + 1] == (int)pCode.DPushD0 && codeBucket[cursor + 2] == (int)pCode.DPopD1) // DPushD0, DPopD1
                 {
                     result.Emit(pCode.DLoadD1Int64);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 182 && // LoadQ
-                         codeBucket[cursor + 1] == 186 && codeBucket[cursor + 2] == 189) // LoadC1
+                else if (codeBucket[cursor] == (int)pCode.QLoadC0 && // QLoadC0
+                         codeBucket[cursor + 1] == (int)pCode.QPushC0 && codeBucket[cursor + 2] == (int)pCode.QPopC1) // QPushC0, QPopC1
                 {
                     result.Emit(pCode.QLoadC1);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 183 && // LoadS
-                         codeBucket[cursor + 1] == 186 && codeBucket[cursor + 2] == 189) // LoadC1
+                else if (codeBucket[cursor] == (int)pCode.QLoadC0Int && // QLoadC0Int
+                         codeBucket[cursor + 1] == (int)pCode.QPushC0 && codeBucket[cursor + 2] == (int)pCode.QPopC1) // QPushC0, QPopC1
                 {
                     result.Emit(pCode.QLoadC1Int);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 230 && // LoadD
-                         codeBucket[cursor + 1] == 234 && codeBucket[cursor + 2] == 237) // LoadD1
+                else if (codeBucket[cursor] == (int)pCode.DLoadD0 && // DLoadD0
+                         codeBucket[cursor + 1] == (int)pCode.DPushD0 && codeBucket[cursor + 2] == (int)pCode.DPopD1) // DPushD0, DPopD1
                 {
                     result.Emit(pCode.DLoadD1);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 136 &&
-                         codeBucket[cursor + 2] == 35 && codeBucket[cursor + 3] == 40) // ConstW, StoreA1
+                else if (codeBucket[cursor] == (int)pCode.WConstA0 &&
+                         codeBucket[cursor + 2] == (int)pCode.PushA0 && codeBucket[cursor + 3] == (int)pCode.PopA1) // WConstA0 #, PushA0, PopA1
                 {
                     result.Emit(pCode.WConstA1, codeBucket[cursor + 1]);
                     cursor += 4;
                 }
-                else if (codeBucket[cursor] == 28 && codeBucket[cursor + 1] == 138 && // LoadA, WCloneA1
-                         codeBucket[cursor + 2] == 35 && codeBucket[cursor + 3] == 40) // StoreA1
+                else if (codeBucket[cursor] == (int)pCode.LoadA0 && codeBucket[cursor + 1] == (int)pCode.WCloneA0 && // LoadA0, WCloneA0
+                         codeBucket[cursor + 2] == (int)pCode.PushA0 && codeBucket[cursor + 3] == (int)pCode.PopA1) // PushA0, PopA1
                 {
                     result.Emit(pCode.LoadA1);
                     result.Emit(pCode.WCloneA1);
@@ -752,35 +752,35 @@ namespace LiquidCompiler.Echoes
             {
                 // A save immediately undone by its counterpart leaves the register unchanged, so
                 // both words are dropped.
-                if ((codeBucket[cursor] == 35 || codeBucket[cursor] == 36) && codeBucket[cursor + 1] == 39) // LoadA1/StoreA1/WCloneA1, StoreA0 
+                if ((codeBucket[cursor] == (int)pCode.PushA0 || codeBucket[cursor] == (int)pCode.PushA0Obj) && codeBucket[cursor + 1] == (int)pCode.PopA0) // PushA0/PushA0Obj, PopA0 
                 {
                     cursor += 2;
                 }
-                else if ((codeBucket[cursor] == 37 || codeBucket[cursor] == 38) && codeBucket[cursor + 1] == 40) // LoadA1/StoreA1/WCloneA1, StoreA0 
+                else if ((codeBucket[cursor] == (int)pCode.PushA1 || codeBucket[cursor] == (int)pCode.PushA1Obj) && codeBucket[cursor + 1] == (int)pCode.PopA1) // PushA1/PushA1Obj, PopA1 
                 {
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 86 && codeBucket[cursor + 1] == 88) // LoadD1, LoadD0 
+                else if (codeBucket[cursor] == (int)pCode.DPushD0Float && codeBucket[cursor + 1] == (int)pCode.DPopD0Float) // DPushD0Float, DPopD0Float 
                 {
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 87 && codeBucket[cursor + 1] == 89) // LoadD0, LoadD1 
+                else if (codeBucket[cursor] == (int)pCode.DPushD1Float && codeBucket[cursor + 1] == (int)pCode.DPopD1Float) // DPushD1Float, DPopD1Float 
                 {
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 186 && codeBucket[cursor + 1] == 188) // LoadC1, LoadC0 
+                else if (codeBucket[cursor] == (int)pCode.QPushC0 && codeBucket[cursor + 1] == (int)pCode.QPopC0) // QPushC0, QPopC0 
                 {
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 187 && codeBucket[cursor + 1] == 189) // LoadC0, LoadC1 
+                else if (codeBucket[cursor] == (int)pCode.QPushC1 && codeBucket[cursor + 1] == (int)pCode.QPopC1) // QPushC1, QPopC1 
                 {
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 234 && codeBucket[cursor + 1] == 236) // LoadD1, LoadD0 
+                else if (codeBucket[cursor] == (int)pCode.DPushD0 && codeBucket[cursor + 1] == (int)pCode.DPopD0) // DPushD0, DPopD0 
                 {
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 235 && codeBucket[cursor + 1] == 237) // LoadD0, LoadD1 
+                else if (codeBucket[cursor] == (int)pCode.DPushD1 && codeBucket[cursor + 1] == (int)pCode.DPopD1) // DPushD1, DPopD1 
                 {
                     cursor += 2;
                 }
@@ -789,7 +789,7 @@ namespace LiquidCompiler.Echoes
                     // Looks ahead from a save for the matching restore. The scan stops early on
                     // any instruction that writes A0 or moves SP, because the saved value might
                     // then be needed.
-                    if (codeBucket[cursor] == 35 || codeBucket[cursor] == 36)  // (LoadA1/StoreA1/WCloneA1, ) ... operations ... (LoadA0/StoreA0)
+                    if (codeBucket[cursor] == (int)pCode.PushA0 || codeBucket[cursor] == (int)pCode.PushA0Obj)  // (PushA0/PushA0Obj) ... operations ... (PopA0)
                     {
                         int newCodeBegin = codeBucket[cursor];
                         int instruction;
@@ -806,7 +806,7 @@ namespace LiquidCompiler.Echoes
                             instruction = codeBucket[cursor];
                             cursor = cursor + Microcode[instruction].Size;
 
-                            if (instruction == 39) // StoreA0
+                            if (instruction == (int)pCode.PopA0) // PopA0
                             {
                                 operations = true;
                                 break;
@@ -833,7 +833,7 @@ namespace LiquidCompiler.Echoes
 
                     // Same elimination as above, for the D registers: it stops on any change to D0
                     // or SP.
-                    if (codeBucket[cursor] == 86) // LoadD1  ... operations ... (LoadD1/LoadD0)
+                    if (codeBucket[cursor] == (int)pCode.DPushD0Float) // DPushD0Float  ... operations ... (DPopD0Float)
                     {
                         int newCodeBegin = codeBucket[cursor];
                         int instruction;
@@ -850,7 +850,7 @@ namespace LiquidCompiler.Echoes
                             instruction = codeBucket[cursor];
                             cursor = cursor + Microcode[instruction].Size;
 
-                            if (instruction == 88) // LoadD0
+                            if (instruction == (int)pCode.DPopD0Float) // DPopD0Float
                             {
                                 operations = true;
                                 break;
@@ -873,7 +873,7 @@ namespace LiquidCompiler.Echoes
                     }
 
                     // Same elimination for the C registers: it stops on any change to C0 or SP.
-                    if (codeBucket[cursor] == 186) // LoadC1  ... operations ... (LoadC1/LoadC0)
+                    if (codeBucket[cursor] == (int)pCode.QPushC0) // QPushC0  ... operations ... (QPopC0)
                     {
                         int newCodeBegin = codeBucket[cursor];
                         int instruction;
@@ -890,7 +890,7 @@ namespace LiquidCompiler.Echoes
                             instruction = codeBucket[cursor];
                             cursor = cursor + Microcode[instruction].Size;
 
-                            if (instruction == 188) // LoadC0
+                            if (instruction == (int)pCode.QPopC0) // QPopC0
                             {
                                 operations = true;
                                 break;
@@ -914,7 +914,7 @@ namespace LiquidCompiler.Echoes
 
                     // Same elimination for the second D-register opcode family, again guarded by
                     // changes to D0 or SP.
-                    if (codeBucket[cursor] == 234) // LoadD1  ... operations ... (LoadD1/LoadD0)
+                    if (codeBucket[cursor] == (int)pCode.DPushD0) // DPushD0  ... operations ... (DPopD0)
                     {
                         int newCodeBegin = codeBucket[cursor];
                         int instruction;
@@ -931,7 +931,7 @@ namespace LiquidCompiler.Echoes
                             instruction = codeBucket[cursor];
                             cursor = cursor + Microcode[instruction].Size;
 
-                            if (instruction == 236) // LoadD0
+                            if (instruction == (int)pCode.DPopD0) // DPopD0
                             {
                                 operations = true;
                                 break;

@@ -333,8 +333,8 @@ namespace LiquidCompiler.Echoes
         {
             Token token = this.Next();
 
-            // Delimiter data 4 is the semicolon this method treats as EOL.
-            if (token.Type == TokenType.Delimiter && token.Data == 4)
+            // The semicolon delimiter is what this method treats as EOL.
+            if (token.Type == TokenType.Delimiter && token.Data == (int)Delimiter.Semicolon)
                 return;
 
             throw new CompilerException("EOL expected");
@@ -373,7 +373,7 @@ namespace LiquidCompiler.Echoes
                 if (token.Type == TokenType.EndOfStream)
                     throw new CompilerException("EndOfStream not expected");
             }
-            while (token.Type != TokenType.Delimiter || token.Data != 4);
+            while (token.Type != TokenType.Delimiter || token.Data != (int)Delimiter.Semicolon);
         }
     }
 }
