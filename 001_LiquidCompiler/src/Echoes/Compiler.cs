@@ -332,76 +332,76 @@ namespace LiquidCompiler.Echoes
             if (File.Exists(Program.LiquidTempPath + "temp.ldx")) // Default Header
                 File.Delete(Program.LiquidTempPath + "temp.ldx");
 
-            using (BinaryWriter binayWriter = new BinaryWriter(File.Create(Program.LiquidTempPath + "temp.ldx")))
+            using (BinaryWriter binaryWriter = new BinaryWriter(File.Create(Program.LiquidTempPath + "temp.ldx")))
             {
                 string id = "LDXv3.00";
-                int headeraddress = 32;
+                int headerAddress = 32;
 
-                Writer.Write(binayWriter, id);
-                Writer.Write(binayWriter, headeraddress);
+                Writer.Write(binaryWriter, id);
+                Writer.Write(binaryWriter, headerAddress);
 
                 switch (ProcessClass)
                 {
                     case LiquidClass.Library:
-                        Writer.Write(binayWriter, (int)ProcessType.Library);
+                        Writer.Write(binaryWriter, (int)ProcessType.Library);
                         break;
 
                     case LiquidClass.Process:
-                        Writer.Write(binayWriter, (int)ProcessType.Process);
+                        Writer.Write(binaryWriter, (int)ProcessType.Process);
                         break;
 
                     case LiquidClass.Widget:
-                        Writer.Write(binayWriter, (int)ProcessType.Widget);
+                        Writer.Write(binaryWriter, (int)ProcessType.Widget);
                         break;
 
                     case LiquidClass.App:
-                        Writer.Write(binayWriter, (int)ProcessType.App);
+                        Writer.Write(binaryWriter, (int)ProcessType.App);
                         break;
 
                     case LiquidClass.RetroApp:
-                        Writer.Write(binayWriter, (int)ProcessType.RetroApp);
+                        Writer.Write(binaryWriter, (int)ProcessType.RetroApp);
                         break;
 
                     case LiquidClass.Applet:
-                        Writer.Write(binayWriter, (int)ProcessType.Applet);
+                        Writer.Write(binaryWriter, (int)ProcessType.Applet);
                         break;
 
                     case LiquidClass.RetroApplet:
-                        Writer.Write(binayWriter, (int)ProcessType.RetroApplet);
+                        Writer.Write(binaryWriter, (int)ProcessType.RetroApplet);
                         break;
 
                     case LiquidClass.GLApp:
-                        Writer.Write(binayWriter, (int)ProcessType.GLApp);
+                        Writer.Write(binaryWriter, (int)ProcessType.GLApp);
                         break;
 
                     case LiquidClass.Console:
-                        Writer.Write(binayWriter, (int)ProcessType.Console);
+                        Writer.Write(binaryWriter, (int)ProcessType.Console);
                         break;
 
                     default:
                         throw new NotImplementedException();
                 }
 
-                Writer.Write(binayWriter, ProcessTag);
-                Writer.Write(binayWriter, DebugMode == true ? 1 : 0);
+                Writer.Write(binaryWriter, ProcessTag);
+                Writer.Write(binaryWriter, DebugMode == true ? 1 : 0);
 
                 Dictionary<string, string> properties = ProcessProperties;
-                Writer.Write(binayWriter, properties.Count);
+                Writer.Write(binaryWriter, properties.Count);
                 foreach (KeyValuePair<string, string> pair in properties)
                 {
-                    Writer.Write(binayWriter, pair.Key);
-                    Writer.Write(binayWriter, pair.Value);
+                    Writer.Write(binaryWriter, pair.Key);
+                    Writer.Write(binaryWriter, pair.Value);
                 }
 
                 string[] fileTable = Loader.FileTable.ToArray();
-                Writer.Write(binayWriter, fileTable);
+                Writer.Write(binaryWriter, fileTable);
 
                 string[] stringList = Lexer.StringList.ToArray();
-                Writer.Write(binayWriter, stringList);
+                Writer.Write(binaryWriter, stringList);
 
                 // Alias Table
                 AliasTable aliasTable = AliasTable;
-                Writer.Write(binayWriter, aliasTable.Count);
+                Writer.Write(binaryWriter, aliasTable.Count);
 
                 for (int i = 0; i < aliasTable.Count; i++)
                 {
@@ -410,8 +410,8 @@ namespace LiquidCompiler.Echoes
                     LiquidClass baseClass = (LiquidClass)aliasTable[i].ExtraData;
                     LiquidClass parentClass = LiquidClass.None;
 
-                    Writer.Write(binayWriter, type);
-                    Writer.Write(binayWriter, key);
+                    Writer.Write(binaryWriter, type);
+                    Writer.Write(binaryWriter, key);
 
                     // Alias types: 1 is a class with its parent tag, 2 is a native class with its
                     // size and object fields, 4 is a method, 5 is a function. Any other type
@@ -422,18 +422,18 @@ namespace LiquidCompiler.Echoes
                             parentClass = SymbolTable.GetClass(baseClass).BaseLiquidClass;
 
                             if (parentClass == LiquidClass.None)
-                                Writer.Write(binayWriter, "");
+                                Writer.Write(binaryWriter, "");
                             else
-                                Writer.Write(binayWriter, SymbolTable.GetClassTag(parentClass));
+                                Writer.Write(binaryWriter, SymbolTable.GetClassTag(parentClass));
                             break;
 
                         case 2: // Native LiquidClass
                             parentClass = SymbolTable.GetClass(baseClass).BaseLiquidClass;
                             if (parentClass == LiquidClass.None)
-                                Writer.Write(binayWriter, "");
+                                Writer.Write(binaryWriter, "");
                             else
-                                Writer.Write(binayWriter, SymbolTable.GetClassTag(parentClass));
-                            Writer.Write(binayWriter, SymbolTable.GetClass(baseClass).MemoryRequired);
+                                Writer.Write(binaryWriter, SymbolTable.GetClassTag(parentClass));
+                            Writer.Write(binaryWriter, SymbolTable.GetClass(baseClass).MemoryRequired);
 
                             fields.Clear();
                             foreach (Field candidate in allFields)
@@ -442,19 +442,19 @@ namespace LiquidCompiler.Echoes
                                     fields.Add(candidate);
                             }
 
-                            Writer.Write(binayWriter, fields.Count);
+                            Writer.Write(binaryWriter, fields.Count);
                             foreach (Field field in fields)
                             {
-                                Writer.Write(binayWriter, field.Tag);
+                                Writer.Write(binaryWriter, field.Tag);
                                 // Each field is written with a flag telling whether its type is a
                                 // class, that is, whether the value is an object reference.
-                                Writer.Write(binayWriter, field.LiquidType.Class > 0);
+                                Writer.Write(binaryWriter, field.LiquidType.Class > 0);
                             }
                             break;
 
                         case 4: // Method
                             // Keys have the shape "Class|ret:Name(params)". For example,
-                            // "Vec|int:Len()" gives class Vec, name Len and tag "()".
+                            // "Vec|int:Len()" gives class Vec, name Len and parameters "()".
                             int index = key.IndexOf('|');
 
                             string className = key.Substring(0, index);
@@ -466,10 +466,10 @@ namespace LiquidCompiler.Echoes
                             index = methodName.IndexOf(':');
                             methodName = methodName.Substring(index + 1);
                             index = methodName.IndexOf('(');
-                            string tag = methodName.Substring(index, methodName.Length - index);
+                            string methodParameters = methodName.Substring(index, methodName.Length - index);
                             methodName = methodName.Substring(0, index);
 
-                            Method method = SymbolTable.GetMethod(className, methodName, tag);
+                            Method method = SymbolTable.GetMethod(className, methodName, methodParameters);
                             if (method == null)
                                 throw new Exception("Method not found: " + key);
 
@@ -477,12 +477,12 @@ namespace LiquidCompiler.Echoes
                             // is written as 2 followed by its code address.
                             if (method.Stub != "")
                             {
-                                Writer.Write(binayWriter, 1);
+                                Writer.Write(binaryWriter, 1);
                             }
                             else
                             {
-                                Writer.Write(binayWriter, 2);
-                                Writer.Write(binayWriter, method.Target.Address);
+                                Writer.Write(binaryWriter, 2);
+                                Writer.Write(binaryWriter, method.Target.Address);
                             }
                             break;
 
@@ -498,12 +498,12 @@ namespace LiquidCompiler.Echoes
                             index = functionName.IndexOf(':');
                             functionName = functionName.Substring(index + 1);
                             index = functionName.IndexOf('(');
-                            string tag1 = functionName.Substring(index, functionName.Length - index);
+                            string functionParameters = functionName.Substring(index, functionName.Length - index);
                             functionName = functionName.Substring(0, index);
 
 
-                            Function function = SymbolTable.GetFunction(className, functionName, tag1);
-                            Writer.Write(binayWriter, function.Target.Address);
+                            Function function = SymbolTable.GetFunction(className, functionName, functionParameters);
+                            Writer.Write(binaryWriter, function.Target.Address);
                             break;
 
                         default:
@@ -512,19 +512,19 @@ namespace LiquidCompiler.Echoes
                 }
 
                 // Code Segments
-                Writer.Write(binayWriter, CodeSegments.Count);
+                Writer.Write(binaryWriter, CodeSegments.Count);
                 foreach (CodeSegment codeSegment in CodeSegments)
                 {
                     // File numbers start at 1 in tokens but the file table starts at 0.
-                    Writer.Write(binayWriter, codeSegment.FileNumber - 1);
-                    Writer.Write(binayWriter, codeSegment.LineNumber);
-                    Writer.Write(binayWriter, codeSegment.LinePosition);
-                    Writer.Write(binayWriter, codeSegment.StartPosition);
-                    Writer.Write(binayWriter, codeSegment.EndPosition);
-                    Writer.Write(binayWriter, codeSegment.SourceCode);
+                    Writer.Write(binaryWriter, codeSegment.FileNumber - 1);
+                    Writer.Write(binaryWriter, codeSegment.LineNumber);
+                    Writer.Write(binaryWriter, codeSegment.LinePosition);
+                    Writer.Write(binaryWriter, codeSegment.StartPosition);
+                    Writer.Write(binaryWriter, codeSegment.EndPosition);
+                    Writer.Write(binaryWriter, codeSegment.SourceCode);
                 }
 
-                Writer.Write(binayWriter, ProcessMemoryRequired);
+                Writer.Write(binaryWriter, ProcessMemoryRequired);
 
                 fields.Clear();
                 foreach (Field candidate in allFields)
@@ -533,17 +533,17 @@ namespace LiquidCompiler.Echoes
                         fields.Add(candidate);
                 }
 
-                Writer.Write(binayWriter, fields.Count);
+                Writer.Write(binaryWriter, fields.Count);
                 foreach (Field field in fields)
                 {
-                    Writer.Write(binayWriter, field.Tag);
-                    Writer.Write(binayWriter, field.LiquidType.Class > 0);
+                    Writer.Write(binaryWriter, field.Tag);
+                    Writer.Write(binaryWriter, field.LiquidType.Class > 0);
                 }
 
                 int[] code = CodeBuckets.Code.Bucket.ToArray();
-                Writer.Write(binayWriter, code);
+                Writer.Write(binaryWriter, code);
                 // A trailing 0 follows the code array.
-                Writer.Write(binayWriter, 0);
+                Writer.Write(binaryWriter, 0);
             }
 
             File.Copy(Program.LiquidTempPath + "temp.ldx", outputPath + "\\" + outputFile, true); // copy bin to path
