@@ -65,7 +65,7 @@ namespace LiquidCompiler.Echoes
         /// </summary>
         public CompilerResults Compile(string path, bool debugMode)
         {
-            DateTime dateTime = DateTime.Now;
+            DateTime startTime = DateTime.Now;
 
             CompilerResults results = new CompilerResults();
             string inputPath = Path.GetDirectoryName(path);
@@ -267,7 +267,7 @@ namespace LiquidCompiler.Echoes
 
                 writeToDisk(outputPath, outputFile);
 
-                TimeSpan ts = DateTime.Now - dateTime;
+                TimeSpan elapsed = DateTime.Now - startTime;
 
                 results.Success = true;
                 results.InputPath = inputPath;
@@ -279,7 +279,7 @@ namespace LiquidCompiler.Echoes
                 results.CodeSpaceInBytes = CodeBuckets.Code.Count * 4;
                 results.DataSpaceInBytes = ProcessMemoryRequired * 4;
                 // For example, "00:00:01.2345678" becomes "00:00:01.23".
-                results.ElapsedTime = ts.ToString(@"hh\:mm\:ss\.ff");
+                results.ElapsedTime = elapsed.ToString(@"hh\:mm\:ss\.ff");
             }
             catch (CompilerException ex)
             {
@@ -791,7 +791,7 @@ namespace LiquidCompiler.Echoes
                     // then be needed.
                     if (codeBucket[cursor] == (int)pCode.PushA0 || codeBucket[cursor] == (int)pCode.PushA0Obj)  // (PushA0/PushA0Obj) ... operations ... (PopA0)
                     {
-                        int newCodeBegin = codeBucket[cursor];
+                        int saveInstruction = codeBucket[cursor];
                         int instruction;
 
                         instruction = codeBucket[cursor];
@@ -799,7 +799,7 @@ namespace LiquidCompiler.Echoes
                         cursor = cursor + Microcode[instruction].Size;
 
                         int codeStart = cursor;
-                        bool operations = false;
+                        bool restoreFound = false;
 
                         do
                         {
@@ -808,7 +808,7 @@ namespace LiquidCompiler.Echoes
 
                             if (instruction == (int)pCode.PopA0) // PopA0
                             {
-                                operations = true;
+                                restoreFound = true;
                                 break;
                             }
                         } while ((Microcode[instruction].ChangeA0 == false) && (Microcode[instruction].ChangeSP == false));
@@ -816,7 +816,7 @@ namespace LiquidCompiler.Echoes
                         // Found the restore with nothing in between disturbing A0: drops the save
                         // and the restore and copies only the instructions between them. The loop
                         // then continues from just past the restore.
-                        if (operations == true)
+                        if (restoreFound == true)
                         {
                             int length = (cursor - Microcode[instruction].Size);
 
@@ -828,14 +828,14 @@ namespace LiquidCompiler.Echoes
                         }
 
                         // Reset Cursor
-                        cursor = codeStart - Microcode[newCodeBegin].Size;
+                        cursor = codeStart - Microcode[saveInstruction].Size;
                     }
 
                     // Same elimination as above, for the D registers: it stops on any change to D0
                     // or SP.
                     if (codeBucket[cursor] == (int)pCode.DPushD0Float) // DPushD0Float  ... operations ... (DPopD0Float)
                     {
-                        int newCodeBegin = codeBucket[cursor];
+                        int saveInstruction = codeBucket[cursor];
                         int instruction;
 
                         instruction = codeBucket[cursor];
@@ -843,7 +843,7 @@ namespace LiquidCompiler.Echoes
                         cursor = cursor + Microcode[instruction].Size;
 
                         int codeStart = cursor;
-                        bool operations = false;
+                        bool restoreFound = false;
 
                         do
                         {
@@ -852,12 +852,12 @@ namespace LiquidCompiler.Echoes
 
                             if (instruction == (int)pCode.DPopD0Float) // DPopD0Float
                             {
-                                operations = true;
+                                restoreFound = true;
                                 break;
                             }
                         } while ((Microcode[instruction].ChangeD0 == false) && (Microcode[instruction].ChangeSP == false));
 
-                        if (operations == true)
+                        if (restoreFound == true)
                         {
                             int length = (cursor - Microcode[instruction].Size);
 
@@ -869,13 +869,13 @@ namespace LiquidCompiler.Echoes
                         }
 
                         // Reset Cursor
-                        cursor = codeStart - Microcode[newCodeBegin].Size;
+                        cursor = codeStart - Microcode[saveInstruction].Size;
                     }
 
                     // Same elimination for the C registers: it stops on any change to C0 or SP.
                     if (codeBucket[cursor] == (int)pCode.QPushC0) // QPushC0  ... operations ... (QPopC0)
                     {
-                        int newCodeBegin = codeBucket[cursor];
+                        int saveInstruction = codeBucket[cursor];
                         int instruction;
 
                         instruction = codeBucket[cursor];
@@ -883,7 +883,7 @@ namespace LiquidCompiler.Echoes
                         cursor = cursor + Microcode[instruction].Size;
 
                         int codeStart = cursor;
-                        bool operations = false;
+                        bool restoreFound = false;
 
                         do
                         {
@@ -892,12 +892,12 @@ namespace LiquidCompiler.Echoes
 
                             if (instruction == (int)pCode.QPopC0) // QPopC0
                             {
-                                operations = true;
+                                restoreFound = true;
                                 break;
                             }
                         } while ((Microcode[instruction].ChangeC0 == false) && (Microcode[instruction].ChangeSP == false));
 
-                        if (operations == true)
+                        if (restoreFound == true)
                         {
                             int length = (cursor - Microcode[instruction].Size);
 
@@ -909,14 +909,14 @@ namespace LiquidCompiler.Echoes
                         }
 
                         // Reset Cursor
-                        cursor = codeStart - Microcode[newCodeBegin].Size;
+                        cursor = codeStart - Microcode[saveInstruction].Size;
                     }
 
                     // Same elimination for the second D-register opcode family, again guarded by
                     // changes to D0 or SP.
                     if (codeBucket[cursor] == (int)pCode.DPushD0) // DPushD0  ... operations ... (DPopD0)
                     {
-                        int newCodeBegin = codeBucket[cursor];
+                        int saveInstruction = codeBucket[cursor];
                         int instruction;
 
                         instruction = codeBucket[cursor];
@@ -924,7 +924,7 @@ namespace LiquidCompiler.Echoes
                         cursor = cursor + Microcode[instruction].Size;
 
                         int codeStart = cursor;
-                        bool operations = false;
+                        bool restoreFound = false;
 
                         do
                         {
@@ -933,12 +933,12 @@ namespace LiquidCompiler.Echoes
 
                             if (instruction == (int)pCode.DPopD0) // DPopD0
                             {
-                                operations = true;
+                                restoreFound = true;
                                 break;
                             }
                         } while ((Microcode[instruction].ChangeD0 == false) && (Microcode[instruction].ChangeSP == false));
 
-                        if (operations == true)
+                        if (restoreFound == true)
                         {
                             int length = (cursor - Microcode[instruction].Size);
 
@@ -950,7 +950,7 @@ namespace LiquidCompiler.Echoes
                         }
 
                         // Reset Cursor
-                        cursor = codeStart - Microcode[newCodeBegin].Size;
+                        cursor = codeStart - Microcode[saveInstruction].Size;
                     }
 
                     int size = Microcode[codeBucket[cursor]].Size;
