@@ -1584,8 +1584,8 @@ namespace LiquidCompiler.Echoes
 
             bool byReference = false;
 
-            string field = "";
-            string tag;
+            string parameters = "";
+            string typeTag;
 
             while (true)
             {
@@ -1600,11 +1600,11 @@ namespace LiquidCompiler.Echoes
                 Token token = Parser.RequireToken(TokenType.Class);
                 LiquidClass liquidClass = (LiquidClass)token.Data;
                 LiquidClass liquidSubclass = (LiquidClass)token.Subclass;
-                tag = SymbolTable.GetClassTag(liquidClass, liquidSubclass);
+                typeTag = SymbolTable.GetClassTag(liquidClass, liquidSubclass);
 
                 if (byReference == true)
-                    field = field + "*";
-                field = field + tag;
+                    parameters = parameters + "*";
+                parameters = parameters + typeTag;
 
                 do
                 {
@@ -1618,10 +1618,10 @@ namespace LiquidCompiler.Echoes
                 if (token.Data == (int)Delimiter.CloseParen)
                     break;
 
-                field = field + ",";
+                parameters = parameters + ",";
             }
 
-            return "(" + field + ")";
+            return "(" + parameters + ")";
         }
 
         /// <summary>
@@ -1732,8 +1732,8 @@ namespace LiquidCompiler.Echoes
                     if (token.Data == (int)Keyword.Class) // class modifiers
                     {
                         token = Parser.RequireToken(TokenType.Class);
-                        LiquidClass klass = (LiquidClass)token.Data;
-                        Class _class = SymbolTable.GetClass(klass);
+                        LiquidClass liquidClass = (LiquidClass)token.Data;
+                        Class klass = SymbolTable.GetClass(liquidClass);
 
                         token = Parser.Next(); // no more class modifiers
                         if (token.Type == TokenType.Keyword && (token.Data == (int)Keyword.Extends))
@@ -1741,7 +1741,7 @@ namespace LiquidCompiler.Echoes
                             token = Parser.RequireToken(TokenType.Class);
                             LiquidClass baseClass = (LiquidClass)token.Data;
 
-                            _class.BaseLiquidClass = baseClass;
+                            klass.BaseLiquidClass = baseClass;
                         }
                     }
                 }
@@ -2039,7 +2039,7 @@ namespace LiquidCompiler.Echoes
             }
 
             LiquidClass baseClass = LiquidClass.Object;
-            Class _baseClass = SymbolTable.GetClass(LiquidClass.Object);
+            Class baseKlass = SymbolTable.GetClass(LiquidClass.Object);
 
             BaseClassTag = "Object";
             if (Parser.IsNextToken(TokenType.Keyword, (int)Keyword.Extends))
@@ -2050,23 +2050,23 @@ namespace LiquidCompiler.Echoes
                 BaseClassTag = token.Lexeme;
                 baseClass = (LiquidClass)token.Data;
 
-                _baseClass = SymbolTable.GetClass((LiquidClass)token.Data);
+                baseKlass = SymbolTable.GetClass((LiquidClass)token.Data);
                 // An abstract class may only extend an abstract class, and no class may extend a
                 // final one.
                 if (isAbstract == true)
                 {
-                    if (_baseClass.IsAbstract == false)
+                    if (baseKlass.IsAbstract == false)
                         throw new CompilerException("Abstract class can't extend a non-abstract class");
                 }
-                if (_baseClass.IsFinal == true)
+                if (baseKlass.IsFinal == true)
                     throw new CompilerException("Can't extend a finalized class");
 
-                AliasTable.NewClassAlias(_baseClass.Tag);
+                AliasTable.NewClassAlias(baseKlass.Tag);
             }
             klass.BaseLiquidClass = baseClass;
             // Derived fields are laid out after the base's. For example, a base needing 3 slots
             // puts the first new field at offset 3.
-            ClassMemoryRequired = _baseClass.MemoryRequired;
+            ClassMemoryRequired = baseKlass.MemoryRequired;
 
             SymbolTable.Extends(liquidClass, baseClass);
             JumpTable.Extends(liquidClass, baseClass);
@@ -2217,15 +2217,15 @@ namespace LiquidCompiler.Echoes
                 }
                 else
                 {
-                    int tag1 = AliasTable.NewClassAlias(BaseClassTag);
+                    int baseClassAlias = AliasTable.NewClassAlias(BaseClassTag);
                     if (SymbolTable.IsPredefinedType(baseClass)) // class that derives from predefined class (i.e. multiple levels of inheritance)
                     {
                         Method _method = SymbolTable.GetMethod(BaseClassTag, "Constructor", "()");
-                        int tag2 = AliasTable.NewVirtualMethodAlias(BaseClassTag, ":Constructor()");
+                        int constructorAlias = AliasTable.NewVirtualMethodAlias(BaseClassTag, ":Constructor()");
 
                         CodeBuckets.Code.Emit(pCode.PushA0);
                         CodeBuckets.Code.Emit(pCode.This);
-                        CodeBuckets.Code.Emit(pCode.VTableClass, tag1, tag2);
+                        CodeBuckets.Code.Emit(pCode.VTableClass, baseClassAlias, constructorAlias);
                         CodeBuckets.Code.Emit(pCode.PopA0);
                         CodeBuckets.Code.Emit(pCode.FreeOnErr);
                         CodeBuckets.Code.Emit(pCode.EndFunc);
@@ -2252,14 +2252,14 @@ namespace LiquidCompiler.Echoes
             }
             else
             {
-                int tag1 = AliasTable.NewClassAlias(BaseClassTag);
+                int baseClassAlias = AliasTable.NewClassAlias(BaseClassTag);
                 if (SymbolTable.IsPredefinedType(baseClass)) // class that derives from predefined class (i.e. multiple levels of inheritance)
                 {
                     Method _method = SymbolTable.GetMethod(BaseClassTag, "Shutdown", "()");
-                    int tag2 = AliasTable.NewVirtualMethodAlias(BaseClassTag, ":Shutdown()");
+                    int shutdownAlias = AliasTable.NewVirtualMethodAlias(BaseClassTag, ":Shutdown()");
 
                     CodeBuckets.Code.Emit(pCode.This);
-                    CodeBuckets.Code.Emit(pCode.VTableClass, tag1, tag2);
+                    CodeBuckets.Code.Emit(pCode.VTableClass, baseClassAlias, shutdownAlias);
                     CodeBuckets.Code.Emit(pCode.EndFunc);
                 }
                 else // class that derives from userdeifned class
@@ -2536,11 +2536,11 @@ namespace LiquidCompiler.Echoes
                     {
                         string baseClassTag = SymbolTable.GetClassTag(liquidBaseClass);
                         Method method = SymbolTable.GetMethod(baseClassTag, "Constructor", "()");
-                        int aliasTag1 = AliasTable.NewClassAlias(baseClassTag);
-                        int aliasTag2 = AliasTable.NewVirtualMethodAlias(baseClassTag, ":Constructor()");
+                        int baseClassAlias = AliasTable.NewClassAlias(baseClassTag);
+                        int constructorAlias = AliasTable.NewVirtualMethodAlias(baseClassTag, ":Constructor()");
 
                         CodeBuckets.Code.Emit(pCode.This);
-                        CodeBuckets.Code.Emit(pCode.VTableClass, aliasTag1, aliasTag2);
+                        CodeBuckets.Code.Emit(pCode.VTableClass, baseClassAlias, constructorAlias);
                     }
                 }
             }
@@ -3959,8 +3959,8 @@ namespace LiquidCompiler.Echoes
             int parameterIndex = 0;
             bool byReference = false;
 
-            string field = "";
-            string tag;
+            string parameters = "";
+            string typeTag;
 
             while (true)
             {
@@ -3975,11 +3975,11 @@ namespace LiquidCompiler.Echoes
                 Token token = Parser.RequireToken(TokenType.Class);
                 LiquidClass liquidClass = (LiquidClass)token.Data;
                 LiquidClass liquidSubclass = (LiquidClass)token.Subclass;
-                tag = SymbolTable.GetClassTag(liquidClass, liquidSubclass);
+                typeTag = SymbolTable.GetClassTag(liquidClass, liquidSubclass);
 
                 if (byReference == true)
-                    field = field + "*";
-                field = field + tag;
+                    parameters = parameters + "*";
+                parameters = parameters + typeTag;
 
                 token = Parser.Next();
                 if (token.Type == TokenType.Field)
@@ -3991,20 +3991,20 @@ namespace LiquidCompiler.Echoes
                 // pointer. Each parameter is registered only long enough to resolve its uses in
                 // the body. The resolved tokens keep their Field reference after the symbol is
                 // removed.
-                Field _field = SymbolTable.AddField(AccessModifier.Public, false, ClassTag, FunctionTag, token.Lexeme, new LiquidType(liquidClass, liquidSubclass), parameterIndex--);
+                Field field = SymbolTable.AddField(AccessModifier.Public, false, ClassTag, FunctionTag, token.Lexeme, new LiquidType(liquidClass, liquidSubclass), parameterIndex--);
                 // An abstract method has no body, so there is nothing to resolve.
                 if (!isAbstract)
                     resolveIdentifierTokensPassTwo(alreadyInCurlyBraceBlock: false);
-                SymbolTable.RemoveField(_field);
+                SymbolTable.RemoveField(field);
 
                 token = Parser.Next();
                 if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.CloseParen))
-                    return "(" + field + ")";
+                    return "(" + parameters + ")";
 
                 if (!((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.Comma)))
                     throw new CompilerException(") expected");
 
-                field = field + ",";
+                parameters = parameters + ",";
             }
         }
 
