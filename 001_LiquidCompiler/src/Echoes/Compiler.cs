@@ -2920,7 +2920,7 @@ namespace LiquidCompiler.Echoes
         /// </summary>
         private bool parseInlineVarKeyword(bool ignoreFirstCurlyBrace = false)
         {
-            bool isAbstractClass = false;
+            bool declaredWithNew = false;
 
             int cursor = Parser.Cursor;
 
@@ -2934,15 +2934,15 @@ namespace LiquidCompiler.Echoes
 
             LiquidClass liquidClass = LiquidClass.None;
             LiquidClass liquidSubclass = LiquidClass.None;
-            Token _token = Parser.PeekAhead();
-            if (_token.Type == TokenType.Keyword && _token.Data == (int)Keyword.New) // implicit typing
+            Token nextToken = Parser.PeekAhead();
+            if (nextToken.Type == TokenType.Keyword && nextToken.Data == (int)Keyword.New) // implicit typing
             {
                 Parser.Next();
 
-                _token = Parser.RequireToken(TokenType.Class);
-                liquidClass = (LiquidClass)_token.Data;
-                liquidSubclass = (LiquidClass)_token.Subclass;
-                isAbstractClass = true;
+                nextToken = Parser.RequireToken(TokenType.Class);
+                liquidClass = (LiquidClass)nextToken.Data;
+                liquidSubclass = (LiquidClass)nextToken.Subclass;
+                declaredWithNew = true;
             }
             else
             {
@@ -2986,7 +2986,7 @@ namespace LiquidCompiler.Echoes
 
             addField(AccessModifier.Public, false, token.Lexeme, liquidClass, liquidSubclass, ignoreFirstCurlyBrace);
 
-            return isAbstractClass;
+            return declaredWithNew;
         }
 
         private void parseVarKeyword(bool ignoreFirstCurlyBrace = false)
@@ -3120,7 +3120,7 @@ namespace LiquidCompiler.Echoes
         private void parseSwitchKeyword()
         {
             int tag = LinkCounter++;
-            int swichVariableMemoryOffset = FunctionMemoryRequired;
+            int switchVariableMemoryOffset = FunctionMemoryRequired;
             FunctionMemoryRequired = FunctionMemoryRequired + 1;
             int tagCase = 0;
             bool defaultBlock = false;
@@ -3149,7 +3149,7 @@ namespace LiquidCompiler.Echoes
             }
 
             CodeBuckets.Code.Append(CodeBuckets.Expr);
-            CodeBuckets.Code.Emit(pCode.PointBP, swichVariableMemoryOffset + 1);
+            CodeBuckets.Code.Emit(pCode.PointBP, switchVariableMemoryOffset + 1);
             CodeBuckets.Code.StoreRegister0(liquidClass);
 
             Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseParen); // end of ( )
@@ -3158,12 +3158,12 @@ namespace LiquidCompiler.Echoes
             // return from inside a case.
             if (liquidClass == LiquidClass.Long || liquidClass == LiquidClass.Double || liquidClass == LiquidClass.String || liquidClass == LiquidClass.Path)
             {
-                CodeBucket tb = new CodeBucket(Lexer);
-                tb.Emit(pCode.PointBP, swichVariableMemoryOffset + 1); // variable
-                tb.Emit(pCode.LoadA1);
-                tb.FreeRegister1(liquidClass);
-                tb.Emit(pCode.StoreA1);
-                CodeBuckets.EndFunc.Insert(tb, 0);
+                CodeBucket freeCode = new CodeBucket(Lexer);
+                freeCode.Emit(pCode.PointBP, switchVariableMemoryOffset + 1); // variable
+                freeCode.Emit(pCode.LoadA1);
+                freeCode.FreeRegister1(liquidClass);
+                freeCode.Emit(pCode.StoreA1);
+                CodeBuckets.EndFunc.Insert(freeCode, 0);
             }
 
             CodeBlockStack.Push(new Tuple<string, int>("switch", tag));
@@ -3191,7 +3191,7 @@ namespace LiquidCompiler.Echoes
                     segment.StartPosition = CodeBuckets.Code.Count;
                     segment.SourceCode = "AUTO GENERATED CODE: SWITCH CASE";
 
-                    int tag1 = tagCase;
+                    int firstCaseTag = tagCase;
                     // Labels are switch#N:caseK. A failed test jumps to label K + 1. When one case
                     // has several labels, a match jumps to switch#N:caseT:start, where T is the
                     // first label of that case.
@@ -3203,10 +3203,10 @@ namespace LiquidCompiler.Echoes
                         if (Parser.IsNextToken(TokenType.Operator)) // applied operator: eg, >= 65
                         {
                             token = Parser.Next();
-                            Operator _operator = (Operator)token.Data;
-                            if (_operator == Operator.Equal || _operator == Operator.NotEqual ||
-                                _operator == Operator.Less || _operator == Operator.LessEqual ||
-                                _operator == Operator.Greater || _operator == Operator.GreaterEqual)
+                            Operator caseOperator = (Operator)token.Data;
+                            if (caseOperator == Operator.Equal || caseOperator == Operator.NotEqual ||
+                                caseOperator == Operator.Less || caseOperator == Operator.LessEqual ||
+                                caseOperator == Operator.Greater || caseOperator == Operator.GreaterEqual)
                             {
                                 appliedOperator = (Operator)token.Data;
                             }
@@ -3266,7 +3266,7 @@ namespace LiquidCompiler.Echoes
                         CodeBuckets.Code.Append(CodeBuckets.Expr);
                         CodeBuckets.Code.MoveRegister10(liquidClass);
 
-                        CodeBuckets.Code.Emit(pCode.PointBP, swichVariableMemoryOffset + 1);
+                        CodeBuckets.Code.Emit(pCode.PointBP, switchVariableMemoryOffset + 1);
                         CodeBuckets.Code.LoadRegister0(liquidClass);
 
                         Operator appliedRangeOperator = Operator.None;                        
@@ -3298,7 +3298,7 @@ namespace LiquidCompiler.Echoes
                             CodeBuckets.Code.Append(CodeBuckets.Expr);
                             CodeBuckets.Code.MoveRegister10(liquidClass);
 
-                            CodeBuckets.Code.Emit(pCode.PointBP, swichVariableMemoryOffset + 1);
+                            CodeBuckets.Code.Emit(pCode.PointBP, switchVariableMemoryOffset + 1);
                             CodeBuckets.Code.LoadRegister0(liquidClass);
 
                             pCode operation = pCode.Halt;
@@ -3359,7 +3359,7 @@ namespace LiquidCompiler.Echoes
 
                         if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.Comma)) // more case labels
                         {
-                            CodeBuckets.Code.Emit(pCode.Jump, JumpTable.AddJump(Parser.LineNumber, "switch#" + tag.ToString() + ":case" + tag1.ToString() + ":start"));
+                            CodeBuckets.Code.Emit(pCode.Jump, JumpTable.AddJump(Parser.LineNumber, "switch#" + tag.ToString() + ":case" + firstCaseTag.ToString() + ":start"));
                             Parser.Next();
                         }
                         else
@@ -3370,7 +3370,7 @@ namespace LiquidCompiler.Echoes
 
                     Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.Colon);
 
-                    JumpTable.AddLink("switch#" + tag.ToString() + ":case" + tag1.ToString() + ":start");
+                    JumpTable.AddLink("switch#" + tag.ToString() + ":case" + firstCaseTag.ToString() + ":start");
                     // A case body ends at the next case, default or closing brace. That token is
                     // left in token for the outer loop to inspect.
                     while (true)
@@ -3435,7 +3435,7 @@ namespace LiquidCompiler.Echoes
             JumpTable.AddLink("switch#" + tag.ToString() + ":break");
             if (liquidClass == LiquidClass.Long || liquidClass == LiquidClass.Double || liquidClass == LiquidClass.String || liquidClass == LiquidClass.Path)
             {
-                CodeBuckets.Code.Emit(pCode.PointBP, swichVariableMemoryOffset + 1); // free temp variable data copy
+                CodeBuckets.Code.Emit(pCode.PointBP, switchVariableMemoryOffset + 1); // free temp variable data copy
                 CodeBuckets.Code.Emit(pCode.LoadA1);
                 CodeBuckets.Code.FreeRegister1(liquidClass);
                 CodeBuckets.Code.Emit(pCode.StoreA1);
@@ -3674,14 +3674,14 @@ namespace LiquidCompiler.Echoes
             CodeBuckets.Code.Emit(pCode.Assign);
             CodeBuckets.Code.Emit(pCode.EnumInit);
 
-            CodeBucket tb = new CodeBucket(Lexer);
-            tb.Emit(pCode.PointBP, itMemoryOffset + 2);
-            tb.Emit(pCode.LoadA1);
-            tb.Emit(pCode.FreeA1);
-            tb.Emit(pCode.StoreA1);
+            CodeBucket freeCode = new CodeBucket(Lexer);
+            freeCode.Emit(pCode.PointBP, itMemoryOffset + 2);
+            freeCode.Emit(pCode.LoadA1);
+            freeCode.Emit(pCode.FreeA1);
+            freeCode.Emit(pCode.StoreA1);
             // The iterator is also freed at function exit, which covers a return from inside the
             // loop.
-            CodeBuckets.EndFunc.Insert(tb, 0);
+            CodeBuckets.EndFunc.Insert(freeCode, 0);
 
             JumpTable.AddLink("foreach#" + tag.ToString() + ":start");
             JumpTable.AddLink("foreach#" + tag.ToString() + ":continue");
@@ -3901,8 +3901,8 @@ namespace LiquidCompiler.Echoes
 
             CodeBucket codeTarget = CodeBuckets.Target.Copy();
 
-            Token _token = Parser.RequireToken(TokenType.Operator);
-            pCode? operation = Expr.TranslateAssignmentOperator(targetClass, (Operator)_token.Data);
+            Token operatorToken = Parser.RequireToken(TokenType.Operator);
+            pCode? operation = Expr.TranslateAssignmentOperator(targetClass, (Operator)operatorToken.Data);
 
             LiquidType exprType = Expr.ParseExprTo(targetClass);
             if (exprType.Class == LiquidClass.None)
@@ -3912,18 +3912,18 @@ namespace LiquidCompiler.Echoes
             // address is computed, then restored and stored.
             if (operation == null) // basic assignment
             {
-                CodeBucket tb = new CodeBucket(Lexer);
-                tb.PushRegister0(targetClass);
-                tb.Append(codeTarget);
-                tb.PopRegister0(targetClass);
+                CodeBucket pushTargetPop = new CodeBucket(Lexer);
+                pushTargetPop.PushRegister0(targetClass);
+                pushTargetPop.Append(codeTarget);
+                pushTargetPop.PopRegister0(targetClass);
 
                 // Runs the save/restore elimination on push, target, pop. When computing the
                 // target address leaves A0 untouched, the value stays in register 0 without a
                 // stack round trip.
-                tb = optimizePassTwo(tb); // remove some assignment instructions
+                pushTargetPop = optimizePassTwo(pushTargetPop); // remove some assignment instructions
 
                 CodeBuckets.Code.Append(CodeBuckets.Expr);
-                CodeBuckets.Code.Append(tb);
+                CodeBuckets.Code.Append(pushTargetPop);
                 CodeBuckets.Code.StoreRegister0(targetClass);
             }
             else // applied assignment: XQ = (LV) or XQ = LQ
@@ -4263,12 +4263,12 @@ namespace LiquidCompiler.Echoes
 
             builder.AppendLine("Resolved fields:");
             builder.AppendLine();
-            Token t1 = Parser.Head();
+            Token token = Parser.Head();
             while (true)
             {
-                if (t1.Type == TokenType.Field)
+                if (token.Type == TokenType.Field)
                 {
-                    typeName = "Token -> FIELD       Lexeme -> " + t1.Field.Tag;
+                    typeName = "Token -> FIELD       Lexeme -> " + token.Field.Tag;
                 }
                 else
                 {
@@ -4277,13 +4277,13 @@ namespace LiquidCompiler.Echoes
 
                 if (typeName != "")
                 {
-                    builder.AppendLine(String.Format("# {0,5}:F {1,2}:L {2,4}:P {3,3}:{4}", Parser.Cursor, t1.FileNumber, t1.LineNumber, t1.LinePosition, typeName));
+                    builder.AppendLine(String.Format("# {0,5}:F {1,2}:L {2,4}:P {3,3}:{4}", Parser.Cursor, token.FileNumber, token.LineNumber, token.LinePosition, typeName));
                 }
 
-                if (t1.Type == TokenType.EndOfStream)
+                if (token.Type == TokenType.EndOfStream)
                     break;
                 else
-                    t1 = Parser.Next();
+                    token = Parser.Next();
             }
             builder.AppendLine();
             builder.AppendLine(string.Format("Total # of tokens: {0}", Parser.Count));
