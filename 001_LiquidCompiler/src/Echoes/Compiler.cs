@@ -1245,8 +1245,6 @@ namespace LiquidCompiler.Echoes
             IsFunction = false;
             FunctionTag = token.Lexeme;
 
-            string tag;
-
             switch (FunctionTag)
             {
                 case "Compare":
@@ -1254,8 +1252,7 @@ namespace LiquidCompiler.Echoes
                     throw new CompilerException("Must be defined as a function");
             }
 
-            tag = preParseParameterList();
-            FunctionParameters = tag;
+            FunctionParameters = preParseParameterList();
 
             // A constructor initializer (: base(...) or : this(...)) is skipped here up to its
             // closing parenthesis. It is compiled in parseBody.
@@ -1419,8 +1416,7 @@ namespace LiquidCompiler.Echoes
                 }
             }
 
-            string tag = preParseParameterList();
-            FunctionParameters = tag;
+            FunctionParameters = preParseParameterList();
 
             switch (FunctionTag)
             {
@@ -2295,8 +2291,7 @@ namespace LiquidCompiler.Echoes
 
             CodeBuckets.EndFunc.Clear();
 
-            string parameters = parseParameterList(isAbstract);
-            FunctionParameters = parameters;
+            FunctionParameters = parseParameterList(isAbstract);
 
             LiquidClass liquidClass = SymbolTable.FindClass(BaseClassTag);
             switch (FunctionTag)
@@ -2421,8 +2416,7 @@ namespace LiquidCompiler.Echoes
 
             CodeBuckets.EndFunc.Clear();
 
-            string parameters = parseParameterList();
-            FunctionParameters = parameters;
+            FunctionParameters = parseParameterList();
             FunctionMemoryRequired = 0;
 
             Function function = SymbolTable.GetFunction(ClassTag, FunctionTag, FunctionParameters);
@@ -2713,8 +2707,7 @@ namespace LiquidCompiler.Echoes
 
             if (DebugMode)
             {
-                string sourceCode = Loader.GetLine(token.FileNumber, token.LineNumber).TrimEnd(new char[1]).Trim();
-                segment.SourceCode = sourceCode;
+                segment.SourceCode = Loader.GetLine(token.FileNumber, token.LineNumber).TrimEnd(new char[1]).Trim();
             }
 
             CodeBuckets.Expr.Clear();
