@@ -182,7 +182,7 @@ namespace LiquidCompiler.Echoes
             // The classes are tried in this order as parse hints, and the first one that parses
             // without error wins. None must stay last, because its error is the one reported when
             // every attempt fails.
-            List<LiquidClass> list = new List<LiquidClass>
+            List<LiquidClass> hints = new List<LiquidClass>
             {
                 LiquidClass.Bool,
                 LiquidClass.Byte,
@@ -199,10 +199,10 @@ namespace LiquidCompiler.Echoes
 
             if (removeLiquidClass != LiquidClass.None)
             {
-                list.Remove(removeLiquidClass);
+                hints.Remove(removeLiquidClass);
             }
 
-            foreach (LiquidClass hint in list)
+            foreach (LiquidClass hint in hints)
             {
                 codeBuckets.SubExpr.Clear();
 
@@ -358,12 +358,12 @@ namespace LiquidCompiler.Echoes
 
                         parser.Next();
 
-                        LiquidClass hint2 = (LiquidClass)token.Data;
-                        string tag = symbolTable.GetClassTag(hint2);
+                        LiquidClass testedClass = (LiquidClass)token.Data;
+                        string tag = symbolTable.GetClassTag(testedClass);
 
                         int nameAliasIndex = aliasTable.NewClassAlias(tag);
 
-                        LiquidClass results2 = LiquidClass.Bool;
+                        LiquidClass testResults = LiquidClass.Bool;
 
                         if (op == Operator.Is)
                         {
@@ -371,16 +371,16 @@ namespace LiquidCompiler.Echoes
                             // pushed so the stack stays balanced for the caller.
                             codeBuckets.SubExpr.PopRegister0(results);
                             codeBuckets.SubExpr.Emit(pCode.CheckIs, nameAliasIndex);
-                            codeBuckets.SubExpr.PushRegister0(results2);
+                            codeBuckets.SubExpr.PushRegister0(testResults);
                         }
                         else
                         {
                             codeBuckets.SubExpr.PopRegister0(results);
                             codeBuckets.SubExpr.Emit(pCode.CheckIsNot, nameAliasIndex);
-                            codeBuckets.SubExpr.PushRegister0(results2);
+                            codeBuckets.SubExpr.PushRegister0(testResults);
                         }
 
-                        return results2;
+                        return testResults;
                     }
                 }
 
@@ -675,35 +675,35 @@ namespace LiquidCompiler.Echoes
                 // refused for built-in targets.
                 if (token.Data == (int)Keyword.As || token.Data == (int)Keyword.To)
                 {
-                    int lexeme = token.Data;
+                    int keyword = token.Data;
 
                     parser.Next();
 
                     token = parser.RequireToken(TokenType.Class);
 
-                    LiquidClass hint2 = (LiquidClass)token.Data;
-                    string tag = symbolTable.GetClassTag(hint2);
+                    LiquidClass castClass = (LiquidClass)token.Data;
+                    string tag = symbolTable.GetClassTag(castClass);
                     int cloneNameAlias = aliasTable.NewClassAlias(tag);
 
-                    switch (lexeme)
+                    switch (keyword)
                     {
                         case (int)Keyword.As:
                             {
                                 codeBuckets.SubExpr.PopRegister0(results);
-                                LiquidClass results3 = explicitCast(results, hint2);
+                                LiquidClass castResults = explicitCast(results, castClass);
 
                                 if (returnError == true)
                                 {
                                     return LiquidClass.None;
                                 }
                                 codeBuckets.SubExpr.Append(codeBuckets.Cast);
-                                codeBuckets.SubExpr.PushRegister0(results3);
+                                codeBuckets.SubExpr.PushRegister0(castResults);
 
-                                return results3;
+                                return castResults;
                             }
                         case (int)Keyword.To:
                             {
-                                if (symbolTable.IsBuiltInType(hint2) == true)
+                                if (symbolTable.IsBuiltInType(castClass) == true)
                                 {
                                     returnError = true;
                                     returnErrorMessage = "Valid class expected";
@@ -720,9 +720,9 @@ namespace LiquidCompiler.Echoes
                                 codeBuckets.SubExpr.Emit(pCode.Copy);
 
                                 codeBuckets.SubExpr.FreeRegister1(results);
-                                codeBuckets.SubExpr.PushRegister0(hint2);
+                                codeBuckets.SubExpr.PushRegister0(castClass);
 
-                                return hint2;
+                                return castClass;
                             }
                     }
                 }
@@ -800,12 +800,12 @@ namespace LiquidCompiler.Echoes
                 {
                     parser.Next();
 
-                    LiquidClass hint2 = (LiquidClass)token.Data;
-                    Token token2 = parser.PeekAhead();
+                    LiquidClass castClass = (LiquidClass)token.Data;
+                    Token nextToken = parser.PeekAhead();
 
                     // A class name followed by a colon inside parentheses is the cast form (Class:
                     // expr). It is parsed as an explicit cast to that class.
-                    if (token2.Type == TokenType.Delimiter && token2.Data == (int)Delimiter.Colon)
+                    if (nextToken.Type == TokenType.Delimiter && nextToken.Data == (int)Delimiter.Colon)
                     {
                         parser.Next();
 
@@ -814,7 +814,7 @@ namespace LiquidCompiler.Echoes
                         // into SubExpr.
                         CodeBucket source = codeBuckets.Expr.Copy();
 
-                        LiquidType liquidType = ParseExprTo(hint2, true);
+                        LiquidType liquidType = ParseExprTo(castClass, true);
 
                         if (returnError == true)
                         {
@@ -1306,7 +1306,7 @@ namespace LiquidCompiler.Echoes
             // tagged with its element class, and then filled from an optional initializer.
             if (token.Lexeme.EndsWith("[]"))
             {
-                Method method2 = symbolTable.MatchMethod("Array", "Constructor", "()");
+                Method arrayConstructor = symbolTable.MatchMethod("Array", "Constructor", "()");
                 nameAlias = aliasTable.NewClassAlias("Array");
 
                 // A built-in element class is passed by its enum value, while a user class is
@@ -1316,7 +1316,7 @@ namespace LiquidCompiler.Echoes
 
                 codeBuckets.SubExpr.Emit(pCode.Subclass, subclassAlias);
                 codeBuckets.SubExpr.Emit(pCode.New, nameAlias);
-                invokeMethod(codeBuckets.SubExpr, method2);
+                invokeMethod(codeBuckets.SubExpr, arrayConstructor);
 
                 if (returnError == true)
                 {
@@ -1440,7 +1440,7 @@ namespace LiquidCompiler.Echoes
             // pointer while elements are added.
             codeBuckets.SubExpr.Emit(pCode.PushA0);
 
-            int p = 0;
+            int elementCount = 0;
 
             while (true)
             {
@@ -1455,9 +1455,9 @@ namespace LiquidCompiler.Echoes
                 codeBuckets.SubExpr.Emit(pCode.InitNext);
                 codeBuckets.SubExpr.PopAndFreeRegister1(liquidType.Class);
 
-                // p counts the elements added. For example, {1, 2, 3} leaves p at 3, and that
-                // count is passed to InitStop.
-                p++;
+                // elementCount counts the elements added. For example, {1, 2, 3} leaves it at 3, and
+                // that count is passed to InitStop.
+                elementCount++;
                 token = parser.Next();
 
                 // Elements are separated by commas and end at '}'. Any other token ends the
@@ -1479,7 +1479,7 @@ namespace LiquidCompiler.Echoes
 
             // The element count is pushed and the collection is reached again for InitStop. DecrSP
             // and PopA0 then drop the count and leave the collection in register 0.
-            codeBuckets.SubExpr.Emit(pCode.ConstA0, p);
+            codeBuckets.SubExpr.Emit(pCode.ConstA0, elementCount);
             codeBuckets.SubExpr.Emit(pCode.PushA0);
             codeBuckets.SubExpr.Emit(pCode.PointSP, -1);
             codeBuckets.SubExpr.Emit(pCode.LoadA0);
@@ -1544,10 +1544,10 @@ namespace LiquidCompiler.Echoes
                         classTag = symbolTable.GetClassTag((LiquidClass)token.Data);
 
                         parser.Next();
-                        Token token2 = parser.Next();
-                        if (token2.Type == TokenType.Identifier)
+                        Token memberToken = parser.Next();
+                        if (memberToken.Type == TokenType.Identifier)
                         {
-                            function = symbolTable.GetFunction(classTag, token2.Lexeme);
+                            function = symbolTable.GetFunction(classTag, memberToken.Lexeme);
 
                             if (function != null)
                             {
@@ -1659,7 +1659,7 @@ namespace LiquidCompiler.Echoes
                     token.Type = TokenType.Field;
                     // A copy is made so that the symbol table's field is left unchanged while the
                     // token describes the indexed element.
-                    Field field3 = new Field
+                    Field elementField = new Field
                     {
                         AccessModifier = field.AccessModifier,
                         IsRef = field.IsRef,
@@ -1669,7 +1669,7 @@ namespace LiquidCompiler.Echoes
                         LiquidType = new LiquidType(field.LiquidType.Subclass, LiquidClass.None),
                         Address = field.Address
                     };
-                    token.Field = field3;
+                    token.Field = elementField;
 
                     if (!parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.Period))
                     {
@@ -1682,11 +1682,11 @@ namespace LiquidCompiler.Echoes
 
                 if (token.Type == TokenType.Identifier)
                 {
-                    Field field2 = symbolTable.GetField(classTag, "", token.Lexeme);
-                    if (field2 != null)
+                    Field memberField = symbolTable.GetField(classTag, "", token.Lexeme);
+                    if (memberField != null)
                     {
                         token.Type = TokenType.Field;
-                        token.Field = field2;
+                        token.Field = memberField;
                     }
                 }
 
@@ -1776,7 +1776,7 @@ namespace LiquidCompiler.Echoes
             // as its return type. The shared method record is left as it is.
             if (method.ReturnLiquidType.Class == LiquidClass.Subclass)
             {
-                Method method2 = new Method
+                Method concreteMethod = new Method
                 {
                     AccessModifier = method.AccessModifier,
                     IsVirtual = method.IsVirtual,
@@ -1787,7 +1787,7 @@ namespace LiquidCompiler.Echoes
                     Target = method.Target,
                     MemoryRequired = method.MemoryRequired
                 };
-                token.Method = method2;
+                token.Method = concreteMethod;
             }
             else
             {
@@ -1826,7 +1826,7 @@ namespace LiquidCompiler.Echoes
                 return;
             }
 
-            int memory = 0;
+            int alias = 0;
 
             if (liquidClass == LiquidClass.None)
             {
@@ -1835,20 +1835,20 @@ namespace LiquidCompiler.Echoes
                     // Virtual calls go through a per-class alias keyed by
                     // "returnType:Tag(params)", so an override with the same key is reached at run
                     // time.
-                    memory = aliasTable.NewVirtualMethodAlias(method.ClassTag,
+                    alias = aliasTable.NewVirtualMethodAlias(method.ClassTag,
                         symbolTable.GetTypeTag(method.ReturnLiquidType) + ":" + method.Tag + method.Parameters);
-                    codeBucket.Emit(pCode.VTable, memory);
+                    codeBucket.Emit(pCode.VTable, alias);
                 }
                 else if (method.Target.Address == -1)
                 {
                     string stub = method.Stub;
 
-                    int r = stub.IndexOf('|');
-                    string library = stub.Substring(0, r);
-                    stub = stub.Substring(r + 1);
+                    int separatorIndex = stub.IndexOf('|');
+                    string library = stub.Substring(0, separatorIndex);
+                    stub = stub.Substring(separatorIndex + 1);
 
-                    memory = aliasTable.NewStubAlias(library, stub);
-                    codeBucket.Emit(pCode.Stub, memory);
+                    alias = aliasTable.NewStubAlias(library, stub);
+                    codeBucket.Emit(pCode.Stub, alias);
                 }
                 else
                 {
@@ -1867,19 +1867,19 @@ namespace LiquidCompiler.Echoes
 
                 if (method.IsVirtual == true)
                 {
-                    memory = aliasTable.NewVirtualMethodAlias(className,
+                    alias = aliasTable.NewVirtualMethodAlias(className,
                         symbolTable.GetTypeTag(method.ReturnLiquidType) + ":" + method.Tag + method.Parameters);
-                    codeBucket.Emit(pCode.VTableClass, nameAlias, memory);
+                    codeBucket.Emit(pCode.VTableClass, nameAlias, alias);
                 }
                 else if (method.Target.Address == -1)
                 {
                     string stub = method.Stub;
 
-                    int r = stub.IndexOf('|');
-                    stub = stub.Substring(r + 1);
+                    int separatorIndex = stub.IndexOf('|');
+                    stub = stub.Substring(separatorIndex + 1);
 
-                    memory = aliasTable.NewStubAlias(className, stub);
-                    codeBucket.Emit(pCode.StubClass, nameAlias, memory);
+                    alias = aliasTable.NewStubAlias(className, stub);
+                    codeBucket.Emit(pCode.StubClass, nameAlias, alias);
                 }
                 else
                 {
@@ -1935,14 +1935,14 @@ namespace LiquidCompiler.Echoes
             {
                 string stub = function.Stub;
 
-                int r = stub.IndexOf('|');
-                string library = stub.Substring(0, r);
-                stub = stub.Substring(r + 1);
+                int separatorIndex = stub.IndexOf('|');
+                string library = stub.Substring(0, separatorIndex);
+                stub = stub.Substring(separatorIndex + 1);
 
-                int memory = aliasTable.NewStubAlias(library, stub);
+                int alias = aliasTable.NewStubAlias(library, stub);
                 // Both external and direct function calls are preceded by the Process object.
                 codeBucket.Emit(pCode.Process);
-                codeBucket.Emit(pCode.API, memory);
+                codeBucket.Emit(pCode.API, alias);
             }
             else
             {
@@ -1968,10 +1968,10 @@ namespace LiquidCompiler.Echoes
         /// </summary>
         private void targetIndex(LiquidClass collectionLiquidClass, LiquidClass collectionLiquidSubclass)
         {
-            // Index code goes into temp1 and the matching pops into temp2. The pops are appended
-            // after the element is addressed, so the indices are released last.
-            CodeBucket temp1 = new CodeBucket(lexer);
-            CodeBucket temp2 = new CodeBucket(lexer);
+            // Index code goes into indexCode and the matching pops into indexCleanup. The pops are
+            // appended after the element is addressed, so the indices are released last.
+            CodeBucket indexCode = new CodeBucket(lexer);
+            CodeBucket indexCleanup = new CodeBucket(lexer);
             CodeBucket saveExpr = codeBuckets.Expr.Copy();
             CodeBucket saveTarget = codeBuckets.Target.Copy();
 
@@ -1981,11 +1981,11 @@ namespace LiquidCompiler.Echoes
                 LiquidType liquidType = ParseExpr();
 
                 codeBuckets.Expr.PushRegister0(liquidType.Class);
-                temp2.PopAndFreeRegister1(liquidType.Class);
+                indexCleanup.PopAndFreeRegister1(liquidType.Class);
 
-                // Each index is inserted at the front of temp1, so indices are pushed last to
+                // Each index is inserted at the front of indexCode, so indices are pushed last to
                 // first, in the same way as call arguments.
-                temp1.Insert(codeBuckets.Expr, 0);
+                indexCode.Insert(codeBuckets.Expr, 0);
 
                 // The index classes build a bracketed signature. For example, m[1, 2] with two Int
                 // indices is matched as "[int,int]" if the tag for Int is "int".
@@ -2001,7 +2001,7 @@ namespace LiquidCompiler.Echoes
             }
             
             codeBuckets.Target.Clear();
-            codeBuckets.Target.Append(temp1);
+            codeBuckets.Target.Append(indexCode);
             // The index code comes before the saved collection address. LoadA0 then loads the
             // collection reference itself before the indexer runs.
             codeBuckets.Target.Append(saveTarget);
@@ -2039,7 +2039,7 @@ namespace LiquidCompiler.Echoes
                 return;
             }
 
-            codeBuckets.Target.Append(temp2);
+            codeBuckets.Target.Append(indexCleanup);
             codeBuckets.Expr.Set(saveExpr);
         }
 
@@ -2227,8 +2227,8 @@ namespace LiquidCompiler.Echoes
             // list. For example, "(int)" gives "int".
             if (function.Inline > 0)
             {
-                string className2 = function.Parameters.Trim(new char[] { ' ', '(', ')', '[', ']' });
-                LiquidClass liquidClass = symbolTable.FindClass(className2);
+                string parameterClassTag = function.Parameters.Trim(new char[] { ' ', '(', ')', '[', ']' });
+                LiquidClass liquidClass = symbolTable.FindClass(parameterClassTag);
 
                 ParseExprTo(liquidClass);
                 codeBuckets.SubExpr.Append(codeBuckets.Expr);
@@ -2929,9 +2929,9 @@ namespace LiquidCompiler.Echoes
                 // signature "(Vec,Vec)" if GetOperator returns "+" and the tag is "Vec".
                 string methodName = isComparisonOperator(operation) == true ? "Compare" : "Operator" + parser.GetOperator(operation);
 
-                string className1 = symbolTable.GetClassTag(leftOperand);
-                string className2 = "(" + className1 + "," + symbolTable.GetClassTag(rightOperand) + ")";
-                Function function = symbolTable.MatchFunction(className1, methodName, className2);
+                string leftClassTag = symbolTable.GetClassTag(leftOperand);
+                string signature = "(" + leftClassTag + "," + symbolTable.GetClassTag(rightOperand) + ")";
+                Function function = symbolTable.MatchFunction(leftClassTag, methodName, signature);
                 if (function == null)
                 {
                     // With no operator function, == and != between related classes fall back to
@@ -2952,19 +2952,19 @@ namespace LiquidCompiler.Echoes
                     }
 
                     returnError = true;
-                    returnErrorMessage = "Invalid operator: " + className1 + " " + parser.GetOperator(operation) + " " + symbolTable.GetClassTag(rightOperand);
+                    returnErrorMessage = "Invalid operator: " + leftClassTag + " " + parser.GetOperator(operation) + " " + symbolTable.GetClassTag(rightOperand);
                     return LiquidClass.None;
                 }
                 string[] parameters = function.Parameters.Trim(new char[] { ' ', '(', ')', '[', ']' }).Split(new char[] { ',' },
                     StringSplitOptions.RemoveEmptyEntries);
 
-                LiquidClass results2;
+                LiquidClass parameterClass;
                 LiquidClass liquidSubclass;
 
-                symbolTable.FindClass(parameters[0], out results2, out liquidSubclass);
+                symbolTable.FindClass(parameters[0], out parameterClass, out liquidSubclass);
                 // Each operand is cast to the matching parameter class before the call. The left
                 // one is cast first and pushed.
-                leftOperand = losslessCast(leftOperand, results2);
+                leftOperand = losslessCast(leftOperand, parameterClass);
 
                 if (returnError == true)
                 {
@@ -2990,8 +2990,8 @@ namespace LiquidCompiler.Echoes
                         break;
                 }
 
-                symbolTable.FindClass(parameters[1], out results2, out liquidSubclass);
-                rightOperand = losslessCast(rightOperand, results2);
+                symbolTable.FindClass(parameters[1], out parameterClass, out liquidSubclass);
+                rightOperand = losslessCast(rightOperand, parameterClass);
 
                 if (returnError == true)
                 {
@@ -3362,14 +3362,14 @@ namespace LiquidCompiler.Echoes
                     break;
             }
 
-            string class2 = symbolTable.GetClassTag(results);
+            string className = symbolTable.GetClassTag(results);
             // If no built-in conversion applies, the source class must have a parameterless "Cast"
             // method that returns the target class.
-            Method method = symbolTable.GetMethod(class2, "Cast", "()", new LiquidType(hint));
+            Method method = symbolTable.GetMethod(className, "Cast", "()", new LiquidType(hint));
             if (method == null)
             {
                 returnError = true;
-                returnErrorMessage = "Can't cast " + class2 + " to " + symbolTable.GetClassTag(hint);
+                returnErrorMessage = "Can't cast " + className + " to " + symbolTable.GetClassTag(hint);
                 return LiquidClass.None;
             }
 
