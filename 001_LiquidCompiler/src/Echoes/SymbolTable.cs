@@ -98,7 +98,7 @@ namespace LiquidCompiler.Echoes
 
 		public LiquidClass AddClass(int processId, string tag, LiquidClass baseLiquidClass, bool isAbstract, bool isFinal, int memoryRequired)
 		{
-			Class liquidClass = new Class
+			Class klass = new Class
 			{
 				ProcessId = processId,
 				Tag = tag,
@@ -108,7 +108,7 @@ namespace LiquidCompiler.Echoes
 				MemoryRequired = memoryRequired,
 				Used = false
 			};
-			classes.Add(liquidClass);
+			classes.Add(klass);
 
 			// The LiquidClass value of a custom class is its 1-based position in the classes list.
 			// For example, the third class added returns (LiquidClass)3, and GetClass subtracts 1
@@ -175,9 +175,9 @@ namespace LiquidCompiler.Echoes
 			count = methods.Count;
 			for (index = 0; index < count; index++)
 			{
-				Method item = methods[index];
+				Method method = methods[index];
 
-				if (item.ClassTag == classTag && item.IsAbstract)
+				if (method.ClassTag == classTag && method.IsAbstract)
 				{
 					return true;
 				}
@@ -288,11 +288,11 @@ namespace LiquidCompiler.Echoes
 			}
 			else
 			{
-				string tag1 = tag.Substring(0, start);
-				string tag2 = tag.Substring(start + 1).Trim(' ', '<', '>');
+				string classTag = tag.Substring(0, start);
+				string subclassTag = tag.Substring(start + 1).Trim(' ', '<', '>');
 
-				liquidClass = FindClass(tag1);
-				liquidSubclass = FindClass(tag2);
+				liquidClass = FindClass(classTag);
+				liquidSubclass = FindClass(subclassTag);
 
 				// A subclass is only allowed on a class that is, or derives from, Collection.
 				if (IsClassA(liquidClass, LiquidClass.Collection) == false)
@@ -878,11 +878,11 @@ namespace LiquidCompiler.Echoes
 			return null;
 		}
 
-		private bool findMatch(string signature1, string signature2, MatchState state, bool isStrict)
+		private bool findMatch(string argumentSignature, string parameterSignature, MatchState state, bool isStrict)
 		{
 			// The first signature is the call's argument list and the second is the declared
 			// parameter list. Identical strings match immediately.
-			if (signature1 == signature2)
+			if (argumentSignature == parameterSignature)
 			{
 				return true;
 			}
@@ -890,65 +890,65 @@ namespace LiquidCompiler.Echoes
 			// Surrounding spaces, brackets and parentheses are trimmed, then the text is split on
 			// commas. An empty "()" gives zero entries, so it only matches another empty list.
 			// Entries are not trimmed individually, so spacing after a comma must be consistent.
-			string[] subSignature1 = signature1.Trim(' ', '(', ')', '[', ']').Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-			string[] subSignature2 = signature2.Trim(' ', '(', ')', '[', ']').Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-			if (subSignature1.Length != subSignature2.Length)
+			string[] arguments = argumentSignature.Trim(' ', '(', ')', '[', ']').Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] parameters = parameterSignature.Trim(' ', '(', ')', '[', ']').Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			if (arguments.Length != parameters.Length)
 			{
 				return false;
 			}
 
-			for (int i = 0; i < subSignature2.Length; i++)
+			for (int i = 0; i < parameters.Length; i++)
 			{
-				string tag1 = subSignature1[i];
-				string tag2 = subSignature2[i];
+				string argument = arguments[i];
+				string parameter = parameters[i];
 
 				// A "subclass" parameter accepts any argument.
-				if (tag2 == "subclass")
+				if (parameter == "subclass")
 				{
 					continue;
 				}
 
 				// A leading '=' is stripped only when both sides carry it. If only one side has
 				// it, the tags stay different and the compare fails.
-				if (tag1[0] == '=' && tag2[0] == '=')
+				if (argument[0] == '=' && parameter[0] == '=')
 				{
-					tag1 = tag1.Substring(1);
-					tag2 = tag2.Substring(1);
+					argument = argument.Substring(1);
+					parameter = parameter.Substring(1);
 				}
 
-				if (tag1 == tag2)
+				if (argument == parameter)
 				{
 					continue;
 				}
 
 				// Each level includes all lower ones because of the >= comparison. Widen allows
 				// byte to short, byte or short to int, and float to double.
-				if (state >= MatchState.Widen && ((tag1 == "byte" && tag2 == "short") || ((tag1 == "byte" || tag1 == "short") && tag2 == "int") || (tag1 == "float" && tag2 == "double")))
+				if (state >= MatchState.Widen && ((argument == "byte" && parameter == "short") || ((argument == "byte" || argument == "short") && parameter == "int") || (argument == "float" && parameter == "double")))
 				{
 					continue;
 				}
 
 				// Widen64 adds widening into long, plus integer-to-float and integer-to-double
 				// conversions.
-				if (state >= MatchState.Widen64 && (((tag1 == "byte" || tag1 == "short" || tag1 == "int") && tag2 == "long") || ((tag1 == "byte" || tag1 == "short" || tag1 == "int" || tag1 == "long") && tag2 == "float") || ((tag1 == "byte" || tag1 == "short" || tag1 == "int" || tag1 == "long") && tag2 == "double")))
+				if (state >= MatchState.Widen64 && (((argument == "byte" || argument == "short" || argument == "int") && parameter == "long") || ((argument == "byte" || argument == "short" || argument == "int" || argument == "long") && parameter == "float") || ((argument == "byte" || argument == "short" || argument == "int" || argument == "long") && parameter == "double")))
 				{
 					continue;
 				}
 
 				// Narrowing levels let a wider argument reach a narrower parameter. For example,
 				// int reaches byte at Narrow, and long or double reaches int only at Narrow64.
-				if (state >= MatchState.Narrow && ((tag1 == "short" && tag2 == "byte") || (tag1 == "int" && (tag2 == "byte" || tag2 == "short")) || (tag1 == "double" && tag2 == "float")))
+				if (state >= MatchState.Narrow && ((argument == "short" && parameter == "byte") || (argument == "int" && (parameter == "byte" || parameter == "short")) || (argument == "double" && parameter == "float")))
 				{
 					continue;
 				}
 
-				if (state >= MatchState.Narrow64 && ((tag1 == "long" && (tag2 == "byte" || tag2 == "short" || tag2 == "int")) || (tag1 == "float" && (tag2 == "byte" || tag2 == "short" || tag2 == "int" || tag2 == "long")) || (tag1 == "double" && (tag2 == "byte" || tag2 == "short" || tag2 == "int" || tag2 == "long"))))
+				if (state >= MatchState.Narrow64 && ((argument == "long" && (parameter == "byte" || parameter == "short" || parameter == "int")) || (argument == "float" && (parameter == "byte" || parameter == "short" || parameter == "int" || parameter == "long")) || (argument == "double" && (parameter == "byte" || parameter == "short" || parameter == "int" || parameter == "long"))))
 				{
 					continue;
 				}
 
 				// A null argument matches any parameter type at every level.
-				if (tag1 == "null")
+				if (argument == "null")
 				{
 					continue;
 				}
@@ -960,10 +960,10 @@ namespace LiquidCompiler.Echoes
 					return false;
 				}
 
-				LiquidClass liquidClass1 = FindClass(tag1);
-				LiquidClass liquidClass2 = FindClass(tag2);
+				LiquidClass argumentClass = FindClass(argument);
+				LiquidClass parameterClass = FindClass(parameter);
 
-				if (IsClassA(liquidClass1, liquidClass2) == false)
+				if (IsClassA(argumentClass, parameterClass) == false)
 				{
 					return false;
 				}
@@ -975,25 +975,25 @@ namespace LiquidCompiler.Echoes
 		private void writeSymbolTableToDisk(string fileName)
 		{
 			StringBuilder sb = new StringBuilder();
-			string s1 = "ClassTag".PadRight(20);
-			string s2 = "FunctionTag".PadRight(20);
-			string s3 = "Tag".PadRight(20);
-			string s4 = "Class".PadRight(20);
-			string s5 = "IsObject";
-			sb.AppendLine(s1 + "  " + s2 + "  " + s3 + "  " + s4 + "  " + s5);
+			string classTagColumn = "ClassTag".PadRight(20);
+			string functionTagColumn = "FunctionTag".PadRight(20);
+			string tagColumn = "Tag".PadRight(20);
+			string classColumn = "Class".PadRight(20);
+			string isObjectColumn = "IsObject";
+			sb.AppendLine(classTagColumn + "  " + functionTagColumn + "  " + tagColumn + "  " + classColumn + "  " + isObjectColumn);
 			// The rule is 108 characters wide, the width of four 20-character columns, four
 			// two-space separators and "IsObject".
 			sb.AppendLine(new string('=', 108));
-			foreach (Field item in fields)
+			foreach (Field field in fields)
 			{
-				s1 = item.ClassTag.PadRight(20);
-				s2 = item.FunctionTag.PadRight(20);
-				s3 = item.Tag.PadRight(20);
-				s4 = item.LiquidType.Class.ToString().PadRight(20);
+				classTagColumn = field.ClassTag.PadRight(20);
+				functionTagColumn = field.FunctionTag.PadRight(20);
+				tagColumn = field.Tag.PadRight(20);
+				classColumn = field.LiquidType.Class.ToString().PadRight(20);
 				// IsObject is true for any class value above None, which covers both predefined
 				// and custom classes.
-				s5 = (item.LiquidType.Class > LiquidClass.None).ToString();
-				sb.AppendLine(s1 + "  " + s2 + "  " + s3 + "  " + s4 + "  " + s5);
+				isObjectColumn = (field.LiquidType.Class > LiquidClass.None).ToString();
+				sb.AppendLine(classTagColumn + "  " + functionTagColumn + "  " + tagColumn + "  " + classColumn + "  " + isObjectColumn);
 			}
 			sb.AppendLine();
 
