@@ -30,12 +30,12 @@ namespace LiquidCompiler.Echoes
             // This returns null for any pc not covered by a segment, and the caller treats that as
             // generated code.
             if (codeSegments != null)
-                foreach (CodeSegment cseg in codeSegments)
+                foreach (CodeSegment segment in codeSegments)
                 {
                     // The end position is inclusive. When segments overlap, the first one in list
                     // order wins.
-                    if (pc >= cseg.StartPosition && pc <= cseg.EndPosition)
-                        return cseg;
+                    if (pc >= segment.StartPosition && pc <= segment.EndPosition)
+                        return segment;
                 }
             return null;
         }
@@ -74,41 +74,41 @@ namespace LiquidCompiler.Echoes
                         throw (new Exception("Unsupported architecture"));
 
                     // read process type
-                    ProcessType ptype = (ProcessType)Reader.ReadInt(input);
-                    string pname = Reader.ReadString(input);
+                    ProcessType processType = (ProcessType)Reader.ReadInt(input);
+                    string processName = Reader.ReadString(input);
                          
-                    // get timestamp
+                    // skip the debug-mode flag (1 or 0)
                     Reader.ReadInt(input);
 
                     // write process type information to output
-                    switch (ptype)
+                    switch (processType)
                     {
                         case ProcessType.Library:
-                            Writer.WriteLine(output, "Library \"" + pname + "\"");
+                            Writer.WriteLine(output, "Library \"" + processName + "\"");
                             break;
                         case ProcessType.Process:
-                            Writer.WriteLine(output, "Process \"" + pname + "\"");
+                            Writer.WriteLine(output, "Process \"" + processName + "\"");
                             break;
                         case ProcessType.Widget:
-                            Writer.WriteLine(output, "Widget \"" + pname + "\"");
+                            Writer.WriteLine(output, "Widget \"" + processName + "\"");
                             break;
                         case ProcessType.App:
-                            Writer.WriteLine(output, "App \"" + pname + "\"");
+                            Writer.WriteLine(output, "App \"" + processName + "\"");
                             break;
                         case ProcessType.RetroApp:
-                            Writer.WriteLine(output, "RetroApp \"" + pname + "\"");
+                            Writer.WriteLine(output, "RetroApp \"" + processName + "\"");
                             break;
                         case ProcessType.Applet:
-                            Writer.WriteLine(output, "Applet \"" + pname + "\"");
+                            Writer.WriteLine(output, "Applet \"" + processName + "\"");
                             break;
                         case ProcessType.RetroApplet:
-                            Writer.WriteLine(output, "RetroApplet \"" + pname + "\"");
+                            Writer.WriteLine(output, "RetroApplet \"" + processName + "\"");
                             break;
                         case ProcessType.GLApp:
-                            Writer.WriteLine(output, "GLApp \"" + pname + "\"");
+                            Writer.WriteLine(output, "GLApp \"" + processName + "\"");
                             break;
                         case ProcessType.Console:
-                            Writer.WriteLine(output, "Console \"" + pname + "\"");
+                            Writer.WriteLine(output, "Console \"" + processName + "\"");
                             break;
                         default:
                             // By this point the output file has already been created, so an
@@ -121,23 +121,23 @@ namespace LiquidCompiler.Echoes
                     // find out number of process properties
                     Writer.WriteLine(output, "ProcessProperties");
                     Writer.WriteLine(output, new string('=', 50));
-                    int npprop = Reader.ReadInt(input);
+                    int remaining = Reader.ReadInt(input);
                     // A count of zero prints "<empty>". A negative count prints nothing and reads
                     // no properties.
-                    if (npprop == 0)
+                    if (remaining == 0)
                         Writer.WriteLine(output, "<empty>");
                     else
-                        while (npprop > 0)
+                        while (remaining > 0)
                         {
                             // read property name
-                            string ppropName = Reader.ReadString(input);
+                            string propertyName = Reader.ReadString(input);
 
                             // read property value
-                            string ppropValue = Reader.ReadString(input);
+                            string propertyValue = Reader.ReadString(input);
 
                             // write property information
-                            Writer.WriteLine(output, ppropName + ": " + ppropValue);
-                            npprop--;
+                            Writer.WriteLine(output, propertyName + ": " + propertyValue);
+                            remaining--;
                         }
 
                     Writer.WriteLine(output, "");
@@ -146,13 +146,13 @@ namespace LiquidCompiler.Echoes
                     Writer.WriteLine(output, "FileTable");
                     Writer.WriteLine(output, new string('=', 50));
                     string[] files = Reader.ReadStringArray(input);
-                    int num_files = files.Length;
+                    int fileCount = files.Length;
                     // Entries are listed with their index, because instructions and code segments
                     // refer to files by that number.
-                    if (num_files == 0)
+                    if (fileCount == 0)
                         Writer.WriteLine(output, "<empty>");
                     else
-                        for (int t = 0; t < num_files; t++)
+                        for (int t = 0; t < fileCount; t++)
                             Writer.WriteLine(output, string.Format("{0,5}: \"{1}\"", t, files[t]));
 
                     Writer.WriteLine(output, "");
@@ -161,12 +161,12 @@ namespace LiquidCompiler.Echoes
                     Writer.WriteLine(output, "StringTable");
                     Writer.WriteLine(output, new string('=', 50));
                     string[] stringTable = Reader.ReadStringArray(input);
-                    int num_stringTable_entries = stringTable.Length;
+                    int stringCount = stringTable.Length;
                     // The index shown is the value that "{s}" operands use to look up the string.
-                    if (num_stringTable_entries == 0)
+                    if (stringCount == 0)
                         Writer.WriteLine(output, "<empty>");
                     else
-                        for (int t = 0; t < num_stringTable_entries; t++)
+                        for (int t = 0; t < stringCount; t++)
                             Writer.WriteLine(output, string.Format("{0,5}: \"{1}\"", t, stringTable[t]));
 
                     Writer.WriteLine(output, "");
@@ -174,15 +174,15 @@ namespace LiquidCompiler.Echoes
                     // read alias tables from executable file
                     Writer.WriteLine(output, "AliasTable");
                     Writer.WriteLine(output, new string('=', 50));
-                    int num_alias_table_entries = Reader.ReadInt(input);
+                    int aliasCount = Reader.ReadInt(input);
                     // The table is sized from the count in the file. Its index t is the same
                     // number that alias operands in the code space use, so "alias {0}" looks names
                     // up here.
-                    string[] aliasTable = new string[num_alias_table_entries];
-                    if (num_alias_table_entries == 0)
+                    string[] aliasTable = new string[aliasCount];
+                    if (aliasCount == 0)
                         Writer.WriteLine(output, "<empty>");
                     else
-                        for (int t = 0; t < num_alias_table_entries; t++)
+                        for (int t = 0; t < aliasCount; t++)
                         {
                             // an alias table entry identifies an operation that is either
                             // - registering a new class, along with where the class inherits
@@ -190,26 +190,26 @@ namespace LiquidCompiler.Echoes
                             // - binding a virtual method to a local address
                             // - or binding a reserved function to a computed address
                             string aliasName = "";
-                            string aliasDerivativeClass = "";
+                            string aliasBaseClass = "";
 
                             // read the alias table entries FC
                             switch (Reader.ReadInt(input))
                             {
                                 case 1: // New Class registration
                                     aliasName = Reader.ReadString(input);
-                                    aliasDerivativeClass = Reader.ReadString(input);
+                                    aliasBaseClass = Reader.ReadString(input);
 
-                                    if (aliasDerivativeClass != "")
-                                        Writer.WriteLine(output, string.Format("{0,5}: New class {1} extends {2}", t, aliasName, aliasDerivativeClass));
+                                    if (aliasBaseClass != "")
+                                        Writer.WriteLine(output, string.Format("{0,5}: New class {1} extends {2}", t, aliasName, aliasBaseClass));
                                     else
                                         Writer.WriteLine(output, string.Format("{0,5}: New class {1}", t, aliasName));
                                     break;
                                 case 2: // New Class registration with properties
                                     aliasName = Reader.ReadString(input);
-                                    aliasDerivativeClass = Reader.ReadString(input);
+                                    aliasBaseClass = Reader.ReadString(input);
 
-                                    if (aliasDerivativeClass != "")
-                                        Writer.WriteLine(output, string.Format("{0,5}: New class {1} extends {2}", t, aliasName, aliasDerivativeClass));
+                                    if (aliasBaseClass != "")
+                                        Writer.WriteLine(output, string.Format("{0,5}: New class {1} extends {2}", t, aliasName, aliasBaseClass));
                                     else
                                         Writer.WriteLine(output, string.Format("{0,5}: New class {1}", t, aliasName));
 
@@ -217,11 +217,11 @@ namespace LiquidCompiler.Echoes
                                     Reader.ReadInt(input);
 
                                     // read the number of class properties
-                                    int nvar = Reader.ReadInt(input);
+                                    int fieldCount = Reader.ReadInt(input);
 
                                     // This lists each class property on its own line, indented
                                     // under the class.
-                                    while (nvar > 0)
+                                    while (fieldCount > 0)
                                     {
                                         // read TAG for class property
                                         string tag = Reader.ReadString(input);
@@ -230,7 +230,7 @@ namespace LiquidCompiler.Echoes
                                         bool isObject = Reader.ReadBool(input);
 
                                         Writer.WriteLine(output, new string(' ', 10) + string.Format("Tag={0,26}, isObject [{1}]", tag, isObject));
-                                        nvar--;
+                                        fieldCount--;
                                     }
 
                                     break;
@@ -307,12 +307,12 @@ namespace LiquidCompiler.Echoes
                             string sourceCode = Reader.ReadString(input);
 
                             // create a new code segment and add to list of code segments
-                            CodeSegment cseg = new CodeSegment(fileNumber, lineNumber, positionOfLine);
-                            cseg.StartPosition = startPosition;
-                            cseg.EndPosition = endPosition;
-                            cseg.SourceCode = sourceCode;
+                            CodeSegment segment = new CodeSegment(fileNumber, lineNumber, positionOfLine);
+                            segment.StartPosition = startPosition;
+                            segment.EndPosition = endPosition;
+                            segment.SourceCode = sourceCode;
 
-                            codeSegments.Add(cseg);
+                            codeSegments.Add(segment);
 
                             // The widths are fixed, so the columns line up for values of up to 7
                             // digits.
@@ -330,11 +330,11 @@ namespace LiquidCompiler.Echoes
                     Writer.WriteLine(output, "");
 
                     // read objects (if any)
-                    npprop = Reader.ReadInt(input);
-                    if (npprop == 0)
+                    remaining = Reader.ReadInt(input);
+                    if (remaining == 0)
                         Writer.WriteLine(output, "<empty>");
                     else
-                        while (npprop > 0)
+                        while (remaining > 0)
                         {
                             // read TAG-NAME for object occupying memory
                             string tagName = Reader.ReadString(input);
@@ -343,7 +343,7 @@ namespace LiquidCompiler.Echoes
                             bool isObject = Reader.ReadBool(input);
 
                             Writer.WriteLine(output, string.Format("Tag={0,26}, isObject [{1}]", tagName, isObject));
-                            npprop--;
+                            remaining--;
                         }
 
                     Writer.WriteLine(output, "");
@@ -365,11 +365,11 @@ namespace LiquidCompiler.Echoes
                     {
                         // locate codespace atom in comment space
                         // first look for mention of source code in code segments
-                        CodeSegment cseg = getCodeSegment(pc);
-                        if (cseg != null)
+                        CodeSegment segment = getCodeSegment(pc);
+                        if (segment != null)
                         {
-                            localFileNumber = cseg.FileNumber;
-                            localLineNumber = cseg.LineNumber;
+                            localFileNumber = segment.FileNumber;
+                            localLineNumber = segment.LineNumber;
                         }
                         else
                         {
@@ -383,7 +383,7 @@ namespace LiquidCompiler.Echoes
                         if ((localFileNumber != lastFileNumber) || (localLineNumber != lastLineNumber))
                         {
                             // mark as auto generated code if location is -1
-                            if (cseg == null)
+                            if (segment == null)
                             {
                                 Writer.WriteLine(output, new string('-', 50));
                                 Writer.WriteLine(output, "// auto generated code");
@@ -392,7 +392,7 @@ namespace LiquidCompiler.Echoes
                             else
                             {
                                 // get source code from code segment
-                                string sourceCode = cseg.SourceCode;
+                                string sourceCode = segment.SourceCode;
 
                                 // write source code in a box
                                 Writer.WriteLine(output, new string('-', 50));
@@ -406,14 +406,14 @@ namespace LiquidCompiler.Echoes
                         }
 
                         // disassemble atom instruction
-                        int tpc = pc;
+                        int instructionAddress = pc;
                         // This call advances pc by the instruction's size from the microcode
                         // table, which is what moves the loop forward. An opcode whose size is
                         // zero would make this loop run forever.
                         string asm = Disassemble(ref pc, codeSpace, stringTable, aliasTable);
-                        // tpc holds the address from before the call, so each line is labelled
-                        // with the instruction's own start and not the address of the next one.
-                        Writer.WriteLine(output, string.Format("{0,7}: {1}", tpc, asm));
+                        // instructionAddress holds the address from before the call, so each line is
+                        // labelled with the instruction's own start and not the address of the next one.
+                        Writer.WriteLine(output, string.Format("{0,7}: {1}", instructionAddress, asm));
                     }
 
                     Writer.WriteLine(output, new string('=', 50));
@@ -504,26 +504,26 @@ namespace LiquidCompiler.Echoes
             string[] aliasTable = null)
         {
             // create return list
-            List<Tuple<int, string>> l = new List<Tuple<int, string>>();
+            List<Tuple<int, string>> instructions = new List<Tuple<int, string>>();
 
             // keep disassembling until PC becomes larger than end position
-            int tpc, pc = startPosition;
+            int instructionAddress, pc = startPosition;
             // The end position is inclusive and only an instruction's start is checked. The last
             // instruction may therefore run past the end position, and the list always covers
             // whole instructions.
             while (pc <= endPosition)
             {
                 // The start address is saved before the call moves pc forward.
-                tpc = pc;
+                instructionAddress = pc;
                 string token = Disassemble(ref pc, codeSpace, stringTable, aliasTable);
-                Tuple<int, string> t = Tuple.Create<int, string>(tpc, token);
+                Tuple<int, string> instruction = Tuple.Create<int, string>(instructionAddress, token);
                  
                 // append to return list
-                l.Add(t);
+                instructions.Add(instruction);
             }
 
             // return list
-            return l;
+            return instructions;
         }
     }
 }
