@@ -146,8 +146,8 @@ namespace LiquidCompiler.Echoes
             int p = 0;
             int len = line.Data.Length;
             int c = 0;
-            int bol = 0;
-            int eol = 0;
+            int start = 0;
+            int end = 0;
             string str = "";
 
             Delimiter delimiterResult = Delimiter.None;
@@ -173,7 +173,7 @@ namespace LiquidCompiler.Echoes
                     if (c == '0' && line.Data[p] == 'x') {
                         isHex = true;
 
-                        bol = p - 1;
+                        start = p - 1;
 
                         p++;
                         len--;
@@ -186,18 +186,18 @@ namespace LiquidCompiler.Echoes
                             len--;
                         }
 
-                        eol = p - 1;
-                        str = line.Data.Substring(bol, eol - bol);
+                        end = p - 1;
+                        str = line.Data.Substring(start, end - start);
 
-                        if (int.TryParse(str.Substring(2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out int r)) {
-                            str = r.ToString();
+                        if (int.TryParse(str.Substring(2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out int hexValue)) {
+                            str = hexValue.ToString();
                         } else {
                             throw new Exception("Invalid hex data");
                         }
                     }
 
                     if (!isHex) {
-                        bol = p - 1;
+                        start = p - 1;
 
                         while (isNumeric(c)) {
                             c = line.Data[p++];
@@ -216,29 +216,29 @@ namespace LiquidCompiler.Echoes
                             }
                         }
 
-                        eol = p - 1;
-                        str = line.Data.Substring(bol, eol - bol);
+                        end = p - 1;
+                        str = line.Data.Substring(start, end - start);
 
                         // A trailing L, f or d forces the type. The suffix character has already
                         // been consumed here, so these branches continue without stepping back.
                         switch (c) {
                         case 'L':
                             if (long.TryParse(str, out long l)) {
-                                tokens.Add(new Token { Type = TokenType.Long, Lexeme = str + "L", Data = Util.Long2Int(l).Item1, ExtraData = Util.Long2Int(l).Item2, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                                tokens.Add(new Token { Type = TokenType.Long, Lexeme = str + "L", Data = Util.Long2Int(l).Item1, ExtraData = Util.Long2Int(l).Item2, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                                 continue;
                             } else {
                                 throw new Exception("Illegal quantity");
                             }
                         case 'f':
                             if (float.TryParse(str, out float s)) {
-                                tokens.Add(new Token { Type = TokenType.Float, Lexeme = str + "f", Data = Util.Float2Int(s), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                                tokens.Add(new Token { Type = TokenType.Float, Lexeme = str + "f", Data = Util.Float2Int(s), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                                 continue;
                             } else {
                                 throw new Exception("Illegal quantity");
                             }
                         case 'd':
                             if (double.TryParse(str, out double dbl)) {
-                                tokens.Add(new Token { Type = TokenType.Double, Lexeme = str + "d", Data = Util.Double2Int(dbl).Item1, ExtraData = Util.Double2Int(dbl).Item2, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                                tokens.Add(new Token { Type = TokenType.Double, Lexeme = str + "d", Data = Util.Double2Int(dbl).Item1, ExtraData = Util.Double2Int(dbl).Item2, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                                 continue;
                             } else {
                                 throw new Exception("Illegal quantity");
@@ -254,22 +254,22 @@ namespace LiquidCompiler.Echoes
                         // value, so no precision is lost. For example, 0.5 becomes Float, while
                         // 0.1 becomes Double because 0.1f differs from 0.1.
                         if (f != d) {
-                            tokens.Add(new Token { Type = TokenType.Double, Lexeme = str, Data = Util.Double2Int(d).Item1, ExtraData = Util.Double2Int(d).Item2, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                            tokens.Add(new Token { Type = TokenType.Double, Lexeme = str, Data = Util.Double2Int(d).Item1, ExtraData = Util.Double2Int(d).Item2, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                         } else {
-                            tokens.Add(new Token { Type = TokenType.Float, Lexeme = str, Data = Util.Float2Int(f), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                            tokens.Add(new Token { Type = TokenType.Float, Lexeme = str, Data = Util.Float2Int(f), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                         }
                     } else {
                         // Integers take the smallest type that holds them: 200 becomes Byte, 300
                         // Short, 70000 Int, and 5000000000 Long. A leading '-' is lexed as an
                         // operator, so the text parsed here is never negative.
                         if (byte.TryParse(str, out byte b)) {
-                            tokens.Add(new Token { Type = TokenType.Byte, Lexeme = str, Data = b, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                            tokens.Add(new Token { Type = TokenType.Byte, Lexeme = str, Data = b, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                         } else if (short.TryParse(str, out short h)) {
-                            tokens.Add(new Token { Type = TokenType.Short, Lexeme = str, Data = h, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                            tokens.Add(new Token { Type = TokenType.Short, Lexeme = str, Data = h, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                         } else if (int.TryParse(str, out int i)) {
-                            tokens.Add(new Token { Type = TokenType.Int, Lexeme = str, Data = i, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                            tokens.Add(new Token { Type = TokenType.Int, Lexeme = str, Data = i, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                         } else if (long.TryParse(str, out long l)) {
-                            tokens.Add(new Token { Type = TokenType.Long, Lexeme = str, Data = Util.Long2Int(l).Item1, ExtraData = Util.Long2Int(l).Item2, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                            tokens.Add(new Token { Type = TokenType.Long, Lexeme = str, Data = Util.Long2Int(l).Item1, ExtraData = Util.Long2Int(l).Item2, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                         } else {
                             throw new Exception("Illegal quantity");
                         }
@@ -281,9 +281,9 @@ namespace LiquidCompiler.Echoes
 
                 // alpha or underscore
                 else if (isAlpha(c) || (c == '_')) {
-                    int k;
+                    int keywordIndex;
 
-                    bol = p - 1;
+                    start = p - 1;
 
                     // here we assign only alphanumeric chars to lexeme
                     while (isAlpha(c) || isNumeric(c) || (c == '_')) {
@@ -291,23 +291,23 @@ namespace LiquidCompiler.Echoes
                         len--;
                     }
 
-                    eol = p - 1;
-                    str = line.Data.Substring(bol, eol - bol);
+                    end = p - 1;
+                    str = line.Data.Substring(start, end - start);
 
                     // it's keyword
-                    if ((k = Array.IndexOf(keywords, str)) != -1) {
+                    if ((keywordIndex = Array.IndexOf(keywords, str)) != -1) {
                         // "is" and "isnot" are keywords in the table but are emitted as operators
                         // so expressions can use them.
                         if (str == "is" || str == "isnot") {
-                            tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = ((str == "is") ? (int)Operator.Is : (int)Operator.IsNot), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                            tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = ((str == "is") ? (int)Operator.Is : (int)Operator.IsNot), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                         } else {
-                            tokens.Add(new Token { Type = TokenType.Keyword, Lexeme = str, Data = k, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                            tokens.Add(new Token { Type = TokenType.Keyword, Lexeme = str, Data = keywordIndex, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                         }
                     }
 
                     // it's identifier
                     else {
-                        tokens.Add(new Token { Type = TokenType.Identifier, Lexeme = str, Data = 0, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                        tokens.Add(new Token { Type = TokenType.Identifier, Lexeme = str, Data = 0, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                     }
                     // Step back over the character that ended the identifier so it gets lexed
                     // next.
@@ -316,7 +316,7 @@ namespace LiquidCompiler.Echoes
 
                 // string
                 else if (c == '"') {
-                    bol = p - 1;
+                    start = p - 1;
 
                     c = line.Data[p++];
                     len--;
@@ -329,20 +329,20 @@ namespace LiquidCompiler.Echoes
                         len--;
                     }
 
-                    eol = p - 1;
-                    str = line.Data.Substring(bol + 1, eol - bol - 1);
+                    end = p - 1;
+                    str = line.Data.Substring(start + 1, end - start - 1);
 
                     if (c == '"') {
-                        tokens.Add(new Token { Type = TokenType.String, Lexeme = str, Data = UniqueString(str), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                        tokens.Add(new Token { Type = TokenType.String, Lexeme = str, Data = UniqueString(str), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                     } else {
-                        tokens.Add(new Token { Type = TokenType.Invalid, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                        tokens.Add(new Token { Type = TokenType.Invalid, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                         throw new Exception("Syntax error");
                     }
                 }
 
                 // character
                 else if (c == '\'') {
-                    bol = p - 1;
+                    start = p - 1;
 
                     bool hasData = true;
 
@@ -389,7 +389,7 @@ namespace LiquidCompiler.Echoes
                     if (hasData) {
                         // A character literal becomes a Byte token. Because c is an int, the
                         // Lexeme is its numeric code, so 'A' gives "65".
-                        tokens.Add(new Token { Type = TokenType.Byte, Lexeme = c.ToString(), Data = c, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                        tokens.Add(new Token { Type = TokenType.Byte, Lexeme = c.ToString(), Data = c, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                     } else {
                         throw new Exception("Syntax error");
                     }
@@ -405,7 +405,7 @@ namespace LiquidCompiler.Echoes
 
                 // color
                 else if (c == '#') {
-                    bol = p - 1;
+                    start = p - 1;
 
                     p++;
                     len--;
@@ -418,8 +418,8 @@ namespace LiquidCompiler.Echoes
                         len--;
                     }
 
-                    eol = p - 1;
-                    str = line.Data.Substring(bol, eol - bol);
+                    end = p - 1;
+                    str = line.Data.Substring(start, end - start);
 
                     // Colours are stored with alpha in the high byte, followed by blue, green and
                     // red. Six digits get an opaque alpha: "#112233" becomes "FF332211". Eight
@@ -436,7 +436,7 @@ namespace LiquidCompiler.Echoes
 
                     if (int.TryParse(hexStr, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out int hex)) {
                         str = "#" + hexStr;
-                        tokens.Add(new Token { Type = TokenType.Color, Lexeme = str, Data = hex, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                        tokens.Add(new Token { Type = TokenType.Color, Lexeme = str, Data = hex, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                         // Step back over the character that ended the hex digits.
                         p--; len++;
                     } else {
@@ -446,7 +446,7 @@ namespace LiquidCompiler.Echoes
 
                 // delimiter
                 else if (isDelimiter(c)) {
-                    bol = p - 1;
+                    start = p - 1;
 
                     switch (c) {
                     case '.':
@@ -460,7 +460,7 @@ namespace LiquidCompiler.Echoes
                                 len -= 2;
 
                                 str = "...";
-                                tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = (int)Operator.ClosedRange, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                                tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = (int)Operator.ClosedRange, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                                 continue;
                             }
                             else if (line.Data[p + 1] == '<')
@@ -469,7 +469,7 @@ namespace LiquidCompiler.Echoes
                                 len -= 2;
 
                                 str = "..<";
-                                tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = (int)Operator.HalfOpenRange, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                                tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = (int)Operator.HalfOpenRange, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                                 continue;
                             }
                             else
@@ -534,16 +534,16 @@ namespace LiquidCompiler.Echoes
                     }
 
                     if (delimiterResult != Delimiter.None) {
-                        tokens.Add(new Token { Type = TokenType.Delimiter, Lexeme = str, Data = (int)delimiterResult, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                        tokens.Add(new Token { Type = TokenType.Delimiter, Lexeme = str, Data = (int)delimiterResult, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                     } else {
-                        tokens.Add(new Token { Type = TokenType.Invalid, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                        tokens.Add(new Token { Type = TokenType.Invalid, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                         throw new Exception("Syntax error");
                     }
                 }
 
                 // operator
                 else if (isOperator(c)) {
-                    bol = p - 1;
+                    start = p - 1;
 
                     // Operators use longest match: each case looks ahead so "**=" and "<<=" win
                     // over their shorter prefixes. Consumed lookahead characters must also be
@@ -646,9 +646,9 @@ namespace LiquidCompiler.Echoes
                     }
 
                     if (operatorResult != Operator.None) {
-                        tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = (int)operatorResult, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                        tokens.Add(new Token { Type = TokenType.Operator, Lexeme = str, Data = (int)operatorResult, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                     } else {
-                        tokens.Add(new Token { Type = TokenType.Invalid, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                        tokens.Add(new Token { Type = TokenType.Invalid, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                         throw new Exception("Syntax error");
                     }
                 }
@@ -664,8 +664,8 @@ namespace LiquidCompiler.Echoes
 
                 // invalid token
                 else {
-                    bol = p - 1;
-                    tokens.Add(new Token { Type = TokenType.Invalid, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = bol });
+                    start = p - 1;
+                    tokens.Add(new Token { Type = TokenType.Invalid, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                     throw new Exception("Syntax error");
                 }
             }
@@ -679,7 +679,7 @@ namespace LiquidCompiler.Echoes
             StringBuilder sb = new StringBuilder();
 
             string str = "";
-            int n = 0;
+            int tokenNumber = 0;
 
             foreach (Token token in tokens) {
                 switch (token.Type) {
@@ -731,8 +731,8 @@ namespace LiquidCompiler.Echoes
                 default:
                     str = "Token -> UNKNOWN     Lexeme -> " + token.Lexeme; break;
                 }
-                sb.AppendLine($"# {n,5}:F {token.FileNumber,2}:L {token.LineNumber,4}:P {token.LinePosition,3}:{str}");
-                n++;
+                sb.AppendLine($"# {tokenNumber,5}:F {token.FileNumber,2}:L {token.LineNumber,4}:P {token.LinePosition,3}:{str}");
+                tokenNumber++;
             }
 
             sb.AppendLine();
