@@ -166,15 +166,15 @@ namespace LiquidCompiler.Echoes
             int iEnd = 0;
 
             string sourceCodeLine = "";
-            int index = 0;
+            int lineNumber = 0;
 
-            // Each iteration consumes one NUL-terminated line; index counts all physical lines,
-            // including empty and include lines, so LineNumber matches the file.
+            // Each iteration consumes one NUL-terminated line; lineNumber counts all physical
+            // lines, including empty and include lines, so LineNumber matches the file.
             do
             {
 
 
-                index++;
+                lineNumber++;
 
                 iStart = cursor;
 
@@ -214,43 +214,43 @@ namespace LiquidCompiler.Echoes
 
                 //Does the line start with include..
                 sourceCodeLine = sourceCodeLine.TrimEnd(new char[] { });
-                string tmp = sourceCodeLine.TrimStart(new char[] { });
+                string trimmed = sourceCodeLine.TrimStart(new char[] { });
 
                 // The keyword check needs a trailing space, e.g. "include \"a.lib\";" matches but
                 // "include\t..." does not.
-                if (tmp.Length >= 8 && tmp.Substring(0, 8).ToLower() == "include ")
+                if (trimmed.Length >= 8 && trimmed.Substring(0, 8).ToLower() == "include ")
                 {
-                    tmp = tmp.Substring(8).TrimStart(new char[] { });
+                    trimmed = trimmed.Substring(8).TrimStart(new char[] { });
                     bool once = false;
 
-                    if (tmp.Length >= 5 && tmp.Substring(0, 5).ToLower() == "once ")
+                    if (trimmed.Length >= 5 && trimmed.Substring(0, 5).ToLower() == "once ")
                     {
-                        tmp = tmp.Substring(5).TrimStart(new char[] { });
+                        trimmed = trimmed.Substring(5).TrimStart(new char[] { });
                         once = true;
                     }
 
                     // The directive must end with ';' and then be a quoted name, e.g. include once
                     // "x.lq"; gives x.lq with once set; a lone ';' or a missing quote throws.
-                    if (tmp[tmp.Length - 1] == ';')
-                        tmp = tmp.Substring(0, tmp.Length - 1); // Right(tmp,1)==";" removes ';'                        
+                    if (trimmed[trimmed.Length - 1] == ';')
+                        trimmed = trimmed.Substring(0, trimmed.Length - 1); // Right(trimmed,1)==";" removes ';'                        
                     else
                         throw new System.Exception(";" + " expected");
 
-                    if (tmp[0] == '"' && tmp[tmp.Length - 1] == '"')
-                        tmp = tmp.Substring(1, tmp.Length - 2); // Right(Left(tmp,Len(tmp)-1),Len(tmp)-2) removes '"'
+                    if (trimmed[0] == '"' && trimmed[trimmed.Length - 1] == '"')
+                        trimmed = trimmed.Substring(1, trimmed.Length - 2); // Right(Left(trimmed,Len(trimmed)-1),Len(trimmed)-2) removes '"'
                     else
                         throw new System.Exception("Invalid FileName");
 
                     // Include lines are not added to Lines; the included file's lines are inserted
                     // here, in place of the directive.
-                    includeFile(tmp, once);
+                    includeFile(trimmed, once);
                     continue;
                 } //includes
 
                 // Lines with only whitespace are dropped; stored Data keeps a trailing NUL
                 // terminator.
-                if (tmp != "") //ignore empty lines
-                    lines.Add(new LiquidCompiler.Echoes.Line() { Data = sourceCodeLine + (char)0, FileNumber = fileNumber, LineNumber = index });
+                if (trimmed != "") //ignore empty lines
+                    lines.Add(new LiquidCompiler.Echoes.Line() { Data = sourceCodeLine + (char)0, FileNumber = fileNumber, LineNumber = lineNumber });
             } while (left != 0);
         }
 
