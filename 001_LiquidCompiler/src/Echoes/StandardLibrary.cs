@@ -174,7 +174,7 @@ namespace LiquidCompiler.Echoes
         {
             // Classes are read in two passes over the same lines: the first registers names so
             // that the second can resolve bases.
-            int lineCounter1 = lineCounter;
+            int firstClassLine = lineCounter;
 
             while (true) //This first loop builds the Class Name Table
             {
@@ -223,7 +223,7 @@ namespace LiquidCompiler.Echoes
                 symbolTable.AddClass(0, className, baseClass, false, false, 0);
             }
 
-            lineCounter = lineCounter1;
+            lineCounter = firstClassLine;
 
             while (true) //This second loop loads class extends and class methods
             {
@@ -263,9 +263,9 @@ namespace LiquidCompiler.Echoes
 
                 // Each class line is followed by its method lines up to a blank line, read by
                 // loadMethods.
-                var liquidclass = symbolTable.FindClass(className);
+                var liquidClass = symbolTable.FindClass(className);
 
-                symbolTable.Extends(liquidclass, baseClass);
+                symbolTable.Extends(liquidClass, baseClass);
                 loadMethods(className);
             }
         }
@@ -301,7 +301,7 @@ namespace LiquidCompiler.Echoes
                 // Math|double:Sqrt(double).
                 var tag = classTag + '|' + line;
                 var returnClass = LiquidClass.None;
-                var extend = LiquidClass.None;
+                var returnSubclass = LiquidClass.None;
                 var del = line.IndexOf(':');
                 if (del == -1)
                     throw new CompilerException(": expected");
@@ -311,7 +311,7 @@ namespace LiquidCompiler.Echoes
                     line = line.Substring(1);
                 else
                 {
-                    symbolTable.FindClass(line.Substring(0,del), out returnClass, out extend);
+                    symbolTable.FindClass(line.Substring(0,del), out returnClass, out returnSubclass);
                     if (returnClass == LiquidClass.None)
                         throw new CompilerException("Return class not found");
 
@@ -336,10 +336,10 @@ namespace LiquidCompiler.Echoes
                  
                 switch (stdLibType)
                 {
-                    case StdLibType.Function: symbolTable.AddFunction(AccessModifier.Public, classTag, lineName, lineParams, new LiquidType(returnClass, extend), tag); break;
-                    case StdLibType.Method: symbolTable.AddMethod(AccessModifier.Public, false, false, classTag, lineName, lineParams, new LiquidType(returnClass, extend), tag); break;
-                    case StdLibType.PrivateMethod: symbolTable.AddMethod(AccessModifier.Private, false, false, classTag, lineName, lineParams, new LiquidType(returnClass, extend), tag); break;
-                    case StdLibType.VirtualMethod: symbolTable.AddMethod(AccessModifier.Public, false, true, classTag, lineName, lineParams, new LiquidType(returnClass, extend), tag); break;
+                    case StdLibType.Function: symbolTable.AddFunction(AccessModifier.Public, classTag, lineName, lineParams, new LiquidType(returnClass, returnSubclass), tag); break;
+                    case StdLibType.Method: symbolTable.AddMethod(AccessModifier.Public, false, false, classTag, lineName, lineParams, new LiquidType(returnClass, returnSubclass), tag); break;
+                    case StdLibType.PrivateMethod: symbolTable.AddMethod(AccessModifier.Private, false, false, classTag, lineName, lineParams, new LiquidType(returnClass, returnSubclass), tag); break;
+                    case StdLibType.VirtualMethod: symbolTable.AddMethod(AccessModifier.Public, false, true, classTag, lineName, lineParams, new LiquidType(returnClass, returnSubclass), tag); break;
                 }
             }
         }
@@ -371,7 +371,7 @@ namespace LiquidCompiler.Echoes
                 line = line.Substring(del + 1);
 
                 var returnClass = LiquidClass.None;
-                var extend = LiquidClass.None;
+                var returnSubclass = LiquidClass.None;
                 
                 del = line.IndexOf(':');
                 if (del == -1)
@@ -381,7 +381,7 @@ namespace LiquidCompiler.Echoes
                     line = line.Substring(1);
                 else
                 {
-                    symbolTable.FindClass(line.Substring(0, del), out returnClass, out extend);
+                    symbolTable.FindClass(line.Substring(0, del), out returnClass, out returnSubclass);
                     if(returnClass == LiquidClass.None)
                         throw new CompilerException("Return class not found");
 
@@ -402,7 +402,7 @@ namespace LiquidCompiler.Echoes
                 
                 var lineName = line;
                 
-                symbolTable.AddFunction(AccessModifier.Public, classTag, lineName, lineParams, new LiquidType(returnClass, extend), fullTag);
+                symbolTable.AddFunction(AccessModifier.Public, classTag, lineName, lineParams, new LiquidType(returnClass, returnSubclass), fullTag);
             }
         }
         
