@@ -341,7 +341,7 @@ namespace LiquidCompiler {
                 yield break;
             }
 
-            char a = '\0';
+            char next = '\0';
             char c;
 
             int lineNumber   = startLineNumber;
@@ -362,12 +362,12 @@ namespace LiquidCompiler {
                 }
 
                 if(i + 1 < line.Length) {
-                    a = line[i + 1];
+                    next = line[i + 1];
                 } else {
-                    a = '\0';
+                    next = '\0';
                 }
 
-                if((c == '/' && a == '*') || (c == '*' && a == '/')) {
+                if((c == '/' && next == '*') || (c == '*' && next == '/')) {
                     inComment = !inComment;
                     i++;
                     continue;

@@ -10,9 +10,9 @@ namespace LiquidCompiler
             long linesCount = 0;
             // Reads the file in 1 MB chunks, so large files are never loaded whole.
             byte[] buf = new byte[1024 * 1024];
-            // NEW_LINE stays 0 until the first CR or LF is seen, and from then on holds that byte
-            // as the file's line terminator.
-            int NEW_LINE = 0; // 10 = 0x0A; 13 = 0x0D
+            // lineTerminator stays 0 until the first CR or LF is seen, and from then on holds that
+            // byte as the file's line terminator.
+            int lineTerminator = 0; // 10 = 0x0A; 13 = 0x0D
             int data = 0;
 
             using (BinaryReader reader = new BinaryReader(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
@@ -26,16 +26,16 @@ namespace LiquidCompiler
 
                         // After the terminator is fixed, only that byte counts, so a CRLF file
                         // counted on CR does not count LF again.
-                        if (NEW_LINE != 0) //previous character was new line
+                        if (lineTerminator != 0) //previous character was new line
                         {
-                            if (data == NEW_LINE)
+                            if (data == lineTerminator)
                             {
                                 linesCount++;
                             }
                         }
                         else if (data == 0x0A || data == 0x0D)
                         {
-                            NEW_LINE = data;
+                            lineTerminator = data;
                             linesCount++;
                         }
                     }

@@ -142,10 +142,10 @@ namespace LiquidCompiler {
             string s = "";
 
             var keywords = getEnumValues<Keyword>();
-            foreach(var k in keywords) {
+            foreach(var keyword in keywords) {
                 // Names are lowercased and joined with '|', e.g. members Foo and Bar give
                 // "foo|bar".
-                s += k.ToString().ToLower() + "|";
+                s += keyword.ToString().ToLower() + "|";
             }
 
             s = s.TrimEnd('|');
@@ -158,8 +158,8 @@ namespace LiquidCompiler {
             // Values not above zero are left out, and Last (an alias of the last class) once more;
             // names keep their case.
             var liquidClasses = getEnumValues<LiquidClass>().Where(x => x > 0).Distinct();
-            foreach(var l in liquidClasses) {
-                s += l + "|";
+            foreach(var liquidClass in liquidClasses) {
+                s += liquidClass + "|";
             }
 
             s = s.TrimEnd('|');

@@ -334,11 +334,11 @@ namespace LiquidCompiler {
             sql = sql.TrimEnd(',');
             sql += ")";
 
-            int n = ExecuteNonQuery(sql);
+            int rowsAffected = ExecuteNonQuery(sql);
 
             // Inverted like executeReader: false when at least one row was inserted, true
             // otherwise.
-            if(n > 0) {
+            if(rowsAffected > 0) {
                 return false; // success!
             } else {
                 return true; // failed
@@ -422,9 +422,9 @@ namespace LiquidCompiler {
             int    n   = 0;
             string sql = "";
 
-            foreach (string s1 in script) {
-                sql += s1.Trim() + "\n";
-                if(s1.EndsWith(";")) {
+            foreach (string line in script) {
+                sql += line.Trim() + "\n";
+                if(line.EndsWith(";")) {
                     n = ExecuteNonQuery(sql);
                     if(n == -1) {
                         return true; // error

@@ -28,11 +28,11 @@ namespace LiquidCompiler
         {
             // The prefix is the character count. It equals the ASCII byte count because each
             // character encodes to one byte.
-            int convertLength = data.Length;
-            writer.Write(convertLength);
+            int length = data.Length;
+            writer.Write(length);
 
-            byte[] convert = Encoding.ASCII.GetBytes(data);
-            writer.Write(convert);
+            byte[] bytes = Encoding.ASCII.GetBytes(data);
+            writer.Write(bytes);
         }
 
         public static void Write(BinaryWriter writer, bool[] data)

@@ -36,11 +36,11 @@ namespace LiquidCompiler.Echoes
 
         public CodeBucket Copy()
         {
-            CodeBucket c = new CodeBucket(lexer);
+            CodeBucket copy = new CodeBucket(lexer);
             // The copy gets its own list, so later changes to either bucket do not show up in the
             // other.
-            c.bucket = new List<int>(bucket);
-            return c;
+            copy.bucket = new List<int>(bucket);
+            return copy;
         }
 
         public void Set(CodeBucket codeBucket)
@@ -71,7 +71,7 @@ namespace LiquidCompiler.Echoes
         public void Emit(pCode opcode, params int?[] operands)
         {
             bucket.Add((int) opcode);
-            foreach (int? i in operands) bucket.Add(i.Value);
+            foreach (int? operand in operands) bucket.Add(operand.Value);
         }
 
         public void Insert(pCode opcode, int pos = 0)

@@ -122,14 +122,14 @@ namespace LiquidCompiler.Echoes
         /// a link, otherwise this throws "Unresolved link".
         /// </summary>
         public void Linker() {
-            int a;
+            int address;
             CodeBucket code = compiler.CodeBuckets.Code;
             Link link;
-            int jump;
+            int jumpIndex;
             int opcode;
 
-            for (a = 0; a < code.Count; ) {
-                opcode = code[a];
+            for (address = 0; address < code.Count; ) {
+                opcode = code[address];
                 switch ((pCode)opcode) {
                 case pCode.Jump:
                 case pCode.JumpFalse:
@@ -137,32 +137,32 @@ namespace LiquidCompiler.Echoes
                 case pCode.Gosub:
                 // These opcodes take one operand word after the opcode.
                 case pCode.Call:
-                    jump = code[a + 1];
-                    link = links.FirstOrDefault(x => x.Tag == jumps[jump].Tag);
+                    jumpIndex = code[address + 1];
+                    link = links.FirstOrDefault(x => x.Tag == jumps[jumpIndex].Tag);
                     if (link == null) {
                         throw new Exception("Unresolved link");
                     }
                     // The offset counts from the word after the operand. Example: a Jump at 10
-                    // whose link is at 30 advances a to 12 and stores 18.
-                    code[a + 1] = link.Address - (a += 2);
+                    // whose link is at 30 advances address to 12 and stores 18.
+                    code[address + 1] = link.Address - (address += 2);
                     break;
 
                 // CallClass has two operand words, and the jump index is in the second one, so the
-                // offset is measured from a + 3.
+                // offset is measured from address + 3.
                 case pCode.CallClass:
-                    jump = code[a + 2];
-                    link = links.FirstOrDefault(x => x.Tag == jumps[jump].Tag);
+                    jumpIndex = code[address + 2];
+                    link = links.FirstOrDefault(x => x.Tag == jumps[jumpIndex].Tag);
                     if (link == null) {
                         throw new Exception("Unresolved link");
                     }
-                    code[a + 2] = link.Address - (a += 3);
+                    code[address + 2] = link.Address - (address += 3);
                     break;
 
                 default:
                     // Other opcodes are skipped by their Microcode size. That size must count the
                     // operands, or the walk drifts into operand words and misreads them as
                     // opcodes.
-                    a += compiler.Microcode[opcode].Size;
+                    address += compiler.Microcode[opcode].Size;
                     break;
                 }
             }
