@@ -52,8 +52,7 @@ namespace LiquidCompiler {
                     string size      = sr.ReadLine();
                     string change    = sr.ReadLine();
 
-                    var instruction = new Instruction(text, operation, size, change);
-                    instructions[id++] = instruction;
+                    instructions[id++] = new Instruction(text, operation, size, change);
                 } // end while
             } // end using
         } // end load

@@ -28,11 +28,9 @@ namespace LiquidCompiler
         {
             // The prefix is the character count. It equals the ASCII byte count because each
             // character encodes to one byte.
-            int length = data.Length;
-            writer.Write(length);
+            writer.Write(data.Length);
 
-            byte[] bytes = Encoding.ASCII.GetBytes(data);
-            writer.Write(bytes);
+            writer.Write(Encoding.ASCII.GetBytes(data));
         }
 
         public static void Write(BinaryWriter writer, bool[] data)
