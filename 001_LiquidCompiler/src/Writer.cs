@@ -28,11 +28,9 @@ namespace LiquidCompiler
         {
             // The prefix is the character count. It equals the ASCII byte count because each
             // character encodes to one byte.
-            int convertLength = data.Length;
-            writer.Write(convertLength);
+            writer.Write(data.Length);
 
-            byte[] convert = Encoding.ASCII.GetBytes(data);
-            writer.Write(convert);
+            writer.Write(Encoding.ASCII.GetBytes(data));
         }
 
         public static void Write(BinaryWriter writer, bool[] data)

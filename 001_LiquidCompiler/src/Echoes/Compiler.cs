@@ -65,7 +65,7 @@ namespace LiquidCompiler.Echoes
         /// </summary>
         public CompilerResults Compile(string path, bool debugMode)
         {
-            DateTime dateTime = DateTime.Now;
+            DateTime startTime = DateTime.Now;
 
             CompilerResults results = new CompilerResults();
             string inputPath = Path.GetDirectoryName(path);
@@ -267,7 +267,7 @@ namespace LiquidCompiler.Echoes
 
                 writeToDisk(outputPath, outputFile);
 
-                TimeSpan ts = DateTime.Now - dateTime;
+                TimeSpan elapsed = DateTime.Now - startTime;
 
                 results.Success = true;
                 results.InputPath = inputPath;
@@ -279,7 +279,7 @@ namespace LiquidCompiler.Echoes
                 results.CodeSpaceInBytes = CodeBuckets.Code.Count * 4;
                 results.DataSpaceInBytes = ProcessMemoryRequired * 4;
                 // For example, "00:00:01.2345678" becomes "00:00:01.23".
-                results.ElapsedTime = ts.ToString(@"hh\:mm\:ss\.ff");
+                results.ElapsedTime = elapsed.ToString(@"hh\:mm\:ss\.ff");
             }
             catch (CompilerException ex)
             {
@@ -332,76 +332,76 @@ namespace LiquidCompiler.Echoes
             if (File.Exists(Program.LiquidTempPath + "temp.ldx")) // Default Header
                 File.Delete(Program.LiquidTempPath + "temp.ldx");
 
-            using (BinaryWriter binayWriter = new BinaryWriter(File.Create(Program.LiquidTempPath + "temp.ldx")))
+            using (BinaryWriter binaryWriter = new BinaryWriter(File.Create(Program.LiquidTempPath + "temp.ldx")))
             {
                 string id = "LDXv3.00";
-                int headeraddress = 32;
+                int headerAddress = 32;
 
-                Writer.Write(binayWriter, id);
-                Writer.Write(binayWriter, headeraddress);
+                Writer.Write(binaryWriter, id);
+                Writer.Write(binaryWriter, headerAddress);
 
                 switch (ProcessClass)
                 {
                     case LiquidClass.Library:
-                        Writer.Write(binayWriter, 1);
+                        Writer.Write(binaryWriter, (int)ProcessType.Library);
                         break;
 
                     case LiquidClass.Process:
-                        Writer.Write(binayWriter, 2);
+                        Writer.Write(binaryWriter, (int)ProcessType.Process);
                         break;
 
                     case LiquidClass.Widget:
-                        Writer.Write(binayWriter, 3);
+                        Writer.Write(binaryWriter, (int)ProcessType.Widget);
                         break;
 
                     case LiquidClass.App:
-                        Writer.Write(binayWriter, 4);
+                        Writer.Write(binaryWriter, (int)ProcessType.App);
                         break;
 
                     case LiquidClass.RetroApp:
-                        Writer.Write(binayWriter, 5);
+                        Writer.Write(binaryWriter, (int)ProcessType.RetroApp);
                         break;
 
                     case LiquidClass.Applet:
-                        Writer.Write(binayWriter, 6);
+                        Writer.Write(binaryWriter, (int)ProcessType.Applet);
                         break;
 
                     case LiquidClass.RetroApplet:
-                        Writer.Write(binayWriter, 7);
+                        Writer.Write(binaryWriter, (int)ProcessType.RetroApplet);
                         break;
 
                     case LiquidClass.GLApp:
-                        Writer.Write(binayWriter, 8);
+                        Writer.Write(binaryWriter, (int)ProcessType.GLApp);
                         break;
 
                     case LiquidClass.Console:
-                        Writer.Write(binayWriter, 9);
+                        Writer.Write(binaryWriter, (int)ProcessType.Console);
                         break;
 
                     default:
                         throw new NotImplementedException();
                 }
 
-                Writer.Write(binayWriter, ProcessTag);
-                Writer.Write(binayWriter, DebugMode == true ? 1 : 0);
+                Writer.Write(binaryWriter, ProcessTag);
+                Writer.Write(binaryWriter, DebugMode == true ? 1 : 0);
 
                 Dictionary<string, string> properties = ProcessProperties;
-                Writer.Write(binayWriter, properties.Count);
+                Writer.Write(binaryWriter, properties.Count);
                 foreach (KeyValuePair<string, string> pair in properties)
                 {
-                    Writer.Write(binayWriter, pair.Key);
-                    Writer.Write(binayWriter, pair.Value);
+                    Writer.Write(binaryWriter, pair.Key);
+                    Writer.Write(binaryWriter, pair.Value);
                 }
 
                 string[] fileTable = Loader.FileTable.ToArray();
-                Writer.Write(binayWriter, fileTable);
+                Writer.Write(binaryWriter, fileTable);
 
                 string[] stringList = Lexer.StringList.ToArray();
-                Writer.Write(binayWriter, stringList);
+                Writer.Write(binaryWriter, stringList);
 
                 // Alias Table
                 AliasTable aliasTable = AliasTable;
-                Writer.Write(binayWriter, aliasTable.Count);
+                Writer.Write(binaryWriter, aliasTable.Count);
 
                 for (int i = 0; i < aliasTable.Count; i++)
                 {
@@ -410,8 +410,8 @@ namespace LiquidCompiler.Echoes
                     LiquidClass baseClass = (LiquidClass)aliasTable[i].ExtraData;
                     LiquidClass parentClass = LiquidClass.None;
 
-                    Writer.Write(binayWriter, type);
-                    Writer.Write(binayWriter, key);
+                    Writer.Write(binaryWriter, type);
+                    Writer.Write(binaryWriter, key);
 
                     // Alias types: 1 is a class with its parent tag, 2 is a native class with its
                     // size and object fields, 4 is a method, 5 is a function. Any other type
@@ -422,18 +422,18 @@ namespace LiquidCompiler.Echoes
                             parentClass = SymbolTable.GetClass(baseClass).BaseLiquidClass;
 
                             if (parentClass == LiquidClass.None)
-                                Writer.Write(binayWriter, "");
+                                Writer.Write(binaryWriter, "");
                             else
-                                Writer.Write(binayWriter, SymbolTable.GetClassTag(parentClass));
+                                Writer.Write(binaryWriter, SymbolTable.GetClassTag(parentClass));
                             break;
 
                         case 2: // Native LiquidClass
                             parentClass = SymbolTable.GetClass(baseClass).BaseLiquidClass;
                             if (parentClass == LiquidClass.None)
-                                Writer.Write(binayWriter, "");
+                                Writer.Write(binaryWriter, "");
                             else
-                                Writer.Write(binayWriter, SymbolTable.GetClassTag(parentClass));
-                            Writer.Write(binayWriter, SymbolTable.GetClass(baseClass).MemoryRequired);
+                                Writer.Write(binaryWriter, SymbolTable.GetClassTag(parentClass));
+                            Writer.Write(binaryWriter, SymbolTable.GetClass(baseClass).MemoryRequired);
 
                             fields.Clear();
                             foreach (Field candidate in allFields)
@@ -442,19 +442,19 @@ namespace LiquidCompiler.Echoes
                                     fields.Add(candidate);
                             }
 
-                            Writer.Write(binayWriter, fields.Count);
+                            Writer.Write(binaryWriter, fields.Count);
                             foreach (Field field in fields)
                             {
-                                Writer.Write(binayWriter, field.Tag);
+                                Writer.Write(binaryWriter, field.Tag);
                                 // Each field is written with a flag telling whether its type is a
                                 // class, that is, whether the value is an object reference.
-                                Writer.Write(binayWriter, field.LiquidType.Class > 0);
+                                Writer.Write(binaryWriter, field.LiquidType.Class > 0);
                             }
                             break;
 
                         case 4: // Method
                             // Keys have the shape "Class|ret:Name(params)". For example,
-                            // "Vec|int:Len()" gives class Vec, name Len and tag "()".
+                            // "Vec|int:Len()" gives class Vec, name Len and parameters "()".
                             int index = key.IndexOf('|');
 
                             string className = key.Substring(0, index);
@@ -466,10 +466,10 @@ namespace LiquidCompiler.Echoes
                             index = methodName.IndexOf(':');
                             methodName = methodName.Substring(index + 1);
                             index = methodName.IndexOf('(');
-                            string tag = methodName.Substring(index, methodName.Length - index);
+                            string methodParameters = methodName.Substring(index, methodName.Length - index);
                             methodName = methodName.Substring(0, index);
 
-                            Method method = SymbolTable.GetMethod(className, methodName, tag);
+                            Method method = SymbolTable.GetMethod(className, methodName, methodParameters);
                             if (method == null)
                                 throw new Exception("Method not found: " + key);
 
@@ -477,12 +477,12 @@ namespace LiquidCompiler.Echoes
                             // is written as 2 followed by its code address.
                             if (method.Stub != "")
                             {
-                                Writer.Write(binayWriter, 1);
+                                Writer.Write(binaryWriter, 1);
                             }
                             else
                             {
-                                Writer.Write(binayWriter, 2);
-                                Writer.Write(binayWriter, method.Target.Address);
+                                Writer.Write(binaryWriter, 2);
+                                Writer.Write(binaryWriter, method.Target.Address);
                             }
                             break;
 
@@ -498,12 +498,12 @@ namespace LiquidCompiler.Echoes
                             index = functionName.IndexOf(':');
                             functionName = functionName.Substring(index + 1);
                             index = functionName.IndexOf('(');
-                            string tag1 = functionName.Substring(index, functionName.Length - index);
+                            string functionParameters = functionName.Substring(index, functionName.Length - index);
                             functionName = functionName.Substring(0, index);
 
 
-                            Function function = SymbolTable.GetFunction(className, functionName, tag1);
-                            Writer.Write(binayWriter, function.Target.Address);
+                            Function function = SymbolTable.GetFunction(className, functionName, functionParameters);
+                            Writer.Write(binaryWriter, function.Target.Address);
                             break;
 
                         default:
@@ -512,19 +512,19 @@ namespace LiquidCompiler.Echoes
                 }
 
                 // Code Segments
-                Writer.Write(binayWriter, CodeSegments.Count);
+                Writer.Write(binaryWriter, CodeSegments.Count);
                 foreach (CodeSegment codeSegment in CodeSegments)
                 {
                     // File numbers start at 1 in tokens but the file table starts at 0.
-                    Writer.Write(binayWriter, codeSegment.FileNumber - 1);
-                    Writer.Write(binayWriter, codeSegment.LineNumber);
-                    Writer.Write(binayWriter, codeSegment.LinePosition);
-                    Writer.Write(binayWriter, codeSegment.StartPosition);
-                    Writer.Write(binayWriter, codeSegment.EndPosition);
-                    Writer.Write(binayWriter, codeSegment.SourceCode);
+                    Writer.Write(binaryWriter, codeSegment.FileNumber - 1);
+                    Writer.Write(binaryWriter, codeSegment.LineNumber);
+                    Writer.Write(binaryWriter, codeSegment.LinePosition);
+                    Writer.Write(binaryWriter, codeSegment.StartPosition);
+                    Writer.Write(binaryWriter, codeSegment.EndPosition);
+                    Writer.Write(binaryWriter, codeSegment.SourceCode);
                 }
 
-                Writer.Write(binayWriter, ProcessMemoryRequired);
+                Writer.Write(binaryWriter, ProcessMemoryRequired);
 
                 fields.Clear();
                 foreach (Field candidate in allFields)
@@ -533,17 +533,17 @@ namespace LiquidCompiler.Echoes
                         fields.Add(candidate);
                 }
 
-                Writer.Write(binayWriter, fields.Count);
+                Writer.Write(binaryWriter, fields.Count);
                 foreach (Field field in fields)
                 {
-                    Writer.Write(binayWriter, field.Tag);
-                    Writer.Write(binayWriter, field.LiquidType.Class > 0);
+                    Writer.Write(binaryWriter, field.Tag);
+                    Writer.Write(binaryWriter, field.LiquidType.Class > 0);
                 }
 
                 int[] code = CodeBuckets.Code.Bucket.ToArray();
-                Writer.Write(binayWriter, code);
+                Writer.Write(binaryWriter, code);
                 // A trailing 0 follows the code array.
-                Writer.Write(binayWriter, 0);
+                Writer.Write(binaryWriter, 0);
             }
 
             File.Copy(Program.LiquidTempPath + "temp.ldx", outputPath + "\\" + outputFile, true); // copy bin to path
@@ -579,12 +579,12 @@ namespace LiquidCompiler.Echoes
             {
                 // Folds a run of stack adjustments into one instruction carrying the sum of the
                 // operands. For example, operands 2, 1 and 3 become a single DecrSP 6.
-                if (codeBucket[cursor] == 3 && codeBucket[cursor + 2] == 3) // IncSP #, IncSP #
+                if (codeBucket[cursor] == (int)pCode.DecrSP && codeBucket[cursor + 2] == (int)pCode.DecrSP) // DecrSP #, DecrSP #
                 {
                     int sum = codeBucket[cursor + 1] + codeBucket[cursor + 3];
                     cursor += 4;
 
-                    while (codeBucket[cursor] == 3) // IncSP #
+                    while (codeBucket[cursor] == (int)pCode.DecrSP) // DecrSP #
                     {
                         sum += codeBucket[cursor + 1];
                         cursor += 2;
@@ -592,130 +592,130 @@ namespace LiquidCompiler.Echoes
 
                     result.Emit(pCode.DecrSP, sum);
                 }
-                else if (codeBucket[cursor] == 35 && codeBucket[cursor + 1] == 40) // LoadA1, StoreA1
+                else if (codeBucket[cursor] == (int)pCode.PushA0 && codeBucket[cursor + 1] == (int)pCode.PopA1) // PushA0, PopA1
                 {
                     result.Emit(pCode.MoveA1A0);
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 86 && codeBucket[cursor + 1] == 89) // LoadD1, StoreD1
+                else if (codeBucket[cursor] == (int)pCode.DPushD0Float && codeBucket[cursor + 1] == (int)pCode.DPopD1Float) // DPushD0Float, DPopD1Float
                 {
                     result.Emit(pCode.MoveD1D0);
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 186 && codeBucket[cursor + 1] == 189) // LoadC1, StoreC1
+                else if (codeBucket[cursor] == (int)pCode.QPushC0 && codeBucket[cursor + 1] == (int)pCode.QPopC1) // QPushC0, QPopC1
                 {
                     result.Emit(pCode.MoveC1C0);
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 234 && codeBucket[cursor + 1] == 237) // LoadD1, StoreD1
+                else if (codeBucket[cursor] == (int)pCode.DPushD0 && codeBucket[cursor + 1] == (int)pCode.DPopD1) // DPushD0, DPopD1
                 {
                     result.Emit(pCode.MoveD1D0);
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 35 && codeBucket[cursor + 1] == 26 &&
-                         codeBucket[cursor + 2] == 1 && codeBucket[cursor + 3] == 35 &&
-                         codeBucket[cursor + 4] == 40 && codeBucket[cursor + 5] == 39 &&
-                         codeBucket[cursor + 6] == 53) // ConstA0 1, AddA0, LoadA1, StoreA0)
+                else if (codeBucket[cursor] == (int)pCode.PushA0 && codeBucket[cursor + 1] == (int)pCode.ConstA0 &&
+                         codeBucket[cursor + 2] == 1 && codeBucket[cursor + 3] == (int)pCode.PushA0 &&
+                         codeBucket[cursor + 4] == (int)pCode.PopA1 && codeBucket[cursor + 5] == (int)pCode.PopA0 &&
+                         codeBucket[cursor + 6] == (int)pCode.Add) // PushA0, ConstA0 1, PushA0, PopA1, PopA0, Add
                 {
                     result.Emit(pCode.IncA0);
                     cursor += 7;
                 }
-                else if (codeBucket[cursor] == 35 && codeBucket[cursor + 1] == 26 &&
-                         codeBucket[cursor + 2] == 1 && codeBucket[cursor + 3] == 35 &&
-                         codeBucket[cursor + 4] == 40 && codeBucket[cursor + 5] == 39 &&
-                         codeBucket[cursor + 6] == 54) // ConstA0 1, SubA0, LoadA1, StoreA0
+                else if (codeBucket[cursor] == (int)pCode.PushA0 && codeBucket[cursor + 1] == (int)pCode.ConstA0 &&
+                         codeBucket[cursor + 2] == 1 && codeBucket[cursor + 3] == (int)pCode.PushA0 &&
+                         codeBucket[cursor + 4] == (int)pCode.PopA1 && codeBucket[cursor + 5] == (int)pCode.PopA0 &&
+                         codeBucket[cursor + 6] == (int)pCode.Sub) // PushA0, ConstA0 1, PushA0, PopA1, PopA0, Sub
                 {
                     result.Emit(pCode.DecA0);
                     cursor += 7;
                 }
-                else if (codeBucket[cursor] == 35 && codeBucket[cursor + 1] == 26 &&
-                         codeBucket[cursor + 3] == 35 && codeBucket[cursor + 4] == 40 &&
-                         codeBucket[cursor + 5] == 39 && codeBucket[cursor + 6] == 59) // ConstA0, ShlA0, LoadA1, StoreA0
+                else if (codeBucket[cursor] == (int)pCode.PushA0 && codeBucket[cursor + 1] == (int)pCode.ConstA0 &&
+                         codeBucket[cursor + 3] == (int)pCode.PushA0 && codeBucket[cursor + 4] == (int)pCode.PopA1 &&
+                         codeBucket[cursor + 5] == (int)pCode.PopA0 && codeBucket[cursor + 6] == (int)pCode.Shl) // PushA0, ConstA0 #, PushA0, PopA1, PopA0, Shl
                 {
                     result.Emit(pCode.ShlConst, codeBucket[cursor + 2]);
                     cursor += 7;
                 }
-                else if (codeBucket[cursor] == 35 && codeBucket[cursor + 1] == 26 &&
-                         codeBucket[cursor + 3] == 35 && codeBucket[cursor + 4] == 40 &&
-                         codeBucket[cursor + 5] == 39 && codeBucket[cursor + 6] == 60) // ConstA0, ShrA0, LoadA1, StoreA0
+                else if (codeBucket[cursor] == (int)pCode.PushA0 && codeBucket[cursor + 1] == (int)pCode.ConstA0 &&
+                         codeBucket[cursor + 3] == (int)pCode.PushA0 && codeBucket[cursor + 4] == (int)pCode.PopA1 &&
+                         codeBucket[cursor + 5] == (int)pCode.PopA0 && codeBucket[cursor + 6] == (int)pCode.Shr) // PushA0, ConstA0 #, PushA0, PopA1, PopA0, Shr
                 {
                     result.Emit(pCode.ShrConst, codeBucket[cursor + 2]);
                     cursor += 7;
                 }
-                else if (codeBucket[cursor] == 26 && // ConstA1
-                         codeBucket[cursor + 2] == 35 && codeBucket[cursor + 3] == 40) // StoreA1
+                else if (codeBucket[cursor] == (int)pCode.ConstA0 && // ConstA0 #
+                         codeBucket[cursor + 2] == (int)pCode.PushA0 && codeBucket[cursor + 3] == (int)pCode.PopA1) // PushA0, PopA1
                 {
                     result.Emit(pCode.ConstA1, codeBucket[cursor + 1]);
                     cursor += 4;
                 }
-                else if (codeBucket[cursor] == 76 && codeBucket[cursor + 2] == 86 && // ConstF
-                         codeBucket[cursor + 3] == 89) // StoreD1
+                else if (codeBucket[cursor] == (int)pCode.DConstD0Float && codeBucket[cursor + 2] == (int)pCode.DPushD0Float && // DConstD0Float #, DPushD0Float
+                         codeBucket[cursor + 3] == (int)pCode.DPopD1Float) // DPopD1Float
                 {
                     result.Emit(pCode.DConstD1Float, codeBucket[cursor + 1]);
                     cursor += 4;
                 }
-                else if (codeBucket[cursor] == 180 && // ConstQ
-                         codeBucket[cursor + 3] == 186 && codeBucket[cursor + 4] == 189) // StoreC1
+                else if (codeBucket[cursor] == (int)pCode.QConstC0 && // QConstC0 # #
+                         codeBucket[cursor + 3] == (int)pCode.QPushC0 && codeBucket[cursor + 4] == (int)pCode.QPopC1) // QPushC0, QPopC1
                 {
                     result.Emit(pCode.QConstC1, codeBucket[cursor + 1], codeBucket[cursor + 2]);
                     cursor += 5;
                 }
-                else if (codeBucket[cursor] == 228 && // ConstD
-                         codeBucket[cursor + 3] == 234 && codeBucket[cursor + 4] == 237) // StoreD1
+                else if (codeBucket[cursor] == (int)pCode.DConstD0 && // DConstD0 # #
+                         codeBucket[cursor + 3] == (int)pCode.DPushD0 && codeBucket[cursor + 4] == (int)pCode.DPopD1) // DPushD0, DPopD1
                 {
                     result.Emit(pCode.DConstD1, codeBucket[cursor + 1], codeBucket[cursor + 2]);
                     cursor += 5;
                 }
-                else if (codeBucket[cursor] == 28 && // LoadA
-                         codeBucket[cursor + 1] == 35 && codeBucket[cursor + 2] == 40) // StoreA1
+                else if (codeBucket[cursor] == (int)pCode.LoadA0 && // LoadA0
+                         codeBucket[cursor + 1] == (int)pCode.PushA0 && codeBucket[cursor + 2] == (int)pCode.PopA1) // PushA0, PopA1
                 {
                     result.Emit(pCode.LoadA1);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 78 && // LoadF
-                         codeBucket[cursor + 1] == 86 && codeBucket[cursor + 2] == 89) // LoadD1
+                else if (codeBucket[cursor] == (int)pCode.DLoadD0Float && // DLoadD0Float
+                         codeBucket[cursor + 1] == (int)pCode.DPushD0Float && codeBucket[cursor + 2] == (int)pCode.DPopD1Float) // DPushD0Float, DPopD1Float
                 {
                     result.Emit(pCode.DLoadD1Float);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 79 && // LoadI
-                         codeBucket[cursor + 1] == 86 && codeBucket[cursor + 2] == 89) // LoadD1
+                else if (codeBucket[cursor] == (int)pCode.DLoadD0Int && // DLoadD0Int
+                         codeBucket[cursor + 1] == (int)pCode.DPushD0Float && codeBucket[cursor + 2] == (int)pCode.DPopD1Float) // DPushD0Float, DPopD1Float
                 {
                     result.Emit(pCode.DLoadD1Int);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 231 && // LoadL
-                         codeBucket[cursor + 1] == 234 && codeBucket[cursor + 2] == 237) // LoadD1
+                else if (codeBucket[cursor] == (int)pCode.DLoadD0Int64 && // DLoadD0Int64
+                         codeBucket[cursor + 1] == (int)pCode.DPushD0 && codeBucket[cursor + 2] == (int)pCode.DPopD1) // DPushD0, DPopD1
                 {
                     result.Emit(pCode.DLoadD1Int64);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 182 && // LoadQ
-                         codeBucket[cursor + 1] == 186 && codeBucket[cursor + 2] == 189) // LoadC1
+                else if (codeBucket[cursor] == (int)pCode.QLoadC0 && // QLoadC0
+                         codeBucket[cursor + 1] == (int)pCode.QPushC0 && codeBucket[cursor + 2] == (int)pCode.QPopC1) // QPushC0, QPopC1
                 {
                     result.Emit(pCode.QLoadC1);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 183 && // LoadS
-                         codeBucket[cursor + 1] == 186 && codeBucket[cursor + 2] == 189) // LoadC1
+                else if (codeBucket[cursor] == (int)pCode.QLoadC0Int && // QLoadC0Int
+                         codeBucket[cursor + 1] == (int)pCode.QPushC0 && codeBucket[cursor + 2] == (int)pCode.QPopC1) // QPushC0, QPopC1
                 {
                     result.Emit(pCode.QLoadC1Int);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 230 && // LoadD
-                         codeBucket[cursor + 1] == 234 && codeBucket[cursor + 2] == 237) // LoadD1
+                else if (codeBucket[cursor] == (int)pCode.DLoadD0 && // DLoadD0
+                         codeBucket[cursor + 1] == (int)pCode.DPushD0 && codeBucket[cursor + 2] == (int)pCode.DPopD1) // DPushD0, DPopD1
                 {
                     result.Emit(pCode.DLoadD1);
                     cursor += 3;
                 }
-                else if (codeBucket[cursor] == 136 &&
-                         codeBucket[cursor + 2] == 35 && codeBucket[cursor + 3] == 40) // ConstW, StoreA1
+                else if (codeBucket[cursor] == (int)pCode.WConstA0 &&
+                         codeBucket[cursor + 2] == (int)pCode.PushA0 && codeBucket[cursor + 3] == (int)pCode.PopA1) // WConstA0 #, PushA0, PopA1
                 {
                     result.Emit(pCode.WConstA1, codeBucket[cursor + 1]);
                     cursor += 4;
                 }
-                else if (codeBucket[cursor] == 28 && codeBucket[cursor + 1] == 138 && // LoadA, WCloneA1
-                         codeBucket[cursor + 2] == 35 && codeBucket[cursor + 3] == 40) // StoreA1
+                else if (codeBucket[cursor] == (int)pCode.LoadA0 && codeBucket[cursor + 1] == (int)pCode.WCloneA0 && // LoadA0, WCloneA0
+                         codeBucket[cursor + 2] == (int)pCode.PushA0 && codeBucket[cursor + 3] == (int)pCode.PopA1) // PushA0, PopA1
                 {
                     result.Emit(pCode.LoadA1);
                     result.Emit(pCode.WCloneA1);
@@ -752,35 +752,35 @@ namespace LiquidCompiler.Echoes
             {
                 // A save immediately undone by its counterpart leaves the register unchanged, so
                 // both words are dropped.
-                if ((codeBucket[cursor] == 35 || codeBucket[cursor] == 36) && codeBucket[cursor + 1] == 39) // LoadA1/StoreA1/WCloneA1, StoreA0 
+                if ((codeBucket[cursor] == (int)pCode.PushA0 || codeBucket[cursor] == (int)pCode.PushA0Obj) && codeBucket[cursor + 1] == (int)pCode.PopA0) // PushA0/PushA0Obj, PopA0 
                 {
                     cursor += 2;
                 }
-                else if ((codeBucket[cursor] == 37 || codeBucket[cursor] == 38) && codeBucket[cursor + 1] == 40) // LoadA1/StoreA1/WCloneA1, StoreA0 
+                else if ((codeBucket[cursor] == (int)pCode.PushA1 || codeBucket[cursor] == (int)pCode.PushA1Obj) && codeBucket[cursor + 1] == (int)pCode.PopA1) // PushA1/PushA1Obj, PopA1 
                 {
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 86 && codeBucket[cursor + 1] == 88) // LoadD1, LoadD0 
+                else if (codeBucket[cursor] == (int)pCode.DPushD0Float && codeBucket[cursor + 1] == (int)pCode.DPopD0Float) // DPushD0Float, DPopD0Float 
                 {
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 87 && codeBucket[cursor + 1] == 89) // LoadD0, LoadD1 
+                else if (codeBucket[cursor] == (int)pCode.DPushD1Float && codeBucket[cursor + 1] == (int)pCode.DPopD1Float) // DPushD1Float, DPopD1Float 
                 {
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 186 && codeBucket[cursor + 1] == 188) // LoadC1, LoadC0 
+                else if (codeBucket[cursor] == (int)pCode.QPushC0 && codeBucket[cursor + 1] == (int)pCode.QPopC0) // QPushC0, QPopC0 
                 {
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 187 && codeBucket[cursor + 1] == 189) // LoadC0, LoadC1 
+                else if (codeBucket[cursor] == (int)pCode.QPushC1 && codeBucket[cursor + 1] == (int)pCode.QPopC1) // QPushC1, QPopC1 
                 {
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 234 && codeBucket[cursor + 1] == 236) // LoadD1, LoadD0 
+                else if (codeBucket[cursor] == (int)pCode.DPushD0 && codeBucket[cursor + 1] == (int)pCode.DPopD0) // DPushD0, DPopD0 
                 {
                     cursor += 2;
                 }
-                else if (codeBucket[cursor] == 235 && codeBucket[cursor + 1] == 237) // LoadD0, LoadD1 
+                else if (codeBucket[cursor] == (int)pCode.DPushD1 && codeBucket[cursor + 1] == (int)pCode.DPopD1) // DPushD1, DPopD1 
                 {
                     cursor += 2;
                 }
@@ -789,9 +789,9 @@ namespace LiquidCompiler.Echoes
                     // Looks ahead from a save for the matching restore. The scan stops early on
                     // any instruction that writes A0 or moves SP, because the saved value might
                     // then be needed.
-                    if (codeBucket[cursor] == 35 || codeBucket[cursor] == 36)  // (LoadA1/StoreA1/WCloneA1, ) ... operations ... (LoadA0/StoreA0)
+                    if (codeBucket[cursor] == (int)pCode.PushA0 || codeBucket[cursor] == (int)pCode.PushA0Obj)  // (PushA0/PushA0Obj) ... operations ... (PopA0)
                     {
-                        int newCodeBegin = codeBucket[cursor];
+                        int saveInstruction = codeBucket[cursor];
                         int instruction;
 
                         instruction = codeBucket[cursor];
@@ -799,16 +799,16 @@ namespace LiquidCompiler.Echoes
                         cursor = cursor + Microcode[instruction].Size;
 
                         int codeStart = cursor;
-                        bool operations = false;
+                        bool restoreFound = false;
 
                         do
                         {
                             instruction = codeBucket[cursor];
                             cursor = cursor + Microcode[instruction].Size;
 
-                            if (instruction == 39) // StoreA0
+                            if (instruction == (int)pCode.PopA0) // PopA0
                             {
-                                operations = true;
+                                restoreFound = true;
                                 break;
                             }
                         } while ((Microcode[instruction].ChangeA0 == false) && (Microcode[instruction].ChangeSP == false));
@@ -816,7 +816,7 @@ namespace LiquidCompiler.Echoes
                         // Found the restore with nothing in between disturbing A0: drops the save
                         // and the restore and copies only the instructions between them. The loop
                         // then continues from just past the restore.
-                        if (operations == true)
+                        if (restoreFound == true)
                         {
                             int length = (cursor - Microcode[instruction].Size);
 
@@ -828,14 +828,14 @@ namespace LiquidCompiler.Echoes
                         }
 
                         // Reset Cursor
-                        cursor = codeStart - Microcode[newCodeBegin].Size;
+                        cursor = codeStart - Microcode[saveInstruction].Size;
                     }
 
                     // Same elimination as above, for the D registers: it stops on any change to D0
                     // or SP.
-                    if (codeBucket[cursor] == 86) // LoadD1  ... operations ... (LoadD1/LoadD0)
+                    if (codeBucket[cursor] == (int)pCode.DPushD0Float) // DPushD0Float  ... operations ... (DPopD0Float)
                     {
-                        int newCodeBegin = codeBucket[cursor];
+                        int saveInstruction = codeBucket[cursor];
                         int instruction;
 
                         instruction = codeBucket[cursor];
@@ -843,21 +843,21 @@ namespace LiquidCompiler.Echoes
                         cursor = cursor + Microcode[instruction].Size;
 
                         int codeStart = cursor;
-                        bool operations = false;
+                        bool restoreFound = false;
 
                         do
                         {
                             instruction = codeBucket[cursor];
                             cursor = cursor + Microcode[instruction].Size;
 
-                            if (instruction == 88) // LoadD0
+                            if (instruction == (int)pCode.DPopD0Float) // DPopD0Float
                             {
-                                operations = true;
+                                restoreFound = true;
                                 break;
                             }
                         } while ((Microcode[instruction].ChangeD0 == false) && (Microcode[instruction].ChangeSP == false));
 
-                        if (operations == true)
+                        if (restoreFound == true)
                         {
                             int length = (cursor - Microcode[instruction].Size);
 
@@ -869,13 +869,13 @@ namespace LiquidCompiler.Echoes
                         }
 
                         // Reset Cursor
-                        cursor = codeStart - Microcode[newCodeBegin].Size;
+                        cursor = codeStart - Microcode[saveInstruction].Size;
                     }
 
                     // Same elimination for the C registers: it stops on any change to C0 or SP.
-                    if (codeBucket[cursor] == 186) // LoadC1  ... operations ... (LoadC1/LoadC0)
+                    if (codeBucket[cursor] == (int)pCode.QPushC0) // QPushC0  ... operations ... (QPopC0)
                     {
-                        int newCodeBegin = codeBucket[cursor];
+                        int saveInstruction = codeBucket[cursor];
                         int instruction;
 
                         instruction = codeBucket[cursor];
@@ -883,21 +883,21 @@ namespace LiquidCompiler.Echoes
                         cursor = cursor + Microcode[instruction].Size;
 
                         int codeStart = cursor;
-                        bool operations = false;
+                        bool restoreFound = false;
 
                         do
                         {
                             instruction = codeBucket[cursor];
                             cursor = cursor + Microcode[instruction].Size;
 
-                            if (instruction == 188) // LoadC0
+                            if (instruction == (int)pCode.QPopC0) // QPopC0
                             {
-                                operations = true;
+                                restoreFound = true;
                                 break;
                             }
                         } while ((Microcode[instruction].ChangeC0 == false) && (Microcode[instruction].ChangeSP == false));
 
-                        if (operations == true)
+                        if (restoreFound == true)
                         {
                             int length = (cursor - Microcode[instruction].Size);
 
@@ -909,14 +909,14 @@ namespace LiquidCompiler.Echoes
                         }
 
                         // Reset Cursor
-                        cursor = codeStart - Microcode[newCodeBegin].Size;
+                        cursor = codeStart - Microcode[saveInstruction].Size;
                     }
 
                     // Same elimination for the second D-register opcode family, again guarded by
                     // changes to D0 or SP.
-                    if (codeBucket[cursor] == 234) // LoadD1  ... operations ... (LoadD1/LoadD0)
+                    if (codeBucket[cursor] == (int)pCode.DPushD0) // DPushD0  ... operations ... (DPopD0)
                     {
-                        int newCodeBegin = codeBucket[cursor];
+                        int saveInstruction = codeBucket[cursor];
                         int instruction;
 
                         instruction = codeBucket[cursor];
@@ -924,21 +924,21 @@ namespace LiquidCompiler.Echoes
                         cursor = cursor + Microcode[instruction].Size;
 
                         int codeStart = cursor;
-                        bool operations = false;
+                        bool restoreFound = false;
 
                         do
                         {
                             instruction = codeBucket[cursor];
                             cursor = cursor + Microcode[instruction].Size;
 
-                            if (instruction == 236) // LoadD0
+                            if (instruction == (int)pCode.DPopD0) // DPopD0
                             {
-                                operations = true;
+                                restoreFound = true;
                                 break;
                             }
                         } while ((Microcode[instruction].ChangeD0 == false) && (Microcode[instruction].ChangeSP == false));
 
-                        if (operations == true)
+                        if (restoreFound == true)
                         {
                             int length = (cursor - Microcode[instruction].Size);
 
@@ -950,7 +950,7 @@ namespace LiquidCompiler.Echoes
                         }
 
                         // Reset Cursor
-                        cursor = codeStart - Microcode[newCodeBegin].Size;
+                        cursor = codeStart - Microcode[saveInstruction].Size;
                     }
 
                     int size = Microcode[codeBucket[cursor]].Size;
@@ -1245,8 +1245,6 @@ namespace LiquidCompiler.Echoes
             IsFunction = false;
             FunctionTag = token.Lexeme;
 
-            string tag;
-
             switch (FunctionTag)
             {
                 case "Compare":
@@ -1254,8 +1252,7 @@ namespace LiquidCompiler.Echoes
                     throw new CompilerException("Must be defined as a function");
             }
 
-            tag = preParseParameterList();
-            FunctionParameters = tag;
+            FunctionParameters = preParseParameterList();
 
             // A constructor initializer (: base(...) or : this(...)) is skipped here up to its
             // closing parenthesis. It is compiled in parseBody.
@@ -1419,8 +1416,7 @@ namespace LiquidCompiler.Echoes
                 }
             }
 
-            string tag = preParseParameterList();
-            FunctionParameters = tag;
+            FunctionParameters = preParseParameterList();
 
             switch (FunctionTag)
             {
@@ -1584,8 +1580,8 @@ namespace LiquidCompiler.Echoes
 
             bool byReference = false;
 
-            string field = "";
-            string tag;
+            string parameters = "";
+            string typeTag;
 
             while (true)
             {
@@ -1600,11 +1596,11 @@ namespace LiquidCompiler.Echoes
                 Token token = Parser.RequireToken(TokenType.Class);
                 LiquidClass liquidClass = (LiquidClass)token.Data;
                 LiquidClass liquidSubclass = (LiquidClass)token.Subclass;
-                tag = SymbolTable.GetClassTag(liquidClass, liquidSubclass);
+                typeTag = SymbolTable.GetClassTag(liquidClass, liquidSubclass);
 
                 if (byReference == true)
-                    field = field + "*";
-                field = field + tag;
+                    parameters = parameters + "*";
+                parameters = parameters + typeTag;
 
                 do
                 {
@@ -1618,10 +1614,10 @@ namespace LiquidCompiler.Echoes
                 if (token.Data == (int)Delimiter.CloseParen)
                     break;
 
-                field = field + ",";
+                parameters = parameters + ",";
             }
 
-            return "(" + field + ")";
+            return "(" + parameters + ")";
         }
 
         /// <summary>
@@ -1732,8 +1728,8 @@ namespace LiquidCompiler.Echoes
                     if (token.Data == (int)Keyword.Class) // class modifiers
                     {
                         token = Parser.RequireToken(TokenType.Class);
-                        LiquidClass klass = (LiquidClass)token.Data;
-                        Class _class = SymbolTable.GetClass(klass);
+                        LiquidClass liquidClass = (LiquidClass)token.Data;
+                        Class klass = SymbolTable.GetClass(liquidClass);
 
                         token = Parser.Next(); // no more class modifiers
                         if (token.Type == TokenType.Keyword && (token.Data == (int)Keyword.Extends))
@@ -1741,7 +1737,7 @@ namespace LiquidCompiler.Echoes
                             token = Parser.RequireToken(TokenType.Class);
                             LiquidClass baseClass = (LiquidClass)token.Data;
 
-                            _class.BaseLiquidClass = baseClass;
+                            klass.BaseLiquidClass = baseClass;
                         }
                     }
                 }
@@ -2039,7 +2035,7 @@ namespace LiquidCompiler.Echoes
             }
 
             LiquidClass baseClass = LiquidClass.Object;
-            Class _baseClass = SymbolTable.GetClass(LiquidClass.Object);
+            Class baseKlass = SymbolTable.GetClass(LiquidClass.Object);
 
             BaseClassTag = "Object";
             if (Parser.IsNextToken(TokenType.Keyword, (int)Keyword.Extends))
@@ -2050,23 +2046,23 @@ namespace LiquidCompiler.Echoes
                 BaseClassTag = token.Lexeme;
                 baseClass = (LiquidClass)token.Data;
 
-                _baseClass = SymbolTable.GetClass((LiquidClass)token.Data);
+                baseKlass = SymbolTable.GetClass((LiquidClass)token.Data);
                 // An abstract class may only extend an abstract class, and no class may extend a
                 // final one.
                 if (isAbstract == true)
                 {
-                    if (_baseClass.IsAbstract == false)
+                    if (baseKlass.IsAbstract == false)
                         throw new CompilerException("Abstract class can't extend a non-abstract class");
                 }
-                if (_baseClass.IsFinal == true)
+                if (baseKlass.IsFinal == true)
                     throw new CompilerException("Can't extend a finalized class");
 
-                AliasTable.NewClassAlias(_baseClass.Tag);
+                AliasTable.NewClassAlias(baseKlass.Tag);
             }
             klass.BaseLiquidClass = baseClass;
             // Derived fields are laid out after the base's. For example, a base needing 3 slots
             // puts the first new field at offset 3.
-            ClassMemoryRequired = _baseClass.MemoryRequired;
+            ClassMemoryRequired = baseKlass.MemoryRequired;
 
             SymbolTable.Extends(liquidClass, baseClass);
             JumpTable.Extends(liquidClass, baseClass);
@@ -2217,15 +2213,15 @@ namespace LiquidCompiler.Echoes
                 }
                 else
                 {
-                    int tag1 = AliasTable.NewClassAlias(BaseClassTag);
+                    int baseClassAlias = AliasTable.NewClassAlias(BaseClassTag);
                     if (SymbolTable.IsPredefinedType(baseClass)) // class that derives from predefined class (i.e. multiple levels of inheritance)
                     {
                         Method _method = SymbolTable.GetMethod(BaseClassTag, "Constructor", "()");
-                        int tag2 = AliasTable.NewVirtualMethodAlias(BaseClassTag, ":Constructor()");
+                        int constructorAlias = AliasTable.NewVirtualMethodAlias(BaseClassTag, ":Constructor()");
 
                         CodeBuckets.Code.Emit(pCode.PushA0);
                         CodeBuckets.Code.Emit(pCode.This);
-                        CodeBuckets.Code.Emit(pCode.VTableClass, tag1, tag2);
+                        CodeBuckets.Code.Emit(pCode.VTableClass, baseClassAlias, constructorAlias);
                         CodeBuckets.Code.Emit(pCode.PopA0);
                         CodeBuckets.Code.Emit(pCode.FreeOnErr);
                         CodeBuckets.Code.Emit(pCode.EndFunc);
@@ -2252,14 +2248,14 @@ namespace LiquidCompiler.Echoes
             }
             else
             {
-                int tag1 = AliasTable.NewClassAlias(BaseClassTag);
+                int baseClassAlias = AliasTable.NewClassAlias(BaseClassTag);
                 if (SymbolTable.IsPredefinedType(baseClass)) // class that derives from predefined class (i.e. multiple levels of inheritance)
                 {
                     Method _method = SymbolTable.GetMethod(BaseClassTag, "Shutdown", "()");
-                    int tag2 = AliasTable.NewVirtualMethodAlias(BaseClassTag, ":Shutdown()");
+                    int shutdownAlias = AliasTable.NewVirtualMethodAlias(BaseClassTag, ":Shutdown()");
 
                     CodeBuckets.Code.Emit(pCode.This);
-                    CodeBuckets.Code.Emit(pCode.VTableClass, tag1, tag2);
+                    CodeBuckets.Code.Emit(pCode.VTableClass, baseClassAlias, shutdownAlias);
                     CodeBuckets.Code.Emit(pCode.EndFunc);
                 }
                 else // class that derives from userdeifned class
@@ -2295,8 +2291,7 @@ namespace LiquidCompiler.Echoes
 
             CodeBuckets.EndFunc.Clear();
 
-            string parameters = parseParameterList(isAbstract);
-            FunctionParameters = parameters;
+            FunctionParameters = parseParameterList(isAbstract);
 
             LiquidClass liquidClass = SymbolTable.FindClass(BaseClassTag);
             switch (FunctionTag)
@@ -2421,8 +2416,7 @@ namespace LiquidCompiler.Echoes
 
             CodeBuckets.EndFunc.Clear();
 
-            string parameters = parseParameterList();
-            FunctionParameters = parameters;
+            FunctionParameters = parseParameterList();
             FunctionMemoryRequired = 0;
 
             Function function = SymbolTable.GetFunction(ClassTag, FunctionTag, FunctionParameters);
@@ -2536,11 +2530,11 @@ namespace LiquidCompiler.Echoes
                     {
                         string baseClassTag = SymbolTable.GetClassTag(liquidBaseClass);
                         Method method = SymbolTable.GetMethod(baseClassTag, "Constructor", "()");
-                        int aliasTag1 = AliasTable.NewClassAlias(baseClassTag);
-                        int aliasTag2 = AliasTable.NewVirtualMethodAlias(baseClassTag, ":Constructor()");
+                        int baseClassAlias = AliasTable.NewClassAlias(baseClassTag);
+                        int constructorAlias = AliasTable.NewVirtualMethodAlias(baseClassTag, ":Constructor()");
 
                         CodeBuckets.Code.Emit(pCode.This);
-                        CodeBuckets.Code.Emit(pCode.VTableClass, aliasTag1, aliasTag2);
+                        CodeBuckets.Code.Emit(pCode.VTableClass, baseClassAlias, constructorAlias);
                     }
                 }
             }
@@ -2713,8 +2707,7 @@ namespace LiquidCompiler.Echoes
 
             if (DebugMode)
             {
-                string sourceCode = Loader.GetLine(token.FileNumber, token.LineNumber).TrimEnd(new char[1]).Trim();
-                segment.SourceCode = sourceCode;
+                segment.SourceCode = Loader.GetLine(token.FileNumber, token.LineNumber).TrimEnd(new char[1]).Trim();
             }
 
             CodeBuckets.Expr.Clear();
@@ -2920,7 +2913,7 @@ namespace LiquidCompiler.Echoes
         /// </summary>
         private bool parseInlineVarKeyword(bool ignoreFirstCurlyBrace = false)
         {
-            bool isAbstractClass = false;
+            bool declaredWithNew = false;
 
             int cursor = Parser.Cursor;
 
@@ -2934,15 +2927,15 @@ namespace LiquidCompiler.Echoes
 
             LiquidClass liquidClass = LiquidClass.None;
             LiquidClass liquidSubclass = LiquidClass.None;
-            Token _token = Parser.PeekAhead();
-            if (_token.Type == TokenType.Keyword && _token.Data == (int)Keyword.New) // implicit typing
+            Token nextToken = Parser.PeekAhead();
+            if (nextToken.Type == TokenType.Keyword && nextToken.Data == (int)Keyword.New) // implicit typing
             {
                 Parser.Next();
 
-                _token = Parser.RequireToken(TokenType.Class);
-                liquidClass = (LiquidClass)_token.Data;
-                liquidSubclass = (LiquidClass)_token.Subclass;
-                isAbstractClass = true;
+                nextToken = Parser.RequireToken(TokenType.Class);
+                liquidClass = (LiquidClass)nextToken.Data;
+                liquidSubclass = (LiquidClass)nextToken.Subclass;
+                declaredWithNew = true;
             }
             else
             {
@@ -2986,7 +2979,7 @@ namespace LiquidCompiler.Echoes
 
             addField(AccessModifier.Public, false, token.Lexeme, liquidClass, liquidSubclass, ignoreFirstCurlyBrace);
 
-            return isAbstractClass;
+            return declaredWithNew;
         }
 
         private void parseVarKeyword(bool ignoreFirstCurlyBrace = false)
@@ -3120,7 +3113,7 @@ namespace LiquidCompiler.Echoes
         private void parseSwitchKeyword()
         {
             int tag = LinkCounter++;
-            int swichVariableMemoryOffset = FunctionMemoryRequired;
+            int switchVariableMemoryOffset = FunctionMemoryRequired;
             FunctionMemoryRequired = FunctionMemoryRequired + 1;
             int tagCase = 0;
             bool defaultBlock = false;
@@ -3149,7 +3142,7 @@ namespace LiquidCompiler.Echoes
             }
 
             CodeBuckets.Code.Append(CodeBuckets.Expr);
-            CodeBuckets.Code.Emit(pCode.PointBP, swichVariableMemoryOffset + 1);
+            CodeBuckets.Code.Emit(pCode.PointBP, switchVariableMemoryOffset + 1);
             CodeBuckets.Code.StoreRegister0(liquidClass);
 
             Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.CloseParen); // end of ( )
@@ -3158,12 +3151,12 @@ namespace LiquidCompiler.Echoes
             // return from inside a case.
             if (liquidClass == LiquidClass.Long || liquidClass == LiquidClass.Double || liquidClass == LiquidClass.String || liquidClass == LiquidClass.Path)
             {
-                CodeBucket tb = new CodeBucket(Lexer);
-                tb.Emit(pCode.PointBP, swichVariableMemoryOffset + 1); // variable
-                tb.Emit(pCode.LoadA1);
-                tb.FreeRegister1(liquidClass);
-                tb.Emit(pCode.StoreA1);
-                CodeBuckets.EndFunc.Insert(tb, 0);
+                CodeBucket freeCode = new CodeBucket(Lexer);
+                freeCode.Emit(pCode.PointBP, switchVariableMemoryOffset + 1); // variable
+                freeCode.Emit(pCode.LoadA1);
+                freeCode.FreeRegister1(liquidClass);
+                freeCode.Emit(pCode.StoreA1);
+                CodeBuckets.EndFunc.Insert(freeCode, 0);
             }
 
             CodeBlockStack.Push(new Tuple<string, int>("switch", tag));
@@ -3191,7 +3184,7 @@ namespace LiquidCompiler.Echoes
                     segment.StartPosition = CodeBuckets.Code.Count;
                     segment.SourceCode = "AUTO GENERATED CODE: SWITCH CASE";
 
-                    int tag1 = tagCase;
+                    int firstCaseTag = tagCase;
                     // Labels are switch#N:caseK. A failed test jumps to label K + 1. When one case
                     // has several labels, a match jumps to switch#N:caseT:start, where T is the
                     // first label of that case.
@@ -3203,10 +3196,10 @@ namespace LiquidCompiler.Echoes
                         if (Parser.IsNextToken(TokenType.Operator)) // applied operator: eg, >= 65
                         {
                             token = Parser.Next();
-                            Operator _operator = (Operator)token.Data;
-                            if (_operator == Operator.Equal || _operator == Operator.NotEqual ||
-                                _operator == Operator.Less || _operator == Operator.LessEqual ||
-                                _operator == Operator.Greater || _operator == Operator.GreaterEqual)
+                            Operator caseOperator = (Operator)token.Data;
+                            if (caseOperator == Operator.Equal || caseOperator == Operator.NotEqual ||
+                                caseOperator == Operator.Less || caseOperator == Operator.LessEqual ||
+                                caseOperator == Operator.Greater || caseOperator == Operator.GreaterEqual)
                             {
                                 appliedOperator = (Operator)token.Data;
                             }
@@ -3266,7 +3259,7 @@ namespace LiquidCompiler.Echoes
                         CodeBuckets.Code.Append(CodeBuckets.Expr);
                         CodeBuckets.Code.MoveRegister10(liquidClass);
 
-                        CodeBuckets.Code.Emit(pCode.PointBP, swichVariableMemoryOffset + 1);
+                        CodeBuckets.Code.Emit(pCode.PointBP, switchVariableMemoryOffset + 1);
                         CodeBuckets.Code.LoadRegister0(liquidClass);
 
                         Operator appliedRangeOperator = Operator.None;                        
@@ -3298,7 +3291,7 @@ namespace LiquidCompiler.Echoes
                             CodeBuckets.Code.Append(CodeBuckets.Expr);
                             CodeBuckets.Code.MoveRegister10(liquidClass);
 
-                            CodeBuckets.Code.Emit(pCode.PointBP, swichVariableMemoryOffset + 1);
+                            CodeBuckets.Code.Emit(pCode.PointBP, switchVariableMemoryOffset + 1);
                             CodeBuckets.Code.LoadRegister0(liquidClass);
 
                             pCode operation = pCode.Halt;
@@ -3359,7 +3352,7 @@ namespace LiquidCompiler.Echoes
 
                         if (Parser.IsNextToken(TokenType.Delimiter, (int)Delimiter.Comma)) // more case labels
                         {
-                            CodeBuckets.Code.Emit(pCode.Jump, JumpTable.AddJump(Parser.LineNumber, "switch#" + tag.ToString() + ":case" + tag1.ToString() + ":start"));
+                            CodeBuckets.Code.Emit(pCode.Jump, JumpTable.AddJump(Parser.LineNumber, "switch#" + tag.ToString() + ":case" + firstCaseTag.ToString() + ":start"));
                             Parser.Next();
                         }
                         else
@@ -3370,7 +3363,7 @@ namespace LiquidCompiler.Echoes
 
                     Parser.RequireToken(TokenType.Delimiter, (int)Delimiter.Colon);
 
-                    JumpTable.AddLink("switch#" + tag.ToString() + ":case" + tag1.ToString() + ":start");
+                    JumpTable.AddLink("switch#" + tag.ToString() + ":case" + firstCaseTag.ToString() + ":start");
                     // A case body ends at the next case, default or closing brace. That token is
                     // left in token for the outer loop to inspect.
                     while (true)
@@ -3435,7 +3428,7 @@ namespace LiquidCompiler.Echoes
             JumpTable.AddLink("switch#" + tag.ToString() + ":break");
             if (liquidClass == LiquidClass.Long || liquidClass == LiquidClass.Double || liquidClass == LiquidClass.String || liquidClass == LiquidClass.Path)
             {
-                CodeBuckets.Code.Emit(pCode.PointBP, swichVariableMemoryOffset + 1); // free temp variable data copy
+                CodeBuckets.Code.Emit(pCode.PointBP, switchVariableMemoryOffset + 1); // free temp variable data copy
                 CodeBuckets.Code.Emit(pCode.LoadA1);
                 CodeBuckets.Code.FreeRegister1(liquidClass);
                 CodeBuckets.Code.Emit(pCode.StoreA1);
@@ -3674,14 +3667,14 @@ namespace LiquidCompiler.Echoes
             CodeBuckets.Code.Emit(pCode.Assign);
             CodeBuckets.Code.Emit(pCode.EnumInit);
 
-            CodeBucket tb = new CodeBucket(Lexer);
-            tb.Emit(pCode.PointBP, itMemoryOffset + 2);
-            tb.Emit(pCode.LoadA1);
-            tb.Emit(pCode.FreeA1);
-            tb.Emit(pCode.StoreA1);
+            CodeBucket freeCode = new CodeBucket(Lexer);
+            freeCode.Emit(pCode.PointBP, itMemoryOffset + 2);
+            freeCode.Emit(pCode.LoadA1);
+            freeCode.Emit(pCode.FreeA1);
+            freeCode.Emit(pCode.StoreA1);
             // The iterator is also freed at function exit, which covers a return from inside the
             // loop.
-            CodeBuckets.EndFunc.Insert(tb, 0);
+            CodeBuckets.EndFunc.Insert(freeCode, 0);
 
             JumpTable.AddLink("foreach#" + tag.ToString() + ":start");
             JumpTable.AddLink("foreach#" + tag.ToString() + ":continue");
@@ -3901,8 +3894,8 @@ namespace LiquidCompiler.Echoes
 
             CodeBucket codeTarget = CodeBuckets.Target.Copy();
 
-            Token _token = Parser.RequireToken(TokenType.Operator);
-            pCode? operation = Expr.TranslateAssignmentOperator(targetClass, (Operator)_token.Data);
+            Token operatorToken = Parser.RequireToken(TokenType.Operator);
+            pCode? operation = Expr.TranslateAssignmentOperator(targetClass, (Operator)operatorToken.Data);
 
             LiquidType exprType = Expr.ParseExprTo(targetClass);
             if (exprType.Class == LiquidClass.None)
@@ -3912,18 +3905,18 @@ namespace LiquidCompiler.Echoes
             // address is computed, then restored and stored.
             if (operation == null) // basic assignment
             {
-                CodeBucket tb = new CodeBucket(Lexer);
-                tb.PushRegister0(targetClass);
-                tb.Append(codeTarget);
-                tb.PopRegister0(targetClass);
+                CodeBucket pushTargetPop = new CodeBucket(Lexer);
+                pushTargetPop.PushRegister0(targetClass);
+                pushTargetPop.Append(codeTarget);
+                pushTargetPop.PopRegister0(targetClass);
 
                 // Runs the save/restore elimination on push, target, pop. When computing the
                 // target address leaves A0 untouched, the value stays in register 0 without a
                 // stack round trip.
-                tb = optimizePassTwo(tb); // remove some assignment instructions
+                pushTargetPop = optimizePassTwo(pushTargetPop); // remove some assignment instructions
 
                 CodeBuckets.Code.Append(CodeBuckets.Expr);
-                CodeBuckets.Code.Append(tb);
+                CodeBuckets.Code.Append(pushTargetPop);
                 CodeBuckets.Code.StoreRegister0(targetClass);
             }
             else // applied assignment: XQ = (LV) or XQ = LQ
@@ -3959,8 +3952,8 @@ namespace LiquidCompiler.Echoes
             int parameterIndex = 0;
             bool byReference = false;
 
-            string field = "";
-            string tag;
+            string parameters = "";
+            string typeTag;
 
             while (true)
             {
@@ -3975,11 +3968,11 @@ namespace LiquidCompiler.Echoes
                 Token token = Parser.RequireToken(TokenType.Class);
                 LiquidClass liquidClass = (LiquidClass)token.Data;
                 LiquidClass liquidSubclass = (LiquidClass)token.Subclass;
-                tag = SymbolTable.GetClassTag(liquidClass, liquidSubclass);
+                typeTag = SymbolTable.GetClassTag(liquidClass, liquidSubclass);
 
                 if (byReference == true)
-                    field = field + "*";
-                field = field + tag;
+                    parameters = parameters + "*";
+                parameters = parameters + typeTag;
 
                 token = Parser.Next();
                 if (token.Type == TokenType.Field)
@@ -3991,20 +3984,20 @@ namespace LiquidCompiler.Echoes
                 // pointer. Each parameter is registered only long enough to resolve its uses in
                 // the body. The resolved tokens keep their Field reference after the symbol is
                 // removed.
-                Field _field = SymbolTable.AddField(AccessModifier.Public, false, ClassTag, FunctionTag, token.Lexeme, new LiquidType(liquidClass, liquidSubclass), parameterIndex--);
+                Field field = SymbolTable.AddField(AccessModifier.Public, false, ClassTag, FunctionTag, token.Lexeme, new LiquidType(liquidClass, liquidSubclass), parameterIndex--);
                 // An abstract method has no body, so there is nothing to resolve.
                 if (!isAbstract)
                     resolveIdentifierTokensPassTwo(alreadyInCurlyBraceBlock: false);
-                SymbolTable.RemoveField(_field);
+                SymbolTable.RemoveField(field);
 
                 token = Parser.Next();
                 if ((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.CloseParen))
-                    return "(" + field + ")";
+                    return "(" + parameters + ")";
 
                 if (!((token.Type == TokenType.Delimiter) && (token.Data == (int)Delimiter.Comma)))
                     throw new CompilerException(") expected");
 
-                field = field + ",";
+                parameters = parameters + ",";
             }
         }
 
@@ -4263,12 +4256,12 @@ namespace LiquidCompiler.Echoes
 
             builder.AppendLine("Resolved fields:");
             builder.AppendLine();
-            Token t1 = Parser.Head();
+            Token token = Parser.Head();
             while (true)
             {
-                if (t1.Type == TokenType.Field)
+                if (token.Type == TokenType.Field)
                 {
-                    typeName = "Token -> FIELD       Lexeme -> " + t1.Field.Tag;
+                    typeName = "Token -> FIELD       Lexeme -> " + token.Field.Tag;
                 }
                 else
                 {
@@ -4277,13 +4270,13 @@ namespace LiquidCompiler.Echoes
 
                 if (typeName != "")
                 {
-                    builder.AppendLine(String.Format("# {0,5}:F {1,2}:L {2,4}:P {3,3}:{4}", Parser.Cursor, t1.FileNumber, t1.LineNumber, t1.LinePosition, typeName));
+                    builder.AppendLine(String.Format("# {0,5}:F {1,2}:L {2,4}:P {3,3}:{4}", Parser.Cursor, token.FileNumber, token.LineNumber, token.LinePosition, typeName));
                 }
 
-                if (t1.Type == TokenType.EndOfStream)
+                if (token.Type == TokenType.EndOfStream)
                     break;
                 else
-                    t1 = Parser.Next();
+                    token = Parser.Next();
             }
             builder.AppendLine();
             builder.AppendLine(string.Format("Total # of tokens: {0}", Parser.Count));

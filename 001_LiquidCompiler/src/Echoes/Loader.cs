@@ -94,14 +94,14 @@ namespace LiquidCompiler.Echoes
         /// </summary>
         /// <param name="sourceCode"></param>
         /// <param name="fileNumber"></param>
-        private void preProcessor(string sourceCode, int fileNumber = (int)1)
+        private void preProcessor(string sourceCode, int fileNumber = 1)
         {
             //remove /* comments */ by replacing then with space. Newlines are still retained
             int cursor = 0;
             // The first pass blanks block comments in place with spaces, keeping the NUL line ends
             // so line numbers stay aligned for the second pass.
             int left = sourceCode.Length;
-            int ch = (int)0;
+            int ch = 0;
             bool allowComment = false;
             bool inComment = false;
             StringBuilder sb = new StringBuilder();
@@ -118,13 +118,13 @@ namespace LiquidCompiler.Echoes
 
                 if (left == 0)
                 {
-                    ch = (int)0;
+                    ch = 0;
                     break;
                 }
 
                 // NUL line ends are skipped but not reset, so a block comment or an open string
                 // carries across lines.
-                if (ch == (int)0)
+                if (ch == 0)
                     continue;
 
                 // A double quote toggles string state, so a slash-star inside a literal does not
@@ -159,22 +159,22 @@ namespace LiquidCompiler.Echoes
             //remove // comments, build multi-line excessions
             cursor = 0;
             left = sourceCode.Length;
-            ch = (int)0;
+            ch = 0;
             allowComment = false;
             inComment = false;
-            int iStart = (int)0;
-            int iEnd = (int)0;
+            int iStart = 0;
+            int iEnd = 0;
 
             string sourceCodeLine = "";
-            int index = (int)0;
+            int lineNumber = 0;
 
-            // Each iteration consumes one NUL-terminated line; index counts all physical lines,
-            // including empty and include lines, so LineNumber matches the file.
+            // Each iteration consumes one NUL-terminated line; lineNumber counts all physical
+            // lines, including empty and include lines, so LineNumber matches the file.
             do
             {
 
 
-                index++;
+                lineNumber++;
 
                 iStart = cursor;
 
@@ -186,7 +186,7 @@ namespace LiquidCompiler.Echoes
 
                     if (left == 0)
                     {
-                        ch = (int)0;
+                        ch = 0;
                         break;
                     }
 
@@ -206,7 +206,7 @@ namespace LiquidCompiler.Echoes
                 iEnd = cursor - 1;
                 sourceCodeLine = sourceCode.Substring(iStart, iEnd - iStart);
 
-                while (ch != (int)0)
+                while (ch != 0)
                 {
                     ch = sourceCode[cursor++];
                     left--;
@@ -214,44 +214,44 @@ namespace LiquidCompiler.Echoes
 
                 //Does the line start with include..
                 sourceCodeLine = sourceCodeLine.TrimEnd(new char[] { });
-                string tmp = sourceCodeLine.TrimStart(new char[] { });
+                string trimmed = sourceCodeLine.TrimStart(new char[] { });
 
                 // The keyword check needs a trailing space, e.g. "include \"a.lib\";" matches but
                 // "include\t..." does not.
-                if (tmp.Length >= 8 && tmp.Substring(0, 8).ToLower() == "include ")
+                if (trimmed.Length >= 8 && trimmed.Substring(0, 8).ToLower() == "include ")
                 {
-                    tmp = tmp.Substring((int)8).TrimStart(new char[] { });
-                    bool once = (bool)false;
+                    trimmed = trimmed.Substring(8).TrimStart(new char[] { });
+                    bool once = false;
 
-                    if (tmp.Length >= 5 && tmp.Substring((int)0, (int)5).ToLower() == "once ")
+                    if (trimmed.Length >= 5 && trimmed.Substring(0, 5).ToLower() == "once ")
                     {
-                        tmp = tmp.Substring((int)5).TrimStart(new char[] { });
-                        once = (bool)true;
+                        trimmed = trimmed.Substring(5).TrimStart(new char[] { });
+                        once = true;
                     }
 
                     // The directive must end with ';' and then be a quoted name, e.g. include once
                     // "x.lq"; gives x.lq with once set; a lone ';' or a missing quote throws.
-                    if (tmp[tmp.Length - 1] == ';')
-                        tmp = tmp.Substring((int)0, (int)tmp.Length - (int)1); // Right(tmp,1)==";" removes ';'                        
+                    if (trimmed[trimmed.Length - 1] == ';')
+                        trimmed = trimmed.Substring(0, trimmed.Length - 1); // Right(trimmed,1)==";" removes ';'                        
                     else
                         throw new System.Exception(";" + " expected");
 
-                    if (tmp[0] == '"' && tmp[tmp.Length - 1] == '"')
-                        tmp = tmp.Substring((int)1, (int)tmp.Length - (int)2); // Right(Left(tmp,Len(tmp)-1),Len(tmp)-2) removes '"'
+                    if (trimmed[0] == '"' && trimmed[trimmed.Length - 1] == '"')
+                        trimmed = trimmed.Substring(1, trimmed.Length - 2); // Right(Left(trimmed,Len(trimmed)-1),Len(trimmed)-2) removes '"'
                     else
                         throw new System.Exception("Invalid FileName");
 
                     // Include lines are not added to Lines; the included file's lines are inserted
                     // here, in place of the directive.
-                    includeFile(tmp, once);
+                    includeFile(trimmed, once);
                     continue;
                 } //includes
 
                 // Lines with only whitespace are dropped; stored Data keeps a trailing NUL
                 // terminator.
-                if (tmp != "") //ignore empty lines
-                    lines.Add(new LiquidCompiler.Echoes.Line() { Data = sourceCodeLine + (char)0, FileNumber = fileNumber, LineNumber = index });
-            } while (left != (int)0);
+                if (trimmed != "") //ignore empty lines
+                    lines.Add(new LiquidCompiler.Echoes.Line() { Data = sourceCodeLine + (char)0, FileNumber = fileNumber, LineNumber = lineNumber });
+            } while (left != 0);
         }
 
         /// <summary>
