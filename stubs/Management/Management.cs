@@ -1,8 +1,8 @@
 /*
  * Stand-in for System.Management (WMI), whose Mono build throws NotImplementedException: only the
- * members the program calls (the boot banner's memory size, L/BasicInterpreter.3.cs). A query on
- * Win32_ComputerSystem gives this machine with its TotalPhysicalMemory in bytes, read from
- * /proc/meminfo; a query on any other class gives no objects.
+ * members the program calls (the boot banner's memory size, L/BasicInterpreter.BootAndSprites.cs).
+ * A query on Win32_ComputerSystem gives this machine with its TotalPhysicalMemory in bytes, read
+ * from /proc/meminfo; a query on any other class gives no objects.
  */
 using System.Collections.Generic;
 using System.IO;

@@ -323,7 +323,7 @@ namespace BrivoZo.Exec {
 
 		/// <summary>
 		/// The view a program's next view nests in: each view it constructs becomes this one
-		/// (StandardLibrary.6). Text fields nest in it when it shows text.
+		/// (StandardLibrary.ViewsAndWindows). Text fields nest in it when it shows text.
 		/// </summary>
 		public View View { get; set; }
 

@@ -4,11 +4,12 @@ using BrivoZo.Liquid;
 namespace BrivoZo.Exec
 {
     /// <summary>
-    /// The GUI controls a program makes (new Button(...), form.AddButton(...)): each registers
-    /// the members its C# class implements, under the names and signatures of the controls'
-    /// inventory (StandardLibrary.5, which is out of the build). A control answers the mouse and
-    /// keys through messages ("clicked", "keyDown", "textFieldSubmit"...) that go to it and then
-    /// up through its parents: a program reads them in the MessageHandler of its own Form class.
+    /// The GUI controls a program makes (new Button(...), form.AddButton(...)): each registers the
+    /// members its C# class implements, under the names and signatures of the controls' inventory
+    /// (StandardLibrary.ControlElements, which is out of the build). A control answers the mouse
+    /// and keys through messages ("clicked", "keyDown", "textFieldSubmit"...) that go to it and
+    /// then up through its parents: a program reads them in the MessageHandler of its own Form
+    /// class.
     /// </summary>
     public partial class StandardLibrary
     {

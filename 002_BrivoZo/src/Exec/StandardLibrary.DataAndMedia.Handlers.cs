@@ -7,8 +7,9 @@ using TextWriter = BrivoZo.Liquid.TextWriter;
 namespace BrivoZo.Exec
 {
     /// <summary>
-    /// The native routines StandardLibrary.2.cs registers, in the VM's convention, each calling
-    /// the class's own method. Numbers are written as the VM's string conversions write them.
+    /// The native routines StandardLibrary.DataAndMedia.cs registers, in the VM's convention, each
+    /// calling the class's own method. Numbers are written as the VM's string conversions write
+    /// them.
     /// </summary>
     public partial class StandardLibrary
     {

@@ -6,8 +6,8 @@ namespace BrivoZo.Exec
     public partial class StandardLibrary
     {
         /// <summary>
-        /// The native routines StandardLibrary.3.cs registers for Image, ImageFilter, Bitmap and
-        /// Texture, each calling the class's own method in the VM's convention.
+        /// The native routines StandardLibrary.Images.cs registers for Image, ImageFilter, Bitmap
+        /// and Texture, each calling the class's own method in the VM's convention.
         /// </summary>
         private static class LiquidVirtualMachine
         {

@@ -75,8 +75,9 @@ namespace BrivoZo.Exec
     }
 
     /// <summary>
-    /// The sandbox members the view, window and dialog routines (StandardLibrary.6) reach their
-    /// objects through: get* finds an object by its id; add* gives the id a routine hands on.
+    /// The sandbox members the view, window and dialog routines (StandardLibrary.ViewsAndWindows)
+    /// reach their objects through: get* finds an object by its id; add* gives the id a routine
+    /// hands on.
     /// </summary>
     internal static class SandboxViews
     {

@@ -9,9 +9,9 @@ namespace BrivoZo.Exec
     public partial class StandardLibrary
     {
         /// <summary>
-        /// The native routines StandardLibrary.7.cs (and .2) registers, in the VM's convention:
-        /// ShellOutput's, each calling the class's own method, and the global functions of Int,
-        /// Long, Double, String and Color.
+        /// The native routines StandardLibrary.ToolsAndAPI.cs (and StandardLibrary.DataAndMedia.cs)
+        /// registers, in the VM's convention: ShellOutput's, each calling the class's own method,
+        /// and the global functions of Int, Long, Double, String and Color.
         /// </summary>
         private static class _
         {
