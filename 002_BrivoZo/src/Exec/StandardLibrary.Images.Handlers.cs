@@ -9,7 +9,7 @@ namespace BrivoZo.Exec
         /// The native routines StandardLibrary.Images.cs registers for Image, ImageFilter, Bitmap
         /// and Texture, each calling the class's own method in the VM's convention.
         /// </summary>
-        private static class LiquidVirtualMachine
+        private static class ImageHandlers
         {
             // Image
 
@@ -21,7 +21,7 @@ namespace BrivoZo.Exec
             public static readonly FunctionDelegate ImageConstructor6 = call<Image>((o, c) => o.Constructor(c.Object(0) as Image));
             public static readonly FunctionDelegate ImageConstructor7 = call<Image>((o, c) => o.Constructor(c.Object(0) as Image, c.Int(1)));
             public static readonly FunctionDelegate ImageConstructor8 = call<Image>((o, c) => o.Constructor(c.Object(0) as Image, c.Int(1), c.Int(2)));
-            public static readonly FunctionDelegate ImageCastBase64 = call<Image>((o, c) => o.CastFromBase64(c.String(0)));
+            public static readonly FunctionDelegate ImageCastFromBase64 = call<Image>((o, c) => o.CastFromBase64(c.String(0)));
             public static readonly FunctionDelegate ImageCastToBase64 = get<Image>(LiquidClass.String, (o, c) => o.CastToBase64());
             public static readonly FunctionDelegate ImageClear = call<Image>((o, c) => o.Clear());
             public static readonly FunctionDelegate ImageClear2 = call<Image>((o, c) => o.Clear(c.Color(0)));
