@@ -46,7 +46,7 @@ namespace BrivoZo.Exec
             addMethod(tileSetClass, "Constructor", "(string)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
-                    TileSet tilemap = (TileSet)_this;
+                    TileSet tileset = (TileSet)_this;
                     string command = StringValue(arguments[0]);
                     bool dynamic = false;
                     // The prefix selects a built-in character set. A prefix followed by '!' rather
@@ -55,22 +55,22 @@ namespace BrivoZo.Exec
                     if (command.StartsWith("C64:") || command.StartsWith("C64!"))
                     {
                         dynamic = command.StartsWith("C64!");
-                        tilemap.Constructor(sandbox.GetResourceTileSet("c64"));
+                        tileset.Constructor(sandbox.GetResourceTileSet("c64"));
                     }
                     else if (command.StartsWith("Icons:") || command.StartsWith("Icons!"))
                     {
                         dynamic = command.StartsWith("Icons!");
-                        tilemap.Constructor(sandbox.GetResourceTileSet("icons"));
+                        tileset.Constructor(sandbox.GetResourceTileSet("icons"));
                     }
                     else if (command.StartsWith("PC:") || command.StartsWith("PC!"))
                     {
                         dynamic = command.StartsWith("PC!");
-                        tilemap.Constructor(sandbox.GetResourceTileSet("pc"));
+                        tileset.Constructor(sandbox.GetResourceTileSet("pc"));
                     }
                     else if (command.StartsWith("Retro:") || command.StartsWith("Retro!"))
                     {
                         dynamic = command.StartsWith("Retro!");
-                        tilemap.Constructor(sandbox.GetResourceTileSet("retro"));
+                        tileset.Constructor(sandbox.GetResourceTileSet("retro"));
                     }
                     return _this;
                 });
@@ -165,13 +165,13 @@ namespace BrivoZo.Exec
                 delegate (Document _this, Document[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
-                    int characters_0 = Int32Value(arguments[0]);
-                    int characters_n = Int32Value(arguments[1]);
+                    int firstCharacter = Int32Value(arguments[0]);
+                    int lastCharacter = Int32Value(arguments[1]);
                     int tile = Int32Value(arguments[2]);
                     // The range is inclusive at both ends, so MapCharacters(65, 90, t) maps 26
                     // characters to tiles t to t+25. If the end is below the start, nothing is
                     // mapped.
-                    for (int character = characters_0; character <= characters_n; ++character)
+                    for (int character = firstCharacter; character <= lastCharacter; ++character)
                         tileset.MapCharacter(character, tile++);
                     return _this;
                 });
@@ -206,18 +206,18 @@ namespace BrivoZo.Exec
                 delegate (Document _this, Document[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
-                    int row0 = Int32Value(arguments[0]);
-                    int count = Int32Value(arguments[1]);
-                    tileset.Roll(row0, (ScrollDirection)count);
+                    int tile = Int32Value(arguments[0]);
+                    int direction = Int32Value(arguments[1]);
+                    tileset.Roll(tile, (ScrollDirection)direction);
                     return _this;
                 });
             addMethod(tileSetClass, "Scroll", "(int,int)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
-                    int row0 = Int32Value(arguments[0]);
-                    int count = Int32Value(arguments[1]);
-                    tileset.Scroll(row0, (ScrollDirection)count);
+                    int tile = Int32Value(arguments[0]);
+                    int direction = Int32Value(arguments[1]);
+                    tileset.Scroll(tile, (ScrollDirection)direction);
                     return _this;
                 });
         }
@@ -363,69 +363,67 @@ namespace BrivoZo.Exec
                 delegate (Document _this, Document[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
-                    // The row comes before the column here, the opposite order from
-                    // TextMap.Locate.
-                    int row = Int32Value(arguments[0]);
-                    int column = Int32Value(arguments[1]);
+                    // The column comes before the row here, the same order as TextMap.Locate.
+                    int x = Int32Value(arguments[0]);
+                    int y = Int32Value(arguments[1]);
                     int tile = Int32Value(arguments[2]);
-                    // A true value passes relative placement on to PutTile. The meaning of
-                    // relative placement is decided there.
-                    bool relative = arguments[3].Bool;
-                    tilemap.PutTile(row, column, tile, relative);
+                    // A true value makes PutTile also write the map's current ink and highlight
+                    // into the cell.
+                    bool writeColors = arguments[3].Bool;
+                    tilemap.PutTile(x, y, tile, writeColors);
                     return _this;
                 });
             addMethod(tileMapClass, "PutTiles", "(int,int,string,bool)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
-                    int row0 = Int32Value(arguments[0]);
-                    int column0 = Int32Value(arguments[1]);
+                    int x = Int32Value(arguments[0]);
+                    int y = Int32Value(arguments[1]);
                     string tiles = StringValue(arguments[2]);
-                    bool relative = arguments[3].Bool;
-                    tilemap.PutTiles(row0, column0, tiles, relative);
+                    bool writeColors = arguments[3].Bool;
+                    tilemap.PutTiles(x, y, tiles, writeColors);
                     return _this;
                 });
             addMethod(tileMapClass, "Roll", "(int)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
-                    int amount = Int32Value(arguments[0]);
-                    // The single-argument Roll forwards the amount for the whole map, while the
-                    // five-argument form limits it to a rectangle of rows and columns starting at
-                    // row, column.
-                    tilemap.Roll((ScrollDirection)amount);
+                    int direction = Int32Value(arguments[0]);
+                    // The single-argument Roll rolls the whole map in the given direction, while
+                    // the five-argument form limits it to the rectangle from x1, y1 to x2, y2.
+                    tilemap.Roll((ScrollDirection)direction);
                     return _this;
                 });
             addMethod(tileMapClass, "Roll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
-                    int row = Int32Value(arguments[0]);
-                    int column = Int32Value(arguments[1]);
-                    int rows = Int32Value(arguments[2]);
-                    int columns = Int32Value(arguments[3]);
-                    int amount = Int32Value(arguments[4]);
-                    tilemap.Roll((ScrollDirection)row, column, rows, columns, amount);
+                    int direction = Int32Value(arguments[0]);
+                    int x1 = Int32Value(arguments[1]);
+                    int y1 = Int32Value(arguments[2]);
+                    int x2 = Int32Value(arguments[3]);
+                    int y2 = Int32Value(arguments[4]);
+                    tilemap.Roll((ScrollDirection)direction, x1, y1, x2, y2);
                     return _this;
                 });
             addMethod(tileMapClass, "Scroll", "(int)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
-                    int amount = Int32Value(arguments[0]);
-                    tilemap.Scroll((ScrollDirection)amount);
+                    int direction = Int32Value(arguments[0]);
+                    tilemap.Scroll((ScrollDirection)direction);
                     return _this;
                 });
             addMethod(tileMapClass, "Scroll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
-                    int row = Int32Value(arguments[0]);
-                    int column = Int32Value(arguments[1]);
-                    int rows = Int32Value(arguments[2]);
-                    int columns = Int32Value(arguments[3]);
-                    int amount = Int32Value(arguments[4]);
-                    tilemap.Scroll((ScrollDirection)row, column, rows, columns, amount);
+                    int direction = Int32Value(arguments[0]);
+                    int x1 = Int32Value(arguments[1]);
+                    int y1 = Int32Value(arguments[2]);
+                    int x2 = Int32Value(arguments[3]);
+                    int y2 = Int32Value(arguments[4]);
+                    tilemap.Scroll((ScrollDirection)direction, x1, y1, x2, y2);
                     return _this;
                 });
             addMethod(tileMapClass, "SetTileSet", "(TileSet)", LiquidClass.None, LiquidClass.None,
@@ -440,9 +438,9 @@ namespace BrivoZo.Exec
                 delegate (Document _this, Document[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
-                    int row = Int32Value(arguments[0]);
-                    int column = Int32Value(arguments[1]);
-                    tilemap.Shift(row, column);
+                    int x = Int32Value(arguments[0]);
+                    int y = Int32Value(arguments[1]);
+                    tilemap.Shift(x, y);
                     return _this;
                 });
         }
@@ -657,8 +655,8 @@ namespace BrivoZo.Exec
                 delegate (Document _this, Document[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    // Locate takes the column first and the row second, while PutTile, PutTiles,
-                    // Roll and Scroll on maps take the row first.
+                    // Locate takes the column first and the row second, as PutTile and PutTiles
+                    // on maps do.
                     int column = Int32Value(arguments[0]);
                     int row = Int32Value(arguments[1]);
                     textmap.Locate(column, row);
@@ -755,40 +753,40 @@ namespace BrivoZo.Exec
                 delegate (Document _this, Document[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    int amount = Int32Value(arguments[0]);
-                    textmap.Roll((ScrollDirection)amount);
+                    int direction = Int32Value(arguments[0]);
+                    textmap.Roll((ScrollDirection)direction);
                     return _this;
                 });
             addMethod(textMapClass, "Roll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    int row = Int32Value(arguments[0]);
-                    int column = Int32Value(arguments[1]);
-                    int rows = Int32Value(arguments[2]);
-                    int columns = Int32Value(arguments[3]);
-                    int amount = Int32Value(arguments[4]);
-                    textmap.Roll((ScrollDirection)row, column, rows, columns, amount);
+                    int direction = Int32Value(arguments[0]);
+                    int x1 = Int32Value(arguments[1]);
+                    int y1 = Int32Value(arguments[2]);
+                    int x2 = Int32Value(arguments[3]);
+                    int y2 = Int32Value(arguments[4]);
+                    textmap.Roll((ScrollDirection)direction, x1, y1, x2, y2);
                     return _this;
                 });
             addMethod(textMapClass, "Scroll", "(int)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    int amount = Int32Value(arguments[0]);
-                    textmap.Scroll((ScrollDirection)amount);
+                    int direction = Int32Value(arguments[0]);
+                    textmap.Scroll((ScrollDirection)direction);
                     return _this;
                 });
             addMethod(textMapClass, "Scroll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
                 delegate (Document _this, Document[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    int row = Int32Value(arguments[0]);
-                    int column = Int32Value(arguments[1]);
-                    int rows = Int32Value(arguments[2]);
-                    int columns = Int32Value(arguments[3]);
-                    int amount = Int32Value(arguments[4]);
-                    textmap.Scroll((ScrollDirection)row, column, rows, columns, amount);
+                    int direction = Int32Value(arguments[0]);
+                    int x1 = Int32Value(arguments[1]);
+                    int y1 = Int32Value(arguments[2]);
+                    int x2 = Int32Value(arguments[3]);
+                    int y2 = Int32Value(arguments[4]);
+                    textmap.Scroll((ScrollDirection)direction, x1, y1, x2, y2);
                     return _this;
                 });
             addMethod(textMapClass, "SetTileSet", "(TileSet)", LiquidClass.None, LiquidClass.None,
@@ -803,9 +801,9 @@ namespace BrivoZo.Exec
                 delegate (Document _this, Document[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    int row = Int32Value(arguments[0]);
-                    int column = Int32Value(arguments[1]);
-                    textmap.Shift(row, column);
+                    int x = Int32Value(arguments[0]);
+                    int y = Int32Value(arguments[1]);
+                    textmap.Shift(x, y);
                     return _this;
                 });
             addMethod(textMapClass, "ShowCursor", "()", LiquidClass.None, LiquidClass.None,
