@@ -56,8 +56,8 @@ namespace BrivoZo.Exec
         private readonly FunctionDelegate DB_GetRecordsAffected = get<Database>(LiquidClass.Int, (o, c) => o.RecordsAffected);
         private readonly FunctionDelegate DB_GetResult = get<Database>(LiquidClass.String, (o, c) => o.GetResult(c.Int(0)));
         private readonly FunctionDelegate DB_GetResults = get<Database>(LiquidClass.String, (o, c) => o.GetResults());
-        private readonly FunctionDelegate DB_GetResultsList = get<Database>(LiquidClass.List, (o, c) => _.strings(c, LiquidClass.List, o.GetResultsList()));
-        private readonly FunctionDelegate DB_GetResultsSet = get<Database>(LiquidClass.HashSet, (o, c) => _.strings(c, LiquidClass.HashSet, o.GetResultsList()));
+        private readonly FunctionDelegate DB_GetResultsList = get<Database>(LiquidClass.List, (o, c) => ToolsAndAPIHandlers.strings(c, LiquidClass.List, o.GetResultsList()));
+        private readonly FunctionDelegate DB_GetResultsSet = get<Database>(LiquidClass.HashSet, (o, c) => ToolsAndAPIHandlers.strings(c, LiquidClass.HashSet, o.GetResultsList()));
         private readonly FunctionDelegate DB_GetVersion = get<Database>(LiquidClass.String, (o, c) => o.GetVersion());
         private readonly FunctionDelegate DB_HasErrors = get<Database>(LiquidClass.Bool, (o, c) => o.HasErrors);
         private readonly FunctionDelegate DB_HasKey = get<Database>(LiquidClass.Bool, (o, c) => o.HasKey(c.String(0), c.String(1)));
@@ -85,7 +85,7 @@ namespace BrivoZo.Exec
         private readonly FunctionDelegate FO_Constructor = call<Font>((o, c) => o.Constructor(c.String(0), c.Int(1)));
         private readonly FunctionDelegate FO_Code = native(LiquidClass.Font, c => c.Sandbox.GetResourceFont("Code", 15));
         private readonly FunctionDelegate FO_Sans = native(LiquidClass.Font, c => c.Sandbox.GetResourceFont("Sans", 15));
-        private readonly FunctionDelegate FO_GetFontList = native(LiquidClass.List, c => _.strings(c, LiquidClass.List, c.Sandbox.GetFontList()));
+        private readonly FunctionDelegate FO_GetFontList = native(LiquidClass.List, c => ToolsAndAPIHandlers.strings(c, LiquidClass.List, c.Sandbox.GetFontList()));
         private readonly FunctionDelegate FO_GetAscender = get<Font>(LiquidClass.Int, (o, c) => o.Ascender);
         private readonly FunctionDelegate FO_GetDescender = get<Font>(LiquidClass.Int, (o, c) => o.Descender);
         private readonly FunctionDelegate FO_GetFullHeight = get<Font>(LiquidClass.Int, (o, c) => o.GetFullHeight());
@@ -126,12 +126,12 @@ namespace BrivoZo.Exec
         private readonly FunctionDelegate TE_BoostMode = call<Text>((o, c) => o.BoostMode(c.Bool(0)));
         private readonly FunctionDelegate TE_Clear = call<Text>((o, c) => o.Clear());
         private readonly FunctionDelegate TE_GetContents = get<Text>(LiquidClass.String, (o, c) => o.GetContents());
-        private readonly FunctionDelegate TE_GetLines = get<Text>(LiquidClass.Array, (o, c) => _.strings(c, LiquidClass.Array, o.GetLines()));
+        private readonly FunctionDelegate TE_GetLines = get<Text>(LiquidClass.Array, (o, c) => ToolsAndAPIHandlers.strings(c, LiquidClass.Array, o.GetLines()));
         private readonly FunctionDelegate TE_Ink = call<Text>((o, c) => o.Ink = c.Color(0));
         private readonly FunctionDelegate TE_MultiLine = call<Text>((o, c) => o.MultiLine(c.Bool(0)));
         private readonly FunctionDelegate TE_SetContents = call<Text>((o, c) => o.SetContents(c.String(0)));
         private readonly FunctionDelegate TE_SetFont = call<Text>((o, c) => o.SetFont((Font)c.Object(0)));
-        private readonly FunctionDelegate TE_SetLines = call<Text>((o, c) => o.SetLines(_.strings(c, 0)));
+        private readonly FunctionDelegate TE_SetLines = call<Text>((o, c) => o.SetLines(ToolsAndAPIHandlers.strings(c, 0)));
         private readonly FunctionDelegate TE_Write = call<Text>((o, c) => o.Write(c.String(0)));
         private readonly FunctionDelegate TE_WriteLine = call<Text>((o, c) => o.WriteLine());
         private readonly FunctionDelegate TE_WriteLine_String = call<Text>((o, c) => o.WriteLine(c.String(0)));

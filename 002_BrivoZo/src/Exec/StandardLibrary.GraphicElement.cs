@@ -72,7 +72,7 @@ namespace BrivoZo.Exec
             addMethod(liquidClass, "Constructor", "(int,int)", none, none, call<Sprite>((o, c) => o.Constructor(c.Int(0), c.Int(1))));
             addMethod(liquidClass, "Constructor", "(Image)", none, none, call<Sprite>((o, c) => o.Constructor(c.Object(0) as Image)));
             // The list is the program's: its names are the list's strings.
-            addMethod(liquidClass, "GetSubTextureNames", "()", LiquidClass.List, LiquidClass.String, native(LiquidClass.List, c => _.strings(c, LiquidClass.List, ((Sprite)c.This).GetSubTextureNames())));
+            addMethod(liquidClass, "GetSubTextureNames", "()", LiquidClass.List, LiquidClass.String, native(LiquidClass.List, c => ToolsAndAPIHandlers.strings(c, LiquidClass.List, ((Sprite)c.This).GetSubTextureNames())));
             addMethod(liquidClass, "HAlign", "(int)", none, none, call<Sprite>((o, c) => o.HAlign((HorizontalAlignment)c.Int(0))));
             addMethod(liquidClass, "HasSubTexture", "(string)", LiquidClass.Bool, none, native(LiquidClass.Bool, c => ((Sprite)c.This).HasSubTexture(c.String(0))));
             addMethod(liquidClass, "Inside", "(Sprite)", LiquidClass.Bool, none, native(LiquidClass.Bool, c => ((Sprite)c.This).Inside(c.Object(0) as Sprite)));

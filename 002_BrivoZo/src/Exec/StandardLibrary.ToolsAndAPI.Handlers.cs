@@ -13,7 +13,7 @@ namespace BrivoZo.Exec
         /// registers, in the VM's convention: ShellOutput's, each calling the class's own method,
         /// and the global functions of Int, Long, Double, String and Color.
         /// </summary>
-        private static class _
+        private static class ToolsAndAPIHandlers
         {
             /// <summary>
             /// A List, HashSet or Array of the strings, for the process; it holds its own copies.
@@ -80,7 +80,7 @@ namespace BrivoZo.Exec
             internal static readonly FunctionDelegate ShellOutput_Ink = call<ShellOutput>((o, c) => o.Ink = c.Color(0));
             internal static readonly FunctionDelegate ShellOutput_Insert_image = call<ShellOutput>((o, c) => o.Insert((Image)c.Object(0)));
             internal static readonly FunctionDelegate ShellOutput_Insert_image_int = call<ShellOutput>((o, c) => o.Insert((Image)c.Object(0), c.Int(1)));
-            internal static readonly FunctionDelegate ShellOutput_Insert_string = call<ShellOutput>((o, c) => o.Insert((Text)c.Object(0)));
+            internal static readonly FunctionDelegate ShellOutput_Insert_text = call<ShellOutput>((o, c) => o.Insert((Text)c.Object(0)));
             internal static readonly FunctionDelegate ShellOutput_LineBreak = call<ShellOutput>((o, c) => o.LineBreak());
             internal static readonly FunctionDelegate ShellOutput_Write_int = call<ShellOutput>((o, c) => o.Write(Convert.ToString(c.Int(0))));
             internal static readonly FunctionDelegate ShellOutput_Write_long = call<ShellOutput>((o, c) => o.Write(Convert.ToString(c.Long(0))));
@@ -112,7 +112,7 @@ namespace BrivoZo.Exec
             internal static readonly FunctionDelegate String_Character_int = native(LiquidClass.String, c => ((char)c.Int(0)).ToString());
             internal static readonly FunctionDelegate String_Count = native(LiquidClass.Int, c => c.String(0).Count(ch => ch == c.Int(1)));
             internal static readonly FunctionDelegate String_EndsWith = native(LiquidClass.Bool, c => c.String(0).EndsWith(c.String(1), StringComparison.Ordinal));
-            internal static readonly FunctionDelegate String_Format_decimal = native(LiquidClass.String, c => c.Double(0).ToString(c.String(1)));
+            internal static readonly FunctionDelegate String_Format_double = native(LiquidClass.String, c => c.Double(0).ToString(c.String(1)));
             internal static readonly FunctionDelegate String_GetCharacter = native(LiquidClass.Int, c => c.Int(1) >= 0 && c.Int(1) < c.String(0).Length ? c.String(0)[c.Int(1)] : 0);
             internal static readonly FunctionDelegate String_GetLength = native(LiquidClass.Int, c => c.String(0).Length);
             internal static readonly FunctionDelegate String_IndexOf = native(LiquidClass.Int, c => c.String(0).IndexOf(c.String(1), StringComparison.Ordinal));
