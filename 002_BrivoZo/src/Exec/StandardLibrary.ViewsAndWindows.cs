@@ -315,9 +315,9 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				TextField field = (TextField)sandbox.getTextField(id);
 
-				int num = arguments[0].getInt();
+				int maxLength = arguments[0].getInt();
 
-				field.SetMaxLength(num);
+				field.SetMaxLength(maxLength);
 			});
 
 			addMethod(textFieldClass, "SetText", "(string)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -707,9 +707,9 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				WindowKit kit = sandbox.getWindowKit(id);
 
-				int i = arguments[0].getInt();
+				int returnValue = arguments[0].getInt();
 
-				kit.Close(i);
+				kit.Close(returnValue);
 			});
 
 			addMethod(windowKitClass, "Deactivate", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -978,12 +978,12 @@ namespace BrivoZo.Exec
 				int id = arguments["this"].getId();
 				Window window = sandbox.getWindow(id);
 
-				Color color1 = arguments[0].getColor();
-				Color color2 = arguments[1].getColor();
-				Color color3 = arguments[2].getColor();
+				Color activeColor = arguments[0].getColor();
+				Color inactiveColor = arguments[1].getColor();
+				Color titleColor = arguments[2].getColor();
 
 				// The three colors are forwarded in argument order.
-				window.SetTitleBarColor(color1, color2, color3);
+				window.SetTitleBarColor(activeColor, inactiveColor, titleColor);
 			});
 
 			addMethod(windowClass, "UnlimitedMaxSize", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
@@ -1115,11 +1115,11 @@ namespace BrivoZo.Exec
 			{
 				string title = arguments[0].getString();
 				string path = arguments[1].getString();
-				string filter = arguments[2].getString();
+				string buttonCaption = arguments[2].getString();
 
 				FilePicker window = (FilePicker)sandbox.getWindow(arguments["this"].getId());
 				// The third string is the caption of the picker's confirming button.
-				window.Constructor(path, title, filter);
+				window.Constructor(path, title, buttonCaption);
 
 				int windowId = sandbox.addWindow(window);
 			});
@@ -1163,8 +1163,7 @@ namespace BrivoZo.Exec
 				Menu menu = sandbox.getMenu(arguments["this"].getId());
 				menu.Constructor(label);
 
-				// This is the menu id from addMenu, despite the variable name.
-				int window = sandbox.addMenu(menu);
+				int menuId = sandbox.addMenu(menu);
 			});
 
 			addMethod(menuClass, "AddItem", "(int,string,string)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
