@@ -296,7 +296,7 @@ namespace BrivoZo.Exec
 			addMethod(textFieldClass, "Clear", "()", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
 			{
 				int id = arguments["this"].getId();
-				TextField field = (TextField)sandbox.getTextField(id);
+				TextField field = sandbox.getTextField(id);
 
 				field.Clear();
 			});
@@ -304,7 +304,7 @@ namespace BrivoZo.Exec
 			addMethod(textFieldClass, "GetText", "()", LiquidClass.String, LiquidClass.None, delegate(FunctionArguments arguments)
 			{
 				int id = arguments["this"].getId();
-				TextField field = (TextField)sandbox.getTextField(id);
+				TextField field = sandbox.getTextField(id);
 
 				string text = field.GetText();
 				sandbox.push(new FunctionArgument(text));
@@ -313,7 +313,7 @@ namespace BrivoZo.Exec
 			addMethod(textFieldClass, "SetMaxLength", "(int)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
 			{
 				int id = arguments["this"].getId();
-				TextField field = (TextField)sandbox.getTextField(id);
+				TextField field = sandbox.getTextField(id);
 
 				int maxLength = arguments[0].getInt();
 
@@ -323,7 +323,7 @@ namespace BrivoZo.Exec
 			addMethod(textFieldClass, "SetText", "(string)", LiquidClass.None, LiquidClass.None, delegate(FunctionArguments arguments)
 			{
 				int id = arguments["this"].getId();
-				TextField field = (TextField)sandbox.getTextField(id);
+				TextField field = sandbox.getTextField(id);
 
 				string text = arguments[0].getString();
 
