@@ -48,8 +48,8 @@ namespace BrivoZo.Exec
     public delegate bool OnIsClosed(Process p);
     public delegate bool OnIsKeyboardBufferEmpty(Process p);
     public delegate bool OnIsMessageQueueEmpty(Process p);
-    public delegate void OnLanch(Process p, string path);
-    public delegate void OnLoadAppet(Process p, string path, string arguments);
+    public delegate void OnLaunch(Process p, string path);
+    public delegate void OnLoadApplet(Process p, string path, string arguments);
     public delegate void OnNativeLaunch(Process p, string path);
     public delegate Message OnNextMessage(Process p);
     public delegate int OnPeekKey(Process p);
@@ -320,7 +320,7 @@ namespace BrivoZo.Exec
             ["OnGetProcessName"] = (OnGetProcessName)(p => p.Name),
             ["OnGetStartTime"] = (OnGetStartTime)(p => p.StartTime),
             ["OnGetTime"] = (OnGetTime)(p => p.Clock),
-            ["OnLaunch"] = (OnLanch)((p, path) => p.Sandbox.Root.Launch(path, "")),
+            ["OnLaunch"] = (OnLaunch)((p, path) => p.Sandbox.Root.Launch(path, "")),
             ["OnNativeLaunch"] = (OnNativeLaunch)((p, path) => p.Sandbox.Root.NativeLaunch(path, "")),
             ["OnStart"] = (OnStart)(p => p.Sandbox.Root.OpenShell()),
             ["OnPipeOpen"] = (OnPipeOpen)((p, left, right) => p.PipeTogether(get<Process>(p, left), get<Process>(p, right)).ThisId),
@@ -357,7 +357,7 @@ namespace BrivoZo.Exec
             ["OnSyncToView"] = (OnSyncToView)((p, view) => ((WidgetKit)p).SyncToView(get<View>(p, view))),
             ["OnCloseWindow"] = (OnCloseWindow)(p => p.Close()),
             ["OnIsClosed"] = (OnIsClosed)(p => p is AppKit appKit ? appKit.Screen.IsClosed : ((AppletKit)p).Window.IsClosed),
-            ["OnLoadApplet"] = (OnLoadAppet)((p, path, arguments) => { if (p is AppKit appKit) appKit.LoadApplet(path, arguments); else ((AppletKit)p).LoadApplet(path, arguments); }),
+            ["OnLoadApplet"] = (OnLoadApplet)((p, path, arguments) => { if (p is AppKit appKit) appKit.LoadApplet(path, arguments); else ((AppletKit)p).LoadApplet(path, arguments); }),
 
             // AppKit
             ["OnAboutBox"] = (OnAboutBox)((p, line1, line2, line3) => ((AppKit)p).AboutBox(line1, line2, line3)),

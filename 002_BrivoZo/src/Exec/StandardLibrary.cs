@@ -28,12 +28,12 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "Constructor", "(string,string)", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                String v1 = p.HeapGetString(3);
-                String v0 = p.HeapGetString(2);
+                String arguments = p.HeapGetString(3);
+                String path = p.HeapGetString(2);
                 OnConstructor fun = (OnConstructor)p.Find("OnConstructor");
                 if (fun != null)
                 {
-                    fun(p, v0, v1);
+                    fun(p, path, arguments);
                 }
             });
             addVirtualMethod(liquidClass, "Auto-Open", "()", LiquidClass.None, LiquidClass.None, (Process p) =>
@@ -56,9 +56,9 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "AppendTextFile", "(string,string)", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                string v1 = p.HeapGetString(3);
-                string v0 = p.HeapGetString(2);
-                FileProxy.AppendAllText(v0, v1, Encoding.UTF8);
+                string text = p.HeapGetString(3);
+                string path = p.HeapGetString(2);
+                FileProxy.AppendAllText(path, text, Encoding.UTF8);
             });
 
             addMethod(liquidClass, "Await", "()", LiquidClass.None, LiquidClass.None, (Process p) =>
@@ -72,9 +72,9 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "ErrorOut", "(string)", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                String v0 = p.HeapGetString(2);
+                String message = p.HeapGetString(2);
 
-                p.ErrorOut(v0);
+                p.ErrorOut(message);
             });
 
             addMethod(liquidClass, "ExitCode", "()", LiquidClass.Int, LiquidClass.None, (Process p) =>
@@ -99,16 +99,16 @@ namespace BrivoZo.Exec
             addMethod(liquidClass, "GetDirectoryList", "(string)", LiquidClass.List, LiquidClass.String, (Process p) =>
             {
                 LiquidClass liquidList = p.ClassPool.Find(LiquidClass.List);
-                string v0 = p.HeapGetString(2);
-                var dirList = DirectoryProxy.GetDirectories(v0);
+                string path = p.HeapGetString(2);
+                var directories = DirectoryProxy.GetDirectories(path);
                 int i = 0;
                 int id = p.LocalGetInt(0);
-                foreach (var str in dirList)
+                foreach (var directory in directories)
                 {
                     var node = (ListNode)p.ClassPool.NewObject(p, liquidList, id, $"ListNode[{i})]");
-                    var h = p.HeapFind(node.HeapHandle);
-                    h.ListAdd(node);
-                    node.SetValue(str);
+                    var heap = p.HeapFind(node.HeapHandle);
+                    heap.ListAdd(node);
+                    node.SetValue(directory);
                     i++;
                 }
                 p.HeapSetInt(2, id);
@@ -119,10 +119,10 @@ namespace BrivoZo.Exec
                 OnGetFileAssociation fun = (OnGetFileAssociation)p.Find("OnGetFileAssociation");
                 if (fun != null)
                 {
-                    string v0 = p.HeapGetString(2);
+                    string extension = p.HeapGetString(2);
                     LiquidClass resultClass = p.ClassPool.Find(LiquidClass.FileAssociation);
                     int id = p.LocalGetInt(0);
-                    HeapManager heap = p.HeapFind(fun(p, v0));
+                    HeapManager heap = p.HeapFind(fun(p, extension));
                     p.ClassPool.New(p, resultClass, id, heap);
                     p.HeapSetInt(2, id);
                 }
@@ -130,23 +130,23 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "GetFileList", "(string)", LiquidClass.List, LiquidClass.String, (Process p) =>
             {
-                string v0 = p.HeapGetString(2);
-                if (!DirectoryProxy.Exists(v0))
+                string path = p.HeapGetString(2);
+                if (!DirectoryProxy.Exists(path))
                 {
-                    throw new RuntimeException("Can't find directory: " + v0);
+                    throw new RuntimeException("Can't find directory: " + path);
                 }
 
                 LiquidClass resultClass = p.ClassPool.Find(LiquidClass.List);
                 int id = p.LocalGetInt(0);
                 Console.WriteLine("GetFileList = #" + id);
-                var fileArr = DirectoryProxy.GetFiles(v0);
+                var files = DirectoryProxy.GetFiles(path);
                 int i = 0;
-                foreach (var str in fileArr)
+                foreach (var file in files)
                 {
                     var node = (ListNode)p.ClassPool.NewObject(p, resultClass, id, $"ListNode[{i})]");
-                    var h = p.HeapFind(node.HeapHandle);
-                    h.ListAdd(node);
-                    node.SetValue(str);
+                    var heap = p.HeapFind(node.HeapHandle);
+                    heap.ListAdd(node);
+                    node.SetValue(file);
                     i++;
                 }
                 p.HeapSetInt(2, id);
@@ -208,14 +208,14 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "IsDone", "(Process)", LiquidClass.Bool, LiquidClass.None, (Process p) =>
             {
-                int n = p.HeapGetInt(2);
-                Process p0 = (Process)sandbox.ObjectPool[n];
-                p.HeapSetBool(2, p0.IsFinished);
+                int processId = p.HeapGetInt(2);
+                Process process = (Process)sandbox.ObjectPool[processId];
+                p.HeapSetBool(2, process.IsFinished);
             });
 
             addMethod(liquidClass, "Launch", "()", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                OnLanch fun = (OnLanch)p.Find("OnLaunch");
+                OnLaunch fun = (OnLaunch)p.Find("OnLaunch");
                 if (fun != null)
                 {
                     fun(p, p.Arguments);
@@ -224,11 +224,11 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "Launch", "(string)", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                String cmd = p.HeapGetString(2);
-                OnLanch fun = (OnLanch)p.Find("OnLaunch");
+                String path = p.HeapGetString(2);
+                OnLaunch fun = (OnLaunch)p.Find("OnLaunch");
                 if (fun != null)
                 {
-                    fun(p, cmd);
+                    fun(p, path);
                 }
             });
 
@@ -266,9 +266,9 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "RaiseError", "(string)", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                String v0 = p.HeapGetString(2);
+                String message = p.HeapGetString(2);
 
-                p.RaiseError(ErrorCode.InternalError, v0);
+                p.RaiseError(ErrorCode.InternalError, message);
             });
 
             addMethod(liquidClass, "ReadErrorStream", "()", LiquidClass.String, LiquidClass.None, (Process p) =>
@@ -282,8 +282,8 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "ReadTextFile", "(string)", LiquidClass.String, LiquidClass.None, (Process p) =>
             {
-                string v0 = p.HeapGetString(2);
-                p.HeapSetString(2, FileProxy.ReadAllText(v0));
+                string path = p.HeapGetString(2);
+                p.HeapSetString(2, FileProxy.ReadAllText(path));
             });
 
             addMethod(liquidClass, "Resume", "()", LiquidClass.None, LiquidClass.None, (Process p) =>
@@ -306,17 +306,17 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "SetCurrentDirectory", "(string)", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                string v0 = p.HeapGetString(2);
-                Environment.CurrentDirectory = v0;
+                string path = p.HeapGetString(2);
+                Environment.CurrentDirectory = path;
             });
 
             addMethod(liquidClass, "Sleep", "(int)", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                int v0 = p.HeapGetInt(2);
-                if (v0 > 0)
+                int time = p.HeapGetInt(2);
+                if (time > 0)
                 {
                     OnSleep fun = (OnSleep)p.Find("OnSleep");
-                    fun?.Invoke(p, v0);
+                    fun?.Invoke(p, time);
                 }
             });
 
@@ -381,16 +381,16 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "WriteTextFile", "(string,string)", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                string v1 = p.HeapGetString(3);
-                string v0 = p.HeapGetString(2);
-                using (var fs = FileProxy.Open(v0, FileMode.Create, FileAccess.Write))
+                string text = p.HeapGetString(3);
+                string path = p.HeapGetString(2);
+                using (var fs = FileProxy.Open(path, FileMode.Create, FileAccess.Write))
                 {
                     if (fs.Handle == IntPtr.Zero)
                     {
-                        throw new RuntimeException("Can't create file: " + v0);
+                        throw new RuntimeException("Can't create file: " + path);
                     }
 
-                    fs.Write(v1);
+                    fs.Write(text);
                     fs.Close();
                 }
             });
@@ -474,10 +474,10 @@ namespace BrivoZo.Exec
                 OnAddToolBarButton fun = (OnAddToolBarButton)p.Find("OnAddToolBarButton");
                 if (fun != null)
                 {
-                    string cmd = p.HeapGetString(2);
-                    string icon = p.HeapGetString(3);
-                    string brief = p.HeapGetString(4);
-                    fun(p, cmd, "", icon, brief);
+                    string key = p.HeapGetString(2);
+                    string tag = p.HeapGetString(3);
+                    string messageBody = p.HeapGetString(4);
+                    fun(p, key, "", tag, messageBody);
                 }
             });
 
@@ -793,10 +793,10 @@ namespace BrivoZo.Exec
                 OnAboutBox fun = (OnAboutBox)p.Find("OnAboutBox");
                 if (fun != null)
                 {
-                    string cmd = p.HeapGetString(2);
-                    string icon = p.HeapGetString(3);
-                    string brief = p.HeapGetString(4);
-                    fun(p, cmd, icon, brief);
+                    string line1 = p.HeapGetString(2);
+                    string line2 = p.HeapGetString(3);
+                    string line3 = p.HeapGetString(4);
+                    fun(p, line1, line2, line3);
                 }
             });
 
@@ -899,8 +899,8 @@ namespace BrivoZo.Exec
                 OnExitBox fun = (OnExitBox)p.Find("OnExitBox");
                 if (fun != null)
                 {
-                    string brief = p.HeapGetString(2);
-                    fun(p, brief);
+                    string closeCaption = p.HeapGetString(2);
+                    fun(p, closeCaption);
                 }
             });
 
@@ -991,7 +991,7 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "LoadApplet", "(string,string)", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                OnLoadAppet fun = (OnLoadAppet)p.Find("OnLoadApplet");
+                OnLoadApplet fun = (OnLoadApplet)p.Find("OnLoadApplet");
                 if (fun != null)
                 {
                     string name = p.HeapGetString(2);
@@ -1354,7 +1354,7 @@ namespace BrivoZo.Exec
 
             addMethod(liquidClass, "LoadApplet", "(string,string)", LiquidClass.None, LiquidClass.None, (Process p) =>
             {
-                OnLoadAppet fun = (OnLoadAppet)p.Find("OnLoadApplet");
+                OnLoadApplet fun = (OnLoadApplet)p.Find("OnLoadApplet");
                 if (fun != null)
                 {
                     string name = p.HeapGetString(2);
