@@ -88,11 +88,11 @@ namespace BrivoZo.Exec
 				var s = (DisplayList)data[0];
 				var c_x = (int)data[1];
 				var c_y = (int)data[2];
-				var w = (int)data[3];
-				var h = (int)data[4];
+				var xRadius = (int)data[3];
+				var yRadius = (int)data[4];
 				
 				s.AddCommand(() => {
-					RenderHelper.ellipse(s.context, c_x, c_y, w, h);
+					RenderHelper.ellipse(s.context, c_x, c_y, xRadius, yRadius);
 				});
 			});
 		
@@ -100,11 +100,11 @@ namespace BrivoZo.Exec
 				var s = (DisplayList)data[0];
 				var c_x = (int)data[1];
 				var c_y = (int)data[2];
-				var w = (int)data[3];
-				var h = (int)data[4];
+				var xRadius = (int)data[3];
+				var yRadius = (int)data[4];
 				
 				s.AddCommand(() => {
-					RenderHelper.ellipse_fill(s.context, c_x, c_y, w, h);
+					RenderHelper.ellipse_fill(s.context, c_x, c_y, xRadius, yRadius);
 				});
 			});
 		
@@ -120,13 +120,13 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "Line", "(int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
 			
 				s.AddCommand(() => {
-					RenderHelper.line(s.context, p0, p1, p2, p3);
+					RenderHelper.line(s.context, x1, y1, x2, y2);
 				});
 			});
 		
@@ -142,50 +142,50 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "Print", "(int,int,string)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (string)data[3];
+				var x = (int)data[1];
+				var y = (int)data[2];
+				var text = (string)data[3];
 			
 				s.AddCommand(() => {
 					// s.Font is read when the command runs.
-					RenderHelper.print(s.context, s.Font, p0, p1, p2);
+					RenderHelper.print(s.context, s.Font, x, y, text);
 				});
 			});
 		
 			addMethod(lc, "Print", "(int,int,string,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (string)data[3];
-				var p3 = (int)data[4];
-				var p4 = (int)data[5];
+				var x = (int)data[1];
+				var y = (int)data[2];
+				var text = (string)data[3];
+				var hAlign = (int)data[4];
+				var vAlign = (int)data[5];
 			
 				s.AddCommand(() => {
-					RenderHelper.print(s.context, s.Font, p0, p1, p2, p3, p4);
+					RenderHelper.print(s.context, s.Font, x, y, text, hAlign, vAlign);
 				});
 			});
 		
 			addMethod(lc, "Rectangle", "(int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
 			
 				s.AddCommand(() => {
-					RenderHelper.rect(s.context, p0, p1, p2, p3);
+					RenderHelper.rect(s.context, x1, y1, x2, y2);
 				});
 			});
 		
 			addMethod(lc, "RectangleFill", "(int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
 			
 				s.AddCommand(() => {
-					RenderHelper.rect_fill(s.context, p0, p1, p2, p3);
+					RenderHelper.rect_fill(s.context, x1, y1, x2, y2);
 				});
 			});
 		
@@ -209,63 +209,63 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "Stamp", "(int,int,Image)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (Image)data[3];
+				var x = (int)data[1];
+				var y = (int)data[2];
+				var image = (Image)data[3];
 			
 				s.AddCommand(() => {
-					RenderHelper.stamp(s.context, p0, p1, p2);
+					RenderHelper.stamp(s.context, x, y, image);
 				});
 			});
 		
 			addMethod(lc, "Tile", "(int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
+				var x = (int)data[1];
+				var y = (int)data[2];
+				var tile = (int)data[3];
 			
 				s.AddCommand(() => {
 					// s.TileSet is read when the command runs, like s.Font in Print.
-					RenderHelper.tile(s.context, s.TileSet, p0, p1, p2);
+					RenderHelper.tile(s.context, s.TileSet, x, y, tile);
 				});
 			});
 		
 			addMethod(lc, "Tiles", "(int,int,string)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (string)data[3];
+				var x = (int)data[1];
+				var y = (int)data[2];
+				var text = (string)data[3];
 			
 				s.AddCommand(() => {
-					RenderHelper.tiles(s.context, s.TileSet, p0, p1, p2);
+					RenderHelper.tiles(s.context, s.TileSet, x, y, text);
 				});
 			});
 		
 			addMethod(lc, "Triangle", "(int,int,int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
-				var p4 = (int)data[5];
-				var p5 = (int)data[6];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
+				var x3 = (int)data[5];
+				var y3 = (int)data[6];
 			
 				s.AddCommand(() => {
-					RenderHelper.tri(s.context, p0, p1, p2, p3, p4, p5);
+					RenderHelper.tri(s.context, x1, y1, x2, y2, x3, y3);
 				});
 			});
 		
 			addMethod(lc, "TriangleFill", "(int,int,int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
-				var p4 = (int)data[5];
-				var p5 = (int)data[6];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
+				var x3 = (int)data[5];
+				var y3 = (int)data[6];
 			
 				s.AddCommand(() => {
-					RenderHelper.tri_fill(s.context, p0, p1, p2, p3, p4, p5);
+					RenderHelper.tri_fill(s.context, x1, y1, x2, y2, x3, y3);
 				});
 			});
 		

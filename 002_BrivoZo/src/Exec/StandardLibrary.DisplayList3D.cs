@@ -36,10 +36,10 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "BindTexture", "(Image)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (DisplayList3D)data[0];
-				var mode = (Image)data[1];
+				var image = (Image)data[1];
 				// Texture bind and unbind are handed to the list itself rather than queued here as
 				// closures.
-				s.BindTexture(mode);
+				s.BindTexture(image);
 			});
 		
 			addMethod(lc, "Clear", "()", LiquidClass.None, LiquidClass.None, data => {

@@ -54,18 +54,18 @@ namespace BrivoZo.Exec
 			
 			addMethod(lc, "BlendFunc", "(int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				int s_f, d_f;
+				int sourceFactor, destinationFactor;
 				// A null argument falls back to a default blend factor, so a script may pass null
 				// for either side and leave the other as given.
-				if(data[1] == null) s_f = 0x0001;
-				else s_f = (int)data[1];
-				if(data[2] == null) d_f = 0x0303;
-				else d_f = (int)data[2];
+				if(data[1] == null) sourceFactor = 0x0001;
+				else sourceFactor = (int)data[1];
+				if(data[2] == null) destinationFactor = 0x0303;
+				else destinationFactor = (int)data[2];
 				
 				s.context.WaitUnlock();
 				// The ints are cast straight to the OpenTK enums without any range check, so the
 				// script must pass valid GL factor values.
-				s.context.BlendFunc((OpenTK.Graphics.OpenGL.BlendingFactorSrc)s_f, (OpenTK.Graphics.OpenGL.BlendingFactorDest)d_f);
+				s.context.BlendFunc((OpenTK.Graphics.OpenGL.BlendingFactorSrc)sourceFactor, (OpenTK.Graphics.OpenGL.BlendingFactorDest)destinationFactor);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -96,11 +96,11 @@ namespace BrivoZo.Exec
 				var s = (Ortho)data[0];
 				var c_x = (int)data[1];
 				var c_y = (int)data[2];
-				var w = (int)data[3];
-				var h = (int)data[4];
+				var xRadius = (int)data[3];
+				var yRadius = (int)data[4];
 				
 				s.context.WaitUnlock();
-				RenderHelper.ellipse(s.context, c_x, c_y, w, h);
+				RenderHelper.ellipse(s.context, c_x, c_y, xRadius, yRadius);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -108,11 +108,11 @@ namespace BrivoZo.Exec
 				var s = (Ortho)data[0];
 				var c_x = (int)data[1];
 				var c_y = (int)data[2];
-				var w = (int)data[3];
-				var h = (int)data[4];
+				var xRadius = (int)data[3];
+				var yRadius = (int)data[4];
 				
 				s.context.WaitUnlock();
-				RenderHelper.ellipse_fill(s.context, c_x, c_y, w, h);
+				RenderHelper.ellipse_fill(s.context, c_x, c_y, xRadius, yRadius);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -146,13 +146,13 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "Line", "(int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
 			
 				s.context.WaitUnlock();
-				RenderHelper.line(s.context, p0, p1, p2, p3);
+				RenderHelper.line(s.context, x1, y1, x2, y2);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -202,27 +202,27 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "Print", "(int,int,string)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (string)data[3];
+				var x = (int)data[1];
+				var y = (int)data[2];
+				var text = (string)data[3];
 			
 				s.context.WaitUnlock();
 				// Uses the font last set through SetFont; the text is drawn with s.Font as it is
 				// at the moment of the call.
-				RenderHelper.print(s.context, s.Font, p0, p1, p2);
+				RenderHelper.print(s.context, s.Font, x, y, text);
 				s.context.SignalUnlock(false);
 			});
 		
 			addMethod(lc, "Print", "(int,int,string,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (string)data[3];
-				var p3 = (int)data[4];
-				var p4 = (int)data[5];
+				var x = (int)data[1];
+				var y = (int)data[2];
+				var text = (string)data[3];
+				var hAlign = (int)data[4];
+				var vAlign = (int)data[5];
 			
 				s.context.WaitUnlock();
-				RenderHelper.print(s.context, s.Font, p0, p1, p2, p3, p4);
+				RenderHelper.print(s.context, s.Font, x, y, text, hAlign, vAlign);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -235,49 +235,49 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "Rectangle", "(int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
 			
 				s.context.WaitUnlock();
-				RenderHelper.rect(s.context, p0, p1, p2, p3);
+				RenderHelper.rect(s.context, x1, y1, x2, y2);
 				s.context.SignalUnlock(false);
 			});
 		
 			addMethod(lc, "RectangleFill", "(int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
 			
 				s.context.WaitUnlock();
-				RenderHelper.rect_fill(s.context, p0, p1, p2, p3);
+				RenderHelper.rect_fill(s.context, x1, y1, x2, y2);
 				s.context.SignalUnlock(false);
 			});
 		
 			addMethod(lc, "Region", "(int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
+				var region = (int)data[1];
 			
 				s.context.WaitUnlock();
 				// The one-argument and five-argument Region overloads both go to
 				// RenderHelper.source.
-				RenderHelper.source(s.context, p0);
+				RenderHelper.source(s.context, region);
 				s.context.SignalUnlock(false);
 			});
 		
 			addMethod(lc, "Region", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
-				var p4 = (int)data[5];
+				var region = (int)data[1];
+				var x1 = (int)data[2];
+				var y1 = (int)data[3];
+				var x2 = (int)data[4];
+				var y2 = (int)data[5];
 			
 				s.context.WaitUnlock();
-				RenderHelper.source(s.context, p0, p1, p2, p3, p4);
+				RenderHelper.source(s.context, region, x1, y1, x2, y2);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -302,60 +302,60 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "RoundedRectangle", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
-				var p4 = (int)data[5];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
+				var radius = (int)data[5];
 			
 				s.context.WaitUnlock();
-				RenderHelper.rect_rounded(s.context, p0, p1, p2, p3, p4);
+				RenderHelper.rect_rounded(s.context, x1, y1, x2, y2, radius);
 				s.context.SignalUnlock(false);
 			});
 		
 			addMethod(lc, "RoundedRectangleFill", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
-				var p4 = (int)data[5];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
+				var radius = (int)data[5];
 			
 				s.context.WaitUnlock();
-				RenderHelper.rect_rounded_fill(s.context, p0, p1, p2, p3, p4);
+				RenderHelper.rect_rounded_fill(s.context, x1, y1, x2, y2, radius);
 				s.context.SignalUnlock(false);
 			});
 		
 			addMethod(lc, "Scale", "(double)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (double)data[1];
+				var factor = (double)data[1];
 				
 				s.context.WaitUnlock();
 				// One factor scales x, y and z alike, so Scale(2) doubles every axis.
-				s.context.Scale((float)p0, (float)p0, (float)p0);
+				s.context.Scale((float)factor, (float)factor, (float)factor);
 				s.context.SignalUnlock(false);
 			});
 		
 			addMethod(lc, "Scale", "(double,double)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (double)data[1];
-				var p1 = (double)data[2];
+				var x = (double)data[1];
+				var y = (double)data[2];
 				
 				s.context.WaitUnlock();
 				// z stays at 1, so a two-factor scale leaves depth unchanged.
-				s.context.Scale((float)p0, (float)p1, 1);
+				s.context.Scale((float)x, (float)y, 1);
 				s.context.SignalUnlock(false);
 			});
 		
 			addMethod(lc, "Scissor", "(int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
 			
 				s.context.WaitUnlock();
-				RenderHelper.scissor(s.context, p0, p1, p2, p3);
+				RenderHelper.scissor(s.context, x1, y1, x2, y2);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -381,35 +381,35 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "Stamp", "(int,int,Image)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (Image)data[3];
+				var x = (int)data[1];
+				var y = (int)data[2];
+				var image = (Image)data[3];
 			
 				s.context.WaitUnlock();
-				RenderHelper.stamp(s.context, p0, p1, p2);
+				RenderHelper.stamp(s.context, x, y, image);
 				s.context.SignalUnlock(false);
 			});
 		
 			addMethod(lc, "Tile", "(int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
+				var x = (int)data[1];
+				var y = (int)data[2];
+				var tile = (int)data[3];
 			
 				s.context.WaitUnlock();
 				// Tile and Tiles read s.TileSet when called, so SetTileSet must come first.
-				RenderHelper.tile(s.context, s.TileSet, p0, p1, p2);
+				RenderHelper.tile(s.context, s.TileSet, x, y, tile);
 				s.context.SignalUnlock(false);
 			});
 		
 			addMethod(lc, "Tiles", "(int,int,string)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (string)data[3];
+				var x = (int)data[1];
+				var y = (int)data[2];
+				var text = (string)data[3];
 			
 				s.context.WaitUnlock();
-				RenderHelper.tiles(s.context, s.TileSet, p0, p1, p2);
+				RenderHelper.tiles(s.context, s.TileSet, x, y, text);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -426,29 +426,29 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "Triangle", "(int,int,int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
-				var p4 = (int)data[5];
-				var p5 = (int)data[6];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
+				var x3 = (int)data[5];
+				var y3 = (int)data[6];
 			
 				s.context.WaitUnlock();
-				RenderHelper.tri(s.context, p0, p1, p2, p3, p4, p5);
+				RenderHelper.tri(s.context, x1, y1, x2, y2, x3, y3);
 				s.context.SignalUnlock(false);
 			});
 		
 			addMethod(lc, "TriangleFill", "(int,int,int,int,int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Ortho)data[0];
-				var p0 = (int)data[1];
-				var p1 = (int)data[2];
-				var p2 = (int)data[3];
-				var p3 = (int)data[4];
-				var p4 = (int)data[5];
-				var p5 = (int)data[6];
+				var x1 = (int)data[1];
+				var y1 = (int)data[2];
+				var x2 = (int)data[3];
+				var y2 = (int)data[4];
+				var x3 = (int)data[5];
+				var y3 = (int)data[6];
 			
 				s.context.WaitUnlock();
-				RenderHelper.tri_fill(s.context, p0, p1, p2, p3, p4, p5);
+				RenderHelper.tri_fill(s.context, x1, y1, x2, y2, x3, y3);
 				s.context.SignalUnlock(false);
 			});
 		

@@ -26,12 +26,12 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "BindTexture", "(Image)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Perspective)data[0];
-				var mode = (Image)data[1];
+				var image = (Image)data[1];
 				
 				s.context.WaitUnlock();
 				// A null image unbinds the current texture instead of binding one.
-				if(mode != null) {
-					s.BindTexture(mode);
+				if(image != null) {
+					s.BindTexture(image);
 				}
 				else {
 					s.UnbindTexture();
@@ -53,15 +53,15 @@ namespace BrivoZo.Exec
 			
 			addMethod(lc, "BlendFunc", "(int,int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Perspective)data[0];
-				int s_f, d_f;
+				int sourceFactor, destinationFactor;
 				// Same null defaults as Ortho.BlendFunc.
-				if(data[1] == null) s_f = 0x0001;
-				else s_f = (int)data[1];
-				if(data[2] == null) d_f = 0x0303;
-				else d_f = (int)data[2];
+				if(data[1] == null) sourceFactor = 0x0001;
+				else sourceFactor = (int)data[1];
+				if(data[2] == null) destinationFactor = 0x0303;
+				else destinationFactor = (int)data[2];
 				
 				s.context.WaitUnlock();
-				s.context.BlendFunc((OpenTK.Graphics.OpenGL.BlendingFactorSrc)s_f, (OpenTK.Graphics.OpenGL.BlendingFactorDest)d_f);
+				s.context.BlendFunc((OpenTK.Graphics.OpenGL.BlendingFactorSrc)sourceFactor, (OpenTK.Graphics.OpenGL.BlendingFactorDest)destinationFactor);
 				s.context.SignalUnlock(false);
 			});
 		
@@ -194,12 +194,12 @@ namespace BrivoZo.Exec
 		
 			addMethod(lc, "Scale", "(double,double,double)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Perspective)data[0];
-				var p0 = (double)data[1];
-				var p1 = (double)data[2];
-				var p2 = (double)data[3];
+				var x = (double)data[1];
+				var y = (double)data[2];
+				var z = (double)data[3];
 				
 				s.context.WaitUnlock();
-				s.context.Scale((float)p0, (float)p1, (float)p2);
+				s.context.Scale((float)x, (float)y, (float)z);
 				s.context.SignalUnlock(false);
 			});
 		
