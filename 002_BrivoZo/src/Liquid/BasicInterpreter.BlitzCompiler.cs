@@ -244,20 +244,20 @@ namespace BrivoZo.Liquid
             }
             else if (currToken == Token.Identifier)
             {
-                string text = scanner.Identifier.ToLower();
+                string identifier = scanner.Identifier.ToLower();
                 // The type comes only from the '$' suffix, even for reserved variables and library
                 // functions.
-                result = ((text[text.Length - 1] == '$') ? ValueType.String : ValueType.Real);
-                if (reservedVariables.ContainsKey(text))
+                result = ((identifier[identifier.Length - 1] == '$') ? ValueType.String : ValueType.Real);
+                if (reservedVariables.ContainsKey(identifier))
                 {
-                    addInstruction(pCode.PushReservedVar, text);
+                    addInstruction(pCode.PushReservedVar, identifier);
                     GetNextToken();
                 }
-                else if (standardFunctions.ContainsKey(text))
+                else if (standardFunctions.ContainsKey(identifier))
                 {
                     GetNextToken();
                     Match(Token.OpenParen);
-                    int num = 0;
+                    int argumentCount = 0;
                     do
                     {
                         // Each argument starts by reading the token after '(' or ','. An immediate
@@ -267,13 +267,13 @@ namespace BrivoZo.Liquid
                             break;
                         }
                         gExpr(0);
-                        num++;
+                        argumentCount++;
                     }
                     while (currToken == Token.Comma);
                     // The argument count is pushed last, so the library call can pop it first and
                     // then that many arguments.
-                    addInstruction(pCode.Push, (double)num);
-                    addInstruction(pCode.CallStandardLib, text);
+                    addInstruction(pCode.Push, (double)argumentCount);
+                    addInstruction(pCode.CallStandardLib, identifier);
                     GetNextToken();
                 }
                 else
@@ -281,39 +281,39 @@ namespace BrivoZo.Liquid
                     GetNextToken();
                     if (currToken == Token.OpenParen)
                     {
-                        int num2 = 1;
+                        int indexCount = 1;
                         GetNextToken();
                         gExprReal();
                         if (currToken == Token.Comma)
                         {
-                            num2++;
+                            indexCount++;
                             GetNextToken();
                             gExprReal();
                             if (currToken == Token.Comma)
                             {
-                                num2++;
+                                indexCount++;
                                 GetNextToken();
                                 gExprReal();
                             }
                         }
                         Match(Token.CloseParen);
                         GetNextToken();
-                        switch (num2)
+                        switch (indexCount)
                         {
                             case 1:
-                                addInstruction(pCode.PushArray, text);
+                                addInstruction(pCode.PushArray, identifier);
                                 break;
                             case 2:
-                                addInstruction(pCode.PushMatrix, text);
+                                addInstruction(pCode.PushMatrix, identifier);
                                 break;
                             case 3:
-                                addInstruction(pCode.PushCube, text);
+                                addInstruction(pCode.PushCube, identifier);
                                 break;
                         }
                     }
                     else
                     {
-                        addInstruction(pCode.PushVar, text);
+                        addInstruction(pCode.PushVar, identifier);
                     }
                 }
             }
@@ -602,7 +602,7 @@ namespace BrivoZo.Liquid
                     break;
                 case Token.Identifier:
                     {
-                        string text = scanner.Identifier.ToLower();
+                        string identifier = scanner.Identifier.ToLower();
                         // An identifier followed by '=' or '(' is an assignment without LET. One
                         // followed by ':' defines a GOTO/GOSUB label at the current instruction
                         // position.
@@ -613,7 +613,7 @@ namespace BrivoZo.Liquid
                         }
                         if (currToken == Token.Colon)
                         {
-                            addTarget(text);
+                            addTarget(identifier);
                             break;
                         }
                         throw new BasicException(BasicError.SyntaxError);
@@ -646,28 +646,28 @@ namespace BrivoZo.Liquid
                 Match(Token.Identifier);
                 GetNextToken();
             }
-            string text = scanner.Identifier.ToLower();
+            string identifier = scanner.Identifier.ToLower();
             if (currToken != Token.OpenParen)
             {
                 Match(Token.Equal);
                 GetNextToken();
                 gExpr(0);
-                addInstruction(pCode.PopVar, text);
+                addInstruction(pCode.PopVar, identifier);
                 return;
             }
             // Index expressions are pushed before the value, and the Pop opcode's name says how
             // many indexes to take: Array is 1, Matrix is 2, Cube is 3.
-            int num = 1;
+            int indexCount = 1;
             GetNextToken();
             gExprReal();
             if (currToken == Token.Comma)
             {
-                num++;
+                indexCount++;
                 GetNextToken();
                 gExprReal();
                 if (currToken == Token.Comma)
                 {
-                    num++;
+                    indexCount++;
                     GetNextToken();
                     gExprReal();
                 }
@@ -677,16 +677,16 @@ namespace BrivoZo.Liquid
             Match(Token.Equal);
             GetNextToken();
             gExpr(0);
-            switch (num)
+            switch (indexCount)
             {
                 case 1:
-                    addInstruction(pCode.PopArray, text);
+                    addInstruction(pCode.PopArray, identifier);
                     break;
                 case 2:
-                    addInstruction(pCode.PopMatrix, text);
+                    addInstruction(pCode.PopMatrix, identifier);
                     break;
                 case 3:
-                    addInstruction(pCode.PopCube, text);
+                    addInstruction(pCode.PopCube, identifier);
                     break;
             }
         }
@@ -695,31 +695,31 @@ namespace BrivoZo.Liquid
         {
             while (true)
             {
-                int num = 0;
+                int dimensionCount = 0;
                 Match(Token.Identifier);
-                string text = scanner.Identifier.ToLower();
+                string identifier = scanner.Identifier.ToLower();
                 GetNextToken();
                 Match(Token.OpenParen);
                 GetNextToken();
                 gExprReal();
-                num++;
+                dimensionCount++;
                 if (currToken == Token.Comma)
                 {
                     GetNextToken();
                     gExprReal();
-                    num++;
+                    dimensionCount++;
                     if (currToken == Token.Comma)
                     {
                         GetNextToken();
                         gExprReal();
-                        num++;
+                        dimensionCount++;
                     }
                 }
                 Match(Token.CloseParen);
                 // The number of dimensions, from 1 to 3, is pushed after the size expressions so
                 // Dim knows how many to pop.
-                addInstruction(pCode.Push, (double)num);
-                addInstruction(pCode.Dim, text);
+                addInstruction(pCode.Push, (double)dimensionCount);
+                addInstruction(pCode.Dim, identifier);
                 GetNextToken();
                 if (currToken != Token.Comma)
                 {
@@ -731,37 +731,37 @@ namespace BrivoZo.Liquid
 
         private void blitzReDim()
         {
-            bool flag = false;
+            bool preserve = false;
             if (currToken == Token.Preserve)
             {
-                flag = true;
+                preserve = true;
                 GetNextToken();
             }
             while (true)
             {
-                int num = 0;
+                int dimensionCount = 0;
                 Match(Token.Identifier);
-                string text = scanner.Identifier.ToLower();
+                string identifier = scanner.Identifier.ToLower();
                 GetNextToken();
                 Match(Token.OpenParen);
                 GetNextToken();
                 gExprReal();
-                num++;
+                dimensionCount++;
                 if (currToken == Token.Comma)
                 {
                     GetNextToken();
                     gExprReal();
-                    num++;
+                    dimensionCount++;
                     if (currToken == Token.Comma)
                     {
                         GetNextToken();
                         gExprReal();
-                        num++;
+                        dimensionCount++;
                     }
                 }
                 Match(Token.CloseParen);
-                addInstruction(pCode.Push, (double)num);
-                addInstruction(flag ? pCode.ReDimPreserve : pCode.ReDim, text);
+                addInstruction(pCode.Push, (double)dimensionCount);
+                addInstruction(preserve ? pCode.ReDimPreserve : pCode.ReDim, identifier);
                 GetNextToken();
                 if (currToken != Token.Comma)
                 {
@@ -776,13 +776,13 @@ namespace BrivoZo.Liquid
             while (true)
             {
                 Match(Token.Identifier);
-                string text = scanner.Identifier.ToLower();
+                string identifier = scanner.Identifier.ToLower();
                 GetNextToken();
                 // UNDIM takes empty parentheses and takes no sizes.
                 Match(Token.OpenParen);
                 GetNextToken();
                 Match(Token.CloseParen);
-                addInstruction(pCode.UnDim, text);
+                addInstruction(pCode.UnDim, identifier);
                 GetNextToken();
                 if (currToken != Token.Comma)
                 {
@@ -795,16 +795,16 @@ namespace BrivoZo.Liquid
         private void blitzGoto()
         {
             Match(Token.Identifier);
-            string value = scanner.Identifier.ToLower();
-            addInstruction(pCode.Jump, value);
+            string label = scanner.Identifier.ToLower();
+            addInstruction(pCode.Jump, label);
             GetNextToken();
         }
 
         private void blitzGosub()
         {
             Match(Token.Identifier);
-            string value = scanner.Identifier.ToLower();
-            addInstruction(pCode.Gosub, value);
+            string label = scanner.Identifier.ToLower();
+            addInstruction(pCode.Gosub, label);
             GetNextToken();
         }
 
@@ -815,14 +815,14 @@ namespace BrivoZo.Liquid
 
         private void blitzIf()
         {
-            int num = blockCount++;
+            int blockNumber = blockCount++;
             blocks.Push(Block.If);
-            blockNumbers.Push(num);
-            int num2 = 0;
+            blockNumbers.Push(blockNumber);
+            int elseNumber = 0;
             gExprReal();
             // Else labels are numbered per IF. The first condition jumps to else0, and each ELSE
             // IF moves the pending label up by one.
-            addInstruction(pCode.JumpFalse, $"@if{num}:else{num2}");
+            addInstruction(pCode.JumpFalse, $"@if{blockNumber}:else{elseNumber}");
             Match(Token.Then);
             GetNextToken();
             if (IsEOL())
@@ -835,21 +835,21 @@ namespace BrivoZo.Liquid
                 // runs.
                 while (prevToken == Token.Else)
                 {
-                    addInstruction(pCode.Jump, $"@if{num}:end");
+                    addInstruction(pCode.Jump, $"@if{blockNumber}:end");
                     // A bare ELSE takes the remaining block as the final branch. ELSE IF defines
                     // the current else label here and tests the next condition.
                     if (currToken != Token.If)
                     {
-                        addTarget($"@if{num}:else{num2++}");
+                        addTarget($"@if{blockNumber}:else{elseNumber++}");
                         beginScope();
                         parseBlock();
                         endScope();
                         break;
                     }
-                    addTarget($"@if{num}:else{num2++}");
+                    addTarget($"@if{blockNumber}:else{elseNumber++}");
                     GetNextToken();
                     gExprReal();
-                    addInstruction(pCode.JumpFalse, $"@if{num}:else{num2}");
+                    addInstruction(pCode.JumpFalse, $"@if{blockNumber}:else{elseNumber}");
                     Match(Token.Then);
                     GetNextToken();
                     Match(Token.EOL);
@@ -874,22 +874,22 @@ namespace BrivoZo.Liquid
             // Defines the pending else label, so the last failed condition lands here. The break
             // and end labels share this position so that EXIT IF and the branch-end jumps land
             // after the whole IF.
-            addTarget($"@if{num}:else{num2++}");
-            addTarget($"@if{num}:break");
-            addTarget($"@if{num}:end");
+            addTarget($"@if{blockNumber}:else{elseNumber++}");
+            addTarget($"@if{blockNumber}:break");
+            addTarget($"@if{blockNumber}:end");
             blocks.Pop();
             blockNumbers.Pop();
         }
 
         private void blitzSelect()
         {
-            int num = blockCount++;
+            int blockNumber = blockCount++;
             blocks.Push(Block.Select);
-            blockNumbers.Push(num);
-            int num2 = 0;
+            blockNumbers.Push(blockNumber);
+            int caseNumber = 0;
             Match(Token.Case);
             GetNextToken();
-            ValueType valueType = gExpr(0);
+            ValueType selectorType = gExpr(0);
             if (!IsEOL())
             {
                 throw new BasicException(BasicError.EndOfLineExpected);
@@ -913,11 +913,11 @@ namespace BrivoZo.Liquid
                 }
                 // The previous arm's failed test jumps here, to case{n}. The next arm's test jumps
                 // to case{n+1}, and the last one is defined after the arms.
-                addTarget($"@select{num}:case{num2++}");
-                ValueType valueType2 = gExpr(0);
+                addTarget($"@select{blockNumber}:case{caseNumber++}");
+                ValueType caseType = gExpr(0);
                 // Every arm must match the selector's type, because Case does a single comparison
                 // of the two.
-                if (valueType != valueType2)
+                if (selectorType != caseType)
                 {
                     throw new BasicException(BasicError.TypeMismatch);
                 }
@@ -925,15 +925,15 @@ namespace BrivoZo.Liquid
                 // JumpFalse. The selector stays on the stack for the following arms, and the
                 // Discard after the labels removes it.
                 addInstruction(pCode.Case);
-                addInstruction(pCode.JumpFalse, $"@select{num}:case{num2}");
+                addInstruction(pCode.JumpFalse, $"@select{blockNumber}:case{caseNumber}");
                 beginScope();
                 parseBlock();
                 endScope();
-                addInstruction(pCode.Jump, $"@select{num}:end");
+                addInstruction(pCode.Jump, $"@select{blockNumber}:end");
             }
             if (hasElse)
             {
-                addTarget($"@select{num}:case{num2++}");
+                addTarget($"@select{blockNumber}:case{caseNumber++}");
                 GetNextToken();
                 beginScope();
                 parseBlock();
@@ -946,9 +946,9 @@ namespace BrivoZo.Liquid
             GetNextToken();
             // Target for the last arm's failed test when there is no CASE ELSE. With CASE ELSE it
             // shares a position with the end label.
-            addTarget($"@select{num}:case{num2++}");
-            addTarget($"@select{num}:break");
-            addTarget($"@select{num}:end");
+            addTarget($"@select{blockNumber}:case{caseNumber++}");
+            addTarget($"@select{blockNumber}:break");
+            addTarget($"@select{blockNumber}:end");
             // Placed after the end label so every path, including EXIT SELECT, which discards the
             // selector itself before jumping to break, leaves the stack balanced. EXIT SELECT
             // jumps to break, which also sits before this Discard.
@@ -959,15 +959,15 @@ namespace BrivoZo.Liquid
 
         private void blitzWhile()
         {
-            int num = blockCount++;
+            int blockNumber = blockCount++;
             blocks.Push(Block.While);
-            blockNumbers.Push(num);
-            addTarget($"@while{num}:start");
+            blockNumbers.Push(blockNumber);
+            addTarget($"@while{blockNumber}:start");
             // Start and continue share a position: each pass re-evaluates the condition at the
             // top.
-            addTarget($"@while{num}:continue");
+            addTarget($"@while{blockNumber}:continue");
             gExprReal();
-            addInstruction(pCode.JumpFalse, $"@while{num}:break");
+            addInstruction(pCode.JumpFalse, $"@while{blockNumber}:break");
             if (!IsEOL())
             {
                 throw new BasicException(BasicError.EndOfLineExpected);
@@ -979,33 +979,33 @@ namespace BrivoZo.Liquid
             {
                 throw new BasicException(BasicError.WhileWithoutWend);
             }
-            addInstruction(pCode.Jump, $"@while{num}:continue");
-            addTarget($"@while{num}:break");
-            addTarget($"@while{num}:end");
+            addInstruction(pCode.Jump, $"@while{blockNumber}:continue");
+            addTarget($"@while{blockNumber}:break");
+            addTarget($"@while{blockNumber}:end");
             blocks.Pop();
             blockNumbers.Pop();
         }
 
         private void blitzDo()
         {
-            int num = blockCount++;
+            int blockNumber = blockCount++;
             blocks.Push(Block.Do);
-            blockNumbers.Push(num);
-            addTarget($"@do{num}:start");
-            addTarget($"@do{num}:continue");
+            blockNumbers.Push(blockNumber);
+            addTarget($"@do{blockNumber}:start");
+            addTarget($"@do{blockNumber}:continue");
             // An optional WHILE/UNTIL after DO tests before the body. An optional one after LOOP
             // tests after it. With neither, the loop runs until EXIT DO.
             if (currToken == Token.While)
             {
                 GetNextToken();
                 gExprReal();
-                addInstruction(pCode.JumpFalse, $"@do{num}:break");
+                addInstruction(pCode.JumpFalse, $"@do{blockNumber}:break");
             }
             else if (currToken == Token.Until)
             {
                 GetNextToken();
                 gExprReal();
-                addInstruction(pCode.JumpTrue, $"@do{num}:break");
+                addInstruction(pCode.JumpTrue, $"@do{blockNumber}:break");
             }
             if (!IsEOL())
             {
@@ -1024,20 +1024,20 @@ namespace BrivoZo.Liquid
             {
                 GetNextToken();
                 gExprReal();
-                addInstruction(pCode.JumpTrue, $"@do{num}:continue");
+                addInstruction(pCode.JumpTrue, $"@do{blockNumber}:continue");
             }
             else if (currToken == Token.Until)
             {
                 GetNextToken();
                 gExprReal();
-                addInstruction(pCode.JumpFalse, $"@do{num}:continue");
+                addInstruction(pCode.JumpFalse, $"@do{blockNumber}:continue");
             }
             else
             {
-                addInstruction(pCode.Jump, $"@do{num}:continue");
+                addInstruction(pCode.Jump, $"@do{blockNumber}:continue");
             }
-            addTarget($"@do{num}:break");
-            addTarget($"@do{num}:end");
+            addTarget($"@do{blockNumber}:break");
+            addTarget($"@do{blockNumber}:end");
             blocks.Pop();
             blockNumbers.Pop();
         }
@@ -1047,17 +1047,17 @@ namespace BrivoZo.Liquid
             // The loop variable is assigned first. Limit and step are then pushed and left on the
             // stack for the life of the loop. The For instruction at the continue label tests the
             // variable against them each pass.
-            int defaultStepMarker = blockCount++;
+            int blockNumber = blockCount++;
             blocks.Push(Block.For);
-            blockNumbers.Push(defaultStepMarker);
-            addTarget($"@for{defaultStepMarker}:start");
+            blockNumbers.Push(blockNumber);
+            addTarget($"@for{blockNumber}:start");
             Match(Token.Identifier);
-            string value = scanner.Identifier.ToLower();
+            string variable = scanner.Identifier.ToLower();
             GetNextToken();
             Match(Token.Equal);
             GetNextToken();
             gExprReal();
-            addInstruction(pCode.PopVar, value);
+            addInstruction(pCode.PopVar, variable);
             Match(Token.To);
             GetNextToken();
             gExprReal();
@@ -1072,10 +1072,10 @@ namespace BrivoZo.Liquid
                 // limit and step on the stack.
                 addInstruction(pCode.Push, Value.One);
             }
-            addTarget($"@for{defaultStepMarker}:continue");
-            addInstruction(pCode.For, value);
+            addTarget($"@for{blockNumber}:continue");
+            addInstruction(pCode.For, variable);
             // A true result from For means the loop is finished.
-            addInstruction(pCode.JumpTrue, $"@for{defaultStepMarker}:break");
+            addInstruction(pCode.JumpTrue, $"@for{blockNumber}:break");
             if (!IsEOL())
             {
                 throw new BasicException(BasicError.EndOfLineExpected);
@@ -1092,17 +1092,17 @@ namespace BrivoZo.Liquid
             if (currToken == Token.Identifier)
             {
                 // An optional variable after NEXT must name this loop's variable.
-                if (value != scanner.Identifier.ToLower())
+                if (variable != scanner.Identifier.ToLower())
                 {
                     throw new BasicException(BasicError.NextWithoutFor);
                 }
                 GetNextToken();
             }
             // Next advances the loop variable before the jump back to the For test.
-            addInstruction(pCode.Next, value);
-            addInstruction(pCode.Jump, $"@for{defaultStepMarker}:continue");
-            addTarget($"@for{defaultStepMarker}:break");
-            addTarget($"@for{defaultStepMarker}:end");
+            addInstruction(pCode.Next, variable);
+            addInstruction(pCode.Jump, $"@for{blockNumber}:continue");
+            addTarget($"@for{blockNumber}:break");
+            addTarget($"@for{blockNumber}:end");
             // Removes the limit and step pushed at loop entry. The break label comes just before,
             // so normal termination and EXIT FOR both pass through here. EXIT FOR also discards
             // twice as it leaves, so the break target skips nothing.
@@ -1144,7 +1144,7 @@ namespace BrivoZo.Liquid
             // Walks outward from the innermost open block to the nearest block of the requested
             // kind, emitting the stack cleanup for each block it leaves. num is incremented once
             // per block passed.
-            for (Block block2 = ((stack.Count <= 0) ? Block.None : stack.Pop()); block2 != block; block2 = stack.Pop())
+            for (Block passedBlock = ((stack.Count <= 0) ? Block.None : stack.Pop()); passedBlock != block; passedBlock = stack.Pop())
             {
                 // No enclosing block of the requested kind was found before the stack ran out, so
                 // the EXIT has nothing to leave.
@@ -1168,7 +1168,7 @@ namespace BrivoZo.Liquid
                 }
                 // Leaving a SELECT must drop its selector value and leaving a FOR must drop its
                 // limit and step, or the runtime stack would be left unbalanced after the jump.
-                switch (block2)
+                switch (passedBlock)
                 {
                     case Block.Select:
                         addInstruction(pCode.Discard);
@@ -1270,23 +1270,23 @@ namespace BrivoZo.Liquid
         {
             for (int i = 0; i < instructions.Count; i++)
             {
-                Instruction value = instructions[i];
-                switch (value.pCode)
+                Instruction instruction = instructions[i];
+                switch (instruction.pCode)
                 {
                     case pCode.Gosub:
                     case pCode.Jump:
                     case pCode.JumpFalse:
                     case pCode.JumpTrue:
                         {
-                            string @string = value.Value.String;
-                            if (!targets.ContainsKey(@string))
+                            string label = instruction.Value.String;
+                            if (!targets.ContainsKey(label))
                             {
                                 throw new BasicException(BasicError.CannotFindLabel);
                             }
                             // The label string is replaced by the numeric instruction index, so
                             // ToString prints jumps as integers after this pass.
-                            value.Value = new Value((double)targets[@string]);
-                            instructions[i] = value;
+                            instruction.Value = new Value((double)targets[label]);
+                            instructions[i] = instruction;
                             break;
                         }
                 }
