@@ -222,7 +222,7 @@ namespace BrivoZo.Liquid
             string c = "", d = "";
             Value value = Value.Zero;
             Value index = Value.Zero;
-            int dim1 = 0, dim2 = 0, dim3 = 0;
+            int subscript1 = 0, subscript2 = 0, subscript3 = 0;
             int? iDim1 = null;
             int? iDim2 = null;
             int? iDim3 = null;
@@ -238,24 +238,24 @@ namespace BrivoZo.Liquid
                 if (pc >= instructions.Count)
                     throw new BasicException(BasicError.UnexpectedEndOfProgram);
                 pCode pCode = instructions[pc].pCode;
-                Value value1 = instructions[pc].Value;
+                Value operand = instructions[pc].Value;
                 switch (pCode)
                 {
                     case pCode.Kernal:
                         // The instruction's numeric value indexes the command table built by
                         // initCommands.
-                        commands[(int)value1.Real]();
+                        commands[(int)operand.Real]();
                         pc++;
                         break;
                     case pCode.Push:
-                        vmStack.Push(value1);
+                        vmStack.Push(operand);
                         pc++;
                         break;
                     // Reading a variable that does not exist creates it on first use, unless
                     // declareAll is set. A name ending in '$' starts as an empty string, and any
                     // other name starts as zero.
                     case pCode.PushVar:
-                        name = value1.String;
+                        name = operand.String;
                         if (variables.ContainsKey(name))
                             vmStack.Push(variables[name].Value);
                         else
@@ -276,7 +276,7 @@ namespace BrivoZo.Liquid
                         pc++;
                         break;
                     case pCode.PushReservedVar:
-                        name = value1.String;
+                        name = operand.String;
                         if (reservedVariables.ContainsKey(name))
                             vmStack.Push(reservedVariables[name](this));
                         else
@@ -286,14 +286,14 @@ namespace BrivoZo.Liquid
                     // The subscript is on top of the stack. calcIndex validates it against the
                     // array's dimensions before the item is fetched.
                     case pCode.PushArray:
-                        name = value1.String;
+                        name = operand.String;
                         if (variables.ContainsKey(name))
                         {
-                            Variable variable1 = variables[name];
-                            Array array = variable1.Array;
-                            dim1 = (int)vmStack.Pop().Real;
-                            int index2 = calcIndex(variable1, dim1);
-                            int handle = array.GetItem(index2);
+                            Variable arrayVariable = variables[name];
+                            Array array = arrayVariable.Array;
+                            subscript1 = (int)vmStack.Pop().Real;
+                            int slot = calcIndex(arrayVariable, subscript1);
+                            int handle = array.GetItem(slot);
                             // GetItem reports failure through the error state rather than an
                             // exception, so the error is cleared and turned into
                             // ArrayNotDimensioned.
@@ -310,17 +310,17 @@ namespace BrivoZo.Liquid
                         pc++;
                         break;
                     case pCode.PushMatrix:
-                        name = value1.String;
+                        name = operand.String;
                         if (variables.ContainsKey(name))
                         {
-                            Variable variable1 = variables[name];
-                            Array array = variable1.Array;
+                            Variable arrayVariable = variables[name];
+                            Array array = arrayVariable.Array;
                             // Subscripts were pushed left to right, so the last one comes off the
                             // stack first.
-                            dim2 = (int)vmStack.Pop().Real;
-                            dim1 = (int)vmStack.Pop().Real;
-                            int index2 = calcIndex(variable1, dim1, dim2);
-                            int handle = array.GetItem(index2);
+                            subscript2 = (int)vmStack.Pop().Real;
+                            subscript1 = (int)vmStack.Pop().Real;
+                            int slot = calcIndex(arrayVariable, subscript1, subscript2);
+                            int handle = array.GetItem(slot);
                             if (IsErrorRaised)
                             {
                                 ClearError();
@@ -333,18 +333,18 @@ namespace BrivoZo.Liquid
                         pc++;
                         break;
                     case pCode.PushCube:
-                        name = value1.String;
+                        name = operand.String;
                         if (variables.ContainsKey(name))
                         {
-                            Variable variable1 = variables[name];
-                            Array array = variable1.Array;
+                            Variable arrayVariable = variables[name];
+                            Array array = arrayVariable.Array;
                             // This is the reverse of the push order: the third subscript comes off
                             // first, the first subscript last.
-                            dim3 = (int)vmStack.Pop().Real;
-                            dim2 = (int)vmStack.Pop().Real;
-                            dim1 = (int)vmStack.Pop().Real;
-                            int index2 = calcIndex(variable1, dim1, dim2, dim3);
-                            int handle = array.GetItem(index2);
+                            subscript3 = (int)vmStack.Pop().Real;
+                            subscript2 = (int)vmStack.Pop().Real;
+                            subscript1 = (int)vmStack.Pop().Real;
+                            int slot = calcIndex(arrayVariable, subscript1, subscript2, subscript3);
+                            int handle = array.GetItem(slot);
                             if (IsErrorRaised)
                             {
                                 ClearError();
@@ -361,34 +361,34 @@ namespace BrivoZo.Liquid
                         pc++;
                         break;
                     case pCode.PopVar:
-                        name = value1.String;
+                        name = operand.String;
                         SetVariable(name, vmStack.Pop());
                         pc++;
                         break;
                     // The stack holds the subscripts with the value to assign on top, so the value
                     // is popped before the subscripts.
                     case pCode.PopArray:
-                        name = value1.String;
+                        name = operand.String;
                         value = vmStack.Pop();
-                        dim1 = (int)vmStack.Pop().Real;
-                        SetArray(name, value, dim1);
+                        subscript1 = (int)vmStack.Pop().Real;
+                        SetArray(name, value, subscript1);
                         pc++;
                         break;
                     case pCode.PopMatrix:
-                        name = value1.String;
+                        name = operand.String;
                         value = vmStack.Pop();
-                        dim2 = (int)vmStack.Pop().Real;
-                        dim1 = (int)vmStack.Pop().Real;
-                        SetArray(name, value, dim1, dim2);
+                        subscript2 = (int)vmStack.Pop().Real;
+                        subscript1 = (int)vmStack.Pop().Real;
+                        SetArray(name, value, subscript1, subscript2);
                         pc++;
                         break;
                     case pCode.PopCube:
-                        name = value1.String;
+                        name = operand.String;
                         value = vmStack.Pop();
-                        dim3 = (int)vmStack.Pop().Real;
-                        dim2 = (int)vmStack.Pop().Real;
-                        dim1 = (int)vmStack.Pop().Real;
-                        SetArray(name, value, dim1, dim2, dim3);
+                        subscript3 = (int)vmStack.Pop().Real;
+                        subscript2 = (int)vmStack.Pop().Real;
+                        subscript1 = (int)vmStack.Pop().Real;
+                        SetArray(name, value, subscript1, subscript2, subscript3);
                         pc++;
                         break;
                     case pCode.Negate:
@@ -573,11 +573,11 @@ namespace BrivoZo.Liquid
                     // with the last bound nearest the top. Unused bounds are reset to null so that
                     // values left from an earlier DIM do not carry over.
                     case pCode.Dim:
-                        name = value1.String;
-                        int nodims = (int)vmStack.Pop().Real;
+                        name = operand.String;
+                        int dimensionCount = (int)vmStack.Pop().Real;
                         // A count other than 1 to 3 leaves the bounds unchanged from the previous
                         // array instruction.
-                        switch (nodims)
+                        switch (dimensionCount)
                         {
                             case 1:
                                 iDim3 = null;
@@ -599,9 +599,9 @@ namespace BrivoZo.Liquid
                         pc++;
                         break;
                     case pCode.ReDim:
-                        name = value1.String;
-                        nodims = (int)vmStack.Pop().Real;
-                        switch (nodims)
+                        name = operand.String;
+                        dimensionCount = (int)vmStack.Pop().Real;
+                        switch (dimensionCount)
                         {
                             case 1:
                                 iDim3 = null;
@@ -623,9 +623,9 @@ namespace BrivoZo.Liquid
                         pc++;
                         break;
                     case pCode.ReDimPreserve:
-                        name = value1.String;
-                        nodims = (int)vmStack.Pop().Real;
-                        switch (nodims)
+                        name = operand.String;
+                        dimensionCount = (int)vmStack.Pop().Real;
+                        switch (dimensionCount)
                         {
                             case 1:
                                 iDim3 = null;
@@ -649,7 +649,7 @@ namespace BrivoZo.Liquid
                         pc++;
                         break;
                     case pCode.UnDim:
-                        name = value1.String;
+                        name = operand.String;
                         UnDimArray(name);
                         pc++;
                         break;
@@ -672,18 +672,18 @@ namespace BrivoZo.Liquid
                     // once the variable exceeds the limit, and a negative step once it falls below
                     // the limit. For example, FOR I = 10 TO 1 STEP -3 runs for 10, 7, 4 and 1.
                     case pCode.For:
-                        name = value1.String;
+                        name = operand.String;
                         if (variables.ContainsKey(name))
                         {
                             index = vmStack.Pop();
                             value = vmStack.Peek();
                             vmStack.Push(index);
-                            Variable variable2 = variables[name];
-                            double v1 = variable2.Value.Real;
+                            Variable loopVariable = variables[name];
+                            double loopValue = loopVariable.Value.Real;
                             if (index.Real >= 0)
-                                vmStack.Push((v1 > value.Real) ? Value.One : Value.Zero);
+                                vmStack.Push((loopValue > value.Real) ? Value.One : Value.Zero);
                             else
-                                vmStack.Push((v1 < value.Real) ? Value.One : Value.Zero);
+                                vmStack.Push((loopValue < value.Real) ? Value.One : Value.Zero);
                         }
                         else
                             throw new BasicException(BasicError.UndeclaredVariable);
@@ -692,23 +692,23 @@ namespace BrivoZo.Liquid
                     // The step is peeked in the same way as for FOR and added to the loop
                     // variable. The limit and step remain on the stack for the following FOR test.
                     case pCode.Next:
-                        name = value1.String;
+                        name = operand.String;
                         if (variables.ContainsKey(name))
                         {
                             index = vmStack.Pop();
                             value = vmStack.Peek();
                             vmStack.Push(index);
-                            Variable variable2 = variables[name];
-                            double v1 = variable2.Value.Real;
-                            v1 = v1 + index.Real;
-                            SetVariable(name, new Value(v1));
+                            Variable loopVariable = variables[name];
+                            double loopValue = loopVariable.Value.Real;
+                            loopValue = loopValue + index.Real;
+                            SetVariable(name, new Value(loopValue));
                         }
                         else
                             throw new BasicException(BasicError.UndeclaredVariable);
                         pc++;
                         break;
                     case pCode.Jump:
-                        pc = (int)value1.Real;
+                        pc = (int)operand.Real;
                         break;
                     case pCode.JumpTrue:
                         // The condition is popped whether or not the jump is taken, and any
@@ -716,13 +716,13 @@ namespace BrivoZo.Liquid
                         if (vmStack.Pop().Real == 0)
                             pc++;
                         else
-                            pc = (int)value1.Real;
+                            pc = (int)operand.Real;
                         break;
                     case pCode.JumpFalse:
                         if (vmStack.Pop().Real != 0)
                             pc++;
                         else
-                            pc = (int)value1.Real;
+                            pc = (int)operand.Real;
                         break;
                     case pCode.Gosub:
                         // Nesting is capped at 64 pending returns.
@@ -730,7 +730,7 @@ namespace BrivoZo.Liquid
                             throw new BasicException(BasicError.GosubStackOverflow);
                         // The return address is the instruction after the Gosub.
                         gosubStack.Push(pc + 1);
-                        pc = (int)value1.Real;
+                        pc = (int)operand.Real;
                         break;
                     case pCode.Return:
                         if (gosubStack.Count == 0)
@@ -738,7 +738,7 @@ namespace BrivoZo.Liquid
                         pc = gosubStack.Pop();
                         break;
                     case pCode.CallStandardLib:
-                        name = value1.String;
+                        name = operand.String;
                         arguments.Clear();
                         // The argument count is on top of the stack. The arguments come off
                         // last-first and are then reversed so the function receives them in source
@@ -787,8 +787,8 @@ namespace BrivoZo.Liquid
         /// </summary>
         void initCommands()
         {
-            int nodeTypes = (int)Enum.GetNames(typeof(Command)).Length;
-            commands = new command[nodeTypes];
+            int commandCount = (int)Enum.GetNames(typeof(Command)).Length;
+            commands = new command[commandCount];
 
             commands[(int)Command.Assert] = cmdAssert;
             commands[(int)Command.Print] = cmdPrint;
@@ -939,8 +939,8 @@ namespace BrivoZo.Liquid
                 GetNextToken();
                 // The right operand is compiled before the operator instruction is added, so at
                 // run time both operands are on the stack when the operator executes.
-                ValueType type2 = gExpr(nextMin);
-                if (type != type2)
+                ValueType rightType = gExpr(nextMin);
+                if (type != rightType)
                     throw new BasicException(BasicError.TypeMismatch);
                 pCode opCode = pCode.None;
                 bool relational = false;
@@ -949,15 +949,15 @@ namespace BrivoZo.Liquid
                     case Token.Or: opCode = pCode.Or; break;
                     case Token.Xor: opCode = pCode.Xor; break;
                     case Token.And: opCode = pCode.And; break;
-                    case Token.Equal: opCode = (type2 == ValueType.Real) ? pCode.Equal : pCode.StringEqual; relational = true; break;
-                    case Token.NotEqual: opCode = (type2 == ValueType.Real) ? pCode.NotEqual : pCode.StringNotEqual; relational = true; break;
-                    case Token.Less: opCode = (type2 == ValueType.Real) ? pCode.Less : pCode.StringLess; relational = true; break;
-                    case Token.Greater: opCode = (type2 == ValueType.Real) ? pCode.Greater : pCode.StringGreater; relational = true; break;
-                    case Token.LessEqual: opCode = (type2 == ValueType.Real) ? pCode.LessEqual : pCode.StringLessEqual; relational = true; break;
-                    case Token.GreaterEqual: opCode = (type2 == ValueType.Real) ? pCode.GreaterEqual : pCode.StringGreaterEqual; relational = true; break;
+                    case Token.Equal: opCode = (rightType == ValueType.Real) ? pCode.Equal : pCode.StringEqual; relational = true; break;
+                    case Token.NotEqual: opCode = (rightType == ValueType.Real) ? pCode.NotEqual : pCode.StringNotEqual; relational = true; break;
+                    case Token.Less: opCode = (rightType == ValueType.Real) ? pCode.Less : pCode.StringLess; relational = true; break;
+                    case Token.Greater: opCode = (rightType == ValueType.Real) ? pCode.Greater : pCode.StringGreater; relational = true; break;
+                    case Token.LessEqual: opCode = (rightType == ValueType.Real) ? pCode.LessEqual : pCode.StringLessEqual; relational = true; break;
+                    case Token.GreaterEqual: opCode = (rightType == ValueType.Real) ? pCode.GreaterEqual : pCode.StringGreaterEqual; relational = true; break;
                     case Token.ShiftLeft: opCode = pCode.ShiftLeft; break;
                     case Token.ShiftRight: opCode = pCode.ShiftRight; break;
-                    case Token.Add: opCode = (type2 == ValueType.Real) ? pCode.Add : pCode.Concatenate; relational = true; break;
+                    case Token.Add: opCode = (rightType == ValueType.Real) ? pCode.Add : pCode.Concatenate; relational = true; break;
                     case Token.Subtract: opCode = pCode.Subtract; break;
                     case Token.Modulus: opCode = pCode.Modulus; break;
                     case Token.IntegerDivide: opCode = pCode.IntegerDivide; break;
@@ -968,7 +968,7 @@ namespace BrivoZo.Liquid
                 }
                 // Add is flagged as relational only so that string concatenation passes this
                 // check. Its result is still a string, not a truth value.
-                if (!relational && type2 == ValueType.String)
+                if (!relational && rightType == ValueType.String)
                     throw new BasicException(BasicError.InvalidOperator);
                 addInstruction(opCode);
                 if (relational && op != Token.Add)
