@@ -787,7 +787,7 @@ namespace BrivoZo.Liquid
         /// </summary>
         void initCommands()
         {
-            int commandCount = (int)Enum.GetNames(typeof(Command)).Length;
+            int commandCount = Enum.GetNames(typeof(Command)).Length;
             commands = new command[commandCount];
 
             commands[(int)Command.Assert] = cmdAssert;
