@@ -813,10 +813,9 @@ namespace BrivoZo.Liquid
 
         void cmdPrintComma()
         {
-            // Advances to the next print zone that is a multiple of LINEFEED. With LINEFEED = 10
-            // and the cursor at 13 this prints 7 spaces. At exactly 20 it prints a full 10, so a
-            // comma always moves the cursor.
-            int spaces = LINEFEED - (basicView.CursorX % LINEFEED);
+            // Advances to the next print zone, a multiple of 10. With the cursor at 13 this prints
+            // 7 spaces. At exactly 20 it prints a full 10, so a comma always moves the cursor.
+            int spaces = 10 - (basicView.CursorX % 10);
             string spc = new string(' ', spaces);
             basicView.TextPrint(spc, false);
         }

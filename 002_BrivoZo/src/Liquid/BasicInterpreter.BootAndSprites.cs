@@ -289,7 +289,7 @@ namespace BrivoZo.Liquid {
 			}
 
 			// Minimum window size
-			window.SetMinSize(BasicInterpreter.MAX_FILES, BasicInterpreter.MAX_FILES);
+			window.SetMinSize(256, 256);
 
 			// Open the window
 			open();
@@ -499,7 +499,7 @@ namespace BrivoZo.Liquid {
 			else if (basicView.EditMode && basicView.CodeEditor.IsVisible) {
 				// Only reached when no program is running. The editor text is synced back before
 				// the editor closes, then cursor and keyboard focus return to the text map.
-				syncEditor(LINEFEED, LINEFEED);
+				syncEditor(10, 10);
 				basicView.StopEditor();
 				editorProgramPath = "";
 				basicView.ShowCursor = true;

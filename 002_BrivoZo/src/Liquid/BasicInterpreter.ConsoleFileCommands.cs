@@ -581,8 +581,8 @@ namespace BrivoZo.Liquid
         }
 
         /// <summary>
-        /// PRINT: a semicolon joins items and a comma advances to the next LINEFEED-wide column. A
-        /// line ending in a semicolon does not emit a newline.
+        /// PRINT: a semicolon joins items and a comma advances to the next 10-wide column. A line
+        /// ending in a semicolon does not emit a newline.
         /// </summary>
         private void basicPrint()
         {
@@ -622,10 +622,10 @@ namespace BrivoZo.Liquid
                         GetNextToken();
                         continue;
                     case Token.Comma:
-                        // Pads to the next column multiple. If LINEFEED were 10 and CursorX 13,
-                        // then 10 - 13 % 10 = 7 spaces moves the cursor to 20. A cursor already on
-                        // a boundary still moves a full column.
-                        int count = LINEFEED - basicView.CursorX % LINEFEED;
+                        // Pads to the next column multiple. With CursorX 13, 10 - 13 % 10 = 7
+                        // spaces moves the cursor to 20. A cursor already on a boundary still
+                        // moves a full column.
+                        int count = 10 - basicView.CursorX % 10;
                         string space = new string(' ', count);
                         basicView.TextPrint(space, false);
                         GetNextToken();

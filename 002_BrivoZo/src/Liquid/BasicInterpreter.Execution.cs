@@ -1586,7 +1586,7 @@ namespace BrivoZo.Liquid
                     {
                         // Leaving the editor syncs its text and clears the edit path, so a later
                         // edit does not write to the old file.
-                        syncEditor(LINEFEED, LINEFEED);
+                        syncEditor(10, 10);
                         basicView.StopEditor();
 
                         editorProgramPath = "";

@@ -621,9 +621,8 @@ namespace BrivoZo.Liquid
         }
 
         /// <summary>
-        /// Stored files hold only the statements, so the lines are numbered on loading as LINEFEED,
-        /// 2*LINEFEED, and so on. The previous program is cleared even when the file turns out to
-        /// be empty.
+        /// Stored files hold only the statements, so the lines are numbered on loading as 10, 20,
+        /// and so on. The previous program is cleared even when the file turns out to be empty.
         /// </summary>
         private void load(string path, bool print = true, bool chdir = true)
         {
@@ -633,14 +632,14 @@ namespace BrivoZo.Liquid
             }
             programPath = path;
             program.Clear();
-            int number = LINEFEED;
+            int number = 10;
             using (StreamReader sr = new StreamReader(path))
             {
                 while (!sr.EndOfStream)
                 {
                     string line = sr.ReadLine();
                     program.Add(number, line);
-                    number += LINEFEED;
+                    number += 10;
                 }
             }
             if (print == true)

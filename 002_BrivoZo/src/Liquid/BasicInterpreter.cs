@@ -138,7 +138,7 @@ public partial class BasicInterpreter : AppletKit {
     bool savedUnderline = false;
 
     // AUTO state
-    int autoIncrement = LINEFEED;
+    int autoIncrement = 10;
 
     SyntaxHighlighter syntaxHighlighter;
 
@@ -476,16 +476,15 @@ public partial class BasicInterpreter : AppletKit {
                     System.IO.DirectoryInfo info = new System.IO.DirectoryInfo(f2);
 
                     string modifiedDate = string.Format("{0:MM/dd/yy HH:mm:ss}", info.LastWriteTime);
-                    // The size column is padded to 13 characters (ENTER is 0x0D). Folders get an
-                    // empty column.
-                    string dir = "".PadLeft(ENTER);
+                    // The size column is padded to 13 characters. Folders get an empty column.
+                    string dir = "".PadLeft(13);
                     fileName = modifiedDate + "  " + dir + "  \x80" + fileName + "\x80";
                 }
                 else {
                     System.IO.FileInfo info = new System.IO.FileInfo(f2);
 
                     string modifiedDate = string.Format("{0:MM/dd/yy HH:mm:ss}", info.LastWriteTime);
-                    string dir = info.Length.ToString("n0").PadLeft(ENTER);
+                    string dir = info.Length.ToString("n0").PadLeft(13);
                     fileName = modifiedDate + "  " + dir + "  " + fileName;
                 }
 
@@ -629,13 +628,13 @@ public partial class BasicInterpreter : AppletKit {
         save(pathName, true);
     }
     void basicAuto() {
-        autoIncrement = LINEFEED;
+        autoIncrement = 10;
 
         GetNextToken();
         if (currToken == Token.Value) {
             FatToken ft = scanner.GetFatToken();
 
-            // The AUTO increment must be a whole number. The default is 10 (LINEFEED).
+            // The AUTO increment must be a whole number. The default is 10.
             if (ft.Value.Type != ValueType.Real || !ft.IsInt) {
                 throw new BasicException(BasicError.ValidLineIncrementExpected);
             }
@@ -674,8 +673,8 @@ public partial class BasicInterpreter : AppletKit {
     }
     void basicRenumber() {
         // Both the start and the increment default to 10.
-        int increment = LINEFEED;
-        int start = LINEFEED;
+        int increment = 10;
+        int start = 10;
 
         GetNextToken();
         if (currToken == Token.Value) {
