@@ -31,8 +31,9 @@ namespace BrivoZo.Liquid
             {
                 GetNextToken();
                 Match(Token.Next);
-                // -1 marks resume-next mode, distinct from TRAP_OFF and from any label position.
-                errorHandler = -1;
+                // TRAP_RESUME_NEXT marks resume-next mode, distinct from TRAP_OFF and from any label
+                // position.
+                errorHandler = TRAP_RESUME_NEXT;
                 GetNextToken();
                 return;
             }

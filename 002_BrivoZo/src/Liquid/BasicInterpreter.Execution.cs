@@ -187,7 +187,7 @@ namespace BrivoZo.Liquid
 
                         chainedPrograms.Clear();
                     }
-                    else if (errorHandler == -1)
+                    else if (errorHandler == TRAP_RESUME_NEXT)
                     {
                         ReadUntilEOL();
                     }
@@ -1520,19 +1520,19 @@ namespace BrivoZo.Liquid
                 return;
             }
 
-            // Shift plus key 4 moves the cursor home only at an idle prompt outside the editor.
-            if (BrivoZo.Sprockets.Input.ShiftKey && !BrivoZo.Sprockets.Input.ControlKey && key == 4 && !basicView.EditMode && !isRunning)
+            // Shift plus Home moves the cursor home only at an idle prompt outside the editor.
+            if (BrivoZo.Sprockets.Input.ShiftKey && !BrivoZo.Sprockets.Input.ControlKey && key == (int)LiquidKey.Home && !basicView.EditMode && !isRunning)
             {
                 basicView.TextHome();
                 return;
             }
 
-            // Ctrl combinations are consumed here and never reach the key buffer: key 4 performs a
+            // Ctrl combinations are consumed here and never reach the key buffer: Home performs a
             // soft reset outside the editor, and key 99 raises a break while running or while
             // output is pending.
             if (BrivoZo.Sprockets.Input.ShiftKey == false && BrivoZo.Sprockets.Input.ControlKey)
             {
-                if (key == 4)
+                if (key == (int)LiquidKey.Home)
                 {
                     if (!basicView.EditMode)
                     {
@@ -1548,7 +1548,7 @@ namespace BrivoZo.Liquid
 
             switch (key)
             {
-                case 22:
+                case (int)LiquidKey.F5:
                 {
                     if (basicView.EditMode && basicView.CodeEditor.IsVisible)
                     {
@@ -1563,7 +1563,7 @@ namespace BrivoZo.Liquid
                     }
                     break;
                 }
-                case 25:
+                case (int)LiquidKey.F8:
                 {
                     if (basicView.EditMode)
                     {
@@ -1580,7 +1580,7 @@ namespace BrivoZo.Liquid
                     }
                     break;
                 }
-                case 27:
+                case (int)LiquidKey.Escape:
                 {
                     if (basicView.EditMode && basicView.CodeEditor.IsVisible)
                     {
