@@ -148,8 +148,8 @@ namespace BrivoZo.Liquid
                     error = e.GetBasicError();
                     errorLineNumber = 0;
 
-                    string m = e.ToString();
-                    printError(m);
+                    string message = e.ToString();
+                    printError(message);
 
                     done = true;
                     isRunning = false;
@@ -162,23 +162,23 @@ namespace BrivoZo.Liquid
                     // The line number comes from the scanner position while interpreting, or from
                     // the program counter when running compiled (blitzed) code.
                     int tokenMarker = scanner.TokenMarker;
-                    int n = !blitzed ? scanner.GetLineNumber(tokenMarker) : GetLineNumber(pc);
+                    int lineNumber = !blitzed ? scanner.GetLineNumber(tokenMarker) : GetLineNumber(pc);
 
                     error = e.GetBasicError();
-                    errorLineNumber = n;
+                    errorLineNumber = lineNumber;
 
-                    string m = e.ToString();
+                    string message = e.ToString();
                     // With no trap set, or if an error happens inside the handler itself, the
                     // error is printed with the failing line and the program stops. This prevents
                     // a faulty handler from re-entering itself forever.
                     if (errorHandler == TRAP_OFF || inErrorHandler)
                     {
-                        int p = !blitzed ? scanner.GetLinePosition(tokenMarker) : GetLinePosition(pc);
-                        printError(string.Format("{0} in line {1}", m, n));
-                        if (program.ContainsKey(n))
+                        int linePosition = !blitzed ? scanner.GetLinePosition(tokenMarker) : GetLinePosition(pc);
+                        printError(string.Format("{0} in line {1}", message, lineNumber));
+                        if (program.ContainsKey(lineNumber))
                         {
-                            string line = program[n];
-                            printError(n, line, p);
+                            string line = program[lineNumber];
+                            printError(lineNumber, line, linePosition);
                         }
 
                         done = true;
@@ -748,7 +748,7 @@ namespace BrivoZo.Liquid
 
                 case Token.Identifier:
                     {
-                        string s = scanner.Identifier.ToLower();
+                        string identifier = scanner.Identifier.ToLower();
                         // A bare identifier statement is an assignment when followed by '='. With
                         // '(' it is an array assignment only if the name already exists as a
                         // variable; otherwise it is a user function call.
@@ -758,7 +758,7 @@ namespace BrivoZo.Liquid
                         }
                         else if (currToken == Token.OpenParen)
                         {
-                            if (variables.ContainsKey(s))
+                            if (variables.ContainsKey(identifier))
                             {
                                 basicLet();
                             }
@@ -1005,7 +1005,7 @@ namespace BrivoZo.Liquid
             Array array = sandbox.ObjectFactory.NewArray(
                 valuePool.Copy, valuePool.Compare, valuePool.Free, size, thisId);
 
-            Variable variable2 = new Variable()
+            Variable arrayVariable = new Variable()
             {
                 Updated = true,
                 Local = inFunction != 0,
@@ -1021,7 +1021,7 @@ namespace BrivoZo.Liquid
                 Dimension3 = dimension3
             };
 
-            variables.Add(name, variable2);
+            variables.Add(name, arrayVariable);
 
             // Names ending in '$' are string arrays and start empty; all others start at zero.
             Value defaultValue = name[name.Length - 1] != '$' ? Value.Zero : Value.Empty;
@@ -1143,12 +1143,12 @@ namespace BrivoZo.Liquid
                 throw new BasicException(BasicError.VariableIsNotArray);
             }
 
-            Variable array = variables[name];
+            Variable variable = variables[name];
             int index = 0;
 
-            if (array.Dimension1 != null)
+            if (variable.Dimension1 != null)
             {
-                if (index1 == null || index1 < 0 || index1 > array.Dimension1)
+                if (index1 == null || index1 < 0 || index1 > variable.Dimension1)
                 {
                     throw new BasicException(BasicError.BadSubscript);
                 }
@@ -1160,9 +1160,9 @@ namespace BrivoZo.Liquid
                 throw new BasicException(BasicError.BadSubscript);
             }
 
-            if (array.Dimension2 != null)
+            if (variable.Dimension2 != null)
             {
-                if (index2 == null || index2 < 0 || index2 > array.Dimension2)
+                if (index2 == null || index2 < 0 || index2 > variable.Dimension2)
                 {
                     throw new BasicException(BasicError.BadSubscript);
                 }
@@ -1170,22 +1170,22 @@ namespace BrivoZo.Liquid
                 // Elements are stored column-major with the first subscript varying fastest, so
                 // the offset is i1 + i2*(d1+1) + i3*(d1+1)*(d2+1). For DIM A(2,3): A(1,2) is at 1
                 // + 2*3 = 7 of 12 slots.
-                index += (int)index2 * ((int)array.Dimension1 + 1);
+                index += (int)index2 * ((int)variable.Dimension1 + 1);
             }
             else if (index2 != null)
             {
                 throw new BasicException(BasicError.BadSubscript);
             }
 
-            if (array.Dimension3 != null)
+            if (variable.Dimension3 != null)
             {
-                if (index3 == null || index3 < 0 || index3 > array.Dimension3)
+                if (index3 == null || index3 < 0 || index3 > variable.Dimension3)
                 {
                     throw new BasicException(BasicError.BadSubscript);
                 }
 
                 // Third-dimension stride is the product of the first two extents, (d1+1)*(d2+1).
-                index += (int)index3 * ((int)array.Dimension1 + 1) * ((int)array.Dimension2 + 1);
+                index += (int)index3 * ((int)variable.Dimension1 + 1) * ((int)variable.Dimension2 + 1);
             }
             else if (index3 != null)
             {
@@ -1194,29 +1194,29 @@ namespace BrivoZo.Liquid
 
             // Each subscript was range-checked above; this also rejects a flat offset that falls
             // outside the allocated capacity.
-            if (0 > index || index >= array.Capacity)
+            if (0 > index || index >= variable.Capacity)
             {
                 throw new BasicException(BasicError.BadSubscript);
             }
 
-            array.Updated = true;
+            variable.Updated = true;
 
-            Array a = array.Array;
+            Array array = variable.Array;
 
             // The value is placed in the pool first and its index stored in the slot; if the
             // assign raises an error the pooled entry is freed so it is not leaked.
-            int temp = valuePool.New(thisId, value);
-            a.Assign(index, temp);
+            int handle = valuePool.New(thisId, value);
+            array.Assign(index, handle);
             if (IsErrorRaised)
             {
-                valuePool.Free(temp);
+                valuePool.Free(handle);
 
                 ClearError();
                 throw new BasicException(BasicError.ArrayNotDimensioned);
             }
 
             // Written back because Variable is fetched by value; this keeps the Updated flag.
-            variables[name] = array;
+            variables[name] = variable;
         }
 
         public void ReadVariable(string name, Value value)
@@ -1312,12 +1312,12 @@ namespace BrivoZo.Liquid
             }
             else if (currToken == Token.Identifier)
             {
-                string s = scanner.Identifier.ToLower();
+                string identifier = scanner.Identifier.ToLower();
 
                 // Indentified is a Variable
-                if (variables.ContainsKey(s))
+                if (variables.ContainsKey(identifier))
                 {
-                    Variable variable = variables[s];
+                    Variable variable = variables[identifier];
 
                     GetNextToken();
 
@@ -1418,28 +1418,28 @@ namespace BrivoZo.Liquid
                     }
                 }
                 // Identifier is a Return Variable
-                else if (s == scanner.GetNamespace())
+                else if (identifier == scanner.GetNamespace())
                 {
                     v = returnValue;
 
                     GetNextToken();
                 }
                 // Identifier is a Constant
-                else if (constants.ContainsKey(s))
+                else if (constants.ContainsKey(identifier))
                 {
-                    v = constants[s];
+                    v = constants[identifier];
 
                     GetNextToken();
                 }
                 // Identifier is a Reserved Variable
-                else if (reservedVariables.ContainsKey(s))
+                else if (reservedVariables.ContainsKey(identifier))
                 {
-                    v = reservedVariables[s](this);
+                    v = reservedVariables[identifier](this);
 
                     GetNextToken();
                 }
                 // Identifier is a Standard Function
-                else if (standardFunctions.ContainsKey(s))
+                else if (standardFunctions.ContainsKey(identifier))
                 {
                     List<Value> arguments = new List<Value>();
 
@@ -1460,7 +1460,7 @@ namespace BrivoZo.Liquid
 
                     } while (currToken == Token.Comma);
 
-                    v = standardFunctions[s](this, arguments);
+                    v = standardFunctions[identifier](this, arguments);
 
                     GetNextToken();
                 }
@@ -1476,10 +1476,10 @@ namespace BrivoZo.Liquid
                         throw new BasicException(BasicError.UndeclaredFunction);
                     }
 
-                    Value defaultValue = s[s.Length - 1] != '$' ? Value.Zero : Value.Empty;
-                    SetVariable(s, defaultValue);
+                    Value defaultValue = identifier[identifier.Length - 1] != '$' ? Value.Zero : Value.Empty;
+                    SetVariable(identifier, defaultValue);
 
-                    v = variables[s].Value;
+                    v = variables[identifier].Value;
                 }
             }
             else if (currToken == Token.OpenParen)
