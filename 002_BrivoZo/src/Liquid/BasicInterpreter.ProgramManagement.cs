@@ -720,12 +720,12 @@ namespace BrivoZo.Liquid
             {
                 if (currToken == Token.Value)
                 {
-                    FatToken a = scanner.GetFatToken();
-                    if (a.Value.Type != ValueType.Real || a.IsInt == false)
+                    FatToken startToken = scanner.GetFatToken();
+                    if (startToken.Value.Type != ValueType.Real || startToken.IsInt == false)
                     {
                         throw new BasicException(BasicError.ValidLineRangeExpected);
                     }
-                    startLine = (int)a.Value.Real;
+                    startLine = (int)startToken.Value.Real;
                     GetNextToken();
                 }
                 if (currToken == Token.Subtract)
@@ -733,12 +733,12 @@ namespace BrivoZo.Liquid
                     GetNextToken();
                     if (currToken == Token.Value)
                     {
-                        FatToken b = scanner.GetFatToken();
-                        if (b.Value.Type != ValueType.Real || b.IsInt == false)
+                        FatToken endToken = scanner.GetFatToken();
+                        if (endToken.Value.Type != ValueType.Real || endToken.IsInt == false)
                         {
                             throw new BasicException(BasicError.ValidLineRangeExpected);
                         }
-                        endLine = (int)b.Value.Real;
+                        endLine = (int)endToken.Value.Real;
                         GetNextToken();
                     }
                     else
@@ -878,19 +878,19 @@ namespace BrivoZo.Liquid
         /// </summary>
         private void renumber(int startLine, int increment)
         {
-            SortedList<int, string> temp = new SortedList<int, string>();
+            SortedList<int, string> renumbered = new SortedList<int, string>();
             int newLine = startLine;
             foreach (KeyValuePair<int, string> kvp in program)
             {
                 string line = kvp.Value;
-                temp[newLine] = line;
+                renumbered[newLine] = line;
                 newLine += increment;
                 if (newLine > 65535)
                 {
                     throw new BasicException(BasicError.ValidLineNumberExpected);
                 }
             }
-            program = temp;
+            program = renumbered;
         }
 
         /// <summary>
@@ -900,17 +900,17 @@ namespace BrivoZo.Liquid
         private void syncEditor(int startLine, int increment)
         {
             string[] lines = basicView.CodeEditor.Code.GetLines();
-            SortedList<int, string> temp = new SortedList<int, string>();
+            SortedList<int, string> renumbered = new SortedList<int, string>();
             foreach (string line in lines)
             {
-                temp[startLine] = line;
+                renumbered[startLine] = line;
                 startLine += increment;
                 if (startLine > 65535)
                 {
                     throw new BasicException(BasicError.ValidLineNumberExpected);
                 }
             }
-            program = temp;
+            program = renumbered;
             if (editorProgramPath != "")
             {
                 save(editorProgramPath);
