@@ -66,10 +66,10 @@ namespace BrivoZo.Liquid
             // The walk starts at the current block's end marker. Each pass jumps there and, unless
             // the block just passed is the wanted kind, asks for the next enclosing block and its
             // end. If the target is already the innermost block, the first pass stops at once.
-            int idx = jumpEndMarker;
+            int marker = jumpEndMarker;
             for (; ; )
             {
-                scanner.Goto(idx);
+                scanner.Goto(marker);
 
                 if (block == exitBlock)
                 {
@@ -95,7 +95,7 @@ namespace BrivoZo.Liquid
                     }
                 }
 
-                idx = scanner.GetJumpEnd();
+                marker = scanner.GetJumpEnd();
             }
             // A FOR loop keeps its state on forLoops, and leaving it by jumping past NEXT skips
             // the normal pop. Without this pop a later NEXT would find the abandoned loop's entry.
@@ -682,10 +682,10 @@ namespace BrivoZo.Liquid
 
             GetNextToken();
             Value value = Expr(0);
-            string fatString = value.ToString();
+            string text = value.ToString();
             if (currToken != Token.Comma)
             {
-                basicView.TextCenter(fatString);
+                basicView.TextCenter(text);
                 return;
             }
 
@@ -695,7 +695,7 @@ namespace BrivoZo.Liquid
             // large number under the unchecked cast.
             uint reduction = (uint)value.Real;
 
-            basicView.TextCenter(fatString, reduction);
+            basicView.TextCenter(text, reduction);
         }
 
         private void basicPrintWordWrap()
@@ -1240,7 +1240,7 @@ namespace BrivoZo.Liquid
                 string varName = scanner.Identifier.ToLower();
 
                 StringBuilder sb = new StringBuilder();
-                string s;
+                string line;
                 try
                 {
                     int b = 0;
@@ -1271,16 +1271,16 @@ namespace BrivoZo.Liquid
                 {
                     throw new BasicException(BasicError.UnableToInputFromFile);
                 }
-                s = sb.ToString();
+                line = sb.ToString();
 
                 if (varName[varName.Length - 1] == '$')
                 {
-                    value = new Value(s);
+                    value = new Value(line);
                 }
                 else
                 {
                     double operandReal;
-                    if (double.TryParse(s, NumberStyles.Float, new CultureInfo("en-US"), out operandReal))
+                    if (double.TryParse(line, NumberStyles.Float, new CultureInfo("en-US"), out operandReal))
                     {
                         value = new Value(operandReal);
                     }
@@ -1690,8 +1690,8 @@ namespace BrivoZo.Liquid
 
             // The last slot left empty by the shift is given a new default value, so the array
             // keeps its capacity.
-            int h = valuePool.New(thisId, fillValue);
-            array.Assign(array.Capacity - 1, h);
+            int handle = valuePool.New(thisId, fillValue);
+            array.Assign(array.Capacity - 1, handle);
 
             GetNextToken();
         }
@@ -1739,8 +1739,8 @@ namespace BrivoZo.Liquid
 
             // The value is allocated before Insert. If the index is rejected, that handle is never
             // assigned to the array.
-            int h = valuePool.New(thisId, fillValue);
-            array.Insert(index, h);
+            int handle = valuePool.New(thisId, fillValue);
+            array.Insert(index, handle);
             if (IsErrorRaised)
             {
                 ClearError();
