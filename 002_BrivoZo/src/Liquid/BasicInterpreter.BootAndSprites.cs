@@ -444,12 +444,12 @@ namespace BrivoZo.Liquid {
 
 			if (bootMode) {
 				// Get installed ram
-				long mb = 0;
+				long totalBytes = 0;
 				// TotalPhysicalMemory is a byte count. With several results the last one wins, and
-				// with none mb stays 0.
-				ManagementObjectSearcher mp = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem");
-				foreach (ManagementObject mo in mp.Get()) {
-					mb = Convert.ToInt64(mo["TotalPhysicalMemory"]);
+				// with none totalBytes stays 0.
+				ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem");
+				foreach (ManagementObject system in searcher.Get()) {
+					totalBytes = Convert.ToInt64(system["TotalPhysicalMemory"]);
 				}
 
 				// Boot banner
@@ -457,7 +457,7 @@ namespace BrivoZo.Liquid {
 				basicView.TextPrintLine();
 				basicView.TextCenter("**** Liquid BASIC V3 ****");
 				basicView.TextPrintLine();
-				string s = Util.FormatMemory(mb) + " RAM system  65536 BASIC lines available";
+				string s = Util.FormatMemory(totalBytes) + " RAM system  65536 BASIC lines available";
 				if (Program.HasOpenAI) {
 					s += "  Copilot";
 				}
@@ -1395,13 +1395,13 @@ namespace BrivoZo.Liquid {
 			if (warning == BasicWarning.None) return "None";
 			// Same placeholder rules as GetErrorText. The " warning" suffix is added first, then
 			// "* " is dropped when data is empty, or each "*" is replaced by the quoted data.
-			string r = getWarningText(warning) + " warning";
+			string text = getWarningText(warning) + " warning";
 			if (data == "") {
-				r = r.Replace("* ", "");
+				text = text.Replace("* ", "");
 			} else {
-				r = r.Replace("*", $"\"{data}\"");
+				text = text.Replace("*", $"\"{data}\"");
 			}
-			return r;
+			return text;
 		}
 		private static string getWarningText(BasicWarning warning) {
 			switch (warning) {
@@ -1425,15 +1425,15 @@ namespace BrivoZo.Liquid {
 			// The suffix is appended before the placeholder is handled, so a "*" that ends the
 			// message text is followed by a space and goes with it. For example "Foo *" becomes
 			// "Foo * error" and then "Foo error".
-			string r = getErrorText(error) + " error";
+			string text = getErrorText(error) + " error";
 			// With no data every "* " is dropped. With data every "*" becomes the quoted data, so
 			// "Line * missing" with data 10 gives: Line "10" missing error.
 			if (data == "") {
-				r = r.Replace("* ", "");
+				text = text.Replace("* ", "");
 			} else {
-				r = r.Replace("*", $"\"{data}\"");
+				text = text.Replace("*", $"\"{data}\"");
 			}
-			return r;
+			return text;
 		} // end of GetErrorText method
 
 	} // end of Interpreter class
