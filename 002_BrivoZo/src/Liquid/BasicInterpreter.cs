@@ -415,8 +415,8 @@ public partial class BasicInterpreter : AppletKit {
     }
     void basicDir() {
 
-        // CHDIR leaves no trailing separator, and DIR "sub" appends the folder name to CWD.
-        var CWD = currentDirectory.TrimEnd('\\', '/') + "\\";
+        // CHDIR leaves no trailing separator, and DIR "sub" appends the folder name to this path.
+        var workingDirectory = currentDirectory.TrimEnd('\\', '/') + "\\";
 
         bool longDetail = false;
 
@@ -439,8 +439,8 @@ public partial class BasicInterpreter : AppletKit {
             string path = directory.String;
             // The argument is taken as a folder when one exists under the current directory, and
             // otherwise as a file filter.
-            if (Directory.Exists(CWD + path)) {
-                CWD += path + "\\";
+            if (Directory.Exists(workingDirectory + path)) {
+                workingDirectory += path + "\\";
             }
             else {
                 filter = directory.String;
@@ -448,15 +448,15 @@ public partial class BasicInterpreter : AppletKit {
         }
 
         basicView.TextInk(0xFF0080FF);	// Orange
-        basicView.TextPrintLine(CWD);
+        basicView.TextPrintLine(workingDirectory);
         basicView.TextInk(TEXT_COLOR);
 
-        var folders = Directory.GetDirectories(CWD, filter).ToList();
+        var folders = Directory.GetDirectories(workingDirectory, filter).ToList();
         // ".." is added as the first folder entry so that the parent directory is always listed.
         folders.Insert(0, "..");
         int folderCount = folders.Count;
 
-        var files = Directory.GetFiles(CWD, filter).ToList();
+        var files = Directory.GetFiles(workingDirectory, filter).ToList();
         // Folders are placed before files. Index below folderCount marks a folder in both output
         // formats.
         files.InsertRange(0, folders);
@@ -465,15 +465,15 @@ public partial class BasicInterpreter : AppletKit {
             for (int f = 0; f < files.Count; f++) {
                 // Truncate file name if needed
                 int fileCharsToOutput = 40;
-                string f2 = files[f];
-                string fileName = Path.GetFileName(f2);
+                string path = files[f];
+                string fileName = Path.GetFileName(path);
                 if (fileName.Length > fileCharsToOutput) {
                     fileName = fileName.Substring(0, fileCharsToOutput);
                 }
 
                 // We are now processing a folder
                 if (f < folderCount) {
-                    System.IO.DirectoryInfo info = new System.IO.DirectoryInfo(f2);
+                    System.IO.DirectoryInfo info = new System.IO.DirectoryInfo(path);
 
                     string modifiedDate = string.Format("{0:MM/dd/yy HH:mm:ss}", info.LastWriteTime);
                     // The size column is padded to 13 characters. Folders get an empty column.
@@ -481,7 +481,7 @@ public partial class BasicInterpreter : AppletKit {
                     fileName = modifiedDate + "  " + dir + "  \x80" + fileName + "\x80";
                 }
                 else {
-                    System.IO.FileInfo info = new System.IO.FileInfo(f2);
+                    System.IO.FileInfo info = new System.IO.FileInfo(path);
 
                     string modifiedDate = string.Format("{0:MM/dd/yy HH:mm:ss}", info.LastWriteTime);
                     string dir = info.Length.ToString("n0").PadLeft(13);
@@ -655,7 +655,7 @@ public partial class BasicInterpreter : AppletKit {
             return;
         }
 
-        SortedList<int, string> SL = new SortedList<int, string>();
+        SortedList<int, string> kept = new SortedList<int, string>();
 
         foreach (var line in program) {
             int number = line.Key;
@@ -665,11 +665,11 @@ public partial class BasicInterpreter : AppletKit {
             if (number < low || number > high) {
                 // Building a new list keeps only the lines outside low..high. An empty range
                 // leaves the program unchanged.
-                SL[number] = text;
+                kept[number] = text;
             }
         }
 
-        program = SL;
+        program = kept;
     }
     void basicRenumber() {
         // Both the start and the increment default to 10.
@@ -733,23 +733,23 @@ public partial class BasicInterpreter : AppletKit {
         }
 
         // The editor receives only the line texts. Line numbers are not passed to it.
-        var MCV = sandbox.ObjectFactory.NewBasicCode(true, thisId);
+        var code = sandbox.ObjectFactory.NewBasicCode(true, thisId);
 
-        var SC = new List<string>();
+        var lines = new List<string>();
 
         foreach (var line in program) {
             string text = line.Value;
 
-            SC.Add(text);
+            lines.Add(text);
         }
 
-        MCV.SetLines(SC.ToArray());
+        code.SetLines(lines.ToArray());
 
-        basicView.RunEditor(MCV);
+        basicView.RunEditor(code);
 
         // The code object is returned to the pool after RunEditor returns.
-        sandbox.ObjectPool.Free(MCV);
-        MCV = null;
+        sandbox.ObjectPool.Free(code);
+        code = null;
 
         GetNextToken();
     }
@@ -1048,10 +1048,10 @@ public partial class BasicInterpreter : AppletKit {
 
         int index = labels[label];
 
-        var ns1 = scanner.GetNamespace();
-        var ns2 = scanner.FatTokens[index].Namespace;
+        var currentNamespace = scanner.GetNamespace();
+        var targetNamespace = scanner.FatTokens[index].Namespace;
         // Jumps may not cross namespaces, for example into or out of a function body.
-        if (ns1 != ns2) {
+        if (currentNamespace != targetNamespace) {
             throw new BasicException(BasicError.BadGoto);
         }
 
@@ -1071,9 +1071,9 @@ public partial class BasicInterpreter : AppletKit {
 
         int index = labels[label];
 
-        var ns1 = scanner.GetNamespace();
-        var ns2 = scanner.FatTokens[index].Namespace;
-        if (ns1 != ns2) {
+        var currentNamespace = scanner.GetNamespace();
+        var targetNamespace = scanner.FatTokens[index].Namespace;
+        if (currentNamespace != targetNamespace) {
             throw new BasicException(BasicError.BadGoto);
         }
 
@@ -1128,9 +1128,9 @@ public partial class BasicInterpreter : AppletKit {
 
                 int index2 = labels[label];
 
-                var ns1 = scanner.GetNamespace();
-                var ns2 = scanner.FatTokens[index2].Namespace;
-                if (ns1 != ns2) {
+                var currentNamespace = scanner.GetNamespace();
+                var targetNamespace = scanner.FatTokens[index2].Namespace;
+                if (currentNamespace != targetNamespace) {
                     throw new BasicException(BasicError.BadGoto);
                 }
 
@@ -1347,59 +1347,59 @@ public partial class BasicInterpreter : AppletKit {
         currToken = Token.EOL;
     }
     void basicDo() {
-        bool doIt = false;
+        bool skipBody = false;
 
         if (currToken == Token.While) {
             GetNextToken();
-            Value test1 = ExprReal();
-            Value test2 = test1.BinaryOperator(Value.Zero, Token.Equal);
+            Value condition = ExprReal();
+            Value isZero = condition.BinaryOperator(Value.Zero, Token.Equal);
 
             // DO WHILE skips the body when the condition is already zero. DO UNTIL skips it when
             // the condition is already nonzero. A plain DO always enters.
-            doIt = (test2.Real != 0.0);
+            skipBody = (isZero.Real != 0.0);
         }
         else if (currToken == Token.Until) {
             GetNextToken();
-            Value test1 = ExprReal();
-            Value test2 = test1.BinaryOperator(Value.Zero, Token.Equal);
+            Value condition = ExprReal();
+            Value isZero = condition.BinaryOperator(Value.Zero, Token.Equal);
 
-            doIt = (test2.Real == 0.0);
+            skipBody = (isZero.Real == 0.0);
         }
 
         if (!IsEOL()) {
             throw new BasicException(BasicError.EndOfLineExpected);
         }
 
-        if (doIt) {
+        if (skipBody) {
             scanner.Goto(jumpEndMarker);
             currToken = Token.EOL;
         }
     }
     void basicLoop() {
-        bool doIt = true;
+        bool repeat = true;
 
         if (currToken == Token.While) {
             GetNextToken();
-            Value test1 = ExprReal();
-            Value test2 = test1.BinaryOperator(Value.Zero, Token.Equal);
+            Value condition = ExprReal();
+            Value isZero = condition.BinaryOperator(Value.Zero, Token.Equal);
 
             // A LOOP with no condition always jumps back. LOOP WHILE repeats on nonzero, and LOOP
             // UNTIL repeats on zero.
-            doIt = (test2.Real == 0.0);
+            repeat = (isZero.Real == 0.0);
         }
         else if (currToken == Token.Until) {
             GetNextToken();
-            Value test1 = ExprReal();
-            Value test2 = test1.BinaryOperator(Value.Zero, Token.Equal);
+            Value condition = ExprReal();
+            Value isZero = condition.BinaryOperator(Value.Zero, Token.Equal);
 
-            doIt = (test2.Real != 0.0);
+            repeat = (isZero.Real != 0.0);
         }
 
         if (!IsEOL()) {
             throw new BasicException(BasicError.EndOfLineExpected);
         }
 
-        if (doIt) {
+        if (repeat) {
             scanner.Goto(jumpMarker);
             currToken = Token.EOL;
         }
