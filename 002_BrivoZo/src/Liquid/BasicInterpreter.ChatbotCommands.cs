@@ -148,26 +148,26 @@ namespace BrivoZo.Liquid
             // character; that character is dropped as the separator. "10 PRINT" stores "PRINT" at
             // line 10.
             string[] lines = result.Split('\n');
-            foreach (var line1 in lines)
+            foreach (var line in lines)
             {
                 int i = 0;
                 string number = "";
-                for (i = 0; i < line1.Length; i++)
+                for (i = 0; i < line.Length; i++)
                 {
-                    if (!char.IsDigit(line1[i]))
+                    if (!char.IsDigit(line[i]))
                     {
                         break;
                     }
-                    number += line1[i].ToString();
+                    number += line[i].ToString();
                 }
-                if (number != "" && i + 1 < line1.Length)
+                if (number != "" && i + 1 < line.Length)
                 {
-                    var number1 = Util.Int(number);
+                    var lineNumber = Util.Int(number);
                     // If a line number repeats, the first occurrence wins.
-                    if (!program.ContainsKey(number1))
+                    if (!program.ContainsKey(lineNumber))
                     {
-                        string line2 = line1.Substring(i + 1);
-                        program.Add(number1, line2);
+                        string statement = line.Substring(i + 1);
+                        program.Add(lineNumber, statement);
                     }
                 }
             }

@@ -641,8 +641,8 @@ namespace BrivoZo.Liquid
                         Match(Token.Comma);
                         GetNextToken();
                         val = ExprReal(0);
-                        uint value1 = (uint)val.Real;
-                        basicView.PokeInk(address, value1);
+                        uint ink = (uint)val.Real;
+                        basicView.PokeInk(address, ink);
                         return;
                     }
                 case Token.Highlight:
@@ -653,8 +653,8 @@ namespace BrivoZo.Liquid
                         Match(Token.Comma);
                         GetNextToken();
                         val = ExprReal(0);
-                        uint value2 = (uint)val.Real;
-                        basicView.PokeHighlight(address, value2);
+                        uint highlight = (uint)val.Real;
+                        basicView.PokeHighlight(address, highlight);
                         return;
                     }
                 case Token.Tile:

@@ -82,10 +82,10 @@ namespace BrivoZo.Liquid
                 }
             }
             clearLocalVariables();
-            foreach (string argumentName2 in argumentNames)
+            foreach (string argumentName in argumentNames)
             {
-                Value value2 = values[argumentName2];
-                SetVariable(argumentName2, value2, true);
+                Value value = values[argumentName];
+                SetVariable(argumentName, value, true);
             }
         }
     }
