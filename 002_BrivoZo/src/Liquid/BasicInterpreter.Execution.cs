@@ -1030,8 +1030,8 @@ namespace BrivoZo.Liquid
             {
                 // Each slot holds an index into valuePool, not a Value; the pool owns the value
                 // under this interpreter's id.
-                int errorCode = valuePool.New(thisId, defaultValue); 
-                array.Assign(i, errorCode);
+                int valueIndex = valuePool.New(thisId, defaultValue); 
+                array.Assign(i, valueIndex);
             }
         }
 
@@ -1407,14 +1407,14 @@ namespace BrivoZo.Liquid
                             throw new BasicException(BasicError.BadSubscript);
                         }
 
-                        int errorCode = variable.Array.GetItem(index);
+                        int valueIndex = variable.Array.GetItem(index);
                         if (IsErrorRaised)
                         {
                             ClearError();
                             throw new BasicException(BasicError.ArrayNotDimensioned);
                         }
 
-                        v = valuePool[errorCode];
+                        v = valuePool[valueIndex];
                     }
                 }
                 // Identifier is a Return Variable
