@@ -9,12 +9,12 @@ namespace BrivoZo.Exec
         /// The receiver or one argument of a TileSet, TileMap or TextMap routine: its stack value,
         /// read as the routine's signature says (an object, a colour, a bool, a long...).
         /// </summary>
-        private class Document
+        private class MapArgument
         {
             public readonly NativeCall Call;
             public readonly int Value;
 
-            public Document(NativeCall call, int value)
+            public MapArgument(NativeCall call, int value)
             {
                 Call = call;
                 Value = value;
@@ -24,18 +24,18 @@ namespace BrivoZo.Exec
             public long Int => Call.Sandbox.LongPool[Value];
             public double Double => Call.Sandbox.DoublePool[Value];
 
-            public static explicit operator uint(Document d) => (uint)d.Value;
-            public static explicit operator Image(Document d) => d.Call.Sandbox.ObjectPool[d.Value] as Image;
-            public static explicit operator TileSet(Document d) => d.Call.Sandbox.ObjectPool[d.Value] as TileSet;
-            public static explicit operator TileMap(Document d) => d.Call.Sandbox.ObjectPool[d.Value] as TileMap;
-            public static explicit operator TextMap(Document d) => d.Call.Sandbox.ObjectPool[d.Value] as TextMap;
+            public static explicit operator uint(MapArgument d) => (uint)d.Value;
+            public static explicit operator Image(MapArgument d) => d.Call.Sandbox.ObjectPool[d.Value] as Image;
+            public static explicit operator TileSet(MapArgument d) => d.Call.Sandbox.ObjectPool[d.Value] as TileSet;
+            public static explicit operator TileMap(MapArgument d) => d.Call.Sandbox.ObjectPool[d.Value] as TileMap;
+            public static explicit operator TextMap(MapArgument d) => d.Call.Sandbox.ObjectPool[d.Value] as TextMap;
         }
 
-        private delegate object DocumentMethod(Document _this, Document[] arguments);
-        private delegate object DocumentFunction(Document[] arguments);
+        private delegate object MapMethod(MapArgument _this, MapArgument[] arguments);
+        private delegate object MapFunction(MapArgument[] arguments);
 
-        private static int Int32Value(Document document) => document.Value;
-        private static string StringValue(Document document) => document.Call.Sandbox.StringPool[document.Value];
+        private static int Int32Value(MapArgument argument) => argument.Value;
+        private static string StringValue(MapArgument argument) => argument.Call.Sandbox.StringPool[argument.Value];
         private static long Int64Wrap(int value) => value;
 
         /// <summary>
@@ -46,12 +46,12 @@ namespace BrivoZo.Exec
         /// <summary>
         /// The routine's arguments, one for each parameter of its signature.
         /// </summary>
-        private static Document[] documents(NativeCall call, int count)
+        private static MapArgument[] mapArguments(NativeCall call, int count)
         {
-            var arguments = new Document[count];
+            var arguments = new MapArgument[count];
             for (int i = 0; i < count; i++)
             {
-                arguments[i] = new Document(call, call.Int(i));
+                arguments[i] = new MapArgument(call, call.Int(i));
             }
             return arguments;
         }
@@ -60,24 +60,24 @@ namespace BrivoZo.Exec
         /// A routine with a result may leave its process waiting (TextMap input): it runs again
         /// then, and gives its result only once the process runs.
         /// </summary>
-        private void addMethod(LiquidClass liquidClass, string name, string parameters, LiquidClass returnClass, LiquidClass returnSubclass, DocumentMethod method)
+        private void addMethod(LiquidClass liquidClass, string name, string parameters, LiquidClass returnClass, LiquidClass returnSubclass, MapMethod method)
         {
             int count = arguments(parameters);
             Func<NativeCall, object> body = call =>
             {
                 caller = call.Process;
-                return method(new Document(call, call.ThisId), documents(call, count));
+                return method(new MapArgument(call, call.ThisId), mapArguments(call, count));
             };
             addMethod(liquidClass, name, parameters, returnClass, returnSubclass, native(returnClass, body));
         }
 
-        private void addFunction(LiquidClass liquidClass, string name, string parameters, LiquidClass returnClass, LiquidClass returnSubclass, DocumentFunction function)
+        private void addFunction(LiquidClass liquidClass, string name, string parameters, LiquidClass returnClass, LiquidClass returnSubclass, MapFunction function)
         {
             int count = arguments(parameters);
             addFunction(liquidClass, name, parameters, returnClass, returnSubclass, native(returnClass, call =>
             {
                 caller = call.Process;
-                return function(documents(call, count));
+                return function(mapArguments(call, count));
             }));
         }
 

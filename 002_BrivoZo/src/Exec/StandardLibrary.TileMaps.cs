@@ -10,12 +10,11 @@ namespace BrivoZo.Exec
         private void bindTileSet()
         {
             LiquidClass tileSetClass = sandbox.ClassPool.Find("TileSet");
-            // Each class is registered as extending Document, because every bound delegate
-            // receives its receiver and arguments as Document and casts them back to the concrete
-            // type.
+            // Each class is registered as extending Document. Every bound delegate receives its
+            // receiver and arguments as MapArgument and casts them back to the concrete type.
             sandbox.ClassPool.Extends(tileSetClass, LiquidClass.Document);
             addMethod(tileSetClass, "Constructor", "(Image)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     Image image = (Image)arguments[0];
                     ((TileSet)_this).Constructor(image);
@@ -24,7 +23,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileSetClass, "Constructor", "(Image,int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     Image image = (Image)arguments[0];
                     int width = Int32Value(arguments[1]);
@@ -33,7 +32,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileSetClass, "Constructor", "(Image,int,int,int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     Image image = (Image)arguments[0];
                     int width = Int32Value(arguments[1]);
@@ -44,7 +43,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileSetClass, "Constructor", "(string)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     string command = StringValue(arguments[0]);
@@ -77,31 +76,31 @@ namespace BrivoZo.Exec
             // These static functions build a new tile set from a built-in set each time, so every
             // call returns a separate object.
             addFunction(tileSetClass, "C64", "()", LiquidClass.TileSet, LiquidClass.None,
-                delegate (Document[] arguments)
+                delegate (MapArgument[] arguments)
                 {
                     TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("c64"), caller.ThisId);
                     return result.ThisId;
                 });
             addFunction(tileSetClass, "Icons", "()", LiquidClass.TileSet, LiquidClass.None,
-                delegate (Document[] arguments)
+                delegate (MapArgument[] arguments)
                 {
                     TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("icons"), caller.ThisId);
                     return result.ThisId;
                 });
             addFunction(tileSetClass, "PC", "()", LiquidClass.TileSet, LiquidClass.None,
-                delegate (Document[] arguments)
+                delegate (MapArgument[] arguments)
                 {
                     TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("pc"), caller.ThisId);
                     return result.ThisId;
                 });
             addFunction(tileSetClass, "Retro", "()", LiquidClass.TileSet, LiquidClass.None,
-                delegate (Document[] arguments)
+                delegate (MapArgument[] arguments)
                 {
                     TileSet result = sandbox.ObjectFactory.NewTileSet(sandbox.GetResourceTileSet("retro"), caller.ThisId);
                     return result.ThisId;
                 });
             addMethod(tileSetClass, "ClearTile", "(int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     int tile = Int32Value(arguments[0]);
@@ -109,7 +108,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileSetClass, "CustomTile", "(int,int,string)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     int tile = Int32Value(arguments[0]);
@@ -119,13 +118,13 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileSetClass, "GetHeight", "()", LiquidClass.Int, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     return Int64Wrap(tileset.PixelHeight);
                 });
             addMethod(tileSetClass, "GetImage", "()", LiquidClass.Image, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     // A clone is returned so that a script which edits the returned image does not
@@ -133,27 +132,27 @@ namespace BrivoZo.Exec
                     return sandbox.ObjectFactory.NewImage(tileset.Image, caller.ThisId).ThisId;
                 });
             addMethod(tileSetClass, "GetWidth", "()", LiquidClass.Int, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     return Int64Wrap(tileset.PixelWidth);
                 });
             addMethod(tileSetClass, "GetWidth", "(string)", LiquidClass.Int, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     string command = StringValue(arguments[0]);
                     return Int64Wrap(tileset.GetWidth(command));
                 });
             addMethod(tileSetClass, "IsAvailable", "(int)", LiquidClass.Bool, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     int tile = Int32Value(arguments[0]);
                     return tileset.IsAvailable(tile);
                 });
             addMethod(tileSetClass, "MapCharacter", "(int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     int character = Int32Value(arguments[0]);
@@ -162,7 +161,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileSetClass, "MapCharacters", "(int,int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     int firstCharacter = Int32Value(arguments[0]);
@@ -176,7 +175,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileSetClass, "MapTheseCharacters", "(string,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     string characters = StringValue(arguments[0]);
@@ -194,7 +193,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileSetClass, "Palette", "(int,color)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     int entry = Int32Value(arguments[0]);
@@ -203,7 +202,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileSetClass, "Roll", "(int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     int tile = Int32Value(arguments[0]);
@@ -212,7 +211,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileSetClass, "Scroll", "(int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
                     int tile = Int32Value(arguments[0]);
@@ -227,7 +226,7 @@ namespace BrivoZo.Exec
             LiquidClass tileMapClass = sandbox.ClassPool.Find("TileMap");
             sandbox.ClassPool.Extends(tileMapClass, LiquidClass.Document);
             addMethod(tileMapClass, "Constructor", "(int,int,TileSet)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int columns = Int32Value(arguments[0]);
@@ -239,7 +238,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "Clear", "()", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     // With no argument, the tile map is cleared with tile 0.
@@ -247,7 +246,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "Clear", "(int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int tile = Int32Value(arguments[0]);
@@ -255,72 +254,72 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "GetColumns", "()", LiquidClass.Int, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     return Int64Wrap(tilemap.Columns);
                 });
             addMethod(tileMapClass, "GetHighlight", "()", LiquidClass.Color, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     return tilemap.Highlight;
                 });
             addMethod(tileMapClass, "GetInk", "()", LiquidClass.Color, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     return tilemap.Ink;
                 });
             addMethod(tileMapClass, "GetRows", "()", LiquidClass.Int, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     return Int64Wrap(tilemap.Rows);
                 });
             addMethod(tileMapClass, "GetTileSet", "()", LiquidClass.TileSet, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     return tilemap.TileSet;
                 });
             addMethod(tileMapClass, "Highlight", "(color)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     tilemap.Highlight = (Color)arguments[0];
                     return _this;
                 });
             addMethod(tileMapClass, "Ink", "(color)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     tilemap.Ink = (Color)arguments[0];
                     return _this;
                 });
             addMethod(tileMapClass, "PeekHighlight", "(int)", LiquidClass.Color, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
                     return tilemap.PeekHighlight(cell);
                 });
             addMethod(tileMapClass, "PeekInk", "(int)", LiquidClass.Color, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
                     return tilemap.PeekInk(cell);
                 });
             addMethod(tileMapClass, "PeekTile", "(int)", LiquidClass.Int, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
                     return Int64Wrap(tilemap.PeekTile(cell));
                 });
             addMethod(tileMapClass, "Poke", "(int,int,color,color)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
@@ -331,7 +330,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "PokeHighlight", "(int,color)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
@@ -340,7 +339,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "PokeInk", "(int,color)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
@@ -349,7 +348,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "PokeTile", "(int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int cell = Int32Value(arguments[0]);
@@ -360,7 +359,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "PutTile", "(int,int,int,bool)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     // The column comes before the row here, the same order as TextMap.Locate.
@@ -374,7 +373,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "PutTiles", "(int,int,string,bool)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int x = Int32Value(arguments[0]);
@@ -385,7 +384,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "Roll", "(int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int direction = Int32Value(arguments[0]);
@@ -395,7 +394,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "Roll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int direction = Int32Value(arguments[0]);
@@ -407,7 +406,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "Scroll", "(int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int direction = Int32Value(arguments[0]);
@@ -415,7 +414,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "Scroll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int direction = Int32Value(arguments[0]);
@@ -427,7 +426,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "SetTileSet", "(TileSet)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     TileSet tileset = (TileSet)arguments[0];
@@ -435,7 +434,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(tileMapClass, "Shift", "(int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileMap tilemap = (TileMap)_this;
                     int x = Int32Value(arguments[0]);
@@ -450,7 +449,7 @@ namespace BrivoZo.Exec
             LiquidClass textMapClass = sandbox.ClassPool.Find("TextMap");
             sandbox.ClassPool.Extends(textMapClass, LiquidClass.Document);
             addMethod(textMapClass, "Constructor", "(int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     int columns = Int32Value(arguments[0]);
@@ -464,7 +463,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Constructor", "(int,int,TileSet)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     int columns = Int32Value(arguments[0]);
@@ -476,7 +475,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "AutoScroll", "(bool)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     bool yesno = arguments[0].Bool;
@@ -484,7 +483,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Blink", "(bool)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     bool yesno = arguments[0].Bool;
@@ -492,7 +491,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Bold", "(bool)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     bool yesno = arguments[0].Bool;
@@ -500,7 +499,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Center", "(string)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     string text = StringValue(arguments[0]);
@@ -508,7 +507,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Center", "(string,color)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     string text = StringValue(arguments[0]);
@@ -517,7 +516,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Clear", "()", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     // With no argument, the text map is cleared with character code 32, the ASCII
@@ -526,7 +525,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Clear", "(int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     int tile = Int32Value(arguments[0]);
@@ -534,62 +533,62 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "GetColumns", "()", LiquidClass.Int, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     return Int64Wrap(textmap.Columns);
                 });
             addMethod(textMapClass, "GetCursorColor", "()", LiquidClass.Color, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     return textmap.CursorColor;
                 });
             addMethod(textMapClass, "GetCursorX", "()", LiquidClass.Int, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     return Int64Wrap(textmap.CursorX);
                 });
             addMethod(textMapClass, "GetCursorY", "()", LiquidClass.Int, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     return Int64Wrap(textmap.CursorY);
                 });
             addMethod(textMapClass, "GetHighlight", "()", LiquidClass.Color, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     return textmap.Highlight;
                 });
             addMethod(textMapClass, "GetInk", "()", LiquidClass.Color, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     return textmap.Ink;
                 });
             addMethod(textMapClass, "GetRows", "()", LiquidClass.Int, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     return Int64Wrap(textmap.Rows);
                 });
             addMethod(textMapClass, "GetTileSet", "()", LiquidClass.TileSet, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     return textmap.TileSet;
                 });
             addMethod(textMapClass, "HideCursor", "()", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     textmap.ShowCursor = false;
                     return _this;
                 });
             addMethod(textMapClass, "Highlight", "(color)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     Color color = (Color)arguments[0];
@@ -597,7 +596,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Home", "()", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     // Home resets both coordinates to the top-left cell, and it changes nothing
@@ -606,7 +605,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Ink", "(color)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     Color color = (Color)arguments[0];
@@ -614,45 +613,45 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "InputLine", "()", LiquidClass.String, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     // This reads input through the shared InputLine helper and returns the entered
                     // text as the script's string result.
                     return InputLine((TextMap)_this);
                 });
             addMethod(textMapClass, "InputNumber", "()", LiquidClass.Double, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     // The entered value is returned as a double, the Double type declared for this
                     // method.
                     return InputNumber((TextMap)_this);
                 });
             addMethod(textMapClass, "IsAutoScroll", "()", LiquidClass.Bool, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     return textmap.AutoScroll;
                 });
             addMethod(textMapClass, "IsBlink", "()", LiquidClass.Bool, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     return textmap.IsBlink;
                 });
             addMethod(textMapClass, "IsBold", "()", LiquidClass.Bool, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     return textmap.IsBold;
                 });
             addMethod(textMapClass, "IsUnderline", "()", LiquidClass.Bool, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     return textmap.IsUnderline;
                 });
             addMethod(textMapClass, "Locate", "(int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     // Locate takes the column first and the row second, as PutTile and PutTiles
@@ -663,7 +662,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Print", "(int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     int value = Int32Value(arguments[0]);
@@ -671,7 +670,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Print", "(long)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     // The long overload reads the full 64-bit value directly instead of going
@@ -681,7 +680,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Print", "(double)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     double value = arguments[0].Double;
@@ -692,7 +691,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Print", "(string)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     string text = StringValue(arguments[0]);
@@ -700,14 +699,14 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "PrintLine", "()", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     textmap.PrintLine("");
                     return _this;
                 });
             addMethod(textMapClass, "PrintLine", "(int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     int value = Int32Value(arguments[0]);
@@ -715,7 +714,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "PrintLine", "(long)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     long value = arguments[0].Int;
@@ -723,7 +722,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "PrintLine", "(double)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     double value = arguments[0].Double;
@@ -732,7 +731,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "PrintLine", "(string)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     string text = StringValue(arguments[0]);
@@ -740,7 +739,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "PrintTab", "(int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     int column = Int32Value(arguments[0]);
@@ -750,7 +749,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Roll", "(int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     int direction = Int32Value(arguments[0]);
@@ -758,7 +757,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Roll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     int direction = Int32Value(arguments[0]);
@@ -770,7 +769,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Scroll", "(int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     int direction = Int32Value(arguments[0]);
@@ -778,7 +777,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Scroll", "(int,int,int,int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     int direction = Int32Value(arguments[0]);
@@ -790,7 +789,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "SetTileSet", "(TileSet)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     TileSet tileset = (TileSet)arguments[0];
@@ -798,7 +797,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "Shift", "(int,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     int x = Int32Value(arguments[0]);
@@ -807,14 +806,14 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "ShowCursor", "()", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     textmap.ShowCursor = true;
                     return _this;
                 });
             addMethod(textMapClass, "Underline", "(bool)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     bool yesno = arguments[0].Bool;
@@ -822,7 +821,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "WordWrap", "(string)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     string text = StringValue(arguments[0]);
@@ -830,7 +829,7 @@ namespace BrivoZo.Exec
                     return _this;
                 });
             addMethod(textMapClass, "WordWrap", "(string,int)", LiquidClass.None, LiquidClass.None,
-                delegate (Document _this, Document[] arguments)
+                delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
                     string text = StringValue(arguments[0]);
