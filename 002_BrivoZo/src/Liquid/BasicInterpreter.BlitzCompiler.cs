@@ -223,7 +223,7 @@ namespace BrivoZo.Liquid
 
         public delegate Value FunctionDelegate(BasicInterpreter basic, List<Value> args);
 
-        private delegate void command();
+        private delegate void CommandRoutine();
 
         // Number of each open block, kept in step with the blocks stack.
         private readonly Stack<int> blockNumbers = new Stack<int>();

@@ -788,7 +788,7 @@ namespace BrivoZo.Liquid
         void initCommands()
         {
             int commandCount = Enum.GetNames(typeof(Command)).Length;
-            commands = new command[commandCount];
+            commands = new CommandRoutine[commandCount];
 
             commands[(int)Command.Assert] = cmdAssert;
             commands[(int)Command.Print] = cmdPrint;

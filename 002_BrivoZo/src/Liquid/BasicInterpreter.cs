@@ -151,7 +151,7 @@ public partial class BasicInterpreter : AppletKit {
     #region Assembly
 
     int pc;
-    command[] commands;
+    CommandRoutine[] commands;
 
     bool declareAll;
 
