@@ -789,12 +789,12 @@ namespace BrivoZo.Liquid
             // Convert raised errors into BasicExceptions
             if (errorCode != BrivoZo.ErrorCode.None)
             {
-                BrivoZo.ErrorCode error = errorCode;
+                BrivoZo.ErrorCode code = errorCode;
                 string data = errorData;
 
                 ClearError();
 
-                switch (error)
+                switch (code)
                 {
                     case BrivoZo.ErrorCode.Denied:
                         throw new BasicException(BasicError.IllegalOperation);
