@@ -382,10 +382,10 @@ namespace BrivoZo.Liquid
                 text += $"{key} {value}\n";
             }
             scanner = new Scanner(this, text);
-            BasicError error = scanner.Error;
-            if (error != 0)
+            BasicError scannerError = scanner.Error;
+            if (scannerError != 0)
             {
-                throw new BasicException(error);
+                throw new BasicException(scannerError);
             }
         }
 

@@ -1369,10 +1369,10 @@ namespace BrivoZo.Liquid
             // The scanner needs a trailing newline to end the last statement.
             code += "\n";
             scanner = new Scanner(this, code);
-            BasicError error = scanner.Error;
-            if (error != BasicError.None)
+            BasicError scannerError = scanner.Error;
+            if (scannerError != BasicError.None)
             {
-                throw new BasicException(error);
+                throw new BasicException(scannerError);
             }
             GetNextToken();
             switch (currToken)

@@ -398,11 +398,11 @@ public partial class BasicInterpreter : AppletKit {
 
         scanner = new Scanner(this, lines);
 
-        var error = scanner.Error;
+        var scannerError = scanner.Error;
 
         // A scan error is raised before any results are queued.
-        if (error != BasicError.None) {
-            throw new BasicException(error);
+        if (scannerError != BasicError.None) {
+            throw new BasicException(scannerError);
         }
 
         var results = scanner.GetScannerResults();
