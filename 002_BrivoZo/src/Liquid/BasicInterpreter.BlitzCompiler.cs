@@ -383,7 +383,7 @@ namespace BrivoZo.Liquid
             }
             scanner = new Scanner(this, text);
             BasicError scannerError = scanner.Error;
-            if (scannerError != 0)
+            if (scannerError != BasicError.None)
             {
                 throw new BasicException(scannerError);
             }
