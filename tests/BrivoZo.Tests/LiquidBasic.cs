@@ -11,7 +11,7 @@ public class ProgramCollection : ICollectionFixture<LiquidBasic> { }
 
 public class LiquidBasic {
     public static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-        "../../../../../002_BrivoZo/bin/Debug/net48/LiquidBasic.exe"));
+        "../../../../../BrivoZo/bin/Debug/net48/LiquidBasic.exe"));
 
     public readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
     public readonly string Folder;
