@@ -129,9 +129,9 @@ namespace LiquidCompiler.Echoes
 
                 // A double quote toggles string state, so a slash-star inside a literal does not
                 // start a comment.
-                if (inComment == false && ch == (int)Char.Parse(("\""))) // '"'
+                if (inComment == false && ch == '"')
                     allowComment = !allowComment;
-                else if (allowComment == false && ch == (int)Char.Parse(("/")) && sourceCode[cursor] == '*')
+                else if (allowComment == false && ch == '/' && sourceCode[cursor] == '*')
                     inComment = true;
 
                 if (inComment == true)
@@ -141,7 +141,7 @@ namespace LiquidCompiler.Echoes
                     // used for lookahead.
                     sb[cursor - 1] = ' ';
 
-                    if (ch == (int)Char.Parse(("*"))) // *
+                    if (ch == '*')
                     {
                         if (sourceCode[cursor] == '/')
                         {
