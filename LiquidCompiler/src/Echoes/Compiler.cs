@@ -335,10 +335,10 @@ namespace LiquidCompiler.Echoes
             using (BinaryWriter binaryWriter = new BinaryWriter(File.Create(Program.LiquidTempPath + "temp.ldx")))
             {
                 string id = "LDXv3.00";
-                int headerAddress = 32;
+                int architectureBits = 32;
 
                 Writer.Write(binaryWriter, id);
-                Writer.Write(binaryWriter, headerAddress);
+                Writer.Write(binaryWriter, architectureBits);
 
                 switch (ProcessClass)
                 {
