@@ -407,7 +407,7 @@ namespace LiquidCompiler.Echoes
                 {
                     int type = aliasTable[i].Type;
                     string key = aliasTable[i].Key;
-                    LiquidClass baseClass = (LiquidClass)aliasTable[i].ExtraData;
+                    LiquidClass aliasClass = (LiquidClass)aliasTable[i].ExtraData;
                     LiquidClass parentClass = LiquidClass.None;
 
                     Writer.Write(binaryWriter, type);
@@ -419,7 +419,7 @@ namespace LiquidCompiler.Echoes
                     switch (type)
                     {
                         case 1: // LiquidClass
-                            parentClass = SymbolTable.GetClass(baseClass).BaseLiquidClass;
+                            parentClass = SymbolTable.GetClass(aliasClass).BaseLiquidClass;
 
                             if (parentClass == LiquidClass.None)
                                 Writer.Write(binaryWriter, "");
@@ -428,12 +428,12 @@ namespace LiquidCompiler.Echoes
                             break;
 
                         case 2: // Native LiquidClass
-                            parentClass = SymbolTable.GetClass(baseClass).BaseLiquidClass;
+                            parentClass = SymbolTable.GetClass(aliasClass).BaseLiquidClass;
                             if (parentClass == LiquidClass.None)
                                 Writer.Write(binaryWriter, "");
                             else
                                 Writer.Write(binaryWriter, SymbolTable.GetClassTag(parentClass));
-                            Writer.Write(binaryWriter, SymbolTable.GetClass(baseClass).MemoryRequired);
+                            Writer.Write(binaryWriter, SymbolTable.GetClass(aliasClass).MemoryRequired);
 
                             fields.Clear();
                             foreach (Field candidate in allFields)
