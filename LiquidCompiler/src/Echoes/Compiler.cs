@@ -2216,7 +2216,7 @@ namespace LiquidCompiler.Echoes
                     int baseClassAlias = AliasTable.NewClassAlias(BaseClassTag);
                     if (SymbolTable.IsPredefinedType(baseClass)) // class that derives from predefined class (i.e. multiple levels of inheritance)
                     {
-                        Method _method = SymbolTable.GetMethod(BaseClassTag, "Constructor", "()");
+                        Method baseConstructor = SymbolTable.GetMethod(BaseClassTag, "Constructor", "()");
                         int constructorAlias = AliasTable.NewVirtualMethodAlias(BaseClassTag, ":Constructor()");
 
                         CodeBuckets.Code.Emit(pCode.PushA0);
@@ -2251,7 +2251,7 @@ namespace LiquidCompiler.Echoes
                 int baseClassAlias = AliasTable.NewClassAlias(BaseClassTag);
                 if (SymbolTable.IsPredefinedType(baseClass)) // class that derives from predefined class (i.e. multiple levels of inheritance)
                 {
-                    Method _method = SymbolTable.GetMethod(BaseClassTag, "Shutdown", "()");
+                    Method baseShutdown = SymbolTable.GetMethod(BaseClassTag, "Shutdown", "()");
                     int shutdownAlias = AliasTable.NewVirtualMethodAlias(BaseClassTag, ":Shutdown()");
 
                     CodeBuckets.Code.Emit(pCode.This);
