@@ -818,9 +818,9 @@ namespace LiquidCompiler.Echoes
                         // then continues from just past the restore.
                         if (restoreFound == true)
                         {
-                            int length = (cursor - Microcode[instruction].Size);
+                            int restoreAddress = (cursor - Microcode[instruction].Size);
 
-                            for (int i = codeStart; i < length; i++)
+                            for (int i = codeStart; i < restoreAddress; i++)
                             {
                                 result.Data(codeBucket[i]);
                             }
@@ -859,9 +859,9 @@ namespace LiquidCompiler.Echoes
 
                         if (restoreFound == true)
                         {
-                            int length = (cursor - Microcode[instruction].Size);
+                            int restoreAddress = (cursor - Microcode[instruction].Size);
 
-                            for (int i = codeStart; i < length; i++)
+                            for (int i = codeStart; i < restoreAddress; i++)
                             {
                                 result.Data(codeBucket[i]);
                             }
@@ -899,9 +899,9 @@ namespace LiquidCompiler.Echoes
 
                         if (restoreFound == true)
                         {
-                            int length = (cursor - Microcode[instruction].Size);
+                            int restoreAddress = (cursor - Microcode[instruction].Size);
 
-                            for (int i = codeStart; i < length; i++)
+                            for (int i = codeStart; i < restoreAddress; i++)
                             {
                                 result.Data(codeBucket[i]);
                             }
@@ -940,9 +940,9 @@ namespace LiquidCompiler.Echoes
 
                         if (restoreFound == true)
                         {
-                            int length = (cursor - Microcode[instruction].Size);
+                            int restoreAddress = (cursor - Microcode[instruction].Size);
 
-                            for (int i = codeStart; i < length; i++)
+                            for (int i = codeStart; i < restoreAddress; i++)
                             {
                                 result.Data(codeBucket[i]);
                             }
