@@ -1223,34 +1223,34 @@ namespace LiquidCompiler.Echoes
                 string str = arguments[i];
                 bool isRef = false;
 
-                LiquidClass results = LiquidClass.None;
-                LiquidClass behavior = LiquidClass.None;
+                LiquidClass parameterClass = LiquidClass.None;
+                LiquidClass parameterSubclass = LiquidClass.None;
 
                 // The placeholder "subclass" stands for the element class of a generic collection,
                 // which the caller supplies as collectionSubclass.
                 if (str == "subclass")
                 {
-                    results = collectionSubclass;
+                    parameterClass = collectionSubclass;
                 }
                 else
                 {
-                    symbolTable.FindClass(str, out results, out behavior);
+                    symbolTable.FindClass(str, out parameterClass, out parameterSubclass);
                 }
 
                 // The token is peeked so that error reporting points at the start of the argument.
                 compiler.Parser.Peek();    // for errors
 
-                LiquidType liquidType = ParseExprTo(results, false);
+                LiquidType liquidType = ParseExprTo(parameterClass, false);
 
                 if (returnError == true)
                 {
                     return;
                 }
 
-                // A mismatch between the parameter's behaviour class and the argument's subclass
+                // A mismatch between the parameter's subclass and the argument's subclass
                 // is accepted only when one side is the generic Subclass marker.
-                if (behavior != LiquidClass.Subclass && liquidType.Subclass != LiquidClass.Subclass &&
-                    behavior != liquidType.Subclass)
+                if (parameterSubclass != LiquidClass.Subclass && liquidType.Subclass != LiquidClass.Subclass &&
+                    parameterSubclass != liquidType.Subclass)
                 {
                     throw new NotImplementedException();
                 }
