@@ -2088,8 +2088,8 @@ namespace LiquidCompiler.Echoes
             // them at run time.
             if (liquidType.Class > LiquidClass.None)
             {
-                string subTag = symbolTable.GetClassTag(liquidType.Class);
-                aliasTable.NewClassAlias(subTag);
+                string returnClassTag = symbolTable.GetClassTag(liquidType.Class);
+                aliasTable.NewClassAlias(returnClassTag);
             }
 
             if (liquidType.Subclass > LiquidClass.None)
@@ -2146,8 +2146,8 @@ namespace LiquidCompiler.Echoes
 
             if (liquidType.Class > LiquidClass.None)
             {
-                string subTag = symbolTable.GetClassTag(liquidType.Class);
-                aliasTable.NewClassAlias(subTag);
+                string returnClassTag = symbolTable.GetClassTag(liquidType.Class);
+                aliasTable.NewClassAlias(returnClassTag);
             }
 
             if (liquidType.Subclass > LiquidClass.None)
@@ -2209,8 +2209,8 @@ namespace LiquidCompiler.Echoes
 
             if (liquidType.Class > LiquidClass.None)
             {
-                string subTag = symbolTable.GetClassTag(liquidType.Class);
-                aliasTable.NewClassAlias(subTag);
+                string returnClassTag = symbolTable.GetClassTag(liquidType.Class);
+                aliasTable.NewClassAlias(returnClassTag);
             }
 
             if (liquidType.Subclass > LiquidClass.None)
