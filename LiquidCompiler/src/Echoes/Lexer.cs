@@ -230,8 +230,8 @@ namespace LiquidCompiler.Echoes
                                 throw new Exception("Illegal quantity");
                             }
                         case 'f':
-                            if (float.TryParse(str, out float s)) {
-                                tokens.Add(new Token { Type = TokenType.Float, Lexeme = str + "f", Data = Util.Float2Int(s), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
+                            if (float.TryParse(str, out float f)) {
+                                tokens.Add(new Token { Type = TokenType.Float, Lexeme = str + "f", Data = Util.Float2Int(f), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                                 continue;
                             } else {
                                 throw new Exception("Illegal quantity");
