@@ -335,10 +335,10 @@ namespace LiquidCompiler.Echoes
             using (BinaryWriter binaryWriter = new BinaryWriter(File.Create(Program.LiquidTempPath + "temp.ldx")))
             {
                 string id = "LDXv3.00";
-                int headerAddress = 32;
+                int architectureBits = 32;
 
                 Writer.Write(binaryWriter, id);
-                Writer.Write(binaryWriter, headerAddress);
+                Writer.Write(binaryWriter, architectureBits);
 
                 switch (ProcessClass)
                 {
@@ -407,7 +407,7 @@ namespace LiquidCompiler.Echoes
                 {
                     int type = aliasTable[i].Type;
                     string key = aliasTable[i].Key;
-                    LiquidClass baseClass = (LiquidClass)aliasTable[i].ExtraData;
+                    LiquidClass aliasClass = (LiquidClass)aliasTable[i].ExtraData;
                     LiquidClass parentClass = LiquidClass.None;
 
                     Writer.Write(binaryWriter, type);
@@ -419,7 +419,7 @@ namespace LiquidCompiler.Echoes
                     switch (type)
                     {
                         case 1: // LiquidClass
-                            parentClass = SymbolTable.GetClass(baseClass).BaseLiquidClass;
+                            parentClass = SymbolTable.GetClass(aliasClass).BaseLiquidClass;
 
                             if (parentClass == LiquidClass.None)
                                 Writer.Write(binaryWriter, "");
@@ -428,12 +428,12 @@ namespace LiquidCompiler.Echoes
                             break;
 
                         case 2: // Native LiquidClass
-                            parentClass = SymbolTable.GetClass(baseClass).BaseLiquidClass;
+                            parentClass = SymbolTable.GetClass(aliasClass).BaseLiquidClass;
                             if (parentClass == LiquidClass.None)
                                 Writer.Write(binaryWriter, "");
                             else
                                 Writer.Write(binaryWriter, SymbolTable.GetClassTag(parentClass));
-                            Writer.Write(binaryWriter, SymbolTable.GetClass(baseClass).MemoryRequired);
+                            Writer.Write(binaryWriter, SymbolTable.GetClass(aliasClass).MemoryRequired);
 
                             fields.Clear();
                             foreach (Field candidate in allFields)
@@ -818,9 +818,9 @@ namespace LiquidCompiler.Echoes
                         // then continues from just past the restore.
                         if (restoreFound == true)
                         {
-                            int length = (cursor - Microcode[instruction].Size);
+                            int restoreAddress = (cursor - Microcode[instruction].Size);
 
-                            for (int i = codeStart; i < length; i++)
+                            for (int i = codeStart; i < restoreAddress; i++)
                             {
                                 result.Data(codeBucket[i]);
                             }
@@ -859,9 +859,9 @@ namespace LiquidCompiler.Echoes
 
                         if (restoreFound == true)
                         {
-                            int length = (cursor - Microcode[instruction].Size);
+                            int restoreAddress = (cursor - Microcode[instruction].Size);
 
-                            for (int i = codeStart; i < length; i++)
+                            for (int i = codeStart; i < restoreAddress; i++)
                             {
                                 result.Data(codeBucket[i]);
                             }
@@ -899,9 +899,9 @@ namespace LiquidCompiler.Echoes
 
                         if (restoreFound == true)
                         {
-                            int length = (cursor - Microcode[instruction].Size);
+                            int restoreAddress = (cursor - Microcode[instruction].Size);
 
-                            for (int i = codeStart; i < length; i++)
+                            for (int i = codeStart; i < restoreAddress; i++)
                             {
                                 result.Data(codeBucket[i]);
                             }
@@ -940,9 +940,9 @@ namespace LiquidCompiler.Echoes
 
                         if (restoreFound == true)
                         {
-                            int length = (cursor - Microcode[instruction].Size);
+                            int restoreAddress = (cursor - Microcode[instruction].Size);
 
-                            for (int i = codeStart; i < length; i++)
+                            for (int i = codeStart; i < restoreAddress; i++)
                             {
                                 result.Data(codeBucket[i]);
                             }
@@ -2216,7 +2216,7 @@ namespace LiquidCompiler.Echoes
                     int baseClassAlias = AliasTable.NewClassAlias(BaseClassTag);
                     if (SymbolTable.IsPredefinedType(baseClass)) // class that derives from predefined class (i.e. multiple levels of inheritance)
                     {
-                        Method _method = SymbolTable.GetMethod(BaseClassTag, "Constructor", "()");
+                        Method baseConstructor = SymbolTable.GetMethod(BaseClassTag, "Constructor", "()");
                         int constructorAlias = AliasTable.NewVirtualMethodAlias(BaseClassTag, ":Constructor()");
 
                         CodeBuckets.Code.Emit(pCode.PushA0);
@@ -2251,7 +2251,7 @@ namespace LiquidCompiler.Echoes
                 int baseClassAlias = AliasTable.NewClassAlias(BaseClassTag);
                 if (SymbolTable.IsPredefinedType(baseClass)) // class that derives from predefined class (i.e. multiple levels of inheritance)
                 {
-                    Method _method = SymbolTable.GetMethod(BaseClassTag, "Shutdown", "()");
+                    Method baseShutdown = SymbolTable.GetMethod(BaseClassTag, "Shutdown", "()");
                     int shutdownAlias = AliasTable.NewVirtualMethodAlias(BaseClassTag, ":Shutdown()");
 
                     CodeBuckets.Code.Emit(pCode.This);
