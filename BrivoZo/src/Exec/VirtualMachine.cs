@@ -121,9 +121,9 @@ namespace BrivoZo.Exec
 
             Stack<CallFrame> vmCallStack;
 
-            LiquidClass    A0subclass;
+            LiquidClass    a0Class;
             int         a0Lasts;
-            int         B0subclass;
+            int         methodIndex;
             FunctionDelegate fn;
             string[]      sconsttbl;
             int[]         baliastbl;
@@ -1658,13 +1658,13 @@ namespace BrivoZo.Exec
                             // LastPC lets error reports from native code point at this
                             // instruction.
                             pcb.LastPC   = pc;
-                            A0subclass   = sandbox.ObjectPool.GetLiquidClass(a0);
-                            B0subclass   = baliastbl[codeSegment[pc + 1]];
-                            fn           = stubtbl[B0subclass];
+                            a0Class      = sandbox.ObjectPool.GetLiquidClass(a0);
+                            methodIndex  = baliastbl[codeSegment[pc + 1]];
+                            fn           = stubtbl[methodIndex];
                             // State is read before the call so any change the native code makes
                             // can be detected.
                             state        = pcb.State;
-                            fn(sandbox, process, A0subclass, a0, vmStack, ref sp);
+                            fn(sandbox, process, a0Class, a0, vmStack, ref sp);
                             if (process.IsErrorRaised)
                             {
                                 pc   += 2;
@@ -1744,15 +1744,15 @@ namespace BrivoZo.Exec
                         else
                         {
                             pcb.LastPC     = pc;
-                            A0subclass     = sandbox.ObjectPool.GetLiquidClass(a0);
-                            B0subclass     = baliastbl[codeSegment[pc + 1]];
+                            a0Class        = sandbox.ObjectPool.GetLiquidClass(a0);
+                            methodIndex    = baliastbl[codeSegment[pc + 1]];
                             // Dynamic dispatch on the object's class. A native delegate is used
                             // when there is one, otherwise a bytecode address.
-                            fn             = (FunctionDelegate)sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.FunctionDelegate;
+                            fn             = (FunctionDelegate)sandbox.ClassPool[a0Class].Methods[methodIndex].Target.FunctionDelegate;
                             if (fn != null)
                             {
                                 state = pcb.State;
-                                fn(sandbox, process, A0subclass, a0, vmStack, ref sp);
+                                fn(sandbox, process, a0Class, a0, vmStack, ref sp);
                                 if (process.IsErrorRaised)
                                 {
                                     pc   += 2;
@@ -1786,7 +1786,7 @@ namespace BrivoZo.Exec
                             }
                             else
                             {
-                                a0Lasts = sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.Address;
+                                a0Lasts = sandbox.ClassPool[a0Class].Methods[methodIndex].Target.Address;
                                 // Address 0 means the method has no body. The call is skipped
                                 // without an error.
                                 if (a0Lasts != 0)
@@ -1831,12 +1831,12 @@ namespace BrivoZo.Exec
                         else
                         {
                             pcb.LastPC   = pc;
-                            A0subclass   = sandbox.ObjectPool.GetLiquidClass(a0);
+                            a0Class      = sandbox.ObjectPool.GetLiquidClass(a0);
                             // Three-word form: the method index is the second operand word.
-                            B0subclass   = baliastbl[codeSegment[pc + 2]];
-                            fn           = stubtbl[B0subclass];
+                            methodIndex  = baliastbl[codeSegment[pc + 2]];
+                            fn           = stubtbl[methodIndex];
                             state        = pcb.State;
-                            fn(sandbox, process, A0subclass, a0, vmStack, ref sp);
+                            fn(sandbox, process, a0Class, a0, vmStack, ref sp);
                             if (process.IsErrorRaised)
                             {
                                 pc   += 3;
@@ -1913,13 +1913,13 @@ namespace BrivoZo.Exec
                             pcb.LastPC     = pc;
                             // Static dispatch: the class comes from the instruction, not from the
                             // object in a0.
-                            A0subclass     = (LiquidClass)baliastbl[codeSegment[pc + 1]];
-                            B0subclass     = baliastbl[codeSegment[pc + 2]];
-                            fn             = (FunctionDelegate)sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.FunctionDelegate;
+                            a0Class        = (LiquidClass)baliastbl[codeSegment[pc + 1]];
+                            methodIndex    = baliastbl[codeSegment[pc + 2]];
+                            fn             = (FunctionDelegate)sandbox.ClassPool[a0Class].Methods[methodIndex].Target.FunctionDelegate;
                             if (fn != null)
                             {
                                 state = pcb.State;
-                                fn(sandbox, process, A0subclass, a0, vmStack, ref sp);
+                                fn(sandbox, process, a0Class, a0, vmStack, ref sp);
                                 if (process.IsErrorRaised)
                                 {
                                     pc   += 3;
@@ -1953,7 +1953,7 @@ namespace BrivoZo.Exec
                             }
                             else
                             {
-                                a0Lasts = sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.Address;
+                                a0Lasts = sandbox.ClassPool[a0Class].Methods[methodIndex].Target.Address;
                                 if (a0Lasts != 0)
                                 {
                                     if (vmCallStack.Count == Program.VM_CALL_STACK_SIZE)
@@ -1986,8 +1986,8 @@ namespace BrivoZo.Exec
 
                     case pCode.API:
                         pcb.LastPC   = pc;
-                        B0subclass   = baliastbl[codeSegment[pc + 1]];
-                        fn           = stubtbl[B0subclass];
+                        methodIndex  = baliastbl[codeSegment[pc + 1]];
+                        fn           = stubtbl[methodIndex];
                         state        = pcb.State;
                         // A global native routine with no object class. a0 is passed through as
                         // its argument.
