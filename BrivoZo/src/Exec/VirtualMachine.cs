@@ -132,7 +132,7 @@ namespace BrivoZo.Exec
             int[]         dataSegment;
 
             /*     for loop: */
-            int mp;
+            int untilClockCheck;
             /*     for io loop: */
             bool isQuickWait;
             long quantum;
@@ -169,9 +169,9 @@ namespace BrivoZo.Exec
 
                 isQuickWait = false;
 
-                // mp counts down to the next clock check. Starting at IRQ means the first check
-                // comes after 256 instructions.
-                mp = IRQ;
+                // untilClockCheck counts down to the next clock check. Starting at IRQ means the
+                // first check comes after 256 instructions.
+                untilClockCheck = IRQ;
 
                 quantum = pcb.Quantum;
 
@@ -217,7 +217,7 @@ namespace BrivoZo.Exec
                 // run on time.
                 isQuickWait = true;
 
-                mp = IRQ;
+                untilClockCheck = IRQ;
 
                 quantum = 0;
 
@@ -253,12 +253,12 @@ namespace BrivoZo.Exec
                 | Inner loop | Run one quantum:
                 +-----------*/
 
-                mp--;
-                // Checks the clock once every IRQ instructions. A native call sets mp to 0, which
-                // forces a check on the very next instruction.
-                if (mp <= 0)
+                untilClockCheck--;
+                // Checks the clock once every IRQ instructions. A native call sets untilClockCheck
+                // to 0, which forces a check on the very next instruction.
+                if (untilClockCheck <= 0)
                 {
-                    mp                 = IRQ;
+                    untilClockCheck = IRQ;
                     elapsedTime = Program.AtomicClock - lastClock;
                     // The hard timeout of 5000000 clock units applies in both modes, including
                     // synchronous runs that ignore the quantum.
@@ -1672,10 +1672,10 @@ namespace BrivoZo.Exec
                             }
                             else
                             {
-                                // Native code may block or take a long time. mp 0 forces a clock
-                                // check next, and lastClock is taken from the process so time
-                                // spent waiting is not counted.
-                                mp        = 0;
+                                // Native code may block or take a long time. untilClockCheck 0
+                                // forces a clock check next, and lastClock is taken from the process so
+                                // time spent waiting is not counted.
+                                untilClockCheck = 0;
                                 lastClock = process.LastTime;
                                 // A synchronous run cannot switch context, because no scheduler
                                 // would resume it. Any state change is treated as an error.
@@ -1760,7 +1760,7 @@ namespace BrivoZo.Exec
                                 }
                                 else
                                 {
-                                    mp        = 0;
+                                    untilClockCheck = 0;
                                     lastClock = process.LastTime;
 
                                     if (startPC != 0 && pcb.State != state)
@@ -1844,7 +1844,7 @@ namespace BrivoZo.Exec
                             }
                             else
                             {
-                                mp        = 0;
+                                untilClockCheck = 0;
                                 lastClock = process.LastTime;
 
                                 if (startPC != 0 && pcb.State != state)
@@ -1927,7 +1927,7 @@ namespace BrivoZo.Exec
                                 }
                                 else
                                 {
-                                    mp        = 0;
+                                    untilClockCheck = 0;
                                     lastClock = process.LastTime;
 
                                     if (startPC != 0 && pcb.State != state)
@@ -1999,7 +1999,7 @@ namespace BrivoZo.Exec
                         }
                         else
                         {
-                            mp        = 0;
+                            untilClockCheck = 0;
                             lastClock = process.LastTime;
 
                             if (startPC != 0 && pcb.State != state)
