@@ -224,8 +224,6 @@ namespace BrivoZo.Exec
                 elapsedTime = 0;
             }
 
-            _ = process.FileTable;
-
             sconsttbl = process.StringTable;
             baliastbl = process.AliasTable;
             stubtbl   = process.Stubs;
