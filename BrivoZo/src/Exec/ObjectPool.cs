@@ -250,7 +250,7 @@ namespace BrivoZo.Exec
         /// </summary>
         public void SetParent(int id, int parentId)
         {
-	        bool isEntity  = false;
+	        bool isRunning = false;
 	        bool isVisible = false;
 	        Liquid.Object obj      = this[id];
 	        bool interruptsEnabled = obj.InterruptsEnabled;
@@ -263,9 +263,9 @@ namespace BrivoZo.Exec
             Liquid.Entity entity = obj as Liquid.Entity;
             if ( entity != null )
             {
-                isEntity = entity.IsRunning;
+                isRunning = entity.IsRunning;
 	                
-                if ( isEntity ) sandbox.ObjectTrees.Stop( entity );
+                if ( isRunning ) sandbox.ObjectTrees.Stop( entity );
             }
 
             Liquid.GraphicElement graphic = obj as Liquid.GraphicElement;
@@ -284,7 +284,7 @@ namespace BrivoZo.Exec
 		        obj.EnableInterrupts();
 	        }
 
-            if ( isEntity  ) sandbox.ObjectTrees.Start( entity  );
+            if ( isRunning ) sandbox.ObjectTrees.Start( entity  );
             if ( isVisible ) sandbox.ObjectTrees.Show(  graphic );
         }
 
@@ -301,8 +301,8 @@ namespace BrivoZo.Exec
 	        // Null is forbidden from comparison
 	        if ( liquidClass <= LiquidClass.Null ) return false;
 
-	        LiquidClass baseClass = bag.GetLiquidClass(id);
-	        return sandbox.ClassPool.IsA(baseClass, liquidClass);
+	        LiquidClass objectClass = bag.GetLiquidClass(id);
+	        return sandbox.ClassPool.IsA(objectClass, liquidClass);
         }
 
         public int GetReferenceCount(int id)
