@@ -127,8 +127,7 @@ namespace BrivoZo.Exec
             {
                 if ( this[ resultId ] != process && GetProcess( resultId ) == process )
                 {
-                    Liquid.Object resultItem = this[resultId];
-                    processChildren.Add(resultItem);
+                    processChildren.Add(this[resultId]);
                 }
 
                 resultId = bag.Next();
@@ -221,8 +220,7 @@ namespace BrivoZo.Exec
         
         public Liquid.Object GetParent( Liquid.Object obj )
         {
-	        int childId  = obj.ThisId;
-            int parentId = bag.GetParent( childId );
+            int parentId = bag.GetParent( obj.ThisId );
             if ( parentId == 0 )
                 return null;
 
@@ -329,8 +327,7 @@ namespace BrivoZo.Exec
         {
 	        if (obj == null) return null;
 	        
-	        int id = obj.ThisId;
-            IncReferenceCount(id);
+            IncReferenceCount(obj.ThisId);
             return obj;
         }
 
