@@ -57,9 +57,9 @@ namespace BrivoZo.Exec
 				int sourceFactor, destinationFactor;
 				// A null argument falls back to a default blend factor, so a script may pass null
 				// for either side and leave the other as given.
-				if(data[1] == null) sourceFactor = 0x0001;
+				if(data[1] == null) sourceFactor = (int)BlendingFactor.One;
 				else sourceFactor = (int)data[1];
-				if(data[2] == null) destinationFactor = 0x0303;
+				if(data[2] == null) destinationFactor = (int)BlendingFactor.OneMinusSrcAlpha;
 				else destinationFactor = (int)data[2];
 				
 				s.context.WaitUnlock();

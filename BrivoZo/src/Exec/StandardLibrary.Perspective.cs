@@ -55,9 +55,9 @@ namespace BrivoZo.Exec
 				var s = (Perspective)data[0];
 				int sourceFactor, destinationFactor;
 				// Same null defaults as Ortho.BlendFunc.
-				if(data[1] == null) sourceFactor = 0x0001;
+				if(data[1] == null) sourceFactor = (int)BlendingFactor.One;
 				else sourceFactor = (int)data[1];
-				if(data[2] == null) destinationFactor = 0x0303;
+				if(data[2] == null) destinationFactor = (int)BlendingFactor.OneMinusSrcAlpha;
 				else destinationFactor = (int)data[2];
 				
 				s.context.WaitUnlock();
