@@ -83,8 +83,8 @@ namespace BrivoZo.Exec
         // Font: Code and Sans are the program's own fonts, at the size its views use
 
         private readonly FunctionDelegate FO_Constructor = call<Font>((o, c) => o.Constructor(c.String(0), c.Int(1)));
-        private readonly FunctionDelegate FO_Code = native(LiquidClass.Font, c => c.Sandbox.GetResourceFont("Code", 15));
-        private readonly FunctionDelegate FO_Sans = native(LiquidClass.Font, c => c.Sandbox.GetResourceFont("Sans", 15));
+        private readonly FunctionDelegate FO_Code = native(LiquidClass.Font, c => c.Sandbox.GetResourceFont("Code", Program.GUI_CODE_SIZE));
+        private readonly FunctionDelegate FO_Sans = native(LiquidClass.Font, c => c.Sandbox.GetResourceFont("Sans", Program.GUI_FONT_SIZE));
         private readonly FunctionDelegate FO_GetFontList = native(LiquidClass.List, c => ToolsAndAPIHandlers.strings(c, LiquidClass.List, c.Sandbox.GetFontList()));
         private readonly FunctionDelegate FO_GetAscender = get<Font>(LiquidClass.Int, (o, c) => o.Ascender);
         private readonly FunctionDelegate FO_GetDescender = get<Font>(LiquidClass.Int, (o, c) => o.Descender);
