@@ -21,7 +21,7 @@ namespace BrivoZo.Exec
             }
 
             public bool Bool => Value != 0;
-            public long Int => Call.Sandbox.LongPool[Value];
+            public long Long => Call.Sandbox.LongPool[Value];
             public double Double => Call.Sandbox.DoublePool[Value];
 
             public static explicit operator uint(MapArgument d) => (uint)d.Value;

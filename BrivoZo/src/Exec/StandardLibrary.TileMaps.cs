@@ -675,7 +675,7 @@ namespace BrivoZo.Exec
                     TextMap textmap = (TextMap)_this;
                     // The long overload reads the full 64-bit value directly instead of going
                     // through Int32Value, so values beyond the int range print without narrowing.
-                    long value = arguments[0].Int;
+                    long value = arguments[0].Long;
                     textmap.Print(value.ToString());
                     return _this;
                 });
@@ -717,7 +717,7 @@ namespace BrivoZo.Exec
                 delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    long value = arguments[0].Int;
+                    long value = arguments[0].Long;
                     textmap.PrintLine(value.ToString());
                     return _this;
                 });
