@@ -638,9 +638,9 @@ namespace BrivoZo.Exec
         public BrivoZo.Liquid.GLApp NewGLApp(string path, string arguments)
         {
             var id = sandbox.ObjectPool.New(0, LiquidClass.GLApp);
-            var appGL = (BrivoZo.Liquid.GLApp)(sandbox.ObjectPool[id] = new BrivoZo.Liquid.GLApp(sandbox, id));
-            appGL.Constructor(path, arguments);
-            return appGL;
+            var glApp = (BrivoZo.Liquid.GLApp)(sandbox.ObjectPool[id] = new BrivoZo.Liquid.GLApp(sandbox, id));
+            glApp.Constructor(path, arguments);
+            return glApp;
         }
 
         /// <summary>
@@ -1102,9 +1102,9 @@ namespace BrivoZo.Exec
         public BrivoZo.Liquid.RadioButton NewRadioButton(int width, int height, int parentId)
         {
             var id = sandbox.ObjectPool.New(parentId, LiquidClass.RadioButton);
-            var radio = (BrivoZo.Liquid.RadioButton)(sandbox.ObjectPool[id] = new BrivoZo.Liquid.RadioButton(sandbox, id));
-            radio.Constructor(width, height);
-            return radio;
+            var radioButton = (BrivoZo.Liquid.RadioButton)(sandbox.ObjectPool[id] = new BrivoZo.Liquid.RadioButton(sandbox, id));
+            radioButton.Constructor(width, height);
+            return radioButton;
         }
 
         public BrivoZo.Liquid.ReplaceBox NewReplaceBox(string defaultText1, string defaultText2, int parentId)
@@ -1470,9 +1470,9 @@ namespace BrivoZo.Exec
         public BrivoZo.Liquid.TextMapSprite NewTextMapSprite(BrivoZo.Liquid.TextMap textMap, int parentId)
         {
             var id = sandbox.ObjectPool.New(parentId, LiquidClass.TextMapSprite);
-            var textGridSprite = (BrivoZo.Liquid.TextMapSprite)(sandbox.ObjectPool[id] = new BrivoZo.Liquid.TextMapSprite(sandbox, id));
-            textGridSprite.Constructor(textMap);
-            return textGridSprite;
+            var textMapSprite = (BrivoZo.Liquid.TextMapSprite)(sandbox.ObjectPool[id] = new BrivoZo.Liquid.TextMapSprite(sandbox, id));
+            textMapSprite.Constructor(textMap);
+            return textMapSprite;
         }
 
         public BrivoZo.Liquid.TextMapView NewTextMapView(BrivoZo.Liquid.TextMap textMap, int parentId)
@@ -1637,17 +1637,17 @@ namespace BrivoZo.Exec
         public BrivoZo.Liquid.Trainer NewTrainer(string arguments)
         {
             var id = sandbox.ObjectPool.New(0, LiquidClass.Trainer);
-            var appAI = (BrivoZo.Liquid.Trainer)(sandbox.ObjectPool[id] = new BrivoZo.Liquid.Trainer(sandbox, id));
-            appAI.Constructor(arguments);
-            return appAI;
+            var trainer = (BrivoZo.Liquid.Trainer)(sandbox.ObjectPool[id] = new BrivoZo.Liquid.Trainer(sandbox, id));
+            trainer.Constructor(arguments);
+            return trainer;
         }
 
         public BrivoZo.Liquid.Trainer NewTrainer(string path, string arguments)
         {
             var id = sandbox.ObjectPool.New(0, LiquidClass.Trainer);
-            var appAI = (BrivoZo.Liquid.Trainer)(sandbox.ObjectPool[id] = new BrivoZo.Liquid.Trainer(sandbox, id));
-            appAI.Constructor(path, arguments);
-            return appAI;
+            var trainer = (BrivoZo.Liquid.Trainer)(sandbox.ObjectPool[id] = new BrivoZo.Liquid.Trainer(sandbox, id));
+            trainer.Constructor(path, arguments);
+            return trainer;
         }
 
         /// <summary>
