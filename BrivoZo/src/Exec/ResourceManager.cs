@@ -28,29 +28,29 @@ namespace BrivoZo.Exec
 
         }
 
-        public TileSet LoadIcons(int thisId)
+        public TileSet LoadIcons(int parentId)
         {
-            return loadIcons(thisId);
+            return loadIcons(parentId);
         }
 
-        public TileSet LoadC64TileSet(int thisId)
+        public TileSet LoadC64TileSet(int parentId)
         {
-            return loadC64TileSet(thisId);
+            return loadC64TileSet(parentId);
         }
 
-        public TileSet LoadPCTileSet(int thisId)
+        public TileSet LoadPCTileSet(int parentId)
         {
-            return loadPCTileSet(thisId);
+            return loadPCTileSet(parentId);
         }
 
-        public TileSet LoadRetroTileSet(int thisId)
+        public TileSet LoadRetroTileSet(int parentId)
         {
-            return loadRetroTileSet(thisId);
+            return loadRetroTileSet(parentId);
         }
 
-        public TileSet LoadHiResTileSet(string path, int tileWidth, int tileHeight, int thisId)
+        public TileSet LoadHiResTileSet(string path, int tileWidth, int tileHeight, int parentId)
         {
-            return loadHiResTileSet(path, tileWidth, tileHeight, thisId);
+            return loadHiResTileSet(path, tileWidth, tileHeight, parentId);
         }
 
         private TileSet loadIcons(int parentId)
