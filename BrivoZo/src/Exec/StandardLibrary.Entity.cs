@@ -57,7 +57,6 @@ namespace BrivoZo.Exec
 			// with the same data while holding the lock.
 			addVirtualMethod(lc, "Update", "(int)", LiquidClass.None, LiquidClass.None, data => {
 				var s = (Entity)data[0];
-				var p0 = (int)data[1];
 			
 				s.context.WaitUnlock();
 
