@@ -425,8 +425,8 @@ namespace BrivoZo.Exec
                 for (int i = 0; i < list.Count; i++)
                 {
                     ListNode node = (ListNode)p.ClassPool.NewObject(p, resultClass, id, String.Format("ListNode[{0})]", i));
-                    HeapManager h = p.HeapFind(node.HeapHandle);
-                    h.ListAdd(node);
+                    HeapManager heap = p.HeapFind(node.HeapHandle);
+                    heap.ListAdd(node);
                     node.SetValue(list[i]);
                 }
 
@@ -464,8 +464,8 @@ namespace BrivoZo.Exec
                 OnAddMenu fun = (OnAddMenu)p.Find("OnAddMenu");
                 if (fun != null)
                 {
-                    int n = p.HeapGetInt(2);
-                    fun(p, n);
+                    int menu = p.HeapGetInt(2);
+                    fun(p, menu);
                 }
             });
 
@@ -520,9 +520,9 @@ namespace BrivoZo.Exec
                 {
                     LiquidClass resultClass = p.ClassPool.Find(LiquidClass.Color);
                     IntColor color = fun(p);
-                    int n = p.LocalGetInt(0);
-                    p.ClassPool.New(p, resultClass, n, color);
-                    p.HeapSetInt(2, n);
+                    int id = p.LocalGetInt(0);
+                    p.ClassPool.New(p, resultClass, id, color);
+                    p.HeapSetInt(2, id);
                 }
             });
 
@@ -630,8 +630,8 @@ namespace BrivoZo.Exec
                 OnSyncToView fun = (OnSyncToView)p.Find("OnSyncToView");
                 if (fun != null)
                 {
-                    int n = p.HeapGetInt(2);
-                    fun(p, n);
+                    int view = p.HeapGetInt(2);
+                    fun(p, view);
                 }
             });
 
@@ -805,8 +805,8 @@ namespace BrivoZo.Exec
                 OnAddMenu fun = (OnAddMenu)p.Find("OnAddMenu");
                 if (fun != null)
                 {
-                    int n = p.HeapGetInt(2);
-                    fun(p, n);
+                    int menu = p.HeapGetInt(2);
+                    fun(p, menu);
                 }
             });
 
@@ -911,9 +911,9 @@ namespace BrivoZo.Exec
                 {
                     LiquidClass resultClass = p.ClassPool.Find(LiquidClass.Color);
                     IntColor color = fun(p);
-                    int n = p.LocalGetInt(0);
-                    p.ClassPool.New(p, resultClass, n, color);
-                    p.HeapSetInt(2, n);
+                    int id = p.LocalGetInt(0);
+                    p.ClassPool.New(p, resultClass, id, color);
+                    p.HeapSetInt(2, id);
                 }
             });
 
@@ -926,9 +926,9 @@ namespace BrivoZo.Exec
 
                     Image image = fun(p);
 
-                    int n = p.LocalGetInt(0);
-                    p.ClassPool.New(p, resultClass, n, image);
-                    p.HeapSetInt(2, n);
+                    int id = p.LocalGetInt(0);
+                    p.ClassPool.New(p, resultClass, id, image);
+                    p.HeapSetInt(2, id);
                 }
             });
 
@@ -941,9 +941,9 @@ namespace BrivoZo.Exec
 
                     Shader shader = fun(p);
 
-                    int n = p.LocalGetInt(0);
-                    p.ClassPool.New(p, resultClass, n, shader);
-                    p.HeapSetInt(2, n);
+                    int id = p.LocalGetInt(0);
+                    p.ClassPool.New(p, resultClass, id, shader);
+                    p.HeapSetInt(2, id);
                 }
             });
 
@@ -956,9 +956,9 @@ namespace BrivoZo.Exec
 
                     IntColor color = fun(p);
 
-                    int n = p.LocalGetInt(0);
-                    p.ClassPool.New(p, resultClass, n, color);
-                    p.HeapSetInt(2, n);
+                    int id = p.LocalGetInt(0);
+                    p.ClassPool.New(p, resultClass, id, color);
+                    p.HeapSetInt(2, id);
                 }
             });
 
@@ -1102,8 +1102,8 @@ namespace BrivoZo.Exec
                 OnShowWindowModal fun = (OnShowWindowModal)p.Find("OnShowWindowModal");
                 if (fun != null)
                 {
-                    int n = p.HeapGetInt(2);
-                    p.HeapSetInt(2, fun(p, n));
+                    int window = p.HeapGetInt(2);
+                    p.HeapSetInt(2, fun(p, window));
                 }
             });
 
@@ -1112,8 +1112,8 @@ namespace BrivoZo.Exec
                 OnShowWindowModeless fun = (OnShowWindowModeless)p.Find("OnShowWindowModeless");
                 if (fun != null)
                 {
-                    int n = p.HeapGetInt(2);
-                    fun(p, n);
+                    int window = p.HeapGetInt(2);
+                    fun(p, window);
                 }
             });
 
@@ -1283,9 +1283,9 @@ namespace BrivoZo.Exec
                 {
                     LiquidClass resultClass = p.ClassPool.Find(LiquidClass.Color);
                     IntColor color = fun(p);
-                    int n = p.LocalGetInt(0);
-                    p.ClassPool.New(p, resultClass, n, color);
-                    p.HeapSetInt(2, n);
+                    int id = p.LocalGetInt(0);
+                    p.ClassPool.New(p, resultClass, id, color);
+                    p.HeapSetInt(2, id);
                 }
             });
 
