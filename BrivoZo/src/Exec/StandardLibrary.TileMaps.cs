@@ -141,8 +141,8 @@ namespace BrivoZo.Exec
                 delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
-                    string command = StringValue(arguments[0]);
-                    return Int64Wrap(tileset.GetWidth(command));
+                    string tiles = StringValue(arguments[0]);
+                    return Int64Wrap(tileset.GetWidth(tiles));
                 });
             addMethod(tileSetClass, "IsAvailable", "(int)", LiquidClass.Bool, LiquidClass.None,
                 delegate (MapArgument _this, MapArgument[] arguments)
