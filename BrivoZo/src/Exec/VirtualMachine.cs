@@ -125,9 +125,9 @@ namespace BrivoZo.Exec
             int         a0Lasts;
             int         methodIndex;
             FunctionDelegate fn;
-            string[]      sconsttbl;
-            int[]         baliastbl;
-            List<FunctionDelegate> stubtbl;
+            string[]      stringTable;
+            int[]         aliasTable;
+            List<FunctionDelegate> stubTable;
             int[]         codeSegment;
             int[]         dataSegment;
 
@@ -224,9 +224,9 @@ namespace BrivoZo.Exec
                 elapsedTime = 0;
             }
 
-            sconsttbl = process.StringTable;
-            baliastbl = process.AliasTable;
-            stubtbl   = process.Stubs;
+            stringTable = process.StringTable;
+            aliasTable  = process.AliasTable;
+            stubTable   = process.Stubs;
             codeSegment   = process.CodeSpace;
             dataSegment   = process.DataSpace;
 
@@ -585,7 +585,7 @@ namespace BrivoZo.Exec
                     case pCode.New:
                         // The operand is an index into the alias table, which gives the class to
                         // create. The pool returns 0 when it cannot allocate.
-                        a0Lasts = baliastbl[codeSegment[pc + 1]];
+                        a0Lasts = aliasTable[codeSegment[pc + 1]];
                         a0      = sandbox.ObjectFactory.New((LiquidClass)a0Lasts, id);
                         if (a0 == 0)
                         {
@@ -660,7 +660,7 @@ namespace BrivoZo.Exec
                         // used directly as the class value.
                         if (codeSegment[pc + 1] > 0)
                         {
-                            pcb.SC = (LiquidClass)baliastbl[codeSegment[pc + 1]];
+                            pcb.SC = (LiquidClass)aliasTable[codeSegment[pc + 1]];
                         }
                         else
                         {
@@ -670,7 +670,7 @@ namespace BrivoZo.Exec
                         break;
 
                     case pCode.ConvertAs:
-                        a0Lasts = baliastbl[codeSegment[pc + 1]];
+                        a0Lasts = aliasTable[codeSegment[pc + 1]];
                         // Yields a0 unchanged when it is of the given class, and 0 (null) when it
                         // is not.
                         a0      = sandbox.ObjectPool.IsA(a0, (LiquidClass)a0Lasts) ? a0 : 0;
@@ -678,13 +678,13 @@ namespace BrivoZo.Exec
                         break;
 
                     case pCode.CheckIs:
-                        a0Lasts = baliastbl[codeSegment[pc + 1]];
+                        a0Lasts = aliasTable[codeSegment[pc + 1]];
                         a0      = sandbox.ObjectPool.IsA(a0, (LiquidClass)a0Lasts) ? 1 : 0;
                         pc   += 2;
                         break;
 
                     case pCode.CheckIsNot:
-                        a0Lasts = baliastbl[codeSegment[pc + 1]];
+                        a0Lasts = aliasTable[codeSegment[pc + 1]];
                         a0      = sandbox.ObjectPool.IsA(a0, (LiquidClass)a0Lasts) ? 0 : 1;
                         pc   += 2;
                         break;
@@ -1401,7 +1401,7 @@ namespace BrivoZo.Exec
                     case pCode.WConstA0:
                         // Each string constant is copied into a new pool string owned by the
                         // current object id. 0 means the pool is out of memory.
-                        a0 = sandbox.StringPool.New(id, sconsttbl[codeSegment[pc + 1]]);
+                        a0 = sandbox.StringPool.New(id, stringTable[codeSegment[pc + 1]]);
                         if (a0 == 0)
                         {
                             errorCode = ErrorCode.OutOfMemory;
@@ -1415,7 +1415,7 @@ namespace BrivoZo.Exec
                         break;
 
                     case pCode.WConstA1:
-                        a1 = sandbox.StringPool.New(id, sconsttbl[codeSegment[pc + 1]]);
+                        a1 = sandbox.StringPool.New(id, stringTable[codeSegment[pc + 1]]);
                         if (a1 == 0)
                         {
                             errorCode = ErrorCode.OutOfMemory;
@@ -1657,8 +1657,8 @@ namespace BrivoZo.Exec
                             // instruction.
                             pcb.LastPC   = pc;
                             a0Class      = sandbox.ObjectPool.GetLiquidClass(a0);
-                            methodIndex  = baliastbl[codeSegment[pc + 1]];
-                            fn           = stubtbl[methodIndex];
+                            methodIndex  = aliasTable[codeSegment[pc + 1]];
+                            fn           = stubTable[methodIndex];
                             // State is read before the call so any change the native code makes
                             // can be detected.
                             state        = pcb.State;
@@ -1743,7 +1743,7 @@ namespace BrivoZo.Exec
                         {
                             pcb.LastPC     = pc;
                             a0Class        = sandbox.ObjectPool.GetLiquidClass(a0);
-                            methodIndex    = baliastbl[codeSegment[pc + 1]];
+                            methodIndex    = aliasTable[codeSegment[pc + 1]];
                             // Dynamic dispatch on the object's class. A native delegate is used
                             // when there is one, otherwise a bytecode address.
                             fn             = (FunctionDelegate)sandbox.ClassPool[a0Class].Methods[methodIndex].Target.FunctionDelegate;
@@ -1831,8 +1831,8 @@ namespace BrivoZo.Exec
                             pcb.LastPC   = pc;
                             a0Class      = sandbox.ObjectPool.GetLiquidClass(a0);
                             // Three-word form: the method index is the second operand word.
-                            methodIndex  = baliastbl[codeSegment[pc + 2]];
-                            fn           = stubtbl[methodIndex];
+                            methodIndex  = aliasTable[codeSegment[pc + 2]];
+                            fn           = stubTable[methodIndex];
                             state        = pcb.State;
                             fn(sandbox, process, a0Class, a0, vmStack, ref sp);
                             if (process.IsErrorRaised)
@@ -1911,8 +1911,8 @@ namespace BrivoZo.Exec
                             pcb.LastPC     = pc;
                             // Static dispatch: the class comes from the instruction, not from the
                             // object in a0.
-                            a0Class        = (LiquidClass)baliastbl[codeSegment[pc + 1]];
-                            methodIndex    = baliastbl[codeSegment[pc + 2]];
+                            a0Class        = (LiquidClass)aliasTable[codeSegment[pc + 1]];
+                            methodIndex    = aliasTable[codeSegment[pc + 2]];
                             fn             = (FunctionDelegate)sandbox.ClassPool[a0Class].Methods[methodIndex].Target.FunctionDelegate;
                             if (fn != null)
                             {
@@ -1984,8 +1984,8 @@ namespace BrivoZo.Exec
 
                     case pCode.API:
                         pcb.LastPC   = pc;
-                        methodIndex  = baliastbl[codeSegment[pc + 1]];
-                        fn           = stubtbl[methodIndex];
+                        methodIndex  = aliasTable[codeSegment[pc + 1]];
+                        fn           = stubTable[methodIndex];
                         state        = pcb.State;
                         // A global native routine with no object class. a0 is passed through as
                         // its argument.
