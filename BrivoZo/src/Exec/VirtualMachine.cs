@@ -100,10 +100,10 @@ namespace BrivoZo.Exec
         /// Runs one slice of a process and returns a0. With startPC 0 it resumes a scheduled
         /// process from its PCB and stops when its quantum runs out. With any other startPC it runs
         /// code synchronously at that address on the VM's own stack, with id as the current object
-        /// and m2 as the stack top. That run has no quantum and stops only on halt, error, timeout
-        /// or a return from the outermost function.
+        /// and startSP as the stack top. That run has no quantum and stops only on halt, error,
+        /// timeout or a return from the outermost function.
         /// </summary>
-        public int Run(int id, int startPC = 0, int m2 = 0)
+        public int Run(int id, int startPC = 0, int startSP = 0)
         {
             Liquid.Process                         process;
             ProcessControlBlock pcb;
@@ -207,9 +207,9 @@ namespace BrivoZo.Exec
                 // A run that ended on an error leaves its frames behind.
                 vmCallStack.Clear();
 
-                // bp starts equal to sp, so arguments already pushed below m2 lie at negative
+                // bp starts equal to sp, so arguments already pushed below startSP lie at negative
                 // offsets from bp.
-                sp = m2;
+                sp = startSP;
                 bp = sp;
                 S  = this.vmStack.Length;
 
