@@ -498,8 +498,7 @@ namespace BrivoZo.Exec {
  			};
 			var result = new List<Object>();
 			foreach (var process in GetProcesses()) {
-				var thisId = process.ThisId;
-				if (!objectPool.IsA(thisId, LiquidClass.BackgroundProcess)) {
+				if (!objectPool.IsA(process.ThisId, LiquidClass.BackgroundProcess)) {
 					result.Add(process);
 					var children = objectPool.GetProcessChildren(process);
 					if (sortChildren) {
