@@ -141,8 +141,8 @@ namespace BrivoZo.Exec
                 delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TileSet tileset = (TileSet)_this;
-                    string command = StringValue(arguments[0]);
-                    return Int64Wrap(tileset.GetWidth(command));
+                    string tiles = StringValue(arguments[0]);
+                    return Int64Wrap(tileset.GetWidth(tiles));
                 });
             addMethod(tileSetClass, "IsAvailable", "(int)", LiquidClass.Bool, LiquidClass.None,
                 delegate (MapArgument _this, MapArgument[] arguments)
@@ -675,7 +675,7 @@ namespace BrivoZo.Exec
                     TextMap textmap = (TextMap)_this;
                     // The long overload reads the full 64-bit value directly instead of going
                     // through Int32Value, so values beyond the int range print without narrowing.
-                    long value = arguments[0].Int;
+                    long value = arguments[0].Long;
                     textmap.Print(value.ToString());
                     return _this;
                 });
@@ -717,7 +717,7 @@ namespace BrivoZo.Exec
                 delegate (MapArgument _this, MapArgument[] arguments)
                 {
                     TextMap textmap = (TextMap)_this;
-                    long value = arguments[0].Int;
+                    long value = arguments[0].Long;
                     textmap.PrintLine(value.ToString());
                     return _this;
                 });

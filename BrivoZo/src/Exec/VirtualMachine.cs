@@ -100,10 +100,10 @@ namespace BrivoZo.Exec
         /// Runs one slice of a process and returns a0. With startPC 0 it resumes a scheduled
         /// process from its PCB and stops when its quantum runs out. With any other startPC it runs
         /// code synchronously at that address on the VM's own stack, with id as the current object
-        /// and m2 as the stack top. That run has no quantum and stops only on halt, error, timeout
-        /// or a return from the outermost function.
+        /// and startSP as the stack top. That run has no quantum and stops only on halt, error,
+        /// timeout or a return from the outermost function.
         /// </summary>
-        public int Run(int id, int startPC = 0, int m2 = 0)
+        public int Run(int id, int startPC = 0, int startSP = 0)
         {
             Liquid.Process                         process;
             ProcessControlBlock pcb;
@@ -121,18 +121,18 @@ namespace BrivoZo.Exec
 
             Stack<CallFrame> vmCallStack;
 
-            LiquidClass    A0subclass;
+            LiquidClass    a0Class;
             int         a0Lasts;
-            int         B0subclass;
+            int         methodIndex;
             FunctionDelegate fn;
-            string[]      sconsttbl;
-            int[]         baliastbl;
-            List<FunctionDelegate> stubtbl;
+            string[]      stringTable;
+            int[]         aliasTable;
+            List<FunctionDelegate> stubTable;
             int[]         codeSegment;
             int[]         dataSegment;
 
             /*     for loop: */
-            int mp;
+            int untilClockCheck;
             /*     for io loop: */
             bool isQuickWait;
             long quantum;
@@ -169,9 +169,9 @@ namespace BrivoZo.Exec
 
                 isQuickWait = false;
 
-                // mp counts down to the next clock check. Starting at IRQ means the first check
-                // comes after 256 instructions.
-                mp = IRQ;
+                // untilClockCheck counts down to the next clock check. Starting at IRQ means the
+                // first check comes after 256 instructions.
+                untilClockCheck = IRQ;
 
                 quantum = pcb.Quantum;
 
@@ -207,9 +207,9 @@ namespace BrivoZo.Exec
                 // A run that ended on an error leaves its frames behind.
                 vmCallStack.Clear();
 
-                // bp starts equal to sp, so arguments already pushed below m2 lie at negative
+                // bp starts equal to sp, so arguments already pushed below startSP lie at negative
                 // offsets from bp.
-                sp = m2;
+                sp = startSP;
                 bp = sp;
                 S  = this.vmStack.Length;
 
@@ -217,18 +217,16 @@ namespace BrivoZo.Exec
                 // run on time.
                 isQuickWait = true;
 
-                mp = IRQ;
+                untilClockCheck = IRQ;
 
                 quantum = 0;
 
                 elapsedTime = 0;
             }
 
-            _ = process.FileTable;
-
-            sconsttbl = process.StringTable;
-            baliastbl = process.AliasTable;
-            stubtbl   = process.Stubs;
+            stringTable = process.StringTable;
+            aliasTable  = process.AliasTable;
+            stubTable   = process.Stubs;
             codeSegment   = process.CodeSpace;
             dataSegment   = process.DataSpace;
 
@@ -253,12 +251,12 @@ namespace BrivoZo.Exec
                 | Inner loop | Run one quantum:
                 +-----------*/
 
-                mp--;
-                // Checks the clock once every IRQ instructions. A native call sets mp to 0, which
-                // forces a check on the very next instruction.
-                if (mp <= 0)
+                untilClockCheck--;
+                // Checks the clock once every IRQ instructions. A native call sets untilClockCheck
+                // to 0, which forces a check on the very next instruction.
+                if (untilClockCheck <= 0)
                 {
-                    mp                 = IRQ;
+                    untilClockCheck = IRQ;
                     elapsedTime = Program.AtomicClock - lastClock;
                     // The hard timeout of 5000000 clock units applies in both modes, including
                     // synchronous runs that ignore the quantum.
@@ -587,7 +585,7 @@ namespace BrivoZo.Exec
                     case pCode.New:
                         // The operand is an index into the alias table, which gives the class to
                         // create. The pool returns 0 when it cannot allocate.
-                        a0Lasts = baliastbl[codeSegment[pc + 1]];
+                        a0Lasts = aliasTable[codeSegment[pc + 1]];
                         a0      = sandbox.ObjectFactory.New((LiquidClass)a0Lasts, id);
                         if (a0 == 0)
                         {
@@ -662,7 +660,7 @@ namespace BrivoZo.Exec
                         // used directly as the class value.
                         if (codeSegment[pc + 1] > 0)
                         {
-                            pcb.SC = (LiquidClass)baliastbl[codeSegment[pc + 1]];
+                            pcb.SC = (LiquidClass)aliasTable[codeSegment[pc + 1]];
                         }
                         else
                         {
@@ -672,7 +670,7 @@ namespace BrivoZo.Exec
                         break;
 
                     case pCode.ConvertAs:
-                        a0Lasts = baliastbl[codeSegment[pc + 1]];
+                        a0Lasts = aliasTable[codeSegment[pc + 1]];
                         // Yields a0 unchanged when it is of the given class, and 0 (null) when it
                         // is not.
                         a0      = sandbox.ObjectPool.IsA(a0, (LiquidClass)a0Lasts) ? a0 : 0;
@@ -680,13 +678,13 @@ namespace BrivoZo.Exec
                         break;
 
                     case pCode.CheckIs:
-                        a0Lasts = baliastbl[codeSegment[pc + 1]];
+                        a0Lasts = aliasTable[codeSegment[pc + 1]];
                         a0      = sandbox.ObjectPool.IsA(a0, (LiquidClass)a0Lasts) ? 1 : 0;
                         pc   += 2;
                         break;
 
                     case pCode.CheckIsNot:
-                        a0Lasts = baliastbl[codeSegment[pc + 1]];
+                        a0Lasts = aliasTable[codeSegment[pc + 1]];
                         a0      = sandbox.ObjectPool.IsA(a0, (LiquidClass)a0Lasts) ? 0 : 1;
                         pc   += 2;
                         break;
@@ -1403,7 +1401,7 @@ namespace BrivoZo.Exec
                     case pCode.WConstA0:
                         // Each string constant is copied into a new pool string owned by the
                         // current object id. 0 means the pool is out of memory.
-                        a0 = sandbox.StringPool.New(id, sconsttbl[codeSegment[pc + 1]]);
+                        a0 = sandbox.StringPool.New(id, stringTable[codeSegment[pc + 1]]);
                         if (a0 == 0)
                         {
                             errorCode = ErrorCode.OutOfMemory;
@@ -1417,7 +1415,7 @@ namespace BrivoZo.Exec
                         break;
 
                     case pCode.WConstA1:
-                        a1 = sandbox.StringPool.New(id, sconsttbl[codeSegment[pc + 1]]);
+                        a1 = sandbox.StringPool.New(id, stringTable[codeSegment[pc + 1]]);
                         if (a1 == 0)
                         {
                             errorCode = ErrorCode.OutOfMemory;
@@ -1658,13 +1656,13 @@ namespace BrivoZo.Exec
                             // LastPC lets error reports from native code point at this
                             // instruction.
                             pcb.LastPC   = pc;
-                            A0subclass   = sandbox.ObjectPool.GetLiquidClass(a0);
-                            B0subclass   = baliastbl[codeSegment[pc + 1]];
-                            fn           = stubtbl[B0subclass];
+                            a0Class      = sandbox.ObjectPool.GetLiquidClass(a0);
+                            methodIndex  = aliasTable[codeSegment[pc + 1]];
+                            fn           = stubTable[methodIndex];
                             // State is read before the call so any change the native code makes
                             // can be detected.
                             state        = pcb.State;
-                            fn(sandbox, process, A0subclass, a0, vmStack, ref sp);
+                            fn(sandbox, process, a0Class, a0, vmStack, ref sp);
                             if (process.IsErrorRaised)
                             {
                                 pc   += 2;
@@ -1672,10 +1670,10 @@ namespace BrivoZo.Exec
                             }
                             else
                             {
-                                // Native code may block or take a long time. mp 0 forces a clock
-                                // check next, and lastClock is taken from the process so time
-                                // spent waiting is not counted.
-                                mp        = 0;
+                                // Native code may block or take a long time. untilClockCheck 0
+                                // forces a clock check next, and lastClock is taken from the process so
+                                // time spent waiting is not counted.
+                                untilClockCheck = 0;
                                 lastClock = process.LastTime;
                                 // A synchronous run cannot switch context, because no scheduler
                                 // would resume it. Any state change is treated as an error.
@@ -1744,15 +1742,15 @@ namespace BrivoZo.Exec
                         else
                         {
                             pcb.LastPC     = pc;
-                            A0subclass     = sandbox.ObjectPool.GetLiquidClass(a0);
-                            B0subclass     = baliastbl[codeSegment[pc + 1]];
+                            a0Class        = sandbox.ObjectPool.GetLiquidClass(a0);
+                            methodIndex    = aliasTable[codeSegment[pc + 1]];
                             // Dynamic dispatch on the object's class. A native delegate is used
                             // when there is one, otherwise a bytecode address.
-                            fn             = (FunctionDelegate)sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.FunctionDelegate;
+                            fn             = (FunctionDelegate)sandbox.ClassPool[a0Class].Methods[methodIndex].Target.FunctionDelegate;
                             if (fn != null)
                             {
                                 state = pcb.State;
-                                fn(sandbox, process, A0subclass, a0, vmStack, ref sp);
+                                fn(sandbox, process, a0Class, a0, vmStack, ref sp);
                                 if (process.IsErrorRaised)
                                 {
                                     pc   += 2;
@@ -1760,7 +1758,7 @@ namespace BrivoZo.Exec
                                 }
                                 else
                                 {
-                                    mp        = 0;
+                                    untilClockCheck = 0;
                                     lastClock = process.LastTime;
 
                                     if (startPC != 0 && pcb.State != state)
@@ -1786,7 +1784,7 @@ namespace BrivoZo.Exec
                             }
                             else
                             {
-                                a0Lasts = sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.Address;
+                                a0Lasts = sandbox.ClassPool[a0Class].Methods[methodIndex].Target.Address;
                                 // Address 0 means the method has no body. The call is skipped
                                 // without an error.
                                 if (a0Lasts != 0)
@@ -1831,12 +1829,12 @@ namespace BrivoZo.Exec
                         else
                         {
                             pcb.LastPC   = pc;
-                            A0subclass   = sandbox.ObjectPool.GetLiquidClass(a0);
+                            a0Class      = sandbox.ObjectPool.GetLiquidClass(a0);
                             // Three-word form: the method index is the second operand word.
-                            B0subclass   = baliastbl[codeSegment[pc + 2]];
-                            fn           = stubtbl[B0subclass];
+                            methodIndex  = aliasTable[codeSegment[pc + 2]];
+                            fn           = stubTable[methodIndex];
                             state        = pcb.State;
-                            fn(sandbox, process, A0subclass, a0, vmStack, ref sp);
+                            fn(sandbox, process, a0Class, a0, vmStack, ref sp);
                             if (process.IsErrorRaised)
                             {
                                 pc   += 3;
@@ -1844,7 +1842,7 @@ namespace BrivoZo.Exec
                             }
                             else
                             {
-                                mp        = 0;
+                                untilClockCheck = 0;
                                 lastClock = process.LastTime;
 
                                 if (startPC != 0 && pcb.State != state)
@@ -1913,13 +1911,13 @@ namespace BrivoZo.Exec
                             pcb.LastPC     = pc;
                             // Static dispatch: the class comes from the instruction, not from the
                             // object in a0.
-                            A0subclass     = (LiquidClass)baliastbl[codeSegment[pc + 1]];
-                            B0subclass     = baliastbl[codeSegment[pc + 2]];
-                            fn             = (FunctionDelegate)sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.FunctionDelegate;
+                            a0Class        = (LiquidClass)aliasTable[codeSegment[pc + 1]];
+                            methodIndex    = aliasTable[codeSegment[pc + 2]];
+                            fn             = (FunctionDelegate)sandbox.ClassPool[a0Class].Methods[methodIndex].Target.FunctionDelegate;
                             if (fn != null)
                             {
                                 state = pcb.State;
-                                fn(sandbox, process, A0subclass, a0, vmStack, ref sp);
+                                fn(sandbox, process, a0Class, a0, vmStack, ref sp);
                                 if (process.IsErrorRaised)
                                 {
                                     pc   += 3;
@@ -1927,7 +1925,7 @@ namespace BrivoZo.Exec
                                 }
                                 else
                                 {
-                                    mp        = 0;
+                                    untilClockCheck = 0;
                                     lastClock = process.LastTime;
 
                                     if (startPC != 0 && pcb.State != state)
@@ -1953,7 +1951,7 @@ namespace BrivoZo.Exec
                             }
                             else
                             {
-                                a0Lasts = sandbox.ClassPool[A0subclass].Methods[B0subclass].Target.Address;
+                                a0Lasts = sandbox.ClassPool[a0Class].Methods[methodIndex].Target.Address;
                                 if (a0Lasts != 0)
                                 {
                                     if (vmCallStack.Count == Program.VM_CALL_STACK_SIZE)
@@ -1986,8 +1984,8 @@ namespace BrivoZo.Exec
 
                     case pCode.API:
                         pcb.LastPC   = pc;
-                        B0subclass   = baliastbl[codeSegment[pc + 1]];
-                        fn           = stubtbl[B0subclass];
+                        methodIndex  = aliasTable[codeSegment[pc + 1]];
+                        fn           = stubTable[methodIndex];
                         state        = pcb.State;
                         // A global native routine with no object class. a0 is passed through as
                         // its argument.
@@ -1999,7 +1997,7 @@ namespace BrivoZo.Exec
                         }
                         else
                         {
-                            mp        = 0;
+                            untilClockCheck = 0;
                             lastClock = process.LastTime;
 
                             if (startPC != 0 && pcb.State != state)
