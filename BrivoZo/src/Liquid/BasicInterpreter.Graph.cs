@@ -259,8 +259,8 @@ namespace BrivoZo.Liquid
 		}
 
 		// swap buffers
-		// swap pixels x, y
-		// swap pixels x, y window x1, y1, w, h
+		// swap pixels old, new
+		// swap pixels old, new window x1, y1, w, h
 		private void basicSwap()
 		{
 			switch( currToken )
@@ -274,14 +274,14 @@ namespace BrivoZo.Liquid
 						GetNextToken();
 						Value value;
 						value = ExprReal(0);
-						// These coordinates are taken as unsigned, unlike the signed window values
-						// parsed below.
-						uint x = (uint)value.Real;
+						// The old and new colours are taken as unsigned, unlike the signed window
+						// values parsed below.
+						uint oldColor = (uint)value.Real;
 						Match(Token.Comma);
 
 						GetNextToken();
 						value = ExprReal(0);
-						uint y = (uint)value.Real;
+						uint newColor = (uint)value.Real;
 
 						// With no "window" clause the two-argument Swap is used.
 						if (currToken == Token.Window)
@@ -305,10 +305,10 @@ namespace BrivoZo.Liquid
 							value = ExprReal(0);
 							int h = (int)value.Real;
 
-							basicView.Swap( x, y, x1, y1, w, h );
+							basicView.Swap( oldColor, newColor, x1, y1, w, h );
 						}
 						else
-							basicView.Swap( x, y );
+							basicView.Swap( oldColor, newColor );
 					}
 
 					break;
