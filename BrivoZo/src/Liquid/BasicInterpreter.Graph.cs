@@ -986,13 +986,13 @@ namespace BrivoZo.Liquid
 			Match(Token.To);
 
 			GetNextToken();
-			// -1 is the source passed when no "bitmap n," prefix follows "to".
-			int from = -1;
+			// -1 is the target passed when no "bitmap n," prefix follows "to".
+			int target = -1;
 			if (currToken == Token.Bitmap)
 			{
 				GetNextToken();
 				value = ExprReal(0);
-				from = ((int)value.Real);
+				target = ((int)value.Real);
 				Match(Token.Comma);
 				GetNextToken();
 			}
@@ -1022,7 +1022,7 @@ namespace BrivoZo.Liquid
 				va = Math.Sign((int)value.Real);
 			}
 
-			basicView.StampTile(from, x, y, tile, (HorizontalAlignment)ha, (VerticalAlignment)va);
+			basicView.StampTile(target, x, y, tile, (HorizontalAlignment)ha, (VerticalAlignment)va);
 		}
 
 		// Multiple tiles from one bitmap
@@ -1035,12 +1035,12 @@ namespace BrivoZo.Liquid
 			Match(Token.To);
 
 			GetNextToken();
-			int from = -1;
+			int target = -1;
 			if (currToken == Token.Bitmap)
 			{
 				GetNextToken();
 				value = ExprReal(0);
-				from = ((int)value.Real);
+				target = ((int)value.Real);
 				Match(Token.Comma);
 				GetNextToken();
 			}
@@ -1068,7 +1068,7 @@ namespace BrivoZo.Liquid
 				va = Math.Sign((int)value.Real);
 			}
 
-			basicView.StampTiles(from, x, y, tiles, (HorizontalAlignment)ha, (VerticalAlignment)va);
+			basicView.StampTiles(target, x, y, tiles, (HorizontalAlignment)ha, (VerticalAlignment)va);
 		}
 
 		// Tile map
@@ -1077,19 +1077,17 @@ namespace BrivoZo.Liquid
 			GetNextToken();
 			Value value;
 			value = ExprReal(0);
-			int tile = (int)value.Real;
+			int tileMapId = (int)value.Real;
 			Match(Token.To);
 
 			GetNextToken();
-			// The optional bitmap here is passed first to StampTileMap, where the other stamps
-			// pass their "from" value.
-			int bitmap = -1;
+			int target = -1;
 
 			if (currToken == Token.Bitmap)
 			{
 				GetNextToken();
 				value = ExprReal(0);
-				bitmap = ((int)value.Real);
+				target = ((int)value.Real);
 				Match(Token.Comma);
 				GetNextToken();
 			}
@@ -1117,7 +1115,7 @@ namespace BrivoZo.Liquid
 				va = Math.Sign((int)value.Real);
 			}
 
-			basicView.StampTileMap(bitmap, x, y, tile, (HorizontalAlignment)ha, (VerticalAlignment)va);
+			basicView.StampTileMap(target, x, y, tileMapId, (HorizontalAlignment)ha, (VerticalAlignment)va);
 		}
 
 		// Just an image
@@ -1142,13 +1140,13 @@ namespace BrivoZo.Liquid
 			Match(Token.To);
 
 			GetNextToken();
-			int from = -1;
+			int target = -1;
 
 			if (currToken == Token.Bitmap)
 			{
 				GetNextToken();
 				value = ExprReal(0);
-				from = ((int)value.Real);
+				target = ((int)value.Real);
 				Match(Token.Comma);
 				GetNextToken();
 			}
@@ -1179,9 +1177,9 @@ namespace BrivoZo.Liquid
 			// Choosing the overload by the asset string means an explicit empty asset acts the
 			// same as omitting it.
 			if(asset == "")
-				basicView.StampBitmap(from, x, y, bmp, (HorizontalAlignment)ha, (VerticalAlignment)va);
+				basicView.StampBitmap(target, x, y, bmp, (HorizontalAlignment)ha, (VerticalAlignment)va);
 			else
-				basicView.StampBitmap(from, x, y, bmp, asset, (HorizontalAlignment)ha, (VerticalAlignment)va);
+				basicView.StampBitmap(target, x, y, bmp, asset, (HorizontalAlignment)ha, (VerticalAlignment)va);
 		}
 
 		// Bitmap image transformations
@@ -1248,13 +1246,13 @@ namespace BrivoZo.Liquid
 			GetNextToken();
 			Value value;
 			// A "bitmap n," prefix picks the target. Without it -1 is passed.
-			int from = -1;
+			int target = -1;
 
 			if (currToken == Token.Bitmap)
 			{
 				GetNextToken();
 				value = ExprReal(0);
-				from = ((int)value.Real);
+				target = ((int)value.Real);
 				Match(Token.Comma);
 				GetNextToken();
 			}
@@ -1284,10 +1282,10 @@ namespace BrivoZo.Liquid
 				value = ExprReal(0);
 				int h = (int)value.Real;
 
-				basicView.Fill(from, colour, x, y, w, h);
+				basicView.Fill(target, colour, x, y, w, h);
 			}
 			else
-				basicView.Fill(from, colour);
+				basicView.Fill(target, colour);
 		}
 
 		// blit copy [bitmap n,] sx, sy, sw, sh to [bitmap n,] dx, dy;
