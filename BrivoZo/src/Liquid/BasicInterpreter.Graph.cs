@@ -1441,34 +1441,34 @@ namespace BrivoZo.Liquid
 
 			GetNextToken();
 			value = ExprReal(0);
-			// The angles, shift and scale keep full double precision. Only the bitmap number and
-			// window are truncated.
-			double phi = value.Real;
+			// The position, direction, distances and half field of view keep full double precision.
+			// Only the bitmap number and window are truncated.
+			double worldX = value.Real;
 			Match(Token.Comma);
 
 			GetNextToken();
 			value = ExprReal(0);
-			double theta = value.Real;
+			double worldY = value.Real;
 			Match(Token.Comma);
 
 			GetNextToken();
 			value = ExprReal(0);
-			double phi1 = value.Real;
+			double worldA = value.Real;
 			Match(Token.Comma);
 
 			GetNextToken();
 			value = ExprReal(0);
-			double theta1 = value.Real;
+			double near = value.Real;
 			Match(Token.Comma);
 
 			GetNextToken();
 			value = ExprReal(0);
-			double shift = value.Real;
+			double far = value.Real;
 			Match(Token.Comma);
 
 			GetNextToken();
 			value = ExprReal(0);
-			double scale = value.Real;
+			double fovHalf = value.Real;
 
 			// The optional window takes two corner points here, x, y, x1, y1, not a width and
 			// height.
@@ -1493,10 +1493,10 @@ namespace BrivoZo.Liquid
 				value = ExprReal(0);
 				int y1 = (int)value.Real;
 
-				basicView.BlitFrustum(bitmap, phi, theta, phi1, theta1, shift, scale, x, y, x1, y1);
+				basicView.BlitFrustum(bitmap, worldX, worldY, worldA, near, far, fovHalf, x, y, x1, y1);
 			}
 			else
-				basicView.BlitFrustum(bitmap, phi, theta, phi1, theta1, shift, scale);
+				basicView.BlitFrustum(bitmap, worldX, worldY, worldA, near, far, fovHalf);
 		}
 
 		// copper [command] [command...]
