@@ -209,9 +209,9 @@ namespace BrivoZo.Liquid
 				case Token.Left :
 					GetNextToken();
 					value = ExprReal(0);
-					long x = (int)value.Real;
+					int x = (int)value.Real;
 
-					basicView.ShiftRelative((int)x, 0);
+					basicView.ShiftRelative(x, 0);
 					break;
 				case Token.Right :
 					GetNextToken();
@@ -220,7 +220,7 @@ namespace BrivoZo.Liquid
 
 					// Right negates x in the same way that left does not: "right 4" becomes
 					// ShiftRelative(-4, 0).
-					basicView.ShiftRelative(-(int)x, 0);
+					basicView.ShiftRelative(-x, 0);
 					break;
 				default :
 					value = ExprReal(0);
@@ -231,7 +231,7 @@ namespace BrivoZo.Liquid
 					value = ExprReal(0);
 					y = (int)value.Real;
 
-					basicView.Shift((int)x, (int)y);
+					basicView.Shift(x, y);
 					break;
 			}
 		}
