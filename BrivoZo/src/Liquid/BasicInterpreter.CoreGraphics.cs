@@ -264,10 +264,10 @@ namespace BrivoZo.Liquid
         private void basicPalette()
         {
             var val = Expr(0);
-            int backdrop = 0;
+            int paletteIndex = 0;
             if (val.Type == ValueType.Real)
             {
-                backdrop = (int)val.Real;
+                paletteIndex = (int)val.Real;
             }
             else if (val.Type == ValueType.String)
             {
@@ -276,18 +276,18 @@ namespace BrivoZo.Liquid
                 {
                     throw new BasicException(BasicError.StringTooLong);
                 }
-                backdrop = (int)s[0];
+                paletteIndex = (int)s[0];
             }
             Match(Token.Comma);
             GetNextToken();
             val = ExprReal(0);
             uint color = (uint)val.Real;
-            basicView.Palette(backdrop, color);
+            basicView.Palette(paletteIndex, color);
         }
 
         /// <summary>
-        /// Defines a tile's pixels from a definition string with a palette number; the tile id
-        /// follows the same number-or-character rule.
+        /// Defines one row of a tile's pixels from a definition string of palette entries; the tile
+        /// id follows the same number-or-character rule.
         /// </summary>
         private void basicCustom()
         {
@@ -311,12 +311,12 @@ namespace BrivoZo.Liquid
             Match(Token.Comma);
             GetNextToken();
             val = ExprReal(0);
-            int paletteId = (int)val.Real;
+            int scanLine = (int)val.Real;
             Match(Token.Comma);
             GetNextToken();
             val = ExprString(0);
             string customDefinition = val.String;
-            basicView.CustomTile(tileId, paletteId, customDefinition);
+            basicView.CustomTile(tileId, scanLine, customDefinition);
         }
 
         /// <summary>
