@@ -458,12 +458,12 @@ namespace BrivoZo.Liquid
                         Match(Token.Comma);
                         GetNextToken();
                         val = ExprReal(0);
-                        int roll_windowWidth = (int)val.Real;
+                        int windowWidth = (int)val.Real;
                         Match(Token.Comma);
                         GetNextToken();
                         val = ExprReal(0);
-                        int roll_windowHeight = (int)val.Real;
-                        basicView.RollBitmap(direction, windowX, windowY, roll_windowWidth, roll_windowHeight, amount);
+                        int windowHeight = (int)val.Real;
+                        basicView.RollBitmap(direction, windowX, windowY, windowWidth, windowHeight, amount);
                         break;
                     }
                 // An unknown ROLL target does nothing and raises no error.
