@@ -37,16 +37,16 @@ namespace BrivoZo.Liquid
             // A trailing '$' marks a string function, which decides whether the default return
             // value is zero or empty.
             char last = functionName[functionName.Length - 1];
-            FunctionInfo s = parser.Functions[functionName];
+            FunctionInfo functionInfo = parser.Functions[functionName];
             inFunction++;
             // The frame is pushed before arguments are evaluated so the caller's locals are saved
             // before they are cleared.
             pushStackFrame();
             Match(Token.OpenParen);
-            basicCallEvalArguments(s.Arguments);
+            basicCallEvalArguments(functionInfo.Arguments);
             Match(Token.CloseParen);
             returnValue = last != '$' ? Value.Zero : Value.Empty;
-            scanner.Call(s.Marker);
+            scanner.Call(functionInfo.Marker);
             // EOL makes execution continue at the function's start position set by the call.
             currToken = Token.EOL;
         }
