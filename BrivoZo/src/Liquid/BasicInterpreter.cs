@@ -1126,16 +1126,16 @@ public partial class BasicInterpreter : AppletKit {
                     throw new BasicException(BasicError.CannotFindLabel);
                 }
 
-                int index2 = labels[label];
+                int targetIndex = labels[label];
 
                 var currentNamespace = scanner.GetNamespace();
-                var targetNamespace = scanner.FatTokens[index2].Namespace;
+                var targetNamespace = scanner.FatTokens[targetIndex].Namespace;
                 if (currentNamespace != targetNamespace) {
                     throw new BasicException(BasicError.BadGoto);
                 }
 
                 if (op == Token.Goto) {
-                    scanner.Goto(index2);
+                    scanner.Goto(targetIndex);
                     currToken = Token.EOL;
                 }
                 else {
@@ -1143,7 +1143,7 @@ public partial class BasicInterpreter : AppletKit {
                     // after the whole ON statement.
                     ReadUntilEOL();
 
-                    scanner.Gosub(index2);
+                    scanner.Gosub(targetIndex);
                 }
 
                 break;
