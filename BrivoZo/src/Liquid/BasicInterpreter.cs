@@ -477,15 +477,15 @@ public partial class BasicInterpreter : AppletKit {
 
                     string modifiedDate = string.Format("{0:MM/dd/yy HH:mm:ss}", info.LastWriteTime);
                     // The size column is padded to 13 characters. Folders get an empty column.
-                    string dir = "".PadLeft(13);
-                    fileName = modifiedDate + "  " + dir + "  \x80" + fileName + "\x80";
+                    string sizeColumn = "".PadLeft(13);
+                    fileName = modifiedDate + "  " + sizeColumn + "  \x80" + fileName + "\x80";
                 }
                 else {
                     System.IO.FileInfo info = new System.IO.FileInfo(path);
 
                     string modifiedDate = string.Format("{0:MM/dd/yy HH:mm:ss}", info.LastWriteTime);
-                    string dir = info.Length.ToString("n0").PadLeft(13);
-                    fileName = modifiedDate + "  " + dir + "  " + fileName;
+                    string sizeColumn = info.Length.ToString("n0").PadLeft(13);
+                    fileName = modifiedDate + "  " + sizeColumn + "  " + fileName;
                 }
 
                 // Append line to output
@@ -554,10 +554,10 @@ public partial class BasicInterpreter : AppletKit {
                 }
 
 
-                string fileName = column1 + column2 + column3 + column4;
+                string row = column1 + column2 + column3 + column4;
 
                 // Append line to output
-                textToOutput.Add(fileName);
+                textToOutput.Add(row);
             }
         }
 
