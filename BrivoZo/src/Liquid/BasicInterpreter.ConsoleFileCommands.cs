@@ -408,7 +408,7 @@ namespace BrivoZo.Liquid
                 throw new BasicException(BasicError.IllegalDirect);
             }
 
-            bool newLine = true;
+            bool showQuestionMark = true;
             // A leading expression is the prompt. A comma after it suppresses the "? " marker, and
             // a semicolon keeps it.
             if (currToken != Token.Identifier)
@@ -418,7 +418,7 @@ namespace BrivoZo.Liquid
                 basicView.TextPrint(prompt, false);
                 if (currToken == Token.Comma)
                 {
-                    newLine = false;
+                    showQuestionMark = false;
                 }
                 else
                 {
@@ -428,7 +428,7 @@ namespace BrivoZo.Liquid
 
                 Match(Token.Identifier);
             }
-            if (newLine)
+            if (showQuestionMark)
             {
                 basicView.TextPrint("? ", false);
             }
