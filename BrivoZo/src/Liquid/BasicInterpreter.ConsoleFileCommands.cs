@@ -1728,8 +1728,7 @@ namespace BrivoZo.Liquid
             {
                 GetNextToken();
 
-                value = Expr(0);
-                fillValue = value;
+                fillValue = Expr(0);
                 if ((typeCode != '$' && fillValue.Type == ValueType.String)
                     || (typeCode == '$' && fillValue.Type != ValueType.String))
                 {
