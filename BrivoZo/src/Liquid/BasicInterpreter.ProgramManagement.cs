@@ -688,12 +688,12 @@ namespace BrivoZo.Liquid
             number = 0;
             if (currToken == Token.Value)
             {
-                FatToken label = scanner.GetFatToken();
-                if (label.Value.Type != ValueType.Real || label.IsInt == false)
+                FatToken numberToken = scanner.GetFatToken();
+                if (numberToken.Value.Type != ValueType.Real || numberToken.IsInt == false)
                 {
                     throw new BasicException(BasicError.ValidLineNumberExpected);
                 }
-                number = (int)label.Value.Real;
+                number = (int)numberToken.Value.Real;
                 GetNextToken();
             }
             else
