@@ -934,7 +934,7 @@ namespace BrivoZo.Liquid
             {
                 Token op = currToken;
                 int prec = precedences[currToken];
-                int nextMin = 0 == 0 ? prec : prec + 1;
+                int nextMin = prec;
                 GetNextToken();
                 // The right operand is compiled before the operator instruction is added, so at
                 // run time both operands are on the stack when the operator executes.
