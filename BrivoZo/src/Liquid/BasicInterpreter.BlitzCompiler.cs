@@ -377,9 +377,7 @@ namespace BrivoZo.Liquid
             string text = "";
             foreach (KeyValuePair<int, string> item in program)
             {
-                int key = item.Key;
-                string value = item.Value;
-                text += $"{key} {value}\n";
+                text += $"{item.Key} {item.Value}\n";
             }
             scanner = new Scanner(this, text);
             BasicError scannerError = scanner.Error;
