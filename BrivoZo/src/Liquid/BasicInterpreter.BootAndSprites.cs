@@ -375,7 +375,7 @@ namespace BrivoZo.Liquid {
 			files = new FileInfo[MAX_FILES + 1];
 
 			// Databases
-			databases = new Database[9];
+			databases = new Database[MAX_DATABASES + 1];
 
 			// Input
 			keyboardBuffer = new Queue<int>();

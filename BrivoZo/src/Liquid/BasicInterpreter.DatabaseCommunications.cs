@@ -64,7 +64,7 @@ namespace BrivoZo.Liquid
             val = ExprReal(0);
             int handle = (int)val.Real;
             // Handles run from 1 to 8; every database command checks this same range.
-            if (handle < 1 || handle > 8)
+            if (handle < 1 || handle > MAX_DATABASES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
@@ -94,7 +94,7 @@ namespace BrivoZo.Liquid
             }
             Value val = ExprReal(0);
             int handle = (int)val.Real;
-            if (handle < 1 || handle > 8)
+            if (handle < 1 || handle > MAX_DATABASES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
@@ -128,7 +128,7 @@ namespace BrivoZo.Liquid
             }
             Value val = ExprReal(0);
             int handle = (int)val.Real;
-            if (handle < 1 || handle > 8)
+            if (handle < 1 || handle > MAX_DATABASES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
@@ -154,7 +154,7 @@ namespace BrivoZo.Liquid
             }
             Value val = ExprReal(0);
             int handle = (int)val.Real;
-            if (handle < 1 || handle > 8)
+            if (handle < 1 || handle > MAX_DATABASES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
@@ -187,7 +187,7 @@ namespace BrivoZo.Liquid
             }
             Value val = ExprReal(0);
             int handle = (int)val.Real;
-            if (handle < 1 || handle > 8)
+            if (handle < 1 || handle > MAX_DATABASES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
@@ -213,7 +213,7 @@ namespace BrivoZo.Liquid
 
         public string basicDBError(int handle)
         {
-            if (handle < 1 || handle > 8)
+            if (handle < 1 || handle > MAX_DATABASES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
@@ -228,7 +228,7 @@ namespace BrivoZo.Liquid
 
         public string basicDBNames(int handle)
         {
-            if (handle < 1 || handle > 8)
+            if (handle < 1 || handle > MAX_DATABASES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
@@ -242,7 +242,7 @@ namespace BrivoZo.Liquid
 
         public bool basicEOQ(int handle)
         {
-            if (handle < 1 || handle > 8)
+            if (handle < 1 || handle > MAX_DATABASES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
@@ -264,7 +264,7 @@ namespace BrivoZo.Liquid
             }
             Value val = ExprReal(0);
             int handle = (int)val.Real;
-            if (handle < 1 || handle > 8)
+            if (handle < 1 || handle > MAX_DATABASES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
