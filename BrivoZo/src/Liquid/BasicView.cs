@@ -724,7 +724,7 @@ namespace BrivoZo.Liquid {
 
         public void TargetPattern(int patternId) {
             if (patternId >= 1 && patternId <= 32) throw new BasicException(BasicError.PatternIsReadOnly);
-            if (patternId < 33 || patternId > 64) throw new BasicException(BasicError.IllegalQuantity);
+            if (patternId < 33 || patternId > MAX_PATTERNS) throw new BasicException(BasicError.IllegalQuantity);
             Bitmap pattern = patterns[patternId].Bitmap;
             if (pattern == null) throw new BasicException(BasicError.NoBitmap);
             setRenderTarget(pattern);
