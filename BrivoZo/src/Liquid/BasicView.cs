@@ -2954,15 +2954,15 @@ namespace BrivoZo.Liquid {
             int imageHeight = image.Height;
             // Scale stays 1 and the texture repeats view size / image size times over a view-sized
             // quad. A 64 x 64 image in a 640 x 400 view repeats 10 x 6.25 times.
-            double offsetX = width / (double)imageWidth;
-            double offsetY = height / (double)imageHeight;
+            double repeatX = width / (double)imageWidth;
+            double repeatY = height / (double)imageHeight;
             double xSize = 1.0;
             double ySize = 1.0;
 
             sprite.Move(width / 2, height / 2);
             sprite.Scale(xSize, ySize);
             sprite.Rotate(0.0);
-            sprite.SetTextureCoordinates(0, 0, (float)offsetX, (float)offsetY, width, height);
+            sprite.SetTextureCoordinates(0, 0, (float)repeatX, (float)repeatY, width, height);
             layers[activeLayer].XStep = 1.0;
             layers[activeLayer].YStep = 1.0;
             layers[activeLayer].XSize = xSize;
