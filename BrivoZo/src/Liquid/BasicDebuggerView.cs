@@ -733,8 +733,7 @@ namespace BrivoZo.Liquid
 							break;
 						case BasicView.Mode.Bitmap:
 							Sprite sprite = fatLayer.Sprite;
-							Image bitmap = sprite.Image;
-							this.renderImage(gl, xx1, yy, bitmap, sprite.Width, sprite.Height, sprite.TX1, sprite.TY1, sprite.TX2, sprite.TY2);
+							this.renderImage(gl, xx1, yy, sprite.Image, sprite.Width, sprite.Height, sprite.TX1, sprite.TY1, sprite.TX2, sprite.TY2);
 							gl.Ink = 0xffffffff;
 							gl.Print(this.cx, yy+256+16, string.Format("Layer {0} {1} {2} ({3}x{4})", i, mode, fatLayer.BitmapId, sprite.Width, sprite.Height), HorizontalAlignment.Center, VerticalAlignment.Center);
 							break;
@@ -787,8 +786,7 @@ namespace BrivoZo.Liquid
 							break;
 						case BasicView.Mode.Bitmap:
 							Sprite sprite = fatSprite.Sprite;
-							Image bitmap = sprite.Image;
-							this.renderImage(gl, xx, yy, bitmap, sprite.Width, sprite.Height, sprite.TX1, sprite.TY1, sprite.TX2, sprite.TY2);
+							this.renderImage(gl, xx, yy, sprite.Image, sprite.Width, sprite.Height, sprite.TX1, sprite.TY1, sprite.TX2, sprite.TY2);
 							gl.Ink = 0xffffffff;
 							gl.Print(this.cx, yy+256+16, string.Format("Sprite {0} {1} {2} ({3}x{4})", i, mode, fatSprite.BitmapId, sprite.Width, sprite.Height), HorizontalAlignment.Center, VerticalAlignment.Center);
 							break;
