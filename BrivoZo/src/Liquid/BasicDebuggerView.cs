@@ -711,7 +711,7 @@ namespace BrivoZo.Liquid
 				Bitmap copper = this.basicInterpreter.BasicView.Copper;
 				this.renderCopper(gl, xx1, yy, copperColor, copper);
 				gl.Ink = 0xffffffff;
-				gl.Print(this.cx, yy+256+16, string.Format("Copper"), HorizontalAlignment.Center, VerticalAlignment.Center);
+				gl.Print(this.cx, yy+256+16, "Copper", HorizontalAlignment.Center, VerticalAlignment.Center);
 				gl.Ink = 0xff000000;
 				gl.Rectangle(xx1, yy, xx2, yy+256);
 			}
@@ -757,7 +757,7 @@ namespace BrivoZo.Liquid
 				TextMap textMap = this.basicInterpreter.BasicView.TextMap;
 				this.renderTextMap(gl, xx1, yy, textMap);
 				gl.Ink = 0xffffffff;
-				gl.Print(this.cx, yy+256+16, string.Format("Text"), HorizontalAlignment.Center, VerticalAlignment.Center);
+				gl.Print(this.cx, yy+256+16, "Text", HorizontalAlignment.Center, VerticalAlignment.Center);
 				gl.Ink = 0xff000000;
 				gl.Rectangle(xx1, yy, xx2, yy+256);
 			}
