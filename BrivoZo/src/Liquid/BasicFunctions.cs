@@ -381,9 +381,9 @@ namespace BrivoZo.Liquid
         // Misc
         //
 
-        static void parseArguments(string key, List<Value> args)
+        static void parseArguments(string types, List<Value> args)
         {
-            int len = key.Length;
+            int len = types.Length;
             if (args.Count != len)
             {
                 throw new BasicException(BasicError.InvalidNumberOfArguments);
@@ -391,7 +391,7 @@ namespace BrivoZo.Liquid
 
             for (int i = 0; i < len; ++i)
             {
-                char c = key[i];
+                char c = types[i];
                 if (c == '#')
                 {
                     if (args[i].Type != ValueType.Real)
