@@ -711,7 +711,7 @@ namespace BrivoZo.Liquid
 				Bitmap copper = this.basicInterpreter.BasicView.Copper;
 				this.renderCopper(gl, xx1, yy, copperColor, copper);
 				gl.Ink = 0xffffffff;
-				gl.Print(this.cx, yy+256+16, string.Format("Copper"), HorizontalAlignment.Center, VerticalAlignment.Center);
+				gl.Print(this.cx, yy+256+16, "Copper", HorizontalAlignment.Center, VerticalAlignment.Center);
 				gl.Ink = 0xff000000;
 				gl.Rectangle(xx1, yy, xx2, yy+256);
 			}
@@ -733,8 +733,7 @@ namespace BrivoZo.Liquid
 							break;
 						case BasicView.Mode.Bitmap:
 							Sprite sprite = fatLayer.Sprite;
-							Image bitmap = sprite.Image;
-							this.renderImage(gl, xx1, yy, bitmap, sprite.Width, sprite.Height, sprite.TX1, sprite.TY1, sprite.TX2, sprite.TY2);
+							this.renderImage(gl, xx1, yy, sprite.Image, sprite.Width, sprite.Height, sprite.TX1, sprite.TY1, sprite.TX2, sprite.TY2);
 							gl.Ink = 0xffffffff;
 							gl.Print(this.cx, yy+256+16, string.Format("Layer {0} {1} {2} ({3}x{4})", i, mode, fatLayer.BitmapId, sprite.Width, sprite.Height), HorizontalAlignment.Center, VerticalAlignment.Center);
 							break;
@@ -758,7 +757,7 @@ namespace BrivoZo.Liquid
 				TextMap textMap = this.basicInterpreter.BasicView.TextMap;
 				this.renderTextMap(gl, xx1, yy, textMap);
 				gl.Ink = 0xffffffff;
-				gl.Print(this.cx, yy+256+16, string.Format("Text"), HorizontalAlignment.Center, VerticalAlignment.Center);
+				gl.Print(this.cx, yy+256+16, "Text", HorizontalAlignment.Center, VerticalAlignment.Center);
 				gl.Ink = 0xff000000;
 				gl.Rectangle(xx1, yy, xx2, yy+256);
 			}
@@ -787,8 +786,7 @@ namespace BrivoZo.Liquid
 							break;
 						case BasicView.Mode.Bitmap:
 							Sprite sprite = fatSprite.Sprite;
-							Image bitmap = sprite.Image;
-							this.renderImage(gl, xx, yy, bitmap, sprite.Width, sprite.Height, sprite.TX1, sprite.TY1, sprite.TX2, sprite.TY2);
+							this.renderImage(gl, xx, yy, sprite.Image, sprite.Width, sprite.Height, sprite.TX1, sprite.TY1, sprite.TX2, sprite.TY2);
 							gl.Ink = 0xffffffff;
 							gl.Print(this.cx, yy+256+16, string.Format("Sprite {0} {1} {2} ({3}x{4})", i, mode, fatSprite.BitmapId, sprite.Width, sprite.Height), HorizontalAlignment.Center, VerticalAlignment.Center);
 							break;

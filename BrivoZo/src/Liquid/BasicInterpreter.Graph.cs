@@ -209,9 +209,9 @@ namespace BrivoZo.Liquid
 				case Token.Left :
 					GetNextToken();
 					value = ExprReal(0);
-					long x = (int)value.Real;
+					int x = (int)value.Real;
 
-					basicView.ShiftRelative((int)x, 0);
+					basicView.ShiftRelative(x, 0);
 					break;
 				case Token.Right :
 					GetNextToken();
@@ -220,7 +220,7 @@ namespace BrivoZo.Liquid
 
 					// Right negates x in the same way that left does not: "right 4" becomes
 					// ShiftRelative(-4, 0).
-					basicView.ShiftRelative(-(int)x, 0);
+					basicView.ShiftRelative(-x, 0);
 					break;
 				default :
 					value = ExprReal(0);
@@ -231,7 +231,7 @@ namespace BrivoZo.Liquid
 					value = ExprReal(0);
 					y = (int)value.Real;
 
-					basicView.Shift((int)x, (int)y);
+					basicView.Shift(x, y);
 					break;
 			}
 		}
@@ -259,8 +259,8 @@ namespace BrivoZo.Liquid
 		}
 
 		// swap buffers
-		// swap pixels x, y
-		// swap pixels x, y window x1, y1, w, h
+		// swap pixels old, new
+		// swap pixels old, new window x1, y1, w, h
 		private void basicSwap()
 		{
 			switch( currToken )
@@ -274,14 +274,14 @@ namespace BrivoZo.Liquid
 						GetNextToken();
 						Value value;
 						value = ExprReal(0);
-						// These coordinates are taken as unsigned, unlike the signed window values
-						// parsed below.
-						uint x = (uint)value.Real;
+						// The old and new colours are taken as unsigned, unlike the signed window
+						// values parsed below.
+						uint oldColor = (uint)value.Real;
 						Match(Token.Comma);
 
 						GetNextToken();
 						value = ExprReal(0);
-						uint y = (uint)value.Real;
+						uint newColor = (uint)value.Real;
 
 						// With no "window" clause the two-argument Swap is used.
 						if (currToken == Token.Window)
@@ -305,10 +305,10 @@ namespace BrivoZo.Liquid
 							value = ExprReal(0);
 							int h = (int)value.Real;
 
-							basicView.Swap( x, y, x1, y1, w, h );
+							basicView.Swap( oldColor, newColor, x1, y1, w, h );
 						}
 						else
-							basicView.Swap( x, y );
+							basicView.Swap( oldColor, newColor );
 					}
 
 					break;
@@ -986,13 +986,13 @@ namespace BrivoZo.Liquid
 			Match(Token.To);
 
 			GetNextToken();
-			// -1 is the source passed when no "bitmap n," prefix follows "to".
-			int from = -1;
+			// -1 is the target passed when no "bitmap n," prefix follows "to".
+			int target = -1;
 			if (currToken == Token.Bitmap)
 			{
 				GetNextToken();
 				value = ExprReal(0);
-				from = ((int)value.Real);
+				target = ((int)value.Real);
 				Match(Token.Comma);
 				GetNextToken();
 			}
@@ -1022,7 +1022,7 @@ namespace BrivoZo.Liquid
 				va = Math.Sign((int)value.Real);
 			}
 
-			basicView.StampTile(from, x, y, tile, (HorizontalAlignment)ha, (VerticalAlignment)va);
+			basicView.StampTile(target, x, y, tile, (HorizontalAlignment)ha, (VerticalAlignment)va);
 		}
 
 		// Multiple tiles from one bitmap
@@ -1035,12 +1035,12 @@ namespace BrivoZo.Liquid
 			Match(Token.To);
 
 			GetNextToken();
-			int from = -1;
+			int target = -1;
 			if (currToken == Token.Bitmap)
 			{
 				GetNextToken();
 				value = ExprReal(0);
-				from = ((int)value.Real);
+				target = ((int)value.Real);
 				Match(Token.Comma);
 				GetNextToken();
 			}
@@ -1068,7 +1068,7 @@ namespace BrivoZo.Liquid
 				va = Math.Sign((int)value.Real);
 			}
 
-			basicView.StampTiles(from, x, y, tiles, (HorizontalAlignment)ha, (VerticalAlignment)va);
+			basicView.StampTiles(target, x, y, tiles, (HorizontalAlignment)ha, (VerticalAlignment)va);
 		}
 
 		// Tile map
@@ -1077,19 +1077,17 @@ namespace BrivoZo.Liquid
 			GetNextToken();
 			Value value;
 			value = ExprReal(0);
-			int tile = (int)value.Real;
+			int tileMapId = (int)value.Real;
 			Match(Token.To);
 
 			GetNextToken();
-			// The optional bitmap here is passed first to StampTileMap, where the other stamps
-			// pass their "from" value.
-			int bitmap = -1;
+			int target = -1;
 
 			if (currToken == Token.Bitmap)
 			{
 				GetNextToken();
 				value = ExprReal(0);
-				bitmap = ((int)value.Real);
+				target = ((int)value.Real);
 				Match(Token.Comma);
 				GetNextToken();
 			}
@@ -1117,7 +1115,7 @@ namespace BrivoZo.Liquid
 				va = Math.Sign((int)value.Real);
 			}
 
-			basicView.StampTileMap(bitmap, x, y, tile, (HorizontalAlignment)ha, (VerticalAlignment)va);
+			basicView.StampTileMap(target, x, y, tileMapId, (HorizontalAlignment)ha, (VerticalAlignment)va);
 		}
 
 		// Just an image
@@ -1142,13 +1140,13 @@ namespace BrivoZo.Liquid
 			Match(Token.To);
 
 			GetNextToken();
-			int from = -1;
+			int target = -1;
 
 			if (currToken == Token.Bitmap)
 			{
 				GetNextToken();
 				value = ExprReal(0);
-				from = ((int)value.Real);
+				target = ((int)value.Real);
 				Match(Token.Comma);
 				GetNextToken();
 			}
@@ -1179,9 +1177,9 @@ namespace BrivoZo.Liquid
 			// Choosing the overload by the asset string means an explicit empty asset acts the
 			// same as omitting it.
 			if(asset == "")
-				basicView.StampBitmap(from, x, y, bmp, (HorizontalAlignment)ha, (VerticalAlignment)va);
+				basicView.StampBitmap(target, x, y, bmp, (HorizontalAlignment)ha, (VerticalAlignment)va);
 			else
-				basicView.StampBitmap(from, x, y, bmp, asset, (HorizontalAlignment)ha, (VerticalAlignment)va);
+				basicView.StampBitmap(target, x, y, bmp, asset, (HorizontalAlignment)ha, (VerticalAlignment)va);
 		}
 
 		// Bitmap image transformations
@@ -1248,13 +1246,13 @@ namespace BrivoZo.Liquid
 			GetNextToken();
 			Value value;
 			// A "bitmap n," prefix picks the target. Without it -1 is passed.
-			int from = -1;
+			int target = -1;
 
 			if (currToken == Token.Bitmap)
 			{
 				GetNextToken();
 				value = ExprReal(0);
-				from = ((int)value.Real);
+				target = ((int)value.Real);
 				Match(Token.Comma);
 				GetNextToken();
 			}
@@ -1284,10 +1282,10 @@ namespace BrivoZo.Liquid
 				value = ExprReal(0);
 				int h = (int)value.Real;
 
-				basicView.Fill(from, colour, x, y, w, h);
+				basicView.Fill(target, colour, x, y, w, h);
 			}
 			else
-				basicView.Fill(from, colour);
+				basicView.Fill(target, colour);
 		}
 
 		// blit copy [bitmap n,] sx, sy, sw, sh to [bitmap n,] dx, dy;
@@ -1443,34 +1441,34 @@ namespace BrivoZo.Liquid
 
 			GetNextToken();
 			value = ExprReal(0);
-			// The angles, shift and scale keep full double precision. Only the bitmap number and
-			// window are truncated.
-			double phi = value.Real;
+			// The position, direction, distances and half field of view keep full double precision.
+			// Only the bitmap number and window are truncated.
+			double worldX = value.Real;
 			Match(Token.Comma);
 
 			GetNextToken();
 			value = ExprReal(0);
-			double theta = value.Real;
+			double worldY = value.Real;
 			Match(Token.Comma);
 
 			GetNextToken();
 			value = ExprReal(0);
-			double phi1 = value.Real;
+			double worldA = value.Real;
 			Match(Token.Comma);
 
 			GetNextToken();
 			value = ExprReal(0);
-			double theta1 = value.Real;
+			double near = value.Real;
 			Match(Token.Comma);
 
 			GetNextToken();
 			value = ExprReal(0);
-			double shift = value.Real;
+			double far = value.Real;
 			Match(Token.Comma);
 
 			GetNextToken();
 			value = ExprReal(0);
-			double scale = value.Real;
+			double fovHalf = value.Real;
 
 			// The optional window takes two corner points here, x, y, x1, y1, not a width and
 			// height.
@@ -1495,10 +1493,10 @@ namespace BrivoZo.Liquid
 				value = ExprReal(0);
 				int y1 = (int)value.Real;
 
-				basicView.BlitFrustum(bitmap, phi, theta, phi1, theta1, shift, scale, x, y, x1, y1);
+				basicView.BlitFrustum(bitmap, worldX, worldY, worldA, near, far, fovHalf, x, y, x1, y1);
 			}
 			else
-				basicView.BlitFrustum(bitmap, phi, theta, phi1, theta1, shift, scale);
+				basicView.BlitFrustum(bitmap, worldX, worldY, worldA, near, far, fovHalf);
 		}
 
 		// copper [command] [command...]
