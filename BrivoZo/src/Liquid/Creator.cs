@@ -704,16 +704,16 @@ namespace BrivoZo.Liquid
 
     public override void onKeyDown(Object from, Object to, int key)
     {
-      // Ctrl+C only raises a flag that runCompiler acts on, and the key is consumed. Key 21 still
-      // reaches the base handler after sending compile; key 22 does not.
+      // Ctrl+C only raises a flag that runCompiler acts on, and the key is consumed. F4 still
+      // reaches the base handler after sending compile; F5 does not.
       if (Input.ControlKey && key == 99)
       {
         ctrlC = true;
         return;
       }
-      else if (key == 21)
+      else if (key == (int)LiquidKey.F4)
         SendMessage(this, "compile", "");
-      else if (key == 22)
+      else if (key == (int)LiquidKey.F5)
       {
         if (Input.ControlKey)
           SendMessage(this, "debug", "");
