@@ -235,7 +235,7 @@ namespace BrivoZo.Liquid
                     int cursorIndex = text.CursorIndex;
                     bool dirty = false;
                     bool shiftKeyIsPressed = Input.ShiftKey;
-                    // Ctrl codes 4 and 5 jump to the start or end of the input range, and Ctrl+W
+                    // Ctrl+Home and Ctrl+End go to the input range's start or end, and Ctrl+W
                     // is ignored. Undo, redo, cut and paste change the text, so endIndex is
                     // recomputed below.
                     if (Input.ControlKey)
@@ -244,10 +244,10 @@ namespace BrivoZo.Liquid
                         {
                             case (int)'w':
                                 break;
-                            case 4:
+                            case (int)LiquidKey.Home:
                                 text.MoveCursorTo(shiftKeyIsPressed, startIndex);
                                 return;
-                            case 5:
+                            case (int)LiquidKey.End:
                                 text.MoveCursorTo(shiftKeyIsPressed, endIndex);
                                 return;
                             case (int)'z':
