@@ -290,11 +290,11 @@ namespace BrivoZo.Liquid
 
             // While an arrow is held, the thumb steps by inc on every interrupt, but only while
             // the pointer stays over that same arrow.
-            var hrc = GetHoverRegion;
+            var hoverRegion = GetHoverRegion;
 
             switch (pressedRegion) {
                 case 1:
-                    if (hrc == 1) {
+                    if (hoverRegion == 1) {
                         left -= inc;
                         right -= inc;
                     }
@@ -302,7 +302,7 @@ namespace BrivoZo.Liquid
                     break;
 
                 case 2:
-                    if (hrc == 2) {
+                    if (hoverRegion == 2) {
                         left += inc;
                         right += inc;
                     }
@@ -340,10 +340,10 @@ namespace BrivoZo.Liquid
 
             var active = 0xFFF0F0F0;
 
-            var hrc = GetHoverRegion;
+            var hoverRegion = GetHoverRegion;
 
             // Pressed takes priority over hover-only, which takes priority over normal.
-            gl.Ink = (pressedRegion == 1) ? active : ((IsHoverOnly && (hrc == 1)) ? hover : normal);
+            gl.Ink = (pressedRegion == 1) ? active : ((IsHoverOnly && (hoverRegion == 1)) ? hover : normal);
             // The left arrow spans x2-32..x2-17 and the right arrow x2-15..x2. Each is 16 px wide,
             // with a 1 px gap between them.
             gl.RectangleFill(x2 - 32, y1, x2 - 17, y2);
@@ -356,7 +356,7 @@ namespace BrivoZo.Liquid
             gl.DepthLink(thisId, 1);
             gl.GhostRectangle(x2 - 32, y1, x2 - 17, y2);
 
-            gl.Ink = (pressedRegion == 2) ? active : ((IsHoverOnly && (hrc == 2)) ? hover : normal);
+            gl.Ink = (pressedRegion == 2) ? active : ((IsHoverOnly && (hoverRegion == 2)) ? hover : normal);
             gl.RectangleFill(x2 - 15, y1, x2, y2);
 
             gl.Ink = 0xFFFFFFFF;
@@ -370,7 +370,7 @@ namespace BrivoZo.Liquid
             var x = x1 + (int) Math.Round((left - min) * units2Pixels);
             var x2pix = x + size + 15;
 
-            gl.Ink = (pressedRegion == 3) ? active : ((IsHoverOnly && (hrc == 3)) ? hover : normal);
+            gl.Ink = (pressedRegion == 3) ? active : ((IsHoverOnly && (hoverRegion == 3)) ? hover : normal);
 
             gl.DepthLink(thisId, 3);
             gl.RectangleFill(x, y1, x2pix, y2);
