@@ -18,8 +18,8 @@ public class Icon : Control {
 	public bool Selectable { get { return selectable; } set { selectable = value; } }
 
 	protected bool moving;
-	protected int X;
-	protected int Y;
+	protected int dragStartX;
+	protected int dragStartY;
 	protected int clickedX;
 	protected int clickedY;
 
@@ -68,8 +68,8 @@ public class Icon : Control {
 			moving = true;
 			// Remembers where the control and the mouse were at press time; interrupt moves by the
 			// mouse delta from these, so the drag does not jump.
-			X = GetAttribute("x-position").CastToInt();
-			Y = GetAttribute("y-position").CastToInt();
+			dragStartX = GetAttribute("x-position").CastToInt();
+			dragStartY = GetAttribute("y-position").CastToInt();
 			clickedX = Input.MouseXPosition;
 			clickedY = Input.MouseYPosition;
 			EchoMessage("drag", "");
@@ -127,7 +127,7 @@ public class Icon : Control {
 			int dY = Input.MouseYPosition-clickedY;
 			// Repositions the control on every tick while the button is held, until onMouseUp
 			// clears moving.
-			Move(X+dX, Y+dY);
+			Move(dragStartX+dX, dragStartY+dY);
 		}
 	}
 
