@@ -422,8 +422,8 @@ namespace BrivoZo.Liquid
                         line = $"button:{btn.Width},{btn.Height},{btn.Caption}";
                         break;
                     case LiquidClass.Checkbox:
-                        Checkbox ckb = graphicElement as Checkbox;
-                        line = $"checkbox:{ckb.Width},{ckb.Height},{ckb.Caption}";
+                        Checkbox checkbox = graphicElement as Checkbox;
+                        line = $"checkbox:{checkbox.Width},{checkbox.Height},{checkbox.Caption}";
                         break;
                     case LiquidClass.HSB:
                         HSB hsb = graphicElement as HSB;
@@ -448,8 +448,8 @@ namespace BrivoZo.Liquid
                         line = $"sprite:";
                         break;
                     case LiquidClass.TextField:
-                        TextField txf = graphicElement as TextField;
-                        line = $"textfield:{txf.Width},{txf.Height},{txf.Caption}";
+                        TextField textField = graphicElement as TextField;
+                        line = $"textfield:{textField.Width},{textField.Height},{textField.Caption}";
                         break;
                     case LiquidClass.VSB:
                         VSB vsb = graphicElement as VSB;
