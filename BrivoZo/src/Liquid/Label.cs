@@ -92,16 +92,16 @@ namespace BrivoZo.Liquid
 			uint foreColor = aForegroundColor.CastToColor();
 			gl.SetFont(fontCopy);
 
-			int width = fontCopy.GetWidth(caption);
-			int height = fontCopy.GetHeight();
+			int captionWidth = fontCopy.GetWidth(caption);
+			int captionHeight = fontCopy.GetHeight();
 
 			// y is the top of the text; when centred vertically it is placed so the text centres
 			// on cy. For example, height 16 and cy 100 give y 92.
-			int y = cy - height / 2;
+			int y = cy - captionHeight / 2;
 			if (textVerticalAlignment == VerticalAlignment.Top)
 				y = y1 + 1;
 			else if (textVerticalAlignment != VerticalAlignment.Center)
-				y = y2 - 1 - height;
+				y = y2 - 1 - captionHeight;
 			switch (textHorizontalAlignment)
 			{
 				case HorizontalAlignment.Left:
@@ -114,12 +114,12 @@ namespace BrivoZo.Liquid
 					gl.Ink = foreColor;
 					// The text is centred by shifting its left edge back by half the measured
 					// caption width.
-					gl.Print(cx - width / 2, y, caption, HorizontalAlignment.Left, VerticalAlignment.Top);
+					gl.Print(cx - captionWidth / 2, y, caption, HorizontalAlignment.Left, VerticalAlignment.Top);
 					break;
 
 				case HorizontalAlignment.Right:
 					gl.Ink = foreColor;
-					gl.Print(x2 - 1 - width, y, caption, HorizontalAlignment.Left, VerticalAlignment.Top);
+					gl.Print(x2 - 1 - captionWidth, y, caption, HorizontalAlignment.Left, VerticalAlignment.Top);
 					break;
 			}
 		}
