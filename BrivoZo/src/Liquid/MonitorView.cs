@@ -110,16 +110,16 @@ namespace BrivoZo.Liquid
       }
 
     /// <summary>
-    /// With x 8 and width 320, halfWidth is 160, the key is trimmed with 158 and the value starts
+    /// With x 8 and width 320, columnX is 160, the key is trimmed with 158 and the value starts
     /// at 162.
     /// </summary>
     private void print(Ortho gl, int x, ref int y, string key, string value)
       {
-      int halfWidth = x + (width / 2) - 8;
+      int columnX = x + (width / 2) - 8;
       Font font = gl.Font;
-      string newKey = font.TrimEnd(key, halfWidth - 2);
+      string newKey = font.TrimEnd(key, columnX - 2);
       gl.Print(x, y, newKey, HorizontalAlignment.Left, VerticalAlignment.Top);
-      gl.Print(halfWidth + 2, y, ": " + value, HorizontalAlignment.Left, VerticalAlignment.Top);
+      gl.Print(columnX + 2, y, ": " + value, HorizontalAlignment.Left, VerticalAlignment.Top);
       y += 16;
       }
 
@@ -129,12 +129,12 @@ namespace BrivoZo.Liquid
     /// </summary>
     private void print(Ortho gl, int x, ref int y, string key, uint value)
       {
-      int halfWidth = x + width / 2 - 8;
+      int columnX = x + width / 2 - 8;
       Font font = gl.Font;
-      string newKey = font.TrimEnd(key, halfWidth - 2);
+      string newKey = font.TrimEnd(key, columnX - 2);
       gl.Print(x, y, newKey, HorizontalAlignment.Left, VerticalAlignment.Top);
-      gl.Print(halfWidth + 2, y, ": ", HorizontalAlignment.Left, VerticalAlignment.Top);
-      int x1 = halfWidth + 2 + font.GetWidth(": ");
+      gl.Print(columnX + 2, y, ": ", HorizontalAlignment.Left, VerticalAlignment.Top);
+      int x1 = columnX + 2 + font.GetWidth(": ");
       int y1 = y;
       int x2 = x1 + 64;
       int y2 = y1 + 12;
