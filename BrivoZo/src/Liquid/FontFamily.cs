@@ -106,29 +106,25 @@ namespace BrivoZo.Liquid
         {
             foreach (var entry in fontRegular)
             {
-                Font font = entry.Value;
-                sandbox.ObjectPool.Free(font);
+                sandbox.ObjectPool.Free(entry.Value);
             }
             fontRegular.Clear();
 
             foreach (var entry in fontRegularItalic)
             {
-                Font font = entry.Value;
-                sandbox.ObjectPool.Free(font);
+                sandbox.ObjectPool.Free(entry.Value);
             }
             fontRegularItalic.Clear();
 
             foreach (var entry in fontBold)
             {
-                Font font = entry.Value;
-                sandbox.ObjectPool.Free(font);
+                sandbox.ObjectPool.Free(entry.Value);
             }
             fontBold.Clear();
 
             foreach (var entry in fontBoldItalic)
             {
-                Font font = entry.Value;
-                sandbox.ObjectPool.Free(font);
+                sandbox.ObjectPool.Free(entry.Value);
             }
             fontBoldItalic.Clear();
         }
