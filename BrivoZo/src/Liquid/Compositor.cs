@@ -186,16 +186,14 @@ namespace BrivoZo.Liquid
 				// area gives scales 4 and 4.8, uses 4, and offsets by (0, 80).
 				double xScale = (double)Program.GameWindow.Width / (double)w;
 				double yScale = (double)(Program.GameWindow.Height - Program.Header) / (double)h;
-				double maxScale = Math.Max(xScale, yScale);
 				double minScale = Math.Min(xScale, yScale);
-				double xyScale = minScale;
 
 				double tx = (Program.GameWindow.Width - w * minScale) / 2;
 				double ty = (Program.GameWindow.Height - Program.Header - h * minScale) / 2;
 
 				ortho.ClearColorBuffer(0xFF202020);
 				basicView.Move((int)tx, (int)ty);
-				basicView.Scale(xyScale, xyScale);
+				basicView.Scale(minScale, minScale);
 			}
 
 			basicView.VRender(basicView.LiquidClass, ortho);
