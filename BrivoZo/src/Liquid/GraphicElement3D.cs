@@ -206,7 +206,6 @@ namespace BrivoZo.Liquid
         public void VRender(LiquidClass liquidClass, Perspective gl)
         {
             long time = process.Clock;
-            _ = (time - lastRender) / 1000L;
 
             lastRender = time;
 
