@@ -126,12 +126,12 @@ namespace BrivoZo.Liquid
 
             const int iconColumn = 31;
 
-            int x1, y1, x2, y2; //: Int
-            int fullWidth, fullHeight; //: Int
-            int option; //: Int
-            int optionY, optionHeight; //: Int
-            int textX, textCenterY; //: Int
-            bool isClickable; //: Boolean
+            int x1, y1, x2, y2;
+            int fullWidth, fullHeight;
+            int option;
+            int optionY, optionHeight;
+            int textX, textCenterY;
+            bool isClickable;
             
             Font font = sandbox.GetResourceFont( "Sans", 15, FontFamily.Style.Regular );
             gl.SetFont( font );
