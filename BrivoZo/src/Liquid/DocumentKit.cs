@@ -429,10 +429,10 @@ protected virtual TabPage createTabPage(Document document)
     int width = tabControl.Width;
     int height = tabControl.Height;
     string name = document.Filename;
-    View view = createView(width, (height - 25), document);
+    View view = createView(width, (height - TabControl.TAB_HEIGHT), document);
     // The view is 25 pixels shorter than the tab control and the page one pixel shorter again. A
     // 528-pixel control gives a 503-pixel view and a 502-pixel page.
-    TabPage tabPage = sandbox.ObjectFactory.NewTabPage(width, (height - 25) - 1, name, document, view, thisId);
+    TabPage tabPage = sandbox.ObjectFactory.NewTabPage(width, (height - TabControl.TAB_HEIGHT) - 1, name, document, view, thisId);
     sandbox.Focus = view;
 
     sandbox.ObjectPool.Free(view);
