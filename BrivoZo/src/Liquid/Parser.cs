@@ -167,7 +167,7 @@ namespace BrivoZo.Liquid
 
                 fatToken.Scope   = loops.Count;
 
-                fatToken.Block   = ( loops.Count > 0 ) ? loops.Peek() : (Block) 0;
+                fatToken.Block   = ( loops.Count > 0 ) ? loops.Peek() : Block.None;
 
                 fatToken.Jump    = jump;
 
