@@ -890,8 +890,8 @@ namespace BrivoZo.Liquid
 
         public override void onKeyDown(Object from, Object to, int key)
         {
-            // Key code 22 starts a run.
-            if (key == 22) // Ctrl+v
+            // F5 starts a run.
+            if (key == (int)LiquidKey.F5)
             {
                 SendMessage(this, "start", "");
             }
