@@ -453,7 +453,7 @@ namespace BrivoZo.Liquid
         /// </summary>
         protected virtual void onPostOpenProject(int returnValue)
         {
-            if (returnValue == 1)
+            if (returnValue == (int)MessageBoxSelection.Yes)
             {
                 if (project != null)
                 {
@@ -480,7 +480,7 @@ namespace BrivoZo.Liquid
         /// </summary>
         protected virtual void onPostExit(int returnValue)
         {
-            if (returnValue == 1)
+            if (returnValue == (int)MessageBoxSelection.Yes)
             {
                 Close();
             }
@@ -596,7 +596,7 @@ namespace BrivoZo.Liquid
 
             InputBox input = window as InputBox;
 
-            if (window.ReturnValue == 1)
+            if (window.ReturnValue == (int)MessageBoxSelection.Ok)
             {
                 string filename = input.GetInput();
                 string path = currentDirectory + "\\" + filename;
@@ -625,14 +625,14 @@ namespace BrivoZo.Liquid
         }
         protected virtual void onPostProjectCreateItem(int returnValue)
         {
-            if (returnValue == 1 && passThruError)
+            if (returnValue == (int)MessageBoxSelection.Ok && passThruError)
             {
                 MessageBox("That file already exists.", name, MessageBoxButtons.Ok, MessageBoxIcon.Error, 1, null, null);
             }
         }
         protected virtual void onProjectAddItem(Window window)
         {
-            if (window.ReturnValue == 1)
+            if (window.ReturnValue == (int)MessageBoxSelection.Yes)
             {
                 string path = window.GetProperty("*passThru");
                 string name = System.IO.Path.GetFileName(path);
@@ -654,7 +654,7 @@ namespace BrivoZo.Liquid
 
         protected override void onExit(Window window)
         {
-            if (window.ReturnValue == 1)
+            if (window.ReturnValue == (int)MessageBoxSelection.Yes)
             {
                 // The project is saved before exiting so its open and active tabs are kept.
                 if (project != null)
@@ -671,14 +671,14 @@ namespace BrivoZo.Liquid
         protected virtual void onBack(Window window)
         {
             // Yes saves every document; onPostBack then saves the project as well.
-            if (window.ReturnValue == 1)
+            if (window.ReturnValue == (int)MessageBoxSelection.Yes)
             {
                 menuDocumentSaveAll();
             }
         }
         protected virtual void onPostBack(int returnValue)
         {
-            if (returnValue == 1 && project != null)
+            if (returnValue == (int)MessageBoxSelection.Yes && project != null)
             {
                 project.Save();
             }
