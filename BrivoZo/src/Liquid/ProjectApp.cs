@@ -67,7 +67,7 @@ namespace BrivoZo.Liquid
             tabControl.Show();
             tabControl.HAlign(HorizontalAlignment.Left);
             tabControl.VAlign(VerticalAlignment.Top);
-            tabControl.Move(8, MenuBar.HEIGHT + Program.ToolBarHeight + 8);
+            tabControl.Move(EdgeMargin, MenuBar.HEIGHT + Program.ToolBarHeight + EdgeMargin);
             tabControl.SetBorderColor(TAB_INACTIVE);
             tabControl.SetBackgroundColor(0x400080FF);
             //Project Explorer
@@ -83,7 +83,7 @@ namespace BrivoZo.Liquid
             //Vertical divider
             verticalDivider = sandbox.ObjectFactory.NewVerticalDivider(projectExplorer.Height + 2, 6, thisId);
             verticalDivider.Show();
-            verticalDivider.Move(8 + width + 1, MenuBar.HEIGHT + Program.ToolBarHeight + 7);
+            verticalDivider.Move(EdgeMargin + width + 1, MenuBar.HEIGHT + Program.ToolBarHeight + 7);
 
             var treeView = projectExplorer.TreeView;
             SubscribeEvent(treeView, "treeViewSelected");
