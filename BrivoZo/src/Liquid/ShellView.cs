@@ -114,7 +114,7 @@ namespace BrivoZo.Liquid
       }
 
       // The document is always 256 columns wide, matching the 255-column input limit plus one.
-      documentWidth = 256 * fontWidthInPixels;
+      documentWidth = ShellBuffer.MAX_WIDTH * fontWidthInPixels;
 
       hsbLeft       = xOffset;
       hsbRight      = xOffset + viewWidth - 1;
@@ -818,7 +818,7 @@ namespace BrivoZo.Liquid
       {
         int clipX0 = x0;
         int clipY0 = y0;
-        int clipX1 = x0 + 256 * fontWidthInPixels;
+        int clipX1 = x0 + ShellBuffer.MAX_WIDTH * fontWidthInPixels;
         int clipY1 = y0 + fontHeightInPixels - 1;
 
         ShellBuffer.Line line = lines[row];
@@ -894,8 +894,8 @@ namespace BrivoZo.Liquid
                 Image image = line.Image;
                 int tileX0 = clipX0 + 2;
                 int tileY0 = clipY0 + font.Descender + 2;
-                int tileX1 = tileX0 + 48 - 1;
-                int tileY1 = tileY0 + 48 - 1;
+                int tileX1 = tileX0 + ShellBuffer.CONTENT_SIZE - 1;
+                int tileY1 = tileY0 + ShellBuffer.CONTENT_SIZE - 1;
                 int iconAtX = tileX0 + 24;
                 int iconAtY = tileY0 + 24;
                 gl.DepthLink(this.thisId, row);
@@ -914,7 +914,7 @@ namespace BrivoZo.Liquid
                 gl.Rectangle(tileX0, tileY0, tileX1, tileY1);
                 gl.DepthLink(this.thisId, 0);
                 // This is a separator under the 48-pixel tile and the text beside it.
-                gl.Line(clipX0, clipY0 + 48 + 11, clipX1, clipY0 + 48 + 11);
+                gl.Line(clipX0, clipY0 + ShellBuffer.CONTENT_SIZE + 11, clipX1, clipY0 + ShellBuffer.CONTENT_SIZE + 11);
                 break;
               }
               case ShellLineType.Details:
@@ -922,8 +922,8 @@ namespace BrivoZo.Liquid
                 Image image = line.Image;
                 int tileX0 = clipX0 + 2;
                 int tileY0 = clipY0 + font.Descender + 2;
-                int tileX1 = tileX0 + 64 - 1;
-                int tileY1 = tileY0 + 64 - 1;
+                int tileX1 = tileX0 + ShellBuffer.DETAILS_SIZE - 1;
+                int tileY1 = tileY0 + ShellBuffer.DETAILS_SIZE - 1;
                 int iconAtX = tileX0 + 32;
                 int iconAtY = tileY0 + 32;
                 gl.DepthLink(this.thisId, row);
@@ -942,7 +942,7 @@ namespace BrivoZo.Liquid
                 gl.Rectangle(tileX0, tileY0, tileX1, tileY1);
                 gl.DepthLink(this.thisId, 0);
                 // This is a separator under the 64-pixel tile and the text beside it.
-                gl.Line(clipX0, clipY0 + 64 + 11, clipX1, clipY0 + 64 + 11);
+                gl.Line(clipX0, clipY0 + ShellBuffer.DETAILS_SIZE + 11, clipX1, clipY0 + ShellBuffer.DETAILS_SIZE + 11);
                 break;
               }
             }
