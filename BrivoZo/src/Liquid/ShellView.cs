@@ -868,7 +868,7 @@ namespace BrivoZo.Liquid
               case ShellLineType.Header:
               {
                 Font headerFont = line.Font;
-                string label = text.TrimEnd(System.Array.Empty<char>());
+                string label = text.TrimEnd();
                 gl.SetFont(headerFont);
                 gl.Ink = color[0];
                 gl.Print(clipX0, clipY0 + font.Descender + 1, label, HorizontalAlignment.Left, VerticalAlignment.Top);
@@ -951,7 +951,7 @@ namespace BrivoZo.Liquid
 
         if (type == ShellLineType.Text || type == ShellLineType.TextEx || type == ShellLineType.Content || type == ShellLineType.Details)
         {
-          string label = text.TrimEnd(System.Array.Empty<char>());
+          string label = text.TrimEnd();
           int shiftX = line.ShiftX;
           int shiftY = line.ShiftY;
           if (line.Shadow)
