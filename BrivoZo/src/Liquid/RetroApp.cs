@@ -170,7 +170,7 @@ namespace BrivoZo.Liquid
     {
       // Requires the view to be a RetroAppView, as set up by initView. Each call replaces any
       // earlier bitmap.
-      return ((view as RetroAppView)).CreateBitmap(screen.Width, screen.Height);
+      return (view as RetroAppView).CreateBitmap(screen.Width, screen.Height);
     }
 
     /// <summary>
@@ -184,7 +184,7 @@ namespace BrivoZo.Liquid
     /// </returns>
     public Bitmap CreateBitmap(int width, int height, bool snap)
     {
-      return ((view as RetroAppView)).CreateBitmap(width, height, snap);
+      return (view as RetroAppView).CreateBitmap(width, height, snap);
     }
 
     /// <summary>
