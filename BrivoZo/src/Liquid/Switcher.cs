@@ -62,7 +62,7 @@ namespace BrivoZo.Liquid
             this.switcherView.SetBackgroundColor(0U);
             this.switcherView.SetForegroundColor(uint.MaxValue);
             this.switcherView.SetFont(resourceFont);
-            this.switcherView.Add(0, -1, 4278255360U, "Root", true);
+            this.switcherView.Add(0, -1, 0xFF00FF00, "Root", true);
             this.Priority = int.MaxValue;
         }
 
@@ -95,13 +95,13 @@ namespace BrivoZo.Liquid
 
         protected override void render(Ortho gl)
         {
-            gl.Ink = 4281348144u;
+            gl.Ink = 0xFF303030;
             gl.RectangleFill(0, 0, this.width - 1, 47);
-            gl.Ink = 4278190080u;
+            gl.Ink = 0xFF000000;
             gl.Line(0, 48, this.width - 1, 48);
-            gl.Ink = 4232069184u;
+            gl.Ink = 0xFC404040;
             gl.RectangleFill(0, 49, this.width - 1, this.height - 1);
-            gl.Ink = 4278190080u;
+            gl.Ink = 0xFF000000;
             gl.Line(this.width - 1, 0, this.width - 1, this.height - 1);
             string text = "Switcher";
             Font resourceFont = this.sandbox.GetResourceFont("Metropolis", 30, FontFamily.Style.Bold);
@@ -111,10 +111,10 @@ namespace BrivoZo.Liquid
             int x = (this.width - width) / 2;
             int y = 16;
             gl.SetFont(resourceFont);
-            gl.Ink = 4278190080u;
+            gl.Ink = 0xFF000000;
             // The offset copy is drawn first so it shows as a shadow beneath the title.
             gl.Print(x + 1, y + 1, text, HorizontalAlignment.Left, VerticalAlignment.Top);
-            gl.Ink = 4278242559u;
+            gl.Ink = 0xFF00CCFF;
             gl.Print(x, y, text, HorizontalAlignment.Left, VerticalAlignment.Top);
         }
 
