@@ -197,7 +197,7 @@ namespace BrivoZo.Liquid
             Form newForm = sandbox.ObjectFactory.NewForm(width, height, thisId);
             int cx = width / 2;
 
-            newForm.SetBackgroundColor(4280624421U);
+            newForm.SetBackgroundColor(0xFF252525);
 
             Font titleFont = sandbox.GetResourceFont("Metropolis", 30, FontFamily.Style.Bold);
 
@@ -209,22 +209,22 @@ namespace BrivoZo.Liquid
             // with 1, 2 or 3 to match the cases in onPostStart.
             Button button1 = newForm.AddButton(320, 50, "Create a new " + projectTerm);
             button1.Move(cx, 200);
-            button1.SetBackgroundColor(4281545523U, 4282400832U, 4291590656U);
-            button1.SetBorderColor(4281545523U, 4282400832U, 4294967295U);
+            button1.SetBackgroundColor(0xFF333333, 0xFF404040, 0xFFCC7A00);
+            button1.SetBorderColor(0xFF333333, 0xFF404040, 0xFFFFFFFF);
             button1.SetForegroundColor(0xFFFFFFFF);
             button1.Tag = "startButton1";
 
             Button button2 = newForm.AddButton(320, 50, "Open an existing " + projectTerm);
             button2.Move(cx, 300);
-            button2.SetBackgroundColor(4281545523U, 4282400832U, 4291590656U);
-            button2.SetBorderColor(4281545523U, 4282400832U, 4294967295U);
+            button2.SetBackgroundColor(0xFF333333, 0xFF404040, 0xFFCC7A00);
+            button2.SetBorderColor(0xFF333333, 0xFF404040, 0xFFFFFFFF);
             button2.SetForegroundColor(0xFFFFFFFF);
             button2.Tag = "startButton2";
 
             Button button3 = newForm.AddButton(320, 50, "Quit");
             button3.Move(cx, 400);
-            button3.SetBackgroundColor(4281545523U, 4282400832U, 4291590656U);
-            button3.SetBorderColor(4281545523U, 4282400832U, 4294967295U);
+            button3.SetBackgroundColor(0xFF333333, 0xFF404040, 0xFFCC7A00);
+            button3.SetBorderColor(0xFF333333, 0xFF404040, 0xFFFFFFFF);
             button3.SetForegroundColor(0xFFFFFFFF);
             button3.Tag = "startButton3";
 
@@ -299,7 +299,7 @@ namespace BrivoZo.Liquid
         {
             Form newForm = sandbox.ObjectFactory.NewForm(width, height, thisId);
 
-            newForm.SetBackgroundColor(4280624421U);
+            newForm.SetBackgroundColor(0xFF252525);
 
             Font font = sandbox.GetResourceFont("Sans", 15, FontFamily.Style.Regular);
 
@@ -343,15 +343,15 @@ namespace BrivoZo.Liquid
             // on those values.
             Button backButton = newForm.AddButton(80, 30, "Back");
             backButton.Move(width - 160, height - 30);
-            backButton.SetBackgroundColor(4281545523U, 4282400832U, 4291590656U);
-            backButton.SetBorderColor(4281545523U, 4282400832U, 4294967295U);
+            backButton.SetBackgroundColor(0xFF333333, 0xFF404040, 0xFFCC7A00);
+            backButton.SetBorderColor(0xFF333333, 0xFF404040, 0xFFFFFFFF);
             backButton.SetForegroundColor(0xFFFFFFFF);
             backButton.Tag = "newProjectBackButton";
 
             Button nextButton = newForm.AddButton(80, 30, "Next");
             nextButton.Move(width - 60, height - 30);
-            nextButton.SetBackgroundColor(4281545523U, 4282400832U, 4291590656U);
-            nextButton.SetBorderColor(4281545523U, 4282400832U, 4294967295U);
+            nextButton.SetBackgroundColor(0xFF333333, 0xFF404040, 0xFFCC7A00);
+            nextButton.SetBorderColor(0xFF333333, 0xFF404040, 0xFFFFFFFF);
             nextButton.SetForegroundColor(0xFFFFFFFF);
             nextButton.Tag = "newProjectNextButton";
 
