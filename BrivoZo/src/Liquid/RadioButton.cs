@@ -146,10 +146,10 @@ namespace BrivoZo.Liquid
 			dl.SetFont(fontCopy);
 			// Each row is twice the font height. With font height 10 and lineGap 8, row tops are
 			// 28 apart and the first yy is y1 + 10.
-			int height = fontCopy.GetHeight() * 2;
+			int rowHeight = fontCopy.GetHeight() * 2;
 
 			int index = 1;
-			int yy = y1 + height / 2;
+			int yy = y1 + rowHeight / 2;
 			for (int i = 0; i < count; i++)
 			{
 				dl.Ink = 0xFFFFFFFF;
@@ -167,8 +167,8 @@ namespace BrivoZo.Liquid
 
 				// The hit region covers the row plus the gap below it, so a click in the gap
 				// selects the row above.
-				Region(index++, x1, yy - height / 2, x2, yy + height / 2 + lineGap);
-				yy += height + lineGap;
+				Region(index++, x1, yy - rowHeight / 2, x2, yy + rowHeight / 2 + lineGap);
+				yy += rowHeight + lineGap;
 			}
 
 			dl.Compile();
