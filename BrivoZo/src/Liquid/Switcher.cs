@@ -105,10 +105,10 @@ namespace BrivoZo.Liquid
             gl.Line(this.width - 1, 0, this.width - 1, this.height - 1);
             string text = "Switcher";
             Font resourceFont = this.sandbox.GetResourceFont("Metropolis", 30, FontFamily.Style.Bold);
-            int width = resourceFont.GetWidth(text);
+            int textWidth = resourceFont.GetWidth(text);
             // Centres the title. For example, a panel width of 320 and a text width of 120 give x
             // 100.
-            int x = (this.width - width) / 2;
+            int x = (this.width - textWidth) / 2;
             int y = 16;
             gl.SetFont(resourceFont);
             gl.Ink = 0xFF000000;
