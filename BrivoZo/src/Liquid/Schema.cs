@@ -437,7 +437,7 @@ namespace BrivoZo.Liquid
             activeTab.IsBusy = true;
             activeTab.TransitionToColor(TAB_BUSY_ACTIVE);
 
-            redirectOutput = databaseView.TextView.Text; ;
+            redirectOutput = databaseView.TextView.Text;
             sandbox.Focus = databaseView.TextView;
 
             runningTabPage = activeTab;
