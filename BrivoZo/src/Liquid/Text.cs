@@ -958,8 +958,7 @@ namespace BrivoZo.Liquid
                     style = FontFamily.Style.BoldItalic;
                 }
             }
-            Font resolvedFont = fontFamily.Get(fontSize, style);
-            return resolvedFont;
+            return fontFamily.Get(fontSize, style);
         }
 
         public int GetCursorX()
@@ -3049,8 +3048,7 @@ namespace BrivoZo.Liquid
                 int start;
                 int end;
 
-                string getText = GetLine(0, out start, out end);
-                SetContents(getText);
+                SetContents(GetLine(0, out start, out end));
             }
         }
 

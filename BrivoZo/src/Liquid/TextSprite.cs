@@ -90,12 +90,11 @@ namespace BrivoZo.Liquid
             alloc(width, height);
 
             uint ink = 0xFFFFFFFF;
-            string text = caption;
 
             bitmap.SetFont(font);
             bitmap.Write();
             bitmap.Ink = ink;
-            bitmap.Print(bitmap.Width / 2, bitmap.Height / 2, text, HorizontalAlignment.Center, VerticalAlignment.Center);
+            bitmap.Print(bitmap.Width / 2, bitmap.Height / 2, caption, HorizontalAlignment.Center, VerticalAlignment.Center);
         }
 
         public void SetCaption(string caption)

@@ -27,8 +27,7 @@ namespace BrivoZo.Liquid {
 			// Stored before Constructor, whose scroll bar setup reads the text.
 			SetText(text);
 
-			int startPx = text.MaxWidth;
-			Constructor(width, height, startPx, 0);
+			Constructor(width, height, text.MaxWidth, 0);
 			UseDisplayList();
 
 			SetBorderColor(     0xff000000);
