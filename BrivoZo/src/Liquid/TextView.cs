@@ -192,7 +192,6 @@ namespace BrivoZo.Liquid {
 		}
 
 		public void GoUp() {
-			int old = yOffset;
 			// Scrolls by the first visible line's height; firstVisibleLine comes from the last
 			// refreshDisplayList.
 			yOffset -= text.GetLineHeight(Math.Max(firstVisibleLine - 1, 0));
@@ -377,7 +376,6 @@ namespace BrivoZo.Liquid {
 		protected override void eventHandler(Event evt) {
 			base.eventHandler(evt);
 			string type = evt.Type;
-			string parms = evt.Parameters;
 
 			// Bounds are recalculated before goToCursor so it sees the new document size, and
 			// again after to apply the new offsets.
@@ -392,7 +390,7 @@ namespace BrivoZo.Liquid {
 			/* Draw the lines of the visible text.
 			 */
 			StringBuilder sb = new StringBuilder();
-			int cursorIndex = text.CursorIndex;;
+			int cursorIndex = text.CursorIndex;
 			int curLineNo       = text.GetLineNumberAt(cursorIndex);         /* line no that contains the cursor  */
 			Text.Line curLine   = text.GetLine(curLineNo);       /* line object                       */
 
