@@ -117,8 +117,8 @@ namespace BrivoZo.Liquid
 				{
 					switch (key)
 					{
-						case 4: text.MoveCursorHome(shiftKey); break;
-						case 5: text.MoveCursorEnd(shiftKey); break;
+						case (int)LiquidKey.Home: text.MoveCursorHome(shiftKey); break;
+						case (int)LiquidKey.End: text.MoveCursorEnd(shiftKey); break;
 						default: base.onKeyDown(from, to, key); break;
 					}
 				}
@@ -158,7 +158,7 @@ namespace BrivoZo.Liquid
 			{
 				switch (key)
 				{
-					case 13:
+					case (int)LiquidKey.Enter:
 						// The submit message carries the current text and is sent on key up.
 						EchoMessage("textFieldSubmit", GetText());
 						break;

@@ -236,13 +236,13 @@ namespace BrivoZo.Liquid {
 
 				if(Input.ControlKey) {
 					switch(key) {
-						// Key codes 4 and 5 with Control move to the start or end of the text;
+						// Home and End with Control move to the start or end of the text;
 						// Shift extends the selection.
-						case 4:          {
+						case (int)LiquidKey.Home: {
 							text.MoveCursorToStart(shift);
 						} break;
 
-						case 5:          {
+						case (int)LiquidKey.End: {
 							text.MoveCursorToEnd(shift);
 						} break;
 
