@@ -35,13 +35,13 @@ namespace BrivoZo.Liquid {
     }
 
     public void WriteLine() {
-      stream.Write ((byte)13);
+      stream.Write ((byte)Stream.ENTER);
     }
 
     public void WriteLine (string text) {
       stream.WriteString (text);
 
-      stream.Write ((byte)13);
+      stream.Write ((byte)Stream.ENTER);
     }
 
     protected override void shutdown() {
