@@ -121,15 +121,15 @@ namespace BrivoZo.Liquid
 		/// writes.
 		/// </summary>
 		public bool IsBlink {
-			get { return ((attributes & 0x1) != 0); }
+			get { return ((attributes & (int)TextMapAttribute.Blink) != 0); }
 		}
 		
 		public bool IsBold {
-			get { return ((attributes & 0x2) != 0); }
+			get { return ((attributes & (int)TextMapAttribute.Bold) != 0); }
 		}
 		
 		public bool IsUnderline {
-			get { return ((attributes & 0x4) != 0); }
+			get { return ((attributes & (int)TextMapAttribute.Underline) != 0); }
 		}
 		
 		public bool AutoScroll {
@@ -865,18 +865,18 @@ namespace BrivoZo.Liquid
 		public void Blink(bool blink)
 		{
 			if (blink) {
-				attributes |= 1;
+				attributes |= (int)TextMapAttribute.Blink;
 			} else {
-				attributes &= ~(1);
+				attributes &= ~(int)TextMapAttribute.Blink;
 			}
 		}
 		
 		public void Bold(bool bold)
 		{
 			if (bold) {
-				attributes |= 2;
+				attributes |= (int)TextMapAttribute.Bold;
 			} else {
-				attributes &= ~(2);
+				attributes &= ~(int)TextMapAttribute.Bold;
 			}
 		}
 		
@@ -1317,9 +1317,9 @@ namespace BrivoZo.Liquid
 		public void Underline(bool underline)
 		{
 			if (underline) {
-				attributes |= 4;
+				attributes |= (int)TextMapAttribute.Underline;
 			} else {
-				attributes &= ~(4);
+				attributes &= ~(int)TextMapAttribute.Underline;
 			}
 		}
 		
