@@ -42,9 +42,9 @@ namespace BrivoZo.Liquid
             // tree. Resize uses the same offset.
             treeView = sandbox.ObjectFactory.NewTreeView(width, height - 25 - 1, thisId);
             treeView.SetFont(font);
-            treeView.SetBorderColor(4286611584u);
-            treeView.SetBackgroundColor(4281348144u);
-            treeView.SetForegroundColor(uint.MaxValue);
+            treeView.SetBorderColor(0xFF808080);
+            treeView.SetBackgroundColor(0xFF303030);
+            treeView.SetForegroundColor(Color.White);
             treeView.HAlign(HorizontalAlignment.Left);
             treeView.VAlign(VerticalAlignment.Top);
             treeView.Show();
@@ -161,22 +161,22 @@ namespace BrivoZo.Liquid
             gl.Ink = Color.LiquidBlue;
             gl.RectangleFill(x1, y1, x2, y1 + 24);
 
-            gl.Ink = 4278190080u;
+            gl.Ink = Color.Black;
             // The title is drawn dark, one pixel right and down, and then again on top to give it
             // a shadow.
             gl.Print(cx + 1, y1 + 12 + 1, title, HorizontalAlignment.Center, VerticalAlignment.Center);
-            gl.Ink = uint.MaxValue;
+            gl.Ink = Color.White;
             gl.Print(cx, y1 + 12, title, HorizontalAlignment.Center, VerticalAlignment.Center);
 
-            gl.Ink = 4278190080u;
+            gl.Ink = Color.Black;
             gl.Line(x1, y1 + 25, x2, y1 + 25);
 
-            gl.Ink = uint.MaxValue;
+            gl.Ink = Color.White;
             // The toolbar band below the separator is ToolBarHeight - 1 high, with its bottom line
             // on the next row.
             gl.RectangleFill(x1, y1 + 26, x2, y1 + 26 + Program.ToolBarHeight - 2);
 
-            gl.Ink = 4278190080u;
+            gl.Ink = Color.Black;
             gl.Line(x1, y1 + 26 + Program.ToolBarHeight - 1, x2, y1 + 26 + Program.ToolBarHeight - 1);
         }
 
