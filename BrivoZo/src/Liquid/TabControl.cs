@@ -368,15 +368,15 @@ namespace BrivoZo.Liquid
 			{
 				TabPage tabPage = tabPages[i];
 
-				int index = i * 2 + 1;
+				int region = i * 2 + 1;
 
-				gl.DepthLink(thisId, index);
+				gl.DepthLink(thisId, region);
 				tabPage.SyncColors();
 
 				uint tabColor = tabPage.GetTabColor();
 				if(IsHoverOnly)
 				{
-					if(GetHoverRegion == index || GetHoverRegion == index + 1)
+					if(GetHoverRegion == region || GetHoverRegion == region + 1)
 					{
 						tabColor = Sprockets.Color.Lighten(tabColor, 0.25f);
 					}
@@ -402,10 +402,10 @@ namespace BrivoZo.Liquid
 				gl.Print(tabX + 4, y1 + TAB_HEIGHT / 2, text, HorizontalAlignment.Left, VerticalAlignment.Center);
 
 				// close button
-				gl.Ink = (IsHoverOnly && GetHoverRegion == index + 1) ? 0xFFFFFFFF : 0xFF000000;
+				gl.Ink = (IsHoverOnly && GetHoverRegion == region + 1) ? 0xFFFFFFFF : 0xFF000000;
 				gl.Print(tabX + TAB_WIDTH - (2 + 4), y1 + TAB_HEIGHT / 2, "X", HorizontalAlignment.Right, VerticalAlignment.Center);
 
-				gl.DepthLink(thisId, index + 1);
+				gl.DepthLink(thisId, region + 1);
 				gl.GhostRectangle(tabX + TAB_WIDTH - (2 + 4 + 8), y1 + 1, tabX + TAB_WIDTH - (2 + 4), y1 + TAB_HEIGHT - 1);
 
 				// Each tab advances 1 pixel past its width to make room for the separator line
