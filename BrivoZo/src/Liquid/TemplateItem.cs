@@ -86,9 +86,9 @@ namespace BrivoZo.Liquid
                 // gives none.
                 name = info[0];
 
-                int Length = Math.Min(info.Length - 1, MAX_LINES);
-                description = new string[Length];
-                for (int i = 0; i < Length; ++i)
+                int lineCount = Math.Min(info.Length - 1, MAX_LINES);
+                description = new string[lineCount];
+                for (int i = 0; i < lineCount; ++i)
                 {
                     description[i] = info[i + 1];
                 }
