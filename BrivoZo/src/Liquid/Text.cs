@@ -1867,8 +1867,8 @@ namespace BrivoZo.Liquid
             }
             else
             {
-                Cell[] newCells = mementoDeleteRange(start, end, true);
-                setClipboardText(newCells);
+                Cell[] cutCells = mementoDeleteRange(start, end, true);
+                setClipboardText(cutCells);
             }
             this.BroadcastEvent("cut", "");
         }
@@ -1887,8 +1887,8 @@ namespace BrivoZo.Liquid
             else
             {
                 int count = end - start;
-                Cell[] newCells = this.GetCells(start, count);
-                this.setClipboardText(newCells);
+                Cell[] copiedCells = this.GetCells(start, count);
+                this.setClipboardText(copiedCells);
             }
             this.BroadcastEvent("copy", "");
         }
@@ -2729,11 +2729,11 @@ namespace BrivoZo.Liquid
 
         protected void mementoInsertRange(int start, Cell[] cells)
         {
-            var index = start + cells.Length;
+            var end = start + cells.Length;
             var tail = true;
             // For paste, OldCells holds the inserted cells. Undo deletes that many cells at start,
             // and redo inserts them again.
-            TextMemento memento = new TextMemento("paste", start, start, index, tail, cells);
+            TextMemento memento = new TextMemento("paste", start, start, end, tail, cells);
             undoManager.PushMemento(memento);
             insertRange(start, cells);
         }
