@@ -1425,9 +1425,9 @@ namespace BrivoZo.Liquid
 		protected void refreshBitmap()
 		{
 			GLTexture bitmapTexture = bitmap.GLTexture;
-			GLTileSet tileSetTileSet = tileSet.GLTileSet;
+			GLTileSet glTileSet = tileSet.GLTileSet;
 
-			uint[] tileSetTextureData = tileSetTileSet.Texture.Data;
+			uint[] tileSetTextureData = glTileSet.Texture.Data;
 			uint[] bitmapTextureData = bitmapTexture.Data;
 
 			int screenDataIdx = 0;
@@ -1445,7 +1445,7 @@ namespace BrivoZo.Liquid
 
 					ch = tileSet.LookupChar(ch);
 
-					GLTile tile = tileSetTileSet.Tiles[ch];
+					GLTile tile = glTileSet.Tiles[ch];
 					if (tile.Texture != null) {
 						bool showTile = true;
 						bool underline = false;
@@ -1495,8 +1495,8 @@ namespace BrivoZo.Liquid
 						// After each pixel row of a tile, these skips jump to the same column on
 						// the next row. For example, a 128-pixel-wide texture with 8-pixel tiles
 						// gives a tileSkip of 120.
-						int tileSkip = (tile.Texture.Width - tileSetTileSet.TileWidth);
-						int bitmapSkip = (bitmapTexture.Width - tileSetTileSet.TileWidth);
+						int tileSkip = (tile.Texture.Width - glTileSet.TileWidth);
+						int bitmapSkip = (bitmapTexture.Width - glTileSet.TileWidth);
 						for (int tileY = tile.Y1; tileY < tile.Y2; ++tileY) {
 							for (int tileX = tile.X1; tileX < tile.X2; ++tileX) {
 								uint tileColor = tileSetTextureData[tilePos];
@@ -1519,10 +1519,10 @@ namespace BrivoZo.Liquid
 						}
 					}
 					++screenDataIdx;
-					rectX += tileSetTileSet.TileWidth;
+					rectX += glTileSet.TileWidth;
 				}
 				rectX = x1;
-				rectY += tileSetTileSet.TileHeight;
+				rectY += glTileSet.TileHeight;
 			}
 
 			// The cursor appears only while the game window has focus and this map holds the
