@@ -460,9 +460,9 @@ namespace BrivoZo.Liquid {
 			isModified = false;
 		}
 
-		private bool isValidLayout(int tw, int th, int w, int h, int cols, int rws, int sz,
+		private bool isValidLayout(int tw, int th, int w, int h, int columnCount, int rowCount, int sz,
 			int[] screen, uint[] color, uint[] hl) {
-			if (cols < 1 || cols > 256 || rws < 1 || rws > 256) { return false; }
+			if (columnCount < 1 || columnCount > 256 || rowCount < 1 || rowCount > 256) { return false; }
 			if (tw < 1 || th < 1) { return false; }
 			// A file made with other tile dimensions is refused once a tile set is present,
 			// because alloc and refreshBitmap step through the bitmap by the tile set's own tile
@@ -470,10 +470,10 @@ namespace BrivoZo.Liquid {
 			if (tileSet != null && (tw != tileSet.TileWidth || th != tileSet.TileHeight)) { return false; }
 			// The products are taken as long so that a file with huge tile sizes cannot overflow
 			// int and wrap round to a value that happens to match the stored width or height.
-			if ((long)cols * tw != w || (long)rws * th != h) { return false; }
+			if ((long)columnCount * tw != w || (long)rowCount * th != h) { return false; }
 			// The three arrays are indexed in step, so all of them must hold exactly columns ×
 			// rows cells; for example 40 × 25 gives 1000.
-			if ((long)cols * rws != sz) { return false; }
+			if ((long)columnCount * rowCount != sz) { return false; }
 			if (screen == null || color == null || hl == null) { return false; }
 			return screen.Length == sz && color.Length == sz && hl.Length == sz;
 		}
