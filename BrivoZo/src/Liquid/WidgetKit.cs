@@ -245,12 +245,12 @@ public class WidgetKit : Process
             syncToView = sandbox.ObjectPool.Copy(view) as View;
             // this.view must be a WidgetView here. The followed view is then sized to match it,
             // and the widget view stops scrolling on its own.
-            WidgetView widget = this.view as WidgetView;
-            widget.IsLocked = true;
-            widget.HideHSB();
-            widget.HideVSB();
-            widget.SyncToView(syncToView);
-            syncToView.Resize(widget.Width, widget.Height);
+            WidgetView widgetView = this.view as WidgetView;
+            widgetView.IsLocked = true;
+            widgetView.HideHSB();
+            widgetView.HideVSB();
+            widgetView.SyncToView(syncToView);
+            syncToView.Resize(widgetView.Width, widgetView.Height);
         }
     }
 
