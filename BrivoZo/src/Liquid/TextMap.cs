@@ -121,15 +121,15 @@ namespace BrivoZo.Liquid
 		/// writes.
 		/// </summary>
 		public bool IsBlink {
-			get { return ((attributes & 0x1) != 0); }
+			get { return ((attributes & (int)TextMapAttribute.Blink) != 0); }
 		}
 		
 		public bool IsBold {
-			get { return ((attributes & 0x2) != 0); }
+			get { return ((attributes & (int)TextMapAttribute.Bold) != 0); }
 		}
 		
 		public bool IsUnderline {
-			get { return ((attributes & 0x4) != 0); }
+			get { return ((attributes & (int)TextMapAttribute.Underline) != 0); }
 		}
 		
 		public bool AutoScroll {
@@ -865,18 +865,18 @@ namespace BrivoZo.Liquid
 		public void Blink(bool blink)
 		{
 			if (blink) {
-				attributes |= 1;
+				attributes |= (int)TextMapAttribute.Blink;
 			} else {
-				attributes &= ~(1);
+				attributes &= ~(int)TextMapAttribute.Blink;
 			}
 		}
 		
 		public void Bold(bool bold)
 		{
 			if (bold) {
-				attributes |= 2;
+				attributes |= (int)TextMapAttribute.Bold;
 			} else {
-				attributes &= ~(2);
+				attributes &= ~(int)TextMapAttribute.Bold;
 			}
 		}
 		
@@ -1317,9 +1317,9 @@ namespace BrivoZo.Liquid
 		public void Underline(bool underline)
 		{
 			if (underline) {
-				attributes |= 4;
+				attributes |= (int)TextMapAttribute.Underline;
 			} else {
-				attributes &= ~(4);
+				attributes &= ~(int)TextMapAttribute.Underline;
 			}
 		}
 		
@@ -1425,9 +1425,9 @@ namespace BrivoZo.Liquid
 		protected void refreshBitmap()
 		{
 			GLTexture bitmapTexture = bitmap.GLTexture;
-			GLTileSet tileSetTileSet = tileSet.GLTileSet;
+			GLTileSet glTileSet = tileSet.GLTileSet;
 
-			uint[] tileSetTextureData = tileSetTileSet.Texture.Data;
+			uint[] tileSetTextureData = glTileSet.Texture.Data;
 			uint[] bitmapTextureData = bitmapTexture.Data;
 
 			int screenDataIdx = 0;
@@ -1445,7 +1445,7 @@ namespace BrivoZo.Liquid
 
 					ch = tileSet.LookupChar(ch);
 
-					GLTile tile = tileSetTileSet.Tiles[ch];
+					GLTile tile = glTileSet.Tiles[ch];
 					if (tile.Texture != null) {
 						bool showTile = true;
 						bool underline = false;
@@ -1495,8 +1495,8 @@ namespace BrivoZo.Liquid
 						// After each pixel row of a tile, these skips jump to the same column on
 						// the next row. For example, a 128-pixel-wide texture with 8-pixel tiles
 						// gives a tileSkip of 120.
-						int tileSkip = (tile.Texture.Width - tileSetTileSet.TileWidth);
-						int bitmapSkip = (bitmapTexture.Width - tileSetTileSet.TileWidth);
+						int tileSkip = (tile.Texture.Width - glTileSet.TileWidth);
+						int bitmapSkip = (bitmapTexture.Width - glTileSet.TileWidth);
 						for (int tileY = tile.Y1; tileY < tile.Y2; ++tileY) {
 							for (int tileX = tile.X1; tileX < tile.X2; ++tileX) {
 								uint tileColor = tileSetTextureData[tilePos];
@@ -1519,10 +1519,10 @@ namespace BrivoZo.Liquid
 						}
 					}
 					++screenDataIdx;
-					rectX += tileSetTileSet.TileWidth;
+					rectX += glTileSet.TileWidth;
 				}
 				rectX = x1;
-				rectY += tileSetTileSet.TileHeight;
+				rectY += glTileSet.TileHeight;
 			}
 
 			// The cursor appears only while the game window has focus and this map holds the

@@ -27,8 +27,7 @@ namespace BrivoZo.Liquid {
 			// Stored before Constructor, whose scroll bar setup reads the text.
 			SetText(text);
 
-			int startPx = text.MaxWidth;
-			Constructor(width, height, startPx, 0);
+			Constructor(width, height, text.MaxWidth, 0);
 			UseDisplayList();
 
 			SetBorderColor(     0xff000000);
@@ -193,7 +192,6 @@ namespace BrivoZo.Liquid {
 		}
 
 		public void GoUp() {
-			int old = yOffset;
 			// Scrolls by the first visible line's height; firstVisibleLine comes from the last
 			// refreshDisplayList.
 			yOffset -= text.GetLineHeight(Math.Max(firstVisibleLine - 1, 0));
@@ -238,13 +236,13 @@ namespace BrivoZo.Liquid {
 
 				if(Input.ControlKey) {
 					switch(key) {
-						// Key codes 4 and 5 with Control move to the start or end of the text;
+						// Home and End with Control move to the start or end of the text;
 						// Shift extends the selection.
-						case 4:          {
+						case (int)LiquidKey.Home: {
 							text.MoveCursorToStart(shift);
 						} break;
 
-						case 5:          {
+						case (int)LiquidKey.End: {
 							text.MoveCursorToEnd(shift);
 						} break;
 
@@ -378,7 +376,6 @@ namespace BrivoZo.Liquid {
 		protected override void eventHandler(Event evt) {
 			base.eventHandler(evt);
 			string type = evt.Type;
-			string parms = evt.Parameters;
 
 			// Bounds are recalculated before goToCursor so it sees the new document size, and
 			// again after to apply the new offsets.
@@ -393,7 +390,7 @@ namespace BrivoZo.Liquid {
 			/* Draw the lines of the visible text.
 			 */
 			StringBuilder sb = new StringBuilder();
-			int cursorIndex = text.CursorIndex;;
+			int cursorIndex = text.CursorIndex;
 			int curLineNo       = text.GetLineNumberAt(cursorIndex);         /* line no that contains the cursor  */
 			Text.Line curLine   = text.GetLine(curLineNo);       /* line object                       */
 
