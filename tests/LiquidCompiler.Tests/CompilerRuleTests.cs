@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using LiquidCompiler;
 using Xunit;
@@ -62,6 +63,23 @@ public class CompilerRuleTests {
         var dots = sources.CompileMain("dots.ldc", "int x;\nx = (1 .. 2);");
         Assert.False(dots.Success);
         Assert.Equal("Syntax error", dots.ExceptionMessage);
+    }
+
+    [Fact]
+    public void AFloatLiteralIsReadAlikeInACultureWithADecimalComma() {
+        var culture = CultureInfo.CurrentCulture;
+        string program = Path.Combine(sources.Folder, "floats.ldx");
+        try {
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            compiles("floats.ldc", "float f;\nf = 1.5;\nf = 2.25f;");
+            byte[] invariant = File.ReadAllBytes(program);
+
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            compiles("floats.ldc", "float f;\nf = 1.5;\nf = 2.25f;");
+            Assert.Equal(invariant, File.ReadAllBytes(program));
+        } finally {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

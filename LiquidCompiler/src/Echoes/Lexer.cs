@@ -230,14 +230,14 @@ namespace LiquidCompiler.Echoes
                                 throw new Exception("Illegal quantity");
                             }
                         case 'f':
-                            if (float.TryParse(str, out float f)) {
+                            if (float.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) {
                                 tokens.Add(new Token { Type = TokenType.Float, Lexeme = str + "f", Data = Util.Float2Int(f), FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                                 continue;
                             } else {
                                 throw new Exception("Illegal quantity");
                             }
                         case 'd':
-                            if (double.TryParse(str, out double dbl)) {
+                            if (double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out double dbl)) {
                                 tokens.Add(new Token { Type = TokenType.Double, Lexeme = str + "d", Data = Util.Double2Int(dbl).Item1, ExtraData = Util.Double2Int(dbl).Item2, FileNumber = line.FileNumber, LineNumber = line.LineNumber, LinePosition = start });
                                 continue;
                             } else {
@@ -247,7 +247,7 @@ namespace LiquidCompiler.Echoes
                     }
 
                     if (isFloat) {
-                        if (!(float.TryParse(str, out float f) && double.TryParse(str, out double d))) {
+                        if (!(float.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) && double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))) {
                             throw new Exception("Illegal quantity");
                         }
                         // The literal becomes a Float only if float and double parse to the same
