@@ -15,7 +15,7 @@ public class BasicTests {
     public void StatementsRunFromTheStartArgument() {
         var lines = basic.Run("statements", @"
 OPEN ""{out}"" FOR OUTPUT AS #1
-DIM N(5)
+DIM M(2, 3), N(5)
 T = 0
 FOR I = 1 TO 5
   N(I) = I * I
@@ -57,12 +57,21 @@ END FUNCTION
 
     [Fact]
     public void ErrorsAreTrappedWithTheirNumberAndText() {
-        var lines = basic.Run("errors", "TRAP oops\nOPEN \"{out}\" FOR OUTPUT AS #1\nPRINT #1, 10 / 0\nPRINT #1, SPACE$(-1)\nA = \"text\"\nPRINT #1, \"END\"\nCLOSE #1" + Trap);
+        var lines = basic.Run("errors", "TRAP oops\nOPEN \"{out}\" FOR OUTPUT AS #1\nPRINT #1, 10 / 0\nPRINT #1, SPACE$(-1)\nA = \"text\"\nROLL TILE 1 UP 2\nSCROLL TILE 1 UP 2\nPRINT #1, \"END\"\nCLOSE #1" + Trap);
 
-        Assert.Equal(4, lines.Length);
+        Assert.Equal(6, lines.Length);
         Assert.Contains("Division by zero", lines[0], System.StringComparison.OrdinalIgnoreCase);
         Assert.Contains("Illegal quantity", lines[1], System.StringComparison.OrdinalIgnoreCase);
         Assert.Contains("Type mismatch", lines[2], System.StringComparison.OrdinalIgnoreCase);
+        // SCROLL TILE reads the same form as ROLL TILE, and meets the same read-only tile set
+        Assert.Contains("read", lines[3], System.StringComparison.OrdinalIgnoreCase);
+        Assert.Equal(lines[3], lines[4]);
+    }
+
+    [Fact]
+    public void AnExitLeavesTheForLoopsItCrosses() {
+        Assert.Equal(new[] { "2", "END" }, basic.Run("exit",
+            "OPEN \"{out}\" FOR OUTPUT AS #1\nFOR I = 1 TO 2\nDO\nFOR J = 1 TO 5\nEXIT DO\nNEXT J\nLOOP\nC = C + 1\nNEXT I\nPRINT #1, C\nPRINT #1, \"END\"\nCLOSE #1"));
     }
 
     [Fact]

@@ -75,6 +75,10 @@ namespace BrivoZo.Liquid
                 {
                     break;
                 }
+                if (block == Block.For)
+                {
+                    forLoops.Pop();
+                }
 
                 block = scanner.GetBlock();
                 // Block.None means the walk ran out of enclosing blocks without meeting the
@@ -99,8 +103,7 @@ namespace BrivoZo.Liquid
             }
             // A FOR loop keeps its state on forLoops, and leaving it by jumping past NEXT skips
             // the normal pop. Without this pop a later NEXT would find the abandoned loop's entry.
-            // Only the loop that was exited is popped, even when inner FOR blocks were crossed on
-            // the way out.
+            // Each FOR block crossed on the way out was popped in the walk above.
             if (block == Block.For)
             {
                 forLoops.Pop();

@@ -498,9 +498,6 @@ namespace BrivoZo.Liquid
                             }
                             tileId = (int)s[0];
                         }
-                        // Here the token after the tile expression is skipped before the direction
-                        // is read, unlike ROLL TILE.
-                        GetNextToken();
                         ScrollDirection direction = ScrollDirection.None;
                         switch (currToken)
                         {

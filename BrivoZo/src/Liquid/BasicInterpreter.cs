@@ -930,6 +930,8 @@ public partial class BasicInterpreter : AppletKit {
         int? zMax = null;
 
         while (true) {
+            yMax = null;
+            zMax = null;
 
             Match(Token.Identifier);
 
@@ -979,6 +981,8 @@ public partial class BasicInterpreter : AppletKit {
         }
 
         while (true) {
+            yMax = null;
+            zMax = null;
 
             Match(Token.Identifier);
 

@@ -516,10 +516,10 @@ namespace BrivoZo.Liquid
                     // is past that line.
                     backFill( index, markWendOut, sourceMarker );
 
-                    // Tokens strictly between the loop header and the closing line get the loop
+                    // Tokens after the loop header, up to the end of the closing line, get the loop
                     // exit only where no exit is set yet, so an inner loop that was closed earlier
                     // keeps its own exit. The exit is the first token after the closing line.
-                    backFillRange( index + 1, markWendIn, sourceMarker ); 
+                    backFillRange( index + 1, sourceMarker, sourceMarker ); 
 
                     loops.Pop();
 
@@ -562,9 +562,9 @@ namespace BrivoZo.Liquid
 
                     backFill( index, markLoopOut, sourceMarker );
 
-                    // Tokens strictly between DO and the LOOP line get the exit only where none is
-                    // set, so an inner loop that was closed earlier keeps its own exit.
-                    backFillRange( index + 1, markLoopIn, sourceMarker );
+                    // Tokens after DO, up to the end of the LOOP line, get the exit only where none
+                    // is set, so an inner loop that was closed earlier keeps its own exit.
+                    backFillRange( index + 1, sourceMarker, sourceMarker );
 
                     loops.Pop();
 
@@ -607,9 +607,9 @@ namespace BrivoZo.Liquid
 
                     backFill( index, markNextOut, sourceMarker );
 
-                    // Tokens strictly between FOR and the NEXT line get the exit only where none
+                    // Tokens after FOR, up to the end of the NEXT line, get the exit only where none
                     // is set, so an inner loop that was closed earlier keeps its own exit.
-                    backFillRange( index + 1, markNextIn, sourceMarker );
+                    backFillRange( index + 1, sourceMarker, sourceMarker );
 
                     loops.Pop();
                 
