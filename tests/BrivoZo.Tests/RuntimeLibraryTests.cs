@@ -146,7 +146,8 @@ main
     [Fact]
     public void AnAppletsFormAnswersClicksAndKeys() {
         // the checkbox clicked, the list's second item, the text field clicked and "ok" typed, then
-        // the button: its click ends the program, which writes what its controls hold
-        Assert.Equal(new[] { "launched", "on ok 2" }, LiquidPrograms.Scenario("AppletControls"));
+        // the button: its click ends the program, which writes what its controls hold; the scroll
+        // bar's thumb is drawn in the colour given to it
+        Assert.Equal(new[] { "launched", "thumb in its colour", "on ok 2" }, LiquidPrograms.Scenario("AppletControls"));
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 
 public static partial class Scenarios {
-    // An applet's form of controls (label, button, checkbox, text field, list view); on the
+    // An applet's form of controls (label, button, checkbox, text field, list view, scroll bar); on the
     // button's click the program writes what the controls hold.
     private const string controlsSource = @"applet ""Controls"" (autoopen: 0)
 
@@ -14,6 +14,7 @@ class DemoForm extends Form
     public Checkbox check;
     public TextField field;
     public ListView list;
+    public HSB bar;
     public bool pressed;
 
     public method Constructor(int width, int height) : base(width, height)
@@ -23,15 +24,18 @@ class DemoForm extends Form
         check = AddCheckbox(160, 30, ""Check me"");
         field = AddTextField(300, 26, """");
         list = AddListView(300, 120);
+        bar = AddHSB(200, 16, 0, 50, 0, 100);
         label.Move(240, 30);
         button.Move(100, 80);
         check.Move(300, 80);
         field.Move(240, 130);
         list.Move(240, 240);
+        bar.Move(100, 320);
         button.SetBackgroundColor(#2050A0);
         check.SetBackgroundColor(#A05020);
         field.SetBackgroundColor(#50A020);
         list.SetBackgroundColor(#6040A0);
+        bar.SetThumbColor(#C03070);
     }
 
     public method MessageHandler(Message message)
@@ -104,6 +108,7 @@ main
             foreach(var step in frames(10)) yield return step;
             rows = LiquidHost.Screen().Split('\n');
         }
+        yield return find(rows, "C03070")[2] >= 0 ? "thumb in its colour" : "no thumb in its colour";
         int[] check = find(rows, "A05020"), field = find(rows, "50A020"), list = find(rows, "6040A0"), button = find(rows, "2050A0");
 
         foreach(var step in click((check[0] + check[2]) / 2, (check[1] + check[3]) / 2)) yield return step;

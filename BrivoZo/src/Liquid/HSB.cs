@@ -370,7 +370,7 @@ namespace BrivoZo.Liquid
             var x = x1 + (int) Math.Round((left - min) * units2Pixels);
             var x2pix = x + size + 15;
 
-            gl.Ink = (pressedRegion == 3) ? active : ((IsHoverOnly && (hoverRegion == 3)) ? hover : normal);
+            gl.Ink = aThumbColor.CastToColor();
 
             gl.DepthLink(thisId, 3);
             gl.RectangleFill(x, y1, x2pix, y2);

@@ -303,8 +303,7 @@ namespace BrivoZo.Liquid
 			int thumbTop = y1 + (int)Math.Round((top - min) * units2Pixels);
 			int thumbBottom = thumbTop + size + 15;
 
-			gl.Ink = (pressedRegion == 3) ? pushed :
-						((IsHoverOnly && hoverRegion == 3) ? normal : dark);
+			gl.Ink = aThumbColor.CastToColor();
 			gl.DepthLink(thisId, 3);
 			gl.RectangleFill(x1, thumbTop, x2, thumbBottom);
 		}
