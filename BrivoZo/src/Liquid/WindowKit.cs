@@ -425,8 +425,8 @@ namespace BrivoZo.Liquid
                     if (!hasEFX)
                     {
                         Alpha(0.0f);
-                        changeState(WindowState.Closed);
                         Deactivate();
+                        changeState(WindowState.Closed);
                         Hide();
                     }
                     else
@@ -441,8 +441,8 @@ namespace BrivoZo.Liquid
                             }
                             else
                             {
-                                changeState(WindowState.Closed);
                                 Deactivate();
+                                changeState(WindowState.Closed);
                                 Hide();
                             }
                         }
