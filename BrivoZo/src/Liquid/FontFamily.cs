@@ -62,8 +62,14 @@ namespace BrivoZo.Liquid
             this.name = name;
             this.path = path;
 
+            fontRegular = new Dictionary<int, Font>();
+            fontRegularItalic = new Dictionary<int, Font>();
+
+            fontBold = new Dictionary<int, Font>();
+            fontBoldItalic = new Dictionary<int, Font>();
+
             // The Regular file is required. If it is missing, FileNotFound is raised and
-            // construction stops before the other paths and the caches are set.
+            // construction stops before the other paths are set.
             pathRegular = path + "-Regular" + fileExtension;
             string fullPathRegular = process.FileManager.GetFullPath(pathRegular);
             if (!File.Exists(fullPathRegular))
@@ -90,12 +96,6 @@ namespace BrivoZo.Liquid
             string fullPathBoldItalic = process.FileManager.GetFullPath(pathBoldItalic);
             if (!File.Exists(fullPathBoldItalic)) pathBoldItalic = pathBold;
             else pathBoldItalic = fullPathBoldItalic;
-
-            fontRegular = new Dictionary<int, Font>();
-            fontRegularItalic = new Dictionary<int, Font>();
-
-            fontBold = new Dictionary<int, Font>();
-            fontBoldItalic = new Dictionary<int, Font>();
         }
 
         /// <summary>
