@@ -225,8 +225,7 @@ namespace BrivoZo.Exec
          }
       }
       /// <summary>
-      /// index may be -1 or Count. The wrap to the other end applies only to the entered sandbox;
-      /// sandboxIndex keeps the raw value.
+      /// index may be -1 or Count, which wraps to the other end.
       /// </summary>
       public void GotoSandbox(int index)
       {

@@ -31,9 +31,9 @@ public class ObjectInfo : Info {
         base.Refresh();
 
         Object parent = target.GetParent();
-        // An object with no parent reports this info object's own id as its parentid.
+        // An object with no parent reports its own id as its parentid.
         if (parent == null) {
-            parent = this;
+            parent = target;
         }
 
         Set("id", target.ThisId);

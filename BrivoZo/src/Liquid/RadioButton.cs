@@ -110,6 +110,7 @@ namespace BrivoZo.Liquid
 			if (option < 1 || option > count)
 			{
 				RaiseError(ErrorCode.IllegalQuantity, "");
+				return;
 			}
 
 			this.option = option;
