@@ -42,7 +42,10 @@ public class ShellAppTests {
             "> fa set txt", "FILE ASSOCIATIONS", "Usage: fa set .extension tool",
             "> hello \"a|b\"", "Hello from a program",
             "> hello |", "Illegal end command",
-            "> hello | foo", "File foo could not be found" }, lines.Skip(13));
+            "> hello | foo", "File foo could not be found" }, lines.Skip(13).Take(12));
+        // A source that fails to compile, run by name and launched: the compiler's error is shown.
+        Assert.Equal(new[] { "> bad.ldc", "LiquidCompiler.CompilerException: Valid operand expected" }, lines.Skip(25).Take(2));
+        Assert.Equal("True LiquidCompiler.CompilerException: Valid operand expected", lines.Last());
     }
 
     [Fact]

@@ -172,9 +172,12 @@ internal static class ShellApps {
         helloCommand();
         LiquidCompiler.Program.Compile(Path.Combine(documents("Commands"), "hello.ldc"), true, false, false);
         foreach(var s in openShell()) yield return s;
-        foreach(string line in new[] { "  VERSION ", "foo", "cd nowhere", "cd \"Commands\"", "$", "fa get 99", "fa set txt", "hello \"a|b\"", "hello |", "hello | foo" }) {
+        foreach(string line in new[] { "  VERSION ", "foo", "cd nowhere", "cd \"Commands\"", "$", "fa get 99", "fa set txt", "hello \"a|b\"", "hello |", "hello | foo", "bad.ldc" }) {
             foreach(var s in command(line)) yield return s;
         }
+        // The same source run as Launch runs the file its dialog gives.
+        var root = Program.Exec.Home.Root;
+        yield return (root.LoadAndRun(Path.Combine(documents("Commands"), "bad.ldc"), "") == null) + " " + root.LoadError.Split('\n')[0];
     }
 
     // A Monitor opened with the Shell's monitor on the Shell itself (its window title gives its

@@ -335,7 +335,7 @@ namespace BrivoZo.Liquid
       {
         process = load(path, arguments, parentId);
       }
-      else
+      else if (loadError == "")
       {
         loadError = "File must have .ldx extension to load";
       }
@@ -452,7 +452,7 @@ namespace BrivoZo.Liquid
       {
         process = loadAndRun(path, arguments, parentId);
       }
-      else
+      else if (loadError == "")
       {
         loadError = "File must have .ldx extension to open";
       }
